@@ -1,0 +1,27 @@
+using System.Runtime.Serialization;
+
+using WelreRel.Common.Entities.Abstract;
+
+namespace WelreRel.Common.Entities
+{
+    /// <summary>
+    /// Schedule device assignment
+    /// </summary>
+    [DataContract(Name = "ScheduleDevice", Namespace = "http://WelreRel.Common/Entities/2010/01")]
+    public class ScheduleDevice : IdentifiableEntity<string>
+    {
+        #region Members
+
+        /// <summary>
+        /// Gets or sets the id of the device
+        /// </summary>
+        public int DeviceId { get; set; }
+
+        /// <summary>
+        /// Gets or sets the schedule id.
+        /// </summary>
+        public int ScheduleId { get; set; }
+
+        #endregion
+    }
+}

@@ -1,0 +1,55 @@
+using System.Collections.Generic;
+using WelreRel.Common.Entities;
+using WelreRel.Wrappers.Telldus;
+// tellstick
+
+namespace WelreRel.Server.BusinessAccess.PlatformStore
+{
+    internal sealed class FeatureMapper
+    {
+        /// <summary>
+        /// Translates the native method bitmask for a device into DeviceFeature values.
+        /// </summary>
+        public static DeviceFeature[] Map(int nativeId)
+        {
+            // 1023 has bits 0 through 9 set, so the query asks for all ten method flags.
+            const int SUPPORTED_METHODS = 1023;
+
+
+            // The result has a bit set for each method the device supports among those requested.
+            var methods = TellStickWrapper_V30.Instance.tdMethods(nativeId, SUPPORTED_METHODS);
+
+            // Bit 64 is not mapped to any feature, so that method is silently dropped.
+            var featureList = new List<DeviceFeature>(6);
+            if ((methods & 4) > 0)
+                featureList.Add(DeviceFeature.Bell);
+
+            if ((methods & 1) > 0)
+                featureList.Add(DeviceFeature.On);
+
+            if ((methods & 2) > 0)
+                featureList.Add(DeviceFeature.Off);
+
+            if ((methods & 8) > 0)
+                featureList.Add(DeviceFeature.Toggle);
+
+            if ((methods & 16) > 0)
+                featureList.Add(DeviceFeature.Dim);
+
+            if ((methods & 32) > 0)
+                featureList.Add(DeviceFeature.Learn);
+
+            if ((methods & 128) > 0)
+                featureList.Add(DeviceFeature.VerticalUp);
+
+            if ((methods & 256) > 0)
+                featureList.Add(DeviceFeature.VerticalDown);
+
+            if ((methods & 512) > 0)
+                featureList.Add(DeviceFeature.VerticalStop);
+
+
+            return featureList.ToArray();
+        }
+    }
+}

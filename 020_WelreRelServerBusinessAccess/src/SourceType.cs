@@ -1,0 +1,14 @@
+namespace WelreRel.Server.BusinessAccess
+{
+	/// <summary>
+	/// Where an operation came from, for logging and handling.
+	/// </summary>
+	public enum SourceType
+	{
+		Internal,
+		REST,
+		Framework,
+		Plugin,
+		Wrapper
+	}
+}

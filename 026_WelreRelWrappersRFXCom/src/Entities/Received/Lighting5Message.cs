@@ -1,0 +1,7 @@
+namespace WelreRel.Wrappers.RFXCom.Entities.Received {
+    /// <summary>
+    /// Declares no members beyond Message.
+    /// </summary>
+    class Lighting5Message : Message {
+    }
+}

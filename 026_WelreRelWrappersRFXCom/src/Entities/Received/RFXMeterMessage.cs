@@ -1,0 +1,8 @@
+namespace WelreRel.Wrappers.RFXCom.Entities.Received
+{
+    /// <summary>
+    /// Carries only the fields inherited from Message.
+    /// </summary>
+    class RFXMeterMessage : Message
+    {}
+}

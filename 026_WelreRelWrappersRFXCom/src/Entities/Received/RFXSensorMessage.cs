@@ -1,0 +1,9 @@
+namespace WelreRel.Wrappers.RFXCom.Entities.Received
+{
+    /// <summary>
+    ///   Received message for RFX Sensor messages.
+    /// </summary>
+    internal class RFXSensorMessage : Message
+    {
+    }
+}
