@@ -6,6 +6,10 @@ namespace WelreRel.Common
     public static class Constants
     {
         /// <summary>
+        /// Data contract namespace of the 2010/01 entities.
+        /// </summary>
+        public const string DCNS_2010_01 = "http://WelreRel.Common/Entities/2010/01";
+        /// <summary>
         /// Log category for helper operations.
         /// </summary>
         public const string LOG_CATEGORY__HELPER_OPERATION = "Common - Helper Operation";

@@ -326,6 +326,8 @@ namespace WelreRel.Common.Entities.DeviceTypes.Abstract
     public interface IHouseAndUnitFocusedDeviceType : IDeviceTypeDefined { char MinHouseCode { get; } char MaxHouseCode { get; } int MinUnitCode { get; } int MaxUnitCode { get; } }
     public interface IHouseFocusedDeviceType { char MinHouseCode { get; } char MaxHouseCode { get; } }
     public interface IRemoteAndUnitFocusedDeviceType : IDeviceTypeDefined { int MinRemoteCode { get; } int MaxRemoteCode { get; } int MinUnitCode { get; } int MaxUnitCode { get; } }
+    public interface IBinarySpecifiedFocusedDeviceType : IDeviceTypeDefined { }
+    public interface ISystemBinaryAndDimModeFocusedDeviceType : IDeviceTypeDefined { }
 }
 namespace WelreRel.Common.Entities.DeviceTypes.Handlers
 {

@@ -308,6 +308,14 @@ namespace WelreRel.Wrappers.RFXCom {
         #endregion
 
         /// <summary>
+        /// Feeds the received bytes one at a time to ProcessReceivedChar.
+        /// </summary>
+        void ProcessNewTCPData(byte[] data, int offset, int count) {
+            for (int i = offset; i < offset + count; i++)
+                ProcessReceivedChar(data[i]);
+        }
+
+        /// <summary>
         /// Each completed read is processed and the next read is issued. Any exception, including a
         /// closed connection, ends the read loop silently.
         /// </summary>

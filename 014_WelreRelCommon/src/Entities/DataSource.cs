@@ -43,6 +43,8 @@ namespace WelreRel.Common.Entities
         private const string PARAMETER_NAME__IMPERSONATE_PASS = "ImpersonatePass";
         private const string PARAMETER_NAME__IMPERSONATE_DOMAIN = "ImpersonateDomain";
         private const string PARAMETER_NAME__FAILURE_VALUE = "FailureVal";
+        private const string PARAMETER_NAME__CREATED_IN_VERSION = "CV";
+        private const string PARAMETER_NAME__UPDATED_IN_VERSION = "UV";
         /// <summary>
         /// Only this name is passed to the parameter container as supported; the other parameter
         /// names here are read and written through the same store.
@@ -126,6 +128,72 @@ namespace WelreRel.Common.Entities
         [DataMember(IsRequired = false, Name = "ValueStringMappings", Order = 22)]
         public List<MappingKeyValuePair> ValueStringMappings { get; set; }
 
+        [DataMember(IsRequired = false, Name = "ValueMappingContent", Order = 23)]
+        public ValueMappingContent ValueMappingContent { get; set; }
+
+        [DataMember(IsRequired = false, Name = "Polling", Order = 24)]
+        public DataSourcePollingConfiguration Polling { get; set; }
+
+        [DataMember(IsRequired = false, Name = "Impersonation", Order = 25)]
+        public ImpersonationConfiguration Impersonation { get; set; }
+
+        [DataMember(IsRequired = false, Name = "Group", Order = 26)]
+        public DataSourceGroup Group { get; set; }
+
+        [DataMember(IsRequired = false, Name = "GraphConfigurations", Order = 27)]
+        public List<GraphConfiguration> GraphConfigurations { get; set; }
+
+        [DataMember(IsRequired = false, Name = "StorageLimitType", Order = 28)]
+        public StorageLimitType StorageLimitType { get; set; }
+
+        /// <summary>
+        /// The storage limit as stored: a count of values, or a time span, depending on StorageLimitType.
+        /// </summary>
+        [DataMember(IsRequired = false, Name = "StorageLimitData", Order = 29)]
+        public string StorageLimitDataString { get; set; }
+
+        /// <summary>
+        /// The storage limit as an int for MaxCount and a TimeSpan for Timespan; null for any other type.
+        /// </summary>
+        public object StorageLimitData
+        {
+            get
+            {
+                if (string.IsNullOrEmpty(StorageLimitDataString))
+                    return null;
+                switch (StorageLimitType)
+                {
+                    case StorageLimitType.MaxCount:
+                        return Int32.Parse(StorageLimitDataString);
+                    case StorageLimitType.Timespan:
+                        return TimeSpan.Parse(StorageLimitDataString);
+                    default:
+                        return null;
+                }
+            }
+            set { StorageLimitDataString = value == null ? null : value.ToString(); }
+        }
+
+        /// <summary>
+        /// When a value of this source was last stored.
+        /// </summary>
+        [DataMember(IsRequired = false, Name = "LastValueStored", Order = 30)]
+        public DateTime? LastValueStored { get; set; }
+
+        /// <summary>
+        /// The least time between two stored values; null for no limit.
+        /// </summary>
+        [DataMember(IsRequired = false, Name = "MinStorageInterval", Order = 31)]
+        public TimeSpan? MinStorageInterval { get; set; }
+
+        /// <summary>
+        /// True unless a value was stored less than MinStorageInterval before the given time.
+        /// </summary>
+        public bool AllowedToStoreValuesAt(DateTime time)
+        {
+            return !MinStorageInterval.HasValue || !LastValueStored.HasValue || time >= LastValueStored.Value.Add(MinStorageInterval.Value);
+        }
+
         public bool CanBeDeleted
         {
             get { return true; }
@@ -204,6 +272,21 @@ namespace WelreRel.Common.Entities
             set { InternalParamStore.SetStringParamValue(PARAMETER_NAME__IMPERSONATE_DOMAIN, value); }
         }
 
+        /// <summary>
+        /// Version strings are stored under the short names "CV" and "UV", as for devices.
+        /// </summary>
+        public string CreatedInVersion
+        {
+            get { return InternalParamStore.GetStringParamValue(PARAMETER_NAME__CREATED_IN_VERSION); }
+            set { InternalParamStore.SetStringParamValue(PARAMETER_NAME__CREATED_IN_VERSION, value); }
+        }
+
+        public string UpdatedInVersion
+        {
+            get { return InternalParamStore.GetStringParamValue(PARAMETER_NAME__UPDATED_IN_VERSION); }
+            set { InternalParamStore.SetStringParamValue(PARAMETER_NAME__UPDATED_IN_VERSION, value); }
+        }
+
         public string FailureValue
         {
             get { return InternalParamStore.GetStringParamValue(PARAMETER_NAME__FAILURE_VALUE); }
@@ -269,13 +352,13 @@ namespace WelreRel.Common.Entities
             catch (Exception thr)
             { throw new Exception(string.Format("Memberwise clone failed for source with id {0}.", ID), thr); }
             try 
-            { ds.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(this, expandMultiples : true), ds, typeof(EntityParameter), failOnError :  true); }
+            { ds.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(this, true), ds, typeof(EntityParameter), true); }
             catch (Exception thr)
             {
                 string ps = "<n/a>";
                 // Rebuilding the parameter string may fail again. That failure is swallowed so the
                 // outer exception still reports the source ID, with "<n/a>" as the parameter text.
-                try { ps = ParameterHelper.GetParametersString(this, expandMultiples: true); }
+                try { ps = ParameterHelper.GetParametersString(this, true); }
                 catch { }
                 string msg = string.Format("Parameter cloning failed for source with id {0}. Parameter string is [{1}].", ID, ps);
                 throw new Exception(msg, thr); 

@@ -60,6 +60,11 @@ namespace WelreRel.Common.Entities
         [DataMember(IsRequired = true, Name = "Value", Order = 3)]
         public string Value { get { return _value; } set { _value = value; } }
         /// <summary>
+        /// Gets or sets the value as read from the data source, before cleaning and mapping.
+        /// </summary>
+        [DataMember(IsRequired = false, Name = "RawValue", Order = 8)]
+        public string RawValue { get; set; }
+        /// <summary>
         /// Gets or sets the source timestamp for this value.
         /// </summary>
         [DataMember(IsRequired = true, Name = "Timestamp", Order = 4)]

@@ -68,6 +68,11 @@ namespace WelreRel.Common.Entities
         public List<Device> Devices { get; set; }
 
         /// <summary>
+        /// Where the action of this event came from. Not a data member.
+        /// </summary>
+        public ActionMetadata ActionMetadata { get; set; }
+
+        /// <summary>
         /// Whether or not this event should be forcibly calculated and executed even if it occured
         /// prior to any other events.
         /// </summary>

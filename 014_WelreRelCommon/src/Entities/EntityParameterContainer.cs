@@ -25,7 +25,7 @@ namespace WelreRel.Common.Entities {
 		/// Both a missing parameter and one holding the null marker return defaultValue; a value
 		/// that is present but unparsable throws instead of falling back.
 		/// </summary>
-		public int? GetIntParamValue(string paramName, int? defaultValue) {
+		public int? GetIntParamValue(string paramName, int? defaultValue = null) {
 			EntityParameter param = GetParameter(paramName);
 			if (param == null) return defaultValue;
 			if (param.HasNullValue) return defaultValue;
@@ -44,7 +44,7 @@ namespace WelreRel.Common.Entities {
 			SetParameter(param);
 		}
 
-		public bool? GetBoolParamValue(string paramName, bool? defaultValue) {
+		public bool? GetBoolParamValue(string paramName, bool? defaultValue = null) {
 			EntityParameter param = GetParameter(paramName);
 			if (param == null) return defaultValue;
 			if (param.HasNullValue) return defaultValue;
@@ -61,7 +61,7 @@ namespace WelreRel.Common.Entities {
 			SetParameter(param);
 		}
 
-		public string GetStringParamValue(string paramName, string defaultValue) {
+		public string GetStringParamValue(string paramName, string defaultValue = null) {
 			EntityParameter param = GetParameter(paramName);
 			if (param == null) return defaultValue;
 			if (param.HasNullValue) return defaultValue;
@@ -76,7 +76,7 @@ namespace WelreRel.Common.Entities {
 			SetParameter(param);
 		}
 
-		public System.TimeSpan? GetTimeSpanParamValue(string paramName, System.TimeSpan? defaultValue) {
+		public System.TimeSpan? GetTimeSpanParamValue(string paramName, System.TimeSpan? defaultValue = null) {
 			EntityParameter param = GetParameter(paramName);
 			if (param == null) return defaultValue;
 			if (param.HasNullValue) return defaultValue;
@@ -93,7 +93,7 @@ namespace WelreRel.Common.Entities {
 			SetParameter(param);
 		}
 
-		public decimal? GetDecimalParamValue(string paramName, decimal? defaultValue) {
+		public decimal? GetDecimalParamValue(string paramName, decimal? defaultValue = null) {
 			EntityParameter param = GetParameter(paramName);
 			if (param == null) return defaultValue;
 			if (param.HasNullValue) return defaultValue;

@@ -4,7 +4,6 @@ using System.Linq;
 using System.Text;
 using WelreRel.Common.Entities.Abstract;
 using System.Runtime.Serialization;
-using WelreRel.Common.ServiceModel.Exceptions;
 using WelreRel.Common.Helpers;
 
 namespace WelreRel.Common.Entities

@@ -1,7 +1,6 @@
 using System.Xml.Serialization;
 using System.Runtime.Serialization;
 using WelreRel.Common.Entities.Abstract;
-using WelreRel.Common.PresentationLayer.Abstract;
 
 namespace WelreRel.Common.Entities
 {

@@ -97,7 +97,7 @@ namespace WelreRel.Common.Entities
                     this.RuleSet = new EntityRuleSet()
                     {
                         IsLightweight = false,
-                        Operation = Common.LogicalOperation.And
+                        Operation = LogicalOperation.And
                     };
                 // Null becomes an empty list, so once set the rule list is never null.
                 if (value == null)

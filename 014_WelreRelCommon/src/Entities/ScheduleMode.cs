@@ -94,7 +94,7 @@ namespace WelreRel.Common.Entities
             {
                 // Falls back to -1 when no "Prio" parameter is stored, so a mode without one ranks
                 // below any mode with a priority of zero or more.
-                return InternalParamStore.GetIntParamValue(ParameterNameScheduleModePriority, -1);
+                return InternalParamStore.GetIntParamValue(ParameterNameScheduleModePriority, -1).Value;
             }
             set
             {
@@ -111,7 +111,7 @@ namespace WelreRel.Common.Entities
             {
                 // Defaults to true, so a mode is shown in other clients unless the parameter is
                 // stored as false.
-                return InternalParamStore.GetBoolParamValue(ParameterNameShowOtherClients, true);
+                return InternalParamStore.GetBoolParamValue(ParameterNameShowOtherClients, true).Value;
             }
             set
             {
@@ -123,6 +123,14 @@ namespace WelreRel.Common.Entities
 
         #region Clone
 
+        /// <summary>
+        /// Deep cloning is not supported for this type.
+        /// </summary>
+        object ICloneable.DeepClone()
+        {
+            throw new NotSupportedException();
+        }
+
         object ICloneable.ShallowClone()
         {
             return ShallowClone();
@@ -131,11 +139,11 @@ namespace WelreRel.Common.Entities
         /// <summary>
         /// Dependencies will not be cloned, thus remain references.
         /// </summary>
-        public Scenario ShallowClone()
+        public ScheduleMode ShallowClone()
         {
             // The copy shares the Parameters list with this instance rather than copying it, so
             // parameter edits on either object are seen by both.
-            var newinstance = new Scenario()
+            var newinstance = new ScheduleMode()
             {
                 ID = ID,
                 Index = Index,

@@ -3,6 +3,7 @@
 namespace WelreRel.Common.Entities
 {
     using System;
+    using ICloneable = WelreRel.Common.ICloneable;
 	using System.Collections.Generic;
 	using System.Linq;
     using WelreRel.Common.Entities.Abstract;
@@ -247,6 +248,22 @@ namespace WelreRel.Common.Entities
 			set {
 				this.GroupField = value;
 			}
+		}
+
+		/// <summary>
+		/// The kinds of controller allowed to decide the state of this device.
+		/// </summary>
+		[System.Runtime.Serialization.DataMemberAttribute(IsRequired=false, Name="StateControllers", Order=17)]
+		public WelreRel.Common.Entities.DeviceStateControllerType StateControllers { get; set; }
+
+		[System.Runtime.Serialization.DataMemberAttribute(IsRequired=false, Name="PowerConsumptionSummary", Order=18)]
+		public WelreRel.Common.Entities.DeviceConsumptionSummary PowerConsumptionSummary { get; set; }
+
+		/// <summary>
+		/// True when every flag of controllerType is among the state controllers of this device.
+		/// </summary>
+		public bool CanBeControlledBy(WelreRel.Common.Entities.DeviceStateControllerType controllerType) {
+			return (this.StateControllers & controllerType) == controllerType;
 		}
 
         /// <summary>

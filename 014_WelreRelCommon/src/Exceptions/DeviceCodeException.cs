@@ -1,5 +1,4 @@
 using System;
-using WelreRel.Common.PresentationLayer.Abstract;
 
 namespace WelreRel.Common.Exceptions
 {

@@ -1,5 +1,4 @@
 using WelreRel.Common.Entities;
-using WelreRel.Common.Entities.Attributes;
 using WelreRel.Common.Entities.Abstract;
 
 

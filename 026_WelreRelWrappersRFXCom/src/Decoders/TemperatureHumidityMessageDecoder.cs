@@ -65,10 +65,9 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         }
 
         /// <summary>
-        /// Hides the base Decode rather than overriding it, so a caller holding the base type gets
-        /// the base decoding, not this one.
+        /// Overrides the base Decode, so a caller holding the base type gets this decoding.
         /// </summary>
-        public new Message Decode(byte[] dataToDecode)
+        public override Message Decode(byte[] dataToDecode)
         
         {
             var msg = new TemperatureHumidityMessage();

@@ -140,10 +140,9 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         }
 
         /// <summary>
-        /// This hides the base Decode instead of overriding it, so it only runs when called through
-        /// a WindMessageDecoder reference.
+        /// Overrides the base Decode, so it also runs when called through the base type.
         /// </summary>
-        public new Message Decode(byte[] dataToDecode)
+        public override Message Decode(byte[] dataToDecode)
         {
             var msg = new TemperatureMessage();
             try

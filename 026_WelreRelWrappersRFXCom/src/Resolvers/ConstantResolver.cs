@@ -1,5 +1,6 @@
 using System;
 using System.Linq;
+using System.Reflection;
 
 namespace WelreRel.Wrappers.RFXCom.Resolvers
 {
@@ -15,6 +16,12 @@ namespace WelreRel.Wrappers.RFXCom.Resolvers
         private readonly Type _targetedType;
 
         /// <summary>
+        /// Public constants of the type and of its base types, so a packet definition such as
+        /// Lighting1Packet finds the offsets it inherits from Packet.
+        /// </summary>
+        private const BindingFlags ConstantBindingFlags = BindingFlags.Public | BindingFlags.Static | BindingFlags.FlattenHierarchy;
+
+        /// <summary>
         ///   Constructor.
         /// </summary>
         /// <param name="targetedType">
@@ -23,8 +30,7 @@ namespace WelreRel.Wrappers.RFXCom.Resolvers
         /// </param>
         public ConstantResolver(Type targetedType)
         {
-            // Every lookup reflects over the public fields of this type, so constants must be
-            // public fields to be found.
+            // Every lookup reflects over the public constants of this type and its base types.
             _targetedType = targetedType;
         }
 
@@ -41,7 +47,7 @@ namespace WelreRel.Wrappers.RFXCom.Resolvers
             // declared field with an equal value wins, and null is returned when none match.
             // Equals on the boxed value needs the same type, so an int never matches a byte
             // constant.
-            var constantMemberInfo = _targetedType.GetFields().FirstOrDefault(f => !f.Name.Equals(constantPrefix, StringComparison.InvariantCultureIgnoreCase) && f.Name.StartsWith(constantPrefix) && f.GetRawConstantValue().Equals(value));
+            var constantMemberInfo = _targetedType.GetFields(ConstantBindingFlags).FirstOrDefault(f => !f.Name.Equals(constantPrefix, StringComparison.InvariantCultureIgnoreCase) && f.Name.StartsWith(constantPrefix) && f.GetRawConstantValue().Equals(value));
             return constantMemberInfo == null ? null : constantMemberInfo.Name;
         }
 
@@ -55,7 +61,7 @@ namespace WelreRel.Wrappers.RFXCom.Resolvers
             // The name match ignores case, and only byte fields qualify. A null name matches
             // nothing, so the result is null.
             var constantMemberInfo =
-                _targetedType.GetFields().FirstOrDefault(
+                _targetedType.GetFields(ConstantBindingFlags).FirstOrDefault(
                     f => f.Name.Equals(constantName, StringComparison.InvariantCultureIgnoreCase) && f.FieldType == typeof(byte));
             // Null when no byte field has the name; otherwise the constant's byte value.
             return constantMemberInfo == null ? (byte?)null : constantMemberInfo.GetRawConstantValue() as byte?;
@@ -77,7 +83,7 @@ namespace WelreRel.Wrappers.RFXCom.Resolvers
             // field named exactly as the prefix. The field type must equal the value's runtime
             // type. A null constantValue throws when GetType is called.
             var constantMatchingFieldInfo =
-                _targetedType.GetFields().Where(
+                _targetedType.GetFields(ConstantBindingFlags).Where(
                     f => f.FieldType == constantValue.GetType() && f.Name.StartsWith(constantPrefix, StringComparison.InvariantCultureIgnoreCase)).FirstOrDefault(
                         f => f.GetRawConstantValue().Equals(constantValue));
             return constantMatchingFieldInfo != null;

@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using WelreRel.Common.Entities;
 using WelreRel.Common.SunCalc.Engines;
-using WelreRel.Common.PresentationLayer.Abstract;
 using WelreRel.Common.Entities.Abstract;
 
 namespace WelreRel.Common.SunCalc.Helpers

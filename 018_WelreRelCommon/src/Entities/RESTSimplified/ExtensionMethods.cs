@@ -203,7 +203,7 @@ namespace WelreRel.Common.Entities.RESTSimplified
             s.TypeModel =  EncodeToSAXFriendlyString(d.Type.Model);
             s.TypeID =  d.Type.ID;
             s.TypeCategory =  EncodeToSAXFriendlyString(d.Type.Category.ToString());
-            s.SupportsAbsoluteDimLvl =  d.Features.Contains(DeviceFeature.DimmingAbsoluteLevel);
+            s.SupportsAbsoluteDimLvl =  d.Features.Contains(DeviceFeature.DimPercent);
             s.OnW =  d.PowerConsumptionOnW;
             // TotalkWh is set only once a summary has stored data, and otherwise it keeps its
             // default.
