@@ -2,8 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WelreRel.Common.Entities;
-using WelreRel.Server.BusinessAccess.RuleAccess;
-using WelreRel.Server.BusinessAccess.ScheduleAccess;
+using static WelreRel.Server.BusinessAccess.RuleAccess;
+using static WelreRel.Server.BusinessAccess.ScheduleAccess;
 
 namespace WelreRel.Server.BusinessAccess.Cache
 {

@@ -9,11 +9,11 @@ using System.Threading;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Abstract;
 using WelreRel.Common.Helpers;
-using WelreRel.Server.BusinessAccess.DeviceAccess;
+using static WelreRel.Server.BusinessAccess.DeviceAccess;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.Engines;
 using WelreRel.Server.BusinessAccess.Invocation.Helpers;
-using WelreRel.Server.BusinessAccess.LogAccess;
+using static WelreRel.Server.BusinessAccess.LogAccess;
 using WelreRel.Server.BusinessAccess.PlatformStore;
 using WelreRel.Server.BusinessAccess.Plugins;
 

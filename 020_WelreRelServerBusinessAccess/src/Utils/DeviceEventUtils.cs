@@ -3,7 +3,6 @@ using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.EntityMapping.Telldus;
 using WelreRel.Common.Utility;
 using WelreRel.Common.Wrapper.Telldus;
-using WelreRel.Server.BusinessAccess.BusinessInstances;
 using WelreRel.Server.DataAccess;
 using WelreRel.Server.DataAccess.DataManagers.DatabaseManager;
 

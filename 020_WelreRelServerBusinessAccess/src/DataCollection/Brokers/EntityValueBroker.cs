@@ -1,11 +1,9 @@
 using WelreRel.Common;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Helpers;
-using WelreRel.Server.BusinessAccess.BusinessInstances;
 using WelreRel.Server.BusinessAccess.Cache;
 using WelreRel.Server.BusinessAccess.DataCollection.Engines;
 using WelreRel.Server.BusinessAccess.Helpers;
-using WelreRel.Server.BusinessAccess.Invocation.BusinessInstances;
 using WelreRel.Server.DataAccess;
 using System;
 using System.Collections.Generic;

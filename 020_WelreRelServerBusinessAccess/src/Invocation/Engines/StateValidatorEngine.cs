@@ -9,7 +9,7 @@ using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess.Cache;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.Helpers;
-using WelreRel.Server.BusinessAccess.ScenarioAccess;
+using static WelreRel.Server.BusinessAccess.ScenarioAccess;
 using ScenariosDevicesEntity = WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity;
 
 namespace WelreRel.Server.BusinessAccess.Invocation.Engines

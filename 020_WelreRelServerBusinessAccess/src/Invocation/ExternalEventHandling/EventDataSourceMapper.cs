@@ -12,7 +12,7 @@ using WelreRel.Server.BusinessAccess.DataCollection.Collectors;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors.Event;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors.File;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors.Web.RSS;
-using WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
+using static WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
 using WelreRel.Wrappers.RFXCom;
 using WelreRel.Wrappers.RFXCom.Collectors;
 

@@ -1,5 +1,4 @@
 using WelreRel.Common.Entities;
-using WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances;
 using WelreRel.Common.Helpers;
 using System;
 

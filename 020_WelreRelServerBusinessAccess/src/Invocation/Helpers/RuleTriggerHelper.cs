@@ -6,7 +6,7 @@ using WelreRel.Server.BusinessAccess.DataCollection.Brokers;
 using WelreRel.Common.Helpers;
 using System;
 using System.Collections.Generic;
-using WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
+using static WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
 using WelreRel.Server.BusinessAccess.Cache;
 
 namespace WelreRel.Server.BusinessAccess.Invocation.Helpers

@@ -1,6 +1,5 @@
 using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.Helpers;
-using WelreRel.Server.BusinessAccess.BusinessInstances;
 using WelreRel.Server.BusinessAccess.Helpers;
 
 namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring

@@ -6,7 +6,6 @@ using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.EntityMapping.Exceptions;
 using WelreRel.Common.EntityMapping.Telldus;
 using WelreRel.Common.Helpers;
-using WelreRel.Server.BusinessAccess.BusinessInstances;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling;
 using WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus;
