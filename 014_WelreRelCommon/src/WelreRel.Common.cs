@@ -350,7 +350,9 @@ namespace WelreRel.Common.Entities {
 		[EnumMember]
 		ScheduleAndRuleDriven,
 		[EnumMember]
-		SemiAuto
+		SemiAuto,
+		[EnumMember]
+		Manual
 	}
 }
 namespace WelreRel.Common.Entities {
