@@ -367,6 +367,14 @@ namespace WelreRel.Common.Entities {
 		public DeviceState State;
 		[DataMember(IsRequired=true, Name="DimLevel", Order=3)]
 		public int? DimLevel;
+		/// <summary>
+		/// Where the expected state came from. Not a data member.
+		/// </summary>
+		public ActionMetadata Metadata;
+		/// <summary>
+		/// True when no state is given, or the state is the "not defined" state with id -1.
+		/// </summary>
+		public bool IsUndefined { get { return State == null || State.ID == -1; } }
 	}
 }
 namespace WelreRel.Common.Entities {

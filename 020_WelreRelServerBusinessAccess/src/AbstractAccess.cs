@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using WelreRel.Common.Entities;
-using WelreRel.Common.Entities.Utils;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.DataAccess;
 using WelreRel.Server.BusinessAccess.Cache;

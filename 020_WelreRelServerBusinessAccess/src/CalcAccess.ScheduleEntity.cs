@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using WelreRel.Common.Entities;
-using WelreRel.Common.Entities.Filters;
+using WelreRel.Common.Server;
 using WelreRel.Common.Helpers;
 using System.Globalization;
 using WelreRel.Server.BusinessAccess.Utils;
@@ -101,7 +101,7 @@ namespace WelreRel.Server.BusinessAccess
             /// <param name="deviceId">Id of device to get expected state for.</param>
             /// <param name="scheduleModeId">Id of schedule mode in context.</param>
             /// <param name="date">The date to get expected state for.</param>
-            /// <param name="calcMode">The current calculation mode (should probably always be ScheduleCalculationMode.AdjustEventsToSunriseAndSunsetValues when retrieving the expected state).</param>
+            /// <param name="calcMode">The current calculation mode (should probably always be ScheduleCalculationMode.Default when retrieving the expected state).</param>
             /// <returns>DeviceStateContainer with expected device state.</returns>
             public DeviceStateContainer? GetExpectedDeviceStateContainerByDeviceIdAndDate(int deviceId, int scheduleModeId, DateTime date, ScheduleCalculationMode calcMode)
             {
@@ -167,7 +167,7 @@ namespace WelreRel.Server.BusinessAccess
                     }
                     return new DeviceStateContainer()
                     {
-                        State = BusinessInstances.DeviceAction.GetDeviceActionById(DeviceAction._ID.TURN_OFF).ResultingState,
+                        State = BusinessInstances.DeviceAction.GetDeviceActionById(IdConstants.DeviceActionTurnOffId).ResultingState,
                         GeneratedBy = new List<EntityMetadataContainer>(0),
                         Forced = false,
                         DimLevel = null,
@@ -498,7 +498,7 @@ namespace WelreRel.Server.BusinessAccess
             {
                 // Uses the sun-adjusted mode so the hours match what the device actually does.
                 DeviceEvent[] events = GetCalculatedDeviceEventsByDeviceIdAndScheduleModeId(
-                    deviceId, scheduleModeId, fromDate, toDate, ScheduleCalculationMode.AdjustEventsToSunriseAndSunsetValues, new DeviceAction[0]);
+                    deviceId, scheduleModeId, fromDate, toDate, ScheduleCalculationMode.Default, new DeviceAction[0]);
 
                 var enumerator = events.AsEnumerable().GetEnumerator();
 
@@ -526,7 +526,7 @@ namespace WelreRel.Server.BusinessAccess
                     if (a == null)
                         continue;
 
-                    if (a.ID == DeviceAction._ID.TURN_ON)
+                    if (a.ID == IdConstants.DeviceActionTurnOnId)
                     {
                         if (curAction == null)
                         {
@@ -535,7 +535,7 @@ namespace WelreRel.Server.BusinessAccess
                         }
                     }
 
-                    else if (a.ID == DeviceAction._ID.TURN_OFF)
+                    else if (a.ID == IdConstants.DeviceActionTurnOffId)
                     {
                         if (curAction != null)
                         {
@@ -571,7 +571,7 @@ namespace WelreRel.Server.BusinessAccess
                 }
 
                 DeviceEvent[] events = GetCalculatedDeviceEventsByDeviceIdAndScheduleModeId(
-                    deviceId, scheduleModeId, fromDate, toDate, ScheduleCalculationMode.AdjustEventsToSunriseAndSunsetValues, new DeviceAction[0]);
+                    deviceId, scheduleModeId, fromDate, toDate, ScheduleCalculationMode.Default, new DeviceAction[0]);
 
                 var enumerator = events.AsEnumerable().GetEnumerator();
 
@@ -598,7 +598,7 @@ namespace WelreRel.Server.BusinessAccess
                     if (a == null)
                         continue;
 
-                    if (a.ID == DeviceAction._ID.TURN_ON)
+                    if (a.ID == IdConstants.DeviceActionTurnOnId)
                     {
                         if (curAction == null)
                         {
@@ -608,7 +608,7 @@ namespace WelreRel.Server.BusinessAccess
                         }
                     }
 
-                    else if (a.ID == DeviceAction._ID.TURN_OFF)
+                    else if (a.ID == IdConstants.DeviceActionTurnOffId)
                     {
                         if (curAction != null)
                         {
@@ -821,7 +821,7 @@ namespace WelreRel.Server.BusinessAccess
                 {
                     // A newer turn-off has been seen already, so older turn-offs add nothing.
                     // Recording them lets later checks see them, and the walk goes on.
-                    if (cur.Action.ID == DeviceAction._ID.TURN_OFF)
+                    if (cur.Action.ID == IdConstants.DeviceActionTurnOffId)
                     {
                         entriesPoppedFromStack.Add(cur);
                         DeviceEvent mostPrevious_ = GetMostPreviousEvent(
@@ -854,7 +854,7 @@ namespace WelreRel.Server.BusinessAccess
                     // The newest event before fromDate: a turn-on here is returned at once, since
                     // nothing newer can override it.
                     mostPreviousSoFar = cur;
-                    if (mostPreviousSoFar.Action.ID == DeviceAction._ID.TURN_ON)
+                    if (mostPreviousSoFar.Action.ID == IdConstants.DeviceActionTurnOnId)
                         return mostPreviousSoFar;
 
                     entriesPoppedFromStack.Add(mostPreviousSoFar);
@@ -873,14 +873,14 @@ namespace WelreRel.Server.BusinessAccess
             /// </summary>
             private bool EntriesPoppedFromStackOverridesEntry(List<DeviceEvent> entriesPoppedFromStack, ref DeviceEvent curEntry)
             {
-                if (curEntry.Action.ID != DeviceAction._ID.TURN_ON)
+                if (curEntry.Action.ID != IdConstants.DeviceActionTurnOnId)
                     return false;
 
                 for (int p = 0; p < entriesPoppedFromStack.Count; p++)
                 {
 
                     DeviceEvent entryEvt = entriesPoppedFromStack[p];
-                    if (entryEvt.Action.ID == DeviceAction._ID.TURN_OFF)
+                    if (entryEvt.Action.ID == IdConstants.DeviceActionTurnOffId)
                     {
                         if (entryEvt.GetFlattenedEntityRuleSets().Count == 0)
                         {
@@ -970,7 +970,7 @@ namespace WelreRel.Server.BusinessAccess
                 }
 
                 Device[] memDevicesFromAllEventsArray = memDevicesFromAllEvents.Values.ToArray();
-                HandleGenerationOfCompensationEventsWithoutRulesV2(ref allEvents,ref memDevicesFromAllEventsArray, fromDate, toDate, ScheduleCalculationMode.AdjustEventsToSunriseAndSunsetValues, GeoUtils.GetCoordinates());
+                HandleGenerationOfCompensationEventsWithoutRulesV2(ref allEvents,ref memDevicesFromAllEventsArray, fromDate, toDate, ScheduleCalculationMode.Default, GeoUtils.GetCoordinates());
 
             }
 
@@ -989,7 +989,7 @@ namespace WelreRel.Server.BusinessAccess
                 }
 
                 Device[] memDevicesFromAllEventsArray = memDevicesFromAllEvents.Values.ToArray();
-                HandleGenerationOfCompensationEventsWithRulesV2(ref allEvents, ref memDevicesFromAllEventsArray, fromDate, toDate, ScheduleCalculationMode.AdjustEventsToSunriseAndSunsetValues, GeoUtils.GetCoordinates());
+                HandleGenerationOfCompensationEventsWithRulesV2(ref allEvents, ref memDevicesFromAllEventsArray, fromDate, toDate, ScheduleCalculationMode.Default, GeoUtils.GetCoordinates());
 
             }
 
@@ -1445,14 +1445,14 @@ namespace WelreRel.Server.BusinessAccess
                         EventUtils.AdjustDimLevel(dev, entry, evt);
                                     
                             /* Adjust for sunrise and sunset values using TurnOffAtSunUp and TurnOffAtSunset in combination with SunriseOffset and SunsetOffset. */
-                        if ((turnedOnAtSunset || turnedOffAtSunrise) && (calculationMode == ScheduleCalculationMode.AdjustEventsToSunriseAndSunsetValues))
+                        if ((turnedOnAtSunset || turnedOffAtSunrise) && (calculationMode == ScheduleCalculationMode.Default))
                         {
 
                             // Takes the last sun event set for this date. It can be null if none
                             // covers it, and SunIsUp receives it as given.
                             SunEventSet currentSunEvent = sunEvents.FindLast(set => set.Date.Equals(curDateMin.Date));
 
-                            if (evt.Action.ID == DeviceAction._ID.TURN_ON)
+                            if (evt.Action.ID == IdConstants.DeviceActionTurnOnId)
                             {
                                 bool sunIsUp;
 
@@ -1503,7 +1503,7 @@ namespace WelreRel.Server.BusinessAccess
                                     AddToDeviceEventList(ref evt, ref events, curDateMin, curDateMax);
                                 }
                             }
-                            else if (evt.Action.ID == DeviceAction._ID.TURN_OFF)
+                            else if (evt.Action.ID == IdConstants.DeviceActionTurnOffId)
                             {
                                 evt.DebugInfo = "Turn Off";
                                 AddToDeviceEventList(ref evt, ref events, curDateMin, curDateMax);

@@ -8,6 +8,7 @@ using WelreRel.Server.DataAccess.Devices;
 using WelreRel.Server.DataAccess.Schemas;
 using WelreRel.Common;
 using WelreRel.Common.Entities;
+using WelreRel.Common.Server;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess.Cache;
 using WelreRel.Server.BusinessAccess.Helpers;
@@ -583,13 +584,13 @@ namespace WelreRel.Server.BusinessAccess
             {
                 var d = GetDeviceById(deviceId);
                 d.CancelSemiAutoMode();
-                d.Mode = new DeviceMode {ID = DeviceMode.DeviceModeMode, IsLightweight = true};
+                d.Mode = new DeviceMode {ID = IdConstants.DeviceModeAutoId, IsLightweight = true};
                 var scenState = BusinessInstances.ScenariosDevices
                                                  .GetDeviceScenarioStateForCurrentlyActiveScenario(d.ID);
 
-                if (scenState.ConnectedToScenario && d.CanBeControlledBy(DeviceStateControllerType.Mode))
+                if (scenState.ConnectedToScenario && d.CanBeControlledBy(DeviceStateControllerType.Scenario))
                 {
-                    d.ModeType = DeviceModeType.Scenario;
+                    d.ModeType = DeviceModeType.ScenarioDriven;
                 }
 
                 this.SaveDevice(d, false);
@@ -607,13 +608,13 @@ namespace WelreRel.Server.BusinessAccess
                 {
                     var d = devices[i];
                     d.CancelSemiAutoMode();
-                    d.Mode = new DeviceMode {ID = DeviceMode.DeviceModeMode, IsLightweight = true};
+                    d.Mode = new DeviceMode {ID = IdConstants.DeviceModeAutoId, IsLightweight = true};
                     var scenState = BusinessInstances.ScenariosDevices
                                                      .GetDeviceScenarioStateForCurrentlyActiveScenario(d.ID);
 
-                    if (scenState.ConnectedToScenario && d.CanBeControlledBy(DeviceStateControllerType.Mode))
+                    if (scenState.ConnectedToScenario && d.CanBeControlledBy(DeviceStateControllerType.Scenario))
                     {
-                        d.ModeType = DeviceModeType.Scenario;
+                        d.ModeType = DeviceModeType.ScenarioDriven;
                     }
 
                     this.SaveDevice(d, false);
@@ -944,8 +945,8 @@ namespace WelreRel.Server.BusinessAccess
                                                      "Modified device has wrong mode type. Overriding mode type for device {0}. DeviceModeType {1} passed on by client has been affected by override. New mode type is {2}.",
                                                      modifiedDevice.ID, modifiedDevice.ModeType, DeviceModeType.SemiAuto));
                         attemptedModeType = DeviceModeType.Manual;
-                        if (modifiedDevice.Mode.ID == DeviceMode.DeviceModeMode) attemptedModeType = DeviceModeType.Manual;
-                        else if (modifiedDevice.Mode.ID == DeviceMode.DeviceModeOff) attemptedModeType = DeviceModeType.Auto;
+                        if (modifiedDevice.Mode.ID == IdConstants.DeviceModeAutoId) attemptedModeType = DeviceModeType.Manual;
+                        else if (modifiedDevice.Mode.ID == IdConstants.DeviceModeManualId) attemptedModeType = DeviceModeType.ScheduleDriven;
                         modifiedDevice.ModeType = attemptedModeType;
                         RepopulateDataRowWithEntityParameters(ref modifiedDevice, ref drToRepopulate);
                         hasBeenModified = true;
@@ -1000,7 +1001,7 @@ namespace WelreRel.Server.BusinessAccess
                 {
                     if (RuleRelationsPool.DeviceIsRelatedToAnEnabledScheduleBoundToRules(modifiedDevice.ID))
                     {
-                        attemptedModeType = DeviceModeType.Scheduled;
+                        attemptedModeType = DeviceModeType.ScheduleDriven;
                         if (savedDevice.ModeType == DeviceModeType.Manual)
                         {
                             actualModeTypeHasBeenModified = hasBeenModified;
@@ -1013,7 +1014,7 @@ namespace WelreRel.Server.BusinessAccess
                         RepopulateDataRowWithEntityParameters(ref modifiedDevice, ref drToRepopulate);
                     }
                 }
-                else if (attemptedModeType == DeviceModeType.Scheduled)
+                else if (attemptedModeType == DeviceModeType.ScheduleDriven)
                 {
                     if (!RuleRelationsPool.DeviceIsRelatedToAnEnabledScheduleBoundToRules(modifiedDevice.ID))
                     {
@@ -1042,12 +1043,12 @@ namespace WelreRel.Server.BusinessAccess
             {
                 var hasBeenModified = false;
 
-                if (!modifiedDevice.InSemiAutoMode && modifiedDevice.Mode.ID == DeviceMode.DeviceModeSemiAuto)
+                if (!modifiedDevice.InSemiAutoMode && modifiedDevice.Mode.ID == IdConstants.DeviceModeSemiAutoId)
                 {
                     //Client likely out of synk
                     var mode = new DeviceMode
                         {
-                            ID = DeviceMode.DeviceModeMode, IsLightweight = true
+                            ID = IdConstants.DeviceModeAutoId, IsLightweight = true
                         };
                     LogHelper.Logger.LogInfo("BusinessAccess - Devices",
                                              string.Format(
@@ -1141,7 +1142,7 @@ namespace WelreRel.Server.BusinessAccess
             {
                 bool result = true;
 
-                if ((option & DeletionOption.Schedules) == DeletionOption.Schedules)
+                if ((option & DeletionOption.ParentEntitiesBecomingChildless) == DeletionOption.ParentEntitiesBecomingChildless)
                 {
                     var scheduleDeviceEntity = BusinessInstances.ScheduleDevice;
                     var scheduleEntity = BusinessInstances.Schedule;
@@ -1181,13 +1182,13 @@ namespace WelreRel.Server.BusinessAccess
                         result = result && scheduleDeviceEntity.DeleteScheduleDeviceConnection(schedule.ID, deviceId);
                     }
                 }
-                if (option != DeletionOption.Nothing)
+                if (option != DeletionOption.None)
                 {
                     result = result && BusinessInstances.ScenariosDevices.DeleteDeviceScenarioConnectionsByDeviceId(deviceId);
                 }
                 // The registry flag is taken from the option bits. For example, Schedules|Registry
                 // deletes schedules, scenario links, the store entry and the row.
-                result = result && this.DeleteDeviceById(deviceId, (option & DeletionOption.Registry) == DeletionOption.Registry);
+                result = result && this.DeleteDeviceById(deviceId, (option & DeletionOption.PlatformStore) == DeletionOption.PlatformStore);
                 return result;
             }
 
@@ -1313,7 +1314,7 @@ namespace WelreRel.Server.BusinessAccess
                 if (d.CurrentState != null)
                     dr.DeviceCurrentDeviceStateID = d.CurrentState.ID;
                 else
-                    dr.DeviceCurrentDeviceStateID = DeviceState.DeviceStateOff;
+                    dr.DeviceCurrentDeviceStateID = IdConstants.DeviceStateOffId;
                 if (d.ManualTargetState != null)
                     dr.DeviceManualTargetDeviceStateID = d.ManualTargetState.ID;
 
@@ -1325,7 +1326,7 @@ namespace WelreRel.Server.BusinessAccess
                     dr.DeviceModeID = d.Mode.ID;
                 else
                 {
-                    dr.DeviceModeID = DeviceMode.DeviceModeMode;
+                    dr.DeviceModeID = IdConstants.DeviceModeAutoId;
                 }
                 if (d.Group != null)
                     dr.DeviceGroupID = d.Group.ID;
@@ -1410,7 +1411,7 @@ namespace WelreRel.Server.BusinessAccess
                 // A null day rule means All. A stored name that is not a DayRule member makes
                 // Enum.Parse throw.
                 result.DayRule = dr.IsDeviceDayRuleNull()
-                                     ? DayRule.All
+                                     ? DayRule.Normal
                                      : (DayRule)
                                        Enum.Parse(typeof(DayRule), dr.DeviceDayRule);
 
@@ -1495,7 +1496,7 @@ namespace WelreRel.Server.BusinessAccess
                                     Date = DateTime.Now,
                                     EntityType = typeof(Device).Name,
                                     Operation = "StateChanged",
-                                    OperationRelatedID = DeviceState.DeviceStateOff.ToString(CultureInfo.InvariantCulture),
+                                    OperationRelatedID = IdConstants.DeviceStateOffId.ToString(CultureInfo.InvariantCulture),
                                     OperationRelatedValues =
                                         new[]
                                             {d.CurrentDimLevel.HasValue ? d.CurrentDimLevel.Value.ToString(CultureInfo.InvariantCulture) : null},

@@ -341,7 +341,7 @@ namespace WelreRel.Server.BusinessAccess
           var gScheduleFound = schBiz.IsGroupSchedule(link.ScheduleId);
           if (gScheduleFound)
           {
-            if ((scheduleType & ScheduleType.Group) == ScheduleType.Group)
+            if ((scheduleType & ScheduleType.GroupSchedule) == ScheduleType.GroupSchedule)
             {
               sch = gSchBiz.GetScheduleById(link.ScheduleId);
             }
@@ -349,7 +349,7 @@ namespace WelreRel.Server.BusinessAccess
           //regular schedule
           else
           {
-            if ((scheduleType & ScheduleType.Regular) == ScheduleType.Regular)
+            if ((scheduleType & ScheduleType.DeviceSchedule) == ScheduleType.DeviceSchedule)
             {
               sch = schBiz.GetScheduleById(link.ScheduleId);
             }
@@ -390,10 +390,10 @@ namespace WelreRel.Server.BusinessAccess
         var scheduleModesSchedules = BusinessInstances.ScheduleModeSchedule.GetScheduleModesSchedules().Select(entry => entry.ScheduleId);
 
         var finalList = new List<Schedule>();
-        if ((scheduleType & ScheduleType.Group) == ScheduleType.Group)
+        if ((scheduleType & ScheduleType.GroupSchedule) == ScheduleType.GroupSchedule)
           finalList.AddRange(groupSchedules.Where(entry => !scheduleModesSchedules.Contains(entry.ID)).ToArray());
 
-        if ((scheduleType & ScheduleType.Regular) == ScheduleType.Regular)
+        if ((scheduleType & ScheduleType.DeviceSchedule) == ScheduleType.DeviceSchedule)
           finalList.AddRange(allSchedules.Where(entry => !scheduleModesSchedules.Contains(entry.ID)));
 
         return finalList;
@@ -825,7 +825,7 @@ namespace WelreRel.Server.BusinessAccess
 
         // With the force option, links are deleted first. Because of the && below, the mode itself
         // is deleted only when every link deletion succeeded.
-        if ((option & DeletionOption.OptionForceDeleteOfBoundData) == DeletionOption.OptionForceDeleteOfBoundData)
+        if ((option & DeletionOption.ChildEntitiesLosingTheirParent) == DeletionOption.ChildEntitiesLosingTheirParent)
         {
           var scBiz = BusinessInstances.ScheduleModeSchedule;
           returnVal = scBiz.DeleteScheduleModeScheduleConnectionsByScheduleModeId(id);

@@ -1,6 +1,5 @@
 using WelreRel.Server.DataAccess;
 using WelreRel.Common.Entities;
-using WelreRel.Common.Entities.Utils;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess.Cache;
 

@@ -1,4 +1,3 @@
-using WelreRel.Server.BusinessAccess.Helper;
 using WelreRel.Common.Entities.Abstract;
 
 namespace WelreRel.Server.BusinessAccess

@@ -1,7 +1,6 @@
 using System;
 using WelreRel.Common.REST;
 using WelreRel.Common.Entities.Monitoring;
-using WelreRel.Common.Entities.ErrorLog;
 
 namespace WelreRel.Server.BusinessAccess
 {

@@ -1,8 +1,6 @@
 using System;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Helpers;
-using WelreRel.Common.Server.Tasks;
-using WelreRel.Common.Server.Tasks.PlatformRegistryControl;
 using WelreRel.Server.BusinessAccess.PlatformStore;
 using WelreRel.Server.BusinessAccess.PlatformStore.Linux;
 using WelreRel.Server.BusinessAccess.PlatformStore.Windows;

@@ -16,7 +16,6 @@ namespace WelreRel.Server.BusinessAccess {
 	using WelreRel.Common;
 	using WelreRel.Common.Entities;
 	using WelreRel.Common.Entities.Abstract;
-	using WelreRel.Common.Utility;
 	using WelreRel.Common.Helpers;
 	using WelreRel.Server.BusinessAccess.Cache;
 	using WelreRel.Server.BusinessAccess.Helpers;

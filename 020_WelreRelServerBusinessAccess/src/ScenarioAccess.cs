@@ -4,6 +4,7 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using WelreRel.Common.Entities;
+using WelreRel.Common.Server;
 using WelreRel.Common.Entities.Abstract;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess.Cache;
@@ -534,9 +535,9 @@ namespace WelreRel.Server.BusinessAccess
 								else
 								{
 									if (RuleRelationsPool.DeviceIsRelatedToAnEnabledScheduleBoundToRules(deviceId))
-										deviceAccess.SetDeviceModeTypeByDeviceId(ref device, DeviceModeType.ControlledByScheduleAndEvaluation);
+										deviceAccess.SetDeviceModeTypeByDeviceId(ref device, DeviceModeType.ScheduleAndRuleDriven);
 									else
-										deviceAccess.SetDeviceModeTypeByDeviceId(ref device, DeviceModeType.ControlledBySchedule);
+										deviceAccess.SetDeviceModeTypeByDeviceId(ref device, DeviceModeType.ScheduleDriven);
 								}
 
 								#endregion
@@ -582,7 +583,7 @@ namespace WelreRel.Server.BusinessAccess
 							break;
 						// Any other scenario.
 						default:
-							BusinessInstances.ScenariosDevices.SetDevicesDeviceModeTypeByScenarioId(ids, id, DeviceModeType.ControlledByEvaluation);
+							BusinessInstances.ScenariosDevices.SetDevicesDeviceModeTypeByScenarioId(ids, id, DeviceModeType.ScenarioDriven);
 							break;
 					}
 
@@ -632,7 +633,7 @@ namespace WelreRel.Server.BusinessAccess
 					{
                         // A null SendCount is treated as 1. The first matching action is used, and
                         // its main entry is queued before its retries.
-                        var entry = EventPreparatorHelper.GetEntrySet(device, actions[0], state.Value.DimLevel, device.SendCount == null ? 1 : device.SendCount.Value, SettingsPool.GenericStateLockPeriod, LoopSourceType.PerformedAction, "PerformedAction", new ActionMetadata {Origin = ActionOriginType.PerformedAction});
+                        var entry = EventPreparatorHelper.GetEntrySet(device, actions[0], state.Value.DimLevel, device.SendCount == null ? 1 : device.SendCount.Value, SettingsPool.GenericStateLockPeriod, LoopSourceType.PerformedAction, "PerformedAction", new ActionMetadata {Origin = ActionOriginType.Unknown});
 						BusinessAccess.Invocation.BusinessInstances.ExecutionQueue.Enqueue(entry.Main);
 						BusinessAccess.Invocation.BusinessInstances.ExecutionQueue.Enqueue(entry.Retries);
 					}
@@ -892,7 +893,7 @@ namespace WelreRel.Server.BusinessAccess
                             SetScenarioActive(inLine.Scenario.ID);
 
                             // Dont try to calc stop and started time for scenario with id 1 and 2 since this doesnt make sense.
-                            if (inLine.Scenario.ID == (int) ReservedScenario.ALAutomatic || inLine.Scenario.ID == (int) ReservedScenario.Manual)
+                            if (inLine.Scenario.ID == (int) IdConstants.ScenarioAllAutoId || inLine.Scenario.ID == (int) IdConstants.ScenarioAllStoppedId)
                             {
                             }
                             else
@@ -939,11 +940,11 @@ namespace WelreRel.Server.BusinessAccess
 
 				switch (s.DurationType)
 				{
-					case ScenarioDuration.Infinitely:
+					case ScenarioDuration.Infinite:
 						// DateTime.MaxValue means the scenario never expires. It is also the value
 						// returned when DurationData is invalid.
 						return DateTime.MaxValue;
-					case ScenarioDuration.EndTime:
+					case ScenarioDuration.SpecificTime:
 						var success2 = true;
 						DateTime endTime;
 						// DurationData may be a DateTime or a string to parse. Only its time of
@@ -974,7 +975,7 @@ namespace WelreRel.Server.BusinessAccess
 							return toRet.AddDays(1);
 						else
 							return toRet;
-					case ScenarioDuration.WaitTime:
+					case ScenarioDuration.TimeSpan:
 						var success1 = true;
 						TimeSpan waitTime;
 						// DurationData may be a string to parse or a TimeSpan. Any other type
@@ -996,8 +997,6 @@ namespace WelreRel.Server.BusinessAccess
 						var end = lastScenarioEnds.HasValue ? lastScenarioEnds.Value.Add(waitTime) : DateTime.Now.Add(waitTime);
 
 						return end;
-					case ScenarioDuration.CountDownToWorkdayStart:
-						throw new NotImplementedException();
 					default:
 						throw new NotImplementedException();
 				}
@@ -1104,9 +1103,9 @@ namespace WelreRel.Server.BusinessAccess
                 {
                     DeviceModeType mt;
                     if (RuleRelationsPool.DeviceIsRelatedToAnEnabledScheduleBoundToRules(device.ID))
-                        mt = DeviceModeType.ControlledByScheduleAndEvaluation;
+                        mt = DeviceModeType.ScheduleAndRuleDriven;
                     else
-                        mt = DeviceModeType.ControlledBySchedule;
+                        mt = DeviceModeType.ScheduleDriven;
 
                     // Clone the device.
                     Device d;
@@ -1201,11 +1200,11 @@ namespace WelreRel.Server.BusinessAccess
                                   ConnectedToScenario = false,
                                   DeviceId = deviceId,
                                   DeviceModeId = -1,
-                                  ScenarioId = (int) ReservedScenario.ALAutomatic
+                                  ScenarioId = (int) IdConstants.ScenarioAllAutoId
                               };
 
                 var active = BusinessInstances.Scenario.GetActiveScenario();
-                if (active == null || active.ID == (int) ReservedScenario.ALAutomatic)
+                if (active == null || active.ID == (int) IdConstants.ScenarioAllAutoId)
                     return ret;
 
                 var device = BusinessInstances.Device.GetDeviceById(deviceId);
@@ -1217,7 +1216,7 @@ namespace WelreRel.Server.BusinessAccess
                 ret.DeviceModeId = device.Mode.ID;
 
                 // In the manual scenario a device counts as connected only if its mode ID is 1.
-                if (active.ID == (int) ReservedScenario.Manual)
+                if (active.ID == (int) IdConstants.ScenarioAllStoppedId)
                 {
                     ret.ConnectedToScenario = device.Mode.ID == 1;
                     ret.DeviceModeId = device.Mode.ID;
@@ -1295,7 +1294,7 @@ namespace WelreRel.Server.BusinessAccess
                 var ret = false;
 
                 // Cant alter the predefined scenarios.
-                if (scenarioId == (int) ReservedScenario.ALAutomatic || scenarioId == (int) ReservedScenario.Manual)
+                if (scenarioId == (int) IdConstants.ScenarioAllAutoId || scenarioId == (int) IdConstants.ScenarioAllStoppedId)
                 {
                     var msg = string.Format("Attempted to delete a device {0} from scenario {1}. This scenario is a predefined scenario that doesn't allow device connections.", deviceId, scenarioId);
                     LogHelper.Logger.LogWarning("BusinessAccess - Scenarios", msg);
@@ -1317,14 +1316,14 @@ namespace WelreRel.Server.BusinessAccess
                         // The device's mode changes only when the connection was removed from the
                         // scenario that is active right now. For any other scenario the device's
                         // current mode is still right.
-                        if (activeScenario != null && scenarioId == activeScenario.ID && activeScenario.ID != (int) ReservedScenario.ALAutomatic && activeScenario.ID != (int) ReservedScenario.Manual)
+                        if (activeScenario != null && scenarioId == activeScenario.ID && activeScenario.ID != (int) IdConstants.ScenarioAllAutoId && activeScenario.ID != (int) IdConstants.ScenarioAllStoppedId)
                         {
                             // Reset the device to either ControlledByScheduleAndEvaluation or ControlledBySchedule.
                             // Manual is left untouched since it's a special scenario not designed to have devices connected (shouldn't be possible).
                             if (RuleRelationsPool.DeviceIsRelatedToAnEnabledScheduleBoundToRules(deviceId))
-                                BusinessInstances.Device.SetDeviceModeTypeByDeviceId(deviceId, DeviceModeType.ControlledByScheduleAndEvaluation);
+                                BusinessInstances.Device.SetDeviceModeTypeByDeviceId(deviceId, DeviceModeType.ScheduleAndRuleDriven);
                             else
-                                BusinessInstances.Device.SetDeviceModeTypeByDeviceId(deviceId, DeviceModeType.ControlledBySchedule);
+                                BusinessInstances.Device.SetDeviceModeTypeByDeviceId(deviceId, DeviceModeType.ScheduleDriven);
                         }
                     }
 
@@ -1360,7 +1359,7 @@ namespace WelreRel.Server.BusinessAccess
                         // Device can reside in scenario with id 1 and 2 but they cant
                         // be deleted. The basic request of deleting a connection for those
                         // scenarios will always fail in the businessaccess tier.
-                        if (obj != null && obj.ScenarioId != (int) ReservedScenario.ALAutomatic && obj.ScenarioId != (int) ReservedScenario.Manual)
+                        if (obj != null && obj.ScenarioId != (int) IdConstants.ScenarioAllAutoId && obj.ScenarioId != (int) IdConstants.ScenarioAllStoppedId)
                         {
                             // After the first failure, the short-circuit skips every remaining
                             // delete. The rest of the device's connections then stay in place.
@@ -1376,7 +1375,7 @@ namespace WelreRel.Server.BusinessAccess
 
                     // This runs even when the deletes failed. The device's mode is reset if it
                     // used to be connected to the active non-reserved scenario.
-                    if (activeScenario != null && activeScenario.ID != (int) ReservedScenario.ALAutomatic && activeScenario.ID != (int) ReservedScenario.Manual)
+                    if (activeScenario != null && activeScenario.ID != (int) IdConstants.ScenarioAllAutoId && activeScenario.ID != (int) IdConstants.ScenarioAllStoppedId)
                     {
                         // Find what connection was removed.
                         foreach (var sd in allbyDevice)
@@ -1386,9 +1385,9 @@ namespace WelreRel.Server.BusinessAccess
                                 // Manual is left untouched since it's a special scenario that's not designed to have devices connected (shouldn't be possible).
                                 var deviceAccess = BusinessInstances.Device;
                                 if (RuleRelationsPool.DeviceIsRelatedToAnEnabledScheduleBoundToRules(deviceId))
-                                    deviceAccess.SetDeviceModeTypeByDeviceId(sd.DeviceId, DeviceModeType.ControlledByScheduleAndEvaluation);
+                                    deviceAccess.SetDeviceModeTypeByDeviceId(sd.DeviceId, DeviceModeType.ScheduleAndRuleDriven);
                                 else
-                                    deviceAccess.SetDeviceModeTypeByDeviceId(sd.DeviceId, DeviceModeType.ControlledBySchedule);
+                                    deviceAccess.SetDeviceModeTypeByDeviceId(sd.DeviceId, DeviceModeType.ScheduleDriven);
                                 break;
                             }
                     }
@@ -1410,7 +1409,7 @@ namespace WelreRel.Server.BusinessAccess
             public bool DeleteDeviceScenarioConnectionsByScenarioId(int scenarioId)
             {
                 // Cant alter predefined scenarios.
-                if (scenarioId == (int)ReservedScenario.ALAutomatic || scenarioId == (int)ReservedScenario.Manual)
+                if (scenarioId == (int)IdConstants.ScenarioAllAutoId || scenarioId == (int)IdConstants.ScenarioAllStoppedId)
                 {
                     var msg = string.Format("Attempted to delete devices from scenario {0}. This scenario is a predefined scenario that doesn't allow device connections.", scenarioId);
                     LogHelper.Logger.LogWarning("BusinessAccess - Scenarios", msg);
@@ -1462,7 +1461,7 @@ namespace WelreRel.Server.BusinessAccess
                 var ret = false;
 
                 // Cant alter the predefined scenarios.
-                if (scenarioId == (int)ReservedScenario.ALAutomatic || scenarioId == (int)ReservedScenario.Manual)
+                if (scenarioId == (int)IdConstants.ScenarioAllAutoId || scenarioId == (int)IdConstants.ScenarioAllStoppedId)
                 {
                     var msg = string.Format("Attempted to tie device {0} to scenario {1} and state {2}. This scenario is a predefined scenario that doesn't allow device connections.", deviceId, scenarioId, deviceStateId);
                     LogHelper.Logger.LogWarning("BusinessAccess - Scenarios", msg);
@@ -1498,10 +1497,10 @@ namespace WelreRel.Server.BusinessAccess
                         // Operation succeeded, however if the new entry is tied to the currently active scenario, we need to act on this
                         // by activate the connection.
                         // Cant alter the predefined scenarios (except recursively).
-                        if (activeScenario != null && scenarioId == activeScenario.ID && activeScenario.ID != (int)ReservedScenario.ALAutomatic && activeScenario.ID != (int)ReservedScenario.Manual)
+                        if (activeScenario != null && scenarioId == activeScenario.ID && activeScenario.ID != (int)IdConstants.ScenarioAllAutoId && activeScenario.ID != (int)IdConstants.ScenarioAllStoppedId)
                         {
                             // Activate device.
-                            BusinessInstances.Device.SetDeviceModeTypeByDeviceId(deviceId, DeviceModeType.ControlledByEvaluation);
+                            BusinessInstances.Device.SetDeviceModeTypeByDeviceId(deviceId, DeviceModeType.ScenarioDriven);
                         }
                     }
 
@@ -1537,7 +1536,7 @@ namespace WelreRel.Server.BusinessAccess
             public DeviceStateContainer? GetDeviceStateContainerByDeviceIdAndScenarioId(int deviceId, int scenarioId)
 			{
 				// The reserved scenarios have no per-device state, so null is returned for them.
-				if (scenarioId == (int) ReservedScenario.ALAutomatic || scenarioId == (int) ReservedScenario.Manual)
+				if (scenarioId == (int) IdConstants.ScenarioAllAutoId || scenarioId == (int) IdConstants.ScenarioAllStoppedId)
 			        return null;
 
 				var events = GetScenariosDevices().Where(sc => sc.ScenarioId == scenarioId && sc.DeviceId == deviceId).ToArray();
@@ -1579,7 +1578,7 @@ namespace WelreRel.Server.BusinessAccess
 					deviceAccess = BusinessInstances.Device;
 
 				// Scenario id 1 and 2 will always include all devices.
-				if (scenarioId == (int) ReservedScenario.ALAutomatic || scenarioId == (int) ReservedScenario.Manual)
+				if (scenarioId == (int) IdConstants.ScenarioAllAutoId || scenarioId == (int) IdConstants.ScenarioAllStoppedId)
 					return deviceAccess.GetDevices();
 
 				var results = GetScenariosDevices().Where(sc => sc.ScenarioId == scenarioId).GetEnumerator();
@@ -1620,9 +1619,9 @@ namespace WelreRel.Server.BusinessAccess
 					{
 						var scenarioId = results.Current.ScenarioId;
 
-						if (scenarioId == (int) ReservedScenario.ALAutomatic)
+						if (scenarioId == (int) IdConstants.ScenarioAllAutoId)
 							setAllAuto = true;
-						else if (scenarioId == (int)ReservedScenario.Manual)
+						else if (scenarioId == (int)IdConstants.ScenarioAllStoppedId)
 							setManual = true;
 
 						// A connection row pointing to an unknown scenario adds null. OrderBy
@@ -1633,9 +1632,9 @@ namespace WelreRel.Server.BusinessAccess
 
 				// Add always bonded scenarios.
 				if (!setAllAuto)
-					list.Add(scenarioAccess.GetScenarioById((int)ReservedScenario.ALAutomatic));
+					list.Add(scenarioAccess.GetScenarioById((int)IdConstants.ScenarioAllAutoId));
 				if (!setManual)
-					list.Add(scenarioAccess.GetScenarioById((int)ReservedScenario.Manual));
+					list.Add(scenarioAccess.GetScenarioById((int)IdConstants.ScenarioAllStoppedId));
 
 				// Sort on scenario id.
 				return list.OrderBy(s => s.ID).ToArray();
@@ -1730,7 +1729,7 @@ namespace WelreRel.Server.BusinessAccess
 
 				// Special case, if calc contains no scheduled scenarios, scenario 1 would be the only available candidate.
 				// Set dates to null.
-				if (ret.Count == 1 && ret[0].ID == (int) ReservedScenario.ALAutomatic)
+				if (ret.Count == 1 && ret[0].ID == (int) IdConstants.ScenarioAllAutoId)
 					ret.Clear();
 
 				// Save all.
@@ -1777,13 +1776,13 @@ namespace WelreRel.Server.BusinessAccess
 					// Determine the next scenario.
 					switch ((ScenarioSuccessor) current.NextScenarioType)
 					{
-						case ScenarioSuccessor.ALAutomatic:
-							toSchedule.NextScenario = new Scenario {ID = (int) ReservedScenario.ALAutomatic, IsLightweight = true};
+						case ScenarioSuccessor.AllAutomatic:
+							toSchedule.NextScenario = new Scenario {ID = (int) IdConstants.ScenarioAllAutoId, IsLightweight = true};
 							break;
-						case ScenarioSuccessor.Manual:
-							toSchedule.NextScenario = new Scenario { ID = (int)ReservedScenario.Manual, IsLightweight = true };
+						case ScenarioSuccessor.AllManual:
+							toSchedule.NextScenario = new Scenario { ID = (int)IdConstants.ScenarioAllStoppedId, IsLightweight = true };
 							break;
-						case ScenarioSuccessor.ReturnToPreviouslySpecified:
+						case ScenarioSuccessor.PreviousScenario:
 							// Figure out what scenario was active when we first started scheduling.
 							Scenario activeWhenFirstScenarioIsWoken = null;
 
@@ -1811,24 +1810,24 @@ namespace WelreRel.Server.BusinessAccess
 								LogHelper.Logger.LogWarning("BusinessAccess - Scenarios", msg);
 								// When there is nothing to return to, the chain falls back to
 								// ALAutomatic.
-								activeWhenFirstScenarioIsWoken = new Scenario {ID = (int) ReservedScenario.ALAutomatic, IsLightweight = true};
+								activeWhenFirstScenarioIsWoken = new Scenario {ID = (int) IdConstants.ScenarioAllAutoId, IsLightweight = true};
 							}
 
 							toSchedule.NextScenario = activeWhenFirstScenarioIsWoken;
 							break;
-						case ScenarioSuccessor.NextScenario:
+						case ScenarioSuccessor.SpecificScenario:
 							// This yields null if the named successor is not in allScenarios, and
 							// the chain then ends. It throws if current.NextScenario is null.
 							var next = allScenarios.FirstOrDefault(s => s.ID == current.NextScenario.ID);
 							toSchedule.NextScenario = next;
 							break;
-						case ScenarioSuccessor.Undefined:
+						case ScenarioSuccessor.NoSuccessor:
 							toSchedule.NextScenario = null;
 							break;
 						default:
 							// An unknown successor type throws, except on the reserved scenarios,
 							// where it ends the chain.
-							if (current.ID != (int) ReservedScenario.ALAutomatic && current.ID != (int) ReservedScenario.Manual)
+							if (current.ID != (int) IdConstants.ScenarioAllAutoId && current.ID != (int) IdConstants.ScenarioAllStoppedId)
 							{
 								// Invalid argument.
 								throw new ArgumentException(string.Format("Invalid argument to calc, {0}.", current.NextScenarioType));

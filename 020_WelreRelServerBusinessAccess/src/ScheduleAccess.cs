@@ -285,7 +285,7 @@ namespace WelreRel.Server.BusinessAccess
                 // The cleanup order is entries, then device links, then rule sets, then the
                 // schedule itself. Because of &&, once any step returns false the later deletes in
                 // this block are not called at all.
-                if ((option & DeletionOption.DeleteSchedulesDevicesOnSchedule) == DeletionOption.DeleteSchedulesDevicesOnSchedule) { // Delete any schedulesdevices for this schedule
+                if ((option & DeletionOption.ChildEntitiesLosingTheirParent) == DeletionOption.ChildEntitiesLosingTheirParent) { // Delete any schedulesdevices for this schedule
                     ScheduleAccess.ScheduleEntryEntity scheduleEntryAccess = BusinessInstances.ScheduleEntry;
                     ScheduleAccess.ScheduleDeviceEntity scheduleDeviceAccess = BusinessInstances.ScheduleDevice;
                     // Entries are deleted one by one through the business layer. Each deletion
@@ -706,8 +706,8 @@ namespace WelreRel.Server.BusinessAccess
                         DeviceAccess.DeviceEntity entityAccess = BusinessInstances.Device;
                         Device dev = entityAccess.GetDeviceById(deviceId);
 
-                        if (dev.ModeType == DeviceModeType.On) {
-                            dev.ModeType = DeviceModeType.TallyWithModesAtSource;
+                        if (dev.ModeType == DeviceModeType.ScheduleDriven) {
+                            dev.ModeType = DeviceModeType.ScheduleAndRuleDriven;
                             if (LogHelper.DebugLogging) {
                                 LogHelper.Logger.LogDebug("BusinessAccess - Devices", string.Format("Device {0} is being tied to a schedule with id {1} that contains rules. DeviceTypeMode is being overwritten.", dev, scheduleId));
                             }
@@ -738,8 +738,8 @@ namespace WelreRel.Server.BusinessAccess
                         DeviceAccess.DeviceEntity entityAccess = BusinessInstances.Device;
                         Device dev = entityAccess.GetDeviceById(deviceId);
 
-                        if (dev.ModeType == DeviceModeType.TallyWithModesAtSource) {
-                            dev.ModeType = DeviceModeType.On;
+                        if (dev.ModeType == DeviceModeType.ScheduleAndRuleDriven) {
+                            dev.ModeType = DeviceModeType.ScheduleDriven;
                             if (LogHelper.DebugLogging) {
                                 LogHelper.Logger.LogDebug("BusinessAccess - Devices", string.Format("Device {0} is being removed from a schedule with id {1} that contains rules. This device is no longer tied to any rules. DeviceTypeMode is being overwritten.", dev, scheduleId));
                             }

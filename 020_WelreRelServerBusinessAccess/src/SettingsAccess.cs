@@ -489,7 +489,7 @@ namespace WelreRel.Server.BusinessAccess
                     //
                     InvocationEvalStateHelper.ForceEval();
 
-                    FireEntitySaved(s, (newObject) ? EntityStorageOperation.Insert : EntityStorageOperation.Update);
+                    FireEntitySaved(s, (newObject) ? EntityStorageOperation.New : EntityStorageOperation.Update);
                 }
             }
 

@@ -22,29 +22,28 @@ namespace WelreRel.Server.BusinessAccess
             // not used:
             DateTime sunset = DateTime.Today;
 
-            // Starting values are overwritten by the out parameters and only satisfy definite
-            // assignment.
+            // Starting values only satisfy definite assignment; the calculation overwrites them.
             DateTime sunrise = DateTime.Today;
 
-            Boolean polarLightSun = false;
-            Boolean noRise = false;
+            Boolean isSunrise = false;
+            Boolean isSunset = false;
             Boolean polarDarknessSun = false;
-            Boolean noSet = false;
+            Boolean polarLightSun = false;
 
             SunTimes.Instance.CalculateSunRiseSetTimes(
                 cs.Latitude,
                 cs.Longitude,
                 d,
-                out sunrise,
-                out sunset,
-                out polarLightSun,
-                out noRise,
-                out polarDarknessSun,
-                out noSet
+                ref sunrise,
+                ref sunset,
+                ref isSunrise,
+                ref isSunset,
+                ref polarDarknessSun,
+                ref polarLightSun
                 );
 
-            // noRise takes priority, so a computed sunrise is discarded on days without one.
-            return noRise ? null : new Nullable<DateTime>(sunrise);
+            // A computed sunrise is returned only on days that have one.
+            return isSunrise ? new Nullable<DateTime>(sunrise) : null;
         }
 
         /// <summary>
@@ -60,25 +59,48 @@ namespace WelreRel.Server.BusinessAccess
             // not used:
             DateTime sunrise = DateTime.Today;
 
-            Boolean polarLightSun = false;
-            Boolean noRise = false;
+            Boolean isSunrise = false;
+            Boolean isSunset = false;
             Boolean polarDarknessSun = false;
-            Boolean noSet = false;
+            Boolean polarLightSun = false;
             
             SunTimes.Instance.CalculateSunRiseSetTimes(
                 cs.Latitude, 
                 cs.Longitude, 
                 d, 
-                out sunrise, 
-                out sunset, 
-                out polarLightSun, 
-                out noRise, 
-                out noSet, 
-                out polarDarknessSun
+                ref sunrise, 
+                ref sunset, 
+                ref isSunrise, 
+                ref isSunset, 
+                ref polarDarknessSun, 
+                ref polarLightSun
                 );
 
-            // Returns null when the value received through the noSet position is true.
-            return noSet ? null : new Nullable<DateTime>(sunset);
+            return isSunset ? new Nullable<DateTime>(sunset) : null;
+        }
+
+        /// <summary>
+        /// Fetch the civil dawn timestamp from given coordinates and date.
+        /// </summary>
+        /// <returns>Returns null if the sun does not reach civil twilight on given day.</returns>
+        public DateTime? GetCivilDawnByCoordinatesAndDate(CoordinateSet cs, DateTime d)
+        {
+            DateTime dawn = DateTime.Today;
+            DateTime dusk = DateTime.Today;
+
+            return SunTimes.Instance.CalculateCivilTwilightTimes(cs.Latitude, cs.Longitude, d, ref dawn, ref dusk) ? new Nullable<DateTime>(dawn) : null;
+        }
+
+        /// <summary>
+        /// Fetch the civil dusk timestamp from given coordinates and date.
+        /// </summary>
+        /// <returns>Returns null if the sun does not reach civil twilight on given day.</returns>
+        public DateTime? GetCivilDuskByCoordinatesAndDate(CoordinateSet cs, DateTime d)
+        {
+            DateTime dawn = DateTime.Today;
+            DateTime dusk = DateTime.Today;
+
+            return SunTimes.Instance.CalculateCivilTwilightTimes(cs.Latitude, cs.Longitude, d, ref dawn, ref dusk) ? new Nullable<DateTime>(dusk) : null;
         }
 
         #endregion

@@ -41,6 +41,15 @@ namespace WelreRel.Common.Entities
         public List<EntityParameter> Parameters { get { return InternalParamStore.Parameters; } set { InternalParamStore.Parameters = value; } }
         #endregion
 
+        /// <summary>
+        /// A new instance of the type given to devices whose stored type id is -1: protocol
+        /// Unsupported, with no type behind it.
+        /// </summary>
+        public static DeviceType Unsupported
+        {
+            get { return new DeviceType { ID = -1, Name = "Unsupported", Protocol = DeviceTypeProtocol.Unsupported }; }
+        }
+
         #region "Object members"
         /// <summary>
         /// Deep cloning is not supported by this type.

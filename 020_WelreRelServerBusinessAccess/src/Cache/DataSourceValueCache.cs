@@ -5,7 +5,6 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using WelreRel.Common.Entities;
-using WelreRel.Server.BusinessAccess.Logging;
 
 namespace WelreRel.Server.BusinessAccess.Cache
 {

@@ -4,9 +4,7 @@ using WelreRel.Common;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Licensing;
 using WelreRel.Common.Helpers;
-using WelreRel.Server.BusinessAccess.Cache.Interfaces;
 using WelreRel.Server.BusinessAccess.DataCollection;
-using WelreRel.Server.DataAccess.Interfaces;
 using WelreRel.Server.BusinessAccess.Cache;
 
 namespace WelreRel.Server.BusinessAccess.Cache

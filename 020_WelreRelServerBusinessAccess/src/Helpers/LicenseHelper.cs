@@ -146,7 +146,7 @@ namespace WelreRel.Server.BusinessAccess.Helpers
             {
                 var blockedResult = CheckLicenseBlocked(licenseData, containerRepresentsStoredValue);
                 if (blockedResult)
-                    return LicenseStatus.Invalid_Blocked;
+                    return LicenseStatus.Invalid;
             }
 
             return status;
@@ -196,10 +196,8 @@ namespace WelreRel.Server.BusinessAccess.Helpers
                     if (valid)
                         return HandleLicenseValid();
                     return false;
-                case LicenseStatus.Expired:
-                case LicenseStatus.Invalid_Name:
-                case LicenseStatus.Invalid_Key:
-                case LicenseStatus.Invalid_Blocked:
+                case LicenseStatus.OutOfDate:
+                case LicenseStatus.Invalid:
                     return HandleLicenseInvalid();
                 // Any unknown status is treated as invalid, which applies the device cap.
                 default:
@@ -355,7 +353,7 @@ namespace WelreRel.Server.BusinessAccess.Helpers
             var url = string.Format("{0}/supportservices/licenses/blocked?licensename={1}&licensekey={2}", addr, Uri.EscapeDataString(licenseName), Uri.EscapeDataString(licenseKey));
             // On Raspberry Pi the raw bytes are decoded as Windows-1252 instead of relying on
             // DownloadString's encoding detection.
-            if (PlatformHelper.GetPlatform() == OSPlatform.RaspberryPi)
+            if (PlatformHelper.GetPlatform() == OSPlatform.Linux)
             {
                 var data = sslChecker.DownloadData(url);
                 result = Encoding.GetEncoding(1252).GetString(data);

@@ -190,14 +190,14 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 				ep = dsEntity.InternalParamStore.Parameters.FirstOrDefault(e => "EvalMinMax".Equals(e.Name));
 				if (ep != null)
 				{
-					dsEntity.EvaluateMinMaxValues = dsEntity.InternalParamStore.GetBoolParamValue("EvalMinMax", false);
+					dsEntity.EvaluateMinMaxValues = dsEntity.InternalParamStore.GetBoolParamValue("EvalMinMax", false).Value;
 					dsEntity.InternalParamStore.Parameters.Remove(ep);
 				}
 
 				ep = dsEntity.InternalParamStore.Parameters.FirstOrDefault(e => "MaxDiffBtwTwoReads".Equals(e.Name));
 				if (ep != null)
 				{
-					dsEntity.MaxValueDiffBtwTwoReads = dsEntity.InternalParamStore.GetNullableDecimalParamValue("MaxDiffBtwTwoReads", null);
+					dsEntity.MaxValueDiffBtwTwoReads = dsEntity.InternalParamStore.GetDecimalParamValue("MaxDiffBtwTwoReads", null);
 					dsEntity.InternalParamStore.Parameters.Remove(ep);
 				}
 
@@ -208,7 +208,7 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 				// A missing or empty setting gives every source a count limit of 2000.
 				if (ss != null && !ss.IsSystemSettingValueNull() && !string.IsNullOrEmpty(ss.SystemSettingValue))
 				{
-					dsEntity.StorageLimitType = StorageLimitType.Count;
+					dsEntity.StorageLimitType = StorageLimitType.MaxCount;
 					try
 					{
 						dsEntity.StorageLimitData = Convert.ToInt32(int.Parse(ss.SystemSettingValue) / dsVals.DataSources.Count);
@@ -221,7 +221,7 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 				}
 				else
 				{
-					dsEntity.StorageLimitType = StorageLimitType.Count;
+					dsEntity.StorageLimitType = StorageLimitType.MaxCount;
 					dsEntity.StorageLimitData = 2000;
 				}
 				//for impersonation we collect the settings in a separate configuration object.
@@ -229,7 +229,7 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 				ep = dsEntity.InternalParamStore.Parameters.FirstOrDefault(e => "Impersonate".Equals(e.Name));
 				if (ep != null)
 				{
-					id.Enabled = dsEntity.InternalParamStore.GetBoolParamValue("Impersonate", false);
+					id.Enabled = dsEntity.InternalParamStore.GetBoolParamValue("Impersonate", false).Value;
 					dsEntity.InternalParamStore.Parameters.Remove(ep);
 				}
 				ep = dsEntity.InternalParamStore.Parameters.FirstOrDefault(e => "ImpersonateDomain".Equals(e.Name));
@@ -269,7 +269,7 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 				var ep = valEntity.InternalParamStore.Parameters.FirstOrDefault(e => "FaliureValue".Equals(e.Name));
 				if (ep != null)
 				{
-					valEntity.IsFailureValue = valEntity.InternalParamStore.GetBoolParamValue("FaliureValue", false);
+					valEntity.IsFailureValue = valEntity.InternalParamStore.GetBoolParamValue("FaliureValue", false).Value;
 					valEntity.InternalParamStore.Parameters.Remove(ep);
 				}
 				else

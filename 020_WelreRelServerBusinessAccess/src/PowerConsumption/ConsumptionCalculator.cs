@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Helpers;
-using WelreRel.Common.Helpers.Extensions;
 using WelreRel.Server.DataAccess.Devices;
 using WelreRel.Server.DataAccess.Schemas;
 

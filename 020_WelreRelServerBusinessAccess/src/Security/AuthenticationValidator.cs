@@ -24,7 +24,7 @@ namespace WelreRel.Server.BusinessAccess.Security
 
 			if (setUser == null || setUser.Value == null || string.IsNullOrEmpty(setUser.Value.ToString()))
 			{
-				LogHelper.Logger.LogWarning(Module.BusinessAccess+" - Authentication", "Invalid user/pass state. Defaulting to user/pass");
+				LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__AUTHENTICATION, "Invalid user/pass state. Defaulting to user/pass");
 				username = "user";
 				pass = "pass";
 			}
@@ -32,7 +32,7 @@ namespace WelreRel.Server.BusinessAccess.Security
 			{
 				username = "user";
 				pass = "pass";
-				LogHelper.Logger.LogWarning(Module.BusinessAccess+" - Authentication", "Invalid user/pass. Defaulting to user/pass");
+				LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__AUTHENTICATION, "Invalid user/pass. Defaulting to user/pass");
 			}
 			else
 			{
@@ -43,7 +43,7 @@ namespace WelreRel.Server.BusinessAccess.Security
 			if (userName != username || password != pass)
 			{
 				var msg = string.Format("Invalid username ({0}) or password.", username);
-				LogHelper.Logger.LogWarning(Module.BusinessAccess+" - Authentication", msg);
+				LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__AUTHENTICATION, msg);
 				return false;
 			}
 			return true;
@@ -72,7 +72,7 @@ namespace WelreRel.Server.BusinessAccess.Security
 					}
 					catch (Exception ex)
 					{
-						LogHelper.Logger.LogWarning(Module.BusinessAccess+" - Authentication", 
+						LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__AUTHENTICATION, 
 							string.Format("Failed authentication. Error: {0}", LogHelper.BuildExceptionString(ex)));
 						return false;
 					}

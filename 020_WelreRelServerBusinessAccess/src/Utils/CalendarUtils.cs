@@ -103,7 +103,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
         {
             DateTime bareDate = date.Date;
 
-            if (dev.DayRule == DayRule.None)
+            if (dev.DayRule == DayRule.Normal)
                 return date.DayOfWeek;
 
             // The first entry in array order that matches the date, or one or two days before it,
@@ -114,15 +114,15 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 {
                     switch(calculatedDates[index].TypeOfDay)
                     {
-                        case TypeOfDay.HolidayForThoseIgnoringWeekend:
-                            if (dev.DayRule == DayRule.FridayIsSaturday)
+                        case TypeOfDay.Holiday:
+                            if (dev.DayRule == DayRule.TreatHolidayAsSaturday)
                                 return DayOfWeek.Saturday;
-                            if (dev.DayRule == DayRule.FridayIsSunday)
+                            if (dev.DayRule == DayRule.TreatHolidayAsSunday)
                                 return DayOfWeek.Sunday;
                             // Any other DayRule moves on to the remaining entries instead of
                             // returning.
                             break;
-                        case TypeOfDay.NormalWorkday:
+                        case TypeOfDay.Weekday:
                             return date.DayOfWeek;
                         // An unhandled TypeOfDay on a matching date throws instead of being
                         // ignored.
@@ -135,13 +135,13 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 {
                     switch (calculatedDates[index].TypeOfDay)
                     {
-                        case TypeOfDay.HolidayForThoseIgnoringWeekend:
-                            if (dev.DayRule == DayRule.FridayIsSaturday)
+                        case TypeOfDay.Holiday:
+                            if (dev.DayRule == DayRule.TreatHolidayAsSaturday)
                                 return DayOfWeek.Friday;
-                            if (dev.DayRule == DayRule.FridayIsSunday)
+                            if (dev.DayRule == DayRule.TreatHolidayAsSunday)
                                 return DayOfWeek.Saturday;
                             break;
-                        case TypeOfDay.NormalWorkday:
+                        case TypeOfDay.Weekday:
                             return date.DayOfWeek;
                         default:
                             string exc = string.Format("Invalid type of day, {0}.", calculatedDates[index].TypeOfDay);
@@ -152,13 +152,13 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 {
                     switch (calculatedDates[index].TypeOfDay)
                     {
-                        case TypeOfDay.HolidayForThoseIgnoringWeekend:
-                            if (dev.DayRule == DayRule.FridayIsSaturday)
+                        case TypeOfDay.Holiday:
+                            if (dev.DayRule == DayRule.TreatHolidayAsSaturday)
                                 return DayOfWeek.Friday;
-                            if (dev.DayRule == DayRule.FridayIsSunday)
+                            if (dev.DayRule == DayRule.TreatHolidayAsSunday)
                                 return DayOfWeek.Friday;
                             break;
-                        case TypeOfDay.NormalWorkday:
+                        case TypeOfDay.Weekday:
                             return date.DayOfWeek;
                         default:
                             string exc = string.Format("Invalid type of day, {0}.", calculatedDates[index].TypeOfDay);

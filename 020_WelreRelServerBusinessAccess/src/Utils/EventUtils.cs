@@ -5,7 +5,7 @@ using System.Runtime.InteropServices;
 using System.Collections;
 using WelreRel.Server.BusinessAccess.Containers;
 using WelreRel.Common.Entities;
-using WelreRel.Common.Device;
+using WelreRel.Common.Server;
 using WelreRel.Server.BusinessAccess.Utils;
 using System.Collections.ObjectModel;
 using WelreRel.Server.DataAccess;
@@ -28,9 +28,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
         /// <param name="evt">The Event to calculate the dimlevel for</param>
         public static void AdjustDimLevel(Device d, ScheduleEntry entry, DeviceEvent evt)
         {
-            if (evt.Action.ID == (int)DeviceActions.TURN_OFF)
+            if (evt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
                 evt.DimLevel = null;
-            else if (evt.Action.ID == (int)DeviceActions.TURN_ON)
+            else if (evt.Action.ID == (int)IdConstants.DeviceActionTurnOnId)
             {
                 if (entry.DimLevel == null)
                     evt.DimLevel = null;
@@ -54,7 +54,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
             if (d.Type.IsLightweight == true)
                 d.Type = BusinessInstances.DeviceType.GetDeviceTypeById(d.Type.ID);
 
-            if (d.Type.Category == DeviceTypeCategory.DimmableLight)
+            if (d.Type.Category == DeviceTypeCategory.SelfLearningDimmer)
                 return true;
 
             return false;
@@ -154,7 +154,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 // For TURN_OFF the merged event counts as rule-controlled only if
                                 // every merged off is. For other actions a single rule-controlled
                                 // event is enough to make the merged one rule-controlled.
-                                if (evt.Action.ID == (int)DeviceActions.TURN_OFF)
+                                if (evt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
                                 {
                                     if (evt.ControlledByRule == false)
                                         last.ControlledByRule = false;
@@ -192,7 +192,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                     {
                         // True when exactly one of the two events is TURN_OFF. Two different
                         // non-off actions fall through and evt is dropped silently.
-                        if ((evt.Action.ID == (int)DeviceActions.TURN_OFF && last.Action.ID != (int)DeviceActions.TURN_OFF) || (evt.Action.ID != (int)DeviceActions.TURN_OFF && last.Action.ID == (int)DeviceActions.TURN_OFF))
+                        if ((evt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && last.Action.ID != (int)IdConstants.DeviceActionTurnOffId) || (evt.Action.ID != (int)IdConstants.DeviceActionTurnOffId && last.Action.ID == (int)IdConstants.DeviceActionTurnOffId))
                         {
                             // Forced events are never shifted or held as conflicts, so a forced
                             // on/off pair on one date collapses into last alone.
@@ -205,7 +205,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 {
                                     //If a channel group turns off (as an example) it is impossible to determine what will turn on again in case of turn on.
                                     //Remove this limitation by +1 millisecond of the TURN ON event
-                                    if (evt.Action.ID == (int)DeviceActions.TURN_ON)
+                                    if (evt.Action.ID == (int)IdConstants.DeviceActionTurnOnId)
                                         last.Date = last.Date.AddMilliseconds(1);
                                     else
                                         evt.Date = evt.Date.AddMilliseconds(1);
@@ -285,7 +285,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                     //The event didn't match. This shouldnt happend. Write a Warn message to log.
                     else
                     {
-                        if ((evt.Action.ID == (int)DeviceActions.TURN_OFF && last.Action.ID != (int)DeviceActions.TURN_OFF) || (evt.Action.ID != (int)DeviceActions.TURN_OFF && last.Action.ID == (int)DeviceActions.TURN_OFF))
+                        if ((evt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && last.Action.ID != (int)IdConstants.DeviceActionTurnOffId) || (evt.Action.ID != (int)IdConstants.DeviceActionTurnOffId && last.Action.ID == (int)IdConstants.DeviceActionTurnOffId))
                         {
                             //should not happend but cannot guarantee due to flaws in the code so this might happend. Just log it and quit calc for the device to prevent further errors.
                             LogHelper.Logger.LogWarning("BusinessAccess - Schedules", string.Format("Event is thrown away for {0} since events would have been taking out each other.", curEntity.Date.ToString("G", CultureInfo.CreateSpecificCulture("sv-se"))));
@@ -371,7 +371,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             if (lastExcl != null)
                             {
                                 //last is NOT turn off and actionToKeepRemaining is turn off and last event had remove after calc == true (Exclude from final calc).
-                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)DeviceActions.TURN_ON && actionToKeepRemaining.Action.ID == (int)DeviceActions.TURN_OFF && lastExcl.RemoveAfterCalcComplete == true)
+                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
                                 {
                                     actionToKeepRemaining = null;
                                 }
@@ -393,7 +393,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 {
                                     result.Add(curEvt);
                                 }
-                                else if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)DeviceActions.TURN_OFF && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
+                                else if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
                                 {
                                     result.Add(curEvt);
                                 }
@@ -523,7 +523,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             if (lastExcl != null)
                             {
                                 //last is NOT turn off and actionToKeepRemaining is turn off and last event had remove after calc == true (Exclude from final calc).
-                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)DeviceActions.TURN_ON && actionToKeepRemaining.Action.ID == (int)DeviceActions.TURN_OFF && lastExcl.RemoveAfterCalcComplete == true)
+                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
                                 {
                                     actionToKeepRemaining = null;
                                 }
@@ -538,7 +538,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                         else
                         {
                             //If the two events can be combined: leave the first one. Negative aspect: It doesnt prioritize the AutoGenerated action.
-                            if (lastEvt.Action.ID != curEvt.Action.ID || (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)DeviceActions.TURN_ON && !DimLevelsEqual(curEvt, lastEvt)) || curEvt.Forced || !EventsContainsSameDevices(curEvt, lastEvt))
+                            if (lastEvt.Action.ID != curEvt.Action.ID || (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId && !DimLevelsEqual(curEvt, lastEvt)) || curEvt.Forced || !EventsContainsSameDevices(curEvt, lastEvt))
                             {
                                 result.Add(curEvt);
                             }
@@ -549,7 +549,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 {
                                     result.Add(curEvt);
                                 }
-                                else if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)DeviceActions.TURN_OFF && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
+                                else if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
                                 {
                                     result.Add(curEvt);
                                 }
@@ -628,7 +628,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             if (lastExcl != null)
                             {
                                 //last is NOT turn off and actionToKeepRemaining is turn off and last event had remove after calc == true (Exclude from final calc).
-                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)DeviceActions.TURN_ON && actionToKeepRemaining.Action.ID == (int)DeviceActions.TURN_OFF && lastExcl.RemoveAfterCalcComplete == true)
+                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
                                 {
                                     actionToKeepRemaining = null;
                                 }
@@ -651,7 +651,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             else
                             {
                                 //edge case up for discussion
-                                if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)DeviceActions.TURN_OFF && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
+                                if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
                                 {
                                     clean.Add(curEvt);
                                 }
@@ -1156,7 +1156,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 generatedEvt.ActionMetadata = template.ActionMetadata == null ? null : template.ActionMetadata.Clone();
                 
                 // Off events never carry a dim level, whatever dimLvl is passed.
-                if (generatedEvt.Action.ID == (int)DeviceActions.TURN_OFF)
+                if (generatedEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
                     generatedEvt.DimLevel = null;
                 else
                     generatedEvt.DimLevel = dimLvl;
@@ -1231,8 +1231,8 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 // the previous event's flags and generators.
                 DeviceEvent lastEvt = curEvt;
 
-                DeviceAction offAction = new DeviceAction() { ID = (int)DeviceActions.TURN_OFF, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)DeviceStates.OFF, IsLightweight = true } };
-                DeviceAction onAction = new DeviceAction() { ID = (int)DeviceActions.TURN_ON, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)DeviceStates.ON, IsLightweight = true } };
+                DeviceAction offAction = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOffId, IsLightweight = true } };
+                DeviceAction onAction = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOnId, IsLightweight = true } };
 
                 // Missing device offsets count as 0.
                 DateTime sunrise = SunCalcHelper.GetNextSunrise(curPos, coordinates, ref sunEvts, curDevice.SunriseOffset.HasValue ? curDevice.SunriseOffset.Value : 0, curDevice.SunsetOffset.HasValue ? curDevice.SunsetOffset.Value : 0);
@@ -1312,11 +1312,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                 // && binds tighter than ||. The method returns when neither sun option is set, in
                 // Free mode, or when there are no events.
-                if (!curDevice.TurnOffAtSunrise && !curDevice.TurnOnAtSunset || calcMode == ScheduleCalculationMode.Free || events.Count == 0) return; //Options are not set - No calc genereation required
+                if (!curDevice.TurnOffAtSunrise && !curDevice.TurnOnAtSunset || calcMode == ScheduleCalculationMode.SkipSunCalc || events.Count == 0) return; //Options are not set - No calc genereation required
 
                 //action we might add
-                DeviceAction actionOn = new DeviceAction() { ID = (int)DeviceActions.TURN_ON, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)DeviceStates.ON, IsLightweight = true } };
-                DeviceAction actionOff = new DeviceAction() { ID = (int)DeviceActions.TURN_OFF, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)DeviceStates.OFF, IsLightweight = true } };
+                DeviceAction actionOn = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOnId, IsLightweight = true } };
+                DeviceAction actionOff = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOffId, IsLightweight = true } };
 
                 //all the sun events within the period (2 weeks)
                 List<SunEventSet> sunEventsCovered = SunCalcHelper.GetSunEventsCoveringPeriod(fromDate.AddDays(-7), toDate.AddDays(7), coordinates);
@@ -1447,7 +1447,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             {
                                                 DeviceEvent lastEvt = (DeviceEvent)evtStack.Peek();
 
-                                                if (lastEvt.Action.ID == (int)DeviceActions.TURN_OFF)
+                                                if (lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
                                                 {
 
                                                     DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
@@ -1464,7 +1464,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                             DeviceEvent sunriseEvt;
                                                             CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                             evtStack.Push(sunriseEvt);
                                                         }
@@ -1494,7 +1494,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                                 DeviceEvent sunriseEvt;
                                                                 CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                                 evtStack.Push(sunriseEvt);
                                                             }
@@ -1517,7 +1517,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                         DeviceEvent sunriseEvt;
                                                         CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunriseEvt);
                                                     }
@@ -1538,7 +1538,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     {
                                         DeviceEvent lastEvt = (DeviceEvent)evtStack.Peek();
 
-                                        if (lastEvt.Action.ID == (int)DeviceActions.TURN_OFF)
+                                        if (lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
                                         {
                                             DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
@@ -1552,19 +1552,19 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     DeviceEvent sunriseEvt;
                                                     CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunriseEvt);
                                                 }
                                                 else
                                                 {
-                                                    DateTime sunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                                    DateTime sunsetAfterEvent = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                    bool isAfterSunset = lastEvt.Date.CompareTo(sunset) > 0;
+                                                    bool isAfterSunset = lastEvt.Date.CompareTo(sunsetAfterEvent) > 0;
                                                     if (curDevice.TurnOnAtSunset && isAfterSunset)
                                                     {
                                                         DeviceEvent sunsetEvt;
-                                                        CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                        CreateDeviceEventFromTemplateEvt(sunsetAfterEvent, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunsetAfterEvent - Next \"Turn Off\" is scheduled after sunsetAfterEvent.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
 
                                                         lastDimLevelWhereSchedulerTeturnedOn = null;
 
@@ -1575,7 +1575,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                         DeviceEvent sunriseEvt;
                                                         CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunriseEvt);
                                                     }
@@ -1593,7 +1593,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 DeviceEvent sunriseEvt;
                                                 CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunriseEvt);
                                             }
@@ -1609,7 +1609,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     DeviceEvent sunriseEvt;
                                     CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                     evtStack.Push(sunriseEvt);
                                 }
@@ -1645,7 +1645,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             DeviceEvent sunriseEvt;
                                             CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                             // The sunrise off is pushed first and the sunset on
                                             // after it. The sunset on is then popped first.
@@ -1679,7 +1679,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 DeviceEvent sunsetEvt;
                                                 CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunsetEvt);
                                             }
@@ -1716,7 +1716,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 DeviceEvent sunriseEvt;
                                 CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                 evtStack.Push(sunriseEvt);
                             }
@@ -1748,7 +1748,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 DeviceEvent sunriseEvt;
                                                 CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunriseEvt);
 
@@ -1778,7 +1778,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     DeviceEvent sunsetEvt;
                                                     CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunsetEvt);
                                                 }
@@ -1812,7 +1812,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 DeviceEvent sunriseEvt;
                                 CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                 evtStack.Push(sunriseEvt);
                             }
@@ -1855,7 +1855,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 DeviceEvent sunriseEvt;
                                                 CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunriseEvt);
                                             }
@@ -1874,7 +1874,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 DeviceEvent sunsetEvt;
                                                 CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunsetEvt);
                                             }
@@ -1934,7 +1934,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
             {
                 // The event's own on level wins, then the remembered level, then 100. Example:
                 // on@60 gives "60"; an off with nothing remembered gives "100".
-                if (curEvt.Action.ID == (int)DeviceActions.TURN_ON && curEvt.DimLevel != null)
+                if (curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId && curEvt.DimLevel != null)
                     return curEvt.DimLevel.Value.ToString(CultureInfo.InvariantCulture);
 
                 if (lastDimLvl == null)
@@ -1948,7 +1948,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
             /// </summary>
             private int GetDimLevelForCompensationEvent(DeviceEvent curEvt, int? lastDimLvl)
             {
-                if (curEvt.Action.ID == (int)DeviceActions.TURN_ON && curEvt.DimLevel != null)
+                if (curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId && curEvt.DimLevel != null)
                     return curEvt.DimLevel.Value;
 
                 if (lastDimLvl == null)
@@ -1960,11 +1960,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
             internal void GenerateCompensationEventsForEventsWithRules(ref List<DeviceEvent> events, Device curDevice, DateTime fromDate, DateTime toDate, ScheduleCalculationMode calcMode, CoordinateSet coordinates)
             {
                 int? lastDimLevelWhereSchedulerTeturnedOn = null;
-                if (!curDevice.TurnOffAtSunrise && !curDevice.TurnOnAtSunset || calcMode == ScheduleCalculationMode.Free || events.Count == 0) return; //Options are not set - No calc genereation required
+                if (!curDevice.TurnOffAtSunrise && !curDevice.TurnOnAtSunset || calcMode == ScheduleCalculationMode.SkipSunCalc || events.Count == 0) return; //Options are not set - No calc genereation required
 
                 //action we might add
-                DeviceAction actionOn = new DeviceAction() { ID = (int)DeviceActions.TURN_ON, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)DeviceStates.ON, IsLightweight = true } };
-                DeviceAction actionOff = new DeviceAction() { ID = (int)DeviceActions.TURN_OFF, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)DeviceStates.OFF, IsLightweight = true } };
+                DeviceAction actionOn = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOnId, IsLightweight = true } };
+                DeviceAction actionOff = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOffId, IsLightweight = true } };
 
                 //all the sun events within the period (2 weeks)
                 List<SunEventSet> sunEventsCovered = SunCalcHelper.GetSunEventsCoveringPeriod(fromDate.AddDays(-7), toDate.AddDays(7), coordinates);
@@ -2092,7 +2092,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                                 DeviceEvent sunriseEvt;
                                                                 CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                                 evtStack.Push(sunriseEvt);
                                                             }
@@ -2112,7 +2112,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                         DeviceEvent sunriseEvt;
                                                         CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunriseEvt);
                                                     }
@@ -2144,19 +2144,19 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                         DeviceEvent sunriseEvt;
                                                         CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunriseEvt);
                                                     }
                                                     else
                                                     {
-                                                        DateTime sunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                                        DateTime sunsetAfterEvent = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                        bool isAfterSunset = lastEvt.Date.CompareTo(sunset) > 0;
+                                                        bool isAfterSunset = lastEvt.Date.CompareTo(sunsetAfterEvent) > 0;
                                                         if (curDevice.TurnOnAtSunset && isAfterSunset)
                                                         {
                                                             DeviceEvent sunsetEvt;
-                                                            CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                            CreateDeviceEventFromTemplateEvt(sunsetAfterEvent, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunsetAfterEvent - Next \"Turn Off\" is scheduled after sunsetAfterEvent.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
 
                                                             lastDimLevelWhereSchedulerTeturnedOn = null;
 
@@ -2167,7 +2167,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                             DeviceEvent sunriseEvt;
                                                             CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                             evtStack.Push(sunriseEvt);
                                                         }
@@ -2185,7 +2185,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     DeviceEvent sunriseEvt;
                                                     CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunriseEvt);
                                                 }
@@ -2199,7 +2199,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                         DeviceEvent sunriseEvt;
                                         CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                         evtStack.Push(sunriseEvt);
                                     }
@@ -2283,7 +2283,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     DeviceEvent sunriseEvt;
                                                     CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunriseEvt);
 
@@ -2313,7 +2313,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                         DeviceEvent sunsetEvt;
                                                         CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunsetEvt);
                                                     }
@@ -2348,7 +2348,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     DeviceEvent sunriseEvt;
                                     CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                     evtStack.Push(sunriseEvt);
                                 }
@@ -2433,7 +2433,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     DeviceEvent sunriseEvt;
                                     CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                     evtStack.Push(sunriseEvt);
                                 }
@@ -2478,7 +2478,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     DeviceEvent sunriseEvt;
                                                     CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunriseEvt);
                                                 }
@@ -2497,7 +2497,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     DeviceEvent sunsetEvt;
                                                     CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunsetEvt);
                                                 }
@@ -2530,7 +2530,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     DeviceEvent sunriseEvt;
                                     CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)DeviceActions.TURN_ON ? curEvt.DimLevel : null;
+                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                     evtStack.Push(sunriseEvt);
                                 }

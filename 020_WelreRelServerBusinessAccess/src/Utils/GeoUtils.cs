@@ -11,7 +11,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
         /// <returns>A valid CoordinateSet, when available. Null when no position information is present.</returns>
         public static CoordinateSet GetCoordinates()
         {
-            Configuration.SettingsAccess.SystemSettingEntity settings = BusinessInstances.SystemSetting;
+            SettingsAccess.SystemSettingEntity settings = BusinessInstances.SystemSetting;
             return GetCoordinates(ref settings);
         }
 
@@ -19,7 +19,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
         /// The ref parameter lets a caller pass null and get back the instance that was actually
         /// used, so it can be reused on later calls.
         /// </summary>
-        public static CoordinateSet GetCoordinates(ref Configuration.SettingsAccess.SystemSettingEntity access)
+        public static CoordinateSet GetCoordinates(ref SettingsAccess.SystemSettingEntity access)
         {
             if(access == null)
                 access = BusinessInstances.SystemSetting;

@@ -7,7 +7,7 @@ namespace WelreRel.Common.Entities.Abstract
     /// members start at Order 2.
     /// </summary>
     [DataContract]
-    public abstract class IdentifiableEntity<Key> : ILightweightable
+    public abstract class IdentifiableEntity<Key> : ILightweightable, IIdentifiableEntity<Key>
     {
         #region "Properties"
         [DataMember(Order=0, IsRequired = true, Name = "Id")]

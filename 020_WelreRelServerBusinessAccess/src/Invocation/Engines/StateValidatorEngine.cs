@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Collections.ObjectModel;
 using System.Linq;
 using WelreRel.Common.Entities;
+using WelreRel.Common.Server;
 using WelreRel.Common.Entities.Abstract;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess.Cache;
