@@ -1,5 +1,6 @@
 using System;
 using System.ServiceModel;
+using WelreRel.Common.Contracts.Framework.Modes;
 using WelreRel.Common.Contracts.Framework.Scenarios;
 using WelreRel.Common.Contracts.Framework.Schedules;
 using WelreRel.Common.Entities;
@@ -440,6 +441,91 @@ namespace WelreRel.Server.ClientProxies.Proxies
                     try
                     {
                         ((IClientChannel)scenarioContract).Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                    }
+                    catch (TimeoutException)
+                    {
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Returns every schedule mode (system mode) the server knows about.
+        /// </summary>
+        public ScheduleMode[] GetScheduleModes()
+        {
+            using (var proxy = new ChannelFactory<IScheduleModeContract>(BindingFactory.CreateBinding(), Endpoint))
+            {
+                IScheduleModeContract scheduleModeContract = proxy.CreateChannel();
+                try
+                {
+                    return scheduleModeContract.GetScheduleModes();
+                }
+                finally
+                {
+                    try
+                    {
+                        ((IClientChannel)scheduleModeContract).Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                    }
+                    catch (TimeoutException)
+                    {
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Looks up one schedule mode by its id. A missing id is handled by the service.
+        /// </summary>
+        public ScheduleMode GetScheduleModeById(int scheduleModeId)
+        {
+            using (var proxy = new ChannelFactory<IScheduleModeContract>(BindingFactory.CreateBinding(), Endpoint))
+            {
+                IScheduleModeContract scheduleModeContract = proxy.CreateChannel();
+                try
+                {
+                    return scheduleModeContract.GetScheduleModeById(scheduleModeId);
+                }
+                finally
+                {
+                    try
+                    {
+                        ((IClientChannel)scheduleModeContract).Close();
+                    }
+                    catch (CommunicationException)
+                    {
+                    }
+                    catch (TimeoutException)
+                    {
+                    }
+                }
+            }
+        }
+
+        /// <summary>
+        /// Makes the schedule mode with the given id the active one. A failure is reported only
+        /// through an exception raised by the service call.
+        /// </summary>
+        public void SetScheduleModeActive(int scheduleModeId)
+        {
+            using (var proxy = new ChannelFactory<IScheduleModeContract>(BindingFactory.CreateBinding(), Endpoint))
+            {
+                IScheduleModeContract scheduleModeContract = proxy.CreateChannel();
+                try
+                {
+                    scheduleModeContract.SetScheduleModeActive(scheduleModeId);
+                }
+                finally
+                {
+                    try
+                    {
+                        ((IClientChannel)scheduleModeContract).Close();
                     }
                     catch (CommunicationException)
                     {
