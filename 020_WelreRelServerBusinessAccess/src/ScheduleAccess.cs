@@ -166,7 +166,7 @@ namespace WelreRel.Server.BusinessAccess
                 // never built, or its marker no longer matches the database. Only an open pool
                 // with a valid marker is served from memory.
                 if ((PoolStatusProperties.Schedules == PoolStatus.Initializing) || (PoolStatusProperties.Schedules == PoolStatus.Disabled) || PoolStatusProperties.Schedules == PoolStatus.Uninitialized || !EntityMarkerValid(typeof(Schedule))) {
-                    DeviceData_V11 schedules = DataInstances.Schedule.GetSchedules(ScheduleType.IsNotGroupSchedule);
+                    DeviceData_V11 schedules = DataInstances.Schedule.GetSchedules(WelreRel.Server.DataAccess.ScheduleType.StdSchedule);
                     Schedule[] result = new Schedule[schedules.Schedules.Count];
 
                     for (int i = 0; i < result.Length; i++) {
@@ -570,7 +570,7 @@ namespace WelreRel.Server.BusinessAccess
                 // Same decision as GetSchedules for ordinary schedules, but against the group
                 // schedule pool and marker.
                 if ((PoolStatusProperties.GroupSchedules == PoolStatus.Initializing) || (PoolStatusProperties.GroupSchedules == PoolStatus.Disabled) || PoolStatusProperties.GroupSchedules == PoolStatus.Uninitialized || !EntityMarkerValid(typeof(GroupSchedule))) {
-                    DeviceData_V11 schedules = DataInstances.Schedule.GetSchedules(ScheduleType.IsGroupSchedule);
+                    DeviceData_V11 schedules = DataInstances.Schedule.GetSchedules(WelreRel.Server.DataAccess.ScheduleType.GroupSchedule);
                     GroupSchedule[] result = new GroupSchedule[schedules.Schedules.Count];
 
                     for (int i = 0; i < result.Length; i++) {

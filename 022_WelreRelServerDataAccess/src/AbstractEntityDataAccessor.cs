@@ -183,7 +183,7 @@ namespace WelreRel.Server.DataAccess
 		/// <param name="tableName">The name of the table containing entities.</param>
 		/// <param name="keyColumnNames">The names of the keys on the table that identify an entity.</param>
 		/// <param name="ids">The values to look into key columns.</param>
-		internal static bool DeleteById(string tableName, string[] keyColumnNames, object[] ids)
+		internal static bool DeleteById(string tableName, string[] keyColumnNames, params object[] ids)
 		{
 			using (DbConnection conn = DataObjectFactory.GetConnection(true))
 			{

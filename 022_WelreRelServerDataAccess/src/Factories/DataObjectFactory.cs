@@ -3,7 +3,6 @@ using System.Data.Common;
 using System.Reflection;
 using System.Data.SQLite;
 using System.Xml;
-using WelreRel.Common.BackwardsCompatibility;
 using WelreRel.Common.Helpers;
 using System.IO;
 using System.Data;

@@ -4,7 +4,6 @@ using System.Data.Common;
 using System.Reflection;
 
 using WelreRel.Common.Helpers;
-using WelreRel.Common.Specialized;
 
 using WelreRel.Server.DataAccess;
 using WelreRel.Server.DataAccess.Factories;

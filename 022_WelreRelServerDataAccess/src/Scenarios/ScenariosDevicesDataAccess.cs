@@ -1,5 +1,4 @@
 using System;
-using WelreRel.Common.DataObjects;
 using System.Data.SQLite;
 using System.Data.Common;
 using System.Data;

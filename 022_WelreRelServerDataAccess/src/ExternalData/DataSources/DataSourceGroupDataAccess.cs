@@ -1,7 +1,6 @@
 using System;
 
 using WelreRel.Common.Helpers;
-using WelreRel.Common.Specialized;
 
 using WelreRel.Server.DataAccess.Factories;
 using WelreRel.Server.DataAccess.Schemas;

@@ -3,7 +3,6 @@ using System.Data;
 using System.Reflection;
 using WelreRel.Server.DataAccess.Factories;
 using WelreRel.Server.DataAccess.Schemas;
-using WelreRel.Common.Extensions;
 using WelreRel.Common.Helpers;
 
 
