@@ -98,7 +98,6 @@ namespace WelreRel.Tests
             source.DataSourceName = "Outdoor temperature";
             source.DataSourceSourceType = "Xml";
             source.DataSourceTypeName = "System.Double";
-            source.DataSourceEngineeringUnit = "C";
             source.DataSourcePollScheduleType = "Periodic";
             source.DataSourceEnabled = true;
             int sourceId = new DataSourceDataAccess().SaveDataSource(source);

@@ -668,7 +668,7 @@ namespace WelreRel.Server.DataAccess.ExternalData.DataSources
                         !dr.IsDataSourceAddressNull() ? dr.DataSourceAddress : System.DBNull.Value;
 
                     DataSourceTypeNameParam.Value = dr.DataSourceTypeName;
-                    DataSourceEngineeringUnitParam.Value = dr.DataSourceEngineeringUnit;
+                    DataSourceEngineeringUnitParam.Value = dr.IsDataSourceEngineeringUnitNull() ? (object)DBNull.Value : dr.DataSourceEngineeringUnit;
                     DataSourcePollScheduleValueParam.Value = !dr.IsDataSourcePollScheduleValueNull()
                                                                  ? dr.DataSourcePollScheduleValue
                                                                  : System.DBNull.Value;
@@ -943,7 +943,7 @@ namespace WelreRel.Server.DataAccess.ExternalData.DataSources
                         !dr.IsDataSourceAddressNull() ? dr.DataSourceAddress : System.DBNull.Value;
                     DataSourceTypeNameParam.Value = dr.DataSourceTypeName;
 
-                    DataSourceEngineeringUnitParam.Value = dr.DataSourceEngineeringUnit;
+                    DataSourceEngineeringUnitParam.Value = dr.IsDataSourceEngineeringUnitNull() ? (object)DBNull.Value : dr.DataSourceEngineeringUnit;
 
                     DataSourcePollScheduleValueParam.Value = !dr.IsDataSourcePollScheduleValueNull()
                                                                  ? dr.DataSourcePollScheduleValue
@@ -1207,7 +1207,7 @@ namespace WelreRel.Server.DataAccess.ExternalData.DataSources
                         !dr.IsDataSourceAddressNull() ? dr.DataSourceAddress : System.DBNull.Value;
                     DataSourceTypeNameParam.Value = dr.DataSourceTypeName;
 
-                    DataSourceEngineeringUnitParam.Value = dr.DataSourceEngineeringUnit;
+                    DataSourceEngineeringUnitParam.Value = dr.IsDataSourceEngineeringUnitNull() ? (object)DBNull.Value : dr.DataSourceEngineeringUnit;
 
                     DataSourcePollScheduleValueParam.Value = !dr.IsDataSourcePollScheduleValueNull()
                                                                  ? dr.DataSourcePollScheduleValue
