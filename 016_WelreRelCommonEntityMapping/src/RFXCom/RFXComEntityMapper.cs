@@ -32,7 +32,7 @@ namespace WelreRel.Common.EntityMapping.RFXCom
 		/// <returns>A native event entity instance.</returns>
 		public static NativeRawEvent ToNativeEvent(string data, ICollection<KeyValuePair<string, string>> decodedData, DateTime timestamp)
 		{
-			// ID -1 marks an event not yet stored; EnsureOrder is the default condition until a
+			// ID -1 marks an event not yet stored; None is the default condition until a
 			// delay rule replaces it.
 			NativeRawEvent toReturn =
 				new NativeRawEvent()
@@ -41,7 +41,7 @@ namespace WelreRel.Common.EntityMapping.RFXCom
 					Source = MappingSourceRFXCom,
 					RawData = data,
 					Timestamp = timestamp,
-					ProcessingConditionType = EventProcessingConditionType.EnsureOrder
+					ProcessingConditionType = EventProcessingConditionType.None
 				};
 
 			foreach (var parameter in decodedData)
@@ -62,12 +62,12 @@ namespace WelreRel.Common.EntityMapping.RFXCom
 		{
 			if (evt is NativeDeviceEvent nativeDeviceEvent)
 			{
-				// Only On operations get the delay meant for expected child signals, so those can
+				// Only Add operations get the delay meant for expected child signals, so those can
 				// arrive before this event is processed; other device operations, apart from
-				// ActionStatic, keep their existing condition.
-				if (nativeDeviceEvent.Operation == EntityOperationType.On)
+				// StateChange, keep their existing condition.
+				if (nativeDeviceEvent.Operation == EntityOperationType.Add)
 				{
-					evt.ProcessingConditionType = EventProcessingConditionType.DelayProcessing;
+					evt.ProcessingConditionType = EventProcessingConditionType.PointInTimeReached;
 					// The delay is stored as the due time in ticks, written with the invariant
 					// culture so every reader parses the same digits; e.g. a timestamp plus a 2
 					// second delay adds 20,000,000 ticks.
@@ -76,13 +76,13 @@ namespace WelreRel.Common.EntityMapping.RFXCom
 					if (LogHelper.DebugLogging)
 						LogHelper.Logger.LogDebug("Common - Entity Mapping Operation", string.Format("Set ProcessingConditionType to {0} and ProcessingConditionValue to {1}.", evt.ProcessingConditionType, evt.Timestamp.Add(suggestedProcessingDelayDueToExpectedChildren).ToString("HH:mm:ss.ffffzzz")));
 				}
-				else if (nativeDeviceEvent.Operation == EntityOperationType.ActionStatic)
+				else if (nativeDeviceEvent.Operation == EntityOperationType.StateChange)
 				{
 					// A zero forced delay leaves the event's processing condition as it was rather
 					// than setting a due time equal to the timestamp.
 					if (!forcedProcessingDelay.Equals(TimeSpan.Zero))
 					{
-						evt.ProcessingConditionType = EventProcessingConditionType.DelayProcessing;
+						evt.ProcessingConditionType = EventProcessingConditionType.PointInTimeReached;
 						evt.ProcessingConditionValue = evt.Timestamp.Add(forcedProcessingDelay).Ticks.ToString(CultureInfo.InvariantCulture);
 
 						if (LogHelper.DebugLogging)
@@ -98,7 +98,7 @@ namespace WelreRel.Common.EntityMapping.RFXCom
 					// is left unchanged even with a nonzero delay.
 					if (evt is NativeSensorEvent || evt is NativeRawEvent)
 					{
-						evt.ProcessingConditionType = EventProcessingConditionType.DelayProcessing;
+						evt.ProcessingConditionType = EventProcessingConditionType.PointInTimeReached;
 						evt.ProcessingConditionValue = evt.Timestamp.Add(forcedProcessingDelay).Ticks.ToString(CultureInfo.InvariantCulture);
 
 						if (LogHelper.DebugLogging)

@@ -3,6 +3,7 @@ using WelreRel.Common.Entities.DeviceTypes;
 using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.Factories;
 using WelreRel.Common.Helpers;
+using WelreRel.Common.Wrapper;
 using WelreRel.Wrappers.Telldus;
 using System;
 using System.Collections.Generic;
@@ -42,17 +43,17 @@ namespace WelreRel.Common.EntityMapping.Telldus
             {
                 ID = -1,
                 NativeID = deviceId.ToString(CultureInfo.InvariantCulture),
-                Operation = EntityOperationType.StateChanged,
+                Operation = EntityOperationType.StateChange,
                 Source = MappingSourceTelldusApi,
                 Timestamp = timestamp,
-                ProcessingConditionType = EventProcessingConditionType.NotSet
+                ProcessingConditionType = EventProcessingConditionType.None
             };
 
             switch (method)
             {
                 case TelldusNativeClass.TELLSTICK_DIM:
                     {
-                        nativeDeviceEvent.FeaturedEvent = DeviceFeature.DimLevel;
+                        nativeDeviceEvent.FeaturedEvent = DeviceFeature.DimPercent;
 
                         // Parses with the current culture and throws on non-numeric data. The
                         // value is scaled from 0..255 to 0..100 and rounded to even, so 128 gives
@@ -67,10 +68,10 @@ namespace WelreRel.Common.EntityMapping.Telldus
                     }
                     break;
                 case TelldusNativeClass.TELLSTICK_TURNOFF:
-                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.Off;
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.TurnOff;
                     break;
                 case TelldusNativeClass.TELLSTICK_TURNON:
-                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.On;
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.TurnOn;
                     break;
                 case TelldusNativeClass.TELLSTICK_UP:
                     nativeDeviceEvent.FeaturedEvent = DeviceFeature.Up;
@@ -108,17 +109,17 @@ namespace WelreRel.Common.EntityMapping.Telldus
             {
                 ID = -1,
                 NativeID = evt.DeviceId.ToString(CultureInfo.InvariantCulture),
-                Operation = EntityOperationType.StateChanged,
+                Operation = EntityOperationType.StateChange,
                 Source = MappingSourceTelldusApi,
                 Timestamp = timestamp,
-                ProcessingConditionType = EventProcessingConditionType.NotSet
+                ProcessingConditionType = EventProcessingConditionType.None
             };
 
             switch (evt.Method)
             {
                 case TelldusNativeClass.TELLSTICK_DIM:
                     {
-                        nativeDeviceEvent.FeaturedEvent = DeviceFeature.DimLevel;
+                        nativeDeviceEvent.FeaturedEvent = DeviceFeature.DimPercent;
 
                         // The same 0..255 to 0..100 scaling as the int overload. This overload
                         // maps fewer methods: Up, Down, Stop, Execute and Toggle fall to default
@@ -133,10 +134,10 @@ namespace WelreRel.Common.EntityMapping.Telldus
                     }
                     break;
                 case TelldusNativeClass.TELLSTICK_TURNOFF:
-                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.Off;
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.TurnOff;
                     break;
                 case TelldusNativeClass.TELLSTICK_TURNON:
-                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.On;
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.TurnOn;
                     break;
                 case TelldusNativeClass.TELLSTICK_BELL:
                     nativeDeviceEvent.FeaturedEvent = DeviceFeature.Bell;
@@ -154,7 +155,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
         //SensorEvent methods
         public static SensorType? GetSensorTypeByDataType(int dataType)
         {
-            // Unrecognised data types give Undefined, never null, even though the return type
+            // Unrecognised data types give Unknown, never null, even though the return type
             // allows null.
             switch (dataType)
             {
@@ -163,12 +164,12 @@ namespace WelreRel.Common.EntityMapping.Telldus
                 case TelldusNativeClass.TELLSTICK_HUMIDITY:
                     return SensorType.Humidity;
                 default:
-                    return SensorType.Undefined;
+                    return SensorType.Unknown;
             }
         }
 
         /// <summary>
-        /// Unlike the event mapping, DIM maps to Dim here, not DimLevel.
+        /// Unlike the event mapping, DIM maps to Dim here, not DimPercent.
         /// </summary>
         public static Nullable<DeviceFeature> GetFeatureByMethod(int method)
         {
@@ -181,9 +182,9 @@ namespace WelreRel.Common.EntityMapping.Telldus
                 case TelldusNativeClass.TELLSTICK_LEARN:
                     return DeviceFeature.Learn;
                 case TelldusNativeClass.TELLSTICK_TURNOFF:
-                    return DeviceFeature.Off;
+                    return DeviceFeature.TurnOff;
                 case TelldusNativeClass.TELLSTICK_TURNON:
-                    return DeviceFeature.On;
+                    return DeviceFeature.TurnOn;
                 default:
                     return null;
             }
@@ -207,16 +208,16 @@ namespace WelreRel.Common.EntityMapping.Telldus
                             NativeID = deviceId.ToString(CultureInfo.InvariantCulture),
                             Source = MappingSourceTelldusApi,
                             Timestamp = timestamp,
-                            ProcessingConditionType = EventProcessingConditionType.NotSet
+                            ProcessingConditionType = EventProcessingConditionType.None
                         };
 
                         if (changeEvent == TelldusNativeClass.TELLSTICK_DEVICE_ADDED)
                         {
-                            nativeDeviceEvent.Operation = EntityOperationType.Added;
+                            nativeDeviceEvent.Operation = EntityOperationType.Add;
                         }
                         else
                         {
-                            nativeDeviceEvent.Operation = EntityOperationType.Updated;
+                            nativeDeviceEvent.Operation = EntityOperationType.Modify;
 
                             // Any other change type yields an Updated event with no
                             // ModifiedProperty parameter.
@@ -241,13 +242,13 @@ namespace WelreRel.Common.EntityMapping.Telldus
                 case TelldusNativeClass.TELLSTICK_DEVICE_REMOVED:
                     {
                         // Removed events leave ProcessingConditionType at its default instead of
-                        // setting NotSet explicitly.
+                        // setting None explicitly.
                         NativeDeviceEvent nativeDeviceEvent = new NativeDeviceEvent()
                         {
                             ID = -1,
                             NativeID = deviceId.ToString(CultureInfo.InvariantCulture),
                             Source = MappingSourceTelldusApi,
-                            Operation = EntityOperationType.Removed,
+                            Operation = EntityOperationType.Delete,
                             Timestamp = timestamp,
                         };
                         return nativeDeviceEvent;
@@ -274,16 +275,16 @@ namespace WelreRel.Common.EntityMapping.Telldus
                             NativeID = evt.DeviceId.ToString(CultureInfo.InvariantCulture),
                             Source = MappingSourceTelldusApi,
                             Timestamp = timestamp,
-                            ProcessingConditionType = EventProcessingConditionType.NotSet
+                            ProcessingConditionType = EventProcessingConditionType.None
                         };
 
                         if (evt.ChangeEvent == TelldusNativeClass.TELLSTICK_DEVICE_ADDED)
                         {
-                            nativeDeviceEvent.Operation = EntityOperationType.Added;
+                            nativeDeviceEvent.Operation = EntityOperationType.Add;
                         }
                         else
                         {
-                            nativeDeviceEvent.Operation = EntityOperationType.Updated;
+                            nativeDeviceEvent.Operation = EntityOperationType.Modify;
 
                             switch (evt.ChangeType)
                             {
@@ -310,7 +311,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
                             ID = -1,
                             NativeID = evt.DeviceId.ToString(CultureInfo.InvariantCulture),
                             Source = MappingSourceTelldusApi,
-                            Operation = EntityOperationType.Removed,
+                            Operation = EntityOperationType.Delete,
                             Timestamp = timestamp
                         };
                         return nativeDeviceEvent;
@@ -333,7 +334,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
                 NativeID = id.ToString(CultureInfo.InvariantCulture),
                 Type = dataType == TelldusNativeClass.TELLSTICK_TEMPERATURE
                     ? SensorType.Temperature
-                    : dataType == TelldusNativeClass.TELLSTICK_HUMIDITY ? SensorType.Humidity : SensorType.Undefined,
+                    : dataType == TelldusNativeClass.TELLSTICK_HUMIDITY ? SensorType.Humidity : SensorType.Unknown,
                 Value = val,
                 ProcessingConditionType = EventProcessingConditionType.None
             };
@@ -432,16 +433,16 @@ namespace WelreRel.Common.EntityMapping.Telldus
             {
                 // Added devices use the child-event delay, even when it is zero, so that events
                 // expected to follow the addition can arrive first.
-                if (nde.Operation == EntityOperationType.Added)
+                if (nde.Operation == EntityOperationType.Add)
                 {
-                    evt.ProcessingConditionType = EventProcessingConditionType.WaitForEvent;
+                    evt.ProcessingConditionType = EventProcessingConditionType.PointInTimeReached;
                     evt.ProcessingConditionValue = evt.Timestamp.Add(suggestedProcessingDelayDueToExpectedChildren).Ticks.ToString(CultureInfo.InvariantCulture);
 
                     if (LogHelper.DebugLogging) LogHelper.Logger.LogDebug("Common - Entity Mapping Operation", string.Format("Set ProcessingConditionType to {0} and ProcessingConditionValue to {1}.", evt.ProcessingConditionType, evt.Timestamp.Add(suggestedProcessingDelayDueToExpectedChildren).ToString("HH:mm:ss.ffffzzz")));
                 }
-                else if (nde.Operation == EntityOperationType.StateChanged && !forcedProcessingDelay.Equals(TimeSpan.Zero))
+                else if (nde.Operation == EntityOperationType.StateChange && !forcedProcessingDelay.Equals(TimeSpan.Zero))
                 {
-                    evt.ProcessingConditionType = EventProcessingConditionType.WaitForEvent;
+                    evt.ProcessingConditionType = EventProcessingConditionType.PointInTimeReached;
                     evt.ProcessingConditionValue = evt.Timestamp.Add(forcedProcessingDelay).Ticks.ToString(CultureInfo.InvariantCulture);
 
                     if (LogHelper.DebugLogging) LogHelper.Logger.LogDebug("Common - Entity Mapping Operation", string.Format("Set ProcessingConditionType to {0} and ProcessingConditionValue to {1}.", evt.ProcessingConditionType, evt.Timestamp.Add(forcedProcessingDelay).ToString("HH:mm:ss.ffffzzz")));
@@ -449,7 +450,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
             }
             else if (!forcedProcessingDelay.Equals(TimeSpan.Zero) && (evt is NativeSensorEvent || evt is NativeRawEvent))
             {
-                evt.ProcessingConditionType = EventProcessingConditionType.WaitForEvent;
+                evt.ProcessingConditionType = EventProcessingConditionType.PointInTimeReached;
                 evt.ProcessingConditionValue = evt.Timestamp.Add(forcedProcessingDelay).Ticks.ToString(CultureInfo.InvariantCulture);
 
                 if (LogHelper.DebugLogging) LogHelper.Logger.LogDebug("Common - Entity Mapping Operation", string.Format("Set ProcessingConditionType to {0} and ProcessingConditionValue to {1}.", evt.ProcessingConditionType, evt.Timestamp.Add(forcedProcessingDelay).ToString("HH:mm:ss.ffffzzz")));
@@ -517,7 +518,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
                     ID = conversionCandidate.ID,
                     Source = MappingSourceTelldusApi,
                     FeaturedEvent = GetDeviceFeatureFromMethod(methodParam.Value),
-                    Operation = EntityOperationType.StateChanged,
+                    Operation = EntityOperationType.StateChange,
                     Timestamp = conversionCandidate.Timestamp
                 };
 
@@ -551,13 +552,13 @@ namespace WelreRel.Common.EntityMapping.Telldus
                     string deviceCodeString;
                     if (houseParam != null && unitParam != null)
                     {
-                        deviceCodeString = definedType.GetDeviceCode(houseParam.Value, unitParam.Value);
+                        deviceCodeString = definedType.GetDeviceCode(new[] { houseParam.Value, unitParam.Value });
                     }
                     else
                     {
                         // This branch runs when house or unit is missing. The guard above
                         // guarantees that code is present here whenever either of them is absent.
-                        deviceCodeString = definedType.GetDeviceCode(codeParam.Value);
+                        deviceCodeString = definedType.GetDeviceCode(new[] { codeParam.Value });
                     }
 
                     // A device matches only if it has the same type ID and exactly the same device
@@ -590,7 +591,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
                         DeviceCode = first.Key,
                         Type = first.Value,
                         Name = TelldusDeviceNameFakeDevice,
-                        ModeType = DeviceModeType.Undefined,
+                        ModeType = DeviceModeType.NotApplicable,
                         ID = -1,
                         Enabled = false
                     };
@@ -645,8 +646,8 @@ namespace WelreRel.Common.EntityMapping.Telldus
         }
 
         /// <summary>
-        /// Matches any DeviceFeature name case-insensitively, so "turnon" would not map to On
-        /// unless the enum has a value with that name. A null method throws.
+        /// Matches any DeviceFeature name case-insensitively, so "turnon" maps to TurnOn. A null
+        /// method throws.
         /// </summary>
         public static DeviceFeature? GetDeviceFeatureFromMethod(string method)
         {
