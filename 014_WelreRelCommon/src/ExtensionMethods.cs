@@ -128,6 +128,33 @@ namespace WelreRel.Common
             return false;
         }
 
+        /// <summary>
+        /// True when the string reads as a date together with a time of day, e.g. "2011-03-01 12:30".
+        /// </summary>
+        public static bool IsValidAsDateTimeValue(this string valueString)
+        {
+            DateTime tester;
+            return !String.IsNullOrEmpty(valueString) && valueString.Contains(":") && !valueString.IsValidAsTimeValue() && DateTime.TryParse(valueString, out tester);
+        }
+
+        /// <summary>
+        /// True when the string reads as a date without a time of day, e.g. "2011-03-01".
+        /// </summary>
+        public static bool IsValidAsDateValue(this string valueString)
+        {
+            DateTime tester;
+            return !String.IsNullOrEmpty(valueString) && !valueString.Contains(":") && DateTime.TryParse(valueString, out tester);
+        }
+
+        /// <summary>
+        /// True when the string reads as a time of day alone, e.g. "12:30" or "12:30:15".
+        /// </summary>
+        public static bool IsValidAsTimeValue(this string valueString)
+        {
+            TimeSpan tester;
+            return !String.IsNullOrEmpty(valueString) && valueString.Contains(":") && TimeSpan.TryParse(valueString, out tester) && tester < TimeSpan.FromDays(1);
+        }
+
         public static DeviceFeature[] GetFeatures(this DeviceTypeCategory cat)
         {
             if (cat == DeviceTypeCategory.SelfLearningDimmer)
@@ -251,6 +278,18 @@ namespace WelreRel.Common
         public static bool RepresentsMaxValue(this TimeSpan timespan)
         {
             return timespan.Ticks == 0 || timespan.Equals(TimeSpan.MaxValue) || timespan.Equals(TimeSpan.MinValue) ? true : false;
+        }
+
+        /// <summary>
+        /// Fills date format items in the address with the current time, so that
+        /// file:///data/{0:yyyyMMdd}.txt names today's file. An address without items is returned as is.
+        /// </summary>
+        public static Uri ToDateFormattedUri(this Uri address)
+        {
+            if (address == null || !address.OriginalString.Contains("{"))
+                return address;
+
+            return new Uri(String.Format(address.OriginalString, DateTime.Now));
         }
 
         /// <summary>

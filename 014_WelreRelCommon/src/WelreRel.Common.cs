@@ -51,7 +51,12 @@ namespace WelreRel.Common.Entities {
 		[EnumMember]
 		Time,
 		[EnumMember]
-		WhenModified
+		WhenModified,
+		/// <summary>
+		/// Collected when asked for, and at once after its settings change; not on a schedule.
+		/// </summary>
+		[EnumMember]
+		Manual
 	}
 }
 namespace WelreRel.Common.Entities {

@@ -415,6 +415,19 @@ namespace WelreRel.Common.Entities
         }
 
         /// <summary>
+        /// As above, over the pairs of the given content only: MappingData takes the pairs that map
+        /// to a text (a state name), CalibrationData the pairs that map to a number, Undefined all.
+        /// </summary>
+        public static string GetMappedValue(List<MappingKeyValuePair> mappings, ValueMappingContent content, string originalValue)
+        {
+            decimal number;
+            if (mappings != null && content != ValueMappingContent.Undefined)
+                mappings = mappings.Where(pair => (pair.Value != null && pair.Value.TryParseAsDecimal(out number)) == (content == ValueMappingContent.CalibrationData)).ToList();
+
+            return GetMappedValue(mappings, originalValue);
+        }
+
+        /// <summary>
         /// Copies every writable public property that the base DataSource and the typed subtype
         /// have in common, matched by name. Values are assigned by reference, so lists and the
         /// parameter list end up shared between the two objects.

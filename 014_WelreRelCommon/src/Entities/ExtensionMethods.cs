@@ -60,5 +60,32 @@ namespace WelreRel.Common.Entities
 
             return retVal.ToArray();
         }
+
+        /// <summary>
+        /// The distinct type names of the entities that the rules of the set and its child sets refer to.
+        /// </summary>
+        public static string[] GetEntityTypeNames(this EntityRuleSet ers)
+        {
+            if (ers == null)
+                return new string[] { };
+
+            List<string> retVal = new List<string>();
+
+            if (ers.RuleSets != null)
+                retVal.AddRange(ers.RuleSets.SelectMany(rs => rs.GetEntityTypeNames()));
+
+            if (ers.Rules != null)
+                retVal.AddRange(ers.Rules.Where(r => !String.IsNullOrEmpty(r.EntityTypeName)).Select(r => r.EntityTypeName));
+
+            return retVal.Distinct().ToArray();
+        }
+
+        /// <summary>
+        /// The source as a typed data source, see DataSource.GetTypedDataSource.
+        /// </summary>
+        public static TDS GetTypedDataSource<TDS>(this DataSource ds) where TDS : new()
+        {
+            return DataSource.GetTypedDataSource<TDS>(ds);
+        }
     }
 }

@@ -1,6 +1,4 @@
 using WelreRel.Common.Entities;
-using WelreRel.Server.DataAccess.Entities;
-using WelreRel.Server.Plugins.Domain;
 
 namespace WelreRel.Server.BusinessAccess.DataCollection
 {

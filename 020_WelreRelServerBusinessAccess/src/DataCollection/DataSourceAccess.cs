@@ -10,7 +10,6 @@ using System.Threading;
 using System.Xml.Serialization;
 using WelreRel.Common;
 using WelreRel.Common.Abstract;
-using WelreRel.Common.CommandOutput;
 using WelreRel.Common.EntityMapping;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Abstract;
@@ -227,7 +226,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     }
 
                     // Let's update the pool with up to date information
-                    PoolStatusProperties.DataSources = AbstractEntityAccess.FlagAndUpdatePool(typeof(WelreRel.Common.Entities.DataSource), entities, PoolStatusProperties.DataSources);
+                    PoolStatusProperties.DataSources = this.FlagAndUpdatePool(typeof(WelreRel.Common.Entities.DataSource), entities, PoolStatusProperties.DataSources);
                     
                     // We need to store the updated marker back to the pool to flag that the pool has been synced
                     if (PoolStatusProperties.DataSources != PoolStatus.Disabled)
@@ -239,7 +238,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     // Let's see if any of the previously cached timestamps has changed expiary date
                     if (PoolStatusProperties.DataSources != PoolStatus.Initializing)
                     {
-                        Cache.DataSourceValueCache valCache = BusinessInstances.DataSourceValueCacheAccess;
+                        Cache.DataSourceValueCache valCache = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
                         Cache.DataSourceTimeStampCache.UpdateDataSourceValueExpirationInfo(valCache.GetAllFlattened());
                     }
 
@@ -326,7 +325,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 {
                     IntraCommunicationStore.UpdateEntityMarker<DataSource>(AbstractAccess.EntityPoolDataAccessInstance);
 
-                    LogAccess.EntityLogEntryEntity logAccess = BusinessInstances.EntityLogEntry;
+                    LogAccess.EntityLogEntryEntity logAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
                     DateTime now = DateTime.Now;
                     logAccess.SaveEntityLogEntry(new EntityLogEntry()
                                                      {
@@ -408,7 +407,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                     dsvAccess.SaveDataSourceValues(toResave, SourceType.Internal);
 
-                    Cache.DataSourceValueCache dsvCache = BusinessInstances.DataSourceValueCacheAccess;
+                    Cache.DataSourceValueCache dsvCache = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
                     // The cache for this source is replaced with only the resaved values. Values
                     // not resaved drop out of the cache until the next reload.
                     dsvCache.Clear(d.ID);
@@ -430,7 +429,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 {
                     IntraCommunicationStore.UpdateEntityMarker<WelreRel.Common.Entities.DataSource>(AbstractAccess.EntityPoolDataAccessInstance);
 
-                    LogAccess.EntityLogEntryEntity logAccess = BusinessInstances.EntityLogEntry;
+                    LogAccess.EntityLogEntryEntity logAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
                     DateTime now = DateTime.Now;
                     logAccess.SaveEntityLogEntry(new EntityLogEntry()
                                                      {
@@ -469,7 +468,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 int id = dsvAccess.SaveDataSourceValue(failureValue, SourceType.Internal);
                 failureValue.ID = id;
 
-                BusinessInstances.EntityLogEntry.SaveEntityLogEntry(new EntityLogEntry()
+                WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry.SaveEntityLogEntry(new EntityLogEntry()
                                                                            {
                                                                                EntityID = ds.ID,
                                                                                Date = DateTime.Now,
@@ -479,7 +478,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                                                                                AdditionalInfo = "Executing " + System.Reflection.MethodBase.GetCurrentMethod().Name
                                                                            });
 
-                Cache.DataSourceValueCache dsvCache = BusinessInstances.DataSourceValueCacheAccess;
+                Cache.DataSourceValueCache dsvCache = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
 
                 // The cache is read after SaveDataSourceValue added the new failure value, so the
                 // expiration info includes it.
@@ -580,9 +579,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 else if (original == null)
                     return false;
 
-                // Turning polling on from None reschedules. Turning it off, or switching between
-                // two non-None types with equal Value and Rate, does not.
-                if (original.Type == DataSourcePollScheduleType.None && modified.Type != DataSourcePollScheduleType.None)
+                // Turning polling on from Undefined reschedules. Turning it off, or switching between
+                // two non-Undefined types with equal Value and Rate, does not.
+                if (original.Type == DataSourcePollScheduleType.Undefined && modified.Type != DataSourcePollScheduleType.Undefined)
                 {
                     return true;
                 }
@@ -653,23 +652,23 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                 DataSourcePollingConfiguration pcc = src.Polling;
 
-                // Only a source with a poll value and a type other than None is rescheduled. Any
-                // other type besides Manual and Scheduled keeps its NextRun but still gets status
-                // Collecting.
-                if (pcc.Value.HasValue && pcc.Type != DataSourcePollScheduleType.None)
+                // Only a source with a poll value and a type other than Undefined is rescheduled. Any
+                // other type besides Manual and Time keeps its NextRun but still gets status
+                // Unknown.
+                if (pcc.Value.HasValue && pcc.Type != DataSourcePollScheduleType.Undefined)
                 {
                     if (pcc.Type == DataSourcePollScheduleType.Manual)
                     {
                         // Let's run it right away, since it's a manual schedule
                         src.NextRun = DateTime.Now;
                     }
-                    else if (pcc.Type == DataSourcePollScheduleType.Scheduled)
+                    else if (pcc.Type == DataSourcePollScheduleType.Time)
                     {
                         // A missing rate is passed as a zero TimeSpan.
                         src.NextRun = DataCollectorEngine.GetNextRunDate(DateTime.Now, pcc.Value.Value, pcc.Rate.HasValue ? pcc.Rate.Value : new TimeSpan(0));
                     }
 
-                    src.Status = DataSourceStatus.Collecting;
+                    src.Status = DataSourceStatus.Unknown;
                 }
             }
 
@@ -707,7 +706,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                     if (isOk)
                     {
-                        LogAccess.EntityLogEntryEntity logAccess = BusinessInstances.EntityLogEntry;
+                        LogAccess.EntityLogEntryEntity logAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
                         logAccess.SaveEntityLogEntry(new EntityLogEntry()
                                                          {
                                                              EntityID = id,
@@ -719,7 +718,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                                                          });
                     }
 
-                    // Devices in Schedule mode that are no longer tied to an enabled rule-bound
+                    // Devices in ScheduleDriven mode that are no longer tied to an enabled rule-bound
                     // schedule fall back to Manual. This runs even when the delete failed.
                     AdjustDeviceModeTypesOfDeletedDataSource(id);
 
@@ -735,9 +734,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                 // We need to get rid of custom ruleset referencing the data source first, as we might have cyclic references. 
                 // A custom ruleset might reference a ds and a ds might reference a custom ruleset, which means iterative deletion might fail
-                if ((option & DeletionOption.DeleteRuleSets) == DeletionOption.DeleteRuleSets)
+                if ((option & DeletionOption.EntitiesLinkedOneToOne) == DeletionOption.EntitiesLinkedOneToOne)
                 {
-                    RuleAccess.EntityRuleSetEntity access = BusinessInstances.EntityRuleSet;
+                    RuleAccess.EntityRuleSetEntity access = WelreRel.Server.BusinessAccess.BusinessInstances.EntityRuleSet;
                     WelreRel.Common.Entities.EntityRuleSet[] entityRuleSets = access.GetEntityRuleSets();
                     foreach (WelreRel.Common.Entities.EntityRuleSet entityRuleSet in entityRuleSets)
                     {
@@ -792,7 +791,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
             public WelreRel.Common.Entities.DataSourceValue GetDataSourceValueLastCollectedByDataSourceId(int dataSourceId, bool skipInvalidValues)
             {
-                Cache.DataSourceValueCache access = BusinessInstances.DataSourceValueCacheAccess;
+                Cache.DataSourceValueCache access = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
                 ICollection<WelreRel.Common.Entities.DataSourceValue> dsvs = access.Get(dataSourceId);
                 // Values are ordered by Timestamp, newest first, despite the variable name.
                 WelreRel.Common.Entities.DataSourceValue[] valuesOrderedByLocalTimestampDesc = dsvs.OrderByDescending(v => v.Timestamp).ToArray();
@@ -842,7 +841,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
             public bool HasCollectedAtLeastOneValue(int dataSourceId, ref DataSourceValueEntity access)
             {
-                Cache.DataSourceValueCache dsc = BusinessInstances.DataSourceValueCacheAccess;
+                Cache.DataSourceValueCache dsc = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
 
                 ICollection<WelreRel.Common.Entities.DataSourceValue> dsvs = dsc.Get(dataSourceId);
                 if (dsvs != null && dsvs.Count > 0)
@@ -860,8 +859,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
             public WelreRel.Common.Entities.DataSourceValue[] GetDataSourceValuesByDataSourceIdAndPeriod(int dataSourceId, DateTime fromDate, DateTime toDate)
             {
                 ICollection<WelreRel.Common.Entities.DataSourceValue> dsvs;
-                if (BusinessInstances.DataSourceValueCacheAccess.IsGuaranteedToContainValueForPeriod(dataSourceId, fromDate, toDate))
-                    dsvs = BusinessInstances.DataSourceValueCacheAccess.Get(dataSourceId);
+                if (WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess.IsGuaranteedToContainValueForPeriod(dataSourceId, fromDate, toDate))
+                    dsvs = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess.Get(dataSourceId);
                 else
                     dsvs = BusinessInstances.DataSourceValue.GetDataSourceValues();
                 var valuesInPeriod = dsvs.Where(v => 
@@ -876,11 +875,11 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
             private void AdjustDeviceModeTypesOfDeletedDataSource(int deletedDataSourceId)
             {
-                DeviceAccess.DeviceEntity dAccess = BusinessInstances.Device;
+                DeviceAccess.DeviceEntity dAccess = WelreRel.Server.BusinessAccess.BusinessInstances.Device;
                 WelreRel.Common.Entities.Device[] devices = dAccess.GetDevices();
                 for (int i = 0; i < devices.Length; i++)
                 {
-                    if (devices[i].ModeType == DeviceModeType.Schedule)
+                    if (devices[i].ModeType == DeviceModeType.ScheduleDriven)
                     {
                         if (RuleRelationsPool.DeviceIsRelatedToAnEnabledScheduleBoundToRules(devices[i].ID) == false)
                         {
@@ -928,7 +927,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                 if (lastValid == null)
                 {
-                    ds.LastValueStatus = DataSourceValueStatus.NoValue;
+                    ds.LastValueStatus = DataSourceValueStatus.NoValueStored;
                     ds.LastValue = null;
                 }
                 else
@@ -944,7 +943,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     WelreRel.Common.Entities.DataSourceValue current = enumerator.Current;
 
                     DataSourceValueStatus status = GetDataSourceValueStatusFromDataSourceValue(ref ds, ref current);
-                    if (status == DataSourceValueStatus.Ok || status == DataSourceValueStatus.Expired)
+                    if (status == DataSourceValueStatus.OK || status == DataSourceValueStatus.Expired)
                     {
                         latestValidExpiry = current;
                         break;
@@ -953,7 +952,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                 if (latestValidExpiry == null)
                 {
-                    ds.UsedValueStatus = DataSourceValueStatus.NoValue;
+                    ds.UsedValueStatus = DataSourceValueStatus.NoValueStored;
                     ds.UsedValue = null;
                 }
                 else
@@ -968,14 +967,14 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
             /// </summary>
             private WelreRel.Common.Entities.DataSourceValueStatus GetDataSourceValueStatusFromDataSourceValue(ref WelreRel.Common.Entities.DataSource ds, ref WelreRel.Common.Entities.DataSourceValue dsv)
             {
-                // Failure values are never range-checked. They report Failure until they expire,
+                // Failure values are never range-checked. They report NotCollected until they expire,
                 // then Expired.
                 if (dsv.IsFailureValue)
                 {
                     if (dsv.Expires.CompareTo(DateTime.Now) < 0)
                         return DataSourceValueStatus.Expired;
                     else
-                        return DataSourceValueStatus.Failure;
+                        return DataSourceValueStatus.NotCollected;
                 }
 
                 try
@@ -993,18 +992,18 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                         max = ds.MaxValue.TryParseAsDecimal(out maxV);
 
                     if (string.IsNullOrEmpty(dsv.Value))
-                        return DataSourceValueStatus.NoValue;
+                        return DataSourceValueStatus.NoValueStored;
 
                     decimal testValue = 0;
                     bool isNumerical = dsv.Value.TryParseAsDecimal(out testValue);
 
-                    // A non-numeric value is OutOfBounds unless string values are allowed for this
+                    // A non-numeric value is OutOfRange unless string values are allowed for this
                     // source.
                     if (!isNumerical)
                     {
                         allowedStrings = this.AllowedToContainStringValues(ds);
                         if (!allowedStrings)
-                            return DataSourceValueStatus.OutOfBounds;
+                            return DataSourceValueStatus.OutOfRange;
                     }
 
                     if (!allowedStrings)
@@ -1012,23 +1011,23 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                         if (ds.EvaluateMinMaxValues)
                         {
                             // Bounds apply only when EvaluateMinMaxValues is set. With min 0 and
-                            // max 100, the value 120 is OutOfBounds and 50 passes on to the expiry
+                            // max 100, the value 120 is OutOfRange and 50 passes on to the expiry
                             // check.
                             if ((min && max) && (testValue < minV || testValue > maxV))
-                                return DataSourceValueStatus.OutOfBounds;
+                                return DataSourceValueStatus.OutOfRange;
                             if (min && testValue < minV)
-                                return DataSourceValueStatus.OutOfBounds;
+                                return DataSourceValueStatus.OutOfRange;
                             if (max && testValue > maxV)
-                                return DataSourceValueStatus.OutOfBounds;
+                                return DataSourceValueStatus.OutOfRange;
                         }
                     }
 
                     // Expiry is checked after the bounds, so an out-of-range value reports
-                    // OutOfBounds even once it has expired.
+                    // OutOfRange even once it has expired.
                     if (dsv.Expires.CompareTo(DateTime.Now) < 0)
                         return DataSourceValueStatus.Expired;
 
-                    return DataSourceValueStatus.Ok;
+                    return DataSourceValueStatus.OK;
                 }
                 catch
                 {
@@ -1045,7 +1044,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                                                 string.IsNullOrEmpty(dsv.DebugInfo) ? "N/A" : dsv.DebugInfo
                                                );
                     LogHelper.Logger.LogWarning("BusinessAccessDataCollection - ValueEvaluation", info);
-                    return DataSourceValueStatus.Error;
+                    return DataSourceValueStatus.Exception;
                 }
             }
 
@@ -1086,7 +1085,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 { d.LastRun = dr.IsDataSourceLastRunNull() ? null : (DateTime?)dr.DataSourceLastRun; }
                 { d.NextRun = dr.IsDataSourceNextRunNull() ? null : (DateTime?)dr.DataSourceNextRun; }
                 { d.SourceType = (DataSourceType)Enum.Parse(typeof(DataSourceType), dr.DataSourceSourceType); }
-                { d.Status = dr.IsDataSourceStatusNull() ? DataSourceStatus.None : (DataSourceStatus)Enum.Parse(typeof(DataSourceStatus), dr.DataSourceStatus); }
+                { d.Status = dr.IsDataSourceStatusNull() ? DataSourceStatus.Unknown : (DataSourceStatus)Enum.Parse(typeof(DataSourceStatus), dr.DataSourceStatus); }
                 { d.MinValue = dr.IsDataSourceMinValueNull() ? null : dr.DataSourceMinValue; }
                 { d.MaxValue = dr.IsDataSourceMaxValueNull() ? null : dr.DataSourceMaxValue; }
                 { d.EngineeringUnit = dr.IsDataSourceEngineeringUnitNull() ? null : dr.DataSourceEngineeringUnit; }
@@ -1112,7 +1111,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 if (!dr.IsDataSourceValueStorageLimitTypeNull() && !string.IsNullOrEmpty(dr.DataSourceValueStorageLimitType))
                     d.StorageLimitType = (StorageLimitType)(Enum.Parse(typeof(StorageLimitType), dr.DataSourceValueStorageLimitType));
                 else
-                    d.StorageLimitType = StorageLimitType.None;
+                    d.StorageLimitType = StorageLimitType.Undefined;
                 if (!dr.IsDataSourceValueLastStoredNull()) 
                     d.LastValueStored = dr.DataSourceValueLastStored;
                 if (!dr.IsDataSourceValueMinStorageIntervalNull()) 
@@ -1133,7 +1132,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 d.Impersonation = GetImpersonationConfigurationEntityFromDataRow(dr);
                 d.GraphConfigurations = GetGraphConfigurationEntitiesFromDataRow(dr);
                 d.Polling = GetPollingConfigurationEntityFromDataRow(dr);
-                d.ValueMappingContent = dr.IsDataSourceValueMappingContentNull() ? ValueMappingContent.None : (ValueMappingContent)Enum.Parse(typeof(ValueMappingContent), dr.DataSourceValueMappingContent);
+                d.ValueMappingContent = dr.IsDataSourceValueMappingContentNull() ? ValueMappingContent.Undefined : (ValueMappingContent)Enum.Parse(typeof(ValueMappingContent), dr.DataSourceValueMappingContent);
                 d.IsLightweight = false;
 
                 return d;
@@ -1228,7 +1227,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                                                 });
                     }
                     
-                    dr.DataSourceValueMappings = ParameterHelper.GetParametersString(values);
+                    dr.DataSourceValueMappings = ParameterHelper.GetParametersString(values, false);
                 }
 
                 if (!string.IsNullOrEmpty(d.StorageLimitDataString)) dr.DataSourceValueStorageLimitValue = d.StorageLimitDataString; else dr.SetDataSourceValueStorageLimitValueNull();
@@ -1238,7 +1237,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 if (d.Parameters == null || d.Parameters.Count == 0)
                     dr.SetDataSourceParametersNull();
                 else
-                    dr.DataSourceParameters = ParameterHelper.GetParametersString(d);
+                    dr.DataSourceParameters = ParameterHelper.GetParametersString(d, false);
                 dr.DataSourceEvalMinMax = d.EvaluateMinMaxValues;
                 if (d.Group == null || d.Group.ID < 1)
                     dr.SetDataSourceGroupIDNull();
@@ -1382,7 +1381,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     }
 
                     // Let's update the pool with up to date information
-                    PoolStatusProperties.DataSourceGroups = AbstractEntityAccess.FlagAndUpdatePool(typeof(WelreRel.Common.Entities.DataSourceGroup), entities, PoolStatusProperties.DataSourceGroups);
+                    PoolStatusProperties.DataSourceGroups = this.FlagAndUpdatePool(typeof(WelreRel.Common.Entities.DataSourceGroup), entities, PoolStatusProperties.DataSourceGroups);
 
                     // We need to store the updated marker back to the pool to flag that the pool has been synced
                     if (PoolStatusProperties.DataSourceGroups != PoolStatus.Disabled)
@@ -1426,7 +1425,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 {
                     IntraCommunicationStore.UpdateEntityMarker<WelreRel.Common.Entities.DataSourceGroup>(AbstractAccess.EntityPoolDataAccessInstance);
 
-                    LogAccess.EntityLogEntryEntity logAccess = BusinessInstances.EntityLogEntry;
+                    LogAccess.EntityLogEntryEntity logAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
                     DateTime now = DateTime.Now;
                     logAccess.SaveEntityLogEntry(new EntityLogEntry()
                                                      {
@@ -1452,7 +1451,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 {
                     IntraCommunicationStore.UpdateEntityMarker<WelreRel.Common.Entities.DataSourceGroup>(AbstractAccess.EntityPoolDataAccessInstance);
 
-                    LogAccess.EntityLogEntryEntity logAccess = BusinessInstances.EntityLogEntry;
+                    LogAccess.EntityLogEntryEntity logAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
                     if (isOk)
                     {
                         logAccess.SaveEntityLogEntry(new EntityLogEntry()
@@ -1494,7 +1493,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 dr.DataSourceGroupName = d.Name;
                 if (d.Description != null) dr.DataSourceGroupDescription = d.Description;
                 // Parameters must not be null here, since Count is read without a null check.
-                if (d.Parameters.Count > 0) dr.DataSourceGroupParameters = ParameterHelper.GetParametersString(d);
+                if (d.Parameters.Count > 0) dr.DataSourceGroupParameters = ParameterHelper.GetParametersString(d, false);
 
                 return dr;
             }
@@ -1523,7 +1522,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     }
 
                     // Let's update the pool with up to date information
-                    PoolStatusProperties.DataSourceValues = AbstractEntityAccess.FlagAndUpdatePool(typeof(WelreRel.Common.Entities.DataSourceValue), entities, PoolStatusProperties.DataSourceValues);
+                    PoolStatusProperties.DataSourceValues = this.FlagAndUpdatePool(typeof(WelreRel.Common.Entities.DataSourceValue), entities, PoolStatusProperties.DataSourceValues);
 
                     // We need to store the updated marker back to the pool to flag that the pool has been synced
                     if (PoolStatusProperties.DataSourceValues != PoolStatus.Disabled)
@@ -1533,7 +1532,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                     // After a reload from the database, the value cache is rebuilt from the full
                     // set so both hold the same values.
-                    BusinessInstances.DataSourceValueCacheAccess.InitializeWith(entities);
+                    WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess.InitializeWith(entities);
 
                     return entities;
                 }
@@ -1551,7 +1550,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
             {
                 // The cache is checked first. Only on a miss are all values loaded, which may hit
                 // the database.
-                WelreRel.Common.Entities.DataSourceValue cachedValue = BusinessInstances.DataSourceValueCacheAccess.GetById(id);
+                WelreRel.Common.Entities.DataSourceValue cachedValue = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess.GetById(id);
                 if (cachedValue != null) return cachedValue;
 
                 WelreRel.Common.Entities.DataSourceValue[] dsvs = this.GetDataSourceValues();
@@ -1594,14 +1593,14 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 }
                 finally
                 {
-                    Cache.DataSourceValueCache dsvCache = BusinessInstances.DataSourceValueCacheAccess;
+                    Cache.DataSourceValueCache dsvCache = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
 
                     IntraCommunicationStore.UpdateEntityMarker<DataSourceValue>(AbstractAccess.EntityPoolDataAccessInstance);
 
                     if (PoolStatusProperties.DataSourceValues != PoolStatus.Disabled)
                         EntityPool.MarkPoolAndIntraComStoreUpdated(typeof(WelreRel.Common.Entities.DataSourceValue), AbstractAccess.EntityPoolDataAccessInstance.GetEntityMarker(typeof(WelreRel.Common.Entities.DataSourceValue)));
 
-                    LogAccess.EntityLogEntryEntity logAccess = BusinessInstances.EntityLogEntry;
+                    LogAccess.EntityLogEntryEntity logAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
                     DateTime now = DateTime.Now;
                     logAccess.SaveEntityLogEntry(new EntityLogEntry()
                                                      {
@@ -1658,7 +1657,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     // The whole cache entry for the source is cleared rather than one value
                     // removed, so the next read reloads that source's values.
                     if (dsIdForDeletion > 0)
-                        BusinessInstances.DataSourceValueCacheAccess.Clear(dsIdForDeletion);
+                        WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess.Clear(dsIdForDeletion);
 
 					InvocationEvalStateHelper.ForceEval();
                 }
@@ -1689,7 +1688,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                     foreach (var groupedValue in groupedValues)
                     {
-                        // Throws NotSupportedException for StorageLimitType.None or any other type
+                        // Throws NotSupportedException for StorageLimitType.Undefined or any other type
                         // without a case, so a source with no limit aborts the whole rebuild after
                         // nothing has been deleted yet.
                         IEnumerable<WelreRel.Common.Entities.DataSourceValue> valuesToKeep = GetValuesToKeep(groupedValue.DataSource.StorageLimitType,
@@ -1712,7 +1711,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 finally
                 {
                     IntraCommunicationStore.UpdateEntityMarker<WelreRel.Common.Entities.DataSourceValue>(AbstractAccess.EntityPoolDataAccessInstance);
-                    BusinessInstances.DataSourceValueCacheAccess.Clear();
+                    WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess.Clear();
 					InvocationEvalStateHelper.ForceEval();
                 }
             }
@@ -1721,12 +1720,12 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
             {
                 switch (limitType)
                 {
-                    case StorageLimitType.AmountOfValues:
+                    case StorageLimitType.MaxCount:
 
                         // Keeps the newest N values, because the input is ordered newest first. A
                         // limit of 3 over ten values keeps the three latest and drops the other
                         // seven. The cast assumes limitData holds an int when the type is
-                        // AmountOfValues.
+                        // MaxCount.
                         List<WelreRel.Common.Entities.DataSourceValue> toKeep = valuesOrderedByTimestampDesc.Take((int)limitData).ToList();
                         return toKeep;
 
@@ -1880,7 +1879,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 if (d.Parameters == null || d.Parameters.Count == 0)
                     dr.SetDataSourceValueParametersNull();
                 else
-                    dr.DataSourceValueParameters = ParameterHelper.GetParametersString(d);
+                    dr.DataSourceValueParameters = ParameterHelper.GetParametersString(d, false);
 
                 return dr;
             }

@@ -92,7 +92,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Brokers
 
             // Only readings up to the reference time are kept, in ascending timestamp order.
             // Beyond 50, the oldest are dropped so the newest 50 remain.
-            var cachedValuesBeforeReference = DataSourceValueCacheAccess.Get(dataSourceId).Where(d => d.Timestamp <= reference).OrderBy(e => e.Timestamp).ToArray();
+            var cachedValuesBeforeReference = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess.Get(dataSourceId).Where(d => d.Timestamp <= reference).OrderBy(e => e.Timestamp).ToArray();
             if (cachedValuesBeforeReference.Length > 50)
                 cachedValuesBeforeReference = cachedValuesBeforeReference.Skip(cachedValuesBeforeReference.Length - 50).ToArray();
 
@@ -197,7 +197,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Brokers
                     // saved.
                     if (DataSourceTimeStampCache.DataSourceValueHasExpiredByDataSourceId(ds.ID))
                     {
-                        DeviceEvent.HandleDataSourceExpirationNotification();
+                        Invocation.BusinessInstances.DeviceEvent.HandleDataSourceExpirationNotification();
                     }
 
                     DataSourceValue failureValueCreated;
@@ -266,9 +266,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Brokers
                 // seen.
                 switch (localEntityOperator)
                 {
-                    case EntityRuleOperator.LargerThan:
-                    case EntityRuleOperator.LargerThanOrEqualTo:
-                    case EntityRuleOperator.NotEqualTo:
+                    case EntityRuleOperator.GreaterThan:
+                    case EntityRuleOperator.GreaterThanOrEqual:
+                    case EntityRuleOperator.NotEqual:
                         {
                             if (limitType == LimitType.UnderLimit
                                 && decimalValuesInDescTimestampOrder[i].Timestamp < n
@@ -286,8 +286,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Brokers
                         }
                     // For smaller-than, the roles swap. foundFailingValueSoFar is never set in
                     // this branch, so every under-limit reading is collected.
-                    case EntityRuleOperator.SmallerThan:
-                    case EntityRuleOperator.SmallerThanOrEqualTo:
+                    case EntityRuleOperator.LessThan:
+                    case EntityRuleOperator.LessThanOrEqual:
                         {
                             if (limitType == LimitType.UnderLimit)
                             {

@@ -218,7 +218,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors
         private void GetDataFromFileDataSource(Uri address, out CollectorStatus status, ref string data)
         {
 
-            if (File.Exists(address.LocalPath))
+            if (System.IO.File.Exists(address.LocalPath))
             {
                 var path = address.LocalPath;
 

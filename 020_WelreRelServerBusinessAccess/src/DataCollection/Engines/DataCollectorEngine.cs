@@ -197,7 +197,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // per data source.
             DataSourceAccess.DataSourceEntity dataSourceAccess = BusinessInstances.DataSource;
             DataSourceAccess.DataSourceValueEntity dataSourceValueAccess = BusinessInstances.DataSourceValue;
-            EntityLogAccess entityLogAccess = BusinessInstances.EntityLogEntry;
+            EntityLogAccess entityLogAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
 
             LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
             // Selecting sources and queueing them happens under the global lock. The queued
@@ -289,7 +289,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // calling thread.
             var srcAccess = new DataSourceAccess.DataSourceEntity();
             var valueAccess = new DataSourceAccess.DataSourceValueEntity();
-            EntityLogAccess logAccess = BusinessInstances.EntityLogEntry;
+            EntityLogAccess logAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
 
             var container = new CollectorContainer { DataSource = ds, DataSourceAccess = srcAccess, DataSourceValueAccess = valueAccess, EntityLogAccess = logAccess };
             CollectByContainer(container);
@@ -304,10 +304,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         {
             // Event-driven and common sources get values pushed in from events, so they are never
             // polled by a collector.
-            return ds.SourceType != DataSourceType.RFXComEvent &&
-                   ds.SourceType != DataSourceType.TelldusEvent &&
+            return ds.SourceType != DataSourceType.TelldusSensorEvent &&
+                   ds.SourceType != DataSourceType.TelldusDeviceEvent &&
                    ds.SourceType != DataSourceType.TelldusRawEvent &&
-                   ds.SourceType != DataSourceType.Common;
+                   ds.SourceType != DataSourceType.ValueInjected;
         }
 
         /// <summary>
@@ -316,7 +316,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         /// <param name="obj">The container that relates to a data source.</param>
         private void CollectByContainer(object obj)
         {
-            // Captured before collection starts, so Scheduled sources compute their next run from
+            // Captured before collection starts, so Time sources compute their next run from
             // the initiation time and not from when the collection ended.
             DateTime rightNow = DateTime.Now;
             var container = (CollectorContainer)obj;
@@ -330,7 +330,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             {
                 // Log collect initiation
                 if (entityLogAccess == null) 
-                    entityLogAccess = BusinessInstances.EntityLogEntry;
+                    entityLogAccess = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
 
                 // The initiation entry is saved before collecting, so a failed collection still
                 // leaves a trace in the entity log.
@@ -349,7 +349,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 else
                 {
                     // A false return from Collect is a normal failure. Exceptions take the catch
-                    // path below, which sets status Failed instead of Unsuccessfull.
+                    // path below, which sets status Exception instead of Failure.
                     HandleUnsuccessfullCollection(dataSourceValueAccess, entityLogAccess, rightNow, ds, dataSourceAccess);
                 }
             }
@@ -374,19 +374,19 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                     {
                         if (polling.Value.HasValue && polling.Type != DataSourcePollScheduleType.Manual)
                         {
-                            if (polling.Type == DataSourcePollScheduleType.Periodic)
+                            if (polling.Type == DataSourcePollScheduleType.Interval)
                             {
-                                // Periodic sources are rescheduled relative to the current time,
+                                // Interval sources are rescheduled relative to the current time,
                                 // so any time spent collecting delays the next run.
                                 ds.NextRun = DateTime.Now.Add(polling.Value.Value);
                             }
-                            else if (polling.Type == DataSourcePollScheduleType.Scheduled)
+                            else if (polling.Type == DataSourcePollScheduleType.Time)
                             {
                                 ds.NextRun = GetNextRunDate(rightNow, polling.Value.Value, polling.Rate.HasValue ? polling.Rate.Value : new TimeSpan());
                             }
                             // Status and run times are saved only for non-manual sources that have
                             // a poll value. Otherwise only the log entry below is written.
-                            ds.Status = DataSourceStatus.Failed;
+                            ds.Status = DataSourceStatus.Exception;
                             ds.LastRun = DateTime.Now;
                             dataSourceAccess.SaveDataSourceNextRunAndStatus(ds, ds.LastRun, ds.NextRun, ds.Status);
                         }
@@ -436,23 +436,23 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 // only get status and LastRun, and keep their NextRun unchanged.
                 if (polling.Value.HasValue && polling.Type != DataSourcePollScheduleType.Manual)
                 {
-                    if (polling.Type == DataSourcePollScheduleType.Periodic)
+                    if (polling.Type == DataSourcePollScheduleType.Interval)
                     {
                         dataSource.NextRun = DateTime.Now.Add(polling.Value.Value);
                     }
-                    else if (polling.Type == DataSourcePollScheduleType.Scheduled)
+                    else if (polling.Type == DataSourcePollScheduleType.Time)
                     {
                         // Uses the initiation time so a slow collection does not push the schedule
                         // into the following slot.
                         dataSource.NextRun = GetNextRunDate(initiated, polling.Value.Value, polling.Rate.HasValue ? polling.Rate.Value : new TimeSpan());
                     }
-                    dataSource.Status = DataSourceStatus.Successfull;
+                    dataSource.Status = DataSourceStatus.Success;
                     dataSource.LastRun = DateTime.Now;
                     dataSourceAccess.SaveDataSource(dataSource);
                 }
                 else if (polling.Type == DataSourcePollScheduleType.Manual)
                 {
-                    dataSource.Status = DataSourceStatus.Successfull;
+                    dataSource.Status = DataSourceStatus.Success;
                     dataSource.LastRun = DateTime.Now;
                     dataSourceAccess.SaveDataSource(dataSource);
                 }
@@ -528,15 +528,15 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 // their status and run times unchanged. Only the log entry is written for them.
                 if (polling.Value.HasValue && polling.Type != DataSourcePollScheduleType.Manual)
                 {
-                    if (polling.Type == DataSourcePollScheduleType.Periodic)
+                    if (polling.Type == DataSourcePollScheduleType.Interval)
                     {
                         dataSource.NextRun = DateTime.Now.Add(polling.Value.Value);
                     }
-                    else if (polling.Type == DataSourcePollScheduleType.Scheduled)
+                    else if (polling.Type == DataSourcePollScheduleType.Time)
                     {
                         dataSource.NextRun = GetNextRunDate(initiated, polling.Value.Value, polling.Rate.HasValue ? polling.Rate.Value : new TimeSpan());
                     }
-                    dataSource.Status = DataSourceStatus.Unsuccessfull;
+                    dataSource.Status = DataSourceStatus.Failure;
                     dataSource.LastRun = DateTime.Now;
                     dataSourceAccess.SaveDataSourceNextRunAndStatus(dataSource, dataSource.LastRun, dataSource.NextRun, dataSource.Status);
                 }

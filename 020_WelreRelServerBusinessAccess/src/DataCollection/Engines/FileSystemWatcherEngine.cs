@@ -45,7 +45,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // Only sources whose polling type is WhenFileSystemChanged get a watcher. Sources
             // without polling configuration are skipped here, while the add and update paths throw
             // for them.
-            foreach (DataSource ds in sources.Where(d => d.Polling != null && d.Polling.Type == DataSourcePollScheduleType.WhenFileSystemChanged))
+            foreach (DataSource ds in sources.Where(d => d.Polling != null && d.Polling.Type == DataSourcePollScheduleType.WhenModified))
                 CreateFileSystemWatcherForDataSource(ds);
 
             // StaticStore receives the same list instance, so later changes to _watchers show
@@ -137,7 +137,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         private EntityLogEntry[] GetChangedDataSourceLogEntries(DateTime lastCheckpoint, out DateTime thisCheckpoint)
         {
             thisCheckpoint = DateTime.Now;
-            var relevantEntries = BusinessInstances.EntityLogEntry.GetEntityLogEntriesRegisteredNewerThan(lastCheckpoint);
+            var relevantEntries = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry.GetEntityLogEntriesRegisteredNewerThan(lastCheckpoint);
 
             if (relevantEntries.Length == 0)
                 return relevantEntries;
@@ -207,7 +207,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 throw new EntityDataException("DataSource does not contain polling configuration.");
 
             // Check that the dspc is of right type and that the address of the source matches criteria.
-            else if (source.Polling.Type == DataSourcePollScheduleType.WhenFileSystemChanged && EligableForFileSystemWatcher(source))
+            else if (source.Polling.Type == DataSourcePollScheduleType.WhenModified && EligableForFileSystemWatcher(source))
             {
                 // The existing watchers for this id are removed first, so a repeated Add does not
                 // leave two watchers on one file. If creation is skipped, the source ends up with
@@ -227,10 +227,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
         private bool EligableForFileSystemWatcher(DataSource ds)
         {
-            return ds.SourceType != DataSourceType.CalculationEngine
-                   && ds.SourceType != DataSourceType.Manual 
-                   && ds.SourceType != DataSourceType.Telldus
-                   && ds.SourceType != DataSourceType.TellStick;
+            return ds.SourceType != DataSourceType.ValueInjected
+                   && ds.SourceType != DataSourceType.TelldusSensorEvent 
+                   && ds.SourceType != DataSourceType.TelldusDeviceEvent
+                   && ds.SourceType != DataSourceType.TelldusRawEvent;
         }
 
         private void UpdateFileSystemWatcher(int dataSourceId)
@@ -256,7 +256,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 if (source.Polling == null)
                     throw new EntityDataException("DataSource does not contain polling configuration.");
 
-                if(source.Polling.Type == DataSourcePollScheduleType.WhenFileSystemChanged)
+                if(source.Polling.Type == DataSourcePollScheduleType.WhenModified)
                 {
                     // Recreating the watcher on every update picks up a changed address. This path
                     // does not check EligableForFileSystemWatcher, unlike Add.

@@ -14,7 +14,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
     public static class HysteresisEvaluationEngine
     {
         /// <summary>
-        /// Recursive walk for Smaller, SmallerOrEqual and Equal, where UnderLimit fulfils the rule.
+        /// Recursive walk for LessThan, LessThanOrEqual and Equal, where UnderLimit fulfils the rule.
         /// Each call consumes one reading from both queues, so recursion depth is at most the
         /// number of readings.
         /// </summary>
@@ -106,7 +106,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         }
 
         /// <summary>
-        /// Mirror of the Smaller walk for GreaterThan and GreaterOrEqual, where AboveLimit fulfils
+        /// Mirror of the LessThan walk for GreaterThan and GreaterThanOrEqual, where AboveLimit fulfils
         /// the rule and UnderLimit is the opposite state.
         /// </summary>
         private static HysteresisTriggerSet GetTriggerSet_GreaterOperator(DateTime reference,
@@ -232,17 +232,17 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // The queues are consumed by the recursion, and the caller's lists are not changed.
             Queue<DataSourceValue> dataSourceValuesQueue = new Queue<DataSourceValue>(dataSourceValuesInDescTimestampOrder);
 
-            // Equal shares the Smaller walk, so for Equal an UnderLimit reading fulfils the rule.
+            // Equal shares the LessThan walk, so for Equal an UnderLimit reading fulfils the rule.
             switch (oper)
             {
-                case EntityRuleOperator.Smaller:
-                case EntityRuleOperator.SmallerOrEqual:
+                case EntityRuleOperator.LessThan:
+                case EntityRuleOperator.LessThanOrEqual:
                 case EntityRuleOperator.Equal:
                     HysteresisTriggerSet resultSmall = GetTriggerSet_LessOrEqualOperator(reference, hysteresisMin, hysteresisMax, oper,
                         minFulfilledDuration, decimalValuesQueue, dataSourceValuesQueue, false);
                     return resultSmall.EvaluationResult;
                 case EntityRuleOperator.GreaterThan:
-                case EntityRuleOperator.GreaterOrEqual:
+                case EntityRuleOperator.GreaterThanOrEqual:
                     HysteresisTriggerSet resultGreater = GetTriggerSet_GreaterOperator(reference, hysteresisMin, hysteresisMax, oper,
                         minFulfilledDuration, decimalValuesQueue, dataSourceValuesQueue, false);
                     return resultGreater.EvaluationResult;
@@ -258,8 +258,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         /// </summary>
         public static void GetHysteresisMinMaxValues(decimal baseValue, decimal hysteresisValue, EntityRuleOperator oper, out decimal hysteresisMin, out decimal hysteresisMax)
         {
-            // With criteria 20 and hysteresis 2: Equal gives 18..22, Smaller and SmallerOrEqual
-            // give 20..22, and GreaterThan and GreaterOrEqual give 18..20. A zero margin collapses
+            // With criteria 20 and hysteresis 2: Equal gives 18..22, LessThan and LessThanOrEqual
+            // give 20..22, and GreaterThan and GreaterThanOrEqual give 18..20. A zero margin collapses
             // the band to the single criteria value.
             hysteresisMin = baseValue;
             hysteresisMax = baseValue;
@@ -273,12 +273,12 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                     hysteresisMin -= hysteresisValue;
                     hysteresisMax += hysteresisValue;
                     break;
-                case EntityRuleOperator.Smaller:
-                case EntityRuleOperator.SmallerOrEqual:
+                case EntityRuleOperator.LessThan:
+                case EntityRuleOperator.LessThanOrEqual:
                     hysteresisMax += hysteresisValue;
                     break;
                 case EntityRuleOperator.GreaterThan:
-                case EntityRuleOperator.GreaterOrEqual:
+                case EntityRuleOperator.GreaterThanOrEqual:
                     hysteresisMin -= hysteresisValue;
                     break;
                 default:
@@ -308,7 +308,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                         return LimitType.AboveLimit;
 
                     break;
-                case EntityRuleOperator.GreaterOrEqual:
+                case EntityRuleOperator.GreaterThanOrEqual:
                     if (value <= hysteresisMin)
                         return LimitType.UnderLimit;
 
@@ -316,8 +316,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                         return LimitType.AboveLimit;
 
                     break;
-                case EntityRuleOperator.Smaller:
-                    // For Smaller, a value exactly equal to the minimum is Unknown rather than
+                case EntityRuleOperator.LessThan:
+                    // For LessThan, a value exactly equal to the minimum is Unknown rather than
                     // UnderLimit.
                     if (value < hysteresisMin)
                         return LimitType.UnderLimit;
@@ -326,7 +326,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                         return LimitType.AboveLimit;
 
                     break;
-                case EntityRuleOperator.SmallerOrEqual:
+                case EntityRuleOperator.LessThanOrEqual:
                     if (value <= hysteresisMin)
                         return LimitType.UnderLimit;
 

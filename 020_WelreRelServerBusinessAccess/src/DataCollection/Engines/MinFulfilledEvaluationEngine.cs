@@ -6,7 +6,6 @@ using System.Linq;
 using WelreRel.Common;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Abstract;
-using WelreRel.Server.BusinessAccess.DataCollection.Entities;
 
 #endregion
 
@@ -130,13 +129,13 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // The comparison is numeric only when the rule value parses as a decimal; a
             // non-numeric reading then fails. Example: rule "10" with reading "9.5" is compared as
             // numbers, so LessThan is true.
-            Boolean ruleValueIsNumeric = ruleValue.TryParseAsDecimal(ref numericRuleValue);
+            Boolean ruleValueIsNumeric = ruleValue.TryParseAsDecimal(out numericRuleValue);
             // When the rule value is not numeric, both sides are compared as text with the
             // culture-aware String.CompareTo. Example: "9" compared with "10" as text is greater,
             // because the comparison goes character by character.
             if (ruleValueIsNumeric == true)
             {
-                Boolean curValueIsNumeric = curValue.TryParseAsDecimal(ref numericCurValue);
+                Boolean curValueIsNumeric = curValue.TryParseAsDecimal(out numericCurValue);
                 if (curValueIsNumeric == false)
                 {
                     // Bail out.
@@ -158,7 +157,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                     else
                         return (curValue.CompareTo(ruleValue) < 0);
 
-                case EntityRuleOperator.LessOrEqualThan:
+                case EntityRuleOperator.LessThanOrEqual:
                     if (ruleValueIsNumeric == true)
                         return numericCurValue <= numericRuleValue;
                     else
@@ -170,7 +169,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                     else
                         return (curValue.CompareTo(ruleValue) > 0);
 
-                case EntityRuleOperator.GreaterOrEqualThan:
+                case EntityRuleOperator.GreaterThanOrEqual:
                     if (ruleValueIsNumeric == true)
                         return numericCurValue >= numericRuleValue;
                     else

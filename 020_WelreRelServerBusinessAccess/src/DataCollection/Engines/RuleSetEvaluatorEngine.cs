@@ -159,13 +159,13 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         {
             List<string> erValues = er.Values ?? new List<string>();
 
-            // With no collected values, only negative operators can hold. NotEqualTo is true only
-            // if the rule names a value to differ from, and NotInList is always true.
+            // With no collected values, only negative operators can hold. NotEqual is true only
+            // if the rule names a value to differ from, and NotIn is always true.
             if (dsValues.Count == 0)
             {
                 switch (er.Operator)
                 {
-                    case EntityRuleOperator.NotEqualTo:
+                    case EntityRuleOperator.NotEqual:
                         if (erValues.Count == 0)
                         {
                             return EntityRuleEvaluationResult.CreateBy(er, false);
@@ -174,7 +174,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                         {
                             return EntityRuleEvaluationResult.CreateBy(er, true);
                         }
-                    case EntityRuleOperator.NotInList:
+                    case EntityRuleOperator.NotIn:
                         return EntityRuleEvaluationResult.CreateBy(er, true);
                     default:
                         return EntityRuleEvaluationResult.CreateBy(er, false);
@@ -183,17 +183,17 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
             switch (er.Operator)
             {
-                case EntityRuleOperator.WithinRange:
-                case EntityRuleOperator.InList:
-                case EntityRuleOperator.NotInList:
+                case EntityRuleOperator.Between:
+                case EntityRuleOperator.In:
+                case EntityRuleOperator.NotIn:
                     return EvaluateRule_DataSourceValues_MultipleValuesInRule(ref er, ref dsValues);
 
-                case EntityRuleOperator.EqualTo:
-                case EntityRuleOperator.NotEqualTo:
+                case EntityRuleOperator.Equal:
+                case EntityRuleOperator.NotEqual:
                 case EntityRuleOperator.GreaterThan:
-                case EntityRuleOperator.GreaterThanOrEqualTo:
+                case EntityRuleOperator.GreaterThanOrEqual:
                 case EntityRuleOperator.LessThan:
-                case EntityRuleOperator.LessThanOrEqualTo:
+                case EntityRuleOperator.LessThanOrEqual:
                     return EvaluateRuleByDataSourceValuesForSingleValueInRule(ref er,ref dsValues);
 
                 default:
@@ -219,9 +219,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
             switch (op)
             {
-                case EntityRuleOperator.WithinRange:
+                case EntityRuleOperator.Between:
                     {
-                        // WithinRange needs exactly a lower and an upper bound, and both bounds
+                        // Between needs exactly a lower and an upper bound, and both bounds
                         // are inclusive. For example, bounds 18 and 22 accept 18, 20 and 22.
                         if (er.Values.Count != 2)
                         {
@@ -241,8 +241,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                             throw new ArgumentException(string.Format("Could not parses in either rule or data source value as decimal."), e);
                         }
                     }
-                case EntityRuleOperator.InList:
-                case EntityRuleOperator.NotInList:
+                case EntityRuleOperator.In:
+                case EntityRuleOperator.NotIn:
                     {
                         try
                         {
@@ -250,7 +250,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                             // List membership uses exact, case-sensitive string matching, so "1.0"
                             // does not match "1".
                             bool isInList = er.Values.Contains(dsValue);
-                            return EntityRuleEvaluationResult.CreateBy(er, op == EntityRuleOperator.InList ? isInList : !isInList);
+                            return EntityRuleEvaluationResult.CreateBy(er, op == EntityRuleOperator.In ? isInList : !isInList);
                         }
                         catch (Exception e)
                         {
@@ -279,7 +279,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
             switch (op)
             {
-                case EntityRuleOperator.EqualTo:
+                case EntityRuleOperator.Equal:
                     {
                         if (dsValues.Count == 0)
                         {
@@ -287,7 +287,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                         }
 
                         decimal rdec = 0;
-                        bool rdecIsSuccess = rValue.TryParseAsDecimal(ref rdec);
+                        bool rdecIsSuccess = rValue.TryParseAsDecimal(out rdec);
 
                         // Without a minimum duration the match is numeric when both sides parse,
                         // so "20" equals "20.0". If the rule value is numeric but the collected
@@ -298,7 +298,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                             if (rdecIsSuccess)
                             {
                                 decimal vdec = 0;
-                                bool vdecIsSuccess = dsValues[0].Value.TryParseAsDecimal(ref vdec);
+                                bool vdecIsSuccess = dsValues[0].Value.TryParseAsDecimal(out vdec);
                                 if (vdecIsSuccess)
                                 {
                                     return EntityRuleEvaluationResult.CreateBy(er, vdec.Equals(rdec));
@@ -316,20 +316,20 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                             return EntityRuleEvaluationResult.CreateBy(er, fulfilled);
                         }
                     }
-                case EntityRuleOperator.NotEqualTo:
+                case EntityRuleOperator.NotEqual:
                     {
-                        // NotEqualTo accepts no hysteresis, and any nonzero value falls through to
+                        // NotEqual accepts no hysteresis, and any nonzero value falls through to
                         // the exception below.
                         if (hysteresis == 0)
                         {
                             if (er.MinFulfilledDuration.Ticks == 0)
                             {
                                 decimal rdec = 0;
-                                bool rdecIsSuccess = rValue.TryParseAsDecimal(ref rdec);
+                                bool rdecIsSuccess = rValue.TryParseAsDecimal(out rdec);
                                 if (rdecIsSuccess)
                                 {
                                     decimal vdec = 0;
-                                    bool vdecIsSuccess = dsValues[0].Value.TryParseAsDecimal(ref vdec);
+                                    bool vdecIsSuccess = dsValues[0].Value.TryParseAsDecimal(out vdec);
                                     if (vdecIsSuccess)
                                     {
                                         return EntityRuleEvaluationResult.CreateBy(er, !vdec.Equals(rdec));
@@ -358,7 +358,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                         }
 
                         decimal rdec = 0;
-                        bool rdecIsSuccess = rValue.TryParseAsDecimal(ref rdec);
+                        bool rdecIsSuccess = rValue.TryParseAsDecimal(out rdec);
 
                         // Hysteresis applies only when the rule value parses as a decimal.
                         // Otherwise the plain comparison is used and the hysteresis setting is
@@ -400,10 +400,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                             return EntityRuleEvaluationResult.CreateBy(er, fulfilled);
                         }
                     }
-                case EntityRuleOperator.GreaterThanOrEqualTo:
+                case EntityRuleOperator.GreaterThanOrEqual:
                     {
                         decimal rdec = 0;
-                        bool rdecIsSuccess = rValue.TryParseAsDecimal(ref rdec);
+                        bool rdecIsSuccess = rValue.TryParseAsDecimal(out rdec);
 
                         // Unlike GreaterThan, hysteresis with a numeric rule value is rejected
                         // here instead of being evaluated. A non-numeric rule value still bypasses
@@ -441,7 +441,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                         }
 
                         decimal rdec = 0;
-                        bool rdecIsSuccess = rValue.TryParseAsDecimal(ref rdec);
+                        bool rdecIsSuccess = rValue.TryParseAsDecimal(out rdec);
 
                         if (hysteresis == 0 || !rdecIsSuccess)
                         {
@@ -475,12 +475,12 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                         }
                     }
 
-                case EntityRuleOperator.LessThanOrEqualTo:
+                case EntityRuleOperator.LessThanOrEqual:
                     {
                         decimal rdec = 0;
-                        bool rdecIsSuccess = rValue.TryParseAsDecimal(ref rdec);
+                        bool rdecIsSuccess = rValue.TryParseAsDecimal(out rdec);
 
-                        // Same as GreaterThanOrEqualTo: hysteresis is accepted only when the rule
+                        // Same as GreaterThanOrEqual: hysteresis is accepted only when the rule
                         // value does not parse.
                         if (hysteresis == 0 || !rdecIsSuccess)
                         {
@@ -518,7 +518,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             dataSourceValuesWithDecimalData = values.Where(v =>
             {
                 decimal result = 0;
-                return v.Value.TryParseAsDecimal(ref result);
+                return v.Value.TryParseAsDecimal(out result);
             })
             .ToList();
 
@@ -567,9 +567,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         private EntityRuleSetEvaluationResult EvaluateRules(EntityRuleSet ruleSet, List<EntityRule> rules, LogicalOperation operation, DateTime reference)
         {
             // The accumulator starts as the identity of the operation: true for And, false for Or.
-            // It also starts false for Not, so Not yields the XOR of all results, true when an odd
+            // It also starts false for ExclusiveOr, which yields the XOR of all results, true when an odd
             // number are fulfilled.
-            EntityRuleSetEvaluationResult rseRes = EntityRuleSetEvaluationResult.CreateBy(ruleSet, operation != LogicalOperation.Not && operation != LogicalOperation.Or);
+            EntityRuleSetEvaluationResult rseRes = EntityRuleSetEvaluationResult.CreateBy(ruleSet, operation != LogicalOperation.ExclusiveOr && operation != LogicalOperation.Or);
 
             // Every rule is evaluated even after the outcome is settled, so SubResults always
             // holds one entry per rule and each rule's evaluation suggestion is still made.
@@ -578,7 +578,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 EntityRuleEvaluationResult rEval;
                 switch (operation)
                 {
-                    case LogicalOperation.Not:
+                    case LogicalOperation.ExclusiveOr:
                         rEval = EvaluateRule(rules[ruleIdx], reference);
                         rseRes.Fulfilled = rseRes.Fulfilled ^ rEval.Fulfilled;
                         rseRes.SubResults.Add(rEval);
@@ -609,7 +609,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 return EntityRuleSetEvaluationResult.CreateBy(ers, true);
             }
 
-            EntityRuleSetEvaluationResult rseRes = EntityRuleSetEvaluationResult.CreateBy(ers, operation != LogicalOperation.Not && operation != LogicalOperation.Or);
+            EntityRuleSetEvaluationResult rseRes = EntityRuleSetEvaluationResult.CreateBy(ers, operation != LogicalOperation.ExclusiveOr && operation != LogicalOperation.Or);
 
             for (int ruleSubSetIdx = 0; ruleSubSetIdx < ruleSets.Count; ruleSubSetIdx++)
             {
@@ -617,7 +617,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
                 switch (operation)
                 {
-                    case LogicalOperation.Not:
+                    case LogicalOperation.ExclusiveOr:
                         rsEval = EvaluateRuleSet(ruleSets[ruleSubSetIdx], reference);
                         rseRes.Fulfilled = rseRes.Fulfilled ^ rsEval.Fulfilled;
                         rseRes.SubResults.Add(rsEval);

@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using WelreRel.Common.Entities;
-using WelreRel.Common.Entities.Monitoring.DataSources;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml;
 using WelreRel.Common.Helpers;
 
@@ -82,10 +81,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
                 {
                     Rate = null,
                     Value = new TimeSpan(0, 10, 0),
-                    Type = DataSourcePollScheduleType.Minute
+                    Type = DataSourcePollScheduleType.Interval
                 },
-                SourceType = DataSourceType.RSSFeed,
-                Status = DataSourceStatus.Unavailable,
+                SourceType = DataSourceType.XML,
+                Status = DataSourceStatus.Unknown,
                 TypeName = "RSSFeed_TemperaturNu",
                 Address = addr
             };
@@ -111,10 +110,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
                 {
                     Rate = null,
                     Value = new TimeSpan(0, 10, 0),
-                    Type = DataSourcePollScheduleType.Minute
+                    Type = DataSourcePollScheduleType.Interval
                 },
-                SourceType = DataSourceType.FlatFile,
-                Status = DataSourceStatus.Unavailable,
+                SourceType = DataSourceType.CharSeparatedFlatFile,
+                Status = DataSourceStatus.Unknown,
                 TypeName = "FlatFile_Simple",
                 Address = new Uri(@"file://C:/temp/test.txt", UriKind.Absolute)
             };
@@ -126,8 +125,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
             ds.InternalParamStore.SetStringParamValue("Separator", ";");
             ds.InternalParamStore.SetStringParamValue("ValueRowIdx", "0");
             ds.InternalParamStore.SetStringParamValue("ValueFieldIdx", "0");
-            ds.InternalParamStore.SetStringParamValue("DeleteWhenRead", "1");
-            ds.InternalParamStore.SetStringParamValue("ValueDateSrc", "Created");
+            ds.InternalParamStore.SetStringParamValue("DeleteWhenRead", "True");
+            ds.InternalParamStore.SetStringParamValue("ValueDateSrc", "FileCreated");
 
             return ds;
         }
@@ -152,10 +151,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
                 {
                     Rate = null,
                     Value = new TimeSpan(0, 10, 0),
-                    Type = DataSourcePollScheduleType.Default
+                    Type = DataSourcePollScheduleType.Undefined
                 },
-                SourceType = DataSourceType.TelldusRaw,
-                Status = DataSourceStatus.Unavailable,
+                SourceType = DataSourceType.TelldusRawEvent,
+                Status = DataSourceStatus.Unknown,
                 TypeName = "Telldus",
             };
 
@@ -184,10 +183,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
                 {
                     Rate = null,
                     Value = new TimeSpan(0, 10, 0),
-                    Type = DataSourcePollScheduleType.Default
+                    Type = DataSourcePollScheduleType.Undefined
                 },
-                SourceType = DataSourceType.DataInjected,
-                Status = DataSourceStatus.Unavailable,
+                SourceType = DataSourceType.ValueInjected,
+                Status = DataSourceStatus.Unknown,
                 TypeName = "ValueInjected",
             };
 

@@ -188,6 +188,14 @@ namespace WelreRel.Common.Entities.DataSources.FlatFiles
         }
 
         /// <summary>
+        /// The separator as the string array that String.Split takes; null when none is configured.
+        /// </summary>
+        public String[] GetSeparators()
+        {
+            return String.IsNullOrEmpty(FieldSeparator) ? null : new[] { FieldSeparator };
+        }
+
+        /// <summary>
         /// Gets or sets the index (based on one) of the field (or group of fields) which contains the
         /// entity value. The index is based on field separators, and not on the total number of
         /// characters before the value field.

@@ -111,16 +111,16 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
         private Int32 ValueFieldLength { get; set; }
 
         /// <summary>
-        /// Index of the row a date can be found in. If this is set to a value >= 0 it's valid for both single and flat file values. Only asked for if ValueDateSrc == DataSourceValueDateSourceType.ItemInRow
+        /// Index of the row a date can be found in. If this is set to a value >= 0 it's valid for both single and flat file values. Only asked for if ValueDateSrc == DataSourceValueDateSourceType.InContent
         /// </summary>
         private Int32 ValueDateRowIdx { get; set; }
         /// <summary>
         /// Index of the field/item in the row where the date can be found from. Only supported by sources of type FlatFileType.CharSeparated.
-        /// If this is set to a value >= 0 it's valid for acquiring single values from flat files. Only asked for if ValueDateSrc == DataSourceValueDateSourceType.ItemInRow
+        /// If this is set to a value >= 0 it's valid for acquiring single values from flat files. Only asked for if ValueDateSrc == DataSourceValueDateSourceType.InContent
         /// </summary>
         private Int32 ValueDateFieldIdx { get; set; }
         /// <summary>
-        /// Position where the date starts on a row. Only supported by sources of type FlatFileType.PositionBased. Only asked for if ValueDateSrc == DataSourceValueDateSourceType.ItemInRow
+        /// Position where the date starts on a row. Only supported by sources of type FlatFileType.PositionBased. Only asked for if ValueDateSrc == DataSourceValueDateSourceType.InContent
         /// </summary>
         private Int32 ValueDatePosStart { get; set; }
         /// <summary>
@@ -210,7 +210,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
             if (ValueFieldIdx == Int32.MaxValue || ValueFieldIdx < -1)
                 throw new ArgumentException(String.Format("Missing or invalid parameter ({0}) for DataSource. Valid values are >= -1", "ValueFieldIdx"));
 
-            if (ValueDateSrc == DataSourceValueDateSourceType.ItemInRow)
+            if (ValueDateSrc == DataSourceValueDateSourceType.InContent)
             {
                 ValueDateRowIdx = ((FlatFileDataSource) charSepSrc).ValueDateRowIdx;
                 if (ValueDateRowIdx == Int32.MinValue || ValueDateRowIdx < -1)
@@ -243,7 +243,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
             if (ValueFieldLength == Int32.MaxValue || ValueFieldLength < -1)
                 throw new ArgumentException(String.Format("Missing or invalid parameter ({0}) for DataSource. Valid values are >= -1", "ValueFieldLength"));
 
-            if (ValueDateSrc == DataSourceValueDateSourceType.ItemInRow)
+            if (ValueDateSrc == DataSourceValueDateSourceType.InContent)
             {
                 ValueDateRowIdx = ((FlatFileDataSource)posSrc).ValueRowIdx;
                 if (ValueDateRowIdx == Int32.MinValue || ValueDateRowIdx < -1)
@@ -322,8 +322,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
             // content, both row indexes must be 99999. Otherwise only the value row index needs to
             // be 99999.
             if (((ValueDateRowIdx == 99999 && ValueRowIdx == 99999) 
-                 && ValueDateSrc == DataSourceValueDateSourceType.ItemInRow)
-                || (ValueRowIdx == 99999 && ValueDateSrc != DataSourceValueDateSourceType.ItemInRow))
+                 && ValueDateSrc == DataSourceValueDateSourceType.InContent)
+                || (ValueRowIdx == 99999 && ValueDateSrc != DataSourceValueDateSourceType.InContent))
             {
                 //Decoding the whole file as one row
                 if (rows.Length > 0)
@@ -354,7 +354,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                     // A row is read if it holds the value, or if it holds the date when the date
                     // comes from the content. -1 in either index selects every row.
                     if (i == ValueRowIdx || ValueRowIdx == -1 ||
-                        (ValueDateSrc == DataSourceValueDateSourceType.ItemInRow && (i == ValueDateRowIdx || ValueDateRowIdx == -1)))
+                        (ValueDateSrc == DataSourceValueDateSourceType.InContent && (i == ValueDateRowIdx || ValueDateRowIdx == -1)))
                     {
                         var tmpDsvs = GetDataSourceValuesFromItemRow(data, rows[i], i);
                         //If data collected from source, work with it
@@ -366,7 +366,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                 // When the value and the date come from different rows, they arrive as separate
                 // entries and have to be paired. When they share a row, the per-row method has
                 // already combined them.
-                if (ValueDateSrc == DataSourceValueDateSourceType.ItemInRow
+                if (ValueDateSrc == DataSourceValueDateSourceType.InContent
                     && ValueDateRowIdx != ValueRowIdx)
                     values = MergeValues(ref tmpValues);
                 else 
@@ -539,7 +539,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                                 case DataSourceValueDateSourceType.FileModified:
                                     dsv.Timestamp = fd.Modified;
                                     break;
-                                case DataSourceValueDateSourceType.ExecutionTime:
+                                case DataSourceValueDateSourceType.FileRead:
                                     dsv.Timestamp = DateTime.Now;
                                     break;
                                 default:
@@ -584,7 +584,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                                     dsv.Timestamp = fd.Modified;
                                     dsv.Expires = Source.ExpirationLimit.RepresentsMaxValue() ? (DateTime.MaxValue) : (fd.Modified.Add(Source.ExpirationLimit));
                                     break;
-                                case DataSourceValueDateSourceType.ExecutionTime:
+                                case DataSourceValueDateSourceType.FileRead:
                                     dsv.Timestamp = DateTime.Now;
                                     dsv.Expires = Source.ExpirationLimit.RepresentsMaxValue() ? (DateTime.MaxValue) : (DateTime.Now.Add(Source.ExpirationLimit));
                                     break;
@@ -607,7 +607,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
             }
 
             //Get date
-            if (((ValueDateSrc == DataSourceValueDateSourceType.ItemInRow && rowIdx == ValueDateRowIdx) || ValueDateRowIdx == -1))
+            if (((ValueDateSrc == DataSourceValueDateSourceType.InContent && rowIdx == ValueDateRowIdx) || ValueDateRowIdx == -1))
             {
                 if (LogHelper.DebugLogging)
                 {
@@ -725,7 +725,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                         case DataSourceValueDateSourceType.FileModified:
                             dsv.Timestamp = fd.Modified;
                             break;
-                        case DataSourceValueDateSourceType.ExecutionTime:
+                        case DataSourceValueDateSourceType.FileRead:
                             dsv.Timestamp = DateTime.Now;
                             break;
                         default:
@@ -743,7 +743,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
 
             }
             //Get date
-            if (((ValueDateSrc == DataSourceValueDateSourceType.ItemInRow && rowIdx == ValueDateRowIdx) || ValueDateRowIdx == -1))
+            if (((ValueDateSrc == DataSourceValueDateSourceType.InContent && rowIdx == ValueDateRowIdx) || ValueDateRowIdx == -1))
             {
                 if (LogHelper.DebugLogging)
                 {

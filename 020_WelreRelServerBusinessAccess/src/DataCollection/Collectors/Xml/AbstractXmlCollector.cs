@@ -71,7 +71,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
                     retList = new List<XmlData>(allFiles.Length);
                     for (int i = 0; i < allFiles.Length; i++)
                     {
-                        dta[i] = new FileData() { Created = File.GetCreationTime(allFiles[i]), FileName = allFiles[i] };
+                        dta[i] = new FileData() { Created = System.IO.File.GetCreationTime(allFiles[i]), FileName = allFiles[i] };
 
                     }
 
@@ -159,15 +159,15 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
             retObject.Document = document;
             retObject.Address = Address;
             retObject.File = new FileData() { FileName = Address.ToString(), Address = Address, Content = content };
-            // Timestamps come from the file system when the name resolves to a file; otherwise
+            // Timestamps come from the file system when the address is an existing file; otherwise
             // both fall back to the current time.
-            try
+            if (Address.IsFile && System.IO.File.Exists(Address.LocalPath))
             {
-                retObject.File.Created = File.GetCreationTime(retObject.File.FileName);
-                retObject.File.Modified = File.GetLastWriteTime(retObject.File.FileName);
+                retObject.File.Created = System.IO.File.GetCreationTime(Address.LocalPath);
+                retObject.File.Modified = System.IO.File.GetLastWriteTime(Address.LocalPath);
 
             }
-            catch
+            else
             {
                 retObject.File.Created = DateTime.Now;
                 retObject.File.Modified = DateTime.Now;

@@ -8,7 +8,6 @@ using System.Collections.Generic;
 using WelreRel.Common;
 using WelreRel.Common.Helpers;
 using WelreRel.Common.Entities;
-using WelreRel.Common.ServerContract;
 
 using BusinessAccessFactories = WelreRel.Server.BusinessAccess.DataCollection.Factories;
 using XmlEntities = WelreRel.Common.Entities.DataSources.Xml;
@@ -132,7 +131,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 			ValueTagName = xmlSrc.ValueTagName;
 			ValueXPath = xmlSrc.ValueXPath;
 
-			if (ValueLocatorType == XmlEntities.XmlDataLocatorType.TagAndValue)
+			if (ValueLocatorType == XmlEntities.XmlDataLocatorType.TagName)
 			{
 				// -1 means "all occurrences" and 0 or more picks one occurrence. int.MinValue is
 				// treated as not set.
@@ -146,7 +145,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 
 				// ValueDateIdx is never assigned from the data source in this method, so it keeps
 				// whatever value it already held when this check runs.
-				if (ValueDateSrc == DataSourceValueDateSourceType.ContentPropertyValue &&
+				if (ValueDateSrc == DataSourceValueDateSourceType.InContent &&
 					(ValueDateIdx == int.MinValue || ValueDateIdx < -1))
 					throw new ArgumentException(
 						String.Format(
@@ -164,7 +163,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 						)
 					);
 
-				if (ValueDateSrc == DataSourceValueDateSourceType.ContentPropertyValue &&
+				if (ValueDateSrc == DataSourceValueDateSourceType.InContent &&
 					String.IsNullOrEmpty(ValueDateXPath))
 					throw new ArgumentException(
 						String.Format(
@@ -249,7 +248,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 		{
 			if (ValueLocatorType == XmlEntities.XmlDataLocatorType.XPath)
 				return GetDataSourceValuesFromDataSetByXPath(data);
-			else if (ValueLocatorType == XmlEntities.XmlDataLocatorType.TagAndValue)
+			else if (ValueLocatorType == XmlEntities.XmlDataLocatorType.TagName)
 				return GetDataSourceValuesFromDataSetByTagAndValue(data, ds);
 
 			else throw new NotSupportedException(
@@ -268,7 +267,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 		{
 			switch (ValueDateSrc)
 			{
-				case DataSourceValueDateSourceType.CreateDate:
+				case DataSourceValueDateSourceType.FileCreated:
 					dsv.Timestamp = d.File.Created;
 					// An expiration limit that represents the maximum gives values that never
 					// expire. This avoids overflowing DateTime when adding it. The same rule holds
@@ -279,7 +278,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 						d.File.Created.Add(Source.ExpirationLimit);
 					break;
 
-				case DataSourceValueDateSourceType.ModifyDate:
+				case DataSourceValueDateSourceType.FileModified:
 					dsv.Timestamp = d.File.Modified;
 					dsv.Expires =
 						Source.ExpirationLimit.RepresentsMaxValue() ?
@@ -287,7 +286,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 						d.File.Modified.Add(Source.ExpirationLimit);
 					break;
 
-				case DataSourceValueDateSourceType.ServerDateTime:
+				case DataSourceValueDateSourceType.FileRead:
 					// Now is read twice, so Expires can differ from Timestamp plus the limit by
 					// the time between the two calls.
 					dsv.Timestamp = DateTime.Now;
@@ -297,9 +296,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 						DateTime.Now.Add(Source.ExpirationLimit);
 					break;
 
-				case DataSourceValueDateSourceType.ContentPropertyValue:
+				case DataSourceValueDateSourceType.InContent:
 					if (String.IsNullOrEmpty(ValueDateTagName) &&
-						ValueLocatorType == XmlEntities.XmlDataLocatorType.TagAndValue)
+						ValueLocatorType == XmlEntities.XmlDataLocatorType.TagName)
 					{
 						// DateTime.MinValue in both fields marks a value whose date could not be
 						// found.
@@ -317,7 +316,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 						);
 					}
 					else if (!String.IsNullOrEmpty(ValueDateTagName) &&
-						ValueLocatorType == XmlEntities.XmlDataLocatorType.TagAndValue)
+						ValueLocatorType == XmlEntities.XmlDataLocatorType.TagName)
 					{
 						// A date tag that is missing, or null in this row, gives MinValue dates
 						// rather than an exception.
@@ -383,7 +382,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 
 			switch (ValueDateSrc)
 			{
-				case DataSourceValueDateSourceType.CreateDate:
+				case DataSourceValueDateSourceType.FileCreated:
 					dsv.Timestamp = d.File.Created;
 					dsv.Expires =
 						Source.ExpirationLimit.RepresentsMaxValue() ?
@@ -391,7 +390,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 						d.File.Created.Add(Source.ExpirationLimit);
 					break;
 
-				case DataSourceValueDateSourceType.ModifyDate:
+				case DataSourceValueDateSourceType.FileModified:
 					dsv.Timestamp = d.File.Modified;
 					dsv.Expires =
 						Source.ExpirationLimit.RepresentsMaxValue() ?
@@ -399,7 +398,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 						d.File.Modified.Add(Source.ExpirationLimit);
 					break;
 
-				case DataSourceValueDateSourceType.ServerDateTime:
+				case DataSourceValueDateSourceType.FileRead:
 					dsv.Timestamp = DateTime.Now;
 					dsv.Expires =
 						Source.ExpirationLimit.RepresentsMaxValue() ?
@@ -407,7 +406,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 						DateTime.Now.Add(Source.ExpirationLimit);
 					break;
 
-				case DataSourceValueDateSourceType.ContentPropertyValue:
+				case DataSourceValueDateSourceType.InContent:
 					if (String.IsNullOrEmpty(ValueDateXPath) &&
 						ValueLocatorType == XmlEntities.XmlDataLocatorType.XPath)
 					{

@@ -10,12 +10,10 @@ using WelreRel.Common;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Exceptions;
 using WelreRel.Common.Helpers;
-using WelreRel.Common.Helpers.EntityMapping;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml.Schemas;
 using WelreRel.Server.BusinessAccess.DataCollection.Factories;
 using WelreRel.Server.BusinessAccess.Reflection;
 using WelreRel.Server.BusinessAccess.Utils;
-using WelreRel.Server.DataAccess.Interfaces;
 
 #endregion
 
@@ -60,7 +58,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 		public TemperaturNuCollector()
 			: base(-1) // default constructor. To be used when invoking methods exposed for reflection
 		{
-			SystemSetting settingRss = BusinessInstances.SystemSetting.GetSystemSettingByName("TemperaturNuMainRSSFeed");
+			SystemSetting settingRss = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName("TemperaturNuMainRSSFeed");
 			if (settingRss == null)
 				throw new ConfigurationException(String.Format("Main feed for Temperatur.Nu not found in system settings."));
 
