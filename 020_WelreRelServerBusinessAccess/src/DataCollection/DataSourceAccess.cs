@@ -1095,7 +1095,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                 if (!dr.IsDataSourceValueMappingsNull())
                 {
-                    List<EntityParameter> parameters = ParameterHelper.Parse(dr.DataSourceValueMappings, d, typeof(EntityParameter));
+                    List<EntityParameter> parameters = ParameterHelper.Parse(dr.DataSourceValueMappings, d, typeof(EntityParameter), false);
 
                     List<MappingKeyValuePair> valueMappings = new List<MappingKeyValuePair>(parameters.Count);
                     valueMappings.AddRange(parameters.Select(p => new MappingKeyValuePair()
@@ -1126,7 +1126,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     d.MaxValueDiffBtwTwoReads = dr.DataSourceMaxDiffBtwTwoReads;
                 if (!dr.IsDataSourceParametersNull())
                 {
-                    d.Parameters = ParameterHelper.Parse(dr.DataSourceParameters, d, typeof(EntityParameter));
+                    d.Parameters = ParameterHelper.Parse(dr.DataSourceParameters, d, typeof(EntityParameter), false);
                 }
 
                 d.Impersonation = GetImpersonationConfigurationEntityFromDataRow(dr);
@@ -1476,7 +1476,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                 if (!dr.IsDataSourceGroupParametersNull())
                 {
-                    d.Parameters = ParameterHelper.Parse(dr.DataSourceGroupParameters, d, typeof(EntityParameter));
+                    d.Parameters = ParameterHelper.Parse(dr.DataSourceGroupParameters, d, typeof(EntityParameter), false);
                 }
 
                 d.IsLightweight = false;
@@ -1900,7 +1900,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                 if (!dr.IsDataSourceValueParametersNull())
                 {
-                    d.Parameters = ParameterHelper.Parse(dr.DataSourceValueParameters, d, typeof(EntityParameter));
+                    d.Parameters = ParameterHelper.Parse(dr.DataSourceValueParameters, d, typeof(EntityParameter), false);
                 }
 
                 d.IsLightweight = false;

@@ -1,0 +1,100 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using WelreRel.Common.Entities;
+using WelreRel.Common.Entities.DataSources.FlatFiles;
+using WelreRel.Common.Entities.DataSources.Xml;
+using WelreRel.Server.BusinessAccess;
+using WelreRel.Server.BusinessAccess.DataCollection.Collectors;
+using WelreRel.Server.BusinessAccess.DataCollection.Factories;
+using Xunit;
+using DataCollection = WelreRel.Server.BusinessAccess.DataCollection;
+
+namespace WelreRel.Tests
+{
+    public class DataCollectionTests
+    {
+        /// <summary>
+        /// Rule "value > 20" with hysteresis 2, so the band is 18..20. The newest reading, 19, lies
+        /// in the band: after 21 the rule stays fulfilled, after 17 it stays unfulfilled. Runs on
+        /// the database (Db/welreRel.server.db3 with the dataLayer and businessLayer settings).
+        /// </summary>
+        [Fact]
+        public void HysteresisKeepsTheRuleStateWhileTheValueIsInTheBand()
+        {
+            Assert.True(EvaluateGreaterThan20(older: "21", newer: "19"));
+            Assert.False(EvaluateGreaterThan20(older: "17", newer: "19"));
+        }
+
+        private static bool EvaluateGreaterThan20(string older, string newer)
+        {
+            DateTime now = DateTime.Now;
+            var ds = new DataSource { Name = "Hysteresis " + Guid.NewGuid(), TypeName = "ValueInjected", SourceType = DataSourceType.ValueInjected, Enabled = true,
+                                      ExpirationLimit = TimeSpan.FromHours(1), Polling = new DataSourcePollingConfiguration { Type = DataSourcePollScheduleType.Undefined } };
+            int id = DataCollection.BusinessInstances.DataSource.SaveDataSource(ds);
+            DataCollection.BusinessInstances.DataSourceValue.SaveDataSourceValue(new DataSourceValue { DataSourceID = id, Value = older, Timestamp = now.AddMinutes(-10), LocalTimestamp = now, Expires = now.AddHours(1) }, SourceType.Internal);
+            DataCollection.BusinessInstances.DataSourceValue.SaveDataSourceValue(new DataSourceValue { DataSourceID = id, Value = newer, Timestamp = now.AddMinutes(-5), LocalTimestamp = now, Expires = now.AddHours(1) }, SourceType.Internal);
+
+            var rule = new EntityRule { EntityTypeName = typeof(DataSource).FullName, EntityId = id.ToString(), Operator = EntityRuleOperator.GreaterThan, Values = new List<string> { "20" }, Hysteresis = "2" };
+            var ruleSet = new EntityRuleSet { Operation = LogicalOperation.And, Rules = new List<EntityRule> { rule } };
+            return DataCollection.BusinessInstances.RuleSetEvaluation.Evaluate(ruleSet, now).Fulfilled;
+        }
+
+        [Fact]
+        public void FlatFileCollectorReadsTheValueAndItsDateFromTheRow()
+        {
+            var ds = new CharSeparatedFlatFileDataSource { ID = 7, TypeName = "FlatFile_Simple", SourceType = DataSourceType.CharSeparatedFlatFile, ExpirationLimit = TimeSpan.FromHours(1),
+                                                           Address = TempFile("Outdoor;21.5 C;2011-03-01 12:30\r\n"), FieldSeparator = ";", ValueRowIdx = 0, ValueFieldIdx = 1,
+                                                           ValueDateSrc = DataSourceValueDateSourceType.InContent, ValueDateRowIdx = 0, ValueDateFieldIdx = 2, DeleteWhenRead = false };
+
+            DataSourceValue value = Assert.Single(Collect(ds));
+            Assert.Equal("21.5", value.Value);
+            Assert.Equal("21.5 C", value.RawValue);
+            Assert.Equal(new DateTime(2011, 3, 1, 12, 30, 0), value.Timestamp);
+            Assert.Equal(new DateTime(2011, 3, 1, 13, 30, 0), value.Expires);
+        }
+
+        [Fact]
+        public void XmlCollectorReadsEveryNodeOfTheXPath()
+        {
+            Uri address = TempFile("<weather><station><temp>4.5</temp></station><station><temp>-2 C</temp></station></weather>");
+            DateTime written = File.GetLastWriteTime(address.LocalPath);
+            var ds = new StandardXmlDataSource { ID = 8, TypeName = "XmlFile_Simple", SourceType = DataSourceType.XML, DeleteWhenRead = false, Address = address,
+                                                 ValueLocatorType = XmlDataLocatorType.XPath, ValueXPath = "/weather/station/temp", ValueDateSrc = DataSourceValueDateSourceType.FileModified };
+
+            DataSourceValue[] values = Collect(ds);
+            Assert.Equal(new[] { "4.5", "-2" }, Array.ConvertAll(values, v => v.Value));
+            Assert.Equal(written, values[0].Timestamp);
+        }
+
+        [Fact]
+        public void TemperaturNuCollectorGivesOneValuePerStation()
+        {
+            var ds = new DataSource { ID = 9, TypeName = "RSSFeed_TemperaturNu", SourceType = DataSourceType.XML,
+                                      Address = TempFile("<rss version='2.0'><channel><title>Temperatur.nu</title>" +
+                                                         "<item><title>Uppsala</title><uniqueId>12</uniqueId><temperature>-3.5</temperature><lastUpdate>2024-01-05 10:00</lastUpdate></item>" +
+                                                         "<item><title>Kiruna</title><uniqueId>13</uniqueId><temperature>-20.1</temperature><lastUpdate>2024-01-05 10:05</lastUpdate></item></channel></rss>") };
+
+            DataSourceValue[] values = Collect(ds);
+            Assert.Equal(2, values.Length);
+            Assert.Equal("-20.1", values[1].Value);
+            Assert.Equal(new DateTime(2024, 1, 5, 10, 5, 0), values[1].Timestamp);
+            Assert.Equal("Kiruna", values[1].InternalParamStore.GetStringParamValue("Station"));
+        }
+
+        private static DataSourceValue[] Collect(DataSource ds)
+        {
+            AbstractCollector collector = CollectorFactory.CreateCollector(ds);
+            Assert.True(collector.Collect());
+            File.Delete(ds.Address.LocalPath);
+            return collector.GetCollectedValues();
+        }
+
+        private static Uri TempFile(string content)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".txt");
+            File.WriteAllText(path, content);
+            return new Uri(path);
+        }
+    }
+}
