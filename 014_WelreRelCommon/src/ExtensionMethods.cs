@@ -129,30 +129,34 @@ namespace WelreRel.Common
         }
 
         /// <summary>
-        /// True when the string reads as a date together with a time of day, e.g. "2011-03-01 12:30".
+        /// True when the string is a date and time of day as the current culture or ISO 8601 writes
+        /// them, e.g. "2011-03-01 12:30".
         /// </summary>
         public static bool IsValidAsDateTimeValue(this string valueString)
         {
-            DateTime tester;
-            return !String.IsNullOrEmpty(valueString) && valueString.Contains(":") && !valueString.IsValidAsTimeValue() && DateTime.TryParse(valueString, out tester);
+            return IsValidAsDateTimeOfFormats(valueString, "g", "G", "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm:ss");
         }
 
         /// <summary>
-        /// True when the string reads as a date without a time of day, e.g. "2011-03-01".
+        /// True when the string is a date as the current culture or ISO 8601 writes it, e.g. "2011-03-01".
         /// </summary>
         public static bool IsValidAsDateValue(this string valueString)
         {
-            DateTime tester;
-            return !String.IsNullOrEmpty(valueString) && !valueString.Contains(":") && DateTime.TryParse(valueString, out tester);
+            return IsValidAsDateTimeOfFormats(valueString, "d", "yyyy-MM-dd");
         }
 
         /// <summary>
-        /// True when the string reads as a time of day alone, e.g. "12:30" or "12:30:15".
+        /// True when the string is a time of day alone, e.g. "12:30" or "12:30:15".
         /// </summary>
         public static bool IsValidAsTimeValue(this string valueString)
         {
-            TimeSpan tester;
-            return !String.IsNullOrEmpty(valueString) && valueString.Contains(":") && TimeSpan.TryParse(valueString, out tester) && tester < TimeSpan.FromDays(1);
+            return IsValidAsDateTimeOfFormats(valueString, "t", "T", "HH:mm", "HH:mm:ss");
+        }
+
+        private static bool IsValidAsDateTimeOfFormats(string valueString, params string[] formats)
+        {
+            DateTime tester;
+            return !String.IsNullOrEmpty(valueString) && DateTime.TryParseExact(valueString, formats, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out tester);
         }
 
         public static DeviceFeature[] GetFeatures(this DeviceTypeCategory cat)
