@@ -303,7 +303,8 @@ namespace WelreRel.Common
         {
             bool addressLooksOk = address.IsFile && address.Scheme.Equals("file") && address.IsAbsoluteUri;
 
-            if (!addressLooksOk || !verifyDrives)
+            // Drive letters exist on Windows only; elsewhere a path has no drive to verify.
+            if (!addressLooksOk || !verifyDrives || PlatformHelper.GetPlatform() != OSPlatform.Windows)
                 return addressLooksOk;
 
             if (address.Segments.Length > 1)

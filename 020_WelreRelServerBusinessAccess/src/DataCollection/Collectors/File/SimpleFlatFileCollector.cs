@@ -245,7 +245,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
 
             if (ValueDateSrc == DataSourceValueDateSourceType.InContent)
             {
-                ValueDateRowIdx = ((FlatFileDataSource)posSrc).ValueRowIdx;
+                ValueDateRowIdx = ((FlatFileDataSource)posSrc).ValueDateRowIdx;
                 if (ValueDateRowIdx == Int32.MinValue || ValueDateRowIdx < -1)
                     throw new ArgumentException(String.Format("Missing or invalid parameter ({0}) for DataSource. Valid values are >= -1", "ValueDateRowIdx"));
 
@@ -254,7 +254,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                     throw new ArgumentException(String.Format("Missing or invalid parameter ({0}) for DataSource. Valid values are >= 0", "ValueDatePosStart"));
 
                 ValueDateFieldLength = posSrc.ValueDateFieldLength;
-                if (ValueDateFieldLength == Int32.MaxValue || ValueFieldLength < -1)
+                if (ValueDateFieldLength == Int32.MaxValue || ValueDateFieldLength < -1)
                     throw new ArgumentException(String.Format("Missing or invalid parameter ({0}) for DataSource. Valid values are >= -1", "ValueDateFieldLength"));
             }
         }
