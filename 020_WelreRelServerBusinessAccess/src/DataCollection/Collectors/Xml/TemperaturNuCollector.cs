@@ -146,8 +146,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 			{
 				if (!String.IsNullOrEmpty(dr.latitud) && (!String.IsNullOrEmpty(dr.longitud)))
 				{
-					double la = Convert.ToDouble(dr.latitud.Replace('.', ','));
-					double lo = Convert.ToDouble(dr.longitud.Replace('.', ','));
+					double la = Convert.ToDouble(dr.latitud, System.Globalization.CultureInfo.InvariantCulture);
+					double lo = Convert.ToDouble(dr.longitud, System.Globalization.CultureInfo.InvariantCulture);
 
 					double dla = CoordinateSet.LatitudeCoordToDecimalDegrees(cs.Latitude);
 					double dlo = CoordinateSet.LongitudeCoordToDecimalDegrees(cs.Longitude);
