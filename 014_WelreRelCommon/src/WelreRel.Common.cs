@@ -320,7 +320,21 @@ namespace WelreRel.Common.Entities {
 		[EnumMember]
 		Stop = 1024,
 		[EnumMember]
-		Toggle = 2048
+		Toggle = 2048,
+		[EnumMember]
+		RGB = 4096,
+		[EnumMember]
+		Thermostat = 8192,
+		[EnumMember]
+		DirectSend = 16384,
+		[EnumMember]
+		NativeReceivable = 32768,
+		[EnumMember]
+		CustomGui = 65536,
+		[EnumMember]
+		StateLock = 131072,
+		[EnumMember]
+		StateFadeIn = 262144
 	}
 }
 namespace WelreRel.Common.Entities.DeviceTypes.Abstract

@@ -96,9 +96,9 @@ namespace WelreRel.Tests
         {
             var source = new ExternalData_V11().DataSources.NewDataSourcesRow();
             source.DataSourceName = "Outdoor temperature";
-            source.DataSourceSourceType = "Xml";
-            source.DataSourceTypeName = "System.Double";
-            source.DataSourcePollScheduleType = "Periodic";
+            source.DataSourceSourceType = "XML";
+            source.DataSourceTypeName = "XmlFile_Simple";
+            source.DataSourcePollScheduleType = "Interval";
             source.DataSourceEnabled = true;
             int sourceId = new DataSourceDataAccess().SaveDataSource(source);
 

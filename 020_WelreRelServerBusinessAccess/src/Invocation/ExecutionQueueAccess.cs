@@ -69,7 +69,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
         public ExecutionQueueAccess()
         {
             // Hook into us should sync settings.
-            BusinessInstances.SystemSetting.EntitySaved += SystemSetting_EntitySaved;
+            WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.EntitySaved += SystemSetting_EntitySaved;
 
             // Hook ourselves to handle invocation postpone requests.
             this.PostponeInvocationRequested += LockHelper.InvocationPostponeRequested;
@@ -109,7 +109,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                     // DequeueAndExecuteSingle holds while it reads device data.
                     lock (LockHelper.GlobalPadlock)
                     {
-                        SystemSetting setting = BusinessInstances.SystemSetting.GetSystemSettingByName("PostTransmissionDelay");
+                        SystemSetting setting = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName("PostTransmissionDelay");
                         // An unparsable value or a missing setting gives
                         // DefaultValuePostTransmissionDelay (100 ms), not -1, so after this the
                         // cache is always filled.
@@ -343,7 +343,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                                 LogHelper.Logger.LogWarning("BusinessAccess - Invocation", String.Format("An event was queued for device {0} but state is locked for the device because of it's switching delay value. Event is thrown away.", deviceId));
 
                                 // Skip event - it's not safe to go.
-                                EntityLogEntryEntity accessor = BusinessInstances.EntityLogEntry;
+                                EntityLogEntryEntity accessor = WelreRel.Server.BusinessAccess.BusinessInstances.EntityLogEntry;
                                 accessor.SaveEntityLogEntry(new EntityLogEntry()
                                 {
                                     EntityID = deviceId,
@@ -398,7 +398,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                         // Update state if not in the right state.
                         if (!(currentState.ID == resultingStateId && ((currentDimLevel != null && dimLevel != null && currentDimLevel == dimLevel) || (currentDimLevel == null && dimLevel == null))))
                         {
-                            BusinessInstances.Device.SetDeviceStateAndDimLevelByDeviceId(deviceId, resultingStateId, dimLevel);
+                            WelreRel.Server.BusinessAccess.BusinessInstances.Device.SetDeviceStateAndDimLevelByDeviceId(deviceId, resultingStateId, dimLevel);
                         }
                     }
 
@@ -473,17 +473,17 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                         // Semi-auto mode is cancelled only for non-loop requested actions whose
                         // source is "InternalCalc". This is done in the same locked block as the
                         // state update, just before it.
-                        if ("InternalCalc".Equals(entry.Value.EventSource) && entry.Value.LoopSource == LoopSource.NotLoop && entry.Value.Type == ActionType.RequestedAction)
+                        if ("InternalCalc".Equals(entry.Value.EventSource) && entry.Value.LoopSource == LoopSourceType.ExpiredEvent && entry.Value.Type == ActionType.RequestedAction)
                         {
                             if (latestVersionOfDevice.InSemiAutoMode == true)
                             {
-                                BusinessInstances.Device.CancelSemiAutoModeByDeviceId(latestVersionOfDevice.ID);
+                                WelreRel.Server.BusinessAccess.BusinessInstances.Device.CancelSemiAutoModeByDeviceId(latestVersionOfDevice.ID);
                             }
                         }
 
                         if (wasSupposedToActionSomething == true)
                         {
-                            BusinessInstances.Device.SetDeviceStateAndDimLevelByDeviceId(deviceId, resultingStateId, dimLevel);
+                            WelreRel.Server.BusinessAccess.BusinessInstances.Device.SetDeviceStateAndDimLevelByDeviceId(deviceId, resultingStateId, dimLevel);
                         }
                     }
 

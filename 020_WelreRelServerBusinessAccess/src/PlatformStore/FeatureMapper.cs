@@ -25,10 +25,10 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
                 featureList.Add(DeviceFeature.Bell);
 
             if ((methods & 1) > 0)
-                featureList.Add(DeviceFeature.On);
+                featureList.Add(DeviceFeature.TurnOn);
 
             if ((methods & 2) > 0)
-                featureList.Add(DeviceFeature.Off);
+                featureList.Add(DeviceFeature.TurnOff);
 
             if ((methods & 8) > 0)
                 featureList.Add(DeviceFeature.Toggle);
@@ -40,13 +40,13 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
                 featureList.Add(DeviceFeature.Learn);
 
             if ((methods & 128) > 0)
-                featureList.Add(DeviceFeature.VerticalUp);
+                featureList.Add(DeviceFeature.Up);
 
             if ((methods & 256) > 0)
-                featureList.Add(DeviceFeature.VerticalDown);
+                featureList.Add(DeviceFeature.Down);
 
             if ((methods & 512) > 0)
-                featureList.Add(DeviceFeature.VerticalStop);
+                featureList.Add(DeviceFeature.Stop);
 
 
             return featureList.ToArray();

@@ -9,7 +9,6 @@ using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.DeviceTypes;
 using WelreRel.Common.Exceptions;
 using WelreRel.Common.Factories;
-using WelreRel.Server.BusinessAccess.Filters;
 using WelreRel.Wrappers.Telldus;
 
 namespace WelreRel.Server.BusinessAccess.PlatformStore
@@ -81,7 +80,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
 			string nativeName = TellStickWrapper_V30.Instance.tdGetName (nativeId);
             string protocolPlatform = TellStickWrapper_V30.Instance.tdGetProtocol (nativeId);
             string model = TellStickWrapper_V30.Instance.tdGetModel (nativeId);
-            if (PlatformHelper.GetPlatform () == OSPlatform.macOS) {
+            if (PlatformHelper.GetPlatform () == OSPlatform.Mac) {
                 // On macOS the store reports a different protocol for this model. It is remapped
                 // before parsing, so the protocol and model lookup below finds the intended
                 // defined type.
@@ -131,7 +130,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
             }
 
             // HANDLE GROUPS
-            if (protocol == DeviceTypeProtocol.group)
+            if (protocol == DeviceTypeProtocol.Group)
             {
                 // We currently can't get the device nativeID from the group, but the group is usually valuable to include.
                 return new Device()
@@ -140,7 +139,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
                     Type = new DeviceType()
                     {
                         ID = -1,
-                        Protocol = DeviceTypeProtocol.group
+                        Protocol = DeviceTypeProtocol.Group
                     }
                 };
             }

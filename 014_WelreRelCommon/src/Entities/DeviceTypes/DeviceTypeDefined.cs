@@ -67,7 +67,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
         /// </summary>
         /// <param name="codeData"></param>
         /// <returns></returns>
-        public virtual string GetDeviceCode(String[] codeData)
+        public virtual string GetDeviceCode(params String[] codeData)
         {
             // DeviceCodeDelegate must be set by InitDelegates; otherwise this throws
             // NullReferenceException.

@@ -92,7 +92,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
         {
             // deviceId is the datasource ID; the native ID stored on the device is what goes to
             // the transmitter.
-            var device = BusinessInstances.Device.GetDeviceById(deviceId);
+            var device = WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDeviceById(deviceId);
             if (device == null)
             {
                 string errorLoc = string.Format("Failed to send learn command for device {0}. Device does not exist.", deviceId);
@@ -150,7 +150,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 
             // Lightweight because we will remove some data
             if (device.Type.IsLightweight)
-                device.Type = BusinessInstances.DeviceType.GetDeviceTypeById(device.Type.ID);
+                device.Type = WelreRel.Server.BusinessAccess.BusinessInstances.DeviceType.GetDeviceTypeById(device.Type.ID);
             try
             {
                 // Spaces are removed before matching, so "Turn On" and "TurnOn" select the same
@@ -162,7 +162,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
                             // Any category except Switchable may be dimmed here, while TurnOn
                             // below dims only Dimmable devices; a missing dim level falls back to
                             // plain on.
-                            if (device.Type.Category != DeviceTypeCategory.Switchable && dimLevel != null)
+                            if (device.Type.Category != DeviceTypeCategory.SelfLearningRelay && dimLevel != null)
                                 Dim(device, dimLevel.Value);
                             else
                                 TurnOn(device);
@@ -170,7 +170,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
                         }
                     case ("TurnOn"):
                         {
-                            if (device.Type.Category == DeviceTypeCategory.Dimmable &&
+                            if (device.Type.Category == DeviceTypeCategory.SelfLearningDimmer &&
                                     dimLevel != null)
                                 Dim(device, dimLevel.Value);
                             else

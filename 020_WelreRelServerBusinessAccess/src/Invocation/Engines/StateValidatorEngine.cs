@@ -33,7 +33,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 			if (!InvocationEvalStateHelper.NeedsEval)
 				return;
 			bool entityRuleSetExists = RuleHelper.EntityRuleSetExistsForType(typeof (Scenario));
-			ScenarioEntity scenarioCacheAccess = BusinessInstances.Scenario;
+			ScenarioEntity scenarioCacheAccess = WelreRel.Server.BusinessAccess.BusinessInstances.Scenario;
 			DateTime currentDateTime = DateTime.Now;
 			if (entityRuleSetExists)
 			{
@@ -91,7 +91,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 
 						LogHelper.Logger.LogStatus("BusinessAccess - Invocation", String.Format("Activating or extending scenario {0} due to evaluated rule.", scenarioWrapper.Key.Name));
 						
-						BusinessInstances.Scenario.SetScenarioActive(scenarioWrapper.Key.ID);
+						WelreRel.Server.BusinessAccess.BusinessInstances.Scenario.SetScenarioActive(scenarioWrapper.Key.ID);
 					}
 				}
 			}
@@ -122,7 +122,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 			// always returns true here, and the caller's priority check decides.
 			if (!(candidateScenario.Priority > activeScenario.Priority))
 			{
-				List<EntityRuleSet> rulesTiedToScenario = BusinessInstances.EntityRuleSet.GetEntityRuleSetsByEntityIdAndEntityTypeName(activeScenario.ID,
+				List<EntityRuleSet> rulesTiedToScenario = WelreRel.Server.BusinessAccess.BusinessInstances.EntityRuleSet.GetEntityRuleSetsByEntityIdAndEntityTypeName(activeScenario.ID,
 					activeScenario.GetType().FullName);
 				WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess.DataSourceEntity dataSourceAccess = WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances.DataSource;
 				WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess.DataSourceValueEntity dataSourceValueAccess = WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances.DataSourceValue;
@@ -419,7 +419,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 		}
 		private static void SuggestNextEvalByFutureDataSourceValues()
 		{
-			IEnumerable<DataSourceValue> futureValues = BusinessInstances.DataSourceValueCacheAccess.GetAllFlattenedWithTimestampLaterThan(DateTime.Now);
+			IEnumerable<DataSourceValue> futureValues = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess.GetAllFlattenedWithTimestampLaterThan(DateTime.Now);
 			// Only the first returned value is used, so the call is relied on to return values
 			// nearest in time first.
 			DataSourceValue closestInNominalTime = futureValues.FirstOrDefault();
@@ -428,10 +428,10 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 		}
 		private static void SuggestNextEvalByScenarioEndingTime()
 		{
-			Scenario currentlyActiveScenario = BusinessInstances.Scenario.GetActiveScenario();
+			Scenario currentlyActiveScenario = WelreRel.Server.BusinessAccess.BusinessInstances.Scenario.GetActiveScenario();
 			if (currentlyActiveScenario != null)
 			{
-				ScheduledScenario[] scheduledScenario = BusinessInstances.ScheduledScenario.GetScheduledScenarios();
+				ScheduledScenario[] scheduledScenario = WelreRel.Server.BusinessAccess.BusinessInstances.ScheduledScenario.GetScheduledScenarios();
 				if (scheduledScenario != null && scheduledScenario.Length > 0)
 				{
 					// Only the first scheduled scenario's end is suggested, and only while some
@@ -455,14 +455,14 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 		private static bool GetExpectedStateWhenInAutoModeOld(Device d, out DeviceStateContainer? expectedState, out bool disregardDueToStateLock, bool verboseLogging)
 		{
 			int activeScheduleModeId = StaticStore.ActiveScheduleModeId;
-			ScenarioAccess.ScenariosDevicesEntity.DeviceScenarioState scenarioState = BusinessInstances.ScenariosDevices.GetDeviceScenarioStateForCurrentlyActiveScenario(d.ID);
+			ScenarioAccess.ScenariosDevicesEntity.DeviceScenarioState scenarioState = WelreRel.Server.BusinessAccess.BusinessInstances.ScenariosDevices.GetDeviceScenarioStateForCurrentlyActiveScenario(d.ID);
 			disregardDueToStateLock = false;
 			// Check scenario
 			if (scenarioState.ConnectedToScenario)
 			{
 				// A null active scenario yields a null expected state here, which is not replaced
 				// by the default-off state below.
-				expectedState = GetExpectedStateWhenInActiveScenario(d, BusinessInstances.Scenario.GetActiveScenario());
+				expectedState = GetExpectedStateWhenInActiveScenario(d, WelreRel.Server.BusinessAccess.BusinessInstances.Scenario.GetActiveScenario());
 			}
 			else
 			{
@@ -518,12 +518,12 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 			{
 				Device = device
 			};
-			ScenariosDevicesEntity.DeviceScenarioState scenarioState = BusinessInstances.ScenariosDevices.GetDeviceScenarioStateForCurrentlyActiveScenario(device.ID);
+			ScenariosDevicesEntity.DeviceScenarioState scenarioState = WelreRel.Server.BusinessAccess.BusinessInstances.ScenariosDevices.GetDeviceScenarioStateForCurrentlyActiveScenario(device.ID);
 			result.DisregardDueToStateLock = false;
 			// Check scenario
 			if (scenarioState.ConnectedToScenario && device.CanBeControlledBy(DeviceStateControllerType.Scenario))
 			{
-				result.ExpectedState = GetExpectedStateWhenInActiveScenario(device, BusinessInstances.Scenario.GetActiveScenario());
+				result.ExpectedState = GetExpectedStateWhenInActiveScenario(device, WelreRel.Server.BusinessAccess.BusinessInstances.Scenario.GetActiveScenario());
 			}
 			else
 			{
@@ -594,7 +594,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 				                            message);
 				return null;
 			}
-			return BusinessInstances.ScenariosDevices.GetDeviceStateContainerByDeviceIdAndScenarioId(device.ID, activeScenario.ID);
+			return WelreRel.Server.BusinessAccess.BusinessInstances.ScenariosDevices.GetDeviceStateContainerByDeviceIdAndScenarioId(device.ID, activeScenario.ID);
 		}
 		private static bool CurrentStateOfDeviceMatchesExpectedState(DeviceStateContainer containerHoldingExpectedState, Device device, bool disregardDueToStateLock, out bool semiAutoModeCancelled)
 		{
@@ -661,7 +661,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 		private static DeviceStateContainer? EvaluateExpectedStateContainerWithoutHelpOfTimeline(int deviceId, int scheduleModeId, DateTime date)
 		{
 			// Uses the default calculation mode.
-			return BusinessInstances.ScheduleCalcAccess.GetExpectedDeviceStateContainerByDeviceIdAndDate(deviceId, scheduleModeId, date, default(ScheduleCalculationMode));
+			return WelreRel.Server.BusinessAccess.BusinessInstances.ScheduleCalcAccess.GetExpectedDeviceStateContainerByDeviceIdAndDate(deviceId, scheduleModeId, date, default(ScheduleCalculationMode));
 		}
 	}
 }

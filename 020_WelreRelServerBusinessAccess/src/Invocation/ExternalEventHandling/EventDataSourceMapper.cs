@@ -3,18 +3,14 @@ using System.Collections.Generic;
 using System.Linq;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Abstract;
-using WelreRel.Common.Entities.Exceptions;
 using WelreRel.Common.Entities.Monitoring;
-using WelreRel.Common.Entities.Monitoring.DataSources;
 using WelreRel.Common.Entities.DataSources.EventDriven;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors.Event;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors.File;
-using WelreRel.Server.BusinessAccess.DataCollection.Collectors.Web.RSS;
 using static WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
 using WelreRel.Wrappers.RFXCom;
-using WelreRel.Wrappers.RFXCom.Collectors;
 
 namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
 {
@@ -61,7 +57,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
             //Update timestamps
             if (hasCollectedDataSourceValue)
             {
-                BusinessAccess.Cache.DataSourceValueCache dsvCache = BusinessInstances.DataSourceValueCacheAccess;
+                BusinessAccess.Cache.DataSourceValueCache dsvCache = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
 
                 foreach (DataSource ds in dataSourcesUpdated)
                 {
@@ -105,7 +101,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
             //Update timestamps
             if (hasCollectedDataSourceValue)
             {
-                BusinessAccess.Cache.DataSourceValueCache dsvCache = BusinessInstances.DataSourceValueCacheAccess;
+                BusinessAccess.Cache.DataSourceValueCache dsvCache = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
 
                 foreach (DataSource ds in dataSourcesUpdated)
                 {
@@ -148,7 +144,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
             //Update timestamps
             if (hasCollectedDataSourceValue)
             {
-                BusinessAccess.Cache.DataSourceValueCache dsvCache = BusinessInstances.DataSourceValueCacheAccess;
+                BusinessAccess.Cache.DataSourceValueCache dsvCache = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
 
                 foreach (DataSource ds in dataSourcesUpdated)
                 {
@@ -166,7 +162,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
             List<DataSource> applicableDataSources = 
                             dataSourceAccess
                             .GetDataSources(false)
-                            .Where(ds => (ds.SourceType == DataSourceType.TelldusDevice || ds.SourceType == DataSourceType.TelldusRaw) &&
+                            .Where(ds => (ds.SourceType == DataSourceType.TelldusDeviceEvent || ds.SourceType == DataSourceType.TelldusRawEvent) &&
                                     ds.AllowedToStoreValuesAt(DateTime.Now) && DataSourceIsSubscribingToEvent(ds, evt)
                             )
                             .ToList();
@@ -179,7 +175,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
             List<DataSource> applicableDataSources = 
                             dataSourceAccess
                             .GetDataSources(false)
-                            .Where(ds => (ds.SourceType == DataSourceType.TelldusDevice || ds.SourceType == DataSourceType.TelldusRaw) &&
+                            .Where(ds => (ds.SourceType == DataSourceType.TelldusDeviceEvent || ds.SourceType == DataSourceType.TelldusRawEvent) &&
                                     ds.AllowedToStoreValuesAt(DateTime.Now) && DataSourceIsSubscribingToEvent(ds, evt)
                             )
                             .ToList();
@@ -192,7 +188,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
             List<DataSource> applicableDataSources =
                             dataSourceAccess
                             .GetDataSources(false)
-                            .Where(ds => ds.SourceType == DataSourceType.TelldusSensor &&
+                            .Where(ds => ds.SourceType == DataSourceType.TelldusSensorEvent &&
                                     ds.AllowedToStoreValuesAt(DateTime.Now) && DataSourceIsSubscribingToEvent(ds, evt)
                             )
                             .ToList();
@@ -207,7 +203,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
         /// </summary>
         private static bool DataSourceIsSubscribingToEvent(DataSource ds, NativeEntityEvent evt)
         {
-            if (ds.SourceType == DataSourceType.TelldusDevice)
+            if (ds.SourceType == DataSourceType.TelldusDeviceEvent)
             {
                 NativeDeviceEvent nde = evt as NativeDeviceEvent;
 
@@ -233,7 +229,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
                     return false;
                 }
             }
-            else if (ds.SourceType == DataSourceType.TelldusRaw)
+            else if (ds.SourceType == DataSourceType.TelldusRawEvent)
             {
                 NativeRawEvent nre = evt as NativeRawEvent;
 
@@ -267,7 +263,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
                     return false;
                 }
             }
-            else if (ds.SourceType == DataSourceType.TelldusSensor)
+            else if (ds.SourceType == DataSourceType.TelldusSensorEvent)
             {
                 // Direct cast: a non-sensor event passed with a sensor source throws
                 // InvalidCastException instead of returning false.

@@ -192,13 +192,13 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
             else
                 switch (evt.ProcessingConditionType)
                 {
-                    case EventProcessingConditionType.OccurencesOfNativeId:
+                    case EventProcessingConditionType.ChildCountReached:
                         int expectedOccurences = int.Parse(evt.ProcessingConditionValue);
                         // With a count condition, a null Children list counts as zero occurrences,
                         // so a condition of 1 waits for at least one attached child.
                         allowedToProcess = evt.Children != null && evt.Children.Count >= expectedOccurences;
                         break;
-                    case EventProcessingConditionType.TimeMs:
+                    case EventProcessingConditionType.PointInTimeReached:
                         DateTime triggerPoint = new DateTime(long.Parse(evt.ProcessingConditionValue));
                         DateTime now = DateTime.Now;
                         allowedToProcess = now > triggerPoint;
@@ -299,7 +299,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
                             // long.Parse, e.g. now plus 2 s gives 20000000 more ticks.
                             if (evt.Operation == EntityOperationType.Modify)
                             {
-                                evt.ProcessingConditionType = EventProcessingConditionType.TimeMs;
+                                evt.ProcessingConditionType = EventProcessingConditionType.PointInTimeReached;
                                 evt.ProcessingConditionValue = DateTime.Now.AddSeconds(2).Ticks.ToString(CultureInfo.InvariantCulture);
                             }
                             _queue.Add(evt);
@@ -504,25 +504,25 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
         {
             switch (deviceFeature)
             {
-                case DeviceFeature.On:
+                case DeviceFeature.TurnOn:
                 case DeviceFeature.RGB:
                     if (deviceFeature == DeviceFeature.RGB)
                     {
                         if (LogHelper.AllowanceBag.AllowedToLog(typeof(DeviceFeature)))
                         {
                             LogHelper.AllowanceBag.SignalizeLogged(typeof(DeviceFeature));
-                            LogHelper.Logger.LogWarning("BusinessAccess - Monitoring/Enqueueing", string.Format("Translating {0} to {1} due to not fully implemented feature.", deviceFeature, DeviceFeature.On));
+                            LogHelper.Logger.LogWarning("BusinessAccess - Monitoring/Enqueueing", string.Format("Translating {0} to {1} due to not fully implemented feature.", deviceFeature, DeviceFeature.TurnOn));
                         }
                     }
                     return DeviceActionOn;
-                case DeviceFeature.Off:
+                case DeviceFeature.TurnOff:
                 case DeviceFeature.Thermostat:
                     if (deviceFeature == DeviceFeature.Thermostat)
                     {
                         if (LogHelper.AllowanceBag.AllowedToLog(typeof(DeviceFeature)))
                         {
                             LogHelper.AllowanceBag.SignalizeLogged(typeof (DeviceFeature));
-                            LogHelper.Logger.LogWarning("BusinessAccess - Monitoring/Enqueueing", string.Format("Translating {0} to {1} due to not fully implemented feature.", deviceFeature, DeviceFeature.Off));
+                            LogHelper.Logger.LogWarning("BusinessAccess - Monitoring/Enqueueing", string.Format("Translating {0} to {1} due to not fully implemented feature.", deviceFeature, DeviceFeature.TurnOff));
                         }
                     }
                     return DeviceActionOff;
@@ -571,12 +571,12 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
         {
             switch (featuredEvent)
             {
-                case DeviceFeature.Dimmer:
-                case DeviceFeature.DimmerAbsolute:
+                case DeviceFeature.Dim:
+                case DeviceFeature.DimPercent:
                 case DeviceFeature.Bell:
-                case DeviceFeature.On:
+                case DeviceFeature.TurnOn:
                     return DeviceStateOn;
-                case DeviceFeature.Off:
+                case DeviceFeature.TurnOff:
                 case DeviceFeature.Stop:
                     return DeviceStateOff;
                 default:
@@ -610,7 +610,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
         {
             // The stored device's NativeID must parse as an integer. A device missing from the
             // platform store throws instead of returning, which stops the current processing pass.
-            deviceFromPlatformStore = BusinessInstances.Registry.CreateDeviceFromPlatformStore(Int32.Parse(device.NativeID));
+            deviceFromPlatformStore = WelreRel.Server.BusinessAccess.BusinessInstances.Registry.CreateDeviceFromPlatformStore(Int32.Parse(device.NativeID));
 
             if (deviceFromPlatformStore == null)
             {
@@ -636,7 +636,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
             }
             switch (entry.FeaturedEvent.Value)
             {
-                case DeviceFeature.On:
+                case DeviceFeature.TurnOn:
                     if (device.CurrentState.ID == DeviceStateOn.ID)
                     {
                         // On counts as an echo only when the device is on at full level or has no
@@ -649,28 +649,28 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
                     {
                         // Dimmers without absolute levels can report On or Off while dimming. For
                         // those, recent history decides.
-                        if (device.Features.Contains(DeviceFeature.Dimmer)
-                            && !device.Features.Contains(DeviceFeature.DimmerAbsolute))
+                        if (device.Features.Contains(DeviceFeature.Dim)
+                            && !device.Features.Contains(DeviceFeature.DimPercent))
                         {
                             return IsBouncingStateChangeEventForNonAbsoluteDimmerDevice(entry, device);
                         }
                         return false;
                     }
-                case DeviceFeature.Off:
+                case DeviceFeature.TurnOff:
                     if (device.CurrentState.ID == DeviceStateOff.ID)
                     {
                         return true;
                     }
                     else
                     {
-                        if (device.Features.Contains(DeviceFeature.Dimmer)
-                            && !device.Features.Contains(DeviceFeature.DimmerAbsolute))
+                        if (device.Features.Contains(DeviceFeature.Dim)
+                            && !device.Features.Contains(DeviceFeature.DimPercent))
                         {
                             return IsBouncingStateChangeEventForNonAbsoluteDimmerDevice(entry, device);
                         }
                         return false;
                     }
-                case DeviceFeature.Dimmer:
+                case DeviceFeature.DimPercent:
                     if (device.CurrentState.ID != DeviceStateOn.ID)
                         return false;
                     if (!device.CurrentDimLevel.HasValue)
@@ -703,16 +703,16 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
 
             switch (entry.FeaturedEvent.Value)
             {
-                case DeviceFeature.On:
+                case DeviceFeature.TurnOn:
                     return false;
-                case DeviceFeature.Off:
+                case DeviceFeature.TurnOff:
                     // An Off counts as an echo only when no other recent Off for this device
                     // exists while it is stored as on. The device-state test does not depend on e,
                     // so it applies to the whole check.
                     return !concurrentEvents.Any(
                         e => !ReferenceEquals(e, entry)
                              && ((NativeDeviceEvent) e).FeaturedEvent.HasValue
-                             && ((NativeDeviceEvent) e).FeaturedEvent.Value == DeviceFeature.Off
+                             && ((NativeDeviceEvent) e).FeaturedEvent.Value == DeviceFeature.TurnOff
                              && device.CurrentState.ID == DeviceStateOn.ID);
                 default:
                     return false;

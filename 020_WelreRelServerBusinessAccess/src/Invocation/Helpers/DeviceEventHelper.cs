@@ -1,4 +1,5 @@
 using WelreRel.Common.Entities;
+using static WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances;
 using WelreRel.Common.Helpers;
 using System;
 

@@ -20,7 +20,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
 
             // Lightweight or missing types are resolved by ID; a null Type still dereferences
             // device.Type.ID, so Type must be set.
-            DeviceType type = (device.Type != null && !device.Type.IsLightweight) ? device.Type : BusinessInstances.DeviceType.GetDeviceTypeById(device.Type.ID);
+            DeviceType type = (device.Type != null && !device.Type.IsLightweight) ? device.Type : WelreRel.Server.BusinessAccess.BusinessInstances.DeviceType.GetDeviceTypeById(device.Type.ID);
 
             // Pre-actions go straight into the execution queue, so they are queued ahead of the
             // main action and retries returned here.
@@ -64,16 +64,16 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
 
             //Another situation where retries are not necessary if a send count is configured for code switched, dimmable and native devices
             //is that the '>turn on<' action must be send for codeswitched devices, avoid action multiplication there
-            if (dev.Features.Contains(DeviceFeature.NativeReceivable) || dev.Features.Contains(DeviceFeature.DimmingSupported))
+            if (dev.Features.Contains(DeviceFeature.NativeReceivable) || dev.Features.Contains(DeviceFeature.DimPercent))
             {
                 const int codeswitchedTurnOnActionId = 2;
 
                 if (action.ID == codeswitchedTurnOnActionId)
                 {
                     DeviceType type = dev.Type;
-                    if (type.IsLightweight) type = BusinessInstances.DeviceType.GetDeviceTypeById(type.ID);
+                    if (type.IsLightweight) type = WelreRel.Server.BusinessAccess.BusinessInstances.DeviceType.GetDeviceTypeById(type.ID);
 
-                    if (type.Category == DeviceTypeCategory.Codeswitched || type.Category == DeviceTypeCategory.SelfLearning)
+                    if (type.Category == DeviceTypeCategory.CodeSwitch || type.Category == DeviceTypeCategory.SelfLearningRelay)
                     {
                         stateLockSet = false;
                         return entries;
@@ -147,12 +147,12 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
         /// </summary>
         private static bool NeedsPreActions(DeviceAction action, Device device, DeviceType type)
         {
-            if (type.IsLightweight) type = BusinessInstances.DeviceType.GetDeviceTypeById(type.ID);
+            if (type.IsLightweight) type = WelreRel.Server.BusinessAccess.BusinessInstances.DeviceType.GetDeviceTypeById(type.ID);
 
-            if (type.Category == DeviceTypeCategory.Native || type.Category == DeviceTypeCategory.Telldus || type.Category == DeviceTypeCategory.Codeswitched)
+            if (type.Category == DeviceTypeCategory.Dynamic || type.Category == DeviceTypeCategory.CodeSwitch)
                 return false;
 
-            return (device.Features.Contains(DeviceFeature.NativeReceivable) || device.Features.Contains(DeviceFeature.DimmingSupported)) && action.ID == 2;
+            return (device.Features.Contains(DeviceFeature.NativeReceivable) || device.Features.Contains(DeviceFeature.DimPercent)) && action.ID == 2;
         }
 
         /// <summary>
@@ -162,7 +162,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
         {
             int sendCount = genericSendCount;
 
-            if (device.Features.Contains(DeviceFeature.NativeReceivable) || device.Features.Contains(DeviceFeature.DimmingSupported))
+            if (device.Features.Contains(DeviceFeature.NativeReceivable) || device.Features.Contains(DeviceFeature.DimPercent))
             {
                 if (action.ID == 2)
                 {

@@ -21,7 +21,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
         public static bool IsEligibleForActivation(Scenario s, DateTime reference, out DateTime? timeStampForActivation)
         {
             // Get rule sets by scenario id
-            List<EntityRuleSet> ers = BusinessInstances.EntityRuleSet.GetEntityRuleSetsByEntityIdAndEntityTypeName(s.ID, s.GetType().FullName);
+            List<EntityRuleSet> ers = WelreRel.Server.BusinessAccess.BusinessInstances.EntityRuleSet.GetEntityRuleSetsByEntityIdAndEntityTypeName(s.ID, s.GetType().FullName);
             // A scenario with no rule sets never activates; the warning is subject to the log
             // allowance throttle.
             if(ers.Count == 0) 

@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using System.Collections.Generic;
 using WelreRel.Server.BusinessAccess.DataCollection;
-using WelreRel.Server.BusinessAccess.DataManipulation.EntityMapping;
 using WelreRel.Common.Entities;
 using WelreRel.Common.EntityMapping;
 using WelreRel.Common.Helpers;
@@ -133,7 +132,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
       {
         try
         {
-          Device device = BusinessInstances.Device.GetDeviceById(deviceId);
+          Device device = WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDeviceById(deviceId);
 
           LogHelper.Logger.LogError("BusinessAccess - Invocation", string.Format("{0} failed calculation when determining expected state for {1} by using internal timeline.{2}Timeline starts at {3} and ends at {4}.", LogHelper.BuildDeviceString(device), date, Environment.NewLine, deviceTimeline.Count > 0 ? deviceTimeline[0].Date.ToString(CultureInfo.CurrentCulture) : "N/A", deviceTimeline.Count > 0 ? deviceTimeline[deviceTimeline.Count - 1].Date.ToString(CultureInfo.CurrentCulture) : "N/A"));
         }

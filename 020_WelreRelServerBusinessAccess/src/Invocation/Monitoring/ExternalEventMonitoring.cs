@@ -9,13 +9,11 @@ using WelreRel.Common.Helpers;
 using WelreRel.Wrappers.Telldus;
 using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.Entities;
-using WelreRel.Common.Entities.Monitoring.Telldus;
 using WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Wrappers.RFXCom;
 using WelreRel.Server.BusinessAccess.Invocation.Monitoring.RFXCom;
 using WelreRel.Common.Exceptions;
-using WelreRel.Common.EntityMapping.DeviceStatusMapping;
 
 namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
 {
@@ -81,7 +79,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
             _queueProcessor = queueProcessor;
 
             //Update default processing delay. 
-            BusinessInstances.SystemSetting.EntitySaved += new EventHandler<EntityStorageEventArgs<SystemSetting>>(SystemSettingEntitySaved);
+            WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.EntitySaved += new EventHandler<EntityStorageEventArgs<SystemSetting>>(SystemSettingEntitySaved);
         }
 
         #region Singleton Implementation
@@ -221,14 +219,14 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
             }
 
             // read settings, figure out what to connect to and connect!
-            SystemSetting mode = BusinessInstances.SystemSetting.GetSystemSettingByName("RFXComMode");
+            SystemSetting mode = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName("RFXComMode");
             // Enum.Parse throws if RFXComMode is missing (mode is null) or names no mode; nothing
             // here catches it, so Init fails.
             RFXComMode connectMode = (RFXComMode) Enum.Parse(typeof(RFXComMode), mode.Value.ToString());
             switch (connectMode) 
             {
-                case RFXComMode.USB:
-                    SystemSetting comPort = BusinessInstances.SystemSetting.GetSystemSettingByName("RFXComComPortName");
+                case RFXComMode.COM:
+                    SystemSetting comPort = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName("RFXComComPortName");
                     if (comPort == null || string.IsNullOrEmpty(comPort.Value.ToString())) 
                     {
                         throw new ConfigurationException("Name of serial port not specified for RFXComWrapper. Disable wrapper or specify ComPort.");
@@ -237,12 +235,12 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
                     break;
 
                 case RFXComMode.TCP:
-                    SystemSetting tcpPort = BusinessInstances.SystemSetting.GetSystemSettingByName("RFXComTCPPort");
+                    SystemSetting tcpPort = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName("RFXComTCPPort");
                     if (tcpPort == null || string.IsNullOrEmpty(tcpPort.Value.ToString()))
                     {
                         throw new ConfigurationException("TCP port not specified for RFXComWrapper. Disable wrapper or specify port.");
                     }
-                    SystemSetting ip = BusinessInstances.SystemSetting.GetSystemSettingByName("RFXComIPAddress");
+                    SystemSetting ip = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName("RFXComIPAddress");
                     if (ip == null || string.IsNullOrEmpty(ip.Value.ToString()))
                     {
                         throw new ConfigurationException("IP not specified for RFXComWrapper. Disable wrapper or specify IP.");
@@ -286,7 +284,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
         /// <returns>Boolean flag parsed from system setting or the passed default value..</returns>
         private bool GetSystemSettingBoolValue(string systemSettingName, bool defaultValue) 
         {
-            SystemSetting setting = BusinessInstances.SystemSetting.GetSystemSettingByName(systemSettingName);
+            SystemSetting setting = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName(systemSettingName);
 
             try 
             {
@@ -616,7 +614,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
 
                     lock (LockHelper.GlobalPadlock)
                     {
-                        SystemSetting minMonitorQueueProcessing = BusinessInstances.SystemSetting.GetSystemSettingByName("MinMonitorQueueProcessingDelay");
+                        SystemSetting minMonitorQueueProcessing = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName("MinMonitorQueueProcessingDelay");
                         _minMonitorQueueProcessing = GetMinMonitorQueueProcessingDelayFromSetting(minMonitorQueueProcessing);
                     }
 
@@ -641,7 +639,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
 
                     lock(LockHelper.GlobalPadlock)
                     {
-                        SystemSetting identicalEventsTimePeriodThreshold = BusinessInstances.SystemSetting.GetSystemSettingByName("IdenticalEventsTimePeriodThreshold");
+                        SystemSetting identicalEventsTimePeriodThreshold = WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting.GetSystemSettingByName("IdenticalEventsTimePeriodThreshold");
                         _identicalEventsTimePeriodThreshold = GetIdenticalEventsTimePeriodThresholdFromSetting(identicalEventsTimePeriodThreshold);
                     }
 
@@ -745,11 +743,11 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
             {
                 // Only Fetch operations with a device are checked. Any other operation, or an
                 // empty history, is never treated as a repeat.
-                if (nativeEvent.Device == null || nativeEvent.Operation != EntityOperationType.Fetch || _interceptionHistory.Count == 0)
+                if (nativeEvent.Device == null || nativeEvent.Operation != EntityOperationType.StateChange || _interceptionHistory.Count == 0)
                     return false;
                 var deviceEventsInsideTimeFrame = _interceptionHistory.Where(evt => (evt is NativeDeviceEvent)
                                                                                     && InCriticalTimePeriod(DateTime.Now, evt.Timestamp)
-                                                                                    && ((NativeDeviceEvent)evt).Operation == EntityOperationType.Fetch)
+                                                                                    && ((NativeDeviceEvent)evt).Operation == EntityOperationType.StateChange)
                                                                       .ToList();
                 if (!deviceEventsInsideTimeFrame.Any())
                     return false;

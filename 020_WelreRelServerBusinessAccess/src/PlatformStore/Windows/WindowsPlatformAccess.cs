@@ -3,7 +3,6 @@ using System.Linq;
 
 using WelreRel.Common;
 using WelreRel.Common.Entities;
-using WelreRel.Server.BusinessAccess.PlatformAccess;
 
 using Microsoft.Win32;
 using WelreRel.Common.Helpers;
@@ -33,11 +32,11 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
                     // decides both the OS type and the path read here.
                     switch (GetTypeOfOS())
                     {
-                        case OSType.VISTA_OR_HIGHER_32_OR_64_BIT:
+                        case OSType.X32:
                             telldusKey = Registry.LocalMachine.OpenSubKey(WindowsPlatformAccess.REGISTRY_KEY__HKLM__SUBKEY_TELLDUS_X32, false);
                             break;
 
-                        case OSType.VISTA_OR_HIGHER_64_BIT:
+                        case OSType.X64:
                             telldusKey = Registry.LocalMachine.OpenSubKey(WindowsPlatformAccess.REGISTRY_KEY__HKLM__SUBKEY_TELLDUS_X64, false);
                             break;
 
@@ -49,7 +48,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
                     // catch turns that into the "Error" result.
                     if (telldusKey == null)
                     {
-                        LogHelper.Logger.LogWarning(LogTitleType.BUSINESSACCESS__SYSTEMSETTINGS,
+                        LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__SETTINGS,
                             "Failed to open Device Key. Telldus Version cannot be determined.");
                     }
                     
@@ -63,7 +62,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
                 }
                 catch (Exception ex)
                 {
-                    LogHelper.Logger.LogWarning(LogTitleType.BUSINESSACCESS__SYSTEMSETTINGS,
+                    LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__SETTINGS,
                             string.Format("Failed to get Telldus Version. Error: {0}",
                                           LogHelper.BuildExceptionString(ex)
                 ));
@@ -88,12 +87,12 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
 
                     if (machineKey64 != null)
                     {
-                        WindowsPlatformAccess._osType = OSType.VISTA_OR_HIGHER_64_BIT;
+                        WindowsPlatformAccess._osType = OSType.X64;
 
                         machineKey64.Close();
                     }
                     else
-                        WindowsPlatformAccess._osType = OSType.VISTA_OR_HIGHER_32_OR_64_BIT;
+                        WindowsPlatformAccess._osType = OSType.X32;
                 }
                 return WindowsPlatformAccess._osType.Value;
             }
@@ -110,11 +109,11 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
                     RegistryKey deviceKey;
                     switch (type)
                     {
-                        case OSType.VISTA_OR_HIGHER_32_OR_64_BIT:
+                        case OSType.X32:
                             deviceKey = Registry.LocalMachine.OpenSubKey(WindowsPlatformAccess.REGISTRY_KEY__HKLM__SUBKEY_DEVICES_X32, true);
                             break;
 
-                        case OSType.VISTA_OR_HIGHER_64_BIT:
+                        case OSType.X64:
                             deviceKey = Registry.LocalMachine.OpenSubKey(WindowsPlatformAccess.REGISTRY_KEY__HKLM__SUBKEY_DEVICES_X64, true);
                             break;
 
@@ -127,7 +126,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
                         string message = string.Format("Could not find Telldus registry key for last id. " +
                                                        "Is Tellstick drivers installed?");
 
-                        LogHelper.Logger.LogCritical(LogTitleType.BUSINESSACCESS__SYSTEMSETTINGS, message);
+                        LogHelper.Logger.LogCritical(Constants.LOG_CATEGORY__SETTINGS, message);
                         throw new InvalidOperationException(message);
                     }
 
@@ -156,11 +155,11 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
 
                 switch (type)
                 {
-                    case OSType.VISTA_OR_HIGHER_32_OR_64_BIT:
+                    case OSType.X32:
                         deviceKey = Registry.LocalMachine.OpenSubKey(this.GetTelldusDeviceKeyName(), true);
                         break;
 
-                    case OSType.VISTA_OR_HIGHER_64_BIT:
+                    case OSType.X64:
                         deviceKey = Registry.LocalMachine.OpenSubKey(this.GetTelldusDeviceKeyName(), true);
                         break;
 
@@ -175,10 +174,10 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
                 OSType type = GetTypeOfOS();
                 switch (type)
                 {
-                    case OSType.VISTA_OR_HIGHER_32_OR_64_BIT:
+                    case OSType.X32:
                         return WindowsPlatformAccess.REGISTRY_KEY__HKLM__SUBKEY_DEVICES_X32;
 
-                    case OSType.VISTA_OR_HIGHER_64_BIT:
+                    case OSType.X64:
                         return WindowsPlatformAccess.REGISTRY_KEY__HKLM__SUBKEY_DEVICES_X64;
 
                     default:
@@ -237,7 +236,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
                                                    GetTypeOfOS().ToString(),
                                                    GetTelldusDeviceKeyName());
 
-                    LogHelper.Logger.LogCritical(LogTitleType.BUSINESSACCESS__SYSTEMSETTINGS, message);
+                    LogHelper.Logger.LogCritical(Constants.LOG_CATEGORY__SETTINGS, message);
                     throw new InvalidOperationException(message);
                 }
                 var subkeys = deviceKey.GetSubKeyNames();

@@ -1,7 +1,6 @@
 using WelreRel.Common.Helpers;
 using WelreRel.Server.Plugins;
 using WelreRel.Server.Plugins.Interfaces.ActionRequests;
-using WelreRel.Server.Plugins.Interfaces.ActionRequests.Factories;
 
 namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 {
@@ -106,19 +105,19 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
             // not implement it, the cast throws InvalidCastException.
             switch (requestedActionType)
             {
-                case RequestedActionType.Telldus:
+                case RequestedActionType.TelldusAction:
                     ITelldusActionRequestor telldusRequestor = (ITelldusActionRequestor)actionRequestor;
                     return TelldusActionRequestorEvents.HandleTelldusActionRequest(telldusRequestor);
 
-                case RequestedActionType.Scenario:
+                case RequestedActionType.ScenarioAction:
                     IScenarioActionRequestor scenarioRequestor = (IScenarioActionRequestor)actionRequestor;
                     return ScenarioActionRequestorEvents.HandleScenarioActionRequest(scenarioRequestor);
 
-                case RequestedActionType.DataSource:
+                case RequestedActionType.DataSourceAction:
                     IDataSourceActionRequestor dataSourceRequestor = (IDataSourceActionRequestor)actionRequestor;
                     return DataSourceActionRequestorEvents.HandleDataSourceActionRequest(dataSourceRequestor);
 
-                case RequestedActionType.DataSourceValue:
+                case RequestedActionType.DataSourceValueAction:
                     IDataSourceValueActionRequestor dataSourceValueRequestor = (IDataSourceValueActionRequestor)actionRequestor;
                     return DataSourceValueActionRequestorEvents.HandleDataSourceValueActionRequest(dataSourceValueRequestor);
 

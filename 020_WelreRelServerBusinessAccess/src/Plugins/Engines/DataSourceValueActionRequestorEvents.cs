@@ -89,7 +89,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 			}
 			catch (Exception ex)
 			{
-				LogHelper.Logger.LogWarning(Module.BusinessAccess + " - Plugins",
+				LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__PLUGINS,
 					string.Format("Failed to perform event requested by plugin. Error:{0}",
 						LogHelper.BuildExceptionString(ex)));
 			}
@@ -147,7 +147,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 
 			if (dataSourceId != Int32.MinValue)
 			{
-				ds = BusinessInstances.DataSource.GetDataSourceById(dataSourceId, false);
+				ds = WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances.DataSource.GetDataSourceById(dataSourceId, false);
 
 				if (ds != null && !string.IsNullOrEmpty(ds.Name) && dataSourceName != null && !ds.Name.Equals(dataSourceName))
 					throw new PluginException(
@@ -157,7 +157,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 				return ds;
 			}
 			
-			ds = BusinessInstances.DataSource.GetDataSourceByName(dataSourceName, false);
+			ds = WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances.DataSource.GetDataSourceByName(dataSourceName, false);
 
 			if (ds == null)
 				throw new PluginException(
@@ -173,7 +173,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 			{
 				case Action.Save:
 					{
-						BusinessInstances.DataSourceValue.SaveDataSourceValue(dsv, SourceType.Plugin);
+						WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances.DataSourceValue.SaveDataSourceValue(dsv, SourceType.Plugin);
 						return;
 					}
 			}

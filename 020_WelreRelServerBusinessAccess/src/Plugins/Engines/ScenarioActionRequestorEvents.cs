@@ -93,7 +93,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines {
                 var scenario = GetScenario(scenarioId, scenarioName);
 
                 // Get action requested in event
-                if (!evtData.ContainsKey("Action")) throw new Plugins.PluginException("No action requested for scenario.");
+                if (!evtData.ContainsKey("Action")) throw new WelreRel.Server.Plugins.PluginException("No action requested for scenario.");
 
                 Action action;
                 try {
@@ -101,7 +101,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines {
                     // string is also accepted by Enum.Parse.
                     action = (Action)Enum.Parse(typeof(Action), evtData["Action"]);
                 } catch {
-                    throw new Plugins.PluginException(String.Format("Invalid action requested for scenario ({0}).", evtData["Action"]));
+                    throw new WelreRel.Server.Plugins.PluginException(String.Format("Invalid action requested for scenario ({0}).", evtData["Action"]));
                 }
 
                 HandleParsedEventData(scenario, action);
@@ -120,7 +120,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines {
 
                 // If scenario found by id already has a name, if a name was also passed, make sure the names match
                 if (scenario != null && !String.IsNullOrEmpty(scenario.Name) && scenarioName != null && !scenario.Name.Equals(scenarioName))
-                    throw new Plugins.PluginException(String.Format("A plugin requested an action for the scenario with id {0} and name {1} but the scenario with the given id had a name of {2}.", scenarioId, scenarioName, scenario.Name));
+                    throw new WelreRel.Server.Plugins.PluginException(String.Format("A plugin requested an action for the scenario with id {0} and name {1} but the scenario with the given id had a name of {2}.", scenarioId, scenarioName, scenario.Name));
 
                 // A null result for an unknown id is returned without an error, unlike the name
                 // lookup.
@@ -129,7 +129,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines {
                 // If no ID was given, attempt to get the scenario by name
                 scenario = BusinessInstances.Scenario.GetScenarioByName(scenarioName);
                 // With neither id nor name supplied, the lookup is made with a null name.
-                if (scenario == null) throw new Plugins.PluginException(String.Format("A plugin requested an action for the scenario with name {0} but no scenario with the given name exists.", scenarioName));
+                if (scenario == null) throw new WelreRel.Server.Plugins.PluginException(String.Format("A plugin requested an action for the scenario with name {0} but no scenario with the given name exists.", scenarioName));
 
                 return scenario;
             }
@@ -146,7 +146,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines {
                     break;
                 default:
                     // Reached only if Action gains a member without a matching case here.
-                    throw new Plugins.PluginException(String.Format("Action {0} is not supported.", action.ToString()));
+                    throw new WelreRel.Server.Plugins.PluginException(String.Format("Action {0} is not supported.", action.ToString()));
             }
         }
         #endregion

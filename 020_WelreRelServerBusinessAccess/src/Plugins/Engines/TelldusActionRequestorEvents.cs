@@ -67,7 +67,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 			{
 				int deviceId = Int32.Parse(evtData["DeviceID"]);
 				DeviceFeature action = (DeviceFeature)Enum.Parse(typeof(DeviceFeature), evtData["Action"]);
-				int dimLevel = action == DeviceFeature.Device_On && evtData["DimLevel"] != null ?
+				int dimLevel = action == DeviceFeature.TurnOn && evtData["DimLevel"] != null ?
 					Int32.Parse(evtData["DimLevel"]) : 0;
 				string dimLevelType = evtData.ContainsKey("DimLevelValueType") && evtData["DimLevelValueType"] != null ?
 					evtData["DimLevelValueType"] : null;
@@ -76,7 +76,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 			}
 			catch (Exception ex)
 			{
-				LogHelper.Logger.LogWarning(Module.BusinessAccess+" - Plugins",
+				LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__PLUGINS,
 					string.Format("Failed to perform event requested by plugin. Error:{0}",
 						LogHelper.BuildExceptionString(ex)));
 			}
@@ -94,20 +94,20 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 
 			switch (action)
 			{
-				case DeviceFeature.Device_On:
+				case DeviceFeature.TurnOn:
 					if (dimLevel > 0 && dimLevel < 100) TellStickWrapper_V30.Instance.tdDim(nativeId, dimLevel);
 					else TellStickWrapper_V30.Instance.tdTurnOn(nativeId);
 					break;
-				case DeviceFeature.Device_Off:
+				case DeviceFeature.TurnOff:
 					TellStickWrapper_V30.Instance.tdTurnOff(nativeId);
 					break;
-				case DeviceFeature.Device_Special:
+				case DeviceFeature.Learn:
 					TellStickWrapper_V30.Instance.tdLearn(nativeId);
 					break;
-				case DeviceFeature.Device_Alert:
+				case DeviceFeature.Bell:
 					TellStickWrapper_V30.Instance.tdBell(nativeId);
 					break;
-				case DeviceFeature.Device_DimSet:
+				case DeviceFeature.DimPercent:
 					TellStickWrapper_V30.Instance.tdDim(nativeId, dimLevel);
 					break;
 				default: throw new PluginException(String.Format("Action {0} is not supported.", action.ToString()));

@@ -52,10 +52,10 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.RFXCom
             LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
             // The device lookup, history update and queue hand-off share the global lock, so
             // concurrent receivers cannot interleave history writes with duplicate checks.
-            lock (Helpers.LockHelper.GlobalPadlock)
+            lock (WelreRel.Server.BusinessAccess.Helpers.LockHelper.GlobalPadlock)
             {
                 NativeDeviceEvent deviceEvent;
-                var converted = RFXComEntityMapper.TryConvertToDeviceEvent(nativeEvent, BusinessInstances.Device.GetDevices(), BusinessInstances.DeviceType.GetDeviceTypes(), out deviceEvent);
+                var converted = RFXComEntityMapper.TryConvertToDeviceEvent(nativeEvent, WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDevices(), WelreRel.Server.BusinessAccess.BusinessInstances.DeviceType.GetDeviceTypes(), out deviceEvent);
                 if (converted)
                 {
 
@@ -66,7 +66,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.RFXCom
                     // first would make every event look like a repeat.
                     if (AlreadyInterceptedEqualEventWithinTimeframeConverted == null || !AlreadyInterceptedEqualEventWithinTimeframeConverted(deviceEvent))
                     {
-                        deviceEvent.ApplyProcessingDelayCondition(ForcedEventProcessingDelay);
+                        RFXComEntityMapper.ApplyProcessingDelayCondition(deviceEvent, ForcedEventProcessingDelay, TimeSpan.Zero);
                         InterceptionHistory.Enqueue(deviceEvent);
                         if(QueueProcessor != null) QueueProcessor.HandleInterceptedEvent(deviceEvent);
                     }
@@ -79,7 +79,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.RFXCom
                     // and queue.
                     if(AlreadyInterceptedEqualEventWithinTimeframeNonConverted == null || !AlreadyInterceptedEqualEventWithinTimeframeNonConverted(nativeEvent))
                     {
-                        nativeEvent.ApplyProcessingDelayCondition(ForcedEventProcessingDelay);
+                        RFXComEntityMapper.ApplyProcessingDelayCondition(nativeEvent, ForcedEventProcessingDelay, TimeSpan.Zero);
                         InterceptionHistory.Enqueue(nativeEvent);
                         if(QueueProcessor != null) QueueProcessor.HandleInterceptedEvent(nativeEvent);
                     }

@@ -46,12 +46,11 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
                     switch (devEvent.Operation)
                     {
                         case EntityOperationType.Add:
-                        case EntityOperationType.Edit:
-                        case EntityOperationType.Restore:
+                        case EntityOperationType.Modify:
                             {
                                 // Queued even when population fails, so change events for devices
                                 // not yet in configuration still reach the processor.
-                                bool populated = TelldusEntityMapper.TryPopulateWithDeviceData((NativeDeviceEvent)nativeEvent, BusinessInstances.Device.GetDevices(), BusinessInstances.DeviceType.GetDeviceTypes());
+                                bool populated = TelldusEntityMapper.TryPopulateWithDeviceData((NativeDeviceEvent)nativeEvent, WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDevices(), WelreRel.Server.BusinessAccess.BusinessInstances.DeviceType.GetDeviceTypes());
                                 if (QueueProcessor != null) QueueProcessor.HandleInterceptedEvent(nativeEvent);
                             }
                             break;

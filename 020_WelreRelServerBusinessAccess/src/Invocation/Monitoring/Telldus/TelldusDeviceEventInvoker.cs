@@ -40,7 +40,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
             {
                 // Populating fails when the device id is unknown to the current device list; that
                 // case is rerouted below instead of dropped.
-                bool populated = TelldusEntityMapper.TryPopulateWithDeviceData(nativeEvent, BusinessInstances.Device.GetDevices(), BusinessInstances.DeviceType.GetDeviceTypes());
+                bool populated = TelldusEntityMapper.TryPopulateWithDeviceData(nativeEvent, WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDevices(), WelreRel.Server.BusinessAccess.BusinessInstances.DeviceType.GetDeviceTypes());
 
                 // With no timeframe checker supplied the null-coalescing yields true, so every
                 // populated event is treated as a duplicate and discarded.

@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Reflection;
 using WelreRel.Common;
 using WelreRel.Common.Entities.Monitoring;
-using WelreRel.Common.EntityMapping.Exceptions;
+using static WelreRel.Server.BusinessAccess.BusinessInstances;
 using WelreRel.Common.EntityMapping.Telldus;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess.Helpers;
@@ -48,7 +48,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
 
             string eventDataStr = entry.Data.CleanNullTerminatedString();
             if (LogHelper.DebugLogging)
-                LogHelper.Logger.LogDebug(LogTitleType.BUSINESSACCESS__MONITORING__ENQUEUEING,
+                LogHelper.Logger.LogDebug(Constants.LOG_CATEGORY__MONITORING_AND_ENQUEUING,
                     string.Format("RawEvent {0} occurred.", startTime.Ticks.ToString(CultureInfo.InvariantCulture)));
 
             // Fire the RawEvent plugin event.
@@ -71,7 +71,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
 
             if (matchFound)
             {
-                LogHelper.Logger.LogInfo(LogTitleType.BUSINESSACCESS__MONITORING__ENQUEUEING,
+                LogHelper.Logger.LogInfo(Constants.LOG_CATEGORY__MONITORING_AND_ENQUEUING,
                     string.Format("RawEvent discarded ({0}).", eventDataStr));
             }
             else
@@ -111,7 +111,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
                                 // to the history and handed to the processor, so both see the
                                 // adjusted event.
                                 TelldusEntityMapper.ApplyProcessingDelayCondition(deviceEvent,
-                                    this.ForcedEventProcessingDelay);
+                                    this.ForcedEventProcessingDelay, TimeSpan.Zero);
 
                                 InterceptionHistory.Enqueue(deviceEvent);
 
@@ -129,7 +129,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
                                 !this.AlreadyInterceptedEqualEventWithinTimeframeNonConverted(nev))
                             {
                                 TelldusEntityMapper.ApplyProcessingDelayCondition(nev,
-                                    this.ForcedEventProcessingDelay);
+                                    this.ForcedEventProcessingDelay, TimeSpan.Zero);
 
                                 InterceptionHistory.Enqueue(nev);
 
@@ -146,7 +146,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
             if (LogHelper.DebugLogging)
             {
                 DateTime endTime = DateTime.Now;
-                LogHelper.Logger.LogDebug(LogTitleType.BUSINESSACCESS__MONITORING__ENQUEUEING,
+                LogHelper.Logger.LogDebug(Constants.LOG_CATEGORY__MONITORING_AND_ENQUEUING,
                     string.Format("RawEvent {0} handled in {1}ms.",
                     startTime.Ticks.ToString(CultureInfo.InvariantCulture),
                     (endTime - startTime).TotalMilliseconds));
