@@ -1,0 +1,101 @@
+using System;
+using System.IO;
+using System.Linq;
+using WelreRel.Common.Entities;
+using WelreRel.Common.SunCalc.Helpers;
+using WelreRel.Server.BusinessAccess;
+using WelreRel.Server.BusinessAccess.Helpers;
+using WelreRel.Server.BusinessAccess.Invocation.Engines;
+using WelreRel.Server.BusinessAccess.Utils;
+using WelreRel.Wrappers.Telldus;
+using Xunit;
+using DeviceActionEntry = WelreRel.Server.BusinessAccess.Invocation.DeviceActionEntry;
+
+namespace WelreRel.Tests
+{
+    /// <summary>
+    /// The business layer on the test database; each test saves its own devices.
+    /// </summary>
+    public class BusinessTests
+    {
+        private const int ArctechSelfLearningSwitchTypeId = 2;
+
+        private static Device NewDevice(string name)
+        {
+            return new Device
+            {
+                Name = name + " " + Guid.NewGuid(),
+                DeviceCode = "123:1",
+                Type = new DeviceType { ID = ArctechSelfLearningSwitchTypeId, IsLightweight = true },
+                Mode = new DeviceMode { ID = 2, IsLightweight = true },
+                DayRule = DayRule.Normal,
+                Enabled = true
+            };
+        }
+
+        [Fact]
+        public void WeekdayScheduleTurnsOnOnFridayOnlyAndOffAtSunrise()
+        {
+            var device = NewDevice("Porch");
+            device.TurnOffAtSunrise = true;
+            int deviceId = BusinessInstances.Device.SaveDevice(device, false);
+
+            int scheduleId = BusinessInstances.Schedule.SaveSchedule(new Schedule { Name = "Weekdays " + deviceId, Enabled = true });
+            var weekdays = new[] { DayOfWeek.Monday, DayOfWeek.Tuesday, DayOfWeek.Wednesday, DayOfWeek.Thursday, DayOfWeek.Friday }.ToList();
+            BusinessInstances.ScheduleEntry.SaveScheduleEntry(new ScheduleEntry { ScheduleId = scheduleId, Enabled = true, DaysOfWeek = weekdays,
+                TimeTriggered = new DateTime(2000, 1, 1, 6, 0, 0), Action = new DeviceAction { ID = 2, IsLightweight = true } });
+            BusinessInstances.ScheduleEntry.SaveScheduleEntry(new ScheduleEntry { ScheduleId = scheduleId, Enabled = true, DaysOfWeek = weekdays,
+                TimeTriggered = new DateTime(2000, 1, 1, 22, 0, 0), Action = new DeviceAction { ID = 1, IsLightweight = true } });
+            BusinessInstances.ScheduleDevice.SaveScheduleDeviceConnection(scheduleId, deviceId);
+
+            // Friday 12 and Saturday 13 January 2024, at the seeded location (Stockholm).
+            DateTime friday = new DateTime(2024, 1, 12);
+            DeviceEvent[] events = BusinessInstances.ScheduleCalcAccess.GetCalculatedDeviceEventsByDeviceIdAndScheduleModeId(
+                deviceId, 1, friday, friday.AddDays(2), ScheduleCalculationMode.Default, new DeviceAction[0]);
+
+            DateTime sunrise = SunCalcHelper.GetSunEventSetByDate(GeoUtils.GetCoordinates(), friday).Sunrise;
+            // The 22:00 turn off repeats the state the sunrise turn off gave, so it merges away;
+            // Saturday has no events.
+            Assert.Equal(new[] { friday.AddHours(6), sunrise }, events.Select(e => e.Date).OrderBy(d => d).ToArray());
+            Assert.Equal(new[] { 2, 1 }, events.OrderBy(e => e.Date).Select(e => e.Action.ID).ToArray());
+        }
+
+        [Fact]
+        public void TurnOnGoesThroughTheWrapperToTheTellStick()
+        {
+            string standInDir = Path.Combine(Path.GetTempPath(), "tellstick-" + Guid.NewGuid());
+            Directory.CreateDirectory(standInDir);
+            Environment.SetEnvironmentVariable("TELLDUS_STANDIN_DIR", standInDir);
+            var tellStick = TellStickWrapper_V30.Instance;
+            int nativeId = tellStick.tdAddDevice();
+            tellStick.tdSetName(nativeId, "Hall");
+            tellStick.tdSetProtocol(nativeId, "arctech");
+            tellStick.tdSetModel(nativeId, "selflearning-switch");
+
+            var device = NewDevice("Hall");
+            device.NativeID = nativeId.ToString();
+            new InvocationEngine().PerformAction(new DeviceActionEntry { Device = device, Action = new DeviceAction { ID = 2, Name = "TurnOn" } });
+
+            Assert.Contains("turnon device " + nativeId, File.ReadAllText(Path.Combine(standInDir, "tellstick-commands.log")));
+        }
+
+        [Fact]
+        public void WithoutLicenceTheServerDisablesDevicesBeyondFive()
+        {
+            var settings = BusinessInstances.SystemSetting;
+            var devices = BusinessInstances.Device;
+            foreach (var enabled in devices.GetDevices().Where(d => d.Enabled))
+            {
+                enabled.Enabled = false;
+                devices.SaveDevice(enabled, false);
+            }
+            int[] ids = Enumerable.Range(0, 6).Select(i => devices.SaveDevice(NewDevice("Lamp " + i), false)).ToArray();
+
+            Assert.True(new LicenseHelper(ref settings, ref devices).CheckLicenseAndAdjustDevices());
+
+            var saved = devices.GetDevices().Where(d => ids.Contains(d.ID)).ToList();
+            Assert.Equal(5, saved.Count(d => d.Enabled));
+            Assert.Single(saved, d => !d.Enabled && d.DisabledByServer);
+        }
+    }
+}
