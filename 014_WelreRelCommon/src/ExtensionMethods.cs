@@ -128,6 +128,37 @@ namespace WelreRel.Common
             return false;
         }
 
+        /// <summary>
+        /// True when the string is a date and time of day as the current culture or ISO 8601 writes
+        /// them, e.g. "2011-03-01 12:30".
+        /// </summary>
+        public static bool IsValidAsDateTimeValue(this string valueString)
+        {
+            return IsValidAsDateTimeOfFormats(valueString, "g", "G", "yyyy-MM-dd HH:mm", "yyyy-MM-dd HH:mm:ss");
+        }
+
+        /// <summary>
+        /// True when the string is a date as the current culture or ISO 8601 writes it, e.g. "2011-03-01".
+        /// </summary>
+        public static bool IsValidAsDateValue(this string valueString)
+        {
+            return IsValidAsDateTimeOfFormats(valueString, "d", "yyyy-MM-dd");
+        }
+
+        /// <summary>
+        /// True when the string is a time of day alone, e.g. "12:30" or "12:30:15".
+        /// </summary>
+        public static bool IsValidAsTimeValue(this string valueString)
+        {
+            return IsValidAsDateTimeOfFormats(valueString, "t", "T", "HH:mm", "HH:mm:ss");
+        }
+
+        private static bool IsValidAsDateTimeOfFormats(string valueString, params string[] formats)
+        {
+            DateTime tester;
+            return !String.IsNullOrEmpty(valueString) && DateTime.TryParseExact(valueString, formats, System.Globalization.CultureInfo.CurrentCulture, System.Globalization.DateTimeStyles.None, out tester);
+        }
+
         public static DeviceFeature[] GetFeatures(this DeviceTypeCategory cat)
         {
             if (cat == DeviceTypeCategory.SelfLearningDimmer)
@@ -254,13 +285,26 @@ namespace WelreRel.Common
         }
 
         /// <summary>
+        /// Fills date format items in the address with the current time, so that
+        /// file:///data/{0:yyyyMMdd}.txt names today's file. An address without items is returned as is.
+        /// </summary>
+        public static Uri ToDateFormattedUri(this Uri address)
+        {
+            if (address == null || !address.OriginalString.Contains("{"))
+                return address;
+
+            return new Uri(String.Format(address.OriginalString, DateTime.Now));
+        }
+
+        /// <summary>
         /// Used to determine whether we can use a .NET 4.0 specific FileSystemWatcher.
         /// </summary>
         public static bool IsEligableForPollByFileSystemWatcher(this Uri address, bool verifyDrives)
         {
             bool addressLooksOk = address.IsFile && address.Scheme.Equals("file") && address.IsAbsoluteUri;
 
-            if (!addressLooksOk || !verifyDrives)
+            // Drive letters exist on Windows only; elsewhere a path has no drive to verify.
+            if (!addressLooksOk || !verifyDrives || PlatformHelper.GetPlatform() != OSPlatform.Windows)
                 return addressLooksOk;
 
             if (address.Segments.Length > 1)

@@ -51,7 +51,12 @@ namespace WelreRel.Common.Entities {
 		[EnumMember]
 		Time,
 		[EnumMember]
-		WhenModified
+		WhenModified,
+		/// <summary>
+		/// Collected when asked for, and at once after its settings change; not on a schedule.
+		/// </summary>
+		[EnumMember]
+		Manual
 	}
 }
 namespace WelreRel.Common.Entities {
@@ -315,7 +320,21 @@ namespace WelreRel.Common.Entities {
 		[EnumMember]
 		Stop = 1024,
 		[EnumMember]
-		Toggle = 2048
+		Toggle = 2048,
+		[EnumMember]
+		RGB = 4096,
+		[EnumMember]
+		Thermostat = 8192,
+		[EnumMember]
+		DirectSend = 16384,
+		[EnumMember]
+		NativeReceivable = 32768,
+		[EnumMember]
+		CustomGui = 65536,
+		[EnumMember]
+		StateLock = 131072,
+		[EnumMember]
+		StateFadeIn = 262144
 	}
 }
 namespace WelreRel.Common.Entities.DeviceTypes.Abstract
@@ -350,7 +369,9 @@ namespace WelreRel.Common.Entities {
 		[EnumMember]
 		ScheduleAndRuleDriven,
 		[EnumMember]
-		SemiAuto
+		SemiAuto,
+		[EnumMember]
+		Manual
 	}
 }
 namespace WelreRel.Common.Entities {
@@ -365,6 +386,14 @@ namespace WelreRel.Common.Entities {
 		public DeviceState State;
 		[DataMember(IsRequired=true, Name="DimLevel", Order=3)]
 		public int? DimLevel;
+		/// <summary>
+		/// Where the expected state came from. Not a data member.
+		/// </summary>
+		public ActionMetadata Metadata;
+		/// <summary>
+		/// True when no state is given, or the state is the "not defined" state with id -1.
+		/// </summary>
+		public bool IsUndefined { get { return State == null || State.ID == -1; } }
 	}
 }
 namespace WelreRel.Common.Entities {

@@ -1,5 +1,5 @@
 using WelreRel.Common.Entities;
-using WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances;
+using static WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances;
 using WelreRel.Common.Helpers;
 using System;
 
