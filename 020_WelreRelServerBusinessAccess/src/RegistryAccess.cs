@@ -64,6 +64,16 @@ namespace WelreRel.Server.BusinessAccess
             Access.SynchronizeDeviceNameDeviceCodeAndDeviceTypeWithPlatformStore();
         }
 
+        public RegistryMode GetRegistryMode()
+        {
+            return Access.GetRegistryMode();
+        }
+
+        public void SetRegistryMode(RegistryMode newMode)
+        {
+            Access.SetRegistryMode(newMode);
+        }
+
         #region Internal methods
 
         /// <summary>

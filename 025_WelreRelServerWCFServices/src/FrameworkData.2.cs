@@ -23,23 +23,15 @@ using WelreRel.Common.Contracts.Framework.Synchronization;
 using WelreRel.Common.Contracts.Framework.Version;
 using WelreRel.Common.Contracts.Framework.Devices;
 using WelreRel.Common.Entities;
-using WelreRel.Common.Entities.Events;
 using WelreRel.Common.Exceptions;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess;
 using WelreRel.Server.BusinessAccess.Cache;
-using WelreRel.Server.BusinessAccess.CentralHubAccess;
-using WelreRel.Server.BusinessAccess.DeviceAccess;
-using WelreRel.Server.BusinessAccess.Framework.Devices;
-using WelreRel.Server.BusinessAccess.Framework.Scenarios;
-using WelreRel.Server.BusinessAccess.Framework.Settings;
-using WelreRel.Server.BusinessAccess.Framework.States;
+using static WelreRel.Server.BusinessAccess.DeviceAccess;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.Engines;
-using WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess;
+using static WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess;
 using WelreRel.Server.BusinessAccess.PowerConsumption;
-using WelreRel.Server.BusinessAccess.QueueAgent;
-using WelreRel.Common.Contracts.Framework.Schedules.UserDefined.EntryParts;
 using System.ServiceModel;
 using WelreRel.Common.CentralHub;
 
@@ -409,8 +401,8 @@ namespace WelreRel.Server.WCFServices
                     access.PerformActionByDeviceId(deviceId, switchToSemiAuto, actionId, dimLvl, true, true, ActionMetadata.WCF);
                 LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
 
-                // Void operations log ReturnType.Void with a null value.
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), requestStarted, ReturnType.Void, null, new object[] { deviceId, switchToSemiAuto, actionId, dimLvl });
+                // Void operations log ReturnType.None with a null value.
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), requestStarted, ReturnType.None, null, new object[] { deviceId, switchToSemiAuto, actionId, dimLvl });
             }
             catch (Exception ex)
             {
@@ -436,7 +428,7 @@ namespace WelreRel.Server.WCFServices
                     access.CancelSemiAutoModeByDeviceId(deviceId);
                 LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
 
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), requestStarted, ReturnType.Void, null, new object[] { deviceId });
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), requestStarted, ReturnType.None, null, new object[] { deviceId });
             }
             catch (Exception ex)
             {

@@ -26,9 +26,9 @@ using WelreRel.Common.Contracts.Framework.Version;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess;
-using WelreRel.Server.BusinessAccess.DeviceAccess;
+using static WelreRel.Server.BusinessAccess.DeviceAccess;
 using WelreRel.Server.BusinessAccess.Helpers;
-using WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess;
+using static WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess;
 using WelreRel.Common.Contracts.Framework.States;
 using WelreRel.Common.Contracts.Framework.Monitoring;
 using WelreRel.Common.Contracts.Framework.Modes;
@@ -190,7 +190,7 @@ namespace WelreRel.Server.WCFServices
                 // The return type is Void and the value is null because this method returns
                 // nothing. All four arguments, including a null dimLvl, are repeated in the log
                 // entry.
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), startTime, ReturnType.Void,null, deviceGroupId, switchToSemiAuto, actionId, dimLvl);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), startTime, ReturnType.None,null, deviceGroupId, switchToSemiAuto, actionId, dimLvl);
             }
             catch (Exception ex)
             {
@@ -226,7 +226,7 @@ namespace WelreRel.Server.WCFServices
             // Release global padlock
             LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
 
-            LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), startTime, ReturnType.Void, null, deviceGroupId);
+            LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), startTime, ReturnType.None, null, deviceGroupId);
         }
         catch (Exception ex)
         {

@@ -9,7 +9,7 @@ namespace WelreRel.Server.WCFServices
     using WelreRel.Common.Entities;
     using WelreRel.Common.Helpers;
     using WelreRel.Server.BusinessAccess;
-    using WelreRel.Server.BusinessAccess.DeviceAccess;
+    using static WelreRel.Server.BusinessAccess.DeviceAccess;
     using WelreRel.Server.BusinessAccess.Helpers;
     using WelreRel.Common.SunCalc.Helpers;
 
@@ -52,7 +52,7 @@ namespace WelreRel.Server.WCFServices
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
                 // The result and the id are logged together so that a false outcome can be traced
                 // back to the id that was requested.
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, id);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, id);
 
                 return result;
             }
@@ -129,7 +129,7 @@ namespace WelreRel.Server.WCFServices
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
                 // Logged as a success together with the returned integer, whatever that integer's
                 // value is.
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, d);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, d);
 
                 return result;
             }
@@ -163,7 +163,7 @@ namespace WelreRel.Server.WCFServices
                 }
 
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, id);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, id);
 
                 return result;
             }
@@ -199,7 +199,7 @@ namespace WelreRel.Server.WCFServices
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
                 // A null result still counts as a success. The logger receives the null as the
                 // value.
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, id);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, id);
 
                 return result;
             }
@@ -235,7 +235,7 @@ namespace WelreRel.Server.WCFServices
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
                 // The name is logged exactly as the caller sent it, including a null or empty
                 // name.
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, name);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, name);
 
                 return result;
             }
@@ -275,7 +275,7 @@ namespace WelreRel.Server.WCFServices
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
                 // The nullable result is logged as it is, so a request that returns no time is
                 // still logged as a success.
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, cs, d);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, cs, d);
 
                 return result;
             }
@@ -309,7 +309,7 @@ namespace WelreRel.Server.WCFServices
                 }
 
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, cs, d);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, cs, d);
 
                 return result;
             }
@@ -343,7 +343,7 @@ namespace WelreRel.Server.WCFServices
                 }
 
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, cs, d);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, cs, d);
 
                 return result;
             }
@@ -377,7 +377,7 @@ namespace WelreRel.Server.WCFServices
                 }
 
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, cs, d);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, cs, d);
 
                 return result;
             }
@@ -412,7 +412,7 @@ namespace WelreRel.Server.WCFServices
                 }
 
                 LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
-                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Success, result, cs, d);
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result, cs, d);
 
                 return result;
             }
@@ -433,7 +433,7 @@ namespace WelreRel.Server.WCFServices
             // This delegates to the platform-store method with the configuration-file provider and
             // no store parameters. The registry request therefore gets the same logging and
             // locking as that method.
-            return GetDevicesNotFoundInPlatformStore(PlatformStoreProvider.TelldusTelldusCenterConfFile, null);
+            return GetDevicesNotFoundInPlatformStore(PlatformStoreProvider.TelldusCenter, null);
         }
 
         /// <summary>
@@ -443,7 +443,7 @@ namespace WelreRel.Server.WCFServices
         {
             // This delegates with the same provider and null parameters, so the call is logged
             // under the platform-store method's name.
-            return GetDevicesFromPlatformStore(PlatformStoreProvider.TelldusTelldusCenterConfFile, null);
+            return GetDevicesFromPlatformStore(PlatformStoreProvider.TelldusCenter, null);
         }
 
         /// <summary>
@@ -452,7 +452,7 @@ namespace WelreRel.Server.WCFServices
         public int SynchronizeStoredDevicesWithRegistry()
         {
             // The count returned by the platform-store sync is passed back unchanged.
-            return SynchronizeStoredDevicesWithPlatformStore(PlatformStoreProvider.TelldusTelldusCenterConfFile, null);
+            return SynchronizeStoredDevicesWithPlatformStore(PlatformStoreProvider.TelldusCenter, null);
         }
 
         /// <summary>
@@ -461,7 +461,7 @@ namespace WelreRel.Server.WCFServices
         public void SynchronizeDeviceNameDeviceCodeAndDeviceTypeWithRegistry()
         {
             // The work and its logging happen in the platform-store method this calls.
-            SynchronizeDevicePropertiesWithPlatformStore(PlatformStoreProvider.TelldusTelldusCenterConfFile, null);
+            SynchronizeDevicePropertiesWithPlatformStore(PlatformStoreProvider.TelldusCenter, null);
         }
 
         /// <summary>
@@ -488,6 +488,68 @@ namespace WelreRel.Server.WCFServices
             catch (Exception ex)
             {
                 LogServiceRequestFailed(MethodInfo.GetCurrentMethod(), startTime, ex);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// <see cref="IRegistryContract.GetRegistryMode"/>
+        /// </summary>
+        public RegistryMode GetRegistryMode()
+        {
+            DateTime startTime = DateTime.Now;
+
+            LogServiceRequestInitialized(MethodInfo.GetCurrentMethod());
+            RegistryAccess e = BusinessInstances.Registry;
+
+            try
+            {
+                LogHelper.LogLockTaken(MethodInfo.GetCurrentMethod());
+
+                RegistryMode result;
+
+                lock (LockHelper.GlobalPadlock)
+                {
+                    result = e.GetRegistryMode();
+                }
+
+                LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.Value, result);
+
+                return result;
+            }
+            catch (Exception ex)
+            {
+                LogServiceRequestFailed(MethodInfo.GetCurrentMethod(), startTime, ex);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// <see cref="IRegistryContract.SetRegistryMode"/>
+        /// </summary>
+        public void SetRegistryMode(RegistryMode newMode)
+        {
+            DateTime startTime = DateTime.Now;
+
+            LogServiceRequestInitialized(MethodInfo.GetCurrentMethod(), newMode);
+            RegistryAccess e = BusinessInstances.Registry;
+
+            try
+            {
+                LogHelper.LogLockTaken(MethodInfo.GetCurrentMethod());
+
+                lock (LockHelper.GlobalPadlock)
+                {
+                    e.SetRegistryMode(newMode);
+                }
+
+                LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod());
+                LogServiceRequestCompleted(MethodInfo.GetCurrentMethod(), startTime, ServiceShell.ReturnType.None, null, newMode);
+            }
+            catch (Exception ex)
+            {
+                LogServiceRequestFailed(MethodInfo.GetCurrentMethod(), startTime, ex, newMode);
                 throw;
             }
         }

@@ -1,10 +1,11 @@
 using System;
+using System.Linq;
 using System.Reflection;
 using WelreRel.Common;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess;
-using WelreRel.Server.BusinessAccess.CalcAccess;
+using static WelreRel.Server.BusinessAccess.CalcAccess;
 using WelreRel.Server.BusinessAccess.Cache;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.Helpers;
@@ -140,6 +141,166 @@ namespace WelreRel.Server.WCFServices
                     MethodBase.GetCurrentMethod(), s, ex, 
                     deviceId, scheduleModeId, from, to, calculationMode, includeMostPreviousEvent);
 
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Get device event entities that will be caused by the mode program
+        /// of the active schedule mode, for the given actions (all actions when none).
+        /// </summary>
+        public DeviceEvent[] GetCalculatedDeviceEventsByDeviceId(int deviceId, DateTime from, DateTime to, ScheduleCalculationMode calculationMode, DeviceAction[] actions)
+        {
+            var s = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), deviceId, from, to, calculationMode);
+
+            var schedule = new ScheduleEntity();
+            try
+            {
+                DeviceEvent[] events;
+                //--- locking operation
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+                lock (LockHelper.GlobalPadlock)
+                    events = schedule.GetCalculatedDeviceEventsByDeviceIdAndScheduleModeId(deviceId, StaticStore.ActiveScheduleModeId, from, to, calculationMode, actions);
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                //--- locking operation
+
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), s, ReturnType.Array, events.Length, deviceId, from, to, calculationMode);
+
+                return events;
+            }
+            catch (Exception ex)
+            {
+                LogServiceRequestFailed(MethodBase.GetCurrentMethod(), s, ex, deviceId, from, to, calculationMode);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Get the dates of the events of one action that the mode program
+        /// of the active schedule mode causes for a device.
+        /// </summary>
+        public DateTime[] GetCalculatedDeviceEventDatesByDeviceId(int deviceId, DateTime from, DateTime to, ScheduleCalculationMode calculationMode, DeviceAction action)
+        {
+            var s = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), deviceId, from, to, calculationMode, action);
+
+            var schedule = new ScheduleEntity();
+            try
+            {
+                DateTime[] dates;
+                bool unusedScheduleEntriesFound;
+                //--- locking operation
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+                lock (LockHelper.GlobalPadlock)
+                    dates = schedule.GetCalculatedDeviceEventDatesByDeviceIdAndScheduleModeId(
+                        deviceId, StaticStore.ActiveScheduleModeId, from, to, calculationMode, action, true, out unusedScheduleEntriesFound);
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                //--- locking operation
+
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), s, ReturnType.Array, dates.Length, deviceId, from, to, calculationMode, action);
+
+                return dates;
+            }
+            catch (Exception ex)
+            {
+                LogServiceRequestFailed(MethodBase.GetCurrentMethod(), s, ex, deviceId, from, to, calculationMode, action);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Get device event entities that one schedule causes, for the given
+        /// actions (all actions when none).
+        /// </summary>
+        public DeviceEvent[] GetCalculatedDeviceEventsByScheduleId(int scheduleId, DateTime from, DateTime to, ScheduleCalculationMode calculationMode, DeviceAction[] actions)
+        {
+            var s = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), scheduleId, from, to, calculationMode);
+
+            var schedule = new ScheduleEntity();
+            try
+            {
+                DeviceEvent[] events;
+                bool unusedEventsCalculated;
+                //--- locking operation
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+                lock (LockHelper.GlobalPadlock)
+                    events = schedule.GetCalculatedDeviceEventsByScheduleId(scheduleId, from, to, calculationMode, actions, out unusedEventsCalculated, true);
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                //--- locking operation
+
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), s, ReturnType.Array, events.Length, scheduleId, from, to, calculationMode);
+
+                return events;
+            }
+            catch (Exception ex)
+            {
+                LogServiceRequestFailed(MethodBase.GetCurrentMethod(), s, ex, scheduleId, from, to, calculationMode);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Get the dates, in order, of the events of one action that one schedule causes.
+        /// </summary>
+        public DateTime[] GetCalculatedDeviceEventDatesByScheduleId(int scheduleId, DateTime from, DateTime to, ScheduleCalculationMode calculationMode, DeviceAction action)
+        {
+            var s = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), scheduleId, from, to, calculationMode, action);
+
+            var schedule = new ScheduleEntity();
+            try
+            {
+                DeviceEvent[] events;
+                bool unusedEventsCalculated;
+                //--- locking operation
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+                lock (LockHelper.GlobalPadlock)
+                    events = schedule.GetCalculatedDeviceEventsByScheduleId(scheduleId, from, to, calculationMode, new DeviceAction[] { action }, out unusedEventsCalculated, true);
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                //--- locking operation
+
+                var dates = (from evt in events orderby evt.Date select evt.Date).ToArray();
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), s, ReturnType.Array, dates.Length, scheduleId, from, to, calculationMode, action);
+
+                return dates;
+            }
+            catch (Exception ex)
+            {
+                LogServiceRequestFailed(MethodBase.GetCurrentMethod(), s, ex, scheduleId, from, to, calculationMode, action);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Get the state a device is expected to have at the given date under
+        /// the active schedule mode; null when the schedules give none.
+        /// </summary>
+        public DeviceState GetExpectedDeviceStateByDeviceIdAndDate(int deviceId, DateTime date, ScheduleCalculationMode calcMode)
+        {
+            var s = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), deviceId, date, calcMode);
+
+            var schedule = new ScheduleEntity();
+            try
+            {
+                DeviceStateContainer? container;
+                //--- locking operation
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+                lock (LockHelper.GlobalPadlock)
+                    container = schedule.GetExpectedDeviceStateContainerByDeviceIdAndDate(deviceId, StaticStore.ActiveScheduleModeId, date, calcMode);
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                //--- locking operation
+
+                var state = container.HasValue ? container.Value.State : null;
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), s, ReturnType.Value, state, deviceId, date, calcMode);
+
+                return state;
+            }
+            catch (Exception ex)
+            {
+                LogServiceRequestFailed(MethodBase.GetCurrentMethod(), s, ex, deviceId, date, calcMode);
                 throw;
             }
         }
@@ -558,6 +719,37 @@ namespace WelreRel.Server.WCFServices
             catch (Exception ex)
             {
                 LogServiceRequestFailed(MethodBase.GetCurrentMethod(), d, ex, s);
+                throw;
+            }
+        }
+
+        /// <summary>
+        /// Here d is the start time and g is the group schedule to convert.
+        /// </summary>
+        public Schedule ConvertToSchedule(GroupSchedule g)
+        {
+            var d = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), g);
+
+            var schedule = BusinessInstances.GroupSchedule;
+            try
+            {
+                Schedule returnValue;
+                //--- locking operation
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+                lock (LockHelper.GlobalPadlock)
+                    returnValue = schedule.ConvertToSchedule(g);
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                //--- locking operation
+
+                LogServiceRequestCompleted(
+                    MethodBase.GetCurrentMethod(), d, ReturnType.Value, returnValue, g);
+
+                return returnValue;
+            }
+            catch (Exception ex)
+            {
+                LogServiceRequestFailed(MethodBase.GetCurrentMethod(), d, ex, g);
                 throw;
             }
         }

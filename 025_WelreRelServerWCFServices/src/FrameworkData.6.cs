@@ -4,7 +4,6 @@ using System.Linq;
 using System.Reflection;
 using System.Runtime.CompilerServices;
 using WelreRel.Common.Contracts;
-using WelreRel.Common.Contracts.Components.LocalHub;
 using WelreRel.Common.Contracts.Framework.CentralHub;
 using WelreRel.Common.Contracts.Framework.Devices;
 using WelreRel.Common.Contracts.Framework.Environment;
@@ -13,7 +12,6 @@ using WelreRel.Common.Contracts.Framework.Licensing;
 using WelreRel.Common.Contracts.Framework.Logs;
 using WelreRel.Common.Contracts.Framework.Modes;
 using WelreRel.Common.Contracts.Framework.Monitoring;
-using WelreRel.Common.Contracts.Framework.Platform;
 using WelreRel.Common.Contracts.Framework.PlatformStore;
 using WelreRel.Common.Contracts.Framework.Pools;
 using WelreRel.Common.Contracts.Framework.Postpone;
@@ -31,12 +29,10 @@ using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess;
 using WelreRel.Server.BusinessAccess.Cache;
 using WelreRel.Server.BusinessAccess.Helpers;
-using WelreRel.Server.BusinessAccess.LogAccess;
-using WelreRel.Server.BusinessAccess.ScenarioAccess;
-using WelreRel.Server.BusinessAccess.ScheduleAccess;
-using WelreRel.Server.BusinessAccess.SettingsAccess;
-using WelreRel.Server.BusinessAccess.StateAccess;
-using WelreRel.Server.CentralHubServices;
+using static WelreRel.Server.BusinessAccess.LogAccess;
+using static WelreRel.Server.BusinessAccess.ScenarioAccess;
+using static WelreRel.Server.BusinessAccess.ScheduleAccess;
+using static WelreRel.Server.BusinessAccess.SettingsAccess;
 
 namespace WelreRel.Server.WCFServices
 {
@@ -182,7 +178,7 @@ namespace WelreRel.Server.WCFServices
           poolAccess.ClearEntityPools();
         }
         LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
-        LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), startTime, ReturnType.Value);
+        LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), startTime, ReturnType.Value, true);
 
         // Always returns true on success. A failure surfaces as a rethrown exception, never as
         // false.

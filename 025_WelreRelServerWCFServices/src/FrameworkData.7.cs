@@ -22,14 +22,9 @@ using WelreRel.Common.Contracts.Framework.States;
 using WelreRel.Common.Contracts.Framework.Synchronization;
 using WelreRel.Common.Contracts.Framework.Version;
 using WelreRel.Common.Entities;
-using WelreRel.Common.Entities.Daemon;
-using WelreRel.Common.Entities.Triggers;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.BusinessAccess.Helpers;
-using WelreRel.Server.WCFServices.Structures;
-using WelreRel.Common.CentralHub.CentralTasks;
 using WelreRel.Common.CentralHub;
-using WelreRel.Common.Entities.Hubs;
 using WelreRel.Common.Contracts.Framework.CentralHub;
 
 namespace WelreRel.Server.WCFServices

@@ -316,7 +316,7 @@ namespace WelreRel.Server.WCFServices
         {
           // The value is tagged as coming from the service, as opposed to other sources the
           // business layer may tell apart.
-          result = businessInstance.SaveDataSourceValue(d, BusinessAccess.SourceType.Service);
+          result = businessInstance.SaveDataSourceValue(d, BusinessAccess.SourceType.Framework);
         }
         LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
         // The saved value is logged next to the result, so the log shows both what was sent and
@@ -565,6 +565,64 @@ namespace WelreRel.Server.WCFServices
       catch (Exception ex)
       {
         LogServiceRequestFailed(MethodBase.GetCurrentMethod(), start, ex, id, typeName);
+
+        throw;
+      }
+    }
+
+    // Evaluates one rule against the values collected so far, as of now.
+    public bool GetRuleEvaluationResult(EntityRule er)
+    {
+      DateTime start = DateTime.Now;
+      LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), er);
+
+      var businessInstance = BusinessInstances.RuleSetEvaluation;
+
+      try
+      {
+        bool result;
+        LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+        lock (LockHelper.GlobalPadlock)
+        {
+          result = businessInstance.Evaluate(er, DateTime.Now).Fulfilled;
+        }
+        LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+        LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), start, ReturnType.Value, result, er);
+
+        return result;
+      }
+      catch (Exception ex)
+      {
+        LogServiceRequestFailed(MethodBase.GetCurrentMethod(), start, ex, er);
+
+        throw;
+      }
+    }
+
+    // Evaluates a whole rule set against the values collected so far, as of now.
+    public bool GetRuleSetEvaluationResult(EntityRuleSet ers)
+    {
+      DateTime start = DateTime.Now;
+      LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), ers);
+
+      var businessInstance = BusinessInstances.RuleSetEvaluation;
+
+      try
+      {
+        bool result;
+        LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+        lock (LockHelper.GlobalPadlock)
+        {
+          result = businessInstance.Evaluate(ers, DateTime.Now).Fulfilled;
+        }
+        LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+        LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), start, ReturnType.Value, result, ers);
+
+        return result;
+      }
+      catch (Exception ex)
+      {
+        LogServiceRequestFailed(MethodBase.GetCurrentMethod(), start, ex, ers);
 
         throw;
       }

@@ -364,6 +364,42 @@ namespace WelreRel.Server.WCFServices
 
         #endregion
 
+        #region Get All for Framework
+
+        /// <summary>
+        /// Gets all schedule modes for framework.
+        /// </summary>
+        public ScheduleMode[] GetScheduleModes()
+        {
+            var start = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod());
+
+            var businessAccessManager = BusinessInstances.ScheduleMode;
+            try
+            {
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+
+                ScheduleMode[] returnValue;
+
+                lock (LockHelper.GlobalPadlock)
+                {
+                    returnValue = businessAccessManager.GetScheduleModes();
+                }
+
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), start, ReturnType.Array, returnValue.Length);
+
+                return returnValue;
+            }
+            catch (Exception exception)
+            {
+                LogServiceRequestFailed(MethodBase.GetCurrentMethod(), start, exception);
+                throw;
+            }
+        }
+
+        #endregion
+
         #region Public Methods
 
         #region Set Active for Framework

@@ -7,11 +7,9 @@ using WelreRel.Common.Contracts;
 using WelreRel.Server.BusinessAccess;
 using CalcScheduleEntity = WelreRel.Server.BusinessAccess.CalcAccess.ScheduleEntity;
 using WelreRel.Server.BusinessAccess.Helpers;
-using WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess;
-using WelreRel.Server.BusinessAccess.ScheduleAccess;
-using WelreRel.Common.EventArg;
+using static WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess;
+using static WelreRel.Server.BusinessAccess.ScheduleAccess;
 using WelreRel.Server.BusinessAccess.Cache;
-using EnumHelper = WelreRel.Common.Helpers.EnumHelper;
 using LogHelper = WelreRel.Common.Helpers.LogHelper;
 
 namespace WelreRel.Server.WCFServices
@@ -171,7 +169,7 @@ namespace WelreRel.Server.WCFServices
 
                 // The entity is logged as returned. If GetScheduleById finds nothing, the request
                 // is still logged as completed.
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, result, id);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, result, id);
                 return result;
 
                 #endregion
@@ -220,7 +218,7 @@ namespace WelreRel.Server.WCFServices
                 
                 #region Return value
 
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, result, id);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, result, id);
                 return result;
 
                 #endregion
@@ -328,9 +326,9 @@ namespace WelreRel.Server.WCFServices
 
                 #region Return value
 
-                // ReturnType.Entity is used for a scalar double, so the number itself is logged
+                // ReturnType.Value is used for a scalar double, so the number itself is logged
                 // rather than an array length.
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, result, deviceId, fromDate, toDate);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, result, deviceId, fromDate, toDate);
                 return result;
 
                 #endregion
@@ -382,7 +380,7 @@ namespace WelreRel.Server.WCFServices
 
                 #region Return value
 
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, result, deviceId, fromDate, toDate);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, result, deviceId, fromDate, toDate);
                 return result;
 
                 #endregion
@@ -440,7 +438,7 @@ namespace WelreRel.Server.WCFServices
 
                 #region Return value
 
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, result, deviceId, fromDate, toDate);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, result, deviceId, fromDate, toDate);
                 return result;
 
                 #endregion
@@ -494,7 +492,7 @@ namespace WelreRel.Server.WCFServices
 
                 #region Return value
 
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, result, deviceId, fromDate, toDate);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, result, deviceId, fromDate, toDate);
                 return result;
 
                 #endregion
@@ -584,7 +582,7 @@ namespace WelreRel.Server.WCFServices
 
                 // Null is logged and returned when no entry matches the id. No exception is raised
                 // for a missing entry.
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, sc, id);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, sc, id);
 
                 return sc;
             }
@@ -668,7 +666,7 @@ namespace WelreRel.Server.WCFServices
 
                 // The completion entry records both the id returned and the entry that was
                 // submitted.
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, entityId, s);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, entityId, s);
 
                 return entityId;
             }
@@ -706,7 +704,7 @@ namespace WelreRel.Server.WCFServices
                     success = entity.DeleteScheduleEntryById(id);
                 LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
 
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, success, id);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, success, id);
 
                 return success;
             }
@@ -752,7 +750,7 @@ namespace WelreRel.Server.WCFServices
 
                 // Parameters are logged in this method's own order, device id first, which differs
                 // from the order passed to the business call.
-                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Entity, success, deviceId, scheduleId);
+                LogServiceRequestCompleted(MethodBase.GetCurrentMethod(), logDate, ReturnType.Value, success, deviceId, scheduleId);
 
                 return success;
             }

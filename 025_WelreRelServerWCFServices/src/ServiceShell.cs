@@ -1,7 +1,6 @@
 using System;
 using System.Linq;
 using System.ServiceModel;
-using WelreRel.Common.CentralHubAuthentication;
 using WelreRel.Common.Helpers;
 using System.Reflection;
 

@@ -1,0 +1,81 @@
+using System;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.ServiceModel;
+using WelreRel.Common.Contracts;
+using WelreRel.Common.Entities;
+using WelreRel.Server.ClientProxies.AdaptedProxies;
+using WelreRel.Server.ClientProxies.Factories;
+using WelreRel.Server.WCFServices;
+using Xunit;
+
+namespace WelreRel.Tests
+{
+    /// <summary>
+    /// FrameworkData hosted as the Linux console (012) hosts it: one WSHttpBinding endpoint for
+    /// IFrameworkService, no security, on a free loopback port; called through the client proxies
+    /// (002) as the command-line programs (003) call it. Runs on Db/welreRel.server.db3.
+    /// </summary>
+    public class FrameworkServiceTests
+    {
+        private static ServiceHost OpenFrameworkHost(out string address)
+        {
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/WelreRelFrameworkServiceHost";
+            listener.Stop();
+
+            var binding = new WSHttpBinding(SecurityMode.None);
+            binding.Security.Message.EstablishSecurityContext = false;
+            var host = new ServiceHost(typeof(FrameworkData));
+            host.AddServiceEndpoint(typeof(IFrameworkService), binding, address);
+            host.Open();
+            return host;
+        }
+
+        [Fact]
+        public void DeviceSavedThroughTheServiceIsAmongItsDevices()
+        {
+            using (OpenFrameworkHost(out string address))
+            {
+                var client = new ClientProxy(new NonSecureWSHttpBindingFactory(), address);
+                string name = "Porch " + Guid.NewGuid();
+
+                int id = client.Device.SaveDevice(new Device { Name = name, Type = new DeviceType { ID = 1, IsLightweight = true } }, false);
+
+                Assert.Equal(name, client.Device.GetDevices().Single(d => d.ID == id).Name);
+            }
+        }
+
+        /// <summary>
+        /// The shipped database holds no licence, and a key of the wrong form is refused.
+        /// </summary>
+        [Fact]
+        public void WithoutAValidLicenceFiveDevicesAreFree()
+        {
+            using (OpenFrameworkHost(out string address))
+            {
+                var admin = new AdminProxy(new NonSecureWSHttpBindingFactory(), address);
+
+                Assert.Equal(LicenseStatus.NotFound, admin.System.GetLicenseStatus());
+                Assert.Equal(LicenseStatus.Invalid, admin.System.CheckLicenseData("Someone", "not-a-key"));
+                Assert.Equal(5, admin.System.GetMaxFreeDevices());
+            }
+        }
+
+        [Fact]
+        public void PostponedInvocationResumesOnRequest()
+        {
+            using (OpenFrameworkHost(out string address))
+            {
+                var admin = new AdminProxy(new NonSecureWSHttpBindingFactory(), address);
+
+                admin.System.PostponeInvocationForMs(60000);
+                Assert.True(admin.System.GetInvocationPostponedFlag());
+                admin.System.ResumeInvocation();
+                Assert.False(admin.System.GetInvocationPostponedFlag());
+            }
+        }
+    }
+}
