@@ -1,3 +1,4 @@
+using System;
 using System.Globalization;
 using System.Linq;
 using WelreRel.Common.Entities;
@@ -23,6 +24,22 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
         internal abstract int[] GetNativeIdsFromPlatformStore();
 
         internal abstract int AddDeviceToPlatformStore(string name, string deviceCode, DeviceType type);
+
+        /// <summary>
+        /// Where the platform keeps its devices. A platform without a registry has none.
+        /// </summary>
+        public virtual RegistryMode GetRegistryMode()
+        {
+            return RegistryMode.RegistryKeyNotFound;
+        }
+
+        /// <summary>
+        /// Moving the devices between registry stores is not supported.
+        /// </summary>
+        public virtual void SetRegistryMode(RegistryMode newMode)
+        {
+            throw new NotSupportedException(string.Format("Registry mode {0} cannot be set on this platform.", newMode));
+        }
 
         #endregion
 

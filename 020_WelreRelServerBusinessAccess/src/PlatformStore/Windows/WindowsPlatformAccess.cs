@@ -299,5 +299,25 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore.Windows
         {
             return new TelldusCoreAccess().AddDeviceToPlatformStore(name, deviceCode, type);
         }
+
+        /// <summary>
+        /// Shared when the Telldus devices key is under the local machine, private when it is only
+        /// under the current user.
+        /// </summary>
+        public override RegistryMode GetRegistryMode()
+        {
+            bool x64 = new WindowsRegistryAccess().GetTypeOfOS() == OSType.X64;
+            if (KeyExists(Registry.LocalMachine, x64 ? REGISTRY_KEY__HKLM__SUBKEY_DEVICES_X64 : REGISTRY_KEY__HKLM__SUBKEY_DEVICES_X32))
+                return RegistryMode.SharedDevices;
+            if (KeyExists(Registry.CurrentUser, x64 ? REGISTRY_KEY__HKCU__SUBKEY_DEVICES_X64 : REGISTRY_KEY__HKCU__SUBKEY_DEVICES_X32))
+                return RegistryMode.PrivateDevices;
+            return RegistryMode.RegistryKeyNotFound;
+        }
+
+        private static bool KeyExists(RegistryKey root, string subKey)
+        {
+            using (RegistryKey key = root.OpenSubKey(subKey, false))
+                return key != null;
+        }
     }
 }
