@@ -6,8 +6,9 @@ using WelreRel.Common.Entities;
 namespace WelreRel.Server.BusinessAccess.PlatformStore
 {
     /// <summary>
-    /// Access to the platform's own device store, where devices are addressed by native ID. Each
-    /// platform gives the store operations; comparing the store with the stored devices is shared.
+    /// Access to the platform's own device store, where devices are addressed by native ID. A
+    /// platform gives its version and may override the store operations; comparing the store
+    /// with the stored devices is shared.
     /// </summary>
     public abstract class AbstractPlatformAccess
     {
@@ -15,15 +16,34 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
 
         public abstract string GetTelldusVersion();
 
-        public abstract Device CreateDeviceFromPlatformStore(int nativeId);
+        /// <summary>
+        /// The device store operations go to telldus-core through the TellStick wrapper unless a
+        /// platform overrides them.
+        /// </summary>
+        public virtual Device CreateDeviceFromPlatformStore(int nativeId)
+        {
+            return new TelldusCoreAccess().CreateDeviceFromPlatformStore(nativeId);
+        }
 
-        internal abstract void DeleteDeviceFromPlatformStore(int nativeId);
+        internal virtual void DeleteDeviceFromPlatformStore(int nativeId)
+        {
+            new TelldusCoreAccess().DeleteDeviceFromPlatformStore(nativeId);
+        }
 
-        internal abstract void ModifyDeviceInPlatformStore(string name, int nativeId, string deviceCode, DeviceType type);
+        internal virtual void ModifyDeviceInPlatformStore(string name, int nativeId, string deviceCode, DeviceType type)
+        {
+            new TelldusCoreAccess().ModifyDeviceInPlatformStore(name, nativeId, deviceCode, type);
+        }
 
-        internal abstract int[] GetNativeIdsFromPlatformStore();
+        internal virtual int[] GetNativeIdsFromPlatformStore()
+        {
+            return new TelldusCoreAccess().GetNativeIdsFromPlatformStore();
+        }
 
-        internal abstract int AddDeviceToPlatformStore(string name, string deviceCode, DeviceType type);
+        internal virtual int AddDeviceToPlatformStore(string name, string deviceCode, DeviceType type)
+        {
+            return new TelldusCoreAccess().AddDeviceToPlatformStore(name, deviceCode, type);
+        }
 
         /// <summary>
         /// Where the platform keeps its devices. A platform without a registry has none.
