@@ -33,7 +33,7 @@ namespace WelreRel.Server.CentralHubServices
 
         private CentralHubClient _client;
 
-        private RegistrationStatus _registrationStatus = RegistrationStatus.Unidentified;
+        private RegistrationStatus _registrationStatus = RegistrationStatus.Unknown;
         private string _serverId;
         private string _licenseKey;
         private string _licenseName;
@@ -87,7 +87,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister && Status != RegistrationStatus.Registered)
                 {
                     var result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                    Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                    Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
                 }
 
             }
@@ -214,9 +214,9 @@ namespace WelreRel.Server.CentralHubServices
                 catch { }
             }
 
-            // The status becomes Inactive whether or not the unregister call worked, so later
+            // The status becomes NotRegistered whether or not the unregister call worked, so later
             // Register calls will not be skipped because of an old Registered status.
-            Status = RegistrationStatus.Inactive;
+            Status = RegistrationStatus.NotRegistered;
 
             try
             {
@@ -523,7 +523,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister)
                 {
                     result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                    Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                    Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
                 }
             }
             else if (!string.IsNullOrEmpty(_serverId) && !string.IsNullOrEmpty(value) && !value.Equals(_serverId))
@@ -534,7 +534,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady)
                     _client.Unregister(_serverId, GetDictionaryDataForRegistration());
 
-                Status = RegistrationStatus.Inactive;
+                Status = RegistrationStatus.NotRegistered;
 
                 //
                 // Set new server id.
@@ -547,7 +547,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister)
                 {
                     result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                    Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                    Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
                 }
             }
             else if (!string.IsNullOrEmpty(_serverId) && string.IsNullOrEmpty(value))
@@ -558,7 +558,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady)
                     _client.Unregister(_serverId, GetDictionaryDataForRegistration());
 
-                Status = RegistrationStatus.Inactive;
+                Status = RegistrationStatus.NotRegistered;
 
                 //
                 // Set server id to null.
@@ -587,7 +587,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister)
                 {
                     result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                    Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                    Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
                 }
             }
             else if (!string.IsNullOrEmpty(_licenseKey) && !string.IsNullOrEmpty(value) && !value.Equals(_licenseKey))
@@ -623,7 +623,7 @@ namespace WelreRel.Server.CentralHubServices
                         // back to whoever saved the setting.
                         _licenseKey = value;
 
-                        Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                        Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
 
                     }
                     catch(Exception ex)
@@ -643,7 +643,7 @@ namespace WelreRel.Server.CentralHubServices
                     if (ClientAvailableAndReady)
                         _client.Unregister(_serverId, GetDictionaryDataForRegistration());
 
-                    Status = RegistrationStatus.Inactive;
+                    Status = RegistrationStatus.NotRegistered;
 
                     _licenseKey = value;
 
@@ -653,7 +653,7 @@ namespace WelreRel.Server.CentralHubServices
                     if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister)
                     {
                         result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                        Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                        Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
                     }
                 }
             }
@@ -665,7 +665,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady)
                     _client.Unregister(_serverId, GetDictionaryDataForRegistration());
 
-                Status = RegistrationStatus.Inactive;
+                Status = RegistrationStatus.NotRegistered;
 
                 //
                 // Set license key to null.
@@ -694,7 +694,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister)
                 {
                     result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                    Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                    Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
                 }
             }
             else if (!string.IsNullOrEmpty(_licenseName) && !string.IsNullOrEmpty(value) && !value.Equals(_licenseName))
@@ -705,7 +705,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady) 
                     _client.Unregister(_serverId, GetDictionaryDataForRegistration());
 
-                Status = RegistrationStatus.Inactive;
+                Status = RegistrationStatus.NotRegistered;
 
                 //
                 // Set new license name.
@@ -718,7 +718,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister)
                 {
                     result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                    Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                    Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
                 }
             }
             else if (!string.IsNullOrEmpty(_licenseName) && string.IsNullOrEmpty(value))
@@ -729,7 +729,7 @@ namespace WelreRel.Server.CentralHubServices
                 if (ClientAvailableAndReady)
                     _client.Unregister(_serverId, GetDictionaryDataForRegistration());
 
-                Status = RegistrationStatus.Inactive;
+                Status = RegistrationStatus.NotRegistered;
 
                 //
                 // Set license name to null.
@@ -771,7 +771,7 @@ namespace WelreRel.Server.CentralHubServices
                     if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister && Status != RegistrationStatus.Registered)
                     {
                         var result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                        Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                        Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
                     }
                 }
             }
@@ -796,7 +796,7 @@ namespace WelreRel.Server.CentralHubServices
             if (ClientAvailableAndReady && HasEnoughLicenceDataToRegister && Status != RegistrationStatus.Registered)
             {
                 var result = _client.Register(_serverId, _licenseKey, _licenseName, GetDictionaryDataForRegistration());
-                Status = result.Registration == null ? RegistrationStatus.Unidentified : result.Registration.Value;
+                Status = result.Registration == null ? RegistrationStatus.Unknown : result.Registration.Value;
             }
         }
 
@@ -1087,13 +1087,13 @@ namespace WelreRel.Server.CentralHubServices
         {
             if (!CommunicationAllowed)
             {
-                return ChannelCommunicationState.NotAllowed;
+                return ChannelCommunicationState.Disabled;
             }
             else
             {
                 if (_client == null)
                 {
-                    return ChannelCommunicationState.ClientNull;
+                    return ChannelCommunicationState.Unknown;
                 }
                 else
                 {
@@ -1110,7 +1110,7 @@ namespace WelreRel.Server.CentralHubServices
                     {
                         LogHelper.Logger.LogError(LogCategoryHubClientEventHandling, string.Format("Failed to parse state value for communication state. Error: {0}", LogHelper.BuildExceptionString(ex)));
                     }
-                    return ChannelCommunicationState.ClientNull;
+                    return ChannelCommunicationState.Unknown;
                 }
             }
         }
@@ -1120,10 +1120,10 @@ namespace WelreRel.Server.CentralHubServices
             var communicationState = GetChannelCommunicationState();
             switch (communicationState)
             {
-                case ChannelCommunicationState.ClientNull:
-                    return RegistrationStatus.Unidentified;
-                case ChannelCommunicationState.NotAllowed:
-                    return RegistrationStatus.Inactive;
+                case ChannelCommunicationState.Unknown:
+                    return RegistrationStatus.Unknown;
+                case ChannelCommunicationState.Disabled:
+                    return RegistrationStatus.NotRegistered;
                 default:
                     // When communication is not allowed or there is no client, a fixed status is
                     // returned instead of the cached one, which could be out of date.
@@ -1137,8 +1137,8 @@ namespace WelreRel.Server.CentralHubServices
         {
             var retVal = new RequestResult
             {
-                Registration = RegistrationStatus.Unidentified,
-                Result = ResultStatus.InvalidSystemSettings,
+                Registration = RegistrationStatus.Unknown,
+                Result = ResultStatus.CommunicationDisabled,
                 Message = "Communication with hub is disabled."
             };
 

@@ -24,7 +24,7 @@ namespace WelreRel.Server.RESTServices
         public bool EligableForOverride(DataSource ds, Uri address)
         {
             // The data source itself is not consulted; only the address decides.
-            if (IsLoopbackRequest(BusinessInstances.SystemSetting, address))
+            if (IsLoopbackRequest(WelreRel.Server.BusinessAccess.BusinessInstances.SystemSetting, address))
                 return true;
 
             return false;
@@ -40,12 +40,12 @@ namespace WelreRel.Server.RESTServices
                 var result = new CollectorResult
                 {
                     Data = Encoding.GetEncoding(1252).GetString(response),
-                    Status = CollectorStatus.OK
+                    Status = CollectorStatus.ExecutedFully
                 };
                 return result;
             }
             // A null response means no template matched the address.
-            return new CollectorResult { Data = null, Status = CollectorStatus.URI_NOT_SUPPORTED };
+            return new CollectorResult { Data = null, Status = CollectorStatus.NoData };
         }
 
         private bool IsLoopbackRequest(WelreRel.Server.BusinessAccess.SettingsAccess.SystemSettingEntity settingsAccess, Uri address)

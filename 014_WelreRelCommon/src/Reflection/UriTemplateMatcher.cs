@@ -66,8 +66,9 @@ namespace WelreRel.Common.Reflection
             {
                 var curParam = methodParams.Current;
                 // The parameter name is upper-cased before lookup, so the collection keys must
-                // already be upper case. Parameters with no matching key are skipped, which shifts
-                // the remaining arguments out of their positions.
+                // already be upper case. A parameter with no matching key (a query variable left
+                // out of the URL, which Mono's UriTemplate.Match does not bind) is passed as null,
+                // so the remaining arguments keep their positions.
                 var curParamName = curParam.Name.ToUpper();
                 // Matchar parametern som heter detsamma som 
                 // metodargumentet?
@@ -77,6 +78,8 @@ namespace WelreRel.Common.Reflection
                     var casted = ConvertToParamType(curParamValue, curParam.ParameterType);
                     arguments.Add(casted);
                 }
+                else
+                    arguments.Add(null);
             }
 
             return arguments.ToArray();
