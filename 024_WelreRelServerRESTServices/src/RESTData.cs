@@ -55,13 +55,13 @@ namespace WelreRel.Server.RESTServices
         {
             var method = MethodBase.GetCurrentMethod();
             return Serve(method, () => PluginHost.RESTInterceptor.InterceptGetDevices(Locked(method, () =>
-                BusinessInstances.Device.GetDevices().Select(d => d.ToRESTEntity()).Where(d => string.IsNullOrEmpty(groupId) || d.GroupID == int.Parse(groupId)).ToList())), groupId);
+                BusinessInstances.Device.GetDevices().Select(ToRESTDevice).Where(d => string.IsNullOrEmpty(groupId) || d.GroupID == int.Parse(groupId)).ToList())), groupId);
         }
 
         public List<RESTDevice> GetDeviceById(string id)
         {
             var method = MethodBase.GetCurrentMethod();
-            return Serve(method, () => Locked(method, () => ListOf(BusinessInstances.Device.GetDeviceById(int.Parse(id)), d => d.ToRESTEntity())), id);
+            return Serve(method, () => Locked(method, () => ListOf(BusinessInstances.Device.GetDeviceById(int.Parse(id)), ToRESTDevice)), id);
         }
 
         public string TurnDeviceOnByDeviceId(string id)
@@ -334,6 +334,17 @@ namespace WelreRel.Server.RESTServices
         private static List<TResult> ListOf<T, TResult>(T entity, Func<T, TResult> toRESTEntity) where T : class
         {
             return entity == null ? new List<TResult>() : new List<TResult> { toRESTEntity(entity) };
+        }
+
+        /// <summary>
+        /// A device comes from the store with its type as a lightweight id; the REST device names
+        /// the type's model and category.
+        /// </summary>
+        private static RESTDevice ToRESTDevice(Device device)
+        {
+            if (device.Type.IsLightweight)
+                device.Type = BusinessInstances.DeviceType.GetDeviceTypeById(device.Type.ID);
+            return device.ToRESTEntity();
         }
 
         private static int Limit(int maxCount)
