@@ -3,6 +3,7 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.ServiceModel;
+using System.Threading.Tasks;
 using WelreRel.Common.Contracts;
 using WelreRel.Common.Entities;
 using WelreRel.Server.ClientProxies.AdaptedProxies;
@@ -34,18 +35,31 @@ namespace WelreRel.Tests
             return host;
         }
 
+        /// <summary>
+        /// Mono's WCF leaves a completed TransactionScope on the thread that closes a service host,
+        /// which the SQLite connections of later tests on that thread refuse; a hosting test runs
+        /// on a thread of its own.
+        /// </summary>
+        internal static void OnOwnThread(Action calls)
+        {
+            Task.Factory.StartNew(calls, TaskCreationOptions.LongRunning).Wait();
+        }
+
         [Fact]
         public void DeviceSavedThroughTheServiceIsAmongItsDevices()
         {
-            using (OpenFrameworkHost(out string address))
+            OnOwnThread(() =>
             {
+                using (OpenFrameworkHost(out string address))
+                {
                 var client = new ClientProxy(new NonSecureWSHttpBindingFactory(), address);
                 string name = "Porch " + Guid.NewGuid();
 
                 int id = client.Device.SaveDevice(new Device { Name = name, Type = new DeviceType { ID = 1, IsLightweight = true } }, false);
 
                 Assert.Equal(name, client.Device.GetDevices().Single(d => d.ID == id).Name);
-            }
+                }
+            });
         }
 
         /// <summary>
@@ -54,28 +68,34 @@ namespace WelreRel.Tests
         [Fact]
         public void WithoutAValidLicenceFiveDevicesAreFree()
         {
-            using (OpenFrameworkHost(out string address))
+            OnOwnThread(() =>
             {
+                using (OpenFrameworkHost(out string address))
+                {
                 var admin = new AdminProxy(new NonSecureWSHttpBindingFactory(), address);
 
                 Assert.Equal(LicenseStatus.NotFound, admin.System.GetLicenseStatus());
                 Assert.Equal(LicenseStatus.Invalid, admin.System.CheckLicenseData("Someone", "not-a-key"));
                 Assert.Equal(5, admin.System.GetMaxFreeDevices());
-            }
+                }
+            });
         }
 
         [Fact]
         public void PostponedInvocationResumesOnRequest()
         {
-            using (OpenFrameworkHost(out string address))
+            OnOwnThread(() =>
             {
+                using (OpenFrameworkHost(out string address))
+                {
                 var admin = new AdminProxy(new NonSecureWSHttpBindingFactory(), address);
 
                 admin.System.PostponeInvocationForMs(60000);
                 Assert.True(admin.System.GetInvocationPostponedFlag());
                 admin.System.ResumeInvocation();
                 Assert.False(admin.System.GetInvocationPostponedFlag());
-            }
+                }
+            });
         }
     }
 }

@@ -38,30 +38,33 @@ namespace WelreRel.Tests
         public void DevicesAnswerXmlToTheRESTUserAndRefuseACallerWithoutCredentials()
         {
             string name = SaveDevice();
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            string address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-
-            var host = new WebServiceHost(typeof(RESTData), new Uri(address));
-            host.AddServiceEndpoint(typeof(IRESTService), new WebHttpBinding(), "");
-            host.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new RESTUserPassValidator();
-            host.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
-            host.Description.Behaviors.Find<ServiceDebugBehavior>().HttpHelpPageEnabled = false;
-            host.Open();
-            try
+            FrameworkServiceTests.OnOwnThread(() =>
             {
-                var devices = XDocument.Parse(new WebClient { Credentials = new NetworkCredential("user", "pass") }.DownloadString(address + "/devices"));
-                Assert.Equal("ArrayOfRESTDevice", devices.Root.Name.LocalName);
-                Assert.Contains(name, devices.ToString());
+                var listener = new TcpListener(IPAddress.Loopback, 0);
+                listener.Start();
+                string address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
+                listener.Stop();
 
-                var refused = Assert.Throws<WebException>(() => new WebClient().DownloadString(address + "/devices"));
-                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
-            }
-            finally
-            {
-                host.Close();
-            }
+                var host = new WebServiceHost(typeof(RESTData), new Uri(address));
+                host.AddServiceEndpoint(typeof(IRESTService), new WebHttpBinding(), "");
+                host.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new RESTUserPassValidator();
+                host.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
+                host.Description.Behaviors.Find<ServiceDebugBehavior>().HttpHelpPageEnabled = false;
+                host.Open();
+                try
+                {
+                    var devices = XDocument.Parse(new WebClient { Credentials = new NetworkCredential("user", "pass") }.DownloadString(address + "/devices"));
+                    Assert.Equal("ArrayOfRESTDevice", devices.Root.Name.LocalName);
+                    Assert.Contains(name, devices.ToString());
+
+                    var refused = Assert.Throws<WebException>(() => new WebClient().DownloadString(address + "/devices"));
+                    Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
+                }
+                finally
+                {
+                    host.Close();
+                }
+            });
         }
 
         [Fact]
