@@ -310,6 +310,9 @@ namespace WelreRel.Server.LinuxConsole
             Binding serviceBinding = CreateRestServiceBinding();
 
             WebServiceHost host = new WebServiceHost(typeof(RESTData), new Uri(restAddress));
+            // RESTData's type initialiser registers the service for loopback data sources and hub
+            // relays, which may come before the first REST request.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(RESTData).TypeHandle);
             ServiceEndpoint ep = host.AddServiceEndpoint(typeof(IRESTService), serviceBinding, "");
             // The returned ServiceDebugBehavior is used below without a null check, since the host
             // is expected to add this behavior by default.

@@ -72,10 +72,10 @@ namespace WelreRel.Server.WinSvcServiceHost
         {
             // On Unix the start window is extended by 600000 ms (ten minutes) so an upgrade can
             // finish; on Windows no extra time is requested.
-            if (PlatformHelper.GetPlatform() == Common.OSPlatform.Unix)
+            if (PlatformHelper.GetPlatform() == Common.OSPlatform.Linux)
             {
                 // add time for upgrade if we are running on linux
-                RequestAdditionalTime(600000);
+                ServiceInitiator.RequestAdditionalTime(this, 600000);
             }
 
             // A host left over from an earlier start is closed before a new one is built.

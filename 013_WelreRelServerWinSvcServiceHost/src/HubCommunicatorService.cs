@@ -21,7 +21,7 @@ namespace WelreRel.Server.WinSvcServiceHost
         {
             // Asks the service control manager for 60000 ms (one minute) more, since building
             // CentralHubData may take longer than the default start window.
-            RequestAdditionalTime(60000);
+            ServiceInitiator.RequestAdditionalTime(this, 60000);
             CentralHubData.Instance = new CentralHubData(true);
         }
 

@@ -7,14 +7,14 @@ using System.Linq;
 using System.Reflection;
 using System.Threading;
 using System.ServiceProcess;
-using WelreRel.Server.BusinessAccess.ScenarioAccess;
-using WelreRel.Server.BusinessAccess.DeviceAccess;
+using static WelreRel.Server.BusinessAccess.ScenarioAccess;
+using static WelreRel.Server.BusinessAccess.DeviceAccess;
 using WelreRel.Server.BusinessAccess.Invocation;
-using WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess;
-using WelreRel.Server.BusinessAccess.SettingsAccess;
-using WelreRel.Server.BusinessAccess.StatesAccess;
+using static WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess;
+using static WelreRel.Server.BusinessAccess.SettingsAccess;
+using static WelreRel.Server.BusinessAccess.StatesAccess;
 using WelreRel.Server.BusinessAccess.Invocation.Engines;
-using WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
+using static WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
 using System.Collections.Generic;
 using System.Linq;
 using System.Reflection;
@@ -24,26 +24,21 @@ using WelreRel.Common.Helpers;
 using System.Diagnostics;
 using WelreRel.Server.BusinessAccess;
 using WelreRel.Server.BusinessAccess.Cache;
-using WelreRel.Server.BusinessAccess.CalcAccess;
+using static WelreRel.Server.BusinessAccess.CalcAccess;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.PowerConsumption;
-using WelreRel.Server.BusinessAccess.RuleAccess;
+using static WelreRel.Server.BusinessAccess.RuleAccess;
 using WelreRel.Server.DataAccess;
 using WelreRel.Server.DataAccess.Devices;
 using WelreRel.Server.DataAccess.Scenarios;
-using WelreRel.Server.DataAccess.Setup;
-using WelreRel.Server.DataAccess.Persistence;
 using WelreRel.Server.BusinessAccess.Invocation.Monitoring;
-using WelreRel.Server.DataAccess.DataSourcesAndRules;
-using WelreRel.Server.BusinessAccess.ScenarioBuilder;
 using WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling;
 using WelreRel.Server.BusinessAccess.DataCollection;
-using WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess.Engines;
 using WelreRel.Server.Plugins;
-using WelreRel.Server.BusinessAccess.LogAccess;
+using static WelreRel.Server.BusinessAccess.LogAccess;
 using WelreRel.Server.BusinessAccess.Plugins;
 using WelreRel.Server.BusinessAccess.Plugins.Engines;
-using WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
+using static WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess;
 using Timer = System.Timers.Timer;
 using BusinessInstances = WelreRel.Server.BusinessAccess.BusinessInstances;
 using InvocationBusinessInstances = WelreRel.Server.BusinessAccess.Invocation.BusinessInstances;
@@ -74,7 +69,7 @@ namespace WelreRel.Server.WinSvcServiceHost
             // Asks the Service Control Manager for 60 more seconds of start time; the invoker
             // thread does its slow startup work (upgrade wait, plugin loading) after OnStart
             // returns.
-            RequestAdditionalTime(60000);
+            ServiceInitiator.RequestAdditionalTime(this, 60000);
             StartInvokerThread();
         }
 

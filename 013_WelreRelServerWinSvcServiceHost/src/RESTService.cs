@@ -71,7 +71,7 @@ namespace WelreRel.Server.WinSvcServiceHost
         {
             // Grants 60000 ms of extra start time to cover the optional sleep and opening the
             // host.
-            RequestAdditionalTime(60000);
+            ServiceInitiator.RequestAdditionalTime(this, 60000);
             // A host left over from an earlier start is closed before a new one is built.
             if (_sh != null)
                 _sh.Close();
@@ -84,6 +84,9 @@ namespace WelreRel.Server.WinSvcServiceHost
             VerifyServicePort();
 
             _sh = new WebServiceHost(typeof(RESTData));
+            // RESTData's type initialiser registers the service for loopback data sources and hub
+            // relays, which may come before the first REST request.
+            System.Runtime.CompilerServices.RuntimeHelpers.RunClassConstructor(typeof(RESTData).TypeHandle);
 
             try
             {

@@ -12,6 +12,21 @@ namespace WelreRel.Server.WinSvcServiceHost
     public static class ServiceInitiator
     {
         /// <summary>
+        /// Asks the service control manager for more start time. Mono's ServiceBase does not
+        /// implement this, and mono-service sets no start time limit, so there it is left out.
+        /// </summary>
+        public static void RequestAdditionalTime(System.ServiceProcess.ServiceBase service, int milliseconds)
+        {
+            try
+            {
+                service.RequestAdditionalTime(milliseconds);
+            }
+            catch (NotImplementedException)
+            {
+            }
+        }
+
+        /// <summary>
         /// Logs version data first, then runs upgrades and the license check while holding the
         /// global lock, so other callers taking the same padlock never see a half-upgraded
         /// database.

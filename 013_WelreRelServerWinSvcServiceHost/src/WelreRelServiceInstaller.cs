@@ -2,7 +2,6 @@ using WelreRel.Server.WinSvcServiceHost;
 
 namespace WelreRel.Server.WinSvcServiceHost
 {
-    using WelreRel.Common.Extensions;
     using System;
     using System.Collections;
     using System.ComponentModel;
