@@ -1,3 +1,5 @@
+using System.Collections.Generic;
+using System.Linq;
 using WelreRel.Wrappers.RFXCom;
 using WelreRel.Wrappers.RFXCom.Entities.Received;
 using Xunit;
@@ -21,6 +23,44 @@ namespace WelreRel.Tests
             Assert.Equal("A", received.Raw["HouseCode"].Value.Value.ToString());
             Assert.Equal("1", received.Raw["UnitCode"].Value.Value.ToString());
             Assert.Contains("Command", received.ToRawString());
+        }
+
+        /// <summary>
+        /// Feeds a frame to the wrapper byte by byte, as its TCP reading does, and gives the pairs
+        /// the monitoring makes of the decoded message.
+        /// </summary>
+        private static Dictionary<string, string> Feed(params byte[] frame)
+        {
+            Message received = null;
+            RFXComWrapper.Instance.RegisterRawEventListener((sender, args) => received = args.DecodedMessage);
+            foreach (byte b in frame)
+                RFXComWrapper.Instance.ProcessReceivedChar(b);
+            return received.CreateKeyValuePairCollection().ToDictionary(p => p.Key, p => p.Value);
+        }
+
+        [Fact]
+        public void TemperatureHumidityFrameIsDecodedWithItsHumidityStatus()
+        {
+            // ID 0x5678, 21.5 °C, 55 %, status 2 (normal), then a lighting frame still arrives.
+            var values = Feed(0x0A, 0x52, 0x02, 0x03, 0x56, 0x78, 0x00, 0xD7, 0x37, 0x02, 0x79);
+
+            Assert.Equal("Temp Hum", values["PacketType"]);
+            Assert.Equal("22136", values["ID"]);
+            Assert.Equal(21.5m, decimal.Parse(values["Temperature"]));
+            Assert.Equal("55", values["Humidity"]);
+            Assert.Equal("Normal", values["HumidityStatus"]);
+            Assert.Equal("A", Feed(0x07, 0x10, 0x00, 0x01, 0x41, 0x01, 0x01, 0x70)["HouseCode"]);
+        }
+
+        [Fact]
+        public void HumidityFrameIsDecodedWithItsHumidityStatus()
+        {
+            // ID 0x1234, 45 %, status 1 (comfortable).
+            var values = Feed(0x08, 0x51, 0x01, 0x02, 0x12, 0x34, 0x2D, 0x01, 0x79);
+
+            Assert.Equal("4660", values["ID"]);
+            Assert.Equal("45", values["Humidity"]);
+            Assert.Equal("Comfortable", values["HumidityStatus"]);
         }
     }
 }

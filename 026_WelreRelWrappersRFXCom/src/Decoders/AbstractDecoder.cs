@@ -57,9 +57,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         protected void PopulateWithHumidityStatus(Message msg, byte[] dataToDecode)
         {
             Data? humidityStatusRawDataObject = GetHumidityStatusRawDataObject(dataToDecode);
-            // Stored under "Subtype", so it cannot be combined with PopulateWithSubtype on one
-            // message: Dictionary.Add throws on the duplicate key.
-            msg.Raw.Add("Subtype", humidityStatusRawDataObject);
+            msg.Raw.Add("HumidityStatus", humidityStatusRawDataObject);
         }
 
         /// <summary>
@@ -79,11 +77,8 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// <returns></returns>
         protected Data? GetHumidityStatusRawDataObject(byte[] dataToDecode)
         {
-            
-            // The index constant itself, not the packet byte at that index, is passed on as the
-            // value.
             var index = PacketConstantResolver.GetConstantByteValue("HumidityStatus");
-            return Assembler.AssembleByPrefixAndValue(PacketConstantResolver, "HumidityStatus",index, true);
+            return Assembler.AssembleByPrefixAndValue(PacketConstantResolver, "HumidityStatus", dataToDecode[index.Value], true);
         }
 
  

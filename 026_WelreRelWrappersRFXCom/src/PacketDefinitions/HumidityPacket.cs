@@ -66,5 +66,12 @@ namespace WelreRel.Wrappers.RFXCom.PacketDefinitions
         /// constant.
         /// </summary>
         public const byte SubtypeHum1 = 0x01;
+        /// <summary>
+        /// Values of the HumidityStatus byte, looked up by the prefix HumidityStatus.
+        /// </summary>
+        public const byte HumidityStatusDry = 0x00;
+        public const byte HumidityStatusComfortable = 0x01;
+        public const byte HumidityStatusNormal = 0x02;
+        public const byte HumidityStatusWet = 0x03;
     }
 }

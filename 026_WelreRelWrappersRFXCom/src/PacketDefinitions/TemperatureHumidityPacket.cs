@@ -85,12 +85,11 @@ namespace WelreRel.Wrappers.RFXCom.PacketDefinitions
         public const byte SubtypeTempHum8 = 0x08;
         /// <summary>
         /// These four status values occupy 0x00 to 0x03, one for each value of the HumidityStatus
-        /// byte. They share the prefix HumitidyStatus, and a by-name or by-prefix lookup must use
-        /// that spelling to find them.
+        /// byte. They share the prefix HumidityStatus, under which the decoder looks them up.
         /// </summary>
-        public const byte HumitidyStatusDry = 0x00;
-        public const byte HumitidyStatusComfortable = 0x01;
-        public const byte HumitidyStatusNormal = 0x02;
-        public const byte HumitidyStatusWet = 0x03;
+        public const byte HumidityStatusDry = 0x00;
+        public const byte HumidityStatusComfortable = 0x01;
+        public const byte HumidityStatusNormal = 0x02;
+        public const byte HumidityStatusWet = 0x03;
     }
 }
