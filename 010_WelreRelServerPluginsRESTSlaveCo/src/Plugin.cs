@@ -1,7 +1,7 @@
 using WelreRel.Server.Plugins.Interfaces;
 using WelreRel.Server.Plugins.RESTSlaveCollector.Diagnostics;
 using WelreRel.Server.Plugins.RESTSlaveCollector.Events;
-using WelreRel.Server.Plugins.RESTSlaveCollector.RESTEntities;
+using WelreRel.Common.Entities.RESTSimplified;
 using System;
 using System.Collections.Generic;
 using System.Configuration;

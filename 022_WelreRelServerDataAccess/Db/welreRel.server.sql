@@ -256,8 +256,8 @@ CREATE TABLE EntityPoolStatus (
 INSERT INTO DeviceStates (DeviceStateID, DeviceStateName, DeviceStateIndex) VALUES (1, 'Off', '1');
 INSERT INTO DeviceStates (DeviceStateID, DeviceStateName, DeviceStateIndex) VALUES (2, 'On', '2');
 
-INSERT INTO DeviceActions (DeviceActionID, DeviceActionName, DeviceActionIndex, DeviceActionCanBeDeleted, DeviceActionReadOnly, DeviceActionResultingDeviceStateID) VALUES (1, 'TurnOff', 1, 0, 1, 1);
-INSERT INTO DeviceActions (DeviceActionID, DeviceActionName, DeviceActionIndex, DeviceActionCanBeDeleted, DeviceActionReadOnly, DeviceActionResultingDeviceStateID) VALUES (2, 'TurnOn', 2, 0, 1, 2);
+INSERT INTO DeviceActions (DeviceActionID, DeviceActionName, DeviceActionIndex, DeviceActionCanBeDeleted, DeviceActionReadOnly, DeviceActionResultingDeviceStateID) VALUES (1, 'Turn Off', 1, 0, 1, 1);
+INSERT INTO DeviceActions (DeviceActionID, DeviceActionName, DeviceActionIndex, DeviceActionCanBeDeleted, DeviceActionReadOnly, DeviceActionResultingDeviceStateID) VALUES (2, 'Turn On', 2, 0, 1, 2);
 
 INSERT INTO DeviceModes (DeviceModeID, DeviceModeName, DeviceModeIndex) VALUES (1, 'Manual', 1);
 INSERT INTO DeviceModes (DeviceModeID, DeviceModeName, DeviceModeIndex) VALUES (2, 'Auto', 2);
