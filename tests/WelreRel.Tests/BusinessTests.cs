@@ -20,7 +20,7 @@ namespace WelreRel.Tests
     {
         private const int ArctechSelfLearningSwitchTypeId = 2;
 
-        private static Device NewDevice(string name)
+        internal static Device NewDevice(string name)
         {
             return new Device
             {

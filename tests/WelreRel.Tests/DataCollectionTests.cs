@@ -1,11 +1,14 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
+using System.Threading;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.DataSources.FlatFiles;
 using WelreRel.Common.Entities.DataSources.Xml;
 using WelreRel.Server.BusinessAccess;
 using WelreRel.Server.BusinessAccess.DataCollection.Collectors;
+using WelreRel.Server.BusinessAccess.DataCollection.Engines;
 using WelreRel.Server.BusinessAccess.DataCollection.Factories;
 using Xunit;
 using DataCollection = WelreRel.Server.BusinessAccess.DataCollection;
@@ -29,15 +32,68 @@ namespace WelreRel.Tests
         private static bool EvaluateGreaterThan20(string older, string newer)
         {
             DateTime now = DateTime.Now;
-            var ds = new DataSource { Name = "Hysteresis " + Guid.NewGuid(), TypeName = "ValueInjected", SourceType = DataSourceType.ValueInjected, Enabled = true,
-                                      ExpirationLimit = TimeSpan.FromHours(1), Polling = new DataSourcePollingConfiguration { Type = DataSourcePollScheduleType.Undefined } };
-            int id = DataCollection.BusinessInstances.DataSource.SaveDataSource(ds);
+            int id = InjectedSource(StorageLimitType.Undefined, null);
             DataCollection.BusinessInstances.DataSourceValue.SaveDataSourceValue(new DataSourceValue { DataSourceID = id, Value = older, Timestamp = now.AddMinutes(-10), LocalTimestamp = now, Expires = now.AddHours(1) }, SourceType.Internal);
             DataCollection.BusinessInstances.DataSourceValue.SaveDataSourceValue(new DataSourceValue { DataSourceID = id, Value = newer, Timestamp = now.AddMinutes(-5), LocalTimestamp = now, Expires = now.AddHours(1) }, SourceType.Internal);
 
             var rule = new EntityRule { EntityTypeName = typeof(DataSource).FullName, EntityId = id.ToString(), Operator = EntityRuleOperator.GreaterThan, Values = new List<string> { "20" }, Hysteresis = "2" };
             var ruleSet = new EntityRuleSet { Operation = LogicalOperation.And, Rules = new List<EntityRule> { rule } };
             return DataCollection.BusinessInstances.RuleSetEvaluation.Evaluate(ruleSet, now).Fulfilled;
+        }
+
+        private static int InjectedSource(StorageLimitType limit, string limitData)
+        {
+            return DataCollection.BusinessInstances.DataSource.SaveDataSource(new DataSource { Name = "Injected " + Guid.NewGuid(), TypeName = "ValueInjected", SourceType = DataSourceType.ValueInjected,
+                Enabled = true, ExpirationLimit = TimeSpan.FromHours(1), Polling = new DataSourcePollingConfiguration { Type = DataSourcePollScheduleType.Undefined },
+                StorageLimitType = limit, StorageLimitDataString = limitData });
+        }
+
+        /// <summary>
+        /// The daily re-initialisation keeps, of a value two hours old and a new one, both for a
+        /// source with no limit, the newest for a count of 1 and the new one for a span of an hour.
+        /// </summary>
+        [Fact]
+        public void ReinitialisationKeepsTheValuesEachStorageLimitAllows()
+        {
+            var limits = new[] { StorageLimitType.Undefined, StorageLimitType.MaxCount, StorageLimitType.Timespan };
+            int[] ids = Array.ConvertAll(limits, limit => InjectedSource(limit, limit == StorageLimitType.MaxCount ? "1" : "01:00:00"));
+            var values = DataCollection.BusinessInstances.DataSourceValue;
+            DateTime now = DateTime.Now;
+            foreach (int id in ids)
+                foreach (int hoursAgo in new[] { 2, 0 })
+                    values.SaveDataSourceValue(new DataSourceValue { DataSourceID = id, Value = hoursAgo.ToString(), Timestamp = now.AddHours(-hoursAgo), LocalTimestamp = now.AddHours(-hoursAgo), Expires = now.AddHours(1) }, SourceType.Internal);
+
+            values.ReinitializeAutoIncrementCounter();
+
+            DataSourceValue[] kept = values.GetDataSourceValues();
+            Assert.Equal(new[] { 2, 1, 1 }, Array.ConvertAll(ids, id => kept.Count(v => v.DataSourceID == id)));
+            Assert.Equal("0", kept.Last(v => v.DataSourceID == ids[1]).Value);
+            Assert.Equal("0", kept.Last(v => v.DataSourceID == ids[2]).Value);
+        }
+
+        /// <summary>
+        /// A file-system watcher made for a source added while the server runs collects the file
+        /// when it is written, with sources without an address (injected) among the sources.
+        /// </summary>
+        [Fact]
+        public void WatchedFileIsCollectedWhenWritten()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString());
+            Directory.CreateDirectory(folder);
+            DateTime before = DateTime.Now;
+            InjectedSource(StorageLimitType.Undefined, null);
+            int id = DataCollection.BusinessInstances.DataSource.SaveDataSource(new CharSeparatedFlatFileDataSource { Name = "Watched " + Guid.NewGuid(), TypeName = "FlatFile_Simple",
+                SourceType = DataSourceType.CharSeparatedFlatFile, Enabled = true, ExpirationLimit = TimeSpan.FromHours(1), Address = new Uri(Path.Combine(folder, "w.txt")),
+                FieldSeparator = ";", ValueRowIdx = 0, ValueFieldIdx = 1, ValueDateSrc = DataSourceValueDateSourceType.FileRead, DeleteWhenRead = false,
+                Polling = new DataSourcePollingConfiguration { Type = DataSourcePollScheduleType.WhenModified } });
+            new FileSystemWatcherEngine(DataCollectorEngine.Instance).CheckForChangedDataSourcesAndHandleChanged(before);
+
+            File.WriteAllText(Path.Combine(folder, "w.txt"), "Hall;42.5\r\n");
+            DataSourceValue value = null;
+            for (int i = 0; i < 50 && value == null; i++, Thread.Sleep(100))
+                value = DataCollection.BusinessInstances.DataSourceValue.GetDataSourceValues().FirstOrDefault(v => v.DataSourceID == id);
+            Directory.Delete(folder, true);
+            Assert.Equal("42.5", value?.Value);
         }
 
         [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
@@ -6,6 +8,7 @@ using System.ServiceModel;
 using System.Threading.Tasks;
 using WelreRel.Common.Contracts;
 using WelreRel.Common.Entities;
+using WelreRel.Server.BusinessAccess;
 using WelreRel.Server.ClientProxies.AdaptedProxies;
 using WelreRel.Server.ClientProxies.Factories;
 using WelreRel.Server.WCFServices;
@@ -79,6 +82,41 @@ namespace WelreRel.Tests
                 Assert.Equal(5, admin.System.GetMaxFreeDevices());
                 }
             });
+        }
+
+        /// <summary>
+        /// The command-line program (003) run with its config pointed at the service: a group
+        /// command reaches the group's device, and an id no group has gets its message.
+        /// </summary>
+        [Fact]
+        public void CommandLineGroupCommandFindsTheGroup()
+        {
+            int groupId = BusinessInstances.DeviceGroup.SaveDeviceGroup(new DeviceGroup { Name = "Hall " + Guid.NewGuid() });
+            Device device = BusinessTests.NewDevice("Hall");
+            device.Group = new DeviceGroup { ID = groupId, IsLightweight = true };
+            int deviceId = BusinessInstances.Device.SaveDevice(device, false);
+            OnOwnThread(() =>
+            {
+                using (OpenFrameworkHost(out string address))
+                {
+                Assert.Equal("Request sent.", RunCommandLine(address, "turnongroup " + groupId));
+                Assert.True(new ClientProxy(new NonSecureWSHttpBindingFactory(), address).Device.GetDeviceById(deviceId).InSemiAutoMode);
+                Assert.Equal("No device group with ID " + (groupId + 1) + " found!", RunCommandLine(address, "dimgroup " + (groupId + 1) + " 30").Trim());
+                }
+            });
+        }
+
+        private static string RunCommandLine(string address, string arguments)
+        {
+            string exe = Path.Combine(Path.GetDirectoryName(typeof(FrameworkServiceTests).Assembly.Location), "WelreRel.Server.Consoles.CmdLine.exe");
+            File.WriteAllText(exe + ".config", "<configuration><appSettings><add key='WelreRelServerAddress' value='" + address + "' /></appSettings></configuration>");
+            var start = new ProcessStartInfo("mono", "\"" + exe + "\" " + arguments) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process process = Process.Start(start))
+            {
+                string output = process.StandardOutput.ReadToEnd();
+                process.WaitForExit();
+                return output;
+            }
         }
 
         [Fact]

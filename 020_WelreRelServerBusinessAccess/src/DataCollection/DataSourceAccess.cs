@@ -331,7 +331,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                                                      {
                                                          EntityID = newId,
                                                          Date = now,
-                                                         EntityType = d.GetType().Name,
+                                                         EntityType = typeof(DataSource).Name,
                                                          Operation = (isNewEntity ? EntityOperation.Add : EntityOperation.Update).ToString(),
                                                          OperationRelatedID = null,
                                                          AdditionalInfo = "Executing " + System.Reflection.MethodBase.GetCurrentMethod().Name
@@ -1688,9 +1688,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
                     foreach (var groupedValue in groupedValues)
                     {
-                        // Throws NotSupportedException for StorageLimitType.Undefined or any other type
-                        // without a case, so a source with no limit aborts the whole rebuild after
-                        // nothing has been deleted yet.
+                        // Throws NotSupportedException for a type without a case, which aborts the
+                        // whole rebuild before anything has been deleted.
                         IEnumerable<WelreRel.Common.Entities.DataSourceValue> valuesToKeep = GetValuesToKeep(groupedValue.DataSource.StorageLimitType,
                                                                                                                groupedValue.DataSource.StorageLimitData,
                                                                                                                groupedValue.ValuesOrderedByTimestampDesc);
@@ -1741,6 +1740,11 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                         var recentValues = valuesOrderedByTimestampDesc.Where(value => value.LocalTimestamp > DateTime.Now || value.LocalTimestamp > limitDate).ToList();
 
                         return recentValues;
+
+                    case StorageLimitType.Undefined:
+
+                        // A source with no storage limit keeps all its values.
+                        return valuesOrderedByTimestampDesc;
 
                     default:
                         throw new NotSupportedException(string.Format("StorageLimitType of type {0} is not supported.", limitType));

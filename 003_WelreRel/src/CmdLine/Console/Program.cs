@@ -426,14 +426,12 @@ namespace WelreRel.CmdLine.Console
                     return;
                 }
 
-                // The group ID is looked up with GetDeviceById, so the command only proceeds when
-                // a device also has that same ID; the group itself is not checked before the
-                // action is sent.
-                var dev = deviceProxy.GetDeviceById(id);
+                // The group is looked up among every device group, as SyncDeviceGroup does.
+                var devGroup = deviceProxy.GetDeviceGroups().Where(g => g.ID == id).FirstOrDefault();
 
-                if (dev == null)
+                if (devGroup == null)
                 {
-                    System.Console.WriteLine(string.Format("No device with ID {0} found!", id));
+                    System.Console.WriteLine(string.Format("No device group with ID {0} found!", id));
                     return;
                 }
 

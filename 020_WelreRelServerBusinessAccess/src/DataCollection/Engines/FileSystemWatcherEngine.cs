@@ -396,7 +396,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // event.
             var addressToMatch = new Uri(watcher.Path + Path.DirectorySeparatorChar + watcher.Filter);
 
-            var matchingSources = sources.Where(d => d.Address.Equals(addressToMatch)).ToArray();
+            // Sources without an address (sensor, injected) match nothing.
+            var matchingSources = sources.Where(d => addressToMatch.Equals(d.Address)).ToArray();
 
             return matchingSources;
         }

@@ -390,12 +390,11 @@ namespace WelreRel.Server.Consoles.CmdLine
                         return;
                     }
 
-                    // The existence check calls GetDeviceById with the group ID, and the following
-                    // call uses the same parsed ID.
-                    Device device = d.GetDeviceById(deviceGroupId);
-                    if (device == null)
+                    // The group is found as SyncDeviceGroup finds it, among every device group.
+                    DeviceGroup dg = d.GetDeviceGroups().FirstOrDefault(g => g.ID == deviceGroupId);
+                    if (dg == null)
                     {
-                        Console.WriteLine(string.Format("No device with ID {0} found!", deviceGroupId));
+                        Console.WriteLine(string.Format("No device group with ID {0} found!", deviceGroupId));
                         return;
                     }
 
