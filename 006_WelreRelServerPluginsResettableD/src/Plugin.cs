@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.Linq;
 using System.Reflection;
 using System.Timers;
+using WelreRel.Server.Plugins.Interfaces;
 using WelreRel.Server.Plugins.Interfaces.ActionRequests;
 using WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Configuration;
 using WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Diagnostics;
@@ -27,7 +28,7 @@ namespace WelreRel.Server.Plugins.ResettableDataSourceValueTimer
     /// This plugin uses the ActionRequest interface to insert values into a datasource.
     /// </summary>
     [ServerPlugInAttribute("AutoResetValue Plugin.")]
-    public class Plugin : IDataSourceValueActionRequestor
+    public class Plugin : IDataSourceValueActionRequestor, IDataSourceValueEventListener
     {
         // singleton lock
         private static readonly object Lock = new Object();
@@ -421,7 +422,7 @@ namespace WelreRel.Server.Plugins.ResettableDataSourceValueTimer
 
         public RequestedActionType GetRequestedActionType()
         {
-            return RequestedActionType.DataSourceValue;
+            return RequestedActionType.DataSourceValueAction;
         }
 
         #endregion

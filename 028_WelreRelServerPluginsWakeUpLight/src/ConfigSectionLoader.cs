@@ -36,7 +36,7 @@ namespace WelreRel.Server.Plugins.WakeUpLight {
             // Points the configuration manager at an arbitrary file instead of the host process's
             // own config.
             var configFileMap = new ExeConfigurationFileMap {ExeConfigFilename = configFilePath};
-            Configuration config = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
+            System.Configuration.Configuration config = ConfigurationManager.OpenMappedExeConfiguration(configFileMap, ConfigurationUserLevel.None);
             // The as-cast yields null when the section is absent or of another type; callers must
             // check for null.
             var section = config.GetSection(sectionName) as TConfig;

@@ -235,7 +235,7 @@ namespace WelreRel.Server.Plugins.WakeUpLight {
         }
 
         public RequestedActionType GetRequestedActionType() {
-            return RequestedActionType.InterceptCommand;
+            return RequestedActionType.TelldusAction;
         }
 
 

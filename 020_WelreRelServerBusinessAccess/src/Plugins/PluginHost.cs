@@ -634,7 +634,14 @@ namespace WelreRel.Server.BusinessAccess.Plugins
 
                 #region Device code
                 if (paramDict.ContainsKey(PARAM_NAME__DEVICE_CODE))
-                    d.Device.DeviceCode = paramDict[PARAM_NAME__DEVICE_CODE].ToString();
+                {
+                    string code = paramDict[PARAM_NAME__DEVICE_CODE].ToString();
+                    // An event handed on to another code becomes the event of the stored device
+                    // with that code, which is how the server finds the device it concerns.
+                    Device handedOnTo = code.Equals(d.Device.DeviceCode) ? null : WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDevices().FirstOrDefault(dev => code.Equals(dev.DeviceCode));
+                    if (handedOnTo != null) d.Device = handedOnTo;
+                    else d.Device.DeviceCode = code;
+                }
                 #endregion
 
                 #region Device id
