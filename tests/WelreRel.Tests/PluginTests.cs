@@ -81,11 +81,12 @@ namespace WelreRel.Tests
             Thread.CurrentThread.CurrentCulture = CultureInfo.CreateSpecificCulture("sv-se");
             int id = SaveDataSource();
             Configure(typeof(WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Plugin), "welreRel.autoResetValuePlugin", "ResettableValueTimerSection", "dataSources",
-                      "dataSourceId='" + id + "' triggerValue='1' resetValue='0' resetTimerMs='100' resetTimerOnNewTriggerValue='True' useExpirationSettingFromDataSource='False' specifiedExpirationTime='01:00:00'");
+                      "dataSourceId='" + id + "' triggerValue='1' resetValue='0' resetTimerMs='1000' resetTimerOnNewTriggerValue='True' useExpirationSettingFromDataSource='False' specifiedExpirationTime='01:00:00'");
             Load(typeof(WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Plugin));
 
             SaveValue(id, "1");
-            Thread.Sleep(500);
+            // The plugin's time stamp has whole seconds: after a second it is later than the trigger's.
+            Thread.Sleep(1300);
             Assert.True(ActionRequestorEvents.ActionRequested());
             ActionRequestorEvents.HandleActionRequested();
 
