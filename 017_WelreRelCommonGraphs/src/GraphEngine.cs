@@ -51,7 +51,7 @@ namespace WelreRel.Common.Graphs
 
 
         /// <summary>
-        /// The value list must not be empty, because Min on an empty sequence throws. The shown
+        /// An empty value list leaves the window empty, so CreateGraph returns null. The shown
         /// window is a fixed span ending now, picked from the age of the oldest reading. For
         /// example, oldest data 10 days old is above 5 days, so the last 7 days are shown.
         /// </summary>
@@ -61,6 +61,7 @@ namespace WelreRel.Common.Graphs
             _dataSource = dataSource;
             _dataSourceValues = dataSourceValues;
             // Find minimum times
+            if (dataSourceValues.Count == 0) return;
             var period = DateTime.Now - dataSourceValues.Min(v => v.Timestamp);
             _endTime = DateTime.Now;
             if (period.TotalDays > 200)

@@ -1,7 +1,10 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.DeviceTypes;
 using WelreRel.Common.Exceptions;
+using WelreRel.Common.Graphs;
 using WelreRel.Common.Licensing;
 using WelreRel.Common.SunCalc.Helpers;
 using Xunit;
@@ -46,6 +49,12 @@ namespace WelreRel.Tests
             var deviceType = new FuhaoteBinarySpecified();
             Assert.Equal("1000000001", deviceType.GetDeviceCode(new[] { "1", "0", "0", "0", "0", "0", "0", "0", "0", "1" }));
             Assert.Throws<DeviceCodeException>(() => deviceType.GetDeviceCode(new[] { "2", "0", "0", "0", "0", "0", "0", "0", "0", "1" }));
+        }
+
+        [Fact]
+        public void GraphOfADataSourceWithNoValuesIsNull()
+        {
+            Assert.Null(new GraphEngine(new Size(400, 300), new DataSource(), new List<DataSourceValue>()).CreateGraph());
         }
     }
 }

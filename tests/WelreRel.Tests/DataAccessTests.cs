@@ -122,6 +122,26 @@ namespace WelreRel.Tests
         }
 
         [Fact]
+        public void DataSourceInAGroupIsReadBackWithItsGroup()
+        {
+            var group = new ExternalData_V11().DataSourceGroups.NewDataSourceGroupsRow();
+            group.DataSourceGroupName = "Indoor";
+            int groupId = new DataSourceGroupDataAccess().SaveDataSourceGroup(group);
+            var source = new ExternalData_V11().DataSources.NewDataSourcesRow();
+            source.DataSourceName = "Hall temperature";
+            source.DataSourceSourceType = "XML";
+            source.DataSourceTypeName = "XmlFile_Simple";
+            source.DataSourcePollScheduleType = "Interval";
+            source.DataSourceEnabled = true;
+            source.DataSourceGroupID = groupId;
+            var access = new DataSourceDataAccess();
+            int sourceId = access.SaveDataSource(source);
+
+            Assert.Equal(groupId, access.GetDataSources().DataSources.Single(d => d.DataSourceID == sourceId).DataSourceGroupID);
+            Assert.Equal(groupId, access.GetDataSourcesPreScript33().DataSources.Single(d => d.DataSourceID == sourceId).DataSourceGroupID);
+        }
+
+        [Fact]
         public void DeleteByIdRemovesOnlyTheStoredRowOnce()
         {
             var access = new DataSourceGroupDataAccess();

@@ -320,6 +320,9 @@ namespace WelreRel.Server.DataAccess.ExternalData.DataSources
                                 if (rd.IsDBNull("DataSourceDescription")) row.SetDataSourceDescriptionNull();
                                 else row.DataSourceDescription = (string)(rd["DataSourceDescription"]);
 
+                                if (rd.IsDBNull("DataSourceGroupID")) row.SetDataSourceGroupIDNull();
+                                else row.DataSourceGroupID = Convert.ToInt32(rd["DataSourceGroupID"]);
+
                                 if (rd.IsDBNull("DataSourceEngineeringUnit")) row.SetDataSourceEngineeringUnitNull();
                                 else row.DataSourceEngineeringUnit = (string)(rd["DataSourceEngineeringUnit"]);
 
@@ -436,6 +439,9 @@ namespace WelreRel.Server.DataAccess.ExternalData.DataSources
 
                                 if (rd.IsDBNull("DataSourceDescription")) row.SetDataSourceDescriptionNull();
                                 else row.DataSourceDescription = (string)(rd["DataSourceDescription"]);
+
+                                if (rd.IsDBNull("DataSourceGroupID")) row.SetDataSourceGroupIDNull();
+                                else row.DataSourceGroupID = Convert.ToInt32(rd["DataSourceGroupID"]);
 
                                 if (rd.IsDBNull("DataSourceEngineeringUnit")) row.SetDataSourceEngineeringUnitNull();
                                 else row.DataSourceEngineeringUnit = (string)(rd["DataSourceEngineeringUnit"]);
@@ -659,8 +665,7 @@ namespace WelreRel.Server.DataAccess.ExternalData.DataSources
                                                            ? dr.DataSourceDescription
                                                            : System.DBNull.Value;
 
-                    // GroupID is written but not read back by Get or GetPre33, so the typed row
-                    // from either reader never carries it.
+                    // GroupID is read back by Get and GetPre33; a NULL means no group.
                     DataSourceGroupIDParam.Value =
                         dr.IsDataSourceGroupIDNull() ? System.DBNull.Value : (object)dr.DataSourceGroupID;
 
