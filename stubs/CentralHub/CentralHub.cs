@@ -7,6 +7,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.ServiceModel;
+using System.Threading;
 using WelreRel.Common.CentralHub.Entities;
 using WelreRel.Common.Contracts.CentralHub;
 
@@ -26,9 +27,8 @@ namespace WelreRel.Stubs.CentralHub
             var host = new ServiceHost(typeof(CentralHub));
             host.AddServiceEndpoint(typeof(ICentralHub), new NetTcpBinding(), args[0]);
             host.Open();
-            Console.WriteLine("Central hub stand-in at {0}; Enter stops it.", args[0]);
-            Console.ReadLine();
-            host.Close();
+            Console.WriteLine("Central hub stand-in at {0}; it runs until it is killed.", args[0]);
+            Thread.Sleep(Timeout.Infinite);
         }
 
         private static void Print(string call, params object[] parameters)
