@@ -953,11 +953,9 @@ namespace WelreRel.Server.WinSvcServiceHost
                                                          LogHelper.Logger.LogStatus("BusinessAccess - Licensing", string.Format("{0} devices currently disabled by server due to missing license.", StaticStore.DisabledByServer));
                                                      }
                                                  }
-                                                 // A Timer interval must be greater than zero, so the
-                                                 // 1 ms first interval rounds to 1 and this test
-                                                 // never passes. The timer therefore stays one-shot
-                                                 // and maintenance runs only once.
-                                                 if (!_maintenanceTimer.AutoReset && Convert.ToInt64(_maintenanceTimer.Interval) == 0)
+                                                 // The one-shot first run (1 ms interval) switches the
+                                                 // timer to repeat every 8 minutes.
+                                                 if (!_maintenanceTimer.AutoReset && Convert.ToInt64(_maintenanceTimer.Interval) == 1)
                                                  {
                                                      _maintenanceTimer.Interval = 480000; //8 minutes
                                                      _maintenanceTimer.AutoReset = true;

@@ -38,6 +38,106 @@ namespace WelreRel.Server.WCFServices
 
         #region Schedule Mode and Schedule Connection
 
+        #region Save Schedule Mode
+
+        /// <summary>
+        /// Saves the schedule mode; an id below 1 saves a new one.
+        /// </summary>
+        /// <param name="scheduleMode">The schedule mode.</param>
+        /// <returns>The id of the saved schedule mode.</returns>
+        public Int32 SaveScheduleMode(ScheduleMode scheduleMode)
+        {
+            var start = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), scheduleMode);
+
+            var businessAccessManager = BusinessInstances.ScheduleMode;
+            try
+            {
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+
+                Int32 returnValue;
+
+                lock (LockHelper.GlobalPadlock)
+                {
+                    returnValue = businessAccessManager.SaveScheduleMode(scheduleMode);
+                }
+
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                LogServiceRequestCompleted(
+                    MethodBase.GetCurrentMethod(),
+                    start,
+                    ReturnType.Value,
+                    returnValue,
+                    scheduleMode
+                );
+
+                return returnValue;
+            }
+            catch (Exception exception)
+            {
+                LogServiceRequestFailed(
+                    MethodBase.GetCurrentMethod(),
+                    start,
+                    exception,
+                    scheduleMode
+                );
+                throw;
+            }
+        }
+
+        #endregion
+
+        #region Save Schedule Mode Schedule
+
+        /// <summary>
+        /// Saves the connection between a schedule mode and a schedule.
+        /// </summary>
+        /// <param name="scheduleModeId">The schedule mode identifier.</param>
+        /// <param name="scheduleId">The schedule identifier.</param>
+        public Boolean SaveScheduleModeScheduleConnection(Int32 scheduleModeId, Int32 scheduleId)
+        {
+            var start = DateTime.Now;
+            LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), scheduleModeId, scheduleId);
+
+            var businessAccessManager = BusinessInstances.ScheduleModeSchedule;
+            try
+            {
+                LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+
+                Boolean returnValue;
+
+                lock (LockHelper.GlobalPadlock)
+                {
+                    returnValue = businessAccessManager.SaveScheduleModeScheduleConnection(scheduleModeId, scheduleId);
+                }
+
+                LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
+                LogServiceRequestCompleted(
+                    MethodBase.GetCurrentMethod(),
+                    start,
+                    ReturnType.Value,
+                    returnValue,
+                    scheduleModeId,
+                    scheduleId
+                );
+
+                return returnValue;
+            }
+            catch (Exception exception)
+            {
+                LogServiceRequestFailed(
+                    MethodBase.GetCurrentMethod(),
+                    start,
+                    exception,
+                    scheduleModeId,
+                    scheduleId
+                );
+                throw;
+            }
+        }
+
+        #endregion
+
         #region Delete Schedule Mode Schedule
 
         /// <summary>

@@ -4,12 +4,16 @@ using System.Linq;
 using WelreRel.Common.Entities;
 using WelreRel.Common.SunCalc.Helpers;
 using WelreRel.Server.BusinessAccess;
+using WelreRel.Server.BusinessAccess.Cache;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.Engines;
+using WelreRel.Server.BusinessAccess.PowerConsumption;
 using WelreRel.Server.BusinessAccess.Utils;
+using WelreRel.Server.DataAccess.Devices;
 using WelreRel.Wrappers.Telldus;
 using Xunit;
 using DeviceActionEntry = WelreRel.Server.BusinessAccess.Invocation.DeviceActionEntry;
+using InvocationBusinessInstances = WelreRel.Server.BusinessAccess.Invocation.BusinessInstances;
 
 namespace WelreRel.Tests
 {
@@ -58,6 +62,48 @@ namespace WelreRel.Tests
             // Saturday has no events.
             Assert.Equal(new[] { friday.AddHours(6), sunrise }, events.Select(e => e.Date).OrderBy(d => d).ToArray());
             Assert.Equal(new[] { 2, 1 }, events.OrderBy(e => e.Date).Select(e => e.Action.ID).ToArray());
+        }
+
+        [Fact]
+        public void ConsumptionChargesEachPeriodAtTheStateItWasIn()
+        {
+            var device = NewDevice("Lamp");
+            device.PowerConsumptionOnW = 60;
+            device.PowerConsumptionIdleW = 2;
+            device.ID = BusinessInstances.Device.SaveDevice(device, false);
+            var tracker = new ConsumptionTracker();
+            DateTime start = DateTime.Now.AddHours(-3);
+            tracker.StoreEvent(device, 2, null, start);
+            tracker.StoreEvent(device, 1, null, start.AddHours(1));
+            tracker.StoreEvent(device, 2, null, start.AddHours(3));
+
+            new ConsumptionCalculator(new DevicePowerConsumptionDataAccess(), tracker).ProcessAndStoreTrackedConsumptionEvents();
+
+            // 1 h on at 60 W and 2 h off at 2 W.
+            Assert.Equal(0.064m, new ConsumptionAccess().GetDeviceConsumptionSummaryByDeviceId(device.ID, false).TotalKwh);
+        }
+
+        /// <summary>
+        /// At a start the active mode is not yet in StaticStore: the first calculation still uses
+        /// the schedule that belongs to the active mode.
+        /// </summary>
+        [Fact]
+        public void FirstCalculationAfterAStartUsesTheActiveModesSchedule()
+        {
+            int deviceId = BusinessInstances.Device.SaveDevice(NewDevice("Hall"), false);
+            int scheduleId = BusinessInstances.Schedule.SaveSchedule(new Schedule { Name = "Mode " + deviceId, Enabled = true });
+            BusinessInstances.ScheduleEntry.SaveScheduleEntry(new ScheduleEntry { ScheduleId = scheduleId, Enabled = true, DaysOfWeek = Enum.GetValues(typeof(DayOfWeek)).Cast<DayOfWeek>().ToList(),
+                TimeTriggered = new DateTime(2000, 1, 1, 6, 0, 0), Action = new DeviceAction { ID = 2, IsLightweight = true } });
+            BusinessInstances.ScheduleDevice.SaveScheduleDeviceConnection(scheduleId, deviceId);
+            BusinessInstances.ScheduleModeSchedule.SaveScheduleModeScheduleConnection(BusinessInstances.ScheduleMode.GetActiveScheduleMode().ID, scheduleId);
+            StaticStore.ActiveScheduleModeId = -1;
+
+            DateTime tomorrow = DateTime.Today.AddDays(1);
+            var deviceAccess = BusinessInstances.Device;
+            var events = InvocationBusinessInstances.DeviceEvent;
+            events.RecalcDeviceEvents(ref deviceAccess, tomorrow, tomorrow.AddDays(1).AddMilliseconds(-1), false);
+
+            Assert.Contains(events.GetScheduledDeviceEventsByPeriod(tomorrow, tomorrow.AddDays(1)), e => e.Date == tomorrow.AddHours(6) && e.Devices.Any(d => d.ID == deviceId));
         }
 
         [Fact]

@@ -97,5 +97,29 @@ namespace WelreRel.Tests
                 }
             });
         }
+
+        [Fact]
+        public void ModeMadeAndGivenAScheduleThroughTheServiceIsSwitchedTo()
+        {
+            OnOwnThread(() =>
+            {
+                using (OpenFrameworkHost(out string address))
+                {
+                var binding = new WSHttpBinding(SecurityMode.None);
+                binding.Security.Message.EstablishSecurityContext = false;
+                var service = new ChannelFactory<IFrameworkService>(binding, address).CreateChannel();
+                string name = "Away " + Guid.NewGuid();
+                int scheduleId = service.SaveSchedule(new Schedule { Name = name, Enabled = true });
+
+                int modeId = service.SaveScheduleMode(new ScheduleMode { Name = name, Abbreviation = name.Substring(5, 8), Enabled = true });
+                Assert.True(service.SaveScheduleModeScheduleConnection(modeId, scheduleId));
+                service.SetScheduleModeActive(modeId);
+
+                Assert.Equal(modeId, service.GetActiveScheduleMode().ID);
+                Assert.Equal(new[] { modeId }, service.GetScheduleModesByScheduleId(scheduleId).Select(m => m.ID).ToArray());
+                service.SetScheduleModeActive(1);
+                }
+            });
+        }
     }
 }

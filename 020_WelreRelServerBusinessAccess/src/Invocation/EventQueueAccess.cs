@@ -117,7 +117,8 @@ namespace WelreRel.Server.BusinessAccess.Invocation
 
                 //Step 1: Get the ScheduleEntity and get the active Schedule Mode
                 CalcAccess.ScheduleEntity schCalcAccess = new CalcAccess.ScheduleEntity();
-                int scheduleModeId = StaticStore.ActiveScheduleModeId;
+                var activeScheduleMode = WelreRel.Server.BusinessAccess.BusinessInstances.ScheduleMode.GetActiveScheduleMode();
+                int scheduleModeId = activeScheduleMode != null ? activeScheduleMode.ID : StaticStore.ActiveScheduleModeId;
 
                 //Step 2: Calc events from schedules working directly on devices
                 var eventsCalculatedFromSchedules = CalcDeviceEventsForSchedules(ref schCalcAccess, scheduleModeId, fromDate, toDate, false);

@@ -80,7 +80,7 @@ namespace WelreRel.Server.BusinessAccess.PowerConsumption
 				{
 					// device is dereferenced here, so a tracked device missing from the device
 					// list throws, and the outer catch logs and skips it.
-					var consumedKwhSinceLastState = CalcKwhForPeriod(lastTimestamp.Value, state.StateId, state.DimLvl, state.EventTriggered,
+					var consumedKwhSinceLastState = CalcKwhForPeriod(lastTimestamp.Value, activeState, activeDim, state.EventTriggered,
 							device.PowerConsumptionIdleW, device.PowerConsumptionOnW);
 
 					kwhConsumedSinceLastSave += consumedKwhSinceLastState;
@@ -116,8 +116,8 @@ namespace WelreRel.Server.BusinessAccess.PowerConsumption
 
 		private decimal CalcKwhForPeriod(DateTime startStateTimestamp, int endStateId, int? endDimLvl, DateTime endStateTimestamp, int? powerConsumptionIdleW, int? powerConsumptionOnW)
 		{
-			// Each period is billed at the power of the state the period ends in, not the one it
-			// started in. Example: 90 minutes gives 1.5 hours.
+			// Each period is billed at the power of the state the device was in during it, which
+			// the caller passes. Example: 90 minutes gives 1.5 hours.
 			double multiplyWith = (endStateTimestamp - startStateTimestamp).TotalHours;
 
 			if (endStateId == (int)Common.Enums.DeviceState.Off)

@@ -10,6 +10,12 @@ namespace WelreRel.Common.Contracts.Framework.Modes
     public interface IScheduleModeContract
     {
         [OperationContract]
+        int SaveScheduleMode(ScheduleMode scheduleMode);
+
+        [OperationContract]
+        bool SaveScheduleModeScheduleConnection(int scheduleModeId, int scheduleId);
+
+        [OperationContract]
         bool DeleteScheduleModeScheduleConnection(int scheduleModeId, int scheduleId);
 
         [OperationContract]
