@@ -41,7 +41,7 @@ namespace WelreRel.Tests
             return DataCollection.BusinessInstances.RuleSetEvaluation.Evaluate(ruleSet, now).Fulfilled;
         }
 
-        private static int InjectedSource(StorageLimitType limit, string limitData)
+        internal static int InjectedSource(StorageLimitType limit, string limitData)
         {
             return DataCollection.BusinessInstances.DataSource.SaveDataSource(new DataSource { Name = "Injected " + Guid.NewGuid(), TypeName = "ValueInjected", SourceType = DataSourceType.ValueInjected,
                 Enabled = true, ExpirationLimit = TimeSpan.FromHours(1), Polling = new DataSourcePollingConfiguration { Type = DataSourcePollScheduleType.Undefined },

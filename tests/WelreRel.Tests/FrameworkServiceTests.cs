@@ -23,12 +23,18 @@ namespace WelreRel.Tests
     /// </summary>
     public class FrameworkServiceTests
     {
-        private static ServiceHost OpenFrameworkHost(out string address)
+        internal static string FreeLoopbackAddress()
         {
             var listener = new TcpListener(IPAddress.Loopback, 0);
             listener.Start();
-            address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port + "/WelreRelFrameworkServiceHost";
+            string address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
             listener.Stop();
+            return address;
+        }
+
+        private static ServiceHost OpenFrameworkHost(out string address)
+        {
+            address = FreeLoopbackAddress() + "/WelreRelFrameworkServiceHost";
 
             var binding = new WSHttpBinding(SecurityMode.None);
             binding.Security.Message.EstablishSecurityContext = false;

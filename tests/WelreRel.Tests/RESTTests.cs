@@ -1,6 +1,5 @@
 using System;
 using System.Net;
-using System.Net.Sockets;
 using System.ServiceModel;
 using System.ServiceModel.Description;
 using System.ServiceModel.Security;
@@ -34,18 +33,15 @@ namespace WelreRel.Tests
             return device.Name;
         }
 
-        [Fact]
-        public void DevicesAnswerXmlToTheRESTUserAndRefuseACallerWithoutCredentials()
+        /// <summary>
+        /// RESTData hosted as the hosts host it, on a free loopback port handed to the calls.
+        /// </summary>
+        internal static void WithRESTService(Action<int> calls)
         {
-            string name = SaveDevice();
             FrameworkServiceTests.OnOwnThread(() =>
             {
-                var listener = new TcpListener(IPAddress.Loopback, 0);
-                listener.Start();
-                string address = "http://127.0.0.1:" + ((IPEndPoint)listener.LocalEndpoint).Port;
-                listener.Stop();
-
-                var host = new WebServiceHost(typeof(RESTData), new Uri(address));
+                var address = new Uri(FrameworkServiceTests.FreeLoopbackAddress());
+                var host = new WebServiceHost(typeof(RESTData), address);
                 host.AddServiceEndpoint(typeof(IRESTService), new WebHttpBinding(), "");
                 host.Credentials.UserNameAuthentication.CustomUserNamePasswordValidator = new RESTUserPassValidator();
                 host.Credentials.UserNameAuthentication.UserNamePasswordValidationMode = UserNamePasswordValidationMode.Custom;
@@ -53,17 +49,28 @@ namespace WelreRel.Tests
                 host.Open();
                 try
                 {
-                    var devices = XDocument.Parse(new WebClient { Credentials = new NetworkCredential("user", "pass") }.DownloadString(address + "/devices"));
-                    Assert.Equal("ArrayOfRESTDevice", devices.Root.Name.LocalName);
-                    Assert.Contains(name, devices.ToString());
-
-                    var refused = Assert.Throws<WebException>(() => new WebClient().DownloadString(address + "/devices"));
-                    Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
+                    calls(address.Port);
                 }
                 finally
                 {
                     host.Close();
                 }
+            });
+        }
+
+        [Fact]
+        public void DevicesAnswerXmlToTheRESTUserAndRefuseACallerWithoutCredentials()
+        {
+            string name = SaveDevice();
+            WithRESTService(port =>
+            {
+                string address = "http://127.0.0.1:" + port;
+                var devices = XDocument.Parse(new WebClient { Credentials = new NetworkCredential("user", "pass") }.DownloadString(address + "/devices"));
+                Assert.Equal("ArrayOfRESTDevice", devices.Root.Name.LocalName);
+                Assert.Contains(name, devices.ToString());
+
+                var refused = Assert.Throws<WebException>(() => new WebClient().DownloadString(address + "/devices"));
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
             });
         }
 
