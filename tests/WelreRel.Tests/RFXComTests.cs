@@ -62,5 +62,18 @@ namespace WelreRel.Tests
             Assert.Equal("45", values["Humidity"]);
             Assert.Equal("Comfortable", values["HumidityStatus"]);
         }
+
+        [Fact]
+        public void TemperatureHumidityBarometerFrameIsDecodedWithItsHumidityStatus()
+        {
+            // ID 0x9ABC, 20.0 °C, 50 %, status 1 (comfortable), 1013 hPa, forecast sunny.
+            var values = Feed(0x0D, 0x54, 0x01, 0x09, 0x9A, 0xBC, 0x00, 0xC8, 0x32, 0x01, 0x03, 0xF5, 0x01, 0x79);
+
+            Assert.Equal("Temp Hum Baro", values["PacketType"]);
+            Assert.Equal(20m, decimal.Parse(values["Temperature"]));
+            Assert.Equal("50", values["Humidity"]);
+            Assert.Equal("Comfortable", values["HumidityStatus"]);
+            Assert.Equal("1013", values["Barometer"]);
+        }
     }
 }

@@ -35,5 +35,12 @@ namespace WelreRel.Wrappers.RFXCom.PacketDefinitions
 
         public const byte SubtypeTempHumBaro1 = 0x01;
         public const byte SubtypeTempHumBaro2 = 0x02;
+        /// <summary>
+        /// Values of the HumidityStatus byte, looked up by the prefix HumidityStatus.
+        /// </summary>
+        public const byte HumidityStatusDry = 0x00;
+        public const byte HumidityStatusComfortable = 0x01;
+        public const byte HumidityStatusNormal = 0x02;
+        public const byte HumidityStatusWet = 0x03;
     }
 }
