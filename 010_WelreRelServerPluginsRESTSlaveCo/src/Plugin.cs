@@ -229,9 +229,8 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                 System.Net.HttpWebRequest request = GetWebRequest(url);
                 request.Method = "POST";
-                // The body is DataContract XML although the content type says form-urlencoded; the
-                // receiving side must accept that pairing.
-                request.ContentType = "application/x-www-form-urlencoded";
+                // The body is DataContract XML, sent as such.
+                request.ContentType = "application/xml";
                 request.ContentLength = b1.Length;
                 System.IO.Stream newStream = request.GetRequestStream();
 
@@ -410,9 +409,9 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    // The second server's reply goes back as text. Get produced it as UTF-8 bytes,
-                    // and it is decoded here with code page 1252.
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    // The second server's reply is its answer serialized as a string; the string it
+                    // holds goes back, as a local command's answer does.
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -449,6 +448,12 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
                     // Every id from the second server is shifted so it cannot collide with a local
                     // id in the merged list, and later calls can recognise it through IsFakeId.
                     fakeDataSources[i].ID = this.ToFakeId(fakeDataSources[i].ID);
+                    // A positive group id is shifted as for devices, to match the shifted data
+                    // source group ids.
+                    if (fakeDataSources[i].GroupID > 0)
+                    {
+                        fakeDataSources[i].GroupID = this.ToFakeId(fakeDataSources[i].GroupID);
+                    }
                 }
 
                 serverDataSources.AddRange(fakeDataSources);
@@ -491,6 +496,10 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
                 for (int i = 0; i < fakeDataSources.Count; i++)
                 {
                     fakeDataSources[i].ID = this.ToFakeId(fakeDataSources[i].ID);
+                    if (fakeDataSources[i].GroupID > 0)
+                    {
+                        fakeDataSources[i].GroupID = this.ToFakeId(fakeDataSources[i].GroupID);
+                    }
                 }
 
                 // An empty reply makes index 0 throw, which ends in the catch and returns
@@ -757,7 +766,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
                     
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -786,7 +795,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -820,7 +829,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -847,7 +856,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -874,7 +883,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -1031,7 +1040,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -1058,7 +1067,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -1087,7 +1096,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -1114,7 +1123,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {
@@ -1141,7 +1150,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                     intercepted = true;
 
-                    return Encoding.GetEncoding(1252).GetString(response);
+                    return FromByteArrayToRESTEntity<string>(response);
                 }
                 else
                 {

@@ -55,7 +55,7 @@ namespace WelreRel.Server.RESTServices
         {
             var method = MethodBase.GetCurrentMethod();
             return Serve(method, () => PluginHost.RESTInterceptor.InterceptGetDevices(Locked(method, () =>
-                BusinessInstances.Device.GetDevices().Select(ToRESTDevice).Where(d => string.IsNullOrEmpty(groupId) || d.GroupID == int.Parse(groupId)).ToList())), groupId);
+                BusinessInstances.Device.GetDevices().Select(ToRESTDevice).ToList())).Where(d => string.IsNullOrEmpty(groupId) || d.GroupID == int.Parse(groupId)).ToList(), groupId);
         }
 
         public List<RESTDevice> GetDeviceById(string id)

@@ -6,7 +6,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Reflection;
-using System.Text;
 using System.Threading;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Monitoring;
@@ -204,7 +203,8 @@ namespace WelreRel.Tests
         }
 
         /// <summary>
-        /// The second server is a listener of the test's own: its device 5 of group 2, and the answer OK to a command.
+        /// The second server is a listener of the test's own: its device 5 of group 2, and the answer OK to a command,
+        /// serialized as the REST service serializes it.
         /// </summary>
         [Fact]
         public void RESTSlaveCollectorMergesTheSecondServersDevicesAndForwardsTheirCommands()
@@ -223,7 +223,7 @@ namespace WelreRel.Tests
                         HttpListenerContext context = second.GetContext();
                         requested.Add(context.Request.Url.PathAndQuery);
                         byte[] answer = context.Request.Url.AbsolutePath == "/devices"
-                            ? EntitySerializer.ToByteArray(new List<RESTDevice> { new RESTDevice { ID = 5, GroupID = 2, Name = "Remote" } }) : Encoding.UTF8.GetBytes("OK");
+                            ? EntitySerializer.ToByteArray(new List<RESTDevice> { new RESTDevice { ID = 5, GroupID = 2, Name = "Remote" } }) : EntitySerializer.ToByteArray("OK");
                         context.Response.OutputStream.Write(answer, 0, answer.Length);
                         context.Response.Close();
                     }
@@ -235,6 +235,7 @@ namespace WelreRel.Tests
                 Load(typeof(WelreRel.Server.Plugins.RESTSlaveCollector.Plugin), AppSettings("ServerAddress", address, "ServerUser", "user", "ServerPass", "pass"));
                 List<RESTDevice> devices = PluginHost.RESTInterceptor.InterceptGetDevices(new List<RESTDevice> { new RESTDevice { ID = 1, Name = "Local" } });
                 Assert.Equal(new[] { "1 Local", "100005 Remote 100002" }, devices.Select(d => d.ID + " " + d.Name + (d.GroupID > 0 ? " " + d.GroupID : "")));
+                Assert.Empty(new WelreRel.Server.RESTServices.RESTData().GetDevices("100001"));
 
                 bool intercepted;
                 Assert.Equal("OK", PluginHost.RESTInterceptor.InterceptTurnDeviceOnByDeviceId("100005", out intercepted));
