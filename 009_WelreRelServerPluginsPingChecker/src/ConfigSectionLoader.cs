@@ -19,24 +19,28 @@ namespace WelreRel.Server.Plugins.PingChecker
         {
             //Handle assemblies containing configuration not in the default location.
             AppDomain.CurrentDomain.AssemblyResolve += new ResolveEventHandler(ConfigResolveEventHandler);
-            // The resolve handler must be attached before the section is read, because reading it
-            // has the configuration system load the section's type from this assembly, and the
-            // assembly sits outside the default probing path.
-            configurationDefiningAssembly = Assembly.LoadFrom(configDefiningAssemblyPath);
+            try
+            {
+                // The resolve handler must be attached before the section is read, because reading it
+                // has the configuration system load the section's type from this assembly, and the
+                // assembly sits outside the default probing path.
+                configurationDefiningAssembly = Assembly.LoadFrom(configDefiningAssemblyPath);
 
-            ExeConfigurationFileMap configFile = new ExeConfigurationFileMap();
-            configFile.ExeConfigFilename = configFilePath;
-            System.Configuration.Configuration configuration = ConfigurationManager.OpenMappedExeConfiguration(configFile,
-                ConfigurationUserLevel.None);
-            // The result is null when the section is missing or is not a TConfig. Callers must
-            // check for null.
-            TConfig configSection = configuration.GetSection(sectionName) as TConfig;
-
-            // The handler is detached after reading. If it stayed, it would answer every later
-            // failed assembly lookup in the domain with this one assembly.
-            AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(ConfigResolveEventHandler);
-
-            return configSection;
+                ExeConfigurationFileMap configFile = new ExeConfigurationFileMap();
+                configFile.ExeConfigFilename = configFilePath;
+                System.Configuration.Configuration configuration = ConfigurationManager.OpenMappedExeConfiguration(configFile,
+                    ConfigurationUserLevel.None);
+                // The result is null when the section is missing or is not a TConfig. Callers must
+                // check for null.
+                TConfig configSection = configuration.GetSection(sectionName) as TConfig;
+                return configSection;
+            }
+            finally
+            {
+                // The handler is detached after reading. If it stayed, it would answer every later
+                // failed assembly lookup in the domain with this one assembly.
+                AppDomain.CurrentDomain.AssemblyResolve -= new ResolveEventHandler(ConfigResolveEventHandler);
+            }
         }
 
         protected Assembly ConfigResolveEventHandler(object sender, ResolveEventArgs args)
