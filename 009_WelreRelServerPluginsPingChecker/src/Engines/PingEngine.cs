@@ -92,15 +92,27 @@ namespace WelreRel.Server.Plugins.PingChecker.Engines
 
             // GetResponse throws WebException on non-2xx statuses, and the caller logs it. The
             // response body is read but no caller uses it.
-            HttpWebResponse resp = (HttpWebResponse)req.GetResponse();
-            Stream stream = resp.GetResponseStream();
-            StreamReader sr = new StreamReader(stream, System.Text.Encoding.UTF8);
+            HttpWebResponse resp;
+            try
+            {
+                resp = (HttpWebResponse)req.GetResponse();
+            }
+            catch (WebException ex)
+            {
+                if (ex.Response != null)
+                    ex.Response.Close();
+                throw;
+            }
+            using (resp)
+            using (Stream stream = resp.GetResponseStream())
+            using (StreamReader sr = new StreamReader(stream, System.Text.Encoding.UTF8))
+            {
+                string Out = sr.ReadToEnd();
 
-            string Out = sr.ReadToEnd();
-
-            result = System.Text.Encoding.UTF8.GetBytes(Out);
-            resp.Close();
-            sr.Close();
+                result = System.Text.Encoding.UTF8.GetBytes(Out);
+                resp.Close();
+                sr.Close();
+            }
             return result;
         }
 
