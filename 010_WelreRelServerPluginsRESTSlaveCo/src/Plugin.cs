@@ -212,8 +212,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
         #region HTTP Communication
 
         /// <summary>
-        /// Any exception, whether in serializing or in the request, is returned as its message text
-        /// instead of being thrown, so callers cannot tell a reply from an error by type.
+        /// Any exception, whether in serializing or in the request, is passed on to the caller.
         /// </summary>
         private string Post(string url, Object data)
         {
@@ -248,13 +247,13 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
             }
             catch (System.Exception webException)
             {
-                return webException.Message;
+                throw;
             }
             return retVal;
         }
 
         /// <summary>
-        /// Unlike Post, failures throw here, and the callers rely on their own catch blocks to fall
+        /// As with Post, failures throw here, and the callers rely on their own catch blocks to fall
         /// back to local data.
         /// </summary>
         private byte[] Get(string url)
@@ -484,8 +483,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
             try
             {
-                RESTDataSource serverDataSource = Plugin.FromByteArrayToRESTDataSource(collectedByServer);
-                string url = this.CreateUrl("datasource/" + id);
+                string url = this.CreateUrl("datasource/" + ToRealId(int.Parse(id)));
 
                 byte[] datasource = this.Get(url);
                 // The reply for a single item is read as a list, and only its first element is
@@ -598,8 +596,8 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
                     DataContractSerializer serializer = new DataContractSerializer(typeof(List<RESTDataSourceGroup>));
                     List<RESTDataSourceGroup> fakeDataSourceGroups = (List<RESTDataSourceGroup>)serializer.ReadObject(new MemoryStream(datasourcegroups));
 
-                    // Group ids in this reply are returned as the second server sends them; this
-                    // path does not shift them.
+                    // The group id is shifted so it matches its entry in the merged list.
+                    fakeDataSourceGroups[0].ID = this.ToFakeId(fakeDataSourceGroups[0].ID);
                     return Plugin.ToByteArray(fakeDataSourceGroups[0]);
                 }
                 else
@@ -632,6 +630,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
                     DataContractSerializer serializer = new DataContractSerializer(typeof(List<RESTDataSourceGroup>));
                     List<RESTDataSourceGroup> fakeDataSourceGroups = (List<RESTDataSourceGroup>)serializer.ReadObject(new MemoryStream(datasourcegroups));
 
+                    fakeDataSourceGroups[0].ID = this.ToFakeId(fakeDataSourceGroups[0].ID);
                     return Plugin.ToByteArray(fakeDataSourceGroups[0]);
                 }
                 else
@@ -686,15 +685,20 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
         }
 
         /// <summary>
-        /// The groupId from the request is passed on to the second server unchanged, so a shifted
-        /// group id is sent in its shifted form.
+        /// Only a shifted groupId is looked up on the second server, turned back into that
+        /// server's own id.
         /// </summary>
         public byte[] InterceptGetDevices(string groupId, byte[] collectedByServer)
         {
             try
             {
                 List<RESTDevice> serverDevices = Plugin.FromByteArrayToRESTDeviceList(collectedByServer);
-                string url = this.CreateUrl("devices?groupid=" + groupId);
+                int groupIdValue = int.Parse(groupId);
+                if (!IsFakeId(groupIdValue))
+                {
+                    return collectedByServer;
+                }
+                string url = this.CreateUrl("devices?groupid=" + ToRealId(groupIdValue));
 
                 byte[] devices = this.Get(url);
                 DataContractSerializer serializer = new DataContractSerializer(typeof(List<RESTDevice>));
@@ -730,8 +734,8 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
             try
             {
-                // The id is passed on unchanged here, so no real id is computed for this lookup.
-                byte[] device = this.Get(CreateUrl("devices/" + id));
+                // The shifted id is turned back into the second server's own id for this lookup.
+                byte[] device = this.Get(CreateUrl("devices/" + ToRealId(int.Parse(id))));
                 DataContractSerializer serializer = new DataContractSerializer(typeof(List<RESTDevice>));
                 List<RESTDevice> devices = (List<RESTDevice>)serializer.ReadObject(new MemoryStream(device));
                 // Device and group ids are shifted the same way as in the device list, so the
