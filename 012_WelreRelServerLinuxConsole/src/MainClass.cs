@@ -163,6 +163,8 @@ namespace WelreRel.Server.LinuxConsole
         private static Binding CreateRestServiceBinding()
         {
             WebHttpBinding webHttpBinding = new WebHttpBinding();
+            webHttpBinding.Security.Mode = WebHttpSecurityMode.TransportCredentialOnly;
+            webHttpBinding.Security.Transport.ClientCredentialType = HttpClientCredentialType.Basic;
   
             return webHttpBinding;
         }            
