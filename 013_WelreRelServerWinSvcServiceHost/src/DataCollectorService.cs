@@ -229,55 +229,60 @@ namespace WelreRel.Server.WinSvcServiceHost
                 if (timer != null) 
                     timer.Enabled = false;
 
-                ForceCulture();
-
-                if (TimeForReinitialization)
+                try
                 {
-                    LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
-                    lock (LockHelper.GlobalPadlock)
+                    ForceCulture();
+
+                    if (TimeForReinitialization)
                     {
-                        // The next reinit is counted from the moment the counter was reset, not
-                        // from when the pass began.
-                        var now = DateTime.Now;
+                        LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
+                        lock (LockHelper.GlobalPadlock)
+                        {
+                            // The next reinit is counted from the moment the counter was reset, not
+                            // from when the pass began.
+                            var now = DateTime.Now;
 
-                        var dataSourceValueBi = BusinessAccess.DataCollection.BusinessInstances.DataSourceValue;
+                            var dataSourceValueBi = BusinessAccess.DataCollection.BusinessInstances.DataSourceValue;
 
-                        dataSourceValueBi.ReinitializeAutoIncrementCounter();
-                        ScheduleNextReinit(now);
+                            dataSourceValueBi.ReinitializeAutoIncrementCounter();
+                            ScheduleNextReinit(now);
+                        }
+                        LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
                     }
-                    LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
-                }
 
-                // Written to the event log only on the first pass; failures are logged and do not
-                // stop collection.
-                if (_firstElapsedTimer)
+                    // Written to the event log only on the first pass; failures are logged and do not
+                    // stop collection.
+                    if (_firstElapsedTimer)
+                    {
+                        try
+                        {
+                            EventLog.WriteEntry("WelreRelDataCollectorService", "First pull from collector service is now executed.", EventLogEntryType.Information);
+                        }
+                        catch (Exception x)
+                        {
+                            LogHelper.Logger.LogError(LogCategoryCollectorSvcStartup, x);
+                        }
+                    }
+
+                    if (_collectorEngine.FileSystemWatchersAllowed)
+                    {
+                        // The checkpoint returned becomes the lower bound for the next watcher check.
+                        _lastCheckpoint = _collectorEngine.WatcherEngine.CheckForChangedDataSourcesAndHandleChanged(_lastCheckpoint);
+
+                    }
+
+
+                    _collectorEngine.CollectFromSourcesApplicableForCollection();
+
+                    if (_firstElapsedTimer)
+                        SignalizeFirstLoopCompleted();
+                }
+                finally
                 {
-                    try
-                    {
-                        EventLog.WriteEntry("WelreRelDataCollectorService", "First pull from collector service is now executed.", EventLogEntryType.Information);
-                    }
-                    catch (Exception x)
-                    {
-                        LogHelper.Logger.LogError(LogCategoryCollectorSvcStartup, x);
-                    }
+                    // Re-enabled even when the pass throws, so collection continues on the next tick.
+                    if (timer != null) 
+                        timer.Enabled = true;
                 }
-
-                if (_collectorEngine.FileSystemWatchersAllowed)
-                {
-                    // The checkpoint returned becomes the lower bound for the next watcher check.
-                    _lastCheckpoint = _collectorEngine.WatcherEngine.CheckForChangedDataSourcesAndHandleChanged(_lastCheckpoint);
-
-                }
-
-
-                _collectorEngine.CollectFromSourcesApplicableForCollection();
-
-                if (_firstElapsedTimer)
-                    SignalizeFirstLoopCompleted();
-                
-                // An exception in collection skips this line, so the timer would stay disabled.
-                if (timer != null) 
-                    timer.Enabled = true;
             }
 
             private void SignalizeFirstLoopCompleted()
