@@ -106,6 +106,9 @@ namespace WelreRel.Server.WinSvcServiceHost
             catch (Exception x)
             {
                 LogHelper.Logger.LogError(LogCategoryFrameworkSvcStartup, LogHelper.BuildExceptionString(x));
+                ServiceHost.Abort();
+                ServiceHost = null;
+                throw;
             }
         }
 
