@@ -105,6 +105,9 @@ namespace WelreRel.Server.WinSvcServiceHost
             catch (Exception x)
             {
                 LogHelper.Logger.LogError(LogCategoryRESTSvcStartup, LogHelper.BuildExceptionString(x));
+                _sh.Abort();
+                _sh = null;
+                throw;
             }
         }
 
