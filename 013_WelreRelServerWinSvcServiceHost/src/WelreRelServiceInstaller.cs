@@ -125,10 +125,9 @@ namespace WelreRel.Server.WinSvcServiceHost
                 string serviceExe = string.Concat(directory, Path.DirectorySeparatorChar, "WelreRel Service Host.exe");
                 if (File.Exists(serviceExe))
                 {
-                    // The %Windir% variable is not expanded by ProcessStartInfo itself; with
-                    // UseShellExecute set it goes to the shell, and any failure is swallowed
-                    // below.
-                    ProcessStartInfo startInfo = new ProcessStartInfo(@"%Windir%\Microsoft.NET\Framework\v2.0.50727\InstallUtil.exe", "-u \"" + serviceExe + "\"")
+                    // The %Windir% variable is not expanded by ProcessStartInfo itself, so it is
+                    // expanded here first; any failure is swallowed below.
+                    ProcessStartInfo startInfo = new ProcessStartInfo(Environment.ExpandEnvironmentVariables(@"%Windir%\Microsoft.NET\Framework\v2.0.50727\InstallUtil.exe"), "-u \"" + serviceExe + "\"")
                     {
                         UseShellExecute = true,
                         RedirectStandardOutput = false,
