@@ -30,7 +30,7 @@ namespace WelreRel.Common.Engines
 
             for (int year = fromDate.Year; year <= toDate.Year; year++)
             {
-                IEnumerable<CalendarDate> datesForYear = definitions.Where(d => !d.IsStaticDate).Select(
+                IEnumerable<CalendarDate> datesForYear = definitions.Where(d => !d.IsStaticDate && d.Month.HasValue && d.Day <= DateTime.DaysInMonth(year, d.Month.Value)).Select(
                     d =>
                         new CalendarDate
                         {
