@@ -97,9 +97,16 @@ namespace WelreRel.Common.Entities
             {
                 if (value != null)
                 {
-                    CoordinateSet copy = new CoordinateSet(value);
-                    this.Longitude = copy.Longitude;
-                    this.Latitude = copy.Latitude;
+                    String[] halves = value.Split(new String[] { SPLITTER__LAT_LON_SPLITTER }, StringSplitOptions.None);
+                    bool noLat = halves.Length == 2 && halves[0].Length == 0;
+                    bool noLon = halves.Length == 2 && halves[1].Length == 0;
+                    if (noLat)
+                        halves[0] = "0" + SPLITTER__VALUE_SPLITTER + "0" + SPLITTER__VALUE_SPLITTER + "0" + SPLITTER__VALUE_SPLITTER + LatitudeDirection.North.ToString();
+                    if (noLon)
+                        halves[1] = "0" + SPLITTER__VALUE_SPLITTER + "0" + SPLITTER__VALUE_SPLITTER + "0" + SPLITTER__VALUE_SPLITTER + LongitudeDirection.East.ToString();
+                    CoordinateSet copy = new CoordinateSet(String.Join(SPLITTER__LAT_LON_SPLITTER, halves));
+                    this.Longitude = noLon ? null : copy.Longitude;
+                    this.Latitude = noLat ? null : copy.Latitude;
 
                 }
             }
