@@ -348,7 +348,7 @@ namespace WelreRel.Common.Entities
         {
             DataSource ds = null;
             try
-            { ds = (DataSource) MemberwiseClone(); }
+            { ds = (DataSource) MemberwiseClone(); ds._internalParameters = null; }
             catch (Exception thr)
             { throw new Exception(string.Format("Memberwise clone failed for source with id {0}.", ID), thr); }
             try 
