@@ -120,8 +120,9 @@ namespace WelreRel.Common.Entities
             try
             {
                 // MemberwiseClone also copies the reference to this group's parameter store, so
-                // the clone starts out sharing it.
+                // it is cleared to let the clone create its own.
                 newinstance = (DataSourceGroup)MemberwiseClone();
+                newinstance._internalParameters = null;
             }
             catch (Exception ex)
             {
@@ -130,9 +131,8 @@ namespace WelreRel.Common.Entities
 
             try
             {
-                // Parameters are reparsed here as in the deep clone; through the shared store this
-                // can also replace this group's own list, even though the method is named a
-                // shallow clone.
+                // Parameters are reparsed here as in the deep clone, even though the method is
+                // named a shallow clone.
                 newinstance.Parameters =
                     ParameterHelper.Parse
                     (ParameterHelper.GetParametersString(this, true), newinstance, typeof(EntityParameter), true);
