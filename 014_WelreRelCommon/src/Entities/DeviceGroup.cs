@@ -65,9 +65,10 @@ namespace WelreRel.Common.Entities {
 		public DeviceGroup ShallowClone() {
 			DeviceGroup result = null;
 			try {
-				// MemberwiseClone shares the container reference; assigning Parameters afterwards
-				// replaces the list inside that shared container.
+				// MemberwiseClone shares the container reference; it is cleared so the clone
+				// lazily creates its own container.
 				result = (DeviceGroup)this.MemberwiseClone();
+				result._internalParameters = null;
 			} catch (Exception ex) {
 				throw new Exception(string.Format("Memberwise clone failed for device group with id {0}.", this.ID), ex);
 			}
