@@ -81,6 +81,7 @@ namespace WelreRel.Common.Entities
                 // MemberwiseClone would share the parameter container, so parameters are rebuilt
                 // below to give the clone its own.
                 dt = (DeviceType)this.MemberwiseClone();
+                dt._internalParameters = null;
             }
             catch (Exception ex)
             {
