@@ -146,7 +146,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 				// Get parameters for this device type.
 				string parametersString = ParameterHelper.GetParametersString(d, true);
 				
-				d.Parameters = ParameterHelper.Parse(parametersString, d, typeof(EntityParameter), true);
+				tmp.Parameters = ParameterHelper.Parse(parametersString, tmp, typeof(EntityParameter), true);
 			}
 			
 			catch (Exception ex)
