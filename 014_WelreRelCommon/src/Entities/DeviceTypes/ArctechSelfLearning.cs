@@ -151,7 +151,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 				
 				// The parameters are rebuilt through their string form as EntityParameter
 				// instances.
-				d.Parameters = ParameterHelper.Parse(parametersString, d, typeof(EntityParameter), true);
+				tmp.Parameters = ParameterHelper.Parse(parametersString, tmp, typeof(EntityParameter), true);
 			}
 			
 			catch (Exception ex)
