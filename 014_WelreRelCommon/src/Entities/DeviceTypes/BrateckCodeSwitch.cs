@@ -32,8 +32,7 @@ namespace WelreRel.Common.Entities.DeviceTypes {
 			return parts;
 		}
 		/// <summary>
-		/// Copies the identity fields into a new switch, but the parsed parameters are assigned
-		/// back to the source d, not to newSwitch.
+		/// Copies the identity fields and the parsed parameters of d into a new switch.
 		/// </summary>
 		public static BrateckCodeSwitch FromDeviceType(DeviceType d) {
 			BrateckCodeSwitch newSwitch = new BrateckCodeSwitch();
@@ -44,7 +43,7 @@ namespace WelreRel.Common.Entities.DeviceTypes {
 			newSwitch.Protocol = d.Protocol;
 			newSwitch.Name = d.Name;
 			try {
-				d.Parameters = WelreRel.Common.Helpers.ParameterHelper.Parse(WelreRel.Common.Helpers.ParameterHelper.GetParametersString(d, true), d, typeof(EntityParameter), true);
+				newSwitch.Parameters = WelreRel.Common.Helpers.ParameterHelper.Parse(WelreRel.Common.Helpers.ParameterHelper.GetParametersString(d, true), d, typeof(EntityParameter), true);
 			} catch (Exception ex) {
 				// Building the parameter string for the message can fail too; it falls back to
 				// "<n/a>" so the original exception is still rethrown as the inner one.
