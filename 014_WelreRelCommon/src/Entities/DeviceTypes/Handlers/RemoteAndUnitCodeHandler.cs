@@ -40,9 +40,9 @@ namespace WelreRel.Common.Entities.DeviceTypes.Handlers
             if (houseCode.Length == 0 || houseCode.Length > dru.MaxRemoteCode.ToString().Length)
                 throw new DeviceCodeException(String.Format("Invalid remote code {0}.", houseCode));
 
-            // Only the first character's char code is compared with the range, not the whole
-            // remote code's numeric value.
-            if (houseCode[0] < dru.MinRemoteCode || houseCode[0] > dru.MaxRemoteCode)
+            // The whole remote code's numeric value is compared with the range.
+            int iRemoteCode;
+            if (!Int32.TryParse(houseCode, out iRemoteCode) || iRemoteCode < dru.MinRemoteCode || iRemoteCode > dru.MaxRemoteCode)
                 throw new DeviceCodeException(String.Format(
                     "Remote code {0} is not within the valid range ({1}-{2}).",
                     houseCode,
