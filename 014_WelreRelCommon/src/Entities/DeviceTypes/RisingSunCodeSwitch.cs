@@ -114,9 +114,8 @@ namespace WelreRel.Common.Entities.DeviceTypes
             rsc.Name = d.Name;
             try
             {
-                // Parameters are parsed back onto the source d, not the new instance, so rsc
-                // leaves with no copied parameters.
-                d.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d,true), d, typeof(EntityParameter),true);
+                // Parameters of the source d are parsed onto the new instance rsc.
+                rsc.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d,true), rsc, typeof(EntityParameter),true);
             }
             catch (Exception exc)
             {
