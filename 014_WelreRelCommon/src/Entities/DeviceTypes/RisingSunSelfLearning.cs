@@ -162,7 +162,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 				
 				// The parameters are round-tripped through their string form so they are rebuilt
 				// as EntityParameter instances.
-				d.Parameters = ParameterHelper.Parse(parametersString, d, typeof(EntityParameter), true);
+				tmp.Parameters = ParameterHelper.Parse(parametersString, tmp, typeof(EntityParameter), true);
 			}
 			
 			catch (Exception ex)
