@@ -190,7 +190,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 
       try
       {
-        d.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d, true), d, typeof(EntityParameter), true);
+        sbs.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d, true), d, typeof(EntityParameter), true);
       }
       catch (Exception e)
       {
