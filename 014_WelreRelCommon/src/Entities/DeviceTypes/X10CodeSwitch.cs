@@ -125,7 +125,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 
             try
             {
-                deviceType.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(deviceType, true), deviceType, typeof(EntityParameter), true);
+                retVal.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(deviceType, true), deviceType, typeof(EntityParameter), true);
             }
             catch (Exception ex)
             {
