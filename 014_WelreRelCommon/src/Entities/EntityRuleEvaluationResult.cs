@@ -32,8 +32,9 @@ namespace WelreRel.Common.Entities
         #region Members
 
         /// <summary>
-        /// This flag has no DataMember attribute, so it is not part of the data contract.
+        /// This flag is part of the data contract.
         /// </summary>
+        [DataMember]
         private bool _fulfilled;
 
         /// <summary>
