@@ -223,16 +223,10 @@ namespace WelreRel.Common.Entities
 			else
 			{
 				nameAndValueString = ruleSetString.Substring(0, indexOfFirstType);
-				// Only the first kind of child found is parsed; a string that holds rules followed
-				// by rule sets ends up with only its rules set.
-				if(indexOfRuleStartTag < indexOfRuleSetStartTag)
-				{
-					haveRules = true;
-				}
-				else
-				{
-					haveRuleSets = true;
-				}
+				// Rules are written before rule sets, so rules belong to this level only when they
+				// come first; any rule set start tag marks the nested rule sets that follow.
+				haveRules = indexOfRuleStartTag < indexOfRuleSetStartTag;
+				haveRuleSets = indexOfRuleSetStartTag != Int32.MaxValue;
 			}
 
 			// Remove the name and value string, leaving only the rules, rulesets
@@ -255,7 +249,8 @@ namespace WelreRel.Common.Entities
 				// If these are rules parse the rules
 				if(haveRules)
 				{
-					String[] ruleStrings = EntityRule.GetRuleStringsAtCurrentLevel(ruleSetString);
+					String ruleString = haveRuleSets ? ruleSetString.Substring(0, ruleSetString.IndexOf(RULE_SET__START__BEGIN_TAG)) : ruleSetString;
+					String[] ruleStrings = EntityRule.GetRuleStringsAtCurrentLevel(ruleString);
 					List<EntityRule> rules = new List<EntityRule>();
 					for(int i = 0; i < ruleStrings.Length; i++)
 					{
@@ -264,9 +259,9 @@ namespace WelreRel.Common.Entities
 					erset.Rules = rules;
 				}
 				// if these are rulesets parse the rule sets
-				else if(haveRuleSets)
+				if(haveRuleSets)
 				{
-					String[] ruleSetStrings = GetRuleSetStringsAtCurrentLevel(ruleSetString);
+					String[] ruleSetStrings = GetRuleSetStringsAtCurrentLevel(ruleSetString.Substring(ruleSetString.IndexOf(RULE_SET__START__BEGIN_TAG)));
 					List<EntityRuleSet> ruleSets = new List<EntityRuleSet>();
 					for(int i = 0; i < ruleSetStrings.Length; i++)
 					{
