@@ -10,6 +10,8 @@ namespace WelreRel.Common.Entities
     /// Represents a evaluation result of a entity rule.
     /// </summary>
     [DataContract(Name = "EntityRuleSetEvalResult", Namespace = "http://WelreRel.Common/Entities/2010/01")]
+    [KnownType(typeof(EntityRuleEvaluationResult))]
+    [KnownType(typeof(EntityRuleSetEvaluationResult))]
     public class EntityRuleSetEvaluationResult : IEntityRuleEvaluationResult
     {
         #region Methods
@@ -39,6 +41,7 @@ namespace WelreRel.Common.Entities
         /// <summary>
         /// Gets or sets a valeu indicating whether the rule is fulfilled.
         /// </summary>
+        [DataMember]
         public bool Fulfilled
         {
             get { return _fulfilled; }
@@ -48,6 +51,7 @@ namespace WelreRel.Common.Entities
         /// <summary>
         /// Gets or sets the sub results of evaluation
         /// </summary>
+        [DataMember]
         public ICollection<IEntityRuleEvaluationResult> SubResults;
 
         #endregion
