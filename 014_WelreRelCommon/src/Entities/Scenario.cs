@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Runtime.Serialization;
 using WelreRel.Common.Entities.Abstract;
@@ -264,9 +265,13 @@ namespace WelreRel.Common.Entities
                                 {
                                     if (this.DurationType == ScenarioDuration.NotYetDefined)
                                         this.DurationType = ScenarioDuration.SpecificTime;
-                                    // Any other "DateTime:" payload goes through DateTime.Parse,
+                                    // Any other "DateTime:" payload is read as the invariant
+                                    // round-trip form first; other text goes through DateTime.Parse,
                                     // which uses the current culture and throws on an unparseable
                                     // string.
+                                    DateTime parsedDate;
+                                    if (DateTime.TryParseExact(durData, "o", CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind, out parsedDate))
+                                        return parsedDate;
                                     return DateTime.Parse(durData);
                                 }
                             }
@@ -300,10 +305,10 @@ namespace WelreRel.Common.Entities
                     String durData;
                     if (value is DateTime)
                     {
-                        dateStr = value.ToString();
-                        // DateTime.ToString uses the current culture, so the getter's
-                        // DateTime.Parse must run under a compatible culture to read it back.
-                        durData = "DateTime:" + ((DateTime)value).ToString();
+                        dateStr = ((DateTime)value).ToString("o", CultureInfo.InvariantCulture);
+                        // The round-trip "o" form is culture-invariant and keeps fractional
+                        // seconds, so the getter reads it back under any culture.
+                        durData = "DateTime:" + dateStr;
                         this.InternalParamStore.SetStringParamValue(Scenario.PARAMETER_NAME__SCENARIO_DURATION_DATA, durData);
                     }
                     else if (value is String
@@ -317,7 +322,7 @@ namespace WelreRel.Common.Entities
                         dateStr = (String)value;
                         int durHour = Convert.ToInt32(dateStr.Substring(0, dateStr.IndexOf(":")));
                         int durMinutes = Convert.ToInt32(dateStr.Substring(dateStr.IndexOf(":") + 1));
-                        durData = "DateTime:" + new DateTime(1, 1, 1, durHour, durMinutes, 0).ToString();
+                        durData = "DateTime:" + new DateTime(1, 1, 1, durHour, durMinutes, 0).ToString("o", CultureInfo.InvariantCulture);
                         this.InternalParamStore.SetStringParamValue(Scenario.PARAMETER_NAME__SCENARIO_DURATION_DATA, durData);
                     }
                     else if (value is TimeSpan)
