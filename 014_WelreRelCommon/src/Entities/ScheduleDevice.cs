@@ -15,11 +15,13 @@ namespace WelreRel.Common.Entities
         /// <summary>
         /// Gets or sets the id of the device
         /// </summary>
+        [DataMember]
         public int DeviceId { get; set; }
 
         /// <summary>
         /// Gets or sets the schedule id.
         /// </summary>
+        [DataMember]
         public int ScheduleId { get; set; }
 
         #endregion
