@@ -15,11 +15,13 @@ namespace WelreRel.Common.Entities
         /// <summary>
         /// Gets or sets the id of the schedule mode
         /// </summary>
+        [DataMember]
         public int ScheduleModeId { get; set; }
 
         /// <summary>
         /// Gets or sets the schedule id.
         /// </summary>
+        [DataMember]
         public int ScheduleId { get; set; }
 
         #endregion
