@@ -597,8 +597,8 @@ namespace WelreRel.Common.Entities
 			if (!dimLvl.HasValue && !saWhileDimLvl.HasValue) return true;
 
 		    return ((saWhileDimLvl.HasValue || !dimLvl.HasValue) && (!saWhileDimLvl.HasValue || dimLvl.HasValue))
-			    ? !saWhileDimLvl.Value.Equals(dimLvl.Value)
-			    : true;
+			    ? saWhileDimLvl.Value.Equals(dimLvl.Value)
+			    : false;
 	    }
 
         /// <summary>
