@@ -125,7 +125,7 @@ namespace WelreRel.Common
                     return false;
             }
 
-            return false;
+            return true;
         }
 
         /// <summary>
