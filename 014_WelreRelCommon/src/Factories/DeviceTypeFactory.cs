@@ -37,9 +37,8 @@ namespace WelreRel.Common.Factories
 			}
 			else
 			{
-				// Exact mode compares the model only and ignores the protocol argument, so the
-				// first type with that model wins whatever its protocol.
-				match = existingTypes.Where(t => model.Equals(t.Model)).FirstOrDefault();
+				// Exact mode matches on protocol as well as the exact model.
+				match = existingTypes.Where(t => model.Equals(t.Model) && t.Protocol.Equals(protocol)).FirstOrDefault();
 				if(match == null)
 					return null;
 
