@@ -134,9 +134,9 @@ namespace WelreRel.Common.Helpers
                 //go deep...
                 for (int i = 0; i < sections.Length; i++)
                 {
-                    // If a segment is not found, res becomes null and the next recursive call
-                    // throws on null ChildNodes.
+                    // If a segment is not found, res becomes null and null is returned.
                     res = GetSection(res, sections[i]);
+                    if (res == null) return null;
                 }
                 return res;
             }
