@@ -507,10 +507,23 @@ namespace WelreRel.Common.Helpers
                 // Age is measured from the last write, so a file still written to within 14 days
                 // is kept whatever its name date.
                 if (dt.CompareTo(DateTime.Now.AddDays(-14)) < 0)
-                    fi.Delete();
+                {
+                    try
+                    {
+                        fi.Delete();
+                    }
+                    catch (IOException)
+                    {
+                        // A file in use is skipped and tried again at the next cleanup.
+                    }
+                    catch (UnauthorizedAccessException)
+                    {
+                        // A file that may not be deleted is skipped and tried again at the next cleanup.
+                    }
+                }
             }
-            // The time is set only after every file is handled, so a failed delete leaves the
-            // cleanup due again on the next Logger read.
+            // The time is set after every file is handled; a file that could not be deleted is
+            // tried again at the next daily cleanup.
             _lastCleanOfLogFiles = DateTime.Now;
         }
 
