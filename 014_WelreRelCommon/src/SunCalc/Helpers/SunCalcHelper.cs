@@ -169,9 +169,9 @@ namespace WelreRel.Common.SunCalc.Helpers
             // Only days before the start date, newest first, so the first matching day is the
             // closest earlier one.
             IEnumerator<SunEventSet> sortedEvtsEnum = precalculatedEvts.OrderByDescending(delegate(SunEventSet evt) { return evt.Date; }).Where(delegate(SunEventSet evt) { return evt.Date.CompareTo(startPosition.Date) < 0; }).GetEnumerator();
-            // If no earlier cached day exists, the backward walk begins from the start date
-            // itself.
-            DateTime curDate = startPosition.Date;
+            // If no earlier cached day exists, the backward walk begins from the day before the
+            // start date.
+            DateTime curDate = startPosition.Date.AddDays(-1);
             while (sortedEvtsEnum.MoveNext())
             {
                 curDate = sortedEvtsEnum.Current.Date;
@@ -313,9 +313,8 @@ namespace WelreRel.Common.SunCalc.Helpers
             }
 
             IEnumerator<SunEventSet> sortedEvtsEnum = precalculatedEvts.OrderBy(delegate(SunEventSet evt) { return evt.Date; }).Where(delegate(SunEventSet evt) { return evt.Date.CompareTo(startPosition.Date.AddDays(1)) >= 0; }).GetEnumerator();
-            // Unlike GetNextSunrise, when no later day is cached the walk begins with the start
-            // date itself, calculated again.
-            DateTime curDate = startPosition.Date;
+            // When no later day is cached the walk begins with the day after the start date.
+            DateTime curDate = startPosition.Date.AddDays(1);
             while (sortedEvtsEnum.MoveNext())
             {
                 curDate = sortedEvtsEnum.Current.Date;
@@ -378,7 +377,7 @@ namespace WelreRel.Common.SunCalc.Helpers
             }
 
             IEnumerator<SunEventSet> sortedEvtsEnum = precalculatedEvts.OrderByDescending(delegate(SunEventSet evt) { return evt.Date; }).Where(delegate(SunEventSet evt) { return evt.Date.CompareTo(startPosition.Date) < 0; }).GetEnumerator();
-            DateTime curDate = startPosition.Date;
+            DateTime curDate = startPosition.Date.AddDays(-1);
             while (sortedEvtsEnum.MoveNext())
             {
                 curDate = sortedEvtsEnum.Current.Date;
@@ -426,7 +425,7 @@ namespace WelreRel.Common.SunCalc.Helpers
             DateTime curDate = fromDate.AddDays(-1);
             DateTime maxDate = toDate.AddDays(1);
             List<SunEventSet> result = new List<SunEventSet>((int)(TimeSpan.FromTicks(toDate.Ticks - fromDate.Ticks).TotalDays + 2));
-            while (curDate <= maxDate)
+            while (curDate.Date <= maxDate.Date)
             {
                 result.Add(GetSunEventSetByDate(coordinates, curDate));
                 curDate = curDate.AddDays(1);
