@@ -8,6 +8,7 @@ namespace WelreRel.Common.REST.Entities.RESTSimplified
     /// Represents sun event data for a day (eg sunrise and sunset times)
     /// plus the latitude and longitude of the location the data is for          
     /// </summary>
+    [DataContract]
     public class RESTSunTimesData   
     {
         /// <summary>
