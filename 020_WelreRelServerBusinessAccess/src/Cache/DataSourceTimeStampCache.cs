@@ -258,7 +258,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
                         .OrderByDescending(v => v.Timestamp)
                         .Where(v => v.Timestamp < DateTime.Now)
                         .Select(v => v.Timestamp)
-                        .First();
+                        .FirstOrDefault();
                     return latest;
                 }
 
