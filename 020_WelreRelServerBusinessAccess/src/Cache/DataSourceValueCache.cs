@@ -284,12 +284,12 @@ namespace WelreRel.Server.BusinessAccess.Cache
 		{
 			if (values == null) throw new ArgumentNullException("values");
 
-			// Lists under the cap come back sorted by Timestamp. Lists at or over the cap are not
-			// sorted: the last 200 are kept in the order given. For example, 250 values skip the
-			// first 50 and keep items 50 to 249.
+			// Lists under the cap come back sorted by Timestamp. Lists at or over the cap are also
+			// sorted by Timestamp, and only the newest 200 are kept. For example, 250 values skip the
+			// oldest 50 and keep the newest 200.
 			return values.Count < MaximumEntriesInCache ?
 				values.OrderBy(e => e.Timestamp).ToList() :
-				values.Skip(values.Count - MaximumEntriesInCache).ToList();
+				values.OrderBy(e => e.Timestamp).Skip(values.Count - MaximumEntriesInCache).ToList();
 		}
 
 		private struct GroupedEntry
