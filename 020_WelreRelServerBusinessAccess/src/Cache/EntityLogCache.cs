@@ -246,9 +246,9 @@ namespace WelreRel.Server.BusinessAccess.Cache
                         LowPriorityQueue.Enqueue(entry);
                     }
 
-                    // The result is zero or negative: with 10 entries before and 7 after, this
-                    // returns -3.
-                    return (LowPriorityQueue.Count + HighPriorityQueue.Count) - countBefore;
+                    // The result is the number removed: with 10 entries before and 7 after, this
+                    // returns 3.
+                    return countBefore - (LowPriorityQueue.Count + HighPriorityQueue.Count);
                 }
             }
             finally
