@@ -64,7 +64,7 @@ namespace WelreRel.Server.BusinessAccess.Cache {
         private static DateTime UpdateEntityMarker(string entityName, DateTime markerValue) {
             // The indexer overwrites any existing marker, so updating is also the way to create
             // one.
-            Cache[entityName] = new MarkerContainer { Date = markerValue, Ticks = markerValue.Ticks };
+            lock (Cache) Cache[entityName] = new MarkerContainer { Date = markerValue, Ticks = markerValue.Ticks };
             return markerValue;
         }
 
@@ -109,9 +109,13 @@ namespace WelreRel.Server.BusinessAccess.Cache {
             var now = DateTime.Now;
             var marker = new MarkerContainer { Date = now, Ticks = now.Ticks };
 
-            // Throws on a duplicate name, unlike UpdateEntityMarker, so callers must ensure the
-            // marker is absent.
-            Cache.Add(entityName, marker);
+            // Unlike UpdateEntityMarker, an existing marker is kept; a marker created by another
+            // thread since the caller checked is returned instead of being replaced.
+            lock (Cache) {
+                MarkerContainer existing;
+                if (Cache.TryGetValue(entityName, out existing)) return existing.Date;
+                Cache.Add(entityName, marker);
+            }
             return now;
         }
 
