@@ -126,10 +126,13 @@ namespace WelreRel.Server.BusinessAccess.Cache
 			if (entityType == null) throw new ArgumentNullException("entityType");
 			if (entityType.FullName == null)throw new ArgumentException("Entity type have null FullName.", "entityType");
 			// Markers are keyed by the type's full name, so types with the same full name share
-			// one marker. The Hashtable is not locked: concurrent writers rely on its one-writer
-			// guarantee.
-			if (MarkerStore.Contains(entityType.FullName)) MarkerStore[entityType.FullName] = marker;
-			else MarkerStore.Add(entityType.FullName, marker);
+			// one marker. Writers take the Hashtable's SyncRoot, as it supports only one writer at
+			// a time.
+			lock (MarkerStore.SyncRoot)
+			{
+				if (MarkerStore.Contains(entityType.FullName)) MarkerStore[entityType.FullName] = marker;
+				else MarkerStore.Add(entityType.FullName, marker);
+			}
 		}
 
 		/// <summary>
