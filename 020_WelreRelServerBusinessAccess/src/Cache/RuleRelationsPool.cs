@@ -124,9 +124,9 @@ namespace WelreRel.Server.BusinessAccess.Cache
                     if (ere == null)
                         ere = new EntityRuleSetEntity();
                     List<EntityRuleSet> ruleSetsForGroupSchedCase = ere.GetEntityRuleSetsByEntityIdAndEntityTypeName(scheduleId, gsType);
-                    // Returns on the first group-schedule link, so any later links for the same
-                    // device are never examined.
-                    return ruleSetsForGroupSchedCase.ContainsDataSource(dataSourceId);
+                    // Keeps checking later group-schedule links for the same device.
+                    if (ruleSetsForGroupSchedCase.ContainsDataSource(dataSourceId))
+                        return true;
                 }
             }
 
@@ -190,9 +190,9 @@ namespace WelreRel.Server.BusinessAccess.Cache
                 {
                     if (typeof(Scenario).FullName.Equals(ruleSets[i].EntityTypeName))
                     {
-                        // SortedList.Add throws on a duplicate key, so two rule sets for the same
-                        // scenario abort the rebuild partway through.
-                        ScenariosDrivenByRules.Add(ruleSets[i].EntityId.Value, new List<EntityData>{new EntityData{EntityId = ruleSets[i].EntityId.Value, EntityTypeName = ruleSets[i].EntityTypeName}});
+                        // A scenario with several rule sets is recorded once.
+                        if (!ScenariosDrivenByRules.ContainsKey(ruleSets[i].EntityId.Value))
+                            ScenariosDrivenByRules.Add(ruleSets[i].EntityId.Value, new List<EntityData>{new EntityData{EntityId = ruleSets[i].EntityId.Value, EntityTypeName = ruleSets[i].EntityTypeName}});
                     }
                 }
             }
