@@ -73,7 +73,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
 		{
 			if (setting == null) return;
 
-			if ("GenericStateLockPeriod".Equals(setting.Name)) GenericStateLockPeriod = TimeSpan.Parse(setting.Value.ToString());
+			if ("GenericStateLockPeriod".Equals(setting.Name)) { if (setting.Value != null) GenericStateLockPeriod = TimeSpan.Parse(setting.Value.ToString()); }
 			else if ("LicenseKey".Equals(setting.Name))
 			{
 				LicenseKey = setting.Value == null ? string.Empty : setting.Value.ToString();
