@@ -284,8 +284,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Brokers
                             }
                             break;
                         }
-                    // For smaller-than, the roles swap. foundFailingValueSoFar is never set in
-                    // this branch, so every under-limit reading is collected.
+                    // For smaller-than, the roles swap. Under-limit readings are collected only
+                    // while no failing reading has been seen.
                     case EntityRuleOperator.LessThan:
                     case EntityRuleOperator.LessThanOrEqual:
                         {
@@ -299,6 +299,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Brokers
                                 && (decimalValuesInDescTimestampOrder[i].Expires > n || decimalValuesInDescTimestampOrder[i].Timestamp.Add(er.MinFulfilledDuration) > n))
                             {
                                 stillRelevantValuesInDescTimestampOrder.Add(decimalValuesInDescTimestampOrder[i]);
+                                foundFailingValueSoFar = true;
                             }
                             break;
                         }
