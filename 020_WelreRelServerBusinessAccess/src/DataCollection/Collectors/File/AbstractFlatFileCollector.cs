@@ -206,7 +206,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                         }
                         else // Collector.ErrorCollecting
                         {
-                            if (i == 0)
+                            if (documentsCollected == 0)
                                 status = CollectorStatus.ErrorCollecting;
                             else
                                 status = CollectorStatus.ExecutedPartial;
