@@ -96,15 +96,22 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
                         }
                         else
                         {
-                            if (i == 0) status = CollectorStatus.ErrorCollecting;
+                            if (documentsCollected == 0) status = CollectorStatus.ErrorCollecting;
                             else status = CollectorStatus.ExecutedPartial;
                         }
 
 
-                        // Failed files are still parsed; their null content makes LoadXml throw,
-                        // and nothing here catches it.
-                        var xd = GetXmlDataFromContent(data);
-                        retList.Add(xd);
+                        // Failed files have no content and are not parsed.
+                        if (data != null)
+                        {
+                            var xd = GetXmlDataFromContent(data);
+                            xd.Address = uri;
+                            xd.File.Address = uri;
+                            xd.File.FileName = order.Current.FileName;
+                            xd.File.Created = order.Current.Created;
+                            xd.File.Modified = System.IO.File.GetLastWriteTime(order.Current.FileName);
+                            retList.Add(xd);
+                        }
 
                         if (ex != null)
                             LogHelper.Logger.LogError("BusinessAccessDataCollection - Collection", $"Failed to collect data from Uri {Address}. Exception: {LogHelper.BuildExceptionString(ex)}");
@@ -148,8 +155,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
         }
 
         /// <summary>
-        /// Every result records the configured Address, not the file actually read, so wildcard
-        /// batches share one address and file name.
+        /// Every result records the configured Address; wildcard batches replace it with the file actually read.
         /// </summary>
         private XmlData GetXmlDataFromContent(string content)
         {
