@@ -526,7 +526,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 									// scanned, but cnt has already passed ValueIdx, so nothing
 									// more matches.
 									if (ValueIdx != -1)
+									{
+										cnt += 1;
 										break;
+									}
 								}
 								// Only non-null cells count toward the occurrence index, so empty
 								// elements do not shift the positions.
