@@ -361,11 +361,13 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 {
                     var entry = new EntityLogEntry { EntityID = ds.ID, Date = DateTime.Now, EntityType = ds.GetType().Name, Operation = "CollectionFailed", OperationRelatedID = null, AdditionalInfo = ex.Message };
 
-                    // A source without polling configuration cannot be rescheduled, so this throws
-                    // from inside the catch. It is not caught here, and it escapes onto the pool
-                    // thread.
+                    // A source without polling configuration cannot be rescheduled, so the problem
+                    // is only logged and nothing more is saved for it.
                     if (ds.Polling == null)
-                        throw new EntityDataException("DataSource does not contain polling configuration.");
+                    {
+                        LogHelper.Logger.LogError("BusinessAccessDataCollection - Collection", string.Format("DataSource with id {0} does not contain polling configuration.", ds.ID));
+                        return;
+                    }
 
                     DataSourcePollingConfiguration polling = ds.Polling;
 
