@@ -404,28 +404,34 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
         private bool AllowedToCollectFromPath(string fullPath)
         {
-            if (_changeDict.ContainsKey(fullPath))
+            lock (_changeDict)
             {
-                // _changeDict is touched here without a lock, from the event threads.
-                var dictTime = _changeDict[fullPath];
-                var timeDifference = DateTime.Now.Subtract(dictTime).Ticks;
+                if (_changeDict.ContainsKey(fullPath))
+                {
+                    // _changeDict is touched here under its own lock, from the event threads.
+                    var dictTime = _changeDict[fullPath];
+                    var timeDifference = DateTime.Now.Subtract(dictTime).Ticks;
 
-                var duplicateLimit = FileSystemWatchersDuplicateEventLimit.Ticks;
+                    var duplicateLimit = FileSystemWatchersDuplicateEventLimit.Ticks;
 
-                if (timeDifference < duplicateLimit)
-                    return false;
+                    if (timeDifference < duplicateLimit)
+                        return false;
 
+                    return true;
+                }
                 return true;
             }
-            return true;
         }
 
         private void UpdateChangeDict(string fullPath, DateTime d)
         {
-            if (_changeDict.ContainsKey(fullPath))
-                _changeDict[fullPath] = d;
-            else
-                _changeDict.Add(fullPath, d);
+            lock (_changeDict)
+            {
+                if (_changeDict.ContainsKey(fullPath))
+                    _changeDict[fullPath] = d;
+                else
+                    _changeDict.Add(fullPath, d);
+            }
         }
 
         private void CheckAvailibilityAndCollect(FileSystemWatcher watcher, string fullPath, WatcherChangeTypes type)
@@ -504,7 +510,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
                 var timePassed = DateTime.Now - startPoint;
 
-                if (timePassed.TotalMinutes > MaximumRetryPeriod)
+                if (timePassed.TotalMilliseconds > MaximumRetryPeriod)
                 {
                     LogHelper.Logger.LogWarning(LogPrefix, String.Format("Failed to read file {0} due to timeout.", fullPath));
                     return;
