@@ -334,9 +334,9 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 					var sb2 = new StringBuilder(sb.Length + 120);
 					//run each chunk within its own transaction.
 					sb2.Append("BEGIN;" + "\r\n");
-					// Every chunk's script begins by emptying the whole table, so a later chunk
-					// wipes the rows inserted by earlier chunks in the same loop.
-					sb2.Append("DELETE FROM " + "DataSourceValues" + ";" + "\r\n");
+					// Only the first chunk's script empties the whole table, so later chunks
+					// add to the rows inserted by earlier chunks in the same loop.
+					if (i == 0) sb2.Append("DELETE FROM " + "DataSourceValues" + ";" + "\r\n");
 					sb2.Append(sb);
 					sb2.Append("COMMIT;");
 					DataObjectFactory.RunScript(sb2.ToString());
