@@ -314,11 +314,11 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 					}
 					else
 					{
-						// The manual expected state is computed into a local and not stored, so
-						// deviceStateResult.ExpectedState stays unset for manual devices and they
-						// count as matching.
+						// The manual expected state is stored on the result so manual devices are
+						// compared against their manual target.
 						DeviceStateContainer? expectedState;
 						GetExpectedStateWhenInManualMode(d, out expectedState);
+						deviceStateResult.ExpectedState = expectedState;
 					}
 					// Undefined expected states count as matching, like a missing one.
 					if (deviceStateResult.ExpectedState.HasValue &&
