@@ -702,9 +702,10 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                 else
                 {
                     matchingDimLevel = device.CurrentDimLevel;
-                    // CurrentState must be non-null here. The null check on action comes only
-                    // afterwards.
-                    matchingStateId = device.CurrentState.ID;
+                    // A missing CurrentState leaves the matching state id at 0. The null check on
+                    // action comes only afterwards.
+                    if (device.CurrentState != null)
+                        matchingStateId = device.CurrentState.ID;
                 }
 
                 if (action == null)
@@ -822,7 +823,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                 var q = EventCache.GetScheduledDeviceEvents();
                 // Events dated strictly before now that are not executed count as expired. Unlike
                 // the query above, cancelled events are included.
-                var e = q.Where(evt => evt.Date.CompareTo(DateTime.Now) < 0 && !evt.Executed.HasValue);
+                var e = q.Where(evt => evt.Date.CompareTo(DateTime.Now) < 0 && !evt.Executed.HasValue).ToList();
                 
                 var exp = e.GetEnumerator();
                 var entArr = new DeviceEvent[e.Count()];
