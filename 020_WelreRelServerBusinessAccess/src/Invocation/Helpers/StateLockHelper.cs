@@ -130,25 +130,28 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
         /// </summary>
         public static System.DateTime GetNextLockExpiration()
         {
-            // MaxValue means no pending expiry; it is also the result when no entry holds a
-            // DateTime.
-            if (_lockData.Count == 0)
-                return System.DateTime.MaxValue;
-
-            System.DateTime closestExpiration = System.DateTime.MaxValue;
-
-            foreach (object lockValue in _lockData.Values)
+            lock (_lockData)
             {
-                if (lockValue != null && lockValue is System.DateTime?)
-                {
-                    // Expired entries that have not been pruned still count, so the earliest
-                    // expiry returned can lie in the past.
-                    if (closestExpiration > ((System.DateTime?)lockValue).Value)
-                        closestExpiration = ((System.DateTime?)lockValue).Value;
-                }
-            }
+                // MaxValue means no pending expiry; it is also the result when no entry holds a
+                // DateTime.
+                if (_lockData.Count == 0)
+                    return System.DateTime.MaxValue;
 
-            return closestExpiration;
+                System.DateTime closestExpiration = System.DateTime.MaxValue;
+
+                foreach (object lockValue in _lockData.Values)
+                {
+                    if (lockValue != null && lockValue is System.DateTime?)
+                    {
+                        // Expired entries that have not been pruned still count, so the earliest
+                        // expiry returned can lie in the past.
+                        if (closestExpiration > ((System.DateTime?)lockValue).Value)
+                            closestExpiration = ((System.DateTime?)lockValue).Value;
+                    }
+                }
+
+                return closestExpiration;
+            }
         }
 
         /// <summary>
