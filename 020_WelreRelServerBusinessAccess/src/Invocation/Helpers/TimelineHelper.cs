@@ -208,7 +208,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
 
       foreach (EntityMetadataContainer container in evt.GeneratedBy)
       {
-        DeviceEvent retEvt = new DeviceEvent(evt) { ControlledByRule = container.EntityRuleSets != null && container.EntityRuleSets.Count > 0 };
+        DeviceEvent retEvt = new DeviceEvent(evt) { ControlledByRule = container.EntityRuleSets != null && container.EntityRuleSets.Count > 0, GeneratedBy = new List<EntityMetadataContainer> { container } };
         
         if (assignNewTime) 
           retEvt.Date = retEvt.Date.AddMilliseconds(increment++);
