@@ -47,7 +47,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.RFXCom
 
             // Mapping happens outside the global lock so the lock is held only for the device
             // lookup and queueing.
-            var nativeEvent = RFXComEntityMapper.ToNativeEvent(entry.Data, entry.DecodedData, DateTime.Now);
+            var nativeEvent = RFXComEntityMapper.ToNativeEvent(hex, entry.DecodedData, DateTime.Now);
 
             LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
             // The device lookup, history update and queue hand-off share the global lock, so
