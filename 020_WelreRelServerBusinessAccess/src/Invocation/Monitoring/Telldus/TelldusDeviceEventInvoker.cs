@@ -42,9 +42,9 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
                 // case is rerouted below instead of dropped.
                 bool populated = TelldusEntityMapper.TryPopulateWithDeviceData(nativeEvent, WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDevices(), WelreRel.Server.BusinessAccess.BusinessInstances.DeviceType.GetDeviceTypes());
 
-                // With no timeframe checker supplied the null-coalescing yields true, so every
-                // populated event is treated as a duplicate and discarded.
-                if (populated && (AlreadyInterceptedEqualEventWithinTimeframeNonConverted?.Invoke(nativeEvent) ?? true))
+                // With no timeframe checker supplied the null-coalescing yields false, so no
+                // populated event is treated as a duplicate.
+                if (populated && (AlreadyInterceptedEqualEventWithinTimeframeNonConverted?.Invoke(nativeEvent) ?? false))
                 {
                     LogHelper.Logger.LogInfo("BusinessAccess - Monitoring/Enqueueing", string.Format("Not processed due to tight arrival of identical event."));
                     if (LogHelper.DebugLogging) { DateTime finished = DateTime.Now; LogHelper.Logger.LogDebug("BusinessAccess - Monitoring/Enqueueing", string.Format("DeviceEvent {0} handled in {1}ms.", invokedAt.Ticks.ToString(CultureInfo.InvariantCulture), (finished - invokedAt).TotalMilliseconds)); }
@@ -57,9 +57,8 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
                     // The reroute invoker gets no processing delay and null checkers, so the raw
                     // event is not filtered for duplicates there.
                     TelldusRawEventInvoker rerouteInvoker = new TelldusRawEventInvoker(InterceptionHistory, null, QueueProcessor, TimeSpan.Zero, null, null, null);
-                    // The raw payload carries the uncleaned entry data, not the cleaned string
-                    // used for the device event.
-                    TelldusRawEventEntry evtData = new TelldusRawEventEntry() { CallbackId = entry.CallbackId, Data = string.Format("source:reroute;deviceId:{0};data:{1};method:{2}", entry.DeviceId, entry.Data, entry.Method), Obj = entry.Obj };
+                    // The raw payload carries the same cleaned string used for the device event.
+                    TelldusRawEventEntry evtData = new TelldusRawEventEntry() { CallbackId = entry.CallbackId, Data = string.Format("source:reroute;deviceId:{0};data:{1};method:{2}", entry.DeviceId, cleanedData, entry.Method), Obj = entry.Obj };
                     WaitCallback wc = delegate (object state) { rerouteInvoker.EventOccurred((TelldusRawEventEntry)state); };
                     // Queued to the thread pool so the raw invoker runs outside the global lock
                     // held here; the unpopulated device event still continues to history and the
