@@ -42,9 +42,9 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
                 // are always recorded and forwarded.
                 if (TelldusEntityMapper.TryPopulateWithDeviceData(evt, Device.GetDevices(), DeviceType.GetDeviceTypes()))
                 {
-                    // A missing checker counts as "duplicate", so with no checker every matched
-                    // event is dropped here.
-                    if (AlreadyInterceptedEqualEventWithinTimeframeNonConverted == null || AlreadyInterceptedEqualEventWithinTimeframeNonConverted(evt))
+                    // A missing checker counts as "not a duplicate", so with no checker every matched
+                    // event is kept.
+                    if (AlreadyInterceptedEqualEventWithinTimeframeNonConverted != null && AlreadyInterceptedEqualEventWithinTimeframeNonConverted(evt))
                     {
                         if (LogHelper.DebugLogging)
                         {
