@@ -265,9 +265,8 @@ namespace WelreRel.Server.BusinessAccess
             {
                 var ds = new LogData_V10();
                 LogData_V10.EntityLogsRow dr = ds.EntityLogs.NewEntityLogsRow();
-                // Both the row ID and the entity ID columns take ele.EntityID; ele.ID is not
-                // written.
-                dr.EntityLogID = ele.EntityID;
+                // The row ID column takes ele.ID and the entity ID column takes ele.EntityID.
+                dr.EntityLogID = ele.ID;
                 dr.EntityLogEntityID = ele.EntityID;
                 dr.EntityLogDate = ele.Date;
                 dr.EntityLogEntityType = ele.EntityType;
