@@ -660,14 +660,6 @@ namespace WelreRel.Server.BusinessAccess
 				// DataAccess class.
 				var dra = GetDataRowFromEntity(s);
 
-				// The currently active scenario is deactivated before validation. A save that is
-				// then rejected by the checks below still leaves the old scenario inactive.
-				if (s.Active && activeScenarioBeforeCheck != null)
-				{
-					// We cant have more than one active scenario, set the currently active to inactive.
-					SetScenarioInactive(activeScenarioBeforeCheck.ID);
-				}
-
 				try
 				{
 					#region Auto-comply checks
@@ -723,6 +715,14 @@ namespace WelreRel.Server.BusinessAccess
 						}
 					}
 					#endregion
+
+					// The currently active scenario is deactivated only after the checks above
+					// have passed.
+					if (s.Active && activeScenarioBeforeCheck != null)
+					{
+						// We cant have more than one active scenario, set the currently active to inactive.
+						SetScenarioInactive(activeScenarioBeforeCheck.ID);
+					}
 
 					// Saving.
 					ret = DataInstances.Scenario.SaveScenario(dra);
@@ -1801,7 +1801,7 @@ namespace WelreRel.Server.BusinessAccess
 								// the previous one bonded to this scenario is the one that was active when
 								// the first scenario was woken.
 								if (scheduled.Count > 0)
-									activeWhenFirstScenarioIsWoken = scheduled[scheduled.Count - 1].Scenario;
+									activeWhenFirstScenarioIsWoken = scheduled[scheduled.Count - 1].PreviousScenario;
 							}
 
 							if (activeWhenFirstScenarioIsWoken == null)
