@@ -199,12 +199,12 @@ namespace WelreRel.Server.BusinessAccess
 
 			public int SaveSystemState(SystemState s)
 			{
-				// A positive ID means an existing state; a read-only entity is rejected before
-				// anything is changed.
+				// A positive ID means an existing state; a state stored as read-only is rejected
+				// before anything is changed.
 				if (s.ID > 0)
 				{
 					SystemState oldState = GetSystemStateById(s.ID);
-					if (s.ReadOnly)
+					if (oldState != null && oldState.ReadOnly)
 						throw new InvalidOperationException(
 								string.Format(
 										"State with id {0} is readonly. State can not be saved.",
@@ -314,10 +314,11 @@ namespace WelreRel.Server.BusinessAccess
 
 			public bool DeleteSystemStateById(int id)
 			{
-				// A null result for an unknown ID makes the try block throw
-				// NullReferenceException, and the finally block then throws the same way on
-				// s.Name.
+				// An unknown ID yields a null result, and the method then returns false.
 				SystemState s = GetSystemStateById(id);
+
+				if (s == null)
+					return false;
 
 				try
 				{
