@@ -885,8 +885,8 @@ namespace WelreRel.Server.CentralHubServices
         {
             var doCreate = true;
 
-            // A client that exists but is not Opened, for example one that is faulted, is not shut
-            // down here. Its field is simply replaced when the new client is created below.
+            // A client that exists but is not Opened, for example one that is faulted, is also shut
+            // down here, so its status is reset before the new client is created below.
             if (ClientAvailableAndReady)
             {
                 // Since ClientAvailableAndReady already means the state is Opened, the only thing
@@ -899,6 +899,8 @@ namespace WelreRel.Server.CentralHubServices
                 else
                     ForceCommunicationChannelShutdown();
             }
+            else if (_client != null)
+                ForceCommunicationChannelShutdown();
 
             try
             {
