@@ -34,21 +34,22 @@ namespace WelreRel.Server.DataAccess.Factories
                 if (_connectionString == null)
                 {
                     XmlNode section = ConfigHelper.GetSection("welreRel.server/welreRel.server.dataLayer");
-                    _connectionString = section.GetValue("connectionString");
+                    string connectionString = section.GetValue("connectionString");
                     // An empty configured value is rejected here, so the first database call fails
                     // with a clear message.
-                    if (_connectionString.Length <= 0)
+                    if (connectionString.Length <= 0)
                         throw new ApplicationException("ConnectionString is not configured. Set \"connectionString\" in configuration file.");
 
                     // Replace the encryption key
-                    _connectionString = _connectionString.Replace("[EncryptionKey]", "<DATABASE_ENCRYPTION_KEY>");
+                    connectionString = connectionString.Replace("[EncryptionKey]", "<DATABASE_ENCRYPTION_KEY>");
 
                     // Replace inline data source for SQLite
-                    if (_connectionString.Contains("Data Source=./"))
+                    if (connectionString.Contains("Data Source=./"))
                     {
                         string codebasePath = ConfigHelper.GetCodeBasePath();
-                        _connectionString = _connectionString.Replace("Data Source=./", "Data Source=" + codebasePath + Path.DirectorySeparatorChar);
+                        connectionString = connectionString.Replace("Data Source=./", "Data Source=" + codebasePath + Path.DirectorySeparatorChar);
                     }
+                    _connectionString = connectionString;
                 }
                 return _connectionString;
             }
