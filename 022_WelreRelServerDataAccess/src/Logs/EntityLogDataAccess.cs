@@ -118,6 +118,7 @@ namespace WelreRel.Server.DataAccess.Logs
                                 toDelete = ds.EntityLogs[cur++].EntityLogID;
                                 cmd.CommandText = "DELETE FROM EntityLogs WHERE EntityLogID=@EntityLogID";
                                 pEntityLogID.Value = toDelete;
+                                cmd.ExecuteNonQuery();
                                 rowsToDelete--;
                             }
 
