@@ -45,13 +45,13 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 
         private void PopulateWithAmpereData(CurrentMessage decoded, byte[] dataToDecode)
         {
-            // Each channel is in tenths of an ampere, and integer division drops the fraction, so
-            // 0x00 0x7B gives 12.
-            var chan1 = (dataToDecode[7]*256 + dataToDecode[8])/10;
-            var chan2 = (dataToDecode[9]*256 + dataToDecode[10])/10;
-            var chan3 = (dataToDecode[11]*256 + dataToDecode[12])/10;
-            // Counter is taken from byte 5, which is also the low byte of the ID.
-            decoded.Raw.Add("Counter", new Data { Value = dataToDecode[5] });
+            // Each channel is in tenths of an ampere, so
+            // 0x00 0x7B gives 12.3.
+            var chan1 = (dataToDecode[7]*256 + dataToDecode[8])/10.0;
+            var chan2 = (dataToDecode[9]*256 + dataToDecode[10])/10.0;
+            var chan3 = (dataToDecode[11]*256 + dataToDecode[12])/10.0;
+            // Counter is taken from byte 6, which follows the ID.
+            decoded.Raw.Add("Counter", new Data { Value = dataToDecode[6] });
             decoded.Raw.Add("Channel1", new Data { Value = chan1, Text = chan1 + " ampere" });
             decoded.Raw.Add("Channel2", new Data { Value = chan2, Text = chan2 + " ampere" });
             decoded.Raw.Add("Channel3", new Data { Value = chan3, Text = chan3 + " ampere" });
