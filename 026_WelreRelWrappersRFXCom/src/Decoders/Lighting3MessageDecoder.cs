@@ -92,9 +92,8 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                         }
                         break;
                 }
-                // Adds the "Command" key a second time after the switch has already added it; if
-                // Raw is a Dictionary this throws ArgumentException, which is not caught.
-                msg.Raw.Add("Command", GetCommandRawDataObject((byte)commandByte));
+                // Replaces the "Command" entry added by the switch with the resolved command data.
+                msg.Raw["Command"] = GetCommandRawDataObject((byte)commandByte);
             }
         }
 
