@@ -95,7 +95,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
             }
 
             // Allowed commands depend on the subtype. A subtype that is neither LightwaveRF nor
-            // EMW100 falls through to the line after the switch.
+            // EMW100 falls to the default case.
             switch (dataToDecode[Lighting5Packet.Subtype])
             {
                 case Lighting5Packet.SubtypeLightwaveRF:
@@ -138,8 +138,10 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                             break;
                     }
                     break;
+                default:
+                    msg.Raw.Add("Command", GetCommandRawDataObject(commandByteValue.Value));
+                    break;
             }
-            msg.Raw.Add("Command", GetCommandRawDataObject(commandByteValue.Value));
         }
 
         /// <summary>
