@@ -43,7 +43,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 PopulateWithSubtype(msg, dataToDecode);
                 PopulateWithSignalLevel(msg, dataToDecode);
 
-                switch(dataToDecode[subType])
+                switch(subType)
                 {
                     case 0:
                         PopulateWithSeqNbr(msg, dataToDecode);
