@@ -34,7 +34,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 			var message = new RemoteMessage();
 			try
 			{
-				message.Raw.Add("PacketType", new Data { Text = "Lighting1" });
+				message.Raw.Add("PacketType", new Data { Text = "Remote control & IR" });
 
 				// [2] Sub type
 				var subType = GetSubtype(dataToDecode);
