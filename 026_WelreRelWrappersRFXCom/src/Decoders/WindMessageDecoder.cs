@@ -59,8 +59,8 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
             // Subtype 5 has no average speed, so only gust entries are added for it.
             if (dataToDecode[2] != 5)
             {
-                // This is integer division, so the m/s value drops its fraction: 123 becomes 12.
-                var mtrSec = value/10;
+                // This is decimal division, so the m/s value keeps its fraction: 123 becomes 12.3.
+                var mtrSec = value/10m;
                 var kmHr = Math.Round(value*0.36, 2);
                 var mph = Math.Round(value*0.223693629/10, 2);
                 msg.Raw.Add("WindSpeedAvgMtrSec", new Data { Text = $"{mtrSec} mtr/sec", Value = mtrSec });
@@ -69,7 +69,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
             }
 
             value = (dataToDecode[10]*256 + dataToDecode[11]);
-            var mtrSecGust = value/10;
+            var mtrSecGust = value/10m;
             var kmHrGust = Math.Round(value*0.36, 2);
             var mphGust = Math.Round(value*0.223693629/10, 2);
             msg.Raw.Add("WindSpeedGustMtrSec", new Data { Text = $"{mtrSecGust} mtr/sec", Value = mtrSecGust });
@@ -160,7 +160,6 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 PopulateWithTemperatureData(msg, dataToDecode, 12, 13);
                 // Raw keys are added with Add, so every populate step has to write a different
                 // key, or the second write for a key throws.
-                PopulateWithBatteryLevelSimple(msg, dataToDecode);
                 PopulateWithWindChillData(msg, dataToDecode);
                 PopulateWithWindSpeedData(msg, dataToDecode);
                 PopulateWithWindDirectionData(msg, dataToDecode);
