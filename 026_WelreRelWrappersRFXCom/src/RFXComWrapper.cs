@@ -316,17 +316,20 @@ namespace WelreRel.Wrappers.RFXCom {
         }
 
         /// <summary>
-        /// Each completed read is processed and the next read is issued. Any exception, including a
-        /// closed connection, ends the read loop silently.
+        /// Each completed read is processed and the next read is issued. A closed connection or any
+        /// exception ends the read loop; an exception while connected is reported as an error.
         /// </summary>
         void TCPDataReceived(IAsyncResult ar) {
 		    // called when data available on tcp
             try {
                 int bytesRead = _tcpClient.GetStream().EndRead(ar);
+                if (bytesRead == 0) return;
                 ProcessNewTCPData(_tcpData, 0, bytesRead);
                 _tcpClient.GetStream().BeginRead(_tcpData, 0, 1024, TCPDataReceived, null);
-            } catch (Exception) {
+            } catch (Exception ex) {
                 // Connection closed, this happens at disconnection:
+                if (_tcp && ErrorMessageReceived != null)
+                    ErrorMessageReceived(LogCategory, String.Format("TCP reception stopped: {0}", ex.Message));
             }
         }
     }
