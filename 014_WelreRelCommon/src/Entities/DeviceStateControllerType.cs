@@ -11,7 +11,7 @@ namespace WelreRel.Common.Entities
     public enum DeviceStateControllerType
     {
         /// <summary>
-        /// Nothing is -1, every bit set, so it passes any flag test including Schedule.
+        /// Nothing is -1, every bit set; Device.CanBeControlledBy excludes it from every flag test.
         /// </summary>
         [EnumMember]
         Nothing = -1,

@@ -260,10 +260,11 @@ namespace WelreRel.Common.Entities
 		public WelreRel.Common.Entities.DeviceConsumptionSummary PowerConsumptionSummary { get; set; }
 
 		/// <summary>
-		/// True when every flag of controllerType is among the state controllers of this device.
+		/// True when every flag of controllerType is among the state controllers of this device;
+		/// Nothing (-1, every bit set) passes no test.
 		/// </summary>
 		public bool CanBeControlledBy(WelreRel.Common.Entities.DeviceStateControllerType controllerType) {
-			return (this.StateControllers & controllerType) == controllerType;
+			return this.StateControllers != WelreRel.Common.Entities.DeviceStateControllerType.Nothing && (this.StateControllers & controllerType) == controllerType;
 		}
 
         /// <summary>
@@ -744,14 +745,15 @@ namespace WelreRel.Common.Entities
         }
 
         /// <summary>
-        /// MemberwiseClone copies every field, including the reference to the lazily created
-        /// parameter container.
+        /// MemberwiseClone copies every field; the reference to the lazily created parameter
+        /// container is cleared, so the clone gets its own.
         /// </summary>
         public Device ShallowClone() {
             Device result = null;
             try
             {
                 result = (Device) this.MemberwiseClone();
+                result._internalParameters = null;
             }
             catch (Exception ex)
             {
