@@ -78,7 +78,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
       return true;
     }
     /// <summary>
-    /// Copies the identity fields and reparses d's parameters in place; a parse failure is rethrown
+    /// Copies the identity fields and d's reparsed parameters; a parse failure is rethrown
     /// with the type id and the parameter string.
     /// </summary>
     public static EverflourishCodeSwitch FromDeviceType(DeviceType d)
@@ -93,7 +93,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 
       try
       {
-        d.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d, true), d, typeof(EntityParameter), true);
+        ecs.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d, true), ecs, typeof(EntityParameter), true);
       }
       catch (Exception e)
       {

@@ -81,8 +81,8 @@ namespace WelreRel.Common.Entities.DeviceTypes
     }
 
     /// <summary>
-    /// The same copy-and-reparse pattern as the other device types; d itself has its Parameters
-    /// replaced.
+    /// The same copy-and-reparse pattern as the other device types; the new instance gets d's
+    /// reparsed Parameters.
     /// </summary>
     public static EverflourishSelfLearning FromDeviceType(DeviceType d)
     {
@@ -96,7 +96,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 
       try
       {
-        d.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d, true), d, typeof(EntityParameter), true);
+        es.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d, true), es, typeof(EntityParameter), true);
       }
       catch (Exception e)
       {

@@ -108,7 +108,7 @@ namespace WelreRel.Common.Entities.DeviceTypes {
 			newSwitch.Protocol = deviceType.Protocol;
 			newSwitch.Name = deviceType.Name;
 			try {
-				deviceType.Parameters = WelreRel.Common.Helpers.ParameterHelper.Parse(WelreRel.Common.Helpers.ParameterHelper.GetParametersString(deviceType, true), deviceType, typeof(EntityParameter), true);
+				newSwitch.Parameters = WelreRel.Common.Helpers.ParameterHelper.Parse(WelreRel.Common.Helpers.ParameterHelper.GetParametersString(deviceType, true), newSwitch, typeof(EntityParameter), true);
 			} catch (Exception ex) {
 				string paramString = "<n/a>";
 				try { paramString = WelreRel.Common.Helpers.ParameterHelper.GetParametersString(deviceType, true); } catch { }

@@ -51,8 +51,7 @@ namespace WelreRel.Common.Entities.DeviceTypes {
 			return true;
 		}
 		/// <summary>
-		/// The parsed parameters are written back onto deviceType; newSwitch only receives the
-		/// identity fields.
+		/// Copies the identity fields and the parsed parameters of deviceType into newSwitch.
 		/// </summary>
 		public static SilvanchipSelfLearning FromDeviceType(DeviceType deviceType) {
 			SilvanchipSelfLearning newSwitch = new SilvanchipSelfLearning();
@@ -63,7 +62,7 @@ namespace WelreRel.Common.Entities.DeviceTypes {
 			newSwitch.Protocol = deviceType.Protocol;
 			newSwitch.Name = deviceType.Name;
 			try {
-				deviceType.Parameters = WelreRel.Common.Helpers.ParameterHelper.Parse(WelreRel.Common.Helpers.ParameterHelper.GetParametersString(deviceType, true), deviceType, typeof(EntityParameter), true);
+				newSwitch.Parameters = WelreRel.Common.Helpers.ParameterHelper.Parse(WelreRel.Common.Helpers.ParameterHelper.GetParametersString(deviceType, true), newSwitch, typeof(EntityParameter), true);
 			} catch (Exception ex) {
 				string paramString = "<n/a>";
 				try { paramString = WelreRel.Common.Helpers.ParameterHelper.GetParametersString(deviceType, true); } catch { }

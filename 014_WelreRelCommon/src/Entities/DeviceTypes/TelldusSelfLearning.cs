@@ -143,7 +143,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 
             try
             {
-                d.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d, true), d, typeof(EntityParameter), true);
+                newType.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(d, true), newType, typeof(EntityParameter), true);
             }
             catch (Exception ex)
             {

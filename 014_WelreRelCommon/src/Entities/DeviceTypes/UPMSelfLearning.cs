@@ -83,8 +83,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
       return true;
     }
     /// <summary>
-    /// Copies the identity fields from deviceType and then reparses deviceType's own parameters in
-    /// place; the new instance takes no parameters from it.
+    /// Copies the identity fields and the reparsed parameters from deviceType.
     /// </summary>
     public static UPMSelfLearning FromDeviceType(DeviceType deviceType)
     {
@@ -98,7 +97,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 
       try
       {
-        deviceType.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(deviceType, true), deviceType, typeof(EntityParameter), true);
+        ups.Parameters = ParameterHelper.Parse(ParameterHelper.GetParametersString(deviceType, true), ups, typeof(EntityParameter), true);
       }
       catch (Exception e)
       {
