@@ -688,14 +688,6 @@ namespace WelreRel.Server.BusinessAccess
         // The data row is built after the first-mode overrides above, so Enabled and Active as
         // forced there are what gets stored.
         var data = GetDataRowFromEntity(scheduleMode);
-        // Only one schedule mode may be active. Saving an active mode therefore makes the current
-        // active one inactive first, and this happens before the duplicate and read-only checks
-        // below run.
-        if (scheduleMode.Active && currentActiveMode != null)
-        {
-          SetScheduleModeInactive(currentActiveMode.ID);
-        }
-
         try
         {
           if (isNew)
@@ -749,6 +741,13 @@ namespace WelreRel.Server.BusinessAccess
 
             }
           }
+          // Only one schedule mode may be active. Saving an active mode therefore makes the current
+          // active one inactive, only after the duplicate and read-only checks above have passed.
+          if (scheduleMode.Active && currentActiveMode != null)
+          {
+            SetScheduleModeInactive(currentActiveMode.ID);
+          }
+
           // The data layer returns the id of the inserted or updated row. If a check above throws,
           // saveResult stays -1, and that is the EntityID logged in the finally block.
           saveResult = DataInstances.ScheduleMode.SaveScheduleMode(data);
