@@ -107,6 +107,18 @@ namespace WelreRel.Tests
         }
 
         [Fact]
+        public void ARejectedSaveOfAnActiveScenarioOrModeLeavesTheActiveOneActive()
+        {
+            Scenario scenario = BusinessInstances.Scenario.GetActiveScenario();
+            Assert.Throws<InvalidOperationException>(() => BusinessInstances.Scenario.SaveScenario(new Scenario { Name = scenario.Name, Abbreviation = Guid.NewGuid().ToString("N").Substring(0, 8), Active = true, Enabled = true }));
+            Assert.Equal(scenario.ID, BusinessInstances.Scenario.GetActiveScenario().ID);
+
+            ScheduleMode mode = BusinessInstances.ScheduleMode.GetActiveScheduleMode();
+            Assert.Throws<InvalidOperationException>(() => BusinessInstances.ScheduleMode.SaveScheduleMode(new ScheduleMode { Name = mode.Name, Abbreviation = Guid.NewGuid().ToString("N").Substring(0, 8), Active = true, Enabled = true }));
+            Assert.Equal(mode.ID, BusinessInstances.ScheduleMode.GetActiveScheduleMode().ID);
+        }
+
+        [Fact]
         public void TurnOnGoesThroughTheWrapperToTheTellStick()
         {
             string standInDir = Path.Combine(Path.GetTempPath(), "tellstick-" + Guid.NewGuid());

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Drawing;
+using WelreRel.Common.Engines;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.DeviceTypes;
 using WelreRel.Common.Exceptions;
@@ -55,6 +56,42 @@ namespace WelreRel.Tests
         public void GraphOfADataSourceWithNoValuesIsNull()
         {
             Assert.Null(new GraphEngine(new Size(400, 300), new DataSource(), new List<DataSourceValue>()).CreateGraph());
+        }
+
+        [Fact]
+        public void DeviceWithNoControllerIsControlledByNothing()
+        {
+            Assert.False(new Device { StateControllers = DeviceStateControllerType.Nothing }.CanBeControlledBy(DeviceStateControllerType.Schedule));
+            Assert.True(new Device { StateControllers = DeviceStateControllerType.All }.CanBeControlledBy(DeviceStateControllerType.Schedule));
+        }
+
+        [Fact]
+        public void LeapDayHolidayIsSkippedInYearsWithoutIt()
+        {
+            var definitions = new[] { new CalendarDateDefinition(2, 29, TypeOfDay.Holiday, "Leap day") };
+            CalendarDate[] dates = new DateEngine().ConstructCalendarDatesByTimePeriod(ref definitions, new DateTime(2023, 1, 1), new DateTime(2024, 12, 31));
+            Assert.Equal(new DateTime(2024, 2, 29), Assert.Single(dates).Date);
+        }
+
+        [Fact]
+        public void DeviceTypeBuiltFromAStoredTypeKeepsItsParameters()
+        {
+            var stored = new DeviceType { ID = 2, Name = "Nexa" };
+            stored.Parameters.Add(new EntityParameter { Name = "Key", Value = "1" });
+            Assert.Equal("1", Assert.Single(ArctechSelfLearning.FromDeviceType(stored).Parameters).Value);
+        }
+
+        [Fact]
+        public void RuleSetWithRulesAndNestedRuleSetsIsReadBackWhole()
+        {
+            var rule = new EntityRule { EntityTypeName = typeof(DataSource).FullName, EntityId = "1", Operator = EntityRuleOperator.GreaterThan, Values = new List<string> { "20" } };
+            var inner = new EntityRuleSet { Operation = LogicalOperation.Or, Rules = new List<EntityRule> { rule } };
+            var outer = new EntityRuleSet { Operation = LogicalOperation.And, Rules = new List<EntityRule> { rule }, RuleSets = new List<EntityRuleSet> { inner } };
+
+            EntityRuleSet parsed = EntityRuleSet.Parse(EntityRuleSet.GetRuleSetString(outer));
+
+            Assert.Single(parsed.Rules);
+            Assert.Single(Assert.Single(parsed.RuleSets).Rules);
         }
     }
 }

@@ -75,5 +75,18 @@ namespace WelreRel.Tests
             Assert.Equal("Comfortable", values["HumidityStatus"]);
             Assert.Equal("1013", values["Barometer"]);
         }
+
+        [Fact]
+        public void LightingAndWindFramesAreDecodedAndReceptionGoesOn()
+        {
+            // Lighting3 and Lighting5 (LightwaveRF) on; each gives one Command.
+            Assert.Equal("CommandOn", Feed(0x08, 0x12, 0x00, 0x01, 0x01, 0x01, 0x00, 0x10, 0x70)["Command"]);
+            Assert.Equal("CommandOn", Feed(0x0A, 0x14, 0x00, 0x00, 0xF0, 0x9A, 0xC7, 0x01, 0x01, 0x00, 0x70)["Command"]);
+
+            // Wind subtype 1, ID 0x1234, 90 degrees, average 12.3 m/s, gust 15.0 m/s, battery OK.
+            var values = Feed(0x10, 0x56, 0x01, 0x00, 0x12, 0x34, 0x00, 0x5A, 0x00, 0x7B, 0x00, 0x96, 0x00, 0xE1, 0x00, 0x00, 0x79);
+            Assert.Equal(12.3m, decimal.Parse(values["WindSpeedAvgMtrSec"]));
+            Assert.Equal("1", values["BatteryLevel"]);
+        }
     }
 }
