@@ -262,9 +262,7 @@ namespace WelreRel.Server.DataAccess
 
                             var dbMarker = Convert.ToInt64(obj);
 
-                            bool markerValid = dbMarker == containerMarker;
-
-                            return markerValid;
+                            return dbMarker == containerMarker;
                         }
                     }
                     finally

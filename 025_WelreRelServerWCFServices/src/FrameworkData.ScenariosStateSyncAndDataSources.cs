@@ -45,9 +45,9 @@ namespace WelreRel.Server.WCFServices
             // or failure include the entry log and any wait for the global lock, not just the
             // business call.
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-            LogServiceRequestInitialized(exceptionMetodName, id);
+            LogServiceRequestInitialized(currentMethod, id);
             // This takes the shared Scenario instance from BusinessInstances rather than creating
             // a new one, so every caller uses the same object. Within this service it is only
             // called while GlobalPadlock is held.
@@ -93,11 +93,11 @@ namespace WelreRel.Server.WCFServices
             // This method follows the same entry, lock and logging pattern as DeleteScenarioById.
             // The comments there apply here too.
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
             // dimLvl is nullable and is passed through unchanged. What null means is decided by
             // the business layer, not here.
-            LogServiceRequestInitialized(exceptionMetodName, deviceId, scenarioId, deviceStateId, dimLvl);
+            LogServiceRequestInitialized(currentMethod, deviceId, scenarioId, deviceStateId, dimLvl);
             // ScenariosDevicesEntity is created new for each call, unlike the shared Scenario and
             // DataSource instances. Its calls are still made under the global lock.
             WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity businessRules = new WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity();
@@ -131,9 +131,9 @@ namespace WelreRel.Server.WCFServices
         public bool DeleteDeviceScenarioConnection (int deviceId, int scenarioId)
         {
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-            LogServiceRequestInitialized(exceptionMetodName, deviceId, scenarioId);
+            LogServiceRequestInitialized(currentMethod, deviceId, scenarioId);
             WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity businessRules = new WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity();
             bool result;
 
@@ -164,9 +164,9 @@ namespace WelreRel.Server.WCFServices
         public bool DeleteDeviceScenarioConnectionsByDeviceId (int deviceId)
         {
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-            LogServiceRequestInitialized(exceptionMetodName, deviceId);
+            LogServiceRequestInitialized(currentMethod, deviceId);
             WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity businessRules = new WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity();
             bool result;
 
@@ -197,9 +197,9 @@ namespace WelreRel.Server.WCFServices
         public bool DeleteDeviceScenarioConnectionsByScenarioId (int scenarioId)
         {
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-            LogServiceRequestInitialized(exceptionMetodName, scenarioId);
+            LogServiceRequestInitialized(currentMethod, scenarioId);
             WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity businessRules = new WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity();
             bool result;
 
@@ -231,9 +231,9 @@ namespace WelreRel.Server.WCFServices
         public Device[] GetDevicesByScenarioId (int scenarioId)
         {
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-            LogServiceRequestInitialized(exceptionMetodName, scenarioId);
+            LogServiceRequestInitialized(currentMethod, scenarioId);
             WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity businessRules = new WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity();
             Device[] result;
 
@@ -265,9 +265,9 @@ namespace WelreRel.Server.WCFServices
         public Scenario[] GetScenariosByDeviceId (int deviceId)
         {
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-            LogServiceRequestInitialized(exceptionMetodName, deviceId);
+            LogServiceRequestInitialized(currentMethod, deviceId);
             WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity businessRules = new WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity();
             Scenario[] result;
 
@@ -298,9 +298,9 @@ namespace WelreRel.Server.WCFServices
         public DeviceStateContainer? GetDeviceStateContainerByDeviceIdAndScenarioId (int deviceId, int scenarioId)
         {
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-            LogServiceRequestInitialized(exceptionMetodName, deviceId, scenarioId);
+            LogServiceRequestInitialized(currentMethod, deviceId, scenarioId);
             WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity businessRules = new WelreRel.Server.BusinessAccess.ScenarioAccess.ScenariosDevicesEntity();
             // The result is a nullable struct, so a device with no stored state for this scenario
             // can come back as null. Null is logged as the value and returned as is.
@@ -341,9 +341,9 @@ namespace WelreRel.Server.WCFServices
         {
             // This method follows the same entry, lock and logging pattern as DeleteScenarioById.
             DateTime start = DateTime.Now;
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
 
-            LogServiceRequestInitialized(exceptionMetodName, maxCountReturned);
+            LogServiceRequestInitialized(currentMethod, maxCountReturned);
             WelreRel.Server.BusinessAccess.ScenarioAccess.ScheduledScenarioEntity businessRules = new WelreRel.Server.BusinessAccess.ScenarioAccess.ScheduledScenarioEntity();
             ScheduledScenario[] result;
 
@@ -446,8 +446,8 @@ namespace WelreRel.Server.WCFServices
 
             // The MethodBase captured here is reused in the failure log, so the failure entry
             // names this method.
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
-            LogServiceRequestInitialized(exceptionMetodName, id);
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
+            LogServiceRequestInitialized(currentMethod, id);
             WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess.DeviceEventEntity businessRules = new WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess.DeviceEventEntity();
 
             try
@@ -463,7 +463,7 @@ namespace WelreRel.Server.WCFServices
             }
             catch (Exception ex)
             {
-                LogServiceRequestFailed(exceptionMetodName, start, ex, id);
+                LogServiceRequestFailed(currentMethod, start, ex, id);
                 throw;
             }
         }
@@ -475,8 +475,8 @@ namespace WelreRel.Server.WCFServices
         {
             DateTime start = DateTime.Now;
 
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
-            LogServiceRequestInitialized(exceptionMetodName, id);
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
+            LogServiceRequestInitialized(currentMethod, id);
             WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess.DeviceEventEntity businessRules = new WelreRel.Server.BusinessAccess.Invocation.EventQueueAccess.DeviceEventEntity();
 
             try
@@ -492,7 +492,7 @@ namespace WelreRel.Server.WCFServices
             }
             catch (Exception ex)
             {
-                LogServiceRequestFailed(exceptionMetodName, start, ex, id);
+                LogServiceRequestFailed(currentMethod, start, ex, id);
                 throw;
             }
         }
@@ -546,8 +546,8 @@ namespace WelreRel.Server.WCFServices
         {
             DateTime start = DateTime.Now;
 
-            MethodBase exceptionMetodName = MethodBase.GetCurrentMethod();
-            LogServiceRequestInitialized(exceptionMetodName, d);
+            MethodBase currentMethod = MethodBase.GetCurrentMethod();
+            LogServiceRequestInitialized(currentMethod, d);
             WelreRel.Server.BusinessAccess.DataCollection.DataSourceAccess.DataSourceEntity businessRules = WelreRel.Server.BusinessAccess.DataCollection.BusinessInstances.DataSource;
             int result;
 

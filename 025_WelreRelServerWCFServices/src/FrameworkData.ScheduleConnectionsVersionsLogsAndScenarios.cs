@@ -338,7 +338,7 @@ namespace WelreRel.Server.WCFServices
 
       EntityLogEntryEntity entity = BusinessInstances.EntityLogEntry;
 
-      EntityLogEntry[] dataSourceValueArray;
+      EntityLogEntry[] entityLogEntries;
 
       try
       {
@@ -347,18 +347,18 @@ namespace WelreRel.Server.WCFServices
         {
           // The newer-than filter is applied by the entity layer, and date is passed to it as
           // received.
-          dataSourceValueArray = entity.GetEntityLogEntriesRegisteredNewerThan(date);
+          entityLogEntries = entity.GetEntityLogEntriesRegisteredNewerThan(date);
         }
         LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
 
         // Old V2-clients must get max 2000 entries
         if ("3.2.1.0".StartsWith("2.0.")) 
-          if (dataSourceValueArray.Length > 2000)
-            return (dataSourceValueArray.OrderByDescending(e => e.Date).Take(2000)).OrderBy(e => e.Date).ToArray();
+          if (entityLogEntries.Length > 2000)
+            return (entityLogEntries.OrderByDescending(e => e.Date).Take(2000)).OrderBy(e => e.Date).ToArray();
 
         // With 2500 entries, the trimming path would keep the 2000 newest entries, returned oldest
         // first.
-        return dataSourceValueArray;
+        return entityLogEntries;
       }
       catch (Exception exception)
       {

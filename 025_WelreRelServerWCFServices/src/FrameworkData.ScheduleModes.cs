@@ -270,7 +270,7 @@ namespace WelreRel.Server.WCFServices
             var start = DateTime.Now;
             LogServiceRequestInitialized(MethodBase.GetCurrentMethod(), scheduleModeId);
 
-            var buisnessAccessManager = BusinessInstances.ScheduleModeSchedule;
+            var businessAccessManager = BusinessInstances.ScheduleModeSchedule;
             try
             {
                 LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
@@ -279,7 +279,7 @@ namespace WelreRel.Server.WCFServices
 
                 lock (LockHelper.GlobalPadlock)
                 {
-                    returnValue = buisnessAccessManager.DeleteScheduleModeScheduleConnectionsByScheduleModeId(scheduleModeId);
+                    returnValue = businessAccessManager.DeleteScheduleModeScheduleConnectionsByScheduleModeId(scheduleModeId);
                 }
 
                 LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());

@@ -238,28 +238,28 @@ namespace WelreRel.Server.DataAccess.Devices
                     DbParameter deviceActionCanBeDeletedParam = cmd.CreateParameter();
                     DbParameter deviceActionReadOnlyParam = cmd.CreateParameter();
                     DbParameter deviceActionParametersParam = cmd.CreateParameter();
-                    DbParameter deviceActionResultingPowerConsumptionStateIDParam = cmd.CreateParameter();
+                    DbParameter deviceActionResultingDeviceStateIDParam = cmd.CreateParameter();
                     DbParameter deviceActionIndexParam = cmd.CreateParameter();
 
                     deviceActionNameParam.ParameterName = "@DeviceActionName";
                     deviceActionCanBeDeletedParam.ParameterName = "@DeviceActionCanBeDeleted";
                     deviceActionReadOnlyParam.ParameterName = "@DeviceActionReadOnly";
                     deviceActionParametersParam.ParameterName = "@DeviceActionParameters";
-                    deviceActionResultingPowerConsumptionStateIDParam.ParameterName = "@DeviceActionResultingDeviceStateID";
+                    deviceActionResultingDeviceStateIDParam.ParameterName = "@DeviceActionResultingDeviceStateID";
                     deviceActionIndexParam.ParameterName = "@DeviceActionIndex";
 
                     deviceActionNameParam.Value = dr.DeviceActionName;
                     deviceActionCanBeDeletedParam.Value = dr.DeviceActionCanBeDeleted;
                     deviceActionReadOnlyParam.Value = dr.DeviceActionReadOnly;
                     deviceActionParametersParam.Value = dr.IsDeviceActionParametersNull() ? DBNull.Value : (object)dr.DeviceActionParameters;
-                    deviceActionResultingPowerConsumptionStateIDParam.Value = dr.IsDeviceActionResultingDeviceStateIDNull() ? DBNull.Value : (object)dr.DeviceActionResultingDeviceStateID;
+                    deviceActionResultingDeviceStateIDParam.Value = dr.IsDeviceActionResultingDeviceStateIDNull() ? DBNull.Value : (object)dr.DeviceActionResultingDeviceStateID;
                     deviceActionIndexParam.Value = dr.DeviceActionIndex;
 
                     cmd.Parameters.Add(deviceActionNameParam);
                     cmd.Parameters.Add(deviceActionCanBeDeletedParam);
                     cmd.Parameters.Add(deviceActionReadOnlyParam);
                     cmd.Parameters.Add(deviceActionParametersParam);
-                    cmd.Parameters.Add(deviceActionResultingPowerConsumptionStateIDParam);
+                    cmd.Parameters.Add(deviceActionResultingDeviceStateIDParam);
                     cmd.Parameters.Add(deviceActionIndexParam);
 
                     cmd.ExecuteNonQuery();
@@ -299,7 +299,7 @@ namespace WelreRel.Server.DataAccess.Devices
                     DbParameter deviceActionCanBeDeletedParam = cmd.CreateParameter();
                     DbParameter deviceActionReadOnlyParam = cmd.CreateParameter();
                     DbParameter deviceActionParametersParam = cmd.CreateParameter();
-                    DbParameter deviceActionResultingPowerConsumptionStateIDParam = cmd.CreateParameter();
+                    DbParameter deviceActionResultingDeviceStateIDParam = cmd.CreateParameter();
                     DbParameter deviceActionIndexParam = cmd.CreateParameter();
 
                     deviceActionNameParam.ParameterName = "@DeviceActionName";
@@ -307,7 +307,7 @@ namespace WelreRel.Server.DataAccess.Devices
                     deviceActionCanBeDeletedParam.ParameterName = "@DeviceActionCanBeDeleted";
                     deviceActionReadOnlyParam.ParameterName = "@DeviceActionReadOnly";
                     deviceActionParametersParam.ParameterName = "@DeviceActionParameters";
-                    deviceActionResultingPowerConsumptionStateIDParam.ParameterName = "@DeviceActionResultingDeviceStateID";
+                    deviceActionResultingDeviceStateIDParam.ParameterName = "@DeviceActionResultingDeviceStateID";
                     deviceActionIndexParam.ParameterName = "@DeviceActionIndex";
 
                     deviceActionNameParam.Value = dr.DeviceActionName;
@@ -315,7 +315,7 @@ namespace WelreRel.Server.DataAccess.Devices
                     deviceActionCanBeDeletedParam.Value = dr.DeviceActionCanBeDeleted;
                     deviceActionReadOnlyParam.Value = dr.DeviceActionReadOnly;
                     deviceActionParametersParam.Value = dr.IsDeviceActionParametersNull() ? DBNull.Value : (object)dr.DeviceActionParameters;
-                    deviceActionResultingPowerConsumptionStateIDParam.Value = dr.IsDeviceActionResultingDeviceStateIDNull() ? DBNull.Value : (object)dr.DeviceActionResultingDeviceStateID;
+                    deviceActionResultingDeviceStateIDParam.Value = dr.IsDeviceActionResultingDeviceStateIDNull() ? DBNull.Value : (object)dr.DeviceActionResultingDeviceStateID;
                     deviceActionIndexParam.Value = dr.DeviceActionIndex;
 
                     cmd.Parameters.Add(deviceActionNameParam);
@@ -323,7 +323,7 @@ namespace WelreRel.Server.DataAccess.Devices
                     cmd.Parameters.Add(deviceActionCanBeDeletedParam);
                     cmd.Parameters.Add(deviceActionReadOnlyParam);
                     cmd.Parameters.Add(deviceActionParametersParam);
-                    cmd.Parameters.Add(deviceActionResultingPowerConsumptionStateIDParam);
+                    cmd.Parameters.Add(deviceActionResultingDeviceStateIDParam);
                     cmd.Parameters.Add(deviceActionIndexParam);
 
                     cmd.ExecuteNonQuery();

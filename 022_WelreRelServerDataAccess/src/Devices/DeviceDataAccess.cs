@@ -474,8 +474,7 @@ namespace WelreRel.Server.DataAccess.Devices
                             p.Value = id;
                             cmd.Parameters.Add(p);
 
-                            var result = cmd.ExecuteScalar();
-                            return Convert.ToInt32(result);
+                            return Convert.ToInt32(cmd.ExecuteScalar());
                         }
                     }
                     finally
@@ -592,9 +591,8 @@ namespace WelreRel.Server.DataAccess.Devices
                     // DataException with the id in the message, e.g. "Invalid ID 42.".
                     if (!EntityWithIdExists(conn, dr))
                     {
-                        var ex = new DataException(
+                        throw new DataException(
                             $"Device with supplied ID does not exist. Invalid ID {dr.DeviceID}.");
-                        throw ex;
                     }
 
                     using (var cmd = DataObjectFactory.GetCommand(conn))

@@ -335,7 +335,7 @@ namespace WelreRel.Server.DataAccess.Devices
             internal static bool DeleteById(Int32 id)
             {
                 // Table name of the entity.
-                const String singular = "DeviceStates";
+                const String tableName = "DeviceStates";
 
                 // Primary key(s).
                 var pkId = new[] { "DeviceStateId" };
@@ -343,7 +343,7 @@ namespace WelreRel.Server.DataAccess.Devices
                 // Entity ID(s) that the caller supplied.
                 var idList = new Object[] { id };
 
-                return AbstractEntityDataAccessor.DeleteById(singular, pkId, idList);
+                return AbstractEntityDataAccessor.DeleteById(tableName, pkId, idList);
             }
 
             #endregion

@@ -139,27 +139,27 @@ namespace WelreRel.Server.DataAccess.Devices {
                             using(DbDataReader dr = cmd.ExecuteReader()) {
                                 //Create the DataSet for DeviceTypes
                                 while(dr.Read()) {
-                                    DeviceData_V11.DeviceTypesRow devIDTypeRow = devices.DeviceTypes.NewDeviceTypesRow();
+                                    DeviceData_V11.DeviceTypesRow deviceTypeRow = devices.DeviceTypes.NewDeviceTypesRow();
                                     // These direct string casts throw InvalidCastException if the
                                     // column holds DBNull. Only DeviceTypeParameters is read with
                                     // a null check.
-                                    devIDTypeRow.DeviceTypeCategory = (string)dr["DeviceTypeCategory"];
-                                    devIDTypeRow.DeviceTypeID = Convert.ToInt32(dr["DeviceTypeID"]);
-                                    devIDTypeRow.DeviceTypeManufacturer = (string)dr["DeviceTypeManufacturer"];
-                                    devIDTypeRow.DeviceTypeModel = (string)dr["DeviceTypeModel"];
-                                    devIDTypeRow.DeviceTypeName = (string)dr["DeviceTypeName"];
-                                    devIDTypeRow.DeviceTypeProtocol = (string)dr["DeviceTypeProtocol"];
+                                    deviceTypeRow.DeviceTypeCategory = (string)dr["DeviceTypeCategory"];
+                                    deviceTypeRow.DeviceTypeID = Convert.ToInt32(dr["DeviceTypeID"]);
+                                    deviceTypeRow.DeviceTypeManufacturer = (string)dr["DeviceTypeManufacturer"];
+                                    deviceTypeRow.DeviceTypeModel = (string)dr["DeviceTypeModel"];
+                                    deviceTypeRow.DeviceTypeName = (string)dr["DeviceTypeName"];
+                                    deviceTypeRow.DeviceTypeProtocol = (string)dr["DeviceTypeProtocol"];
                                     // A database NULL is kept as a null column on the typed row,
                                     // not turned into an empty string. Insert and Update write it
                                     // back as DBNull.
                                     if(dr.IsDBNull("DeviceTypeParameters")) {
-                                        devIDTypeRow.SetDeviceTypeParametersNull();
+                                        deviceTypeRow.SetDeviceTypeParametersNull();
                                     }
                                     else {
-                                        devIDTypeRow.DeviceTypeParameters = (string)dr["DeviceTypeParameters"];
+                                        deviceTypeRow.DeviceTypeParameters = (string)dr["DeviceTypeParameters"];
                                     }
 
-                                    devices.DeviceTypes.Rows.Add(devIDTypeRow);
+                                    devices.DeviceTypes.Rows.Add(deviceTypeRow);
                                 }
                             }
                         }

@@ -690,9 +690,7 @@ namespace WelreRel.Server.DataAccess.Invocation
                             if (result == null || DBNull.Value.Equals(result))
                                 return false;
 
-                            DateTime resultdt = Convert.ToDateTime(result);
-
-                            return resultdt.CompareTo(DateTime.Now) <= 0;
+                            return Convert.ToDateTime(result).CompareTo(DateTime.Now) <= 0;
                         }
                     }
                     finally

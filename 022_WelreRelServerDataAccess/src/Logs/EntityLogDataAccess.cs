@@ -94,7 +94,7 @@ namespace WelreRel.Server.DataAccess.Logs
                 // The whole log table is loaded into memory just to pick IDs by position.
                 LogData_V10 ds = Get();
 
-                var rowsToDelete = ds.EntityLogs.Count;
+                var remainingRows = ds.EntityLogs.Count;
                 int toDelete;
                 int cur = 0;
 
@@ -111,7 +111,7 @@ namespace WelreRel.Server.DataAccess.Logs
                             cmd.Parameters.Add(pEntityLogID);
                             // Worked numbers: 10 rows with entriesToKeep 3 loop while the count
                             // exceeds 4. That is 6 passes, covering indices 0 to 5.
-                            while (rowsToDelete > (entriesToKeep + 1))
+                            while (remainingRows > (entriesToKeep + 1))
                             {
                                 // cur only advances, and the loop bound keeps it below
                                 // ds.EntityLogs.Count, so the indexer stays in range.
@@ -119,7 +119,7 @@ namespace WelreRel.Server.DataAccess.Logs
                                 cmd.CommandText = "DELETE FROM EntityLogs WHERE EntityLogID=@EntityLogID";
                                 pEntityLogID.Value = toDelete;
                                 cmd.ExecuteNonQuery();
-                                rowsToDelete--;
+                                remainingRows--;
                             }
 
                         }
@@ -155,22 +155,20 @@ namespace WelreRel.Server.DataAccess.Logs
                         (@EntityLogEntityID, @EntityLogEntityType, @EntityLogDate, @EntityLogOperation, @EntityLogOperationRelatedID, @EntityLogAdditionalInfo)
                         ";
 
-                    DbParameter pEntityLogID = cmd.CreateParameter();
+                    DbParameter pEntityLogEntityID = cmd.CreateParameter();
                     DbParameter pEntityLogEntityType = cmd.CreateParameter();
                     DbParameter pEntityLogDate = cmd.CreateParameter();
                     DbParameter pEntityLogOperation = cmd.CreateParameter();
                     DbParameter pEntityLogOperationRelatedID = cmd.CreateParameter();
                     DbParameter pEntityLogAdditionalInfo = cmd.CreateParameter();
 
-                    // The variable named pEntityLogID carries the entity ID, bound to
-                    // @EntityLogEntityID, not the log row's own ID.
-                    pEntityLogID.ParameterName = "@EntityLogEntityID";
+                    pEntityLogEntityID.ParameterName = "@EntityLogEntityID";
                     pEntityLogEntityType.ParameterName = "@EntityLogEntityType";
                     pEntityLogDate.ParameterName = "@EntityLogDate";
                     pEntityLogOperation.ParameterName = "@EntityLogOperation";
                     pEntityLogOperationRelatedID.ParameterName = "@EntityLogOperationRelatedID";
                     pEntityLogAdditionalInfo.ParameterName = "@EntityLogAdditionalInfo";
-                    pEntityLogID.Value = dr.EntityLogEntityID;
+                    pEntityLogEntityID.Value = dr.EntityLogEntityID;
                     pEntityLogEntityType.Value = dr.EntityLogEntityType;
                     // The four non-nullable values are sent without null checks. The two optional
                     // columns below fall back to DBNull.
@@ -178,7 +176,7 @@ namespace WelreRel.Server.DataAccess.Logs
                     pEntityLogOperation.Value = dr.EntityLogOperation;
                     pEntityLogOperationRelatedID.Value = dr.IsEntityLogOperationRelatedIDNull() ? DBNull.Value : (object)dr.EntityLogOperationRelatedID;
                     pEntityLogAdditionalInfo.Value = dr.IsEntityLogAdditionalInfoNull() ? DBNull.Value : (object)dr.EntityLogAdditionalInfo;
-                    cmd.Parameters.Add(pEntityLogID);
+                    cmd.Parameters.Add(pEntityLogEntityID);
                     cmd.Parameters.Add(pEntityLogEntityType);
                     cmd.Parameters.Add(pEntityLogDate);
                     cmd.Parameters.Add(pEntityLogOperation);

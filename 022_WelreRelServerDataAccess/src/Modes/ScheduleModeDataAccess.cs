@@ -432,7 +432,7 @@ namespace WelreRel.Server.DataAccess.Modes
             internal static bool DeleteById(Int32 id)
             {
                 // Table name of the entity.
-                const String singular = "ScheduleModes";
+                const String tableName = "ScheduleModes";
 
                 // Primary key(s).
                 var pkId = new[] { "ScheduleModeId" };
@@ -440,7 +440,7 @@ namespace WelreRel.Server.DataAccess.Modes
                 // Entity ID(s) that the caller supplied.
                 var idList = new Object[] { id };
 
-                return AbstractEntityDataAccessor.DeleteById(singular, pkId, idList);
+                return AbstractEntityDataAccessor.DeleteById(tableName, pkId, idList);
             }
 
             #endregion

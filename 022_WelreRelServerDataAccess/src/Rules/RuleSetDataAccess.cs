@@ -141,19 +141,19 @@ namespace WelreRel.Server.DataAccess.Rules
                             {
                                 while (reader.Read())
                                 {
-                                    DeviceData_V11.EntityRuleSetsRow task = ds.EntityRuleSets.NewEntityRuleSetsRow();
+                                    DeviceData_V11.EntityRuleSetsRow ruleSetRow = ds.EntityRuleSets.NewEntityRuleSetsRow();
 
                                     // Every column is cast or converted without a DBNull check. A
                                     // NULL in any of these columns makes the whole read fail with
                                     // InvalidCastException.
-                                    task.EntityRuleSetEntityID = Convert.ToInt32(reader["EntityRuleSetEntityID"]);
-                                    task.EntityRuleSetEntityTypeName = (string) reader["EntityRuleSetEntityTypeName"];
-                                    task.EntityRuleSetFallback = (string) reader["EntityRuleSetFallback"];
-                                    task.EntityRuleSetID = Convert.ToInt32(reader["EntityRuleSetID"]);
-                                    task.EntityRuleSetOperation = (string) reader["EntityRuleSetOperation"];
-                                    task.EntityRuleSetString = (string) reader["EntityRuleSetString"];
+                                    ruleSetRow.EntityRuleSetEntityID = Convert.ToInt32(reader["EntityRuleSetEntityID"]);
+                                    ruleSetRow.EntityRuleSetEntityTypeName = (string) reader["EntityRuleSetEntityTypeName"];
+                                    ruleSetRow.EntityRuleSetFallback = (string) reader["EntityRuleSetFallback"];
+                                    ruleSetRow.EntityRuleSetID = Convert.ToInt32(reader["EntityRuleSetID"]);
+                                    ruleSetRow.EntityRuleSetOperation = (string) reader["EntityRuleSetOperation"];
+                                    ruleSetRow.EntityRuleSetString = (string) reader["EntityRuleSetString"];
 
-                                    ds.EntityRuleSets.AddEntityRuleSetsRow(task);
+                                    ds.EntityRuleSets.AddEntityRuleSetsRow(ruleSetRow);
                                 }
                             }
                         }
