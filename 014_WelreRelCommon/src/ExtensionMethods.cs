@@ -64,19 +64,19 @@ namespace WelreRel.Common
         /// <param name="date"></param>
         public static int GetWeekNumber(this DateTime date)
         {
-            DateTime firstDayOfMonth = date.AddDays(-date.Day + 1).AddMonths(-date.Month + 1);
-            DateTime lastDayOfYear = firstDayOfMonth.AddYears(1).AddDays(-1);
+            DateTime firstDayOfYear = date.AddDays(-date.Day + 1).AddMonths(-date.Month + 1);
+            DateTime lastDayOfYear = firstDayOfYear.AddYears(1).AddDays(-1);
 
             int[] indexConversion = new int[] { 6, 7, 8, 9, 10, 4, 5 };
 
-            int day = date.Subtract(firstDayOfMonth).Days + indexConversion[(int)firstDayOfMonth.DayOfWeek];
+            int day = date.Subtract(firstDayOfYear).Days + indexConversion[(int)firstDayOfYear.DayOfWeek];
 
             int week = day / 7;
 
             switch (week)
             {
                 case 0:
-                    return firstDayOfMonth.AddDays(-1).GetWeekNumber();
+                    return firstDayOfYear.AddDays(-1).GetWeekNumber();
                 case 53:
                     if ((int)lastDayOfYear.DayOfWeek < 4)
                         return 1;

@@ -104,11 +104,10 @@ namespace WelreRel.Common.Entities
         /// <returns>A clone.</returns>
         public ActionMetadata Clone()
         {
-            ActionMetadata newinstance = new ActionMetadata()
+            return new ActionMetadata()
             {
                 Origin = this.Origin,
             };
-            return newinstance;
         }
     }
 }

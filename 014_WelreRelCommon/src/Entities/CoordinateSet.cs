@@ -45,16 +45,16 @@ namespace WelreRel.Common.Entities
             {
                 // Empty entries are dropped, so a missing half leaves one part and the check below
                 // throws.
-                String[] lonLat = toBeParsed.Split(new String[] { SPLITTER__LAT_LON_SPLITTER }, StringSplitOptions.RemoveEmptyEntries);
+                String[] latLon = toBeParsed.Split(new String[] { SPLITTER__LAT_LON_SPLITTER }, StringSplitOptions.RemoveEmptyEntries);
                 
-                if (lonLat.Length != 2)
+                if (latLon.Length != 2)
                     throw new ArgumentException(String.Format("Invalid string. Coordinates can not be parsed and found in {0}.", toBeParsed));
 
-                String latPart = lonLat[0];
-                String lonPart = lonLat[1];
+                String latPart = latLon[0];
+                String lonPart = latLon[1];
 
-                String[] latParts = lonLat[0].Split(new String[] { SPLITTER__VALUE_SPLITTER }, StringSplitOptions.RemoveEmptyEntries);
-                String[] lonParts = lonLat[1].Split(new String[] { SPLITTER__VALUE_SPLITTER }, StringSplitOptions.RemoveEmptyEntries);
+                String[] latParts = latLon[0].Split(new String[] { SPLITTER__VALUE_SPLITTER }, StringSplitOptions.RemoveEmptyEntries);
+                String[] lonParts = latLon[1].Split(new String[] { SPLITTER__VALUE_SPLITTER }, StringSplitOptions.RemoveEmptyEntries);
 
                 if (latParts.Length != 4)
                     throw new ArgumentException(String.Format("Invalid string. Coordinates can not be parsed and found in {0}. Latitude part {1}.", toBeParsed, latPart));
@@ -221,9 +221,7 @@ namespace WelreRel.Common.Entities
             double dSeconds = Math.Round(coordinate);
             LatitudeDirection dir = negative ? LatitudeDirection.South : LatitudeDirection.North;
 
-            LatitudeCoords lc = new LatitudeCoords(Convert.ToInt32(dDegrees), Convert.ToInt32(dMinutes), Convert.ToInt32(dSeconds), dir);
-
-            return lc;
+            return new LatitudeCoords(Convert.ToInt32(dDegrees), Convert.ToInt32(dMinutes), Convert.ToInt32(dSeconds), dir);
         }
         public static LongitudeCoords DecimalDegreesToLongitudeCoord(double coordinate)
         {
@@ -240,9 +238,7 @@ namespace WelreRel.Common.Entities
             double dSeconds = Math.Round(coordinate);
             LongitudeDirection dir = negative ? LongitudeDirection.West : LongitudeDirection.East;
 
-            LongitudeCoords lc = new LongitudeCoords(Convert.ToInt32(dDegrees), Convert.ToInt32(dMinutes), Convert.ToInt32(dSeconds), dir);
-
-            return lc;
+            return new LongitudeCoords(Convert.ToInt32(dDegrees), Convert.ToInt32(dMinutes), Convert.ToInt32(dSeconds), dir);
         }
 
         /// <summary>

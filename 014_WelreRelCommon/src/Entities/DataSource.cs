@@ -469,13 +469,13 @@ namespace WelreRel.Common.Entities
         {
             var typedDS = new TDS();
             
-            var generictDSProperties = (from property in typeof(DataSource).GetProperties(BindingFlags.Instance | BindingFlags.Public)
+            var genericDSProperties = (from property in typeof(DataSource).GetProperties(BindingFlags.Instance | BindingFlags.Public)
                                   select property).ToArray();
 
             var propertiesInTypedDataSource = (from property in typedDS.GetType().GetProperties(BindingFlags.Instance | BindingFlags.Public)
                                                select property).ToArray();
 
-            var propertiesInBothClasses = (from property in generictDSProperties
+            var propertiesInBothClasses = (from property in genericDSProperties
                                            where property.Name == (from innerProperty in propertiesInTypedDataSource
                                                                    where innerProperty.Name.Equals(property.Name)
                                                                    select innerProperty.Name).FirstOrDefault()

@@ -149,7 +149,7 @@ namespace WelreRel.Common.Entities
         {
             // Null or empty text is never valid; the range test itself is done by the string
             // extension.
-            string value = this.Value as string;
+            string value = this.Value;
             if(string.IsNullOrEmpty(value))
                 return false;
             return value.IsValidAsDecimalValue(minValue, maxValue);

@@ -236,25 +236,25 @@ namespace WelreRel.Common.Entities
 		{
 			// Splitting uses StringSplitOptions.None, so an empty value still gives two parts. A
 			// pair without exactly one delimiter is treated as a null value.
-			string[] tmp = nameAndValueString.Split(new string[] {RULE__NAMEVALUE_DELIMITER},
-			                                        StringSplitOptions.None);
+			string[] nameValueArray = nameAndValueString.Split(new string[] {RULE__NAMEVALUE_DELIMITER},
+			                                                   StringSplitOptions.None);
 
-			if(tmp.Length > 0)
+			if(nameValueArray.Length > 0)
 			{
 				string value = String.Empty;
 				
-				if((tmp.Length == 2 && tmp[1].Equals(RULE__NULL_VALUE_DEFINITION)) || 
-				   tmp.Length != 2)
+				if((nameValueArray.Length == 2 && nameValueArray[1].Equals(RULE__NULL_VALUE_DEFINITION)) || 
+				   nameValueArray.Length != 2)
 				{
 					value = RULE__NULL_VALUE_DEFINITION;
 				}
 				
 				else
-					value = tmp[1];
+					value = nameValueArray[1];
 				
 				// Names are matched case-insensitively through ToUpper. Unknown names are ignored
 				// silently.
-				switch(tmp[0].ToUpper())
+				switch(nameValueArray[0].ToUpper())
 				{
 					case "ID":
 						if(value.Equals(RULE__NULL_VALUE_DEFINITION))
@@ -272,10 +272,8 @@ namespace WelreRel.Common.Entities
 						
 						else
 						{
-							List<string> rv = value.Split(
+							rule.Values = value.Split(
 								new string[] {RULE__VALUE_SPLIT}, StringSplitOptions.RemoveEmptyEntries).ToList();
-							
-							rule.Values = rv;
 						}
 						
 						break;
@@ -352,14 +350,12 @@ namespace WelreRel.Common.Entities
 		{
 			// The start element has a fixed length. The GUID text sits just after "<RStart id='",
 			// and a malformed GUID throws from the Guid constructor.
-			string shWillFit = s.Substring(0, GetRuleStartElement(Guid.Empty).Length);
-			string guid = shWillFit.Substring(
+			string startElement = s.Substring(0, GetRuleStartElement(Guid.Empty).Length);
+			string guid = startElement.Substring(
 				RULE__START__BEGIN_TAG.Length,
 				Guid.Empty.ToString().Length);
 			
-			Guid newGuid = new Guid(guid);
-
-			return newGuid;
+			return new Guid(guid);
 		}
 
 		/// <summary>

@@ -20,11 +20,10 @@ namespace WelreRel.Common.Entities
         public static EntityRuleEvaluationResult CreateBy(EntityRule rule, bool fulfilled)
         {
             // The rule argument is not stored; only the fulfilled flag is kept.
-            EntityRuleEvaluationResult newinstance = new EntityRuleEvaluationResult()
+            return new EntityRuleEvaluationResult()
             {
                 Fulfilled = fulfilled,
             };
-            return newinstance;
         }
 
         #endregion

@@ -25,12 +25,11 @@ namespace WelreRel.Common.Entities
         {
             // SubResults starts as an empty collection so nested results can be added right away;
             // the rule argument is not stored.
-            EntityRuleSetEvaluationResult newinstance = new EntityRuleSetEvaluationResult()
+            return new EntityRuleSetEvaluationResult()
             {
                 Fulfilled = fulfilled,
                 SubResults = new Collection<IEntityRuleEvaluationResult>()
             };
-            return newinstance;
         }
 
         #endregion

@@ -16,7 +16,7 @@ namespace WelreRel.Common.Entities
         {
             // Copies member values, so both objects share the same Entries instance; changing one
             // list changes the other.
-            Schedule res = new Schedule()
+            return new Schedule()
             {
                 Enabled = groupSchedule.Enabled
                 , Entries = groupSchedule.Entries
@@ -24,12 +24,11 @@ namespace WelreRel.Common.Entities
                 , IsLightweight = groupSchedule.IsLightweight
                 , Name = groupSchedule.Name
             };
-            return res;
         }
 
         public static GroupSchedule ToGroupSchedule(Schedule schedule)
         {
-            GroupSchedule res = new GroupSchedule()
+            return new GroupSchedule()
             {
                 Enabled = schedule.Enabled
                 , Entries = schedule.Entries
@@ -37,7 +36,6 @@ namespace WelreRel.Common.Entities
                 , IsLightweight = schedule.IsLightweight
                 , Name = schedule.Name
             };
-            return res;
         }
         #endregion 
     }

@@ -143,7 +143,7 @@ namespace WelreRel.Common.Entities
         {
             // The copy shares the Parameters list with this instance rather than copying it, so
             // parameter edits on either object are seen by both.
-            var newinstance = new ScheduleMode()
+            return new ScheduleMode()
             {
                 ID = ID,
                 Index = Index,
@@ -156,7 +156,6 @@ namespace WelreRel.Common.Entities
                 Parameters = Parameters,
                 ReadOnly = ReadOnly,
             };
-            return newinstance;
         }
 
         #endregion

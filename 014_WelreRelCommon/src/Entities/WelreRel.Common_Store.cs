@@ -669,8 +669,7 @@ namespace WelreRel.Common.Entities
             // A missing parameter yields the caller's default, not an exception.
             if (deviceModeTypeString == null) return defaultValue;
 
-            var result = (DeviceModeType) Enum.Parse(typeof(DeviceModeType), deviceModeTypeString);
-            return result;
+            return (DeviceModeType) Enum.Parse(typeof(DeviceModeType), deviceModeTypeString);
         }
 
         /// <summary>

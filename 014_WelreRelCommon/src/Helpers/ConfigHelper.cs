@@ -89,8 +89,7 @@ namespace WelreRel.Common.Helpers
                 XmlNode n = GetElement(node, requestedKeyName, tagName, keyAttribName);
                 if (n != null)
                 {
-                    string value = n.Attributes.GetNamedItem(valueAttribName).Value;
-                    return value;
+                    return n.Attributes.GetNamedItem(valueAttribName).Value;
                 }
             }
             return null;

@@ -52,8 +52,7 @@ namespace WelreRel.Common.Helpers {
 				EntityParameter param = Parse(parts[i], container.ParameterDelimiter, parameterInstance.NameValueDelimiter, parameterInstance.NullValueDefinition, parameterType);
 				if (param != null) params_Result.Add(param);
 			}
-			List<EntityParameter> result = ((EntityParameter[])params_Result.ToArray(typeof(EntityParameter))).ToList();
-			return result;
+			return ((EntityParameter[])params_Result.ToArray(typeof(EntityParameter))).ToList();
 		}
 		public static EntityParameter Parse(string nameValue, string parameterDelimiter, string nameValueDelimiter, string nullValueDefinition, System.Type parameterType) {
 			if (nameValue == null) return null;

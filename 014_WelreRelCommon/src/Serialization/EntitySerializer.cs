@@ -14,8 +14,7 @@ namespace WelreRel.Common.Serialization {
 			// root element against T's contract.
 			using (MemoryStream ms = new MemoryStream(buffer)) {
 				DataContractSerializer ser = new DataContractSerializer(typeof(T));
-				T result = (T) ser.ReadObject(ms);
-				return result;
+				return (T) ser.ReadObject(ms);
 			}
 		}
 		/// <summary>

@@ -49,7 +49,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 		protected override void InitDelegates()
 		{
 			// The device code is built by the shared house-only handler.
-			DeviceCodeDelegate = (GetDeviceCodeDelegate<IDeviceTypeDefined>)HouseCodeHandler.GetDeviceCode;
+			DeviceCodeDelegate = HouseCodeHandler.GetDeviceCode;
 		}
 
 		/// <summary>

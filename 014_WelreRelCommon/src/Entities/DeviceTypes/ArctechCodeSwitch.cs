@@ -70,7 +70,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 		protected override void InitDelegates()
 		{
 			// The device code is built by the shared house-and-unit handler.
-			DeviceCodeDelegate = (GetDeviceCodeDelegate<IDeviceTypeDefined>)HouseAndUnitCodeHandler.GetDeviceCode;
+			DeviceCodeDelegate = HouseAndUnitCodeHandler.GetDeviceCode;
 		}
 		
         /// <summary>
@@ -85,8 +85,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 			if (deviceCode == null) throw new DeviceCodeException("Device code for device is null.");
 			if (deviceCode.Length == 0) return new string[] {};
 			
-			string[] parts = deviceCode.Split(ParamSeparator);
-			return parts;
+			return deviceCode.Split(ParamSeparator);
 		}
 		
         /// <summary>

@@ -69,7 +69,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 		protected override void InitDelegates()
 		{
 			// The device code is built by the shared remote-and-unit handler.
-			DeviceCodeDelegate = (GetDeviceCodeDelegate<IDeviceTypeDefined>)RemoteAndUnitCodeHandler.GetDeviceCode;
+			DeviceCodeDelegate = RemoteAndUnitCodeHandler.GetDeviceCode;
 		}
 
         /// <summary>
@@ -83,8 +83,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 			if (deviceCode == null) throw new ArgumentException("Device code for device is null.");
 			if (deviceCode.Length == 0) return new string[] {};
 			
-			string[] parts = deviceCode.Split(ParamSeparator);
-			return parts;
+			return deviceCode.Split(ParamSeparator);
 		}
 
         /// <summary>

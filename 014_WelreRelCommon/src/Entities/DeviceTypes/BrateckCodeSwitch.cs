@@ -28,8 +28,7 @@ namespace WelreRel.Common.Entities.DeviceTypes {
 			// An empty code yields no parts, while a null code throws.
 			if (deviceCode.Length == 0) return new string[0];
 
-			string[] parts = deviceCode.Split(ParamSeparator);
-			return parts;
+			return deviceCode.Split(ParamSeparator);
 		}
 		/// <summary>
 		/// Copies the identity fields and the parsed parameters of d into a new switch.

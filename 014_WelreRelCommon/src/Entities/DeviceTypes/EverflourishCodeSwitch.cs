@@ -43,9 +43,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 
       if (deviceCode.Length == 0) return new String[0];
 
-      string[] splitIt = deviceCode.Split(ParamSeparator);
-
-      return splitIt;
+      return deviceCode.Split(ParamSeparator);
     }
 
     /// <summary>

@@ -96,8 +96,7 @@ namespace WelreRel.Common.Entities.DeviceTypes {
 			if (deviceCode == null) throw new ArgumentException("Device code for device is null.");
 			if (deviceCode.Length == 0) return new string[0];
 
-			string[] parts = deviceCode.Split(ParamSeparator);
-			return parts;
+			return deviceCode.Split(ParamSeparator);
 		}
 		public static FuhaoteBinarySpecified FromDeviceType(DeviceType deviceType) {
 			FuhaoteBinarySpecified newSwitch = new FuhaoteBinarySpecified();

@@ -114,8 +114,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
             if (deviceCode == null) throw new ArgumentException("Device code for device is null.");
             // Empty input gives an empty array rather than [""] from Split.
             if (deviceCode.Length == 0) return new string[] { };
-            string[] parts = deviceCode.Split(ParamSeparator);
-            return parts;
+            return deviceCode.Split(ParamSeparator);
         }
         #endregion
     }

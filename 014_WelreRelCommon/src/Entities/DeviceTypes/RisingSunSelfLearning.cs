@@ -74,7 +74,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 		{
 			// The device code is built by the shared remote-and-unit handler. The same delegate is
 			// used by every IRemoteAndUnitFocusedDeviceType.
-			DeviceCodeDelegate = (GetDeviceCodeDelegate<IDeviceTypeDefined>)RemoteAndUnitCodeHandler.GetDeviceCode;
+			DeviceCodeDelegate = RemoteAndUnitCodeHandler.GetDeviceCode;
 		}
 
         /// <summary>

@@ -173,9 +173,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
 
       if (deviceCode.Length == 0) return new String[0];
 
-      string[] splitIt = deviceCode.Split(ParamSeparator);
-
-      return splitIt;
+      return deviceCode.Split(ParamSeparator);
     }
 
     public static SartanoBinarySpecified FromDeviceType(DeviceType d)

@@ -104,20 +104,20 @@ namespace WelreRel.Common.Entities.DeviceTypes
             //
             // 1: First part of the code must be an integer and be within MinRemoteCode and MaxRemoteCode.
             //
-            int test_1;
+            int remoteCode;
             // TryParse rejects values beyond the Int32 range, and its default style accepts
             // surrounding whitespace and a sign. A negative value then fails the range check
             // below.
-            if (!int.TryParse(codeParts[0], out test_1)) return false;
-            if (test_1 < MinRemoteCode || test_1 > MaxRemoteCode) return false;
+            if (!int.TryParse(codeParts[0], out remoteCode)) return false;
+            if (remoteCode < MinRemoteCode || remoteCode > MaxRemoteCode) return false;
 
             //
             // 2: Second part of the code must be an integer and be within MinUnitCode and MaxUnitCode.
             //
-            int test_2;
+            int unitCode;
             // Unit values are parsed the same way as the remote code, then limited to 1 to 16.
-            if (!int.TryParse(codeParts[1], out test_2)) return false;
-            if (test_2 < MinUnitCode || test_2 > MaxUnitCode) return false;
+            if (!int.TryParse(codeParts[1], out unitCode)) return false;
+            if (unitCode < MinUnitCode || unitCode > MaxUnitCode) return false;
 
             return true;
         }

@@ -76,9 +76,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
             if (deviceCode.Length == 0)
                 return new string[0];
             
-            string[] parts = deviceCode.Split(ParamSeparator);
-        
-            return parts;
+            return deviceCode.Split(ParamSeparator);
         }
 
         public override bool ValidateDeviceCode(string deviceCode)

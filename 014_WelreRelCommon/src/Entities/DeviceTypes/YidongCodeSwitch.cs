@@ -50,8 +50,7 @@ namespace WelreRel.Common.Entities.DeviceTypes
         {
             if (deviceCode == null) throw new ArgumentException("Device code for device is null.");
             if (deviceCode.Length == 0) return new string[] { };
-            String[] sw = deviceCode.Split(ParamSeparator);
-            return sw;
+            return deviceCode.Split(ParamSeparator);
         }
         public override Boolean ValidateDeviceCode(String deviceCode)
         {

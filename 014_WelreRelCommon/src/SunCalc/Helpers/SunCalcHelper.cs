@@ -55,16 +55,15 @@ namespace WelreRel.Common.SunCalc.Helpers
             {
                 return curSunEvt.IsSunDownAllDay;
             }
-            // Despite its name this is a difference in ticks, not minutes. Example: sunrise 10:00
-            // with +90, sunset 11:00 with -60 gives 11:30 against 10:00, a negative span, so
-            // offsets make a short day vanish.
-            long minutesToSundownDawnDiff = (curSunEvt.Sunset.AddMinutes(sunsetOffset).Ticks - curSunEvt.Sunrise.AddMinutes(sunriseOffset).Ticks);
-            if (minutesToSundownDawnDiff < 0)
+            // A difference in ticks. Example: sunrise 10:00 with +90, sunset 11:00 with -60 gives
+            // 11:30 against 10:00, a negative span, so offsets make a short day vanish.
+            long offsetDayLengthTicks = (curSunEvt.Sunset.AddMinutes(sunsetOffset).Ticks - curSunEvt.Sunrise.AddMinutes(sunriseOffset).Ticks);
+            if (offsetDayLengthTicks < 0)
             {
-                long hoursToSundownDawnDiff = (curSunEvt.Sunset.Ticks - curSunEvt.Sunrise.Ticks);
+                long dayLengthTicks = (curSunEvt.Sunset.Ticks - curSunEvt.Sunrise.Ticks);
                 // Reports down all day only when the offsets, not the raw times, turn the day's
                 // order around.
-                if (minutesToSundownDawnDiff < 0 && hoursToSundownDawnDiff > 0)
+                if (offsetDayLengthTicks < 0 && dayLengthTicks > 0)
                 {
                     return true;
                 }

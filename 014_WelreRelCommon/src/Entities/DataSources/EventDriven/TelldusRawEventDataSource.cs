@@ -97,17 +97,17 @@ namespace WelreRel.Common.Entities.DataSources.EventDriven {
       foreach (var item in pairs) {
         // An empty value such as "a|][|" is dropped by RemoveEmptyEntries and so reads back as the
         // null marker, not as "".
-        var item2 = item.Split(STRING_KEY_VALUE_SPLIT, StringSplitOptions.RemoveEmptyEntries);
-        switch (item2.Length) {
+        var keyAndValue = item.Split(STRING_KEY_VALUE_SPLIT, StringSplitOptions.RemoveEmptyEntries);
+        switch (keyAndValue.Length) {
           case 1: {
               // Here the value is the marker string itself, not null, so callers see "<NULL>".
-              result.Add(new KeyValuePair<string, string>(item2[0], PARAMETER__NULL_VALUE_DEFINITION));
+              result.Add(new KeyValuePair<string, string>(keyAndValue[0], PARAMETER__NULL_VALUE_DEFINITION));
               break;
             }
           // A key with no text before the delimiter gives one part, and that part is then taken as
           // the key.
           case 2: {
-              result.Add(new KeyValuePair<string, string>(item2[0], item2[1]));
+              result.Add(new KeyValuePair<string, string>(keyAndValue[0], keyAndValue[1]));
               break;
             }
           //Do nothing if there are not 1 or 2

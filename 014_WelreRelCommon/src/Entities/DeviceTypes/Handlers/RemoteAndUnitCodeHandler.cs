@@ -32,20 +32,20 @@ namespace WelreRel.Common.Entities.DeviceTypes.Handlers
             if (codeData[0] == null || codeData[1] == null)
                 throw new DeviceCodeException(String.Format("Either codeData[0] or codeData[1] is null."));
 
-            string houseCode = codeData[0].ToString();
+            string remoteCode = codeData[0].ToString();
             string unitCode = codeData[1].ToString();
 
             // The length limit comes from the digit count of MaxRemoteCode, e.g. max 16 allows up
             // to two characters.
-            if (houseCode.Length == 0 || houseCode.Length > dru.MaxRemoteCode.ToString().Length)
-                throw new DeviceCodeException(String.Format("Invalid remote code {0}.", houseCode));
+            if (remoteCode.Length == 0 || remoteCode.Length > dru.MaxRemoteCode.ToString().Length)
+                throw new DeviceCodeException(String.Format("Invalid remote code {0}.", remoteCode));
 
             // The whole remote code's numeric value is compared with the range.
             int iRemoteCode;
-            if (!Int32.TryParse(houseCode, out iRemoteCode) || iRemoteCode < dru.MinRemoteCode || iRemoteCode > dru.MaxRemoteCode)
+            if (!Int32.TryParse(remoteCode, out iRemoteCode) || iRemoteCode < dru.MinRemoteCode || iRemoteCode > dru.MaxRemoteCode)
                 throw new DeviceCodeException(String.Format(
                     "Remote code {0} is not within the valid range ({1}-{2}).",
-                    houseCode,
+                    remoteCode,
                     dru.MinRemoteCode,
                     dru.MaxRemoteCode));
 
@@ -66,7 +66,7 @@ namespace WelreRel.Common.Entities.DeviceTypes.Handlers
                     dru.MaxUnitCode));
 
             // Form composite code, e.g. '2:13'
-            string deviceCode = houseCode + paramSeparator + unitCode;
+            string deviceCode = remoteCode + paramSeparator + unitCode;
 
             // Ok
             return deviceCode;
