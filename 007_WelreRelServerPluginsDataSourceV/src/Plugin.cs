@@ -33,7 +33,7 @@ namespace WelreRel.Server.Plugins.DataSourceValueWriter
 		 FireEventLogWriteRequestSent(EventLogEntryType.Information, "Starting plugin DSVWriter");
 		 // Creates the engine and routes its error messages to the same event log writer as this
 		 // class.
-		 SetupScriptEngine();
+		 SetupWriterEngine();
 	 }
 	 
 	 /// <summary>
@@ -63,7 +63,7 @@ namespace WelreRel.Server.Plugins.DataSourceValueWriter
 		 return false;
 	 }
 
-		private void SetupScriptEngine()
+		private void SetupWriterEngine()
 		{
 			// Creates the engine only once, so the log handler is attached to a single engine
 			// instance.

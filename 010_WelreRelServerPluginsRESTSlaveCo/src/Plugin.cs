@@ -48,8 +48,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
             get
             {
                 System.Configuration.Configuration configuration = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
-                string result = configuration.AppSettings.Settings["ServerUser"].Value;
-                return result;
+                return configuration.AppSettings.Settings["ServerUser"].Value;
             }
         }
 
@@ -58,8 +57,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
             get
             {
                 System.Configuration.Configuration configuration = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
-                string result = configuration.AppSettings.Settings["ServerPass"].Value;
-                return result;
+                return configuration.AppSettings.Settings["ServerPass"].Value;
             }
         }
 
@@ -68,8 +66,7 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
             get
             {
                 System.Configuration.Configuration configuration = ConfigurationManager.OpenExeConfiguration(Assembly.GetExecutingAssembly().Location);
-                string result = configuration.AppSettings.Settings["ServerAddress"].Value;
-                return result;
+                return configuration.AppSettings.Settings["ServerAddress"].Value;
             }
         }
 
@@ -116,16 +113,14 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
         {
             MemoryStream memoryStream = new MemoryStream(item);
             DataContractSerializer serializer = new DataContractSerializer(typeof(RESTEntity));
-            RESTEntity result = (RESTEntity)serializer.ReadObject(memoryStream);
-            return result;
+            return (RESTEntity)serializer.ReadObject(memoryStream);
         }
 
         private static List<RESTEntity> FromByteArrayToRESTEntityList<RESTEntity>(byte[] item)
         {
             MemoryStream memoryStream = new MemoryStream(item);
             DataContractSerializer serializer = new DataContractSerializer(typeof(List<RESTEntity>));
-            List<RESTEntity> result = (List<RESTEntity>)serializer.ReadObject(memoryStream);
-            return result;
+            return (List<RESTEntity>)serializer.ReadObject(memoryStream);
         }
 
         /// <summary>
@@ -237,8 +232,8 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
                 newStream.Close();
 
                 HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream stdoutStream = response.GetResponseStream();
-                StreamReader myStreamReader = new StreamReader(stdoutStream);
+                Stream responseStream = response.GetResponseStream();
+                StreamReader myStreamReader = new StreamReader(responseStream);
 
                 retVal = myStreamReader.ReadToEnd();
 
@@ -264,8 +259,8 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
             request.Method = "GET";
 
             HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-            Stream stdoutStream = response.GetResponseStream();
-            StreamReader myStreamReader = new StreamReader(stdoutStream, System.Text.Encoding.UTF8);
+            Stream responseStream = response.GetResponseStream();
+            StreamReader myStreamReader = new StreamReader(responseStream, System.Text.Encoding.UTF8);
 
             string sResult = myStreamReader.ReadToEnd();
             // The reply is decoded as UTF-8 and re-encoded as UTF-8 bytes, so the deserializers
@@ -332,8 +327,8 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
         /// </summary>
         private void SerializeToStream(Stream s, object toSerialize)
         {
-            DataContractSerializer dataContractSKSer = new DataContractSerializer(toSerialize.GetType());
-            dataContractSKSer.WriteObject(s, toSerialize);
+            DataContractSerializer serializer = new DataContractSerializer(toSerialize.GetType());
+            serializer.WriteObject(s, toSerialize);
         }
 
         #endregion
@@ -1258,9 +1253,9 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
                 // current culture, so the second server must be able to parse that form.
                 string url = this.CreateUrl(String.Format("entitylogentries?maxcount={0}&newerthan={1}", maxCount, newerThan));
 
-                byte[] events = this.Get(url);
+                byte[] entries = this.Get(url);
                 DataContractSerializer serializer = new DataContractSerializer(typeof(List<RESTEntityLogEntry>));
-                List<RESTEntityLogEntry> fakeEntries = (List<RESTEntityLogEntry>)serializer.ReadObject(new MemoryStream(events));
+                List<RESTEntityLogEntry> fakeEntries = (List<RESTEntityLogEntry>)serializer.ReadObject(new MemoryStream(entries));
 
                 // Log entries are appended in the order each server returned them and are not
                 // sorted or trimmed to maxCount.
@@ -1283,9 +1278,9 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
 
                 // The remote latest entry is fetched and parsed, but only the local result is
                 // returned; a failed request also ends in collectedByServer.
-                byte[] events = this.Get(url);
+                byte[] entries = this.Get(url);
                 DataContractSerializer serializer = new DataContractSerializer(typeof(List<RESTEntityLogEntry>));
-                List<RESTEntityLogEntry> fakeEntries = (List<RESTEntityLogEntry>)serializer.ReadObject(new MemoryStream(events));
+                List<RESTEntityLogEntry> fakeEntries = (List<RESTEntityLogEntry>)serializer.ReadObject(new MemoryStream(entries));
 
                 // Only have interest in the local part
                 return collectedByServer;

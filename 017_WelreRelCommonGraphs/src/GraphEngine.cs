@@ -138,12 +138,12 @@ namespace WelreRel.Common.Graphs
                     if (stateMap!=null)
                     {
                         _categories = new List<MappingCategory>();
-                        foreach (WelreRel.Common.Entities.MappingKeyValuePair keyValuePai in stateMap)
+                        foreach (WelreRel.Common.Entities.MappingKeyValuePair keyValuePair in stateMap)
                         {
-                            if (!DoubleTryParseMultiCulture(keyValuePai.Value, out dblValue))
+                            if (!DoubleTryParseMultiCulture(keyValuePair.Value, out dblValue))
                             {
                                 MappingCategory mc = new MappingCategory();
-                                mc.CategoryName = keyValuePai.Value;                                
+                                mc.CategoryName = keyValuePair.Value;                                
                                 _categories.Add(mc);
                             {
                                 _drawTextValues = true;
@@ -172,7 +172,7 @@ namespace WelreRel.Common.Graphs
                 double min = double.MaxValue, max = double.MinValue;
                 _numericValsExist = false;
 
-                List<double> distences = new List<double>();
+                List<double> distances = new List<double>();
                 DateTime prevTime = DateTime.MinValue;
 
                 _drawingValues = new List<TimeValuePair>();
@@ -210,7 +210,7 @@ namespace WelreRel.Common.Graphs
                     if (prevTime > DateTime.MinValue)
                     {
                         dt = dsv.Timestamp - prevTime;
-                        distences.Add(dt.TotalSeconds);
+                        distances.Add(dt.TotalSeconds);
                     }
                     prevTime = dsv.Timestamp;
                 }
@@ -246,13 +246,13 @@ namespace WelreRel.Common.Graphs
 
                 // What is the sampling rate - to be used to remove "long" (pos+neg) curves
 
-                if (distences.Count > Y_TEXT_HEIGHT)
+                if (distances.Count > Y_TEXT_HEIGHT)
                 {
                     try
                     {
-                        double average = distences.Average();
-                        double sum = distences.Sum(v => (v - average) * (v - average));
-                        double stdev = Math.Sqrt(sum / distences.Count);
+                        double average = distances.Average();
+                        double sum = distances.Sum(v => (v - average) * (v - average));
+                        double stdev = Math.Sqrt(sum / distances.Count);
                         _samplingTimeSeconds = (2.0 * average) + (6.0 * stdev);
                     }
                     catch (Exception ex)
@@ -793,17 +793,17 @@ namespace WelreRel.Common.Graphs
             // The size check before drawing makes this at least 1.
             double ticks = Math.Floor(pixelWidth / MIN_X_DIST_MAJOR_TICKS);
 
-            double seconds;
+            double unitsPerTick;
             bool isDays = false;
             if (dt.TotalHours > 24)
             {
                 isDays = true;
-                seconds = Math.Floor(dt.TotalDays / ticks);
+                unitsPerTick = Math.Floor(dt.TotalDays / ticks);
             }
             else
             {
                 isDays = false;
-                seconds = Math.Floor(dt.TotalHours / ticks);
+                unitsPerTick = Math.Floor(dt.TotalHours / ticks);
             }
 
             // Only the first digit of the whole days (or hours) per tick is used. In day mode,
@@ -811,7 +811,7 @@ namespace WelreRel.Common.Graphs
             // ticks. A 365-day window gives 45 days per tick, so the first digit 4 maps to 7 and
             // one zero is appended, making 70 days. A 30-day window gives 3, so each tick is 7
             // days.
-            string txt = seconds.ToString("0");
+            string txt = unitsPerTick.ToString("0");
             string result = "1";
             int fdgt = int.Parse(txt.Substring(0, 1));
 

@@ -825,8 +825,7 @@ namespace WelreRel.Server.CentralHubServices
         /// </summary>
         private static Binding GetBinding()
         {
-            var netTcpBinding = new NetTcpBinding();
-            return netTcpBinding;
+            return new NetTcpBinding();
         }
 
         /// <summary>
@@ -1105,8 +1104,7 @@ namespace WelreRel.Server.CentralHubServices
                         //
                         // ChannelCommunicationState is the same as CommunicationState from WCF service, but added the values -1 and -2.
                         //
-                        var c = (ChannelCommunicationState)Enum.Parse(typeof(ChannelCommunicationState), state);
-                        return c;
+                        return (ChannelCommunicationState)Enum.Parse(typeof(ChannelCommunicationState), state);
                     }
                     catch (Exception ex)
                     {

@@ -27,15 +27,15 @@ namespace WelreRel.Server.Plugins
                 {
                     DirectoryInfo d = new DirectoryInfo(ConfigHelper.GetCodeBasePath() + Path.DirectorySeparatorChar + "Plugins");
                     FileInfo[] dlls = d.GetFiles("*.dll");
-                    List<Assembly> asses = new List<Assembly>();
+                    List<Assembly> assemblies = new List<Assembly>();
                     foreach (FileInfo dll in dlls)
                     {
                         // LoadFile loads each file by path, so the same library placed twice loads
                         // twice.
-                        asses.Add(Assembly.LoadFile(dll.FullName));
+                        assemblies.Add(Assembly.LoadFile(dll.FullName));
                     }
 
-                    return asses;
+                    return assemblies;
                 }
             }
             catch (Exception ex)
@@ -83,21 +83,21 @@ namespace WelreRel.Server.Plugins
 
 		private static List<Type> GetPluginTypes(IEnumerable<Assembly> assemblies, Type pluginType, Type attributeType)
 		{
-			var typess = new List<Type>();
+			var types = new List<Type>();
 
 			// If GetTypes fails for one assembly, that assembly and every later one contribute no
 			// types.
 			try
 			{
 				foreach (var a in assemblies)
-					typess.AddRange(a.GetTypes());
+					types.AddRange(a.GetTypes());
 			}
 			catch (Exception ex)
 			{
 				LogHelper.Logger.LogWarning(Constants.LOG_CATEGORY__PLUGIN_LOADING, String.Format("Failed to load assemblies. Error: {0}", LogHelper.BuildExceptionString(ex)));
 			}
 
-			var foundTypes = typess.FindAll(t =>
+			var foundTypes = types.FindAll(t =>
 			{
 				var interfaces = new List<Type>(t.GetInterfaces());
 				// Passing a null attribute type drops the attribute check and matches on the

@@ -37,12 +37,11 @@ namespace WelreRel.Server.RESTServices
             var response = UriTemplateInvoker.InvokeRESTCallByUriTemplate(address.ToString(), typeof(IRESTService), _svc);
             if (response != null)
             {
-                var result = new CollectorResult
+                return new CollectorResult
                 {
                     Data = Encoding.GetEncoding(1252).GetString(response),
                     Status = CollectorStatus.ExecutedFully
                 };
-                return result;
             }
             // A null response means no template matched the address.
             return new CollectorResult { Data = null, Status = CollectorStatus.NoData };

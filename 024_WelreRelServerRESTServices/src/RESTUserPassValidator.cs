@@ -59,8 +59,7 @@ namespace WelreRel.Server.RESTServices
                     // Exact, case-sensitive string match against the remote address; entries are
                     // split on commas without trimming, so "a, b" yields " b", which never
                     // matches.
-                    var isAllowed = AnonymousRestRequestOriginatorAddresses.Contains(GetRequestorIp());
-                    return isAllowed;
+                    return AnonymousRestRequestOriginatorAddresses.Contains(GetRequestorIp());
                 }
                 catch
                 {

@@ -74,9 +74,9 @@ namespace WelreRel.Server.Plugins.WakeUpLight {
         private void SetupConfiguredItems() {
             // The config file sits beside the plugin assembly, e.g. WakeUpLight.dll.config next to
             // WakeUpLight.dll.
-            string config = Assembly.GetExecutingAssembly().Location;
+            string assemblyPath = Assembly.GetExecutingAssembly().Location;
             var configLoader = new ConfigSectionLoader<Configuration.WakeUpLightDevicesSection>();
-            Configuration.WakeUpLightDevicesSection section = configLoader.GetCustomConfig(config, config + ".config",
+            Configuration.WakeUpLightDevicesSection section = configLoader.GetCustomConfig(assemblyPath, assemblyPath + ".config",
                                                                             "welreRel.wakeUpLightPlugin");
 
             // Logged before throwing so the cause still shows up if the host swallows the
@@ -84,7 +84,7 @@ namespace WelreRel.Server.Plugins.WakeUpLight {
             if (section == null) {
                 var errMsg =
                     "Failed to load section welreRel.wakeUpLightPlugin in configuration. " +
-                    "Check that configuration file " + config + ".config exists and that a section named " +
+                    "Check that configuration file " + assemblyPath + ".config exists and that a section named " +
                     "welreRel.wakeUpLightPlugin exists in the configuration file.";
 
                 FireEventLogWriteRequestSent(EventLogEntryType.Error, errMsg);
@@ -186,15 +186,15 @@ namespace WelreRel.Server.Plugins.WakeUpLight {
                     // is built.
                     IEnumerable<Evt> leftOvers = _dimEvtQueue.Where(evt => evt.DeviceId != deviceId);
                     var evts = new List<Evt>();
-                    WakeUpLightDeviceContainer l =
+                    WakeUpLightDeviceContainer deviceContainer =
                         _wakeUpDevices.FirstOrDefault(entry => entry.DeviceName == deviceName);
 
-                    if (l != null) {
+                    if (deviceContainer != null) {
                         // The window applies only when both bounds are set; with just one, steps
                         // are always scheduled. A window crossing midnight, e.g. 22:00 to 06:00,
                         // never matches.
-                        if(l.ValidTo.HasValue && l.ValidFrom.HasValue) {
-                            if (DateTime.Now.TimeOfDay < l.ValidFrom.Value || DateTime.Now.TimeOfDay > l.ValidTo.Value) {
+                        if(deviceContainer.ValidTo.HasValue && deviceContainer.ValidFrom.HasValue) {
+                            if (DateTime.Now.TimeOfDay < deviceContainer.ValidFrom.Value || DateTime.Now.TimeOfDay > deviceContainer.ValidTo.Value) {
                                 return;
                             }
                         }
@@ -202,11 +202,11 @@ namespace WelreRel.Server.Plugins.WakeUpLight {
 
                         // With interval 60000 and levels "20;50;100", steps fire after 1, 2 and 3
                         // minutes; earlier steps for this device are replaced.
-                        for (int i = 0; i < l.Levels.Length; i++) {
+                        for (int i = 0; i < deviceContainer.Levels.Length; i++) {
                             evts.Add(new Evt() {
-                                Next = DateTime.Now.AddMilliseconds((i+1)*l.LevelInterval),
+                                Next = DateTime.Now.AddMilliseconds((i+1)*deviceContainer.LevelInterval),
                                 Action = "TurnOn",
-                                DimLevel = l.Levels[i],
+                                DimLevel = deviceContainer.Levels[i],
                                 DeviceId = deviceId
                             });
                         }

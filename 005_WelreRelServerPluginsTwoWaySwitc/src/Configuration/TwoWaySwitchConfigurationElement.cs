@@ -60,15 +60,12 @@ namespace WelreRel.Server.Plugins.TwoWaySwitch.Configuration
             bool serializeCollectionKey
             )
         {
-            bool ret = base.SerializeElement(writer,
-                serializeCollectionKey);
-            return ret;
+            return base.SerializeElement(writer, serializeCollectionKey);
         }
 
         protected override bool IsModified()
         {
-            bool ret = base.IsModified();
-            return ret;
+            return base.IsModified();
         }
     }
 }

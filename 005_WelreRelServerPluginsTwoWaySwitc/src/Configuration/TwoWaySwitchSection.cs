@@ -25,8 +25,7 @@ namespace WelreRel.Server.Plugins.TwoWaySwitch.Configuration
         {
             get
             {
-                var switchConfigurationElement = (TwoWaySwitchConfigurationElement)this["switch"];
-                return switchConfigurationElement;
+                return (TwoWaySwitchConfigurationElement)this["switch"];
             }
         }
 
@@ -40,9 +39,7 @@ namespace WelreRel.Server.Plugins.TwoWaySwitch.Configuration
         {
             get
             {
-                TwoWaySwitchesConfigurationsCollection switchesCollection =
-                    (TwoWaySwitchesConfigurationsCollection)this["switches"];
-                return switchesCollection;
+                return (TwoWaySwitchesConfigurationsCollection)this["switches"];
             }
         }
 
@@ -50,10 +47,7 @@ namespace WelreRel.Server.Plugins.TwoWaySwitch.Configuration
             string name,
             ConfigurationSaveMode saveMode)
         {
-            string xmlString = base.SerializeSection(parentElement,
-                name,
-                saveMode);
-            return xmlString;
+            return base.SerializeSection(parentElement, name, saveMode);
         }
     }
 }

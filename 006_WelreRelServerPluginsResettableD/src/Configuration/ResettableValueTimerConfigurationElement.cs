@@ -131,8 +131,7 @@ namespace WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Configuration
         /// <returns></returns>
         protected override bool SerializeElement(XmlWriter writer, bool serializeCollectionKey)
         {
-            bool ret = base.SerializeElement(writer, serializeCollectionKey);
-            return ret;
+            return base.SerializeElement(writer, serializeCollectionKey);
         }
 
         /// <summary>
@@ -141,8 +140,7 @@ namespace WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Configuration
         /// <returns></returns>
         protected override bool IsModified()
         {
-            bool ret = base.IsModified();
-            return ret;
+            return base.IsModified();
         }
     }
 }

@@ -32,9 +32,7 @@ namespace WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Configuration
             // this one.
             get
             {
-                var switchSettingsSection =
-                    (ResettableValueTimerConfigurationElement)this["dataSource"];
-                return switchSettingsSection;
+                return (ResettableValueTimerConfigurationElement)this["dataSource"];
             }
         }
 
@@ -49,9 +47,7 @@ namespace WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Configuration
             // plugin never requests an action.
             get
             {
-                var switchSettingsCollection =
-                    (ResettableValueTimerDataSourcesConfigurationsCollection)this["dataSources"];
-                return switchSettingsCollection;
+                return (ResettableValueTimerDataSourcesConfigurationsCollection)this["dataSources"];
             }
         }
 
@@ -64,8 +60,7 @@ namespace WelreRel.Server.Plugins.ResettableDataSourceValueTimer.Configuration
         /// <returns></returns>
         protected override string SerializeSection(ConfigurationElement parentElement, string name, ConfigurationSaveMode saveMode)
         {
-            string ret = base.SerializeSection(parentElement, name, saveMode);
-            return ret;
+            return base.SerializeSection(parentElement, name, saveMode);
         }
     }
 }

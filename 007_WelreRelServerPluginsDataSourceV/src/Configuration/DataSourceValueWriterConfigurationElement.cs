@@ -111,14 +111,12 @@ namespace WelreRel.Server.Plugins.DataSourceValueWriter.Configuration
 
 		protected override bool SerializeElement(System.Xml.XmlWriter writer, bool serializeCollectionKey)
 		{
-			bool ret = base.SerializeElement(writer, serializeCollectionKey);
-			return ret;
+			return base.SerializeElement(writer, serializeCollectionKey);
 		}
 			
 		protected override bool IsModified()
 		{
-			bool ret = base.IsModified();
-			return ret;
+			return base.IsModified();
 		}
 	}
 }

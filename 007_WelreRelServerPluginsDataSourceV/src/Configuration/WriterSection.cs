@@ -52,8 +52,7 @@ namespace WelreRel.Server.Plugins.DataSourceValueWriter.Configuration
 		protected override string SerializeSection(ConfigurationElement parentElement, 
 		    string name, ConfigurationSaveMode saveMode)
 		{
-			string s = base.SerializeSection(parentElement, name, saveMode);
-			return s;
+			return base.SerializeSection(parentElement, name, saveMode);
 		}
 	}
 }

@@ -89,7 +89,7 @@ namespace WelreRel.Server.Plugins.DataSourceValueWriter.Engines
 		{
 			try
 			{
-	var matchingElement = GetMatchingDeviceConfigElement(d);
+	var matchingElement = GetMatchingDataSourceConfigElement(d);
 	if (matchingElement == null) return null;
 	if (string.IsNullOrEmpty(matchingElement.DataSourceId)) return null;
 	// A "*" id maps to -1. A non-numeric id makes int.Parse throw, and the catch below reports it.
@@ -123,7 +123,7 @@ namespace WelreRel.Server.Plugins.DataSourceValueWriter.Engines
 		/// The config file is read again on every call, so edits to it take effect without a
 		/// restart.
 		/// </summary>
-		private DataSourceValueWriterConfigurationElement GetMatchingDeviceConfigElement(DataSourceData d)
+		private DataSourceValueWriterConfigurationElement GetMatchingDataSourceConfigElement(DataSourceData d)
 		{
 			var executingAssemblyPath = Assembly.GetExecutingAssembly().Location;
 			var configSectionLoader = new ConfigSectionLoader<WriterSection>();

@@ -169,13 +169,11 @@ namespace WelreRel.Server.Plugins.PingChecker.Configuration
         }
         protected override bool SerializeElement(XmlWriter writer, bool serializeCollectionKey)
         {
-            bool ret = base.SerializeElement(writer, serializeCollectionKey);
-            return ret;
+            return base.SerializeElement(writer, serializeCollectionKey);
         }
         protected override bool IsModified()
         {
-            bool ret = base.IsModified();
-            return ret;
+            return base.IsModified();
         }
     }
 }

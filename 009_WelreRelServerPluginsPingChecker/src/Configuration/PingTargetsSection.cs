@@ -37,10 +37,7 @@ namespace WelreRel.Server.Plugins.PingChecker.Configuration
         {
             get
             {
-                PingTargetConfigurationElement switchElement =
-                    (PingTargetConfigurationElement)this["pingTarget"];
-
-                return switchElement;
+                return (PingTargetConfigurationElement)this["pingTarget"];
             }
         }
 
@@ -53,10 +50,7 @@ namespace WelreRel.Server.Plugins.PingChecker.Configuration
         {
             get
             {
-                PingTargetsConfigurationCollection switchesElement =
-                    (PingTargetsConfigurationCollection)this["pingTargets"];
-
-                return switchesElement;
+                return (PingTargetsConfigurationCollection)this["pingTargets"];
             }
         }
 
@@ -67,8 +61,7 @@ namespace WelreRel.Server.Plugins.PingChecker.Configuration
 
         protected override string SerializeSection(ConfigurationElement parentElement, string name, ConfigurationSaveMode saveMode)
         {
-            string ret = base.SerializeSection(parentElement, name, saveMode);
-            return ret;
+            return base.SerializeSection(parentElement, name, saveMode);
         }
     }
 }

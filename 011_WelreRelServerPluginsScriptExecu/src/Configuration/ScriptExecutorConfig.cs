@@ -115,16 +115,12 @@ namespace WelreRel.Server.Plugins.ScriptExecutor.Configuration
         
         protected override Boolean SerializeElement(XmlWriter writer, Boolean serializeCollectionKey)
         {
-            Boolean ret = base.SerializeElement(writer, serializeCollectionKey);
-
-            return ret;
+            return base.SerializeElement(writer, serializeCollectionKey);
         }
 
         protected override Boolean IsModified()
         {
-            Boolean ret = base.IsModified();
-
-            return ret;
+            return base.IsModified();
         }
     }
 
@@ -281,8 +277,7 @@ namespace WelreRel.Server.Plugins.ScriptExecutor.Configuration
         {
             get
             {
-                var o = (DeviceConfigurationElement)this["device"];
-                return o;
+                return (DeviceConfigurationElement)this["device"];
             }
         }
 
@@ -294,16 +289,13 @@ namespace WelreRel.Server.Plugins.ScriptExecutor.Configuration
         {
             get
             {
-                DeviceConfigurationsCollection devConfigCollection = (DeviceConfigurationsCollection)this["devices"];
-                return devConfigCollection;
+                return (DeviceConfigurationsCollection)this["devices"];
             }
         }
         
         protected override String SerializeSection(ConfigurationElement parentElement, String name, ConfigurationSaveMode saveMode)
         {
-            String ret = base.SerializeSection(parentElement, name, saveMode);
-
-            return ret;
+            return base.SerializeSection(parentElement, name, saveMode);
         }
     }
 }

@@ -306,7 +306,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
                     }
                 case TelldusNativeClass.TELLSTICK_DEVICE_REMOVED:
                     {
-                        NativeDeviceEvent nativeDeviceEvent = new NativeDeviceEvent()
+                        return new NativeDeviceEvent()
                         {
                             ID = -1,
                             NativeID = evt.DeviceId.ToString(CultureInfo.InvariantCulture),
@@ -314,7 +314,6 @@ namespace WelreRel.Common.EntityMapping.Telldus
                             Operation = EntityOperationType.Delete,
                             Timestamp = timestamp
                         };
-                        return nativeDeviceEvent;
                     }
                 case TelldusNativeClass.TELLSTICK_DEVICE_STATE_CHANGED:
                     throw new InvalidOperationException("Not valid TELLSTICK_DEVICE_STATE_CHANGED");
@@ -564,11 +563,11 @@ namespace WelreRel.Common.EntityMapping.Telldus
                     // A device matches only if it has the same type ID and exactly the same device
                     // code string. Devices without a code or without a type are skipped rather
                     // than raising an error.
-                    Device matchingDevices = existingDevices.Where(d => !string.IsNullOrEmpty(d.DeviceCode) && d.Type != null && type.ID == d.Type.ID && d.DeviceCode.Equals(deviceCodeString)).FirstOrDefault();
+                    Device matchingDevice = existingDevices.Where(d => !string.IsNullOrEmpty(d.DeviceCode) && d.Type != null && type.ID == d.Type.ID && d.DeviceCode.Equals(deviceCodeString)).FirstOrDefault();
 
-                    if (matchingDevices != null)
+                    if (matchingDevice != null)
                     {
-                        conversionResult.Device = matchingDevices;
+                        conversionResult.Device = matchingDevice;
                         // The first eligible type whose code matches a known device wins. Types
                         // later in the list are never examined once this happens.
                         return true;
@@ -641,8 +640,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
                     indexOf = model.Length;
                 }
             }
-            string finalModel = model.Substring(0, indexOf);
-            return finalModel;
+            return model.Substring(0, indexOf);
         }
 
         /// <summary>

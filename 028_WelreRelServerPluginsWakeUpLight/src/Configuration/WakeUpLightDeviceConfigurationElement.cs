@@ -67,14 +67,12 @@ namespace WelreRel.Server.Plugins.WakeUpLight.Configuration
 
         protected override bool SerializeElement(System.Xml.XmlWriter writer, bool serializeCollectionKey)
         {
-            bool result = base.SerializeElement(writer, serializeCollectionKey);
-            return result;
+            return base.SerializeElement(writer, serializeCollectionKey);
         }
 
         protected override bool IsModified()
         {
-            bool ret = base.IsModified();
-            return ret;
+            return base.IsModified();
         }
     }
 }

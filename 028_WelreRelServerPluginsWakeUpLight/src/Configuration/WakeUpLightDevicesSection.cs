@@ -46,15 +46,12 @@ namespace WelreRel.Server.Plugins.WakeUpLight.Configuration
         {
             get
             {
-                WakeUpLightDevicesConfigurationsCollection deviceCol = (WakeUpLightDevicesConfigurationsCollection)this["devices"];
-
-                return deviceCol;
+                return (WakeUpLightDevicesConfigurationsCollection)this["devices"];
             }
         }
         protected override string SerializeSection(ConfigurationElement parentElement, string name, ConfigurationSaveMode saveMode)
         {
-            string result = base.SerializeSection(parentElement, name, saveMode);
-            return result;
+            return base.SerializeSection(parentElement, name, saveMode);
         }
     }
 }

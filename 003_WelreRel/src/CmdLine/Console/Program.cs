@@ -301,10 +301,8 @@ namespace WelreRel.CmdLine.Console
         /// </summary>
         private static ClientProxy GetProxy()
         {
-            var myProxy = new ClientProxy(new WelreRel.Server.ClientProxies.Factories.NonSecureWSHttpBindingFactory(),
+            return new ClientProxy(new WelreRel.Server.ClientProxies.Factories.NonSecureWSHttpBindingFactory(),
                 System.Configuration.ConfigurationManager.AppSettings["WelreRelServerAddress"]);
-
-            return myProxy;
         }
 
         /// <summary>

@@ -284,8 +284,7 @@ namespace WelreRel.Server.Consoles.CmdLine
             // A new ClientProxy is built on every call, using the address from the
             // WelreRelServerAddress app setting. Each command makes one or two service calls, so
             // nothing is shared between them.
-            ClientProxy proxy = new ClientProxy(new NonSecureWSHttpBindingFactory(), ConfigurationManager.AppSettings["WelreRelServerAddress"]);
-            return proxy;
+            return new ClientProxy(new NonSecureWSHttpBindingFactory(), ConfigurationManager.AppSettings["WelreRelServerAddress"]);
         }
 
         private static void PerformAction(string[] args, int action, bool mayBeDimAction)
@@ -578,13 +577,13 @@ namespace WelreRel.Server.Consoles.CmdLine
 
             DeviceGroup[] groups = d.GetDeviceGroups();
             // The output uses the same tab-separated, name-sorted layout, with ID and Name only.
-            foreach (DeviceGroup dev in groups.OrderBy(x => x.Name))
+            foreach (DeviceGroup deviceGroup in groups.OrderBy(x => x.Name))
             {
-                if (dev != null)
+                if (deviceGroup != null)
                 {
-                    sb.Append(dev.ID);
+                    sb.Append(deviceGroup.ID);
                     sb.Append("\t");
-                    sb.Append(dev.Name);
+                    sb.Append(deviceGroup.Name);
                     sb.Append("\n");
                 }
             }
