@@ -219,7 +219,7 @@ namespace WelreRel.Server.WinSvcServiceHost
             DateTime nextScheduledCalc = DateTime.Now.AddHours(forceRecalcFactor == 0 ? 1 : forceRecalcFactor);
             // An earlier occasion recommended by the recalculation wins over the regular
             // half-window schedule.
-            if (nextRecommendedCalcOccasion != null && nextRecommendedCalcOccasion.Value.CompareTo((DateTime)nextScheduledCalc) < 0)
+            if (nextRecommendedCalcOccasion != null && nextRecommendedCalcOccasion.Value.CompareTo(nextScheduledCalc) < 0)
             {
                 nextScheduledCalc = (DateTime)nextRecommendedCalcOccasion;
                 LogHelper.Logger.LogInfo(LogCategoryInvocationSvcExecution, string.Format("Rescheduling next calculation due to timeline requirements. Next scheduled recalc is {0}.", nextScheduledCalc));
@@ -678,17 +678,17 @@ namespace WelreRel.Server.WinSvcServiceHost
 
                             #region Execution process
 
-                            int aqc;
+                            int executionQueueCount;
                             LogHelper.LogLockTaken(MethodBase.GetCurrentMethod(), "ExecutionQueuePadLock");
                             lock (LockHelper.ExecutionQueuePadLock)
                             {
-                                aqc = ExecutionQueue.Count;
+                                executionQueueCount = ExecutionQueue.Count;
                             }
                             LogHelper.LogLockReleased(MethodBase.GetCurrentMethod(), "ExecutionQueuePadLock");
 
                             // Only one queued action is executed per pass, so a queue of N actions
                             // takes at least N sleep intervals to drain.
-                            if (aqc > 0)
+                            if (executionQueueCount > 0)
                             {
                                 LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
                                 lock (LockHelper.GlobalPadlock)
@@ -704,7 +704,7 @@ namespace WelreRel.Server.WinSvcServiceHost
 
                             // Scheduled events are pulled only when the execution queue was empty
                             // at the time of the count, so queued actions always come first.
-                            if (aqc == 0)
+                            if (executionQueueCount == 0)
                             {
                                 LogHelper.LogLockTaken(MethodBase.GetCurrentMethod());
                                 lock (LockHelper.GlobalPadlock)

@@ -174,11 +174,11 @@ namespace WelreRel.Server.WinSvcServiceHost
             try
             {
                 RegistryKey key = Registry.LocalMachine.OpenSubKey("System\\CurrentControlSet\\Services\\WelreRelRESTService", true);
-                string[] dependOntemp = key.GetValue("DependOnService", null) as string[];                
+                string[] dependsOnService = key.GetValue("DependOnService", null) as string[];                
 
                 // An existing dependency list whose first entry is non-empty is left as it is, so
                 // HTTPFilter is only written when the list is missing or empty.
-                if (dependOntemp == null || dependOntemp.Length == 0 || dependOntemp[0] == null || dependOntemp[0].Length == 0)
+                if (dependsOnService == null || dependsOnService.Length == 0 || dependsOnService[0] == null || dependsOnService[0].Length == 0)
                 {
                     // Stored as REG_MULTI_SZ, the form the service control manager expects for
                     // DependOnService.

@@ -79,7 +79,7 @@ namespace WelreRel.Server.WinSvcServiceHost
             {
                 LogHelper.Logger.LogStatus("BusinessAccess - Scenarios", "Did not contain any active scenarios when starting up. Compensating by setting AllAuto to active.");
                 // Scenario id 1 is the one the log message calls AllAuto.
-                WelreRel.Server.BusinessAccess.BusinessInstances.Scenario.SetScenarioActive(1);
+                WelreRel.Server.BusinessAccess.BusinessInstances.Scenario.SetScenarioActive(WelreRel.Common.Server.IdConstants.ScenarioAllAutoId);
             }
         }
 

@@ -5,6 +5,7 @@ using WelreRel.Wrappers.RFXCom.Decoders;
 using WelreRel.Wrappers.RFXCom.Resolvers;
 using WelreRel.Wrappers.RFXCom.Assemblers;
 using WelreRel.Wrappers.RFXCom.Entities.Received;
+using WelreRel.Wrappers.RFXCom.PacketDefinitions;
 
 namespace WelreRel.Wrappers.RFXCom
 {
@@ -60,60 +61,60 @@ namespace WelreRel.Wrappers.RFXCom
             var rawObjectAssembler = new RawObjectAssembler();
             // Byte 1 holds the packet type. A null buffer or one shorter than 2 bytes throws here,
             // outside any decoder's catch block.
-            switch (_recbuf[1])
+            switch (_recbuf[Packet.PacketType])
             {
-                case 0x59: // current message 
+                case CurrentPacket.PType: // current message 
                     msgDecoder = new CurrentMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x5A: // energy message
+                case EnergyPacket.PType: // energy message
                     msgDecoder = new EnergyMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x51: // humidity message
+                case HumidityPacket.PType: // humidity message
                     msgDecoder = new HumidityMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x10: // Lighting1 message
+                case Lighting1Packet.PType: // Lighting1 message
                     msgDecoder = new Lighting1MessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x11: // Lighting2 message
+                case Lighting2Packet.PType: // Lighting2 message
                     msgDecoder = new Lighting2MessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x12: // Lighting3 message
+                case Lighting3Packet.PType: // Lighting3 message
                     msgDecoder = new Lighting3MessageDecoder(constantResolver, rawObjectAssembler);
                     break;           
                 // Type 0x13 is recognised but returns null, the same result as an unknown type.
-                case 0x13: // not decoded
+                case Lighting4Packet.PType: // not decoded
                     return null;
-                case 0x14: // Lighting5 message
+                case Lighting5Packet.PType: // Lighting5 message
                     msgDecoder = new Lighting5MessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x71: // RFXMeter message
+                case RFXMeterPacket.PType: // RFXMeter message
                     msgDecoder = new RFXMeterMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x55: // Rain gauge message
+                case RainPacket.PType: // Rain gauge message
                     msgDecoder = new RainMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x30: // remote control message
+                case RemotePacket.PType: // remote control message
                     msgDecoder = new RemoteMessageDecoder(constantResolver, rawObjectAssembler);
                     break;  
-                case 0x20:
+                case Security1Packet.PType:
                     msgDecoder = new Security1MessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x54: // Temp + Hum + Baro message
+                case TemperatureHumidityBarometerPacket.PType: // Temp + Hum + Baro message
                     msgDecoder = new TemperatureHumidityBarometricMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x52: // Temp + Hum message
+                case TemperatureHumidityPacket.PType: // Temp + Hum message
                     msgDecoder = new TemperatureHumidityMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x50: // temperature message
+                case TemperaturePacket.PType: // temperature message
                     msgDecoder = new TemperatureMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x57: // UV sensor
+                case UVPacket.PType: // UV sensor
                     msgDecoder = new UVMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x5d: // Weight scale
+                case WeightPacket.PType: // Weight scale
                     msgDecoder = new WeightMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
-                case 0x56: // Wind sensor
+                case WindPacket.PType: // Wind sensor
                     msgDecoder = new WindMessageDecoder(constantResolver, rawObjectAssembler);
                     break;
                 // Unknown packet types return null rather than throwing, so callers must check for

@@ -243,14 +243,14 @@ namespace WelreRel.Wrappers.RFXCom {
                 // Full message received
                 if (InfoMessageReceived != null)
                     InfoMessageReceived(LogCategory, "Full message received. Ready to decode.");
-                var p = new Decoder().Decode(_recbuf);
+                var decodedMessage = new Decoder().Decode(_recbuf);
                 // The counter is cleared before listeners run, so the next byte starts a new
                 // message.
                 _recbytes = 0;
-                if ((DecodedMessageReceived != null) && (p != null)) {
+                if ((DecodedMessageReceived != null) && (decodedMessage != null)) {
                     if (InfoMessageReceived != null)
                         InfoMessageReceived(LogCategory, "Message decoded.");
-                    DecodedMessageReceived(this, new RFXComEventArgs(p));
+                    DecodedMessageReceived(this, new RFXComEventArgs(decodedMessage));
                 } else {
                     if (WarningMessageReceived != null)
                         WarningMessageReceived(LogCategory, "Message decoding failed. This could be due to that a received message is unsupported by RFX firmware or that WelreRel could not find a suitable decoder for the message. Two messages received at the same time can also cause interference, thereby causing decoding to fail.");

@@ -14,7 +14,7 @@ namespace WelreRel.Server.ClientProxies.Factories
 		/// <returns></returns>
 		public Binding CreateBinding()
 		{
-			var binding = new WSHttpBinding
+			return new WSHttpBinding
 			{
 				Security =
 				{
@@ -24,8 +24,6 @@ namespace WelreRel.Server.ClientProxies.Factories
 				},
 				MaxReceivedMessageSize = 60000000 //60 mb
 			};
-
-			return binding;
 		}
 	}
 }

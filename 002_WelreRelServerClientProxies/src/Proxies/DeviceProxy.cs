@@ -71,14 +71,14 @@ namespace WelreRel.Server.ClientProxies.Proxies
 				}
 			}
 		}
-		public int SaveDevice(Device d, bool mofidyRegistryAccordingly)
+		public int SaveDevice(Device d, bool modifyRegistryAccordingly)
 		{
 			using (var pcf = new ChannelFactory<IDeviceContract>(BindingFactory.CreateBinding(), Endpoint))
 			{
 				var proxy = pcf.CreateChannel();
 				try
 				{
-					return proxy.SaveDevice(d, mofidyRegistryAccordingly);
+					return proxy.SaveDevice(d, modifyRegistryAccordingly);
 				}
 				finally
 				{

@@ -14,9 +14,7 @@ namespace WelreRel.Wrappers.RFXCom.Assemblers {
             try {
                 String enumString = resolver.GetConstantNameByValue(constantPrefix, value);
 
-                Data obj = GetRawDataObjectByEnumString(enumString, constantPrefix, stripFromConstantPrefix);
-
-                return obj;
+                return GetRawDataObjectByEnumString(enumString, constantPrefix, stripFromConstantPrefix);
             } catch (ResolverException re) {
                 throw new AssemblerException(String.Format("Failed to assemble entity for prefix {0}, value {1}.", constantPrefix, value), re);
             }
@@ -34,9 +32,7 @@ namespace WelreRel.Wrappers.RFXCom.Assemblers {
             string value = !String.IsNullOrEmpty(resolvePrefix) && stripFromPrefixWhenCreatingEntity && resolveBase.StartsWith(resolvePrefix)
                 ? resolveBase.Substring(resolvePrefix.Length) : resolveBase;
 
-            Data rawDataObj = new Data { Text = text, Value = value };
-
-            return rawDataObj;
+            return new Data { Text = text, Value = value };
         }
 
         /// <summary>

@@ -135,13 +135,11 @@ namespace WelreRel.Wrappers.RFXCom.Communication
         /// </summary>
         public int RSBytesToRead()
         {
-            int portopen;
             try
             {
                 if (RS232Port.IsOpen == true)
                 {
-                    portopen = RS232Port.BytesToRead; 
-                    return portopen;
+                    return RS232Port.BytesToRead;
                 }
                 else
                 {

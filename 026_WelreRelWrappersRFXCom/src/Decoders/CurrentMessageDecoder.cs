@@ -47,11 +47,11 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         {
             // Each channel is in tenths of an ampere, so
             // 0x00 0x7B gives 12.3.
-            var chan1 = (dataToDecode[7]*256 + dataToDecode[8])/10.0;
-            var chan2 = (dataToDecode[9]*256 + dataToDecode[10])/10.0;
-            var chan3 = (dataToDecode[11]*256 + dataToDecode[12])/10.0;
+            var chan1 = (dataToDecode[CurrentPacket.Ch1H]*256 + dataToDecode[CurrentPacket.Ch1L])/10.0;
+            var chan2 = (dataToDecode[CurrentPacket.Ch2H]*256 + dataToDecode[CurrentPacket.Ch2L])/10.0;
+            var chan3 = (dataToDecode[CurrentPacket.Ch3H]*256 + dataToDecode[CurrentPacket.Ch3L])/10.0;
             // Counter is taken from byte 6, which follows the ID.
-            decoded.Raw.Add("Counter", new Data { Value = dataToDecode[6] });
+            decoded.Raw.Add("Counter", new Data { Value = dataToDecode[CurrentPacket.Count] });
             decoded.Raw.Add("Channel1", new Data { Value = chan1, Text = chan1 + " ampere" });
             decoded.Raw.Add("Channel2", new Data { Value = chan2, Text = chan2 + " ampere" });
             decoded.Raw.Add("Channel3", new Data { Value = chan3, Text = chan3 + " ampere" });
@@ -59,7 +59,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
-            var value = ((dataToDecode[4] * 256) + dataToDecode[5]).ToString(CultureInfo.InvariantCulture);
+            var value = ((dataToDecode[CurrentPacket.ID1] * 256) + dataToDecode[CurrentPacket.ID2]).ToString(CultureInfo.InvariantCulture);
             msg.Raw.Add("ID", new Data{ Text = value, Value = value });
         }
     }

@@ -47,22 +47,22 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         {
             // The instant usage is 32-bit big-endian in bytes 7 to 10; Int64 keeps the top byte
             // times 16777216 from overflowing int.
-            var usageVal = Convert.ToInt64(dataToDecode[7])*16777216 + dataToDecode[8]*65536 + dataToDecode[9]*256 +
-                           dataToDecode[10];
+            var usageVal = Convert.ToInt64(dataToDecode[EnergyPacket.Instant1])*16777216 + dataToDecode[EnergyPacket.Instant2]*65536 + dataToDecode[EnergyPacket.Instant3]*256 +
+                           dataToDecode[EnergyPacket.Instant4];
             // The total is 48-bit big-endian in bytes 11 to 16, built in double because the upper
             // bytes go beyond 32 bits.
-            var entireCons = Convert.ToDouble(dataToDecode[11]) * 1099511627776 + Convert.ToDouble(dataToDecode[12]) * 4294967296 +
-                             Convert.ToDouble(dataToDecode[13]) * 16777216 + dataToDecode[14] * 65536 + dataToDecode[15] * 256 + dataToDecode[16];
+            var entireCons = Convert.ToDouble(dataToDecode[EnergyPacket.Total1]) * 1099511627776 + Convert.ToDouble(dataToDecode[EnergyPacket.Total2]) * 4294967296 +
+                             Convert.ToDouble(dataToDecode[EnergyPacket.Total3]) * 16777216 + dataToDecode[EnergyPacket.Total4] * 65536 + dataToDecode[EnergyPacket.Total5] * 256 + dataToDecode[EnergyPacket.Total6];
             // Dividing by 223.666 converts the raw total counter to Wh.
             var totalusage = entireCons/223.666;
-            decoded.Raw.Add("Counter", new Data{ Value = dataToDecode[6] });
+            decoded.Raw.Add("Counter", new Data{ Value = dataToDecode[EnergyPacket.Count] });
             decoded.Raw.Add("ConsumptionMomentanous", new Data { Text = usageVal.ToString(CultureInfo.InvariantCulture) + " Watt", Value = usageVal });
             decoded.Raw.Add("ConsumptionTotal", new Data { Text = totalusage.ToString(CultureInfo.InvariantCulture) + " Wh", Value = totalusage });
         }
 
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
-            var value = ((dataToDecode[4] * 256) + dataToDecode[5]).ToString(CultureInfo.InvariantCulture);
+            var value = ((dataToDecode[EnergyPacket.ID1] * 256) + dataToDecode[EnergyPacket.ID2]).ToString(CultureInfo.InvariantCulture);
             msg.Raw.Add("ID", new Data { Text = value, Value = value });
         }
     }

@@ -61,22 +61,22 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         {
             // Subtypes 0 and 2 carry a house code letter; subtype 1 has only a unit code; other
             // subtypes add neither.
-            switch (dataToDecode[2])
+            switch (dataToDecode[Lighting1Packet.Subtype])
             {
-                case 0:
-                case 2:
-                msg.Raw.Add("HouseCode", new Data { Value = Chr(dataToDecode[4]) });
-                msg.Raw.Add("UnitCode", new Data{ Value = dataToDecode[5].ToString(CultureInfo.InvariantCulture) });
+                case Lighting1Packet.SubtypeX10:
+                case Lighting1Packet.SubtypeAb400D:
+                msg.Raw.Add("HouseCode", new Data { Value = Chr(dataToDecode[Lighting1Packet.HouseCode]) });
+                msg.Raw.Add("UnitCode", new Data{ Value = dataToDecode[Lighting1Packet.UnitCode].ToString(CultureInfo.InvariantCulture) });
                 break;
-                case 1:
-                msg.Raw.Add("UnitCode", new Data{ Value = dataToDecode[5].ToString(CultureInfo.InvariantCulture) });
+                case Lighting1Packet.SubtypeArc:
+                msg.Raw.Add("UnitCode", new Data{ Value = dataToDecode[Lighting1Packet.UnitCode].ToString(CultureInfo.InvariantCulture) });
                 break;
             }
         }
 
         private byte GetCommand(byte[] dataToDecode)
         {
-            return dataToDecode[6];
+            return dataToDecode[Lighting1Packet.Cmnd];
         }
     }
 }

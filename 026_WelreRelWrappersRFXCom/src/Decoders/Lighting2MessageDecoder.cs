@@ -55,17 +55,17 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 // command.
                 switch (command)
                 {
-                    case 0x00:
-                    case 0x01:
-                    case 0x03:
-                    case 0x04:
+                    case Lighting2Packet.CommandOff:
+                    case Lighting2Packet.CommandOn:
+                    case Lighting2Packet.CommandGroupOff:
+                    case Lighting2Packet.CommandGroupOn:
                         decoded.Raw.Add("Command", GetCommandRawDataObject(val.Value));
                         break;
-                    case 0x02:
+                    case Lighting2Packet.CommandSetLevel:
                         decoded.Raw.Add("Command", GetCommandRawDataObject(val.Value));
                         decoded.Raw.Add("Level", GetLevelRawDataObject(dataToDecode));
                         break;
-                    case 0x05:
+                    case Lighting2Packet.CommandSetGroupLevel:
                         decoded.Raw.Add("Command", GetCommandRawDataObject(val.Value));
                         decoded.Raw.Add("Level", GetLevelRawDataObject(dataToDecode));
                         break;
@@ -90,23 +90,23 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// <returns></returns>
         private Data GetUnitCodeRawDataObject(byte[] dataToDecode)
         {
-            string unitcode = dataToDecode[8].ToString(CultureInfo.InvariantCulture);
+            string unitcode = dataToDecode[Lighting2Packet.UnitCode].ToString(CultureInfo.InvariantCulture);
             return new Data() { Text = unitcode , Value = unitcode };
         }
         private byte GetCommand(byte[] dataToDecode) 
         {
-            return dataToDecode[9];
+            return dataToDecode[Lighting2Packet.Cmnd];
         }
         private Data GetLevelRawDataObject(byte[] dataToDecode)
         {
-            return new Data() { Text = null, Value = dataToDecode[10] };
+            return new Data() { Text = null, Value = dataToDecode[Lighting2Packet.Level] };
         }
 
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
             // ID is bytes 4 to 7 as hex, e.g. 0x01 0x02 0x0A 0xFF gives "01020AFF".
-            string bla = SingleByteToString(dataToDecode[4]) + VBRight("0" + SingleByteToString(dataToDecode[5]), 2) + VBRight("0" + SingleByteToString(dataToDecode[6]), 2) + VBRight("0" + SingleByteToString(dataToDecode[7]), 2);
-            msg.Raw.Add("ID", new Data() { Text = bla, Value = bla });
+            string id = SingleByteToString(dataToDecode[Lighting2Packet.ID1]) + VBRight("0" + SingleByteToString(dataToDecode[Lighting2Packet.ID2]), 2) + VBRight("0" + SingleByteToString(dataToDecode[Lighting2Packet.ID3]), 2) + VBRight("0" + SingleByteToString(dataToDecode[Lighting2Packet.ID4]), 2);
+            msg.Raw.Add("ID", new Data() { Text = id, Value = id });
         }
     }
 }

@@ -78,11 +78,11 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                         break;
                     default:
                         // Byte 7 from 0x10 to 0x17 means dim and from 0x18 to 0x1F means bright.
-                        if ((dataToDecode[7] >= 0x10) & (dataToDecode[7] < 0x18))
+                        if ((dataToDecode[Lighting3Packet.Cmnd] >= 0x10) & (dataToDecode[Lighting3Packet.Cmnd] < 0x18))
                         {
                             msg.Raw.Add("Command", new Data {Text = "Dim", Value = "Dim"});
                         }
-                        else if ((dataToDecode[7] >= 0x18) & (dataToDecode[7] < 0x20))
+                        else if ((dataToDecode[Lighting3Packet.Cmnd] >= 0x18) & (dataToDecode[Lighting3Packet.Cmnd] < 0x20))
                         {
                             msg.Raw.Add("Command", new Data {Text = "Bright", Value = "Bright"});
                         }
@@ -99,7 +99,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 
         private byte GetCommand(byte[] dataToDecode)
         {
-            return dataToDecode[7];
+            return dataToDecode[Lighting3Packet.Cmnd];
         }
     }
 }

@@ -45,29 +45,29 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 
                 switch(subType)
                 {
-                    case 0:
+                    case RFXMeterPacket.SubtypeRfxMeterCount:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
 
                         // Bytes 6 to 9 form a big-endian 32-bit counter. It is built in Int64 so
                         // that a high bit in byte 6 cannot make it negative. For example, bytes 00
                         // 01 86 A0 give 100000.
-                        var value = (Convert.ToInt64(dataToDecode[6]) << 24) + (Convert.ToInt64(dataToDecode[7]) << 16) +
-                                    (Convert.ToInt64(dataToDecode[8]) << 8) + dataToDecode[9];
+                        var value = (Convert.ToInt64(dataToDecode[RFXMeterPacket.Count1]) << 24) + (Convert.ToInt64(dataToDecode[RFXMeterPacket.Count2]) << 16) +
+                                    (Convert.ToInt64(dataToDecode[RFXMeterPacket.Count3]) << 8) + dataToDecode[RFXMeterPacket.Count4];
 
                         // This is integer division, so the remainder is dropped. 100000 gives 100
                         // kWh, and 1999 gives 1 kWh.
-                        var pulses = value/1000;
+                        var kwh = value/1000;
 
                         msg.Raw.Add("Counter", new Data {Value = value});
                         msg.Raw.Add("PowerKwh",
                                     new Data
                                         {
-                                            Text = pulses.ToString(CultureInfo.InvariantCulture) + "kWh",
-                                            Value = pulses
+                                            Text = kwh.ToString(CultureInfo.InvariantCulture) + "kWh",
+                                            Value = kwh
                                         });
                         break;
-                    case 1:
+                    case RFXMeterPacket.SubtypeRfxMeterInterval:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
 
@@ -110,7 +110,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                         }
 
                         break;
-                    case 2:
+                    case RFXMeterPacket.SubtypeRfxMeterCalib:
                         // Unlike the other branches, this calibration report records no sequence
                         // number.
                         PopulateWithId(msg, dataToDecode);
@@ -143,11 +143,11 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                         msg.Raw.Add("PowerKw", new Data {Text = kW.ToString(CultureInfo.InvariantCulture) + " kW", Value = kW});
 
                         break;
-                    case 3:
+                    case RFXMeterPacket.SubtypeRfxMeterAddr:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
                         break;
-                    case 4:
+                    case RFXMeterPacket.SubtypeRfxMeterCounterReset:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
 
@@ -166,7 +166,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                                 break;
                         }
                         break;
-                    case 11:
+                    case RFXMeterPacket.SubtypeRfxMeterCounterSet:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
 
@@ -186,17 +186,17 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                         // Reuses the counter variable from the first branch and reads the same
                         // four bytes. Byte 7 therefore still includes its channel bits in the
                         // counter.
-                        value = (Convert.ToInt64(dataToDecode[6]) << 24) + (Convert.ToInt64(dataToDecode[7]) << 16) +
-                                (Convert.ToInt64(dataToDecode[8]) << 8) + dataToDecode[9];
+                        value = (Convert.ToInt64(dataToDecode[RFXMeterPacket.Count1]) << 24) + (Convert.ToInt64(dataToDecode[RFXMeterPacket.Count2]) << 16) +
+                                (Convert.ToInt64(dataToDecode[RFXMeterPacket.Count3]) << 8) + dataToDecode[RFXMeterPacket.Count4];
 
                         msg.Raw.Add("Counter", new Data {Value = value});
 
                         break;
-                    case 12:
+                    case RFXMeterPacket.SubtypeRfxMeterSetInterval:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
                         break;
-                    case 13:
+                    case RFXMeterPacket.SubtypeRfxMeterSetCalib:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
 
@@ -213,12 +213,12 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                                 break;
                         }
                         break;
-                    case 14:
+                    case RFXMeterPacket.SubtypeRfxMeterSetAddr:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
                         msg.Raw.Add("Message", new Data {Text = "Push the button for next mode within 5 seconds or else SET ADDRESS MODE will be entered"});
                         break;
-                    case 15:
+                    case RFXMeterPacket.SubtypeRfxMeterIdent:
                         PopulateWithSeqNbr(msg, dataToDecode);
                         PopulateWithId(msg, dataToDecode);
 
@@ -285,7 +285,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// </summary>
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
-            string id = (dataToDecode[4]*256 + dataToDecode[5]).ToString(CultureInfo.InvariantCulture);
+            string id = (dataToDecode[RFXMeterPacket.ID1]*256 + dataToDecode[RFXMeterPacket.ID2]).ToString(CultureInfo.InvariantCulture);
             msg.Raw.Add("ID", new Data {Text = id, Value = id});
         }
     }

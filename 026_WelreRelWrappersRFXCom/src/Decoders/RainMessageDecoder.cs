@@ -49,7 +49,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
-            var value = ((dataToDecode[4] * 256) + dataToDecode[5]).ToString(CultureInfo.InvariantCulture);
+            var value = ((dataToDecode[RainPacket.ID1] * 256) + dataToDecode[RainPacket.ID2]).ToString(CultureInfo.InvariantCulture);
             msg.Raw.Add("ID", new Data{ Text = value, Value = value });
         }
 
@@ -61,19 +61,19 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         {
             int value;
             // Any other subtype adds no RainRate entry, only RainTotal.
-            if(dataToDecode[2] == 1)
+            if(dataToDecode[RainPacket.Subtype] == RainPacket.SubtypeRain1)
             {
-                value = (dataToDecode[6]*256 + dataToDecode[7]);
+                value = (dataToDecode[RainPacket.RainRateH]*256 + dataToDecode[RainPacket.RainRateL]);
                 msg.Raw.Add("RainRate", new Data { Text = string.Format("{0} {1}", value, "mm/h"), Value = value });
             }  
-            else if (dataToDecode[2] == 2)
+            else if (dataToDecode[RainPacket.Subtype] == RainPacket.SubtypeRain2)
             {
-                value = (dataToDecode[6]*256 + dataToDecode[7])/100;
+                value = (dataToDecode[RainPacket.RainRateH]*256 + dataToDecode[RainPacket.RainRateL])/100;
                 msg.Raw.Add("RainRate", new Data { Text = string.Format("{0} {1}", value, "mm/h"), Value = value });
             }
             // The total is a 24-bit big-endian count in tenths of a millimetre, so 0x00 0x01 0x00
             // gives 25.6 mm.
-            decimal rainTotal = Math.Round((decimal)(dataToDecode[8] * 65536 + dataToDecode[9] * 256 + dataToDecode[10]) / 10, 2);
+            decimal rainTotal = Math.Round((decimal)(dataToDecode[RainPacket.RainTotal1] * 65536 + dataToDecode[RainPacket.RainTotal2] * 256 + dataToDecode[RainPacket.RainTotal3]) / 10, 2);
             msg.Raw.Add("RainTotal", new Data { Text = string.Format("{0} mm", rainTotal), Value = rainTotal });
         }
     }

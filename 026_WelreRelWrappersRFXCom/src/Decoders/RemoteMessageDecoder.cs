@@ -72,7 +72,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 		{
 			// The invariant culture keeps the digits the same on every machine locale. For
 			// example, byte 0xA5 becomes "165" and byte 0x07 becomes "7", with no padding.
-			var id = dataToDecode[4].ToString(CultureInfo.InvariantCulture);
+			var id = dataToDecode[RemotePacket.ID].ToString(CultureInfo.InvariantCulture);
 			msg.Raw.Add("ID", new Data { Text = id, Value = id});
 		}
 
@@ -86,11 +86,11 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 		{
 			// This reads the same byte that Decode checked for support, so the checks in both
 			// places must stay in step if a subtype is added.
-			switch (dataToDecode[2])
+			switch (dataToDecode[RemotePacket.Subtype])
 			{
 				case 0:
 					// ATI Remote Wonder (X10)
-					switch (dataToDecode[5])
+					switch (dataToDecode[RemotePacket.Cmnd])
 					{
 						case 0:
 							msg.Raw.Add("Command", new Data { Value = "A" });
@@ -380,7 +380,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 					break;
 				case 1:
 					// NVR 1100 (AB400)
-					switch (dataToDecode[5])
+					switch (dataToDecode[RemotePacket.Cmnd])
 					{
 						case 0:
 							msg.Raw.Add("Command", new Data { Value = "A" });
@@ -675,7 +675,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 					// 6, so 0x03 gives "Odd" and 0x02 gives "Even". Because the Command is added
 					// before byte 6 is read, a packet that ends at byte 5 keeps its Command but
 					// has no Toggle and carries the length exception.
-					if ((dataToDecode[6] & 1) == 1)
+					if ((dataToDecode[RemotePacket.Toggle] & 1) == 1)
 					{
 						msg.Raw.Add("Toggle", new Data { Value = "Odd" });
 					}
@@ -687,7 +687,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 					break;
 				case 2:
 					// ATI Remote Wonder Plus
-					switch (dataToDecode[5])
+					switch (dataToDecode[RemotePacket.Cmnd])
 					{
 						case 0:
 							// Code 0 maps to "Mute" and code 10 to "MUTE". Label comparisons that
@@ -975,7 +975,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
 					break;
 				case 3:
 					// Medion Remote (X10)
-					switch (dataToDecode[5])
+					switch (dataToDecode[RemotePacket.Cmnd])
 					{
 						// The digit codes follow the pattern 0x02, 0x82, 0x42, 0xC2, 0x22, 0xA2,
 						// 0x62, 0xE2, 0x12, 0x92 for 0 to 9. Any byte not listed in this table

@@ -50,8 +50,8 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 // Temperature, humidity and status offsets come from TemperatureHumidityPacket,
                 // not from the barometer packet type.
                 PopulateWithTemperatureData(message, dataToDecode, TemperatureHumidityPacket.TemperatureH, TemperatureHumidityPacket.TemperatureL);
-                PopulateWithHumitidy(message, dataToDecode, TemperatureHumidityPacket.Humidity);
-                PopulateWithHumitidyStatus(message, dataToDecode, TemperatureHumidityPacket.HumidityStatus);
+                PopulateWithHumidity(message, dataToDecode, TemperatureHumidityPacket.Humidity);
+                PopulateWithHumidityStatus(message, dataToDecode, TemperatureHumidityPacket.HumidityStatus);
                 PopulateWithBatteryLevelSimple(message, dataToDecode);
                 // Reads bytes 10 to 12, so a buffer shorter than 13 bytes stops the decode here.
                 PopulateWithBarometerData(message, dataToDecode);
@@ -83,9 +83,9 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         {
             // Big-endian pair: byte 10 is high and byte 11 is low. For example, 0x03 and 0xF5 give
             // 3 × 256 + 245 = 1013.
-            msg.Raw.Add("Barometer", new Data { Value = dataToDecode[10] * 256 + dataToDecode[11] });
+            msg.Raw.Add("Barometer", new Data { Value = dataToDecode[TemperatureHumidityBarometerPacket.BaroH] * 256 + dataToDecode[TemperatureHumidityBarometerPacket.BaroL] });
             // Forecast codes above 4 add no Forecast entry at all.
-            switch (dataToDecode[12])
+            switch (dataToDecode[TemperatureHumidityBarometerPacket.Forecast])
             {
                 case 0:
                     msg.Raw.Add("Forecast", new Data { Text = "No information available" });

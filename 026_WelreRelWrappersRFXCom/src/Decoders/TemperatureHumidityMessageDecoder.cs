@@ -31,7 +31,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         {
             // Byte 2 is the subtype; subtype 1 reports battery as a percentage, every other
             // subtype as a simple level.
-            if (dataToDecode[2] == 1)
+            if (dataToDecode[TemperatureHumidityPacket.Subtype] == TemperatureHumidityPacket.SubtypeTempHum1)
             {
                 PopulateWithBatteryLevelPercentage(msg, dataToDecode);
             }
@@ -50,7 +50,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
             msg.Raw.Add("ID", new Data { Text = id, Value = id});
         }
 
-        protected void PopulateWithHumitidyStatus(Message msg, byte[] dataToDecode,
+        protected void PopulateWithHumidityStatus(Message msg, byte[] dataToDecode,
                                                          byte humidityStatusByteIndex)
         {
             Data humidityStatusData = GetHumidityStatusRawDataObject(
@@ -58,7 +58,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
             msg.Raw.Add("HumidityStatus", humidityStatusData);
         }
 
-        protected void PopulateWithHumitidy(Message msg, byte[] dataToDecode, byte humidityByteIndex)
+        protected void PopulateWithHumidity(Message msg, byte[] dataToDecode, byte humidityByteIndex)
         {
             msg.Raw.Add("Humidity",
                         new Data { Value = dataToDecode[humidityByteIndex]});
@@ -85,24 +85,24 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 PopulateWithSeqNbr(msg, dataToDecode);
                 PopulateWithSignalLevel(msg, dataToDecode);
                 PopulateWithTemperatureData(msg, dataToDecode, TemperatureHumidityPacket.TemperatureH, TemperatureHumidityPacket.TemperatureL);
-                PopulateWithHumitidy(msg, dataToDecode, TemperatureHumidityPacket.Humidity);
-                PopulateWithHumitidyStatus(msg, dataToDecode, TemperatureHumidityPacket.HumidityStatus);
+                PopulateWithHumidity(msg, dataToDecode, TemperatureHumidityPacket.Humidity);
+                PopulateWithHumidityStatus(msg, dataToDecode, TemperatureHumidityPacket.HumidityStatus);
                 PopulateWithBatteryLevel(msg, dataToDecode);
                 
                 // Channel derivation depends on subtype; subtypes not listed here add no Channel
                 // entry.
-                switch (dataToDecode[2])
+                switch (dataToDecode[TemperatureHumidityPacket.Subtype])
                 {
-                    case 1:
-                    case 2:
-                    case 3:
-                    case 4:
-                    case 5:
-                    case 6:
+                    case TemperatureHumidityPacket.SubtypeTempHum1:
+                    case TemperatureHumidityPacket.SubtypeTempHum2:
+                    case TemperatureHumidityPacket.SubtypeTempHum3:
+                    case TemperatureHumidityPacket.SubtypeTempHum4:
+                    case TemperatureHumidityPacket.SubtypeTempHum5:
+                    case TemperatureHumidityPacket.SubtypeTempHum6:
                         // For subtypes 1 to 6 and 8 the channel is the raw second ID byte.
                         msg.Raw.Add("Channel", new Data { Value = dataToDecode[TemperatureHumidityPacket.ID2] });
                         break;
-                    case 7:
+                    case TemperatureHumidityPacket.SubtypeTempHum7:
                         // For subtype 7 the channel comes from ranges of the first ID byte; 0x80
                         // to 0x9F fall through to the "< 0xE0" test and so read as channel 5.
                         if (dataToDecode[TemperatureHumidityPacket.ID1] < 0x40)
@@ -131,7 +131,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                             msg.Raw.Add("Channel", new Data { Text = "Unknown" });
                         }
                         break;
-                    case 8:
+                    case TemperatureHumidityPacket.SubtypeTempHum8:
                         msg.Raw.Add("Channel", new Data { Value = dataToDecode[TemperatureHumidityPacket.ID2] });
                         break;
                 }

@@ -47,7 +47,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 PopulateWithSeqNbr(decoded, dataToDecode);
                 PopulateWithSignalLevel(decoded, dataToDecode);
                 // Temperature is read from bytes 6 (high) and 7 (low).
-                PopulateWithTemperatureData(decoded, dataToDecode, 6, 7);
+                PopulateWithTemperatureData(decoded, dataToDecode, TemperaturePacket.TemperatureH, TemperaturePacket.TemperatureL);
                 PopulateWithBatteryLevelSimple(decoded, dataToDecode);
             }
             catch (ResolverException ex)
@@ -63,8 +63,8 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         }
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
-            string bla = (dataToDecode[4] * 256 + dataToDecode[5]).ToString(CultureInfo.InvariantCulture);
-            msg.Raw.Add("ID", new Data() { Text = bla, Value = bla });
+            string id = (dataToDecode[TemperaturePacket.ID1] * 256 + dataToDecode[TemperaturePacket.ID2]).ToString(CultureInfo.InvariantCulture);
+            msg.Raw.Add("ID", new Data() { Text = id, Value = id });
         }
 
         /// <summary>

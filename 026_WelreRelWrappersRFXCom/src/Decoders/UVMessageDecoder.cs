@@ -53,33 +53,33 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         private void PopulateWithTemperature(UVMessage decoded, byte[] dataToDecode, byte subtype)
         {
             // Only subtype 0x03 carries a temperature; other subtypes add no temperature keys.
-            if(subtype == 0x03)
+            if(subtype == UVPacket.SubtypeUv3)
             {
                 decoded.Raw.Add("TemperatureUnit", new Data() {Value="°C"});
                 // Bit 7 of byte 7 is the sign, the rest a magnitude in tenths; e.g. 0x80 0x7B
                 // gives -12.3.
-                decimal bla = Math.Round(((decimal)((dataToDecode[7] & 0x7F) * 256) + dataToDecode[8]) / 10, 2);
-                if ((dataToDecode[7] & 0x80) != 0)
-                    bla = -bla;
-                decoded.Raw.Add("Temperature", new Data() { Value =bla});
+                decimal temperature = Math.Round(((decimal)((dataToDecode[UVPacket.TemperatureH] & 0x7F) * 256) + dataToDecode[UVPacket.TemperatureL]) / 10, 2);
+                if ((dataToDecode[UVPacket.TempSign] & 0x80) != 0)
+                    temperature = -temperature;
+                decoded.Raw.Add("Temperature", new Data() { Value = temperature});
             }
         }
         private void PopulateWithUvLevel(Message msg,byte[] dataToDecode)
         {
             // Byte 6 is the UV reading, banded at 3, 6, 8 and 11; e.g. 7 is "High", value 2.
-            if (dataToDecode[06] < 3)
+            if (dataToDecode[UVPacket.UV] < 3)
             {
 				    msg.Raw.Add("UVLevel", new Data() { Text="Low", Value=0 });
             }
-            else if (dataToDecode[06] < 6)
+            else if (dataToDecode[UVPacket.UV] < 6)
             {
                 msg.Raw.Add("UVLevel", new Data() { Text="Medium", Value=1});
             }
-            else if (dataToDecode[06] < 8)
+            else if (dataToDecode[UVPacket.UV] < 8)
             {
                 msg.Raw.Add("UVLevel", new Data() { Text="High", Value=2});
             }
-            else if (dataToDecode[06] < 11)
+            else if (dataToDecode[UVPacket.UV] < 11)
             {
                 msg.Raw.Add("UVLevel", new Data() { Text="Very High", Value=3});
             }
@@ -91,8 +91,8 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
             // ID is bytes 4 and 5 as a big-endian number, e.g. 0x12 0x34 gives "4660".
-            string bla = (dataToDecode[4] * 256 + dataToDecode[5]).ToString(CultureInfo.InvariantCulture);
-            msg.Raw.Add("ID", new Data() { Text = bla, Value = bla });
+            string id = (dataToDecode[UVPacket.ID1] * 256 + dataToDecode[UVPacket.ID2]).ToString(CultureInfo.InvariantCulture);
+            msg.Raw.Add("ID", new Data() { Text = id, Value = id });
         }
     }
 }

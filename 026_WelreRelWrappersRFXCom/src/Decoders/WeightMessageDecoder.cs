@@ -31,7 +31,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 PopulateWithSignalLevel(msg, dataToDecode);
                 // Byte 6 is the high byte of a value in tenths of a kilogram, so byte 6 = 2 and
                 // byte 7 = 5 gives 51.2 + 0.5 = 51.7 kg.
-                decimal value =(decimal)(dataToDecode[6] * 25.6) + ((decimal)dataToDecode[7] /10);
+                decimal value =(decimal)(dataToDecode[WeightPacket.WeightHigh] * 25.6) + ((decimal)dataToDecode[WeightPacket.WeightLow] /10);
                 msg.Raw.Add("Weight", new Data { Text = $"{value} kg", Value = value});
             }
             catch (ResolverException rEx)
@@ -50,7 +50,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// </summary>
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
-            var value = ((dataToDecode[4] * 256) + dataToDecode[5]).ToString(CultureInfo.InvariantCulture);
+            var value = ((dataToDecode[WeightPacket.ID1] * 256) + dataToDecode[WeightPacket.ID2]).ToString(CultureInfo.InvariantCulture);
             msg.Raw.Add("ID", new Data { Text = value, Value = value });
         }
     }

@@ -22,7 +22,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// </summary>
         private void PopulateWithId(Message msg, byte[] dataToDecode)
         {
-            var value = ((dataToDecode[4] * 256) + dataToDecode[5]).ToString(CultureInfo.InvariantCulture);
+            var value = ((dataToDecode[WindPacket.ID1] * 256) + dataToDecode[WindPacket.ID2]).ToString(CultureInfo.InvariantCulture);
             msg.Raw.Add("ID", new Data{ Text = value, Value = value });
         }
 
@@ -31,19 +31,19 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// </summary>
         private void PopulateWithWindChillData(Message msg, byte[] dataToDecode)
         {
-            if(dataToDecode[2] == 4)
+            if(dataToDecode[WindPacket.Subtype] == WindPacket.SubtypeWind4)
             {
                 decimal value;
                 // Bit 7 of byte 14 is a sign flag and the remaining 15 bits are tenths of a
                 // degree, so 0x80 0x2D gives -4.5.
-                if ((dataToDecode[14] & 128) == 0)
+                if ((dataToDecode[WindPacket.ChillSign] & 128) == 0)
                 {
-                    value = Math.Round((decimal)(dataToDecode[14] * 256 + dataToDecode[15]) / 10, 2);
+                    value = Math.Round((decimal)(dataToDecode[WindPacket.ChillH] * 256 + dataToDecode[WindPacket.ChillL]) / 10, 2);
                     msg.Raw.Add("WindChill", new Data { Text = string.Format("{0} {1}", value, "°C"), Value = value });
                 }
                 else
                 {
-                    value = -Math.Round((decimal)((dataToDecode[14] & 127) * 256 + dataToDecode[15]) / 10, 2);
+                    value = -Math.Round((decimal)((dataToDecode[WindPacket.ChillH] & 127) * 256 + dataToDecode[WindPacket.ChillL]) / 10, 2);
                     msg.Raw.Add("WindChill", new Data { Text = string.Format("{0} {1}", value, "°C"), Value = value });
                 }
             }
@@ -55,9 +55,9 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// </summary>
         private void PopulateWithWindSpeedData(Message msg, byte[] dataToDecode)
         {
-            var value = (dataToDecode[8]*256 + dataToDecode[9]);
+            var value = (dataToDecode[WindPacket.AvSpeedH]*256 + dataToDecode[WindPacket.AvSpeedL]);
             // Subtype 5 has no average speed, so only gust entries are added for it.
-            if (dataToDecode[2] != 5)
+            if (dataToDecode[WindPacket.Subtype] != WindPacket.SubtypeWind5)
             {
                 // This is decimal division, so the m/s value keeps its fraction: 123 becomes 12.3.
                 var mtrSec = value/10m;
@@ -68,7 +68,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 msg.Raw.Add("WindSpeedAvgMph", new Data { Text = $"{mph} mph", Value = mph });
             }
 
-            value = (dataToDecode[10]*256 + dataToDecode[11]);
+            value = (dataToDecode[WindPacket.GustH]*256 + dataToDecode[WindPacket.GustL]);
             var mtrSecGust = value/10m;
             var kmHrGust = Math.Round(value*0.36, 2);
             var mphGust = Math.Round(value*0.223693629/10, 2);
@@ -84,7 +84,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         private void PopulateWithWindDirectionData(Message msg, byte[] dataToDecode)
         {
             var cardinalDirection = string.Empty;
-            var windDirValue = (dataToDecode[6]*256 + dataToDecode[7]);
+            var windDirValue = (dataToDecode[WindPacket.DirectionH]*256 + dataToDecode[WindPacket.DirectionL]);
             // Values above 348.75 wrap round to N together with those below 11.26; anything not
             // matched falls through to "---".
             if(windDirValue > 348.75 | windDirValue < 11.26)
@@ -129,7 +129,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// </summary>
         private void PopulateWithBatteryLevel(Message msg, byte[] dataToDecode)
         {
-            if(dataToDecode[2] == 3)
+            if(dataToDecode[WindPacket.Subtype] == WindPacket.SubtypeWind3)
             {
                 PopulateWithBatteryLevelPercentage(msg, dataToDecode);
             }
@@ -157,7 +157,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
                 PopulateWithId(msg, dataToDecode);
                 PopulateWithSeqNbr(msg, dataToDecode);
                 PopulateWithSignalLevel(msg, dataToDecode);
-                PopulateWithTemperatureData(msg, dataToDecode, 12, 13);
+                PopulateWithTemperatureData(msg, dataToDecode, WindPacket.TemperatureH, WindPacket.TemperatureL);
                 // Raw keys are added with Add, so every populate step has to write a different
                 // key, or the second write for a key throws.
                 PopulateWithWindChillData(msg, dataToDecode);

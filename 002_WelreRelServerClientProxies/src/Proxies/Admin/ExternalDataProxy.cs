@@ -53,8 +53,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<IDataSourceContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var status = channel.DeleteDataSourceById(id);
-                    return status;
+                    return channel.DeleteDataSourceById(id);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -73,8 +72,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<IDataSourceContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var d = channel.GetDataSourceTemplateByTypeName(typeName);
-                    return d;
+                    return channel.GetDataSourceTemplateByTypeName(typeName);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -93,8 +91,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<IDataSourceContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var typeNames = channel.GetDataSourceTypeNames();
-                    return typeNames;
+                    return channel.GetDataSourceTypeNames();
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -114,8 +111,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<IDataSourceValueContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var id = channel.SaveDataSourceValue(d);
-                    return id;
+                    return channel.SaveDataSourceValue(d);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -130,8 +126,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<IDataSourceValueContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var status = channel.DeleteDataSourceValueById(id);
-                    return status;
+                    return channel.DeleteDataSourceValueById(id);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -150,8 +145,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<IDataSourceValueContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var d = channel.GetDataSourceValueById(id);
-                    return d;
+                    return channel.GetDataSourceValueById(id);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -170,8 +164,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<IDataSourceValueContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var d = channel.GetDataSourceValueLastCollectedByDataSourceId(dataSourceId, skipInvalidValues);
-                    return d;
+                    return channel.GetDataSourceValueLastCollectedByDataSourceId(dataSourceId, skipInvalidValues);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -195,8 +188,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<ITemperaturNuDataSourceContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var url = channel.QueryDataSource_TemperaturNu_GetUrlToRSSFeedForStationClosestToMyLocation(skipInactiveStations);
-                    return url;
+                    return channel.QueryDataSource_TemperaturNu_GetUrlToRSSFeedForStationClosestToMyLocation(skipInactiveStations);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -211,8 +203,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<ITemperaturNuDataSourceContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var stations = channel.QueryDataSource_TemperaturNu_GetNamesOfAllStations(skipInactiveStations);
-                    return stations;
+                    return channel.QueryDataSource_TemperaturNu_GetNamesOfAllStations(skipInactiveStations);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -231,8 +222,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<ITemperaturNuDataSourceContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var data = channel.QueryDataSource_TemperaturNu_GetDataForAllStations(skipInactiveStations, splitter);
-                    return data;
+                    return channel.QueryDataSource_TemperaturNu_GetDataForAllStations(skipInactiveStations, splitter);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();
@@ -251,8 +241,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin {
             using (var proxy = new ChannelFactory<ITemperaturNuDataSourceContract>(BindingFactory.CreateBinding(), Endpoint)) {
                 var channel = proxy.CreateChannel();
                 try {
-                    var id = channel.QueryDataSource_TemperaturNu_GetUniqueIdForStationClosestToMyLocation(skipInactiveStations);
-                    return id;
+                    return channel.QueryDataSource_TemperaturNu_GetUniqueIdForStationClosestToMyLocation(skipInactiveStations);
                 } finally {
                     try {
                         (channel as ICommunicationObject).Close();

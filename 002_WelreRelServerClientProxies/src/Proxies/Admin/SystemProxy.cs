@@ -85,8 +85,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IVersionContract channel = cf.CreateChannel();
                 try
                 {
-                    String[] retVal = channel.GetServerAssembliesLoaded();
-                    return retVal;
+                    return channel.GetServerAssembliesLoaded();
                 }
                 finally
                 {
@@ -115,8 +114,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IVersionContract channel = cf.CreateChannel();
                 try
                 {
-                    String retVal = channel.GetMinRequiredClientVersion();
-                    return retVal;
+                    return channel.GetMinRequiredClientVersion();
                 }
                 finally
                 {
@@ -145,8 +143,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IVersionContract channel = cf.CreateChannel();
                 try
                 {
-                    String retVal = channel.GetTelldusVersionMinRequired();
-                    return retVal;
+                    return channel.GetTelldusVersionMinRequired();
                 }
                 finally
                 {
@@ -175,8 +172,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IVersionContract channel = cf.CreateChannel();
                 try
                 {
-                    String retVal = channel.GetTelldusVersionMaxAllowed();
-                    return retVal;
+                    return channel.GetTelldusVersionMaxAllowed();
                 }
                 finally
                 {
@@ -205,8 +201,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IVersionContract channel = cf.CreateChannel();
                 try
                 {
-                    DateTime retVal = channel.GetServerBuildDateTime();
-                    return retVal;
+                    return channel.GetServerBuildDateTime();
                 }
                 finally
                 {
@@ -235,8 +230,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IPostponeContract channel = cf.CreateChannel();
                 try
                 {
-                    Boolean retVal = channel.GetInvocationPostponedFlag();
-                    return retVal;
+                    return channel.GetInvocationPostponedFlag();
                 }
                 finally
                 {
@@ -413,8 +407,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISystemSettingContract channel = cf.CreateChannel();
                 try
                 {
-                    Int32 retVal = channel.SaveSystemSetting(s);
-                    return retVal;
+                    return channel.SaveSystemSetting(s);
                 }
                 finally
                 {
@@ -443,8 +436,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISystemSettingContract channel = cf.CreateChannel();
                 try
                 {
-                    Int32 retVal = channel.SaveSystemSettingByNameAndStringValue(name, value);
-                    return retVal;
+                    return channel.SaveSystemSettingByNameAndStringValue(name, value);
                 }
                 finally
                 {
@@ -472,8 +464,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISystemSettingContract channel = cf.CreateChannel();
                 try
                 {
-                    Boolean retVal = channel.DeleteSystemSettingById(id);
-                    return retVal;
+                    return channel.DeleteSystemSettingById(id);
                 }
                 finally
                 {
@@ -501,8 +492,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISystemStateContract channel = cf.CreateChannel();
                 try
                 {
-                    Int32 retVal = channel.SaveSystemState(s);
-                    return retVal;
+                    return channel.SaveSystemState(s);
                 }
                 finally
                 {
@@ -530,8 +520,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISystemStateContract channel = cf.CreateChannel();
                 try
                 {
-                    Boolean retVal = channel.DeleteSystemStateById(id);
-                    return retVal;
+                    return channel.DeleteSystemStateById(id);
                 }
                 finally
                 {
@@ -560,8 +549,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISystemTimeContract channel = cf.CreateChannel();
                 try
                 {
-                    DateTime retVal = channel.GetSystemTime();
-                    return retVal;
+                    return channel.GetSystemTime();
                 }
                 finally
                 {
@@ -589,8 +577,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IRegistryContract channel = cf.CreateChannel();
                 try
                 {
-                    Device[] retVal = channel.GetDevicesNotFoundInRegistry();
-                    return retVal;
+                    return channel.GetDevicesNotFoundInRegistry();
                 }
                 finally
                 {
@@ -615,8 +602,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IRegistryContract channel = cf.CreateChannel();
                 try
                 {
-                    Device[] retVal = channel.GetDevicesFromRegistry();
-                    return retVal;
+                    return channel.GetDevicesFromRegistry();
                 }
                 finally
                 {
@@ -644,8 +630,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IRegistryContract channel = cf.CreateChannel();
                 try
                 {
-                    Int32 retVal = channel.SynchronizeStoredDevicesWithRegistry();
-                    return retVal;
+                    return channel.SynchronizeStoredDevicesWithRegistry();
                 }
                 finally
                 {
@@ -702,8 +687,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IRegistryContract channel = cf.CreateChannel();
                 try
                 {
-                    RegistryMode retVal = channel.GetRegistryMode();
-                    return retVal;
+                    return channel.GetRegistryMode();
                 }
                 finally
                 {
@@ -762,8 +746,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 IRegistryContract channel = cf.CreateChannel();
                 try
                 {
-                    String retVal = channel.GetTelldusVersion();
-                    return retVal;
+                    return channel.GetTelldusVersion();
                 }
                 finally
                 {
@@ -851,8 +834,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ICalendarDateDefinitionContract channel = cf.CreateChannel();
                 try
                 {
-                    CalendarDate[] retVal = channel.GetCalendarDatesByTimePeriod(from, to);
-                    return retVal;
+                    return channel.GetCalendarDatesByTimePeriod(from, to);
                 }
                 finally
                 {
@@ -877,8 +859,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ICalendarDateDefinitionContract channel = cf.CreateChannel();
                 try
                 {
-                    CalendarDateDefinition[] retVal = channel.GetCalendarDateDefinitions();
-                    return retVal;
+                    return channel.GetCalendarDateDefinitions();
                 }
                 finally
                 {
@@ -906,8 +887,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ICalendarDateDefinitionContract channel = cf.CreateChannel();
                 try
                 {
-                    int retVal = channel.SaveCalendarDateDefinition(c);
-                    return retVal;
+                    return channel.SaveCalendarDateDefinition(c);
                 }
                 finally
                 {
@@ -932,8 +912,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ICalendarDateDefinitionContract channel = cf.CreateChannel();
                 try
                 {
-                    Boolean retVal = channel.DeleteCalendarDateDefinitionById(id);
-                    return retVal;
+                    return channel.DeleteCalendarDateDefinitionById(id);
                 }
                 finally
                 {
@@ -962,8 +941,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISunCalcContract channel = cf.CreateChannel();
                 try
                 {
-                    DateTime? retVal = channel.GetSunriseByCoordinatesAndDate(cs, d);
-                    return retVal;
+                    return channel.GetSunriseByCoordinatesAndDate(cs, d);
                 }
                 finally
                 {
@@ -991,8 +969,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISunCalcContract channel = cf.CreateChannel();
                 try
                 {
-                    DateTime? retVal = channel.GetSunsetByCoordinatesAndDate(cs, d);
-                    return retVal;
+                    return channel.GetSunsetByCoordinatesAndDate(cs, d);
                 }
                 finally
                 {
@@ -1020,8 +997,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISunCalcContract channel = cf.CreateChannel();
                 try
                 {
-                    DateTime? retVal = channel.GetCivilDuskByCoordinatesAndDate(cs, d);
-                    return retVal;
+                    return channel.GetCivilDuskByCoordinatesAndDate(cs, d);
                 }
                 finally
                 {
@@ -1049,8 +1025,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISunCalcContract channel = cf.CreateChannel();
                 try
                 {
-                    DateTime? retVal = channel.GetCivilDawnByCoordinatesAndDate(cs, d);
-                    return retVal;
+                    return channel.GetCivilDawnByCoordinatesAndDate(cs, d);
                 }
                 finally
                 {
@@ -1079,8 +1054,7 @@ namespace WelreRel.Server.ClientProxies.Proxies.Admin
                 ISunCalcContract channel = cf.CreateChannel();
                 try
                 {
-                    SunEventSet retVal = channel.GetSunEventSetByDate(cs, d);
-                    return retVal;
+                    return channel.GetSunEventSetByDate(cs, d);
                 }
                 finally
                 {

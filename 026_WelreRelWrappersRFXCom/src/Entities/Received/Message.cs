@@ -42,20 +42,20 @@ namespace WelreRel.Wrappers.RFXCom.Entities.Received
                         select new { item.Key, item.Value };
 
             var resultList = query.ToList();
-            var temperatureRawString = new System.Text.StringBuilder();
+            var rawString = new System.Text.StringBuilder();
 
             for(int i = 0; i < resultList.Count; i++)
             {
-                temperatureRawString.Append(resultList[i].Key);
-                temperatureRawString.Append(":");
-                temperatureRawString.Append(resultList[i].Value);
+                rawString.Append(resultList[i].Key);
+                rawString.Append(":");
+                rawString.Append(resultList[i].Value);
 
                 // Separator goes only between pairs, e.g. "ID:1234;SeqNbr:05" with no trailing
                 // semicolon; an empty Raw yields an empty string.
                 if (i != resultList.Count - 1)
-                    temperatureRawString.Append(";");
+                    rawString.Append(";");
             }
-            return temperatureRawString.ToString();
+            return rawString.ToString();
         }
 
         /// <summary>
