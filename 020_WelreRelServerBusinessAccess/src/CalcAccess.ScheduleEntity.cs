@@ -797,9 +797,7 @@ namespace WelreRel.Server.BusinessAccess
                 // Only events before fromDate that will be kept are stacked. Sorted ascending, the
                 // newest ends up on top of the stack.
                 Stack<DeviceEvent> calcStack = new Stack<DeviceEvent>(list.Where(evt => evt.Date.CompareTo(fromDate) < 0 && !evt.RemoveAfterCalcComplete).OrderBy(evt => evt.Date));
-                DeviceEvent result = GetMostPreviousEvent(null, calcStack, new List<DeviceEvent>());
-
-                return result;
+                return GetMostPreviousEvent(null, calcStack, new List<DeviceEvent>());
             }
 
             /// <summary>
@@ -1117,18 +1115,18 @@ namespace WelreRel.Server.BusinessAccess
                         for (int h = 0; h < eventsByEachScheduleForCurrentDevice.Count; h++)
                         {
 
-                            List<DeviceEvent> eventsByEachScheduleForCurrentDeviceArray_0 = eventsByEachScheduleForCurrentDevice[h];
+                            List<DeviceEvent> eventsForCurrentSchedule = eventsByEachScheduleForCurrentDevice[h];
 
-                            if (eventsByEachScheduleForCurrentDeviceArray_0.Count == 0)
+                            if (eventsForCurrentSchedule.Count == 0)
                                 continue;
 
-                            List<DeviceEvent> prepared_0 = new List<DeviceEvent>(eventsByEachScheduleForCurrentDeviceArray_0.OrderBy(evt => evt.Date).AsEnumerable());
+                            List<DeviceEvent> preparedEventListForSchedule = new List<DeviceEvent>(eventsForCurrentSchedule.OrderBy(evt => evt.Date).AsEnumerable());
 
 
                             try
                             {
-                                EventUtils.CompensationEventGeneratorV2.Instance.GenerateCompensationEventsForEventsWithRules(ref prepared_0, devices[i] , fromDate, toDate, calculationMode, coordinates);
-                                allEventsWithRules.AddRange(prepared_0);
+                                EventUtils.CompensationEventGeneratorV2.Instance.GenerateCompensationEventsForEventsWithRules(ref preparedEventListForSchedule, devices[i] , fromDate, toDate, calculationMode, coordinates);
+                                allEventsWithRules.AddRange(preparedEventListForSchedule);
                             }
                             catch (TimeZoneAndLongitudeIncompatibleException timeError)
                             {

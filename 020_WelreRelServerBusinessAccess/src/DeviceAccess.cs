@@ -877,7 +877,7 @@ namespace WelreRel.Server.BusinessAccess
                  * If state is OFF (and devices supporting dim have been turned off) the 
                  * DeviceCurrentDimLevel should be null.
                  */
-                if (!dr.IsDeviceCurrentDimLevelNull() && dr.DeviceCurrentDimLevel == 100 && dr.DeviceCurrentDeviceStateID == 1) dr.SetDeviceCurrentDimLevelNull();
+                if (!dr.IsDeviceCurrentDimLevelNull() && dr.DeviceCurrentDimLevel == 100 && dr.DeviceCurrentDeviceStateID == IdConstants.DeviceStateOffId) dr.SetDeviceCurrentDimLevelNull();
             }
 
             /// <summary>
@@ -1160,8 +1160,8 @@ namespace WelreRel.Server.BusinessAccess
                         // Counts the schedule's devices other than the one being deleted. With
                         // none left the schedule is deleted outright. Otherwise it is converted to
                         // a group schedule, so the other devices keep it.
-                        var countRelatedEnabled = relatedDevices.Count(device => device.ID != deviceId);
-                        if (countRelatedEnabled == 0)
+                        var otherRelatedDeviceCount = relatedDevices.Count(device => device.ID != deviceId);
+                        if (otherRelatedDeviceCount == 0)
                         {
                             result = result && scheduleEntity.DeleteScheduleByIdWithOptions(schedule.ID, option);
                         }

@@ -168,7 +168,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
 
 			// The keys are new lightweight DataSource instances holding only the ID, not the
 			// repository entities.
-			return _dataSourceCache.ToDictionary(e => new DataSource { ID = e.Key, IsLightweight = true }, e => (ICollection<DataSourceValue>)e.Value.Get());
+			return _dataSourceCache.ToDictionary(e => new DataSource { ID = e.Key, IsLightweight = true }, e => e.Value.Get());
 		}
 
 		private ICache<DataSourceValue> CreateCacheCollection(DataSource parentEntity, ICollection<DataSourceValue> dataSourceValues)

@@ -230,9 +230,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
 
                     foreach (var newEntry in entriesToKeep)
                     {
-                        EntityLogEntry entry = newEntry;
-
-                        HighPriorityQueue.Enqueue(entry);
+                        HighPriorityQueue.Enqueue(newEntry);
                     }
 
                     var lowPriorityEntriesToKeep = LowPriorityQueue.Where(entry => entry.Date.CompareTo(dt) >= 0).ToList();
@@ -241,9 +239,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
 
                     foreach (var newEntry in lowPriorityEntriesToKeep)
                     {
-                        EntityLogEntry entry = newEntry;
-
-                        LowPriorityQueue.Enqueue(entry);
+                        LowPriorityQueue.Enqueue(newEntry);
                     }
 
                     // The result is the number removed: with 10 entries before and 7 after, this
@@ -268,12 +264,10 @@ namespace WelreRel.Server.BusinessAccess.Cache
         {
             // High-priority entries come first before the sort, but OrderBy is stable, so among
             // entries sharing a date the high-priority ones stay ahead.
-            var entries = HighPriorityQueue
+            return HighPriorityQueue
                 .Concat(LowPriorityQueue)
                 .OrderBy(e => e.Date)
                 .ToList();
-
-            return entries;
         }
     }
 }

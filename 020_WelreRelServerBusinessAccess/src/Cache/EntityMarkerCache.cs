@@ -100,9 +100,7 @@ namespace WelreRel.Server.BusinessAccess.Cache {
             }
             var existingMarker = Cache[entityName];
             var ticks = System.Convert.ToInt64(existingMarker.Ticks);
-            var result = ticks == containerMarker;
-
-            return result;
+            return ticks == containerMarker;
         }
 
         public DateTime InsertEntityMarker(string entityName) {

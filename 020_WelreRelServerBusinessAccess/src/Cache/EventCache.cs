@@ -82,10 +82,9 @@ namespace WelreRel.Server.BusinessAccess.Cache
         /// </summary>
         public static List<ScheduledEventWrapper> GetExecutedDeviceEvents()
         {
-            var eventList = (from entry in EventList
+            return (from entry in EventList
                 where entry.Executed != null
                 select entry).ToList();
-            return eventList;
         }
 
         /// <summary>

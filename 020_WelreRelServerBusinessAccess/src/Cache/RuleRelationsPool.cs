@@ -17,7 +17,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
         /// Keyed by device id; each list holds the schedule (type name and id) through which that
         /// device is tied to a rule set.
         /// </summary>
-        private static readonly SortedList<int, List<EntityData>> DevicesTiedToSchedulesDivenByRules = new SortedList<int, List<EntityData>>(20);
+        private static readonly SortedList<int, List<EntityData>> DevicesTiedToSchedulesDrivenByRules = new SortedList<int, List<EntityData>>(20);
         private static readonly SortedList<int, List<EntityData>> ScenariosDrivenByRules = new SortedList<int, List<EntityData>>(3);
         private static readonly List<int> DataSourcesConnectedToRules = new List<int>();
 
@@ -69,9 +69,9 @@ namespace WelreRel.Server.BusinessAccess.Cache
         /// </summary>
         public static bool DeviceIsRelatedToAnEnabledScheduleOfSpecificTypeBoundToRules(int deviceId, Type[] entityTypes)
         {
-            if (!DevicesTiedToSchedulesDivenByRules.ContainsKey(deviceId))
+            if (!DevicesTiedToSchedulesDrivenByRules.ContainsKey(deviceId))
                 return false;
-            List<EntityData> linkedEntities = DevicesTiedToSchedulesDivenByRules[deviceId];
+            List<EntityData> linkedEntities = DevicesTiedToSchedulesDrivenByRules[deviceId];
 
             if (linkedEntities == null)
                 return false;
@@ -95,10 +95,10 @@ namespace WelreRel.Server.BusinessAccess.Cache
 
         public static bool DeviceIsRelatedToSpecifiedDataSource(int deviceId, int dataSourceId)
         {
-            if (!DevicesTiedToSchedulesDivenByRules.ContainsKey(deviceId))
+            if (!DevicesTiedToSchedulesDrivenByRules.ContainsKey(deviceId))
                 return false;
 
-            List<EntityData> linkedEntities = DevicesTiedToSchedulesDivenByRules[deviceId];
+            List<EntityData> linkedEntities = DevicesTiedToSchedulesDrivenByRules[deviceId];
             if (linkedEntities == null)
                 return false;
 
@@ -201,7 +201,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
 
         private static void UpdateRuleDrivenDevicesRelations(ref EntityRuleSet[] ruleSets)
         {
-            DevicesTiedToSchedulesDivenByRules.Clear();
+            DevicesTiedToSchedulesDrivenByRules.Clear();
 
             if (ruleSets == null || ruleSets.Length == 0)
                 return;
@@ -256,9 +256,9 @@ namespace WelreRel.Server.BusinessAccess.Cache
         private static void MarkAsRelatedToRule(ref Common.Entities.Device device, ref Common.Entities.EntityRuleSet ers)
         {
             // A device on several rule-bound schedules gets one entry per schedule in its list.
-            if (!DevicesTiedToSchedulesDivenByRules.ContainsKey(device.ID))
+            if (!DevicesTiedToSchedulesDrivenByRules.ContainsKey(device.ID))
             {
-                DevicesTiedToSchedulesDivenByRules.Add(device.ID, new List<EntityData>());
+                DevicesTiedToSchedulesDrivenByRules.Add(device.ID, new List<EntityData>());
             }
 
             if (!ers.EntityId.HasValue)
@@ -266,7 +266,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
 
             EntityData ed = new EntityData { EntityId = ers.EntityId.Value, EntityTypeName = ers.EntityTypeName };
 
-            DevicesTiedToSchedulesDivenByRules[device.ID].Add(ed);
+            DevicesTiedToSchedulesDrivenByRules[device.ID].Add(ed);
         }
 
     }

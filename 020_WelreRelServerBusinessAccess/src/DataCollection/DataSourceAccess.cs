@@ -171,8 +171,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 {
                     PoolStatusProperties.DataSourceGroups = PoolStatus.Initializing;
 
-                    DataSourceAccess.DataSourceGroupEntity access_ds_group2 = new DataSourceAccess.DataSourceGroupEntity();
-                    WelreRel.Common.Entities.DataSourceGroup[] dataSourceGroups = access_ds_group2.GetDataSourceGroups();
+                    DataSourceAccess.DataSourceGroupEntity dataSourceGroupAccess = new DataSourceAccess.DataSourceGroupEntity();
+                    WelreRel.Common.Entities.DataSourceGroup[] dataSourceGroups = dataSourceGroupAccess.GetDataSourceGroups();
                     if (dataSourceGroups.Length > 0)
                     {
                         LogHelper.Logger.LogDebug("BusinessAccess - Pooling", string.Format("Initializing pooling for {0}, {1}.", accessInstanceName, dataSourceGroups[0].GetType().Name));
@@ -503,7 +503,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 if (forcedExpirationDate.HasValue)
                     expires = forcedExpirationDate.Value;
 
-                WelreRel.Common.Entities.DataSourceValue failureValue = new WelreRel.Common.Entities.DataSourceValue
+                return new WelreRel.Common.Entities.DataSourceValue
                 {
                     AdditionalData = "Failure value",
                     DataSourceID = ds.ID,
@@ -514,8 +514,6 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     Value = ds.FailureValue,
                     IsFailureValue = true
                 };
-
-                return failureValue;
             }
 
             private bool NeedsRescheduling(WelreRel.Common.Entities.DataSource original, WelreRel.Common.Entities.DataSource modified)
@@ -793,8 +791,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
             {
                 Cache.DataSourceValueCache access = WelreRel.Server.BusinessAccess.BusinessInstances.DataSourceValueCacheAccess;
                 ICollection<WelreRel.Common.Entities.DataSourceValue> dsvs = access.Get(dataSourceId);
-                // Values are ordered by Timestamp, newest first, despite the variable name.
-                WelreRel.Common.Entities.DataSourceValue[] valuesOrderedByLocalTimestampDesc = dsvs.OrderByDescending(v => v.Timestamp).ToArray();
+                WelreRel.Common.Entities.DataSourceValue[] valuesOrderedByTimestampDesc = dsvs.OrderByDescending(v => v.Timestamp).ToArray();
                 
                 if (skipInvalidValues)
                 {
@@ -818,25 +815,25 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     // filtered branches.
                     if (min && max)
                     {
-                        valuesOrderedByLocalTimestampDesc = valuesOrderedByLocalTimestampDesc.Where(v =>
+                        valuesOrderedByTimestampDesc = valuesOrderedByTimestampDesc.Where(v =>
                                 v.Value != null && decimal.Parse(v.Value) <= maxV && decimal.Parse(v.Value) >= minV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
                     }
                     else if (min)
                     {
-                        valuesOrderedByLocalTimestampDesc = valuesOrderedByLocalTimestampDesc.Where(v =>
+                        valuesOrderedByTimestampDesc = valuesOrderedByTimestampDesc.Where(v =>
                                 v.Value != null && decimal.Parse(v.Value) >= minV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
                     }
                     else if (max)
                     {
-                        valuesOrderedByLocalTimestampDesc = valuesOrderedByLocalTimestampDesc.Where(v =>
+                        valuesOrderedByTimestampDesc = valuesOrderedByTimestampDesc.Where(v =>
                                 v.Value != null && decimal.Parse(v.Value) <= maxV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
                     }
                 }
 
-                if (valuesOrderedByLocalTimestampDesc.Length == 0)
+                if (valuesOrderedByTimestampDesc.Length == 0)
                     return null;
                 else
-                    return valuesOrderedByLocalTimestampDesc[0];
+                    return valuesOrderedByTimestampDesc[0];
             }
 
             public bool HasCollectedAtLeastOneValue(int dataSourceId, ref DataSourceValueEntity access)
@@ -894,9 +891,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
             private WelreRel.Common.Entities.DataSourceValue[] GetDataSourceValuesByDataSourceId(int id, ref DataSourceValueEntity dsvAccess)
             {
                 WelreRel.Common.Entities.DataSourceValue[] dsvs = dsvAccess.GetDataSourceValues();
-                WelreRel.Common.Entities.DataSourceValue[] dsvsById = dsvs.Where(v => v.DataSourceID == id).OrderBy(v => v.Timestamp).ToArray();
-
-                return dsvsById;
+                return dsvs.Where(v => v.DataSourceID == id).OrderBy(v => v.Timestamp).ToArray();
             }
 
             private void PopulateWithValueData(ref WelreRel.Common.Entities.DataSource[] ds)
@@ -1156,14 +1151,12 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
 
             internal static DataSourcePollingConfiguration GetPollingConfigurationEntityFromDataRow(ExternalData_V11.DataSourcesRow dataSourcesRow)
             {
-                DataSourcePollingConfiguration dspc = new DataSourcePollingConfiguration()
+                return new DataSourcePollingConfiguration()
                 {
                     Value = dataSourcesRow.IsDataSourcePollScheduleValueNull() ? null : (TimeSpan?)TimeSpan.Parse(dataSourcesRow.DataSourcePollScheduleValue),
                     Type = (DataSourcePollScheduleType)Enum.Parse(typeof(DataSourcePollScheduleType), dataSourcesRow.DataSourcePollScheduleType),
                     Rate = dataSourcesRow.IsDataSourcePollScheduleRateNull() ? null : (TimeSpan?)TimeSpan.Parse(dataSourcesRow.DataSourcePollScheduleRate)
                 };
-
-                return dspc;
             }
 
             internal static List<GraphConfiguration> GetGraphConfigurationEntitiesFromDataRow(ExternalData_V11.DataSourcesRow dataSourcesRow)
@@ -1262,9 +1255,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 return dr;
             }
 
-            internal static void PopulateDataRowFromEntity(ImpersonationConfiguration impersionationConfiguration, WelreRel.Server.DataAccess.Schemas.ExternalData_V11.DataSourcesRow dataSourcesRow)
+            internal static void PopulateDataRowFromEntity(ImpersonationConfiguration impersonationConfiguration, WelreRel.Server.DataAccess.Schemas.ExternalData_V11.DataSourcesRow dataSourcesRow)
             {
-                if (impersionationConfiguration == null)
+                if (impersonationConfiguration == null)
                 {
                     dataSourcesRow.DataSourceImpersonate = false;
                     dataSourcesRow.SetDataSourceImpersonateDomainNull();
@@ -1273,10 +1266,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 }
                 else
                 {
-                    dataSourcesRow.DataSourceImpersonate = impersionationConfiguration.Enabled;
-                    if (impersionationConfiguration.User == null) dataSourcesRow.SetDataSourceImpersonateUserNull(); else dataSourcesRow.DataSourceImpersonateUser = impersionationConfiguration.User;
-                    if (impersionationConfiguration.Password == null) dataSourcesRow.SetDataSourceImpersonatePassNull(); else dataSourcesRow.DataSourceImpersonatePass = impersionationConfiguration.Password;
-                    if (impersionationConfiguration.Domain == null) dataSourcesRow.SetDataSourceImpersonateDomainNull(); else dataSourcesRow.DataSourceImpersonateDomain = impersionationConfiguration.Domain;
+                    dataSourcesRow.DataSourceImpersonate = impersonationConfiguration.Enabled;
+                    if (impersonationConfiguration.User == null) dataSourcesRow.SetDataSourceImpersonateUserNull(); else dataSourcesRow.DataSourceImpersonateUser = impersonationConfiguration.User;
+                    if (impersonationConfiguration.Password == null) dataSourcesRow.SetDataSourceImpersonatePassNull(); else dataSourcesRow.DataSourceImpersonatePass = impersonationConfiguration.Password;
+                    if (impersonationConfiguration.Domain == null) dataSourcesRow.SetDataSourceImpersonateDomainNull(); else dataSourcesRow.DataSourceImpersonateDomain = impersonationConfiguration.Domain;
                 }
             }
 
@@ -1514,11 +1507,11 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                     PoolStatusProperties.DataSourceValues == PoolStatus.Uninitialized || 
                     AbstractAccess.EntityMarkerValid(typeof(WelreRel.Common.Entities.DataSourceValue)) == false)
                 {
-                    WelreRel.Server.DataAccess.Schemas.ExternalData_V11 dataSources = DataInstances.DataSourceValue.GetDataSourceValues();
-                    WelreRel.Common.Entities.DataSourceValue[] entities = new WelreRel.Common.Entities.DataSourceValue[dataSources.DataSourceValues.Count];
+                    WelreRel.Server.DataAccess.Schemas.ExternalData_V11 valuesData = DataInstances.DataSourceValue.GetDataSourceValues();
+                    WelreRel.Common.Entities.DataSourceValue[] entities = new WelreRel.Common.Entities.DataSourceValue[valuesData.DataSourceValues.Count];
                     for (int i = 0; i < entities.Length; i++)
                     {
-                        entities[i] = GetEntityFromDataRow(dataSources.DataSourceValues[i]);
+                        entities[i] = GetEntityFromDataRow(valuesData.DataSourceValues[i]);
                     }
 
                     // Let's update the pool with up to date information
@@ -1539,10 +1532,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                 else
                 {
                     object[] rawEntities = EntityPool.GetAllFromPool(typeof(WelreRel.Common.Entities.DataSourceValue));
-                    WelreRel.Common.Entities.DataSourceValue[] dataSources = new WelreRel.Common.Entities.DataSourceValue[rawEntities.Length];
-                    rawEntities.CopyTo(dataSources, 0);
+                    WelreRel.Common.Entities.DataSourceValue[] dataSourceValues = new WelreRel.Common.Entities.DataSourceValue[rawEntities.Length];
+                    rawEntities.CopyTo(dataSourceValues, 0);
 
-                    return dataSources;
+                    return dataSourceValues;
                 }
             }
 

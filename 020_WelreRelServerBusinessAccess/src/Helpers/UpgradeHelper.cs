@@ -225,29 +225,29 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 					dsEntity.StorageLimitData = 2000;
 				}
 				//for impersonation we collect the settings in a separate configuration object.
-				var id = new ImpersonationConfiguration();
+				var impersonation = new ImpersonationConfiguration();
 				ep = dsEntity.InternalParamStore.Parameters.FirstOrDefault(e => "Impersonate".Equals(e.Name));
 				if (ep != null)
 				{
-					id.Enabled = dsEntity.InternalParamStore.GetBoolParamValue("Impersonate", false).Value;
+					impersonation.Enabled = dsEntity.InternalParamStore.GetBoolParamValue("Impersonate", false).Value;
 					dsEntity.InternalParamStore.Parameters.Remove(ep);
 				}
 				ep = dsEntity.InternalParamStore.Parameters.FirstOrDefault(e => "ImpersonateDomain".Equals(e.Name));
 				if (ep != null)
 				{
-					id.Domain = dsEntity.InternalParamStore.GetStringParamValue("ImpersonateDomain", null);
+					impersonation.Domain = dsEntity.InternalParamStore.GetStringParamValue("ImpersonateDomain", null);
 					dsEntity.InternalParamStore.Parameters.Remove(ep);
 				}
 				ep = dsEntity.InternalParamStore.Parameters.FirstOrDefault(e => "ImpersonateUser".Equals(e.Name));
 				if (ep != null)
 				{
-					id.User = dsEntity.InternalParamStore.GetStringParamValue("ImpersonateUser", null);
+					impersonation.User = dsEntity.InternalParamStore.GetStringParamValue("ImpersonateUser", null);
 					dsEntity.InternalParamStore.Parameters.Remove(ep);
 				}
 				ep = dsEntity.InternalParamStore.Parameters.FirstOrDefault(e => "ImpersonatePass".Equals(e.Name));
 				if (ep != null)
 				{
-					id.Password = dsEntity.InternalParamStore.GetStringParamValue("ImpersonatePass", null);
+					impersonation.Password = dsEntity.InternalParamStore.GetStringParamValue("ImpersonatePass", null);
 					dsEntity.InternalParamStore.Parameters.Remove(ep);
 				}
 				var update = DataCollection.DataSourceAccess.DataSourceEntity.GetDataRowFromEntity(dsEntity);
@@ -293,7 +293,7 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 				var update = DataCollection.DataSourceAccess.DataSourceValueEntity.GetDataRowFromEntity(valEntity);
 				convertedEntities.Add(valEntity);
 			}
-			var chunckedReinserts = new System.Collections.Generic.List<System.Collections.Generic.List<DataSourceValue>>();
+			var chunkedReinserts = new System.Collections.Generic.List<System.Collections.Generic.List<DataSourceValue>>();
 			var curChunk = new System.Collections.Generic.List<DataSourceValue>();
 			for (int i = 0; i < convertedEntities.Count; i++)
 			{
@@ -303,32 +303,32 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 				if (curChunk.Count == 500)
 				{
 					//end chunk.
-					chunckedReinserts.Add(curChunk);
+					chunkedReinserts.Add(curChunk);
 					curChunk = new System.Collections.Generic.List<DataSourceValue>();
 				}
 			}
 			if (curChunk.Count > 0)
 			{
 				//add final chunk if something remains.
-				chunckedReinserts.Add(curChunk);
+				chunkedReinserts.Add(curChunk);
 			}
-			LogHelper.Logger.LogStatus("BusinessAccess - Entity Script Update", string.Format("Splitted in {0} chunks.", chunckedReinserts.Count));
-			for (int i = 0; i < chunckedReinserts.Count; i++)
+			LogHelper.Logger.LogStatus("BusinessAccess - Entity Script Update", string.Format("Splitted in {0} chunks.", chunkedReinserts.Count));
+			for (int i = 0; i < chunkedReinserts.Count; i++)
 			{
 				try
 				{
 					// The capacity is only an initial size estimate of 60 characters per row.
-					var sb = new StringBuilder(chunckedReinserts[i].Count * 60);
+					var sb = new StringBuilder(chunkedReinserts[i].Count * 60);
 					sb.Append(dsvda.CreateInsertStringPrefix());
-					for (int j = 0; j < chunckedReinserts[i].Count; j++)
+					for (int j = 0; j < chunkedReinserts[i].Count; j++)
 					{
 						// An ID of -1 marks each value as new so it is inserted rather than
 						// updated.
-						chunckedReinserts[i][j].ID = -1;
-						var update = DataCollection.DataSourceAccess.DataSourceValueEntity.GetDataRowFromEntity(chunckedReinserts[i][j]);
+						chunkedReinserts[i][j].ID = -1;
+						var update = DataCollection.DataSourceAccess.DataSourceValueEntity.GetDataRowFromEntity(chunkedReinserts[i][j]);
 						sb.Append(dsvda.CreateInsertStringString(update));
 						sb.Append("\r\n");
-						if (j < chunckedReinserts[i].Count-1) sb.Append("\r\n" + "UNION" + "\r\n");
+						if (j < chunkedReinserts[i].Count-1) sb.Append("\r\n" + "UNION" + "\r\n");
 					}
 					sb.Append(";" + "\r\n");
 					var sb2 = new StringBuilder(sb.Length + 120);
@@ -346,10 +346,10 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 					// On failure the chunk is saved row by row through the data access layer
 					// instead of as one batched script.
 					LogHelper.Logger.LogWarning("BusinessAccess - Entity Script Update", string.Format("Failed to use fast track reinit. Using alternate route. Error: {0}", LogHelper.BuildExceptionString(e)));
-					for (int j = 0; j < chunckedReinserts[i].Count; j++)
+					for (int j = 0; j < chunkedReinserts[i].Count; j++)
 					{
-						chunckedReinserts[i][j].ID = -1;
-						var update = DataCollection.DataSourceAccess.DataSourceValueEntity.GetDataRowFromEntity(chunckedReinserts[i][j]);
+						chunkedReinserts[i][j].ID = -1;
+						var update = DataCollection.DataSourceAccess.DataSourceValueEntity.GetDataRowFromEntity(chunkedReinserts[i][j]);
 						dsvda.SaveDataSourceValue(update);
 					}
 				}
@@ -396,16 +396,16 @@ namespace WelreRel.Server.BusinessAccess.Helpers
 		/// <returns></returns>
 		private static long GetLastExecutedScript()
 		{
-			var lastExecSyssettin = BusinessInstances.SystemSetting.GetSystemSettingByName("ExecutedUpgrScr");
+			var lastExecutedScriptSetting = BusinessInstances.SystemSetting.GetSystemSettingByName("ExecutedUpgrScr");
 			// A missing setting means no script has run yet, so every script file is taken as new.
-			if (lastExecSyssettin == null) return -1;
+			if (lastExecutedScriptSetting == null) return -1;
 			try
 			{
-				if (lastExecSyssettin.Value is string)
+				if (lastExecutedScriptSetting.Value is string)
 				{
-					return long.Parse(lastExecSyssettin.Value.ToString());
+					return long.Parse(lastExecutedScriptSetting.Value.ToString());
 				}
-				if (lastExecSyssettin.Value is long) return (long) lastExecSyssettin.Value;
+				if (lastExecutedScriptSetting.Value is long) return (long) lastExecutedScriptSetting.Value;
 				// A value of any other type is treated as nothing executed, which makes every
 				// script run again.
 				return -1L;

@@ -9,6 +9,7 @@ using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Abstract;
 using WelreRel.Common.Exceptions;
 using WelreRel.Common.Helpers;
+using WelreRel.Common.Server;
 using WelreRel.Server.BusinessAccess.Cache;
 using WelreRel.Server.BusinessAccess.DataCollection;
 using WelreRel.Server.BusinessAccess.Helpers;
@@ -354,8 +355,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                     }
                 }
 
-                int evtCount = TimelineHelper.Count;
-                return evtCount;
+                return TimelineHelper.Count;
             }
 
             /// <summary>
@@ -372,17 +372,17 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                     var dev = WelreRel.Server.BusinessAccess.BusinessInstances.Device;
                     var dact = WelreRel.Server.BusinessAccess.BusinessInstances.DeviceAction;
                     var allDevices = dev.GetDevices().Where(d => d.Enabled).ToArray();
-                    foreach (var lightweightDevice in allDevices)
+                    foreach (var device in allDevices)
                     {
                         //We can only sync on/off and some dim 
-                        if (lightweightDevice.Features.Contains(DeviceFeature.Dim)
-                        ||  lightweightDevice.Features.Contains(DeviceFeature.DimPercent)
-                        ||  lightweightDevice.Features.Contains(DeviceFeature.TurnOff)
-                        ||  lightweightDevice.Features.Contains(DeviceFeature.TurnOn))
+                        if (device.Features.Contains(DeviceFeature.Dim)
+                        ||  device.Features.Contains(DeviceFeature.DimPercent)
+                        ||  device.Features.Contains(DeviceFeature.TurnOff)
+                        ||  device.Features.Contains(DeviceFeature.TurnOn))
                         {
                             DeviceEvent evt = new DeviceEvent();
-                            DeviceState state = lightweightDevice.CurrentState;
-                            int? dimLvl = lightweightDevice.CurrentDimLevel;
+                            DeviceState state = device.CurrentState;
+                            int? dimLvl = device.CurrentDimLevel;
                             if (state != null)
                             {
                                 var actions = dact.GetDeviceActionsByResultingStateId(state.ID);
@@ -394,7 +394,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                                     var msg =
                                         string.Format(
                                             "None or more than one matching action for resulting state with id {1} found. Could not sync lightweightDevice {0}.",
-                                            lightweightDevice.ID,
+                                            device.ID,
                                             state.ID);
                                     LogHelper.Logger.LogWarning(LogSource, msg);
                                     continue;
@@ -406,7 +406,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                                 evt.CalculationMode = ScheduleCalculationMode.Default;
                                 evt.Date = DateTime.Now;
                                 evt.DebugInfo = "SynchAllDevicesNow";
-                                evt.Devices = new[] { lightweightDevice }.ToList();
+                                evt.Devices = new[] { device }.ToList();
                                 evt.Forced = true;
                                 evt.IsLightweight = false;
                                 evt.RemoveAfterCalcComplete = false;
@@ -446,20 +446,20 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                     List<DeviceEvent> syncEvts = new List<DeviceEvent>();
                     while (allDevices.MoveNext())
                     {
-                        var lightweightDevice = allDevices.Current;
-                        if (lightweightDevice != null)
+                        var device = allDevices.Current;
+                        if (device != null)
                         {
-                            if (lightweightDevice.Enabled)
+                            if (device.Enabled)
                             {
                                 //We can only sync on/off and some dim 
-                                if (lightweightDevice.Features.Contains(DeviceFeature.Dim)
-                                ||  lightweightDevice.Features.Contains(DeviceFeature.DimPercent)
-                                ||  lightweightDevice.Features.Contains(DeviceFeature.TurnOff)
-                                ||  lightweightDevice.Features.Contains(DeviceFeature.TurnOn))
+                                if (device.Features.Contains(DeviceFeature.Dim)
+                                ||  device.Features.Contains(DeviceFeature.DimPercent)
+                                ||  device.Features.Contains(DeviceFeature.TurnOff)
+                                ||  device.Features.Contains(DeviceFeature.TurnOn))
                                 {
                                     DeviceEvent evt = new DeviceEvent();
-                                    DeviceState state = lightweightDevice.CurrentState;
-                                    int? dimLvl = lightweightDevice.CurrentDimLevel;
+                                    DeviceState state = device.CurrentState;
+                                    int? dimLvl = device.CurrentDimLevel;
                                     if (state != null)
                                     {
                                         var actions = WelreRel.Server.BusinessAccess.BusinessInstances.DeviceAction.GetDeviceActionsByResultingStateId(state.ID);
@@ -468,7 +468,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                                             var msg =
                                                 string.Format(
                                                     "None or more than one matching action for resulting state with id {1} found. Could not sync lightweightDevice {0}.",
-                                                    lightweightDevice.ID,
+                                                    device.ID,
                                                     state.ID);
                                             LogHelper.Logger.LogWarning(LogSource, msg);
                                             // The event object created for this device is
@@ -476,14 +476,14 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                                             continue;
                                         }
 
-                                        LogHelper.Logger.LogInfo(LogSource, string.Format("{0} is now being synchronized.", LogHelper.BuildDeviceString(lightweightDevice)));
+                                        LogHelper.Logger.LogInfo(LogSource, string.Format("{0} is now being synchronized.", LogHelper.BuildDeviceString(device)));
                                         evt.Action = actions[0];
                                         evt.DimLevel = dimLvl;
                                         evt.AutoGenerated = false;
                                         evt.CalculationMode = ScheduleCalculationMode.Default;
                                         evt.Date = DateTime.Now;
                                         evt.DebugInfo = "SynchAllDevicesNow";
-                                        evt.Devices = lightweightDevice.ToList();
+                                        evt.Devices = device.ToList();
                                         evt.Forced = true;
                                         evt.IsLightweight = false;
                                         evt.RemoveAfterCalcComplete = false;
@@ -492,7 +492,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                                     }
                                     else
                                     {
-                                        LogHelper.Logger.LogStatus(LogSource, string.Format("{0} has an invalid state and cannot be synchronized.", LogHelper.BuildDeviceString(lightweightDevice)));
+                                        LogHelper.Logger.LogStatus(LogSource, string.Format("{0} has an invalid state and cannot be synchronized.", LogHelper.BuildDeviceString(device)));
                                     }
                                 }
                             }
@@ -526,7 +526,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                     var device = WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDeviceById(deviceId);
                     if (device == null) return;
 
-                    var syncEvents = GetSynhronizationEvents(device);
+                    var syncEvents = GetSynchronizationEvents(device);
                     
                     //First clear the queue
                     LogHelper.LogLockTaken(MethodBase.GetCurrentMethod(), "ExecutionQueuePadLock");
@@ -548,7 +548,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
             /// Returns at most one event. The list is empty if the device is disabled, has no
             /// supported feature, has no current state, or maps to zero or several actions.
             /// </summary>
-            private static List<DeviceEvent> GetSynhronizationEvents(Device device)
+            private static List<DeviceEvent> GetSynchronizationEvents(Device device)
             {
                 List<DeviceEvent> syncEvts = new List<DeviceEvent>(2);
                 if (device.Enabled)
@@ -617,7 +617,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                         WelreRel.Server.BusinessAccess.BusinessInstances.Device.GetDevicesByDeviceGroupId(deviceGroupId).Where(d => d.Enabled);
                     foreach (var device in allDevices)
                     {
-                        syncEvts.AddRange(GetSynhronizationEvents(device));
+                        syncEvts.AddRange(GetSynchronizationEvents(device));
                     }
 
                     //First clear the queue
@@ -718,11 +718,11 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                 // For action 2, a dim level other than 100 is forced to 100 on a device without
                 // absolute dimming. For action 1, described by the warning as turn off, any
                 // positive dim level is dropped.
-                if (actionId == 2 && dimLvl.HasValue && dimLvl.Value != 100 && !device.Features.Contains(DeviceFeature.DimPercent))
+                if (actionId == IdConstants.DeviceActionTurnOnId && dimLvl.HasValue && dimLvl.Value != 100 && !device.Features.Contains(DeviceFeature.DimPercent))
                 {
                     dimLvl = 100;
                 }
-                else if (actionId == 1 && dimLvl.HasValue && dimLvl.Value > 0)
+                else if (actionId == IdConstants.DeviceActionTurnOffId && dimLvl.HasValue && dimLvl.Value > 0)
                 {
                     LogHelper.Logger.LogWarning(LogSource,
                                                 string.Format(
@@ -760,7 +760,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                         device.SemiAutoWhileMatchingDimLevel = matchingDimLevel;
                         device.SemiAutoWhileMatchingStateId = matchingStateId;
                         device.ModeType = DeviceModeType.SemiAuto;
-                        device.Mode = new DeviceMode { ID = 3, IsLightweight = true };
+                        device.Mode = new DeviceMode { ID = IdConstants.DeviceModeSemiAutoId, IsLightweight = true };
                         WelreRel.Server.BusinessAccess.BusinessInstances.Device.SaveDevice(device, false);
                     }
                 }
@@ -1061,30 +1061,30 @@ namespace WelreRel.Server.BusinessAccess.Invocation
             /// </summary>
             private void CancelSemiAutoMode(IEnumerable<Device> devices)
             {
-                foreach (var lightweightDevice in devices)
+                foreach (var device in devices)
                 {
                     LogHelper.Logger.LogStatus(LogSource,
-                        string.Format("{0} is in semi auto mode that is targetted for cancellation.", LogHelper.BuildDeviceString(lightweightDevice))
+                        string.Format("{0} is in semi auto mode that is targetted for cancellation.", LogHelper.BuildDeviceString(device))
                         );
 
-                    lightweightDevice.CancelSemiAutoMode();
+                    device.CancelSemiAutoMode();
 
                     //Ensure manual mode, if scenario guider cannot control us, and if we do not have slaves - this will make the status bar in the only remaining UI, the desktop, to reflect our actual behaviour - manual mode.
-                    if (lightweightDevice.CanBeControlledBy(DeviceStateControllerType.Scenario) == false)
+                    if (device.CanBeControlledBy(DeviceStateControllerType.Scenario) == false)
                     {
-                        lightweightDevice.ModeType = DeviceModeType.Manual;
+                        device.ModeType = DeviceModeType.Manual;
                     }
                     else
                     {
                         //Check if we are connected to a scenario role due to some sort of slave role or - probably rare - conflicting devices in the scenario manifest.
                         //This is necessary to ensure that devices in scenarios with conflicting devices, or due to another scenario to which it has been added as a slave, does not appear to be in automatic mode.
-                        var devRoleInfo = WelreRel.Server.BusinessAccess.BusinessInstances.ScenariosDevices.GetDeviceScenarioStateForCurrentlyActiveScenario(lightweightDevice.ID);
-                        lightweightDevice.ModeType = devRoleInfo.ConnectedToScenario ? DeviceModeType.ScheduleDriven : DeviceModeType.Manual;
+                        var devRoleInfo = WelreRel.Server.BusinessAccess.BusinessInstances.ScenariosDevices.GetDeviceScenarioStateForCurrentlyActiveScenario(device.ID);
+                        device.ModeType = devRoleInfo.ConnectedToScenario ? DeviceModeType.ScheduleDriven : DeviceModeType.Manual;
                     }
 
-                    lightweightDevice.Mode = new DeviceMode { ID = 2, IsLightweight = true };
+                    device.Mode = new DeviceMode { ID = IdConstants.DeviceModeAutoId, IsLightweight = true };
 
-                    WelreRel.Server.BusinessAccess.BusinessInstances.Device.SaveDevice(lightweightDevice, false);
+                    WelreRel.Server.BusinessAccess.BusinessInstances.Device.SaveDevice(device, false);
                 }
             }
 
@@ -1190,14 +1190,14 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                 string msg;
 
                 //Iterate
-                foreach (var lightweightDevice in validationEntriesToHandle)
+                foreach (var validationEntry in validationEntriesToHandle)
                 {
                     //If the lightweightDevice has a mismatching state - store the entries.
-                    if (lightweightDevice.StateMatch == false && lightweightDevice.DisregardDueToStateLock == false)
+                    if (validationEntry.StateMatch == false && validationEntry.DisregardDueToStateLock == false)
                     {
-                        LogHelper.Logger.LogStatus(LogSource, string.Format("{0} has a nonmatching state.", LogHelper.BuildDeviceString(lightweightDevice.Device)));
+                        LogHelper.Logger.LogStatus(LogSource, string.Format("{0} has a nonmatching state.", LogHelper.BuildDeviceString(validationEntry.Device)));
 
-                        privExpectedState = lightweightDevice.ExpectedState;
+                        privExpectedState = validationEntry.ExpectedState;
                         if (privExpectedState == null)
                             throw new InvalidOperationException("Expected state is null");
                         expectedState = privExpectedState.Value;
@@ -1206,10 +1206,10 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                         act = dact.GetDeviceActionsByResultingStateId(expectedState.State.ID);
                         if (act.Length == 1)
                         {
-                            esNew = EventPreparatorHelper.GetEntrySet(lightweightDevice.Device, act[0], expectedState.DimLevel, genericSendCount,
-                                                                      genericStateLockPeriod, LoopSourceType.StateDiff, "StateDiff", lightweightDevice.Metadata);
+                            esNew = EventPreparatorHelper.GetEntrySet(validationEntry.Device, act[0], expectedState.DimLevel, genericSendCount,
+                                                                      genericStateLockPeriod, LoopSourceType.StateDiff, "StateDiff", validationEntry.Metadata);
                             BusinessInstances.ExecutionQueue.Enqueue(esNew.Main);
-                            PluginHost.DeviceEvents.OnDeviceEventEnqueued(lightweightDevice.Device,act[0],expectedState.DimLevel);
+                            PluginHost.DeviceEvents.OnDeviceEventEnqueued(validationEntry.Device,act[0],expectedState.DimLevel);
                             // The main entry goes to the queue now. Retries are collected and
                             // enqueued together after this pass.
                             retryStorage.Add(esNew.Retries);
@@ -1355,8 +1355,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                     sb.Append("DebugData fail");
                 }
 
-                var retVal = sb.ToString();
-                return retVal;
+                return sb.ToString();
             }
 
             private bool HandleExpiredEventForDevice(DeviceAccess.DeviceEntity devAccess,
@@ -1376,7 +1375,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                 }
 
                 //Check if manual mode on lightweightDevice or if it is in a active scenario.
-                bool manualMode = ((IdentifiableEntity<int>)dev.Mode).ID == 1 /*Manual Mode*/;
+                bool manualMode = dev.Mode.ID == IdConstants.DeviceModeManualId;
                 bool inActiveScenario = dev.CanBeControlledBy(DeviceStateControllerType.Scenario) &&
                                         devRoleInfo.ConnectedToScenario;
 

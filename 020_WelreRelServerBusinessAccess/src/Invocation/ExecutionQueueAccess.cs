@@ -9,6 +9,7 @@ using System.Threading;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Abstract;
 using WelreRel.Common.Helpers;
+using WelreRel.Common.Server;
 using static WelreRel.Server.BusinessAccess.DeviceAccess;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.Engines;
@@ -293,7 +294,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
 
             if (successfullyDequeued == true && action != null)
             {
-                Boolean postponeDueToDisabled = false;
+                Boolean deviceDeleted = false;
                 Boolean deviceEnabledStatus = false;
                 Device latestVersionOfDevice = null;
 
@@ -313,10 +314,10 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                     }
                     else
                     {
-                        postponeDueToDisabled = true;
+                        deviceDeleted = true;
                     }
 
-                    if (postponeDueToDisabled == false)
+                    if (deviceDeleted == false)
                     {
                         // A device without a mode throws here, while the global padlock is held.
                         // The lock statement releases the lock, but the entry is already gone from
@@ -328,11 +329,11 @@ namespace WelreRel.Server.BusinessAccess.Invocation
 
                         // These two modes will ignore all normal control and assume it control
                         // over the device.
-                        Boolean inManualMode = latestVersionOfDevice.Mode.ID == 1;
-                        Boolean inDebugMode = latestVersionOfDevice.Mode.ID == 3;
+                        Boolean inManualMode = latestVersionOfDevice.Mode.ID == IdConstants.DeviceModeManualId;
+                        Boolean inSemiAutoMode = latestVersionOfDevice.Mode.ID == IdConstants.DeviceModeSemiAutoId;
                         // Devices whose Mode.ID is 1 or 3 skip both the state-lock check and
                         // taking a new state lock, so they act on every queued entry.
-                        if (inManualMode == false && inDebugMode == false)
+                        if (inManualMode == false && inSemiAutoMode == false)
                         {
                             // While the device's state is locked, the entry is dropped and logged,
                             // not requeued. The return exits inside the global lock, so the
@@ -374,7 +375,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                         }
                     }
 
-                    if (postponeDueToDisabled == true)
+                    if (deviceDeleted == true)
                     {
                         LogHelper.Logger.LogWarning("BusinessAccess - Invocation", String.Format("Device with id {0} has been deleted after an event was queued. Event will not take place.", deviceId));
                     }
@@ -383,7 +384,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                         LogHelper.Logger.LogWarning("BusinessAccess - Invocation", String.Format("Device with id {0} has a queued event but is not enabled. Event will not take place but state will be marked as changed.", deviceId));
                     }
 
-                    if (postponeDueToDisabled == false)
+                    if (deviceDeleted == false)
                     {
                         currentState = latestVersionOfDevice.CurrentState;
                         currentDimLevel = latestVersionOfDevice.CurrentDimLevel;
@@ -393,7 +394,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                     // moved to the action's result. The write happens only when the state ID or
                     // dim level differs: two null dim levels count as equal, and one null with one
                     // set value counts as different.
-                    if (postponeDueToDisabled == false && deviceEnabledStatus == false)
+                    if (deviceDeleted == false && deviceEnabledStatus == false)
                     {
                         // Update state if not in the right state.
                         if (!(currentState.ID == resultingStateId && ((currentDimLevel != null && dimLevel != null && currentDimLevel == dimLevel) || (currentDimLevel == null && dimLevel == null))))
@@ -415,7 +416,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
                 // Only an existing, enabled device reaches the hardware. The global lock is
                 // released before this point, so it is not held during the call or the
                 // post-transmission delay.
-                if (postponeDueToDisabled == false && deviceEnabledStatus == true)
+                if (deviceDeleted == false && deviceEnabledStatus == true)
                 {
                     // Request action execution...
                     if (DebugHelper.IsInExtendedDebugDeviceIdMode(device.ID))
@@ -551,7 +552,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation
             // leave the cached delay as it is.
             if (e.Entity == null) return;
 
-            SystemSetting setting = (SystemSetting)e.Entity;
+            SystemSetting setting = e.Entity;
             Boolean isPostTransmissionSetting = "PostTransmissionDelay".Equals(setting.Name);
 
             if (isPostTransmissionSetting)

@@ -378,8 +378,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Brokers
                 var moreValues = allValues.Where(v => v.Value != null && v.Value.TryParseAsDecimal(out localValue)).Where(v => !lv.Contains(v) && Math.Abs(v.Value.ToDecimalByParsing() - valueToMatch) <= maxDiff && v.DataSourceID == dataSourceId && v.Expires.CompareTo(DateTime.Now) > 0).OrderByDescending(v => v.Timestamp);
                 lv.AddRange(moreValues);
             }
-            IEnumerable<DataSourceValue> retVal = lv.AsEnumerable();
-            return retVal;
+            return lv.AsEnumerable();
         }
     }
 }

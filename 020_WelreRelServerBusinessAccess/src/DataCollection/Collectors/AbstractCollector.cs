@@ -119,8 +119,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors
             {
                 var t1 = invokeParams[i].ParameterType;
                 var oParam = (object)methodParams[i];
-                var converted = Convert.ChangeType(oParam, t1);
-                realParams[i] = converted;
+                realParams[i] = Convert.ChangeType(oParam, t1);
             }
 
             var retObject = method.Invoke(this, realParams);
@@ -139,8 +138,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors
                 return retArray;
             }
 
-            var returnArray = new[] { retObject.ToString() };
-            return returnArray;
+            return new[] { retObject.ToString() };
         }
 
 
@@ -282,8 +280,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors
 
             if (HasCollectorOverrider(address))
             {
-                var overwridden = CollectByCollectorOverrider(address);
-                data = overwridden.Data;
+                var overriderResult = CollectByCollectorOverrider(address);
+                data = overriderResult.Data;
             }
             else
             {
@@ -324,10 +322,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors
 
         private bool HasCollectorOverrider(Uri address)
         {
-            return GetCollectorOverider(address) != null;
+            return GetCollectorOverrider(address) != null;
         }
 
-        private ICollectorOverrider GetCollectorOverider(Uri address)
+        private ICollectorOverrider GetCollectorOverrider(Uri address)
         {
             if (CollectorOverriders.Count == 0)
                 return null;
@@ -338,7 +336,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors
 
         private CollectorResult CollectByCollectorOverrider(Uri address)
         {
-            return GetCollectorOverider(address).GetDataFromSource(address);
+            return GetCollectorOverrider(address).GetDataFromSource(address);
         }
 
         /// <summary>

@@ -505,16 +505,16 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         {
             // The log entry is built before the failure value is created, but it is saved only
             // after the source is updated.
-            var v = new EntityLogEntry {EntityID = dataSource.ID, Date = DateTime.Now, EntityType = dataSource.GetType().Name, Operation = "CollectionFailed", OperationRelatedID = null, AdditionalInfo = string.Format("Collection from data source with id {0}, name {1} was unsuccessfull.", dataSource.ID, dataSource.Name ?? "N/A")};
+            var logEntry = new EntityLogEntry {EntityID = dataSource.ID, Date = DateTime.Now, EntityType = dataSource.GetType().Name, Operation = "CollectionFailed", OperationRelatedID = null, AdditionalInfo = string.Format("Collection from data source with id {0}, name {1} was unsuccessfull.", dataSource.ID, dataSource.Name ?? "N/A")};
 
-            DataSourceValue newSrc;
+            DataSourceValue failureValue;
             lock (LockHelper.GlobalPadlock)
             {
                 // A failure value is written only when one is configured and the source has never
                 // stored any value, so existing history never gets a failure value added to it.
                 if (!string.IsNullOrEmpty(dataSource.FailureValue) && !dataSourceAccess.HasCollectedAtLeastOneValue(dataSource.ID, ref dataSourceValueAccess))
                 {
-                    dataSourceAccess.CreateAndSaveFailureValue(dataSource, null, out newSrc);
+                    dataSourceAccess.CreateAndSaveFailureValue(dataSource, null, out failureValue);
                 }
             }
 
@@ -544,7 +544,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 }
 
                 // Save log after updated ds
-                entityLogAccess.SaveEntityLogEntry(v);
+                entityLogAccess.SaveEntityLogEntry(logEntry);
             }
             LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
         }
@@ -646,21 +646,21 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // Select new values only - existing would violate unique key cosntraint in database
             DataSourceValue[] existingValues = srcAccess.GetDataSourceValuesByDataSourceId(src.ID);
             int total = values.Length;
-            int total2 = 0;
+            int savedCount = 0;
             // Only values whose Timestamp is not already stored are saved, because stored
             // timestamps would collide with the unique key. They are saved in ascending timestamp
             // order. Each collected value scans all existing values.
             foreach (DataSourceValue v in values.Where(v => existingValues.FirstOrDefault(v2 => v2.Timestamp.Equals(v.Timestamp)) == null).OrderBy(v => v.Timestamp))
             {
                 valueAccess.SaveDataSourceValue(v, SourceType.Internal);
-                total2++;
+                savedCount++;
             }
 
             if (LogHelper.DebugLogging)
             {
-                // total2 counts new values saved; total counts all collected values. They differ
+                // savedCount counts new values saved; total counts all collected values. They differ
                 // by the number of values skipped as already stored.
-                LogHelper.Logger.LogDebug("BusinessAccessDataCollection - Collection", string.Format("Saved {0} collected value(dataSource) out of {4} all in all from DataSource with id {1}, name {2}, type name {3}.", total2, src.ID, src.Name ?? "N/A", src.TypeName ?? "N/A", total));
+                LogHelper.Logger.LogDebug("BusinessAccessDataCollection - Collection", string.Format("Saved {0} collected value(dataSource) out of {4} all in all from DataSource with id {1}, name {2}, type name {3}.", savedCount, src.ID, src.Name ?? "N/A", src.TypeName ?? "N/A", total));
             }
         }
     }

@@ -385,7 +385,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
         {
             // FileSystemWatcher raises events on thread-pool threads, so several of these calls
             // can run at the same time for one file.
-            CheckAvailibilityAndCollect(sender as FileSystemWatcher, e.FullPath, e.ChangeType);
+            CheckAvailabilityAndCollect(sender as FileSystemWatcher, e.FullPath, e.ChangeType);
         }
 
         private DataSource[] GetMatchingDataSources(FileSystemWatcher watcher)
@@ -434,7 +434,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             }
         }
 
-        private void CheckAvailibilityAndCollect(FileSystemWatcher watcher, string fullPath, WatcherChangeTypes type)
+        private void CheckAvailabilityAndCollect(FileSystemWatcher watcher, string fullPath, WatcherChangeTypes type)
         {
             DateTime startPoint = DateTime.Now;
             bool isAlreadyChanged = false;

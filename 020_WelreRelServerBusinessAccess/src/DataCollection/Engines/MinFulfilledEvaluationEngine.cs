@@ -78,12 +78,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // If either of the below conditions are true we need to look at the next value in the queue
             // because they say that the rule fulfillment that we have considered to be true actually has not occurred.
             Boolean currentValueIsExpired = current.HasExpired(reference);
-            // The name says "not fulfilled", but the flag holds the result of
-            // HasPassedMinimumDurationThreshold as is; the checks below use that result directly.
-            Boolean currentValueHasNotFulfilledMinFulfilledDuration = current.HasPassedMinimumDurationThreshold(reference, minFulfilledDuration);
+            Boolean currentValueHasPassedMinFulfilledDuration = current.HasPassedMinimumDurationThreshold(reference, minFulfilledDuration);
             // Both flags true ends the search at once with false, and the older values in the
             // queue are never looked at.
-            if (currentValueIsExpired && currentValueHasNotFulfilledMinFulfilledDuration) return new MinFulfilledTriggerSet { EvaluationResult = false, Value = current }; // Oldest value has expired but min fulfilled duration is not satisfied, "skip" to hit bottom in recursion.
+            if (currentValueIsExpired && currentValueHasPassedMinFulfilledDuration) return new MinFulfilledTriggerSet { EvaluationResult = false, Value = current }; // Oldest value has expired but min fulfilled duration is not satisfied, "skip" to hit bottom in recursion.
 
             if (currentValueIsExpired)
             {
@@ -93,8 +91,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 // An expired value that meets the rule triggers at once, whatever the duration
                 // flag says.
                 if (evaluationResult) return new MinFulfilledTriggerSet { EvaluationResult = true, Value = current }; // A trigger is created.
-                MinFulfilledTriggerSet t1 = GetTriggerSet(reference, ruleValue, oper, minFulfilledDuration, valueQueue);
-                return t1;
+                return GetTriggerSet(reference, ruleValue, oper, minFulfilledDuration, valueQueue);
             }
 
             // If the rule operator constraint has been fulfilled we should consider more recent values in search for
@@ -105,11 +102,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
             // That was not the case, but, if the min fulfillment requirement has been fulfilled
             // we will simply short circuit the search operations here since there will be no
             // value that can fulfill the rule later on.
-            if (currentValueHasNotFulfilledMinFulfilledDuration) return new MinFulfilledTriggerSet { EvaluationResult = false, Value = current }; // "Not enough time has passed" - "skip" to hit bottom in recursion.
+            if (currentValueHasPassedMinFulfilledDuration) return new MinFulfilledTriggerSet { EvaluationResult = false, Value = current }; // "Not enough time has passed" - "skip" to hit bottom in recursion.
 
             // Try next value in queue.
-            MinFulfilledTriggerSet t2 = GetTriggerSet(reference, ruleValue, oper, minFulfilledDuration, valueQueue);
-            return t2;
+            return GetTriggerSet(reference, ruleValue, oper, minFulfilledDuration, valueQueue);
         }
 
         /// <summary>

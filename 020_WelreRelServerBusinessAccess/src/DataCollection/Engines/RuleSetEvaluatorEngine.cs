@@ -92,9 +92,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
                 // even when the comparison later throws.
                 SetEvalStateValue(ref dataSourceValues, er.MinFulfilledDuration);
 
-                EntityRuleEvaluationResult err = EvaluateRuleByDataSourceValues(ref er, ref dataSourceValues);
-
-                return err;
+                return EvaluateRuleByDataSourceValues(ref er, ref dataSourceValues);
             }
 
             throw new NotSupportedException(string.Format("EntityTypeName {0} not supported.", er.EntityTypeName));

@@ -134,7 +134,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
         private static DataSource CreateTemplate_Telldus()
         {
             // No unit or range is set, so min and max evaluation is switched off.
-            DataSource ds = new DataSource()
+            return new DataSource()
             {
                 Description = "Collects data from Telldus API.",
                 Enabled = true,
@@ -157,8 +157,6 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
                 Status = DataSourceStatus.Unknown,
                 TypeName = "Telldus",
             };
-
-            return ds;
         }
 
         /// <summary>
@@ -166,7 +164,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
         /// </summary>
         private static DataSource CreateTemplate_ValueInjected()
         {
-            DataSource ds = new DataSource()
+            return new DataSource()
             {
                 Description = "Collects data from Telldus API.",
                 Enabled = true,
@@ -189,8 +187,6 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Factories
                 Status = DataSourceStatus.Unknown,
                 TypeName = "ValueInjected",
             };
-
-            return ds;
         }
     }
 }

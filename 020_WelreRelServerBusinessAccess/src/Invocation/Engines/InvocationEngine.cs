@@ -208,7 +208,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
             {
                 case (-1):
                 case (-5):
-                case (-6):
+                case TelldusNativeClass.TELLSTICK_ERROR_CONNECTING_SERVICE:
                     return PlatformStateException.ExceptionSeverity.InternalWarning;
                 default:
                     return PlatformStateException.ExceptionSeverity.Critical;

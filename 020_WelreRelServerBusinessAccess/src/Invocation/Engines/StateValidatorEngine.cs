@@ -178,8 +178,8 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 					continue;
 				// Mode IDs 2 and 3 are treated as automatic and 1 as manual; any other mode gets
 				// no expected state and counts as matching.
-				bool isInAutoMode = devices[i].Mode.ID.Equals(2) || devices[i].Mode.ID.Equals(3);
-				bool isInManualMode = devices[i].Mode.ID.Equals(1);
+				bool isInAutoMode = devices[i].Mode.ID.Equals(IdConstants.DeviceModeAutoId) || devices[i].Mode.ID.Equals(IdConstants.DeviceModeSemiAutoId);
+				bool isInManualMode = devices[i].Mode.ID.Equals(IdConstants.DeviceModeManualId);
 				if (isInAutoMode || isInManualMode)
 				{
 					if (isInAutoMode)
@@ -296,8 +296,8 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 					DisregardDueToStateLock = false,
 					Device = d
 				};
-				bool isInAutoMode = d.Mode.ID.Equals(2) || d.Mode.ID.Equals(3);
-				bool isInManualMode = d.Mode.ID.Equals(1);
+				bool isInAutoMode = d.Mode.ID.Equals(IdConstants.DeviceModeAutoId) || d.Mode.ID.Equals(IdConstants.DeviceModeSemiAutoId);
+				bool isInManualMode = d.Mode.ID.Equals(IdConstants.DeviceModeManualId);
 				if (isInAutoMode || isInManualMode)
 				{
 					if (isInAutoMode)
@@ -475,7 +475,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 					// Lock applies only when the device is state locked and its current state
 					// differs from the timeline state; for state ID 2 the dim level must match
 					// too. A match or no lock leaves the flag false.
-					if (!((expectedState.Value.State.ID == d.CurrentState.ID && (expectedState.Value.State.ID != 2 || expectedState.Value.DimLevel == d.CurrentDimLevel)) || !StateLockHelper.IsDeviceStateLocked(d.ID)))
+					if (!((expectedState.Value.State.ID == d.CurrentState.ID && (expectedState.Value.State.ID != IdConstants.DeviceStateOnId || expectedState.Value.DimLevel == d.CurrentDimLevel)) || !StateLockHelper.IsDeviceStateLocked(d.ID)))
 					{
 						disregardDueToStateLock = true;
 						if (!DeviceIdsFlaggedAsStateLockedInLog.Contains(d.ID))
@@ -498,7 +498,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 						DimLevel = null,
 						Forced = false,
 						GeneratedBy = new List<EntityMetadataContainer>(),
-						State = new DeviceState { ID = 1, IsLightweight = true } // Default to off
+						State = new DeviceState { ID = IdConstants.DeviceStateOffId, IsLightweight = true } // Default to off
 					};
 					// The default-off warning is limited per device to once per 168 hours (one
 					// week).
@@ -538,7 +538,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 						// Same rule as the older path: disregard only when locked and differing,
 						// with dim level compared only for state ID 2.
 						if (!((result.ExpectedState.Value.State.ID == device.CurrentState.ID &&
-						     (result.ExpectedState.Value.State.ID != 2 || result.ExpectedState.Value.DimLevel == device.CurrentDimLevel)) ||
+						     (result.ExpectedState.Value.State.ID != IdConstants.DeviceStateOnId || result.ExpectedState.Value.DimLevel == device.CurrentDimLevel)) ||
 						    !StateLockHelper.IsDeviceStateLocked(device.ID)))
 						{
 							result.DisregardDueToStateLock = true;
@@ -565,7 +565,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 							DimLevel = null,
 							Forced = false,
 							GeneratedBy = new List<EntityMetadataContainer>(),
-							State = new DeviceState {ID = 1, IsLightweight = true}, // Default to off
+							State = new DeviceState {ID = IdConstants.DeviceStateOffId, IsLightweight = true}, // Default to off
 							Metadata = ActionMetadata.Timeline
 						};
 						if (LogHelper.AllowanceBag.AllowedToLog(typeof (DeviceState), device.ID, TimeSpan.FromHours(168)))
@@ -626,7 +626,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 				return statesMatch;
 			}
 			// Expected state ID -1 matches any current state.
-			if (containerHoldingExpectedState.State.ID == -1)
+			if (containerHoldingExpectedState.State.ID == IdConstants.DeviceStateNotDefined)
 				return true;
 			if (containerHoldingExpectedState.State.ID != device.CurrentState.ID)
 				return false;
@@ -642,7 +642,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 			// Verbose flags are static; the previous values are restored in finally even if
 			// evaluation throws, so a debug pass never leaves verbose logging on.
 			bool timelineOldValue = TimelineHelper.VerboseLogging;
-			bool abstractionOldValue = WelreRel.Server.BusinessAccess.DataCollection.Engines.RuleSetEvaluatorEngine.VerboseLogging;
+			bool ruleEvaluatorOldValue = WelreRel.Server.BusinessAccess.DataCollection.Engines.RuleSetEvaluatorEngine.VerboseLogging;
 			try
 			{
 				if (verboseLogging)
@@ -655,7 +655,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Engines
 			finally
 			{
 				TimelineHelper.VerboseLogging = timelineOldValue;
-				WelreRel.Server.BusinessAccess.DataCollection.Engines.RuleSetEvaluatorEngine.VerboseLogging = abstractionOldValue;
+				WelreRel.Server.BusinessAccess.DataCollection.Engines.RuleSetEvaluatorEngine.VerboseLogging = ruleEvaluatorOldValue;
 			}
 		}
 		private static DeviceStateContainer? EvaluateExpectedStateContainerWithoutHelpOfTimeline(int deviceId, int scheduleModeId, DateTime date)

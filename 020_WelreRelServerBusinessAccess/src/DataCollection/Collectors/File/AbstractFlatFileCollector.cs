@@ -150,38 +150,37 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                 if (fileName.Contains("*"))
                 {        
                     var dirName = Path.GetDirectoryName(Address.LocalPath);
-                    var fileNameWithoutSuffix = fileName;
 
                     if(dirName == null)
                         throw new IOException("Directory was null when resolving Path.GetDirectoryName(Address.LocalPath).");
 
-                    var dir = Directory.GetFiles(dirName, fileNameWithoutSuffix);
+                    var filePaths = Directory.GetFiles(dirName, fileName);
 
                     // The first pass reads only timestamps, so the files can be sorted before any
                     // content is fetched.
-                    var fileDatas = new FileData[dir.Length];
+                    var fileDatas = new FileData[filePaths.Length];
 
-                    returnValue = new List<FileData>(dir.Length);
+                    returnValue = new List<FileData>(filePaths.Length);
 
-                    for (int i = 0; i < dir.Length; i++)
+                    for (int i = 0; i < filePaths.Length; i++)
                     {
-                        fileDatas[i].Created = System.IO.File.GetCreationTime(dir[i]);
-                        fileDatas[i].Modified = System.IO.File.GetLastWriteTime(dir[i]);
-                        fileDatas[i].FileName = dir[i];
+                        fileDatas[i].Created = System.IO.File.GetCreationTime(filePaths[i]);
+                        fileDatas[i].Modified = System.IO.File.GetLastWriteTime(filePaths[i]);
+                        fileDatas[i].FileName = filePaths[i];
                     }
 
                     // Sorting by last write time, ascending, makes a limited batch take the oldest
                     // files first.
-                    var fileDatasEnent = fileDatas.OrderBy(fd => fd.Modified).AsEnumerable().GetEnumerator();
+                    var fileDataEnumerator = fileDatas.OrderBy(fd => fd.Modified).AsEnumerable().GetEnumerator();
 
                     // Stops after maxBatchSize files or when the matches run out, whichever comes
                     // first.
-                    for (int i = 0; i < maxBatchSize && fileDatasEnent.MoveNext(); i++)
+                    for (int i = 0; i < maxBatchSize && fileDataEnumerator.MoveNext(); i++)
                     {
                         CollectorStatus dataCollectorStatus;
                         // Each matched file gets its own URI. That URI, not Address, is what is
                         // read and recorded on success.
-                        var fileUri = new Uri(fileDatasEnent.Current.FileName);
+                        var fileUri = new Uri(fileDataEnumerator.Current.FileName);
                         collectedData = GetDataFromSource(fileUri, out dataCollectorStatus, out ex);
 
                         if (dataCollectorStatus == CollectorStatus.ExecutedFully)
@@ -219,8 +218,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                                                     Address = Address,
                                                     FileName = Address.ToString(),
                                                     Content = collectedData,
-                                                    Created = fileDatasEnent.Current.Created,
-                                                    Modified = fileDatasEnent.Current.Modified
+                                                    Created = fileDataEnumerator.Current.Created,
+                                                    Modified = fileDataEnumerator.Current.Modified
                                                 };
 
                         returnValue.Add(data);

@@ -54,20 +54,20 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
 
             // Each stage returns false on failure and stops Collect, so nothing is interpreted
             // from a source that is misconfigured or unread.
-            var ok = ReadPropertiesFromDataSource();
-            if (!ok) return false;
+            var propertiesRead = ReadPropertiesFromDataSource();
+            if (!propertiesRead) return false;
 
-            var ok2 = ReadFromSource();
-            if (!ok2) return false;
+            var sourceRead = ReadFromSource();
+            if (!sourceRead) return false;
 
             // InterpretCollectedData always returns true here, so a read that succeeded always
             // reaches the mapping step below.
-            var ok3 = InterpretCollectedData();
+            var dataInterpreted = InterpretCollectedData();
             // Mapping runs on the array just built by InterpretCollectedData, so _values is never
             // null at this point.
             PerformDataSourceValueMapping(_values);
 
-            return ok3;
+            return dataInterpreted;
         }
 
         /// <summary>
@@ -177,18 +177,18 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
         /// </summary>
         private void ReadCommonPropertiesFromDataSource()
         {
-            var charSepSrc = (FlatFileDataSource)Source;
+            var flatFileSrc = (FlatFileDataSource)Source;
 
-            ValueRowIdx = charSepSrc.ValueRowIdx;
+            ValueRowIdx = flatFileSrc.ValueRowIdx;
             // Int32.MinValue is treated as "not set". -1 is allowed and means every row is read.
             if (ValueRowIdx == Int32.MinValue || ValueRowIdx < -1)
                 throw new ArgumentException(String.Format("Missing or invalid parameter ({0}) for DataSource. Valid values are >= -1", "ValueRowIdx"));
 
             // Only the flag is copied here. Whether the file is deleted depends on the base
             // collector.
-            DeleteSourceDocumentWhenCollected = charSepSrc.DeleteWhenRead;
+            DeleteSourceDocumentWhenCollected = flatFileSrc.DeleteWhenRead;
 
-            ValueDateSrc = charSepSrc.ValueDateSrc;
+            ValueDateSrc = flatFileSrc.ValueDateSrc;
         }
 
         /// <summary>
@@ -298,8 +298,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
             var result = new List<DataSourceValue>(_collected.Count * 2);
             foreach (var cFile in _collected)
             {
-                var dsvForFile = InterpretCollectedData(cFile);
-                result.AddRange(dsvForFile);
+                result.AddRange(InterpretCollectedData(cFile));
             }
 
             _values = result.ToArray();
@@ -321,9 +320,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
             // A row index of 99999 takes the whole-file path. When the date comes from the file
             // content, both row indexes must be 99999. Otherwise only the value row index needs to
             // be 99999.
-            if (((ValueDateRowIdx == 99999 && ValueRowIdx == 99999) 
+            if (((ValueDateRowIdx == Constants.DEFINITION__COLLECT_LAST_ROW_IDX && ValueRowIdx == Constants.DEFINITION__COLLECT_LAST_ROW_IDX) 
                  && ValueDateSrc == DataSourceValueDateSourceType.InContent)
-                || (ValueRowIdx == 99999 && ValueDateSrc != DataSourceValueDateSourceType.InContent))
+                || (ValueRowIdx == Constants.DEFINITION__COLLECT_LAST_ROW_IDX && ValueDateSrc != DataSourceValueDateSourceType.InContent))
             {
                 //Decoding the whole file as one row
                 if (rows.Length > 0)
@@ -337,7 +336,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
 
                     // The row index passed on is 99999, so the per-row methods match it against
                     // ValueRowIdx and ValueDateRowIdx just as in the row-by-row path.
-                    var tmpDsvs = GetDataSourceValuesFromItemRow(data, rowContent, 99999);
+                    var tmpDsvs = GetDataSourceValuesFromItemRow(data, rowContent, Constants.DEFINITION__COLLECT_LAST_ROW_IDX);
                     //If data collected from source, work with it
                     if (tmpDsvs != null && tmpDsvs.Length > 0)
                         tmpValues.AddRange(tmpDsvs);

@@ -195,12 +195,12 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 		private bool ReadFromSource()
 		{
 			CollectorStatus cs;
-			int idx;
-			List<Uri> failures;
+			int documentsCollected;
+			List<Uri> urisCollected;
 
 			// Asks for one document. Collection counts as a success only if the status is
 			// ExecutedFully and at least one document came back.
-			_collected = GetDataFromSource(1, out cs, out idx, out failures);
+			_collected = GetDataFromSource(1, out cs, out documentsCollected, out urisCollected);
 
 			return _collected != null && _collected.Count > 0 &&
 				cs == CollectorStatus.ExecutedFully;
@@ -212,8 +212,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 			List<DataSourceValue> dsvs = new List<DataSourceValue>(_collected.Count * 2);
 			for (int i = 0; i < _collected.Count; i++)
 			{
-				IEnumerable<DataSourceValue> res = InterpretCollectedData(_collected[i]);
-				dsvs.AddRange(res);
+				dsvs.AddRange(InterpretCollectedData(_collected[i]));
 			}
 
 			_values = dsvs.ToArray();
@@ -636,8 +635,8 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 				if (ExceptedFromCleaning(value))
 					return value;
 
-				bool nonVal = false;
-				int cnt = -1;
+				bool containsInvalidChar = false;
+				int cutIndex = -1;
 
 				for (int i = 0; i < value.Length; i += 1)
 				{
@@ -648,19 +647,19 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 					}
 					else
 					{
-						nonVal = true;
-						cnt = i;
+						containsInvalidChar = true;
+						cutIndex = i;
 						break;
 					}
 				}
 
 				// Cuts the value at the first character that is not a digit, '.', ',', '+' or '-'.
-				// Example: "21.5 °C" becomes "21.5". When the first character already fails (cnt
+				// Example: "21.5 °C" becomes "21.5". When the first character already fails (cutIndex
 				// is 0), the trimmed value is returned whole, so "abc" stays "abc".
-				if (nonVal && cnt > 0)
-					value = value.Substring(0, cnt);
+				if (containsInvalidChar && cutIndex > 0)
+					value = value.Substring(0, cutIndex);
 
-				else if (!nonVal &&
+				else if (!containsInvalidChar &&
 					value.Contains(".") &&
 					value.Contains(",") &&
 					value.IndexOf(",", StringComparison.Ordinal) > value.IndexOf(".", StringComparison.Ordinal))

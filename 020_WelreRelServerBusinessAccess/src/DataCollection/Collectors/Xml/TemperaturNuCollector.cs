@@ -71,13 +71,11 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 		/// </summary>
 		public override bool Collect()
 		{
-			bool collectionResource = ReadFromSource();
-			if (!collectionResource)
+			bool readSucceeded = ReadFromSource();
+			if (!readSucceeded)
 				return false;
 
-			bool success = InterpretCollectedData();
-
-			return success;
+			return InterpretCollectedData();
 		}
 
 		public override DataSourceValue[] GetCollectedValues()
@@ -118,8 +116,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 			var diffList = new List<CoordinateDiffContainer>(ds.item.Count);
 			for (int i = 0; i < ds.item.Count; i++)
 			{
-				CoordinateDiffContainer diff = GetCoordinateDiff(ref cs, ds.item[i]);
-				diffList.Add(diff);
+				diffList.Add(GetCoordinateDiff(ref cs, ds.item[i]));
 			}
 
 			// Stations whose last update is a day old or older are dropped; when none remain the
@@ -182,13 +179,13 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 
 		private bool ReadFromSource()
 		{
-			CollectorStatus collectionResource;
-			int recId;
-			List<Uri> processedUrIs;
-			_collected = GetDataFromSource(1, out collectionResource, out recId, out processedUrIs);
+			CollectorStatus status;
+			int documentsCollected;
+			List<Uri> collectedUris;
+			_collected = GetDataFromSource(1, out status, out documentsCollected, out collectedUris);
 			// Any status other than ExecutedFully counts as failure, even when some documents
 			// arrived.
-			return _collected != null && _collected.Count > 0 && collectionResource == CollectorStatus.ExecutedFully;
+			return _collected != null && _collected.Count > 0 && status == CollectorStatus.ExecutedFully;
 		}
 
 		/// <summary>
@@ -202,8 +199,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.Xml
 			List<DataSourceValue> values = new List<DataSourceValue>(_collected.Count * 2);
 			for (int i = 0; i < _collected.Count; i++)
 			{
-				List<DataSourceValue> valuesFromOneVisit = InterpretCollectedData(_collected[i]);
-				values.AddRange(valuesFromOneVisit);
+				values.AddRange(InterpretCollectedData(_collected[i]));
 			}
 			_values = values.ToArray();
 			return true;
