@@ -74,7 +74,7 @@ namespace WelreRel.Server.BusinessAccess
 
             // Set class status to initializing.
             PoolCollectionStatus = PoolStatus.Initializing;
-            string logEntry = GetType().Name;
+            string accessInstanceName = GetType().Name;
 
 
             // Only initialize the pools if the pooling is enabled.
@@ -91,11 +91,11 @@ namespace WelreRel.Server.BusinessAccess
                     EntityLogEntry[] items = entityAccessor.GetEntityLogEntries();
                     if ( items.Length > 0 )
                     {
-                        LogHelper.Logger.LogDebug( "BusinessAccess - Pooling", $"Initializing pooling for {logEntry}, {items[0].GetType().Name}." );
+                        LogHelper.Logger.LogDebug( "BusinessAccess - Pooling", $"Initializing pooling for {accessInstanceName}, {items[0].GetType().Name}." );
                         // Replaces whatever the pool held with the freshly read entries in one
                         // step.
                         EntityPool.FreeAndRefillPool( items, typeof( EntityLogEntry ) ); // Get updates straight away.
-                        LogHelper.Logger.LogDebug( "BusinessAccess - Pooling", $"Initialization of pooling for {logEntry}, {items[0].GetType().Name} complete." );
+                        LogHelper.Logger.LogDebug( "BusinessAccess - Pooling", $"Initialization of pooling for {accessInstanceName}, {items[0].GetType().Name} complete." );
                     }
 
                     // The marker is recorded even when the database returned no entries, so an
@@ -115,7 +115,7 @@ namespace WelreRel.Server.BusinessAccess
                 // With pooling off globally, reads always go to the cache or database because
                 // GetEntityLogEntries treats Disabled as "not pooled".
                 PoolStatusProperties.EntityLogEntries = PoolStatus.Disabled;
-                LogHelper.Logger.LogStatus( "BusinessAccess - Pooling", $"Pooling is disabled for all objects handled by this access object. Pooling for {logEntry} not engaged." );
+                LogHelper.Logger.LogStatus( "BusinessAccess - Pooling", $"Pooling is disabled for all objects handled by this access object. Pooling for {accessInstanceName} not engaged." );
                 PoolCollectionStatus = PoolStatus.Disabled;
             }
         }

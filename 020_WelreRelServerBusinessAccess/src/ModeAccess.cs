@@ -276,10 +276,10 @@ namespace WelreRel.Server.BusinessAccess
       public Schedule[] GetSchedulesByScheduleModeIdAndDeviceId(int scheduleModeId, int deviceId)
       {
 
-        IEnumerable<Schedule> schListTemp;
-        IEnumerable<GroupSchedule> gSchListTemp;
-        var schListTemp2 = BusinessInstances.Schedule.GetSchedulesByDeviceId(deviceId);
-        var gSchListTemp2 = BusinessInstances.GroupSchedule.GetSchedulesByDeviceId(deviceId);
+        IEnumerable<Schedule> schedules;
+        IEnumerable<GroupSchedule> groupSchedules;
+        var deviceSchedules = BusinessInstances.Schedule.GetSchedulesByDeviceId(deviceId);
+        var deviceGroupSchedules = BusinessInstances.GroupSchedule.GetSchedulesByDeviceId(deviceId);
 
         var schedulesNotConnected = GetSchedulesNotExplicitlyConnectedToScheduleMode(ScheduleType.All);
 
@@ -292,19 +292,19 @@ namespace WelreRel.Server.BusinessAccess
           // A device schedule is kept when it is linked to this mode or is linked to no mode at
           // all. For example, with links to schedules {4, 7} and unlinked schedule 9, device
           // schedules {4, 5, 9} give {4, 9}.
-          schListTemp = schListTemp2.Where(entry => schedulesModes.Any(link => link.ScheduleId == entry.ID) || schedulesNotConnected.Any(link => link.ID == entry.ID));
-          gSchListTemp = gSchListTemp2.Where(entry => schedulesModes.Any(link => link.ScheduleId == entry.ID) || schedulesNotConnected.Any(link => link.ID == entry.ID));
+          schedules = deviceSchedules.Where(entry => schedulesModes.Any(link => link.ScheduleId == entry.ID) || schedulesNotConnected.Any(link => link.ID == entry.ID));
+          groupSchedules = deviceGroupSchedules.Where(entry => schedulesModes.Any(link => link.ScheduleId == entry.ID) || schedulesNotConnected.Any(link => link.ID == entry.ID));
         }
         else
         {
-          schListTemp = schListTemp2;
-          gSchListTemp = gSchListTemp2;
+          schedules = deviceSchedules;
+          groupSchedules = deviceGroupSchedules;
         }
 
         var finalList = new List<Schedule>(5);
-        finalList.AddRange(schListTemp);
+        finalList.AddRange(schedules);
         // Regular schedules come first and group schedules after them.
-        finalList.AddRange(gSchListTemp.ToArray());
+        finalList.AddRange(groupSchedules.ToArray());
 
         return finalList.ToArray();
       }
@@ -940,8 +940,7 @@ namespace WelreRel.Server.BusinessAccess
       public ScheduleModeSchedule[] GetScheduleModeSchedulesByScheduleId(int scheduleId)
       {
         var list = GetScheduleModesSchedules();
-        var returnList = list.Where(entry => entry.ScheduleId == scheduleId).ToArray();
-        return returnList;
+        return list.Where(entry => entry.ScheduleId == scheduleId).ToArray();
       }
 
       /// <summary>
@@ -952,8 +951,7 @@ namespace WelreRel.Server.BusinessAccess
       public ScheduleModeSchedule[] GetScheduleModeSchedulesByScheduleModeId(int scheduleModeId)
       {
         var list = GetScheduleModesSchedules();
-        var returnList = list.Where(entry => entry.ScheduleModeId == scheduleModeId).ToArray();
-        return returnList;
+        return list.Where(entry => entry.ScheduleModeId == scheduleModeId).ToArray();
       }
 
       /// <summary>

@@ -439,7 +439,7 @@ namespace WelreRel.Server.BusinessAccess
 				#region Logg scenario change
 				// A log entry is skipped only when scenario 1 is deactivated while it was itself
 				// the active scenario. Every other case is logged.
-				if (id != 1 || prevActive == null || prevActive.ID != id)
+				if (id != IdConstants.ScenarioAllAutoId || prevActive == null || prevActive.ID != id)
 				{
 				    log.SaveEntityLogEntry(new EntityLogEntry
 				                               {
@@ -494,22 +494,22 @@ namespace WelreRel.Server.BusinessAccess
 					// Ids 1 and 2 are the reserved scenarios ALAutomatic and Manual; the same ids
 					// are compared with ReservedScenario elsewhere in this file. They apply to
 					// every schedule-controllable device, not just connected ones.
-					if (id == 1 || id == 2)
+					if (id == IdConstants.ScenarioAllAutoId || id == IdConstants.ScenarioAllStoppedId)
 					{
 						// All automatic scenario.
-						if (id == 1)
+						if (id == IdConstants.ScenarioAllAutoId)
 						{
 							// Device modes should follow the automatic scenario.
-							deviceAccess.SetDevicesToDeviceMode(ids, 2);
+							deviceAccess.SetDevicesToDeviceMode(ids, IdConstants.DeviceModeAutoId);
 						}
 						// Manual scenario.
-						else if (id == 2)
+						else if (id == IdConstants.ScenarioAllStoppedId)
 						{
 							// Record the current device state in the database for each device.
 							deviceAccess.CopyDevicesCurrentStateToManualState(ids);
 
 							// Device modes should be Manual.
-							deviceAccess.SetDevicesToDeviceMode(ids, 1);
+							deviceAccess.SetDevicesToDeviceMode(ids, IdConstants.DeviceModeManualId);
 						}
 					}
 					else
@@ -530,7 +530,7 @@ namespace WelreRel.Server.BusinessAccess
 								var device = deviceLst.First(entry => entry.ID == deviceId);
 
 								// Devices in manual mode stay manual.
-								if (device.Mode.ID == 1)
+								if (device.Mode.ID == IdConstants.DeviceModeManualId)
 									deviceAccess.SetDeviceModeTypeByDeviceId(ref device, DeviceModeType.Manual);
 								else
 								{
@@ -557,10 +557,10 @@ namespace WelreRel.Server.BusinessAccess
 
 					// A scenario must always switch from manual mode to either ControlledByEvaluation or ControlledBySchedule.
 					// I.e. it should never stay as manual. And switching to manual is only allowed from manualscenario.
-					if (prevActive != null && prevActive.ID == 2)
+					if (prevActive != null && prevActive.ID == IdConstants.ScenarioAllStoppedId)
 					{
 						// Device modes should leave manual.
-						deviceAccess.SetDevicesToDeviceMode(ids, 2);
+						deviceAccess.SetDevicesToDeviceMode(ids, IdConstants.DeviceModeAutoId);
 					}
 
 					#endregion
@@ -574,11 +574,11 @@ namespace WelreRel.Server.BusinessAccess
 					switch (id)
 					{
 						// Auto scenario.
-						case 1:
+						case IdConstants.ScenarioAllAutoId:
 							BusinessInstances.ScenariosDevices.SetDevicesDeviceModeTypeToEitherScheduleDrivenOrScheduleAndRuleDrivenByScenarioId(ids, id);
 							break;
 						// Manual scenario.
-						case 2:
+						case IdConstants.ScenarioAllStoppedId:
 							BusinessInstances.ScenariosDevices.SetDevicesDeviceModeTypeByScenarioId(ids, id, DeviceModeType.Manual);
 							break;
 						// Any other scenario.
@@ -893,7 +893,7 @@ namespace WelreRel.Server.BusinessAccess
                             SetScenarioActive(inLine.Scenario.ID);
 
                             // Dont try to calc stop and started time for scenario with id 1 and 2 since this doesnt make sense.
-                            if (inLine.Scenario.ID == (int) IdConstants.ScenarioAllAutoId || inLine.Scenario.ID == (int) IdConstants.ScenarioAllStoppedId)
+                            if (inLine.Scenario.ID == IdConstants.ScenarioAllAutoId || inLine.Scenario.ID == IdConstants.ScenarioAllStoppedId)
                             {
                             }
                             else
@@ -945,16 +945,16 @@ namespace WelreRel.Server.BusinessAccess
 						// returned when DurationData is invalid.
 						return DateTime.MaxValue;
 					case ScenarioDuration.SpecificTime:
-						var success2 = true;
+						var endTimeParsed = true;
 						DateTime endTime;
 						// DurationData may be a DateTime or a string to parse. Only its time of
 						// day is used.
 						if (!(s.DurationData is DateTime))
-							success2 = DateTime.TryParse(s.DurationData as string, out endTime);
+							endTimeParsed = DateTime.TryParse(s.DurationData as string, out endTime);
 						else
 							endTime = (DateTime) s.DurationData;
 
-						if (!success2)
+						if (!endTimeParsed)
 						{
 							var errorString = string.Format("Could not calc scenario ending time for scenario {1} due to invalid DurationData in the Scenario object. Data was {0}.", s.DurationData == null ? "<NULL>" : s.DurationData.ToString(), s.ID);
 							LogHelper.Logger.LogError("BusinessAccess - Scenarios", errorString);
@@ -976,16 +976,16 @@ namespace WelreRel.Server.BusinessAccess
 						else
 							return toRet;
 					case ScenarioDuration.TimeSpan:
-						var success1 = true;
+						var waitTimeParsed = true;
 						TimeSpan waitTime;
 						// DurationData may be a string to parse or a TimeSpan. Any other type
 						// makes the cast throw InvalidCastException.
 						if (s.DurationData is string)
-							success1 = TimeSpan.TryParse(s.DurationData as string, out waitTime);
+							waitTimeParsed = TimeSpan.TryParse(s.DurationData as string, out waitTime);
 						else
 							waitTime = (TimeSpan) s.DurationData;
 
-						if (!success1)
+						if (!waitTimeParsed)
 						{
 							var errorString = string.Format("Could not calc scenario ending time for scenario {1} due to invalid DurationData in the Scenario object. Data was {0}.", s.DurationData == null ? "<NULL>" : s.DurationData.ToString(), s.ID);
 							LogHelper.Logger.LogError("BusinessAccess - Scenarios", errorString);
@@ -994,9 +994,7 @@ namespace WelreRel.Server.BusinessAccess
 
 						// Example: a wait time of 01:30 after a previous scenario ending at 14:00
 						// gives 15:30.
-						var end = lastScenarioEnds.HasValue ? lastScenarioEnds.Value.Add(waitTime) : DateTime.Now.Add(waitTime);
-
-						return end;
+						return lastScenarioEnds.HasValue ? lastScenarioEnds.Value.Add(waitTime) : DateTime.Now.Add(waitTime);
 					default:
 						throw new NotImplementedException();
 				}
@@ -1078,7 +1076,7 @@ namespace WelreRel.Server.BusinessAccess
             /// GetDeviceStateContainerByDeviceIdAndScenarioId returns it so callers can check
             /// IsUndefined instead of a null state.
             /// </summary>
-            private static readonly DeviceState DeviceStateNotDefined = new DeviceState { ID = -1, Name = "NotDefined", IsLightweight = true };
+            private static readonly DeviceState DeviceStateNotDefined = new DeviceState { ID = IdConstants.DeviceStateNotDefined, Name = "NotDefined", IsLightweight = true };
             #endregion
 
             #region SetDevicesDeviceModeTypeToEitherScheduleDrivenOrScheduleAndRuleDrivenByScenarioId
@@ -1200,11 +1198,11 @@ namespace WelreRel.Server.BusinessAccess
                                   ConnectedToScenario = false,
                                   DeviceId = deviceId,
                                   DeviceModeId = -1,
-                                  ScenarioId = (int) IdConstants.ScenarioAllAutoId
+                                  ScenarioId = IdConstants.ScenarioAllAutoId
                               };
 
                 var active = BusinessInstances.Scenario.GetActiveScenario();
-                if (active == null || active.ID == (int) IdConstants.ScenarioAllAutoId)
+                if (active == null || active.ID == IdConstants.ScenarioAllAutoId)
                     return ret;
 
                 var device = BusinessInstances.Device.GetDeviceById(deviceId);
@@ -1216,9 +1214,9 @@ namespace WelreRel.Server.BusinessAccess
                 ret.DeviceModeId = device.Mode.ID;
 
                 // In the manual scenario a device counts as connected only if its mode ID is 1.
-                if (active.ID == (int) IdConstants.ScenarioAllStoppedId)
+                if (active.ID == IdConstants.ScenarioAllStoppedId)
                 {
-                    ret.ConnectedToScenario = device.Mode.ID == 1;
+                    ret.ConnectedToScenario = device.Mode.ID == IdConstants.DeviceModeManualId;
                     ret.DeviceModeId = device.Mode.ID;
                     return ret;
                 }
@@ -1294,7 +1292,7 @@ namespace WelreRel.Server.BusinessAccess
                 var ret = false;
 
                 // Cant alter the predefined scenarios.
-                if (scenarioId == (int) IdConstants.ScenarioAllAutoId || scenarioId == (int) IdConstants.ScenarioAllStoppedId)
+                if (scenarioId == IdConstants.ScenarioAllAutoId || scenarioId == IdConstants.ScenarioAllStoppedId)
                 {
                     var msg = string.Format("Attempted to delete a device {0} from scenario {1}. This scenario is a predefined scenario that doesn't allow device connections.", deviceId, scenarioId);
                     LogHelper.Logger.LogWarning("BusinessAccess - Scenarios", msg);
@@ -1316,7 +1314,7 @@ namespace WelreRel.Server.BusinessAccess
                         // The device's mode changes only when the connection was removed from the
                         // scenario that is active right now. For any other scenario the device's
                         // current mode is still right.
-                        if (activeScenario != null && scenarioId == activeScenario.ID && activeScenario.ID != (int) IdConstants.ScenarioAllAutoId && activeScenario.ID != (int) IdConstants.ScenarioAllStoppedId)
+                        if (activeScenario != null && scenarioId == activeScenario.ID && activeScenario.ID != IdConstants.ScenarioAllAutoId && activeScenario.ID != IdConstants.ScenarioAllStoppedId)
                         {
                             // Reset the device to either ControlledByScheduleAndEvaluation or ControlledBySchedule.
                             // Manual is left untouched since it's a special scenario not designed to have devices connected (shouldn't be possible).
@@ -1359,7 +1357,7 @@ namespace WelreRel.Server.BusinessAccess
                         // Device can reside in scenario with id 1 and 2 but they cant
                         // be deleted. The basic request of deleting a connection for those
                         // scenarios will always fail in the businessaccess tier.
-                        if (obj != null && obj.ScenarioId != (int) IdConstants.ScenarioAllAutoId && obj.ScenarioId != (int) IdConstants.ScenarioAllStoppedId)
+                        if (obj != null && obj.ScenarioId != IdConstants.ScenarioAllAutoId && obj.ScenarioId != IdConstants.ScenarioAllStoppedId)
                         {
                             // After the first failure, the short-circuit skips every remaining
                             // delete. The rest of the device's connections then stay in place.
@@ -1375,7 +1373,7 @@ namespace WelreRel.Server.BusinessAccess
 
                     // This runs even when the deletes failed. The device's mode is reset if it
                     // used to be connected to the active non-reserved scenario.
-                    if (activeScenario != null && activeScenario.ID != (int) IdConstants.ScenarioAllAutoId && activeScenario.ID != (int) IdConstants.ScenarioAllStoppedId)
+                    if (activeScenario != null && activeScenario.ID != IdConstants.ScenarioAllAutoId && activeScenario.ID != IdConstants.ScenarioAllStoppedId)
                     {
                         // Find what connection was removed.
                         foreach (var sd in allbyDevice)
@@ -1409,7 +1407,7 @@ namespace WelreRel.Server.BusinessAccess
             public bool DeleteDeviceScenarioConnectionsByScenarioId(int scenarioId)
             {
                 // Cant alter predefined scenarios.
-                if (scenarioId == (int)IdConstants.ScenarioAllAutoId || scenarioId == (int)IdConstants.ScenarioAllStoppedId)
+                if (scenarioId == IdConstants.ScenarioAllAutoId || scenarioId == IdConstants.ScenarioAllStoppedId)
                 {
                     var msg = string.Format("Attempted to delete devices from scenario {0}. This scenario is a predefined scenario that doesn't allow device connections.", scenarioId);
                     LogHelper.Logger.LogWarning("BusinessAccess - Scenarios", msg);
@@ -1461,7 +1459,7 @@ namespace WelreRel.Server.BusinessAccess
                 var ret = false;
 
                 // Cant alter the predefined scenarios.
-                if (scenarioId == (int)IdConstants.ScenarioAllAutoId || scenarioId == (int)IdConstants.ScenarioAllStoppedId)
+                if (scenarioId == IdConstants.ScenarioAllAutoId || scenarioId == IdConstants.ScenarioAllStoppedId)
                 {
                     var msg = string.Format("Attempted to tie device {0} to scenario {1} and state {2}. This scenario is a predefined scenario that doesn't allow device connections.", deviceId, scenarioId, deviceStateId);
                     LogHelper.Logger.LogWarning("BusinessAccess - Scenarios", msg);
@@ -1497,7 +1495,7 @@ namespace WelreRel.Server.BusinessAccess
                         // Operation succeeded, however if the new entry is tied to the currently active scenario, we need to act on this
                         // by activate the connection.
                         // Cant alter the predefined scenarios (except recursively).
-                        if (activeScenario != null && scenarioId == activeScenario.ID && activeScenario.ID != (int)IdConstants.ScenarioAllAutoId && activeScenario.ID != (int)IdConstants.ScenarioAllStoppedId)
+                        if (activeScenario != null && scenarioId == activeScenario.ID && activeScenario.ID != IdConstants.ScenarioAllAutoId && activeScenario.ID != IdConstants.ScenarioAllStoppedId)
                         {
                             // Activate device.
                             BusinessInstances.Device.SetDeviceModeTypeByDeviceId(deviceId, DeviceModeType.ScenarioDriven);
@@ -1536,7 +1534,7 @@ namespace WelreRel.Server.BusinessAccess
             public DeviceStateContainer? GetDeviceStateContainerByDeviceIdAndScenarioId(int deviceId, int scenarioId)
 			{
 				// The reserved scenarios have no per-device state, so null is returned for them.
-				if (scenarioId == (int) IdConstants.ScenarioAllAutoId || scenarioId == (int) IdConstants.ScenarioAllStoppedId)
+				if (scenarioId == IdConstants.ScenarioAllAutoId || scenarioId == IdConstants.ScenarioAllStoppedId)
 			        return null;
 
 				var events = GetScenariosDevices().Where(sc => sc.ScenarioId == scenarioId && sc.DeviceId == deviceId).ToArray();
@@ -1578,7 +1576,7 @@ namespace WelreRel.Server.BusinessAccess
 					deviceAccess = BusinessInstances.Device;
 
 				// Scenario id 1 and 2 will always include all devices.
-				if (scenarioId == (int) IdConstants.ScenarioAllAutoId || scenarioId == (int) IdConstants.ScenarioAllStoppedId)
+				if (scenarioId == IdConstants.ScenarioAllAutoId || scenarioId == IdConstants.ScenarioAllStoppedId)
 					return deviceAccess.GetDevices();
 
 				var results = GetScenariosDevices().Where(sc => sc.ScenarioId == scenarioId).GetEnumerator();
@@ -1619,9 +1617,9 @@ namespace WelreRel.Server.BusinessAccess
 					{
 						var scenarioId = results.Current.ScenarioId;
 
-						if (scenarioId == (int) IdConstants.ScenarioAllAutoId)
+						if (scenarioId == IdConstants.ScenarioAllAutoId)
 							setAllAuto = true;
-						else if (scenarioId == (int)IdConstants.ScenarioAllStoppedId)
+						else if (scenarioId == IdConstants.ScenarioAllStoppedId)
 							setManual = true;
 
 						// A connection row pointing to an unknown scenario adds null. OrderBy
@@ -1632,9 +1630,9 @@ namespace WelreRel.Server.BusinessAccess
 
 				// Add always bonded scenarios.
 				if (!setAllAuto)
-					list.Add(scenarioAccess.GetScenarioById((int)IdConstants.ScenarioAllAutoId));
+					list.Add(scenarioAccess.GetScenarioById(IdConstants.ScenarioAllAutoId));
 				if (!setManual)
-					list.Add(scenarioAccess.GetScenarioById((int)IdConstants.ScenarioAllStoppedId));
+					list.Add(scenarioAccess.GetScenarioById(IdConstants.ScenarioAllStoppedId));
 
 				// Sort on scenario id.
 				return list.OrderBy(s => s.ID).ToArray();
@@ -1721,15 +1719,15 @@ namespace WelreRel.Server.BusinessAccess
 				var ret = new List<ScheduledScenario>();
 
 				// Generate 10 dates by default.
-				var tmp = new ScenarioEntity();
+				var scenarioEntity = new ScenarioEntity();
 				var thisLevel = new ScheduledScenario { Scenario = activeScenario, PreviousScenario = lastActiveScenario };
 				// The recursion stops after depth 10, which caps the chain at 11 entries. This
 				// also bounds cycles such as a scenario that names itself as next.
-				ScheduleScenariosRecursive(thisLevel, true, true, null, lastActiveScenario, ref ret, ref allScenarios, ref tmp, 0, 10);
+				ScheduleScenariosRecursive(thisLevel, true, true, null, lastActiveScenario, ref ret, ref allScenarios, ref scenarioEntity, 0, 10);
 
 				// Special case, if calc contains no scheduled scenarios, scenario 1 would be the only available candidate.
 				// Set dates to null.
-				if (ret.Count == 1 && ret[0].ID == (int) IdConstants.ScenarioAllAutoId)
+				if (ret.Count == 1 && ret[0].ID == IdConstants.ScenarioAllAutoId)
 					ret.Clear();
 
 				// Save all.
@@ -1774,13 +1772,13 @@ namespace WelreRel.Server.BusinessAccess
 					}
 
 					// Determine the next scenario.
-					switch ((ScenarioSuccessor) current.NextScenarioType)
+					switch (current.NextScenarioType)
 					{
 						case ScenarioSuccessor.AllAutomatic:
-							toSchedule.NextScenario = new Scenario {ID = (int) IdConstants.ScenarioAllAutoId, IsLightweight = true};
+							toSchedule.NextScenario = new Scenario {ID = IdConstants.ScenarioAllAutoId, IsLightweight = true};
 							break;
 						case ScenarioSuccessor.AllManual:
-							toSchedule.NextScenario = new Scenario { ID = (int)IdConstants.ScenarioAllStoppedId, IsLightweight = true };
+							toSchedule.NextScenario = new Scenario { ID = IdConstants.ScenarioAllStoppedId, IsLightweight = true };
 							break;
 						case ScenarioSuccessor.PreviousScenario:
 							// Figure out what scenario was active when we first started scheduling.
@@ -1810,7 +1808,7 @@ namespace WelreRel.Server.BusinessAccess
 								LogHelper.Logger.LogWarning("BusinessAccess - Scenarios", msg);
 								// When there is nothing to return to, the chain falls back to
 								// ALAutomatic.
-								activeWhenFirstScenarioIsWoken = new Scenario {ID = (int) IdConstants.ScenarioAllAutoId, IsLightweight = true};
+								activeWhenFirstScenarioIsWoken = new Scenario {ID = IdConstants.ScenarioAllAutoId, IsLightweight = true};
 							}
 
 							toSchedule.NextScenario = activeWhenFirstScenarioIsWoken;
@@ -1827,7 +1825,7 @@ namespace WelreRel.Server.BusinessAccess
 						default:
 							// An unknown successor type throws, except on the reserved scenarios,
 							// where it ends the chain.
-							if (current.ID != (int) IdConstants.ScenarioAllAutoId && current.ID != (int) IdConstants.ScenarioAllStoppedId)
+							if (current.ID != IdConstants.ScenarioAllAutoId && current.ID != IdConstants.ScenarioAllStoppedId)
 							{
 								// Invalid argument.
 								throw new ArgumentException(string.Format("Invalid argument to calc, {0}.", current.NextScenarioType));

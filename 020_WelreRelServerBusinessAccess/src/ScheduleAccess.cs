@@ -18,7 +18,7 @@ namespace WelreRel.Server.BusinessAccess
     /// <summary>Contains business logic and underlying data access associated with schedule entities.</summary>
     public sealed class ScheduleAccess : AbstractAccess
     {
-        private static PoolStatus rc;
+        private static PoolStatus _poolCollectionStatus;
 
         static ScheduleAccess()
         {
@@ -624,16 +624,14 @@ namespace WelreRel.Server.BusinessAccess
             /// <returns></returns>
             public ScheduleDevice[] GetScheduleDevicesByDeviceId(int deviceId)
             {
-                ScheduleDevice[] result = GetSchedulesDevices().Where(entry => entry.DeviceId == deviceId).ToArray();
-                return result;
+                return GetSchedulesDevices().Where(entry => entry.DeviceId == deviceId).ToArray();
             }
             /// <summary>Gets the schedules devices connected to the specified schedule.</summary>
             /// <param name="scheduleId"></param>
             /// <returns></returns>
             public ScheduleDevice[] GetScheduleDevicesByScheduleId(int scheduleId)
             {
-                ScheduleDevice[] result = GetSchedulesDevices().Where(entry => entry.ScheduleId == scheduleId).ToArray();
-                return result;
+                return GetSchedulesDevices().Where(entry => entry.ScheduleId == scheduleId).ToArray();
             }
             /// <summary>Gets all schedules devices.</summary>
             /// <returns></returns>
@@ -1122,11 +1120,11 @@ namespace WelreRel.Server.BusinessAccess
         {
             get
             {
-                return rc;
+                return _poolCollectionStatus;
             }
             set
             {
-                rc = value;
+                _poolCollectionStatus = value;
             }
         }
 

@@ -244,7 +244,7 @@ namespace WelreRel.Server.BusinessAccess
 
                     // FlagAndUpdatePool returns the new pool status. That result decides whether
                     // the marker below is recorded.
-                    PoolStatusProperties.SystemSettings = FlagAndUpdatePool(typeof(SystemSetting), (SystemSetting[])instances, PoolStatusProperties.SystemSettings);
+                    PoolStatusProperties.SystemSettings = FlagAndUpdatePool(typeof(SystemSetting), instances, PoolStatusProperties.SystemSettings);
 
                     if (PoolStatusProperties.SystemSettings != PoolStatus.Disabled) EntityPool.MarkPoolAndIntraComStoreUpdated(typeof(SystemSetting), GetEntityMarkerFromDB(typeof(SystemSetting)));
                     
@@ -694,7 +694,7 @@ namespace WelreRel.Server.BusinessAccess
                         instances[i] = GetEntityFromDataRow(data.CalendarDateDefinitions[i]);
                     }
 
-                    PoolStatusProperties.CalendarDateDefinitions = FlagAndUpdatePool(typeof(CalendarDateDefinition), (CalendarDateDefinition[])instances, PoolStatusProperties.CalendarDateDefinitions);
+                    PoolStatusProperties.CalendarDateDefinitions = FlagAndUpdatePool(typeof(CalendarDateDefinition), instances, PoolStatusProperties.CalendarDateDefinitions);
 
                     if (PoolStatusProperties.CalendarDateDefinitions != PoolStatus.Disabled) EntityPool.MarkPoolAndIntraComStoreUpdated(typeof(CalendarDateDefinition), GetEntityMarkerFromDB(typeof(CalendarDateDefinition)));
                     

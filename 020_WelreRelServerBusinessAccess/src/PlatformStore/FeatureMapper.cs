@@ -21,31 +21,31 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
 
             // Bit 64 is not mapped to any feature, so that method is silently dropped.
             var featureList = new List<DeviceFeature>(6);
-            if ((methods & 4) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_BELL) > 0)
                 featureList.Add(DeviceFeature.Bell);
 
-            if ((methods & 1) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_TURNON) > 0)
                 featureList.Add(DeviceFeature.TurnOn);
 
-            if ((methods & 2) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_TURNOFF) > 0)
                 featureList.Add(DeviceFeature.TurnOff);
 
-            if ((methods & 8) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_TOGGLE) > 0)
                 featureList.Add(DeviceFeature.Toggle);
 
-            if ((methods & 16) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_DIM) > 0)
                 featureList.Add(DeviceFeature.Dim);
 
-            if ((methods & 32) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_LEARN) > 0)
                 featureList.Add(DeviceFeature.Learn);
 
-            if ((methods & 128) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_UP) > 0)
                 featureList.Add(DeviceFeature.Up);
 
-            if ((methods & 256) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_DOWN) > 0)
                 featureList.Add(DeviceFeature.Down);
 
-            if ((methods & 512) > 0)
+            if ((methods & TelldusNativeClass.TELLSTICK_STOP) > 0)
                 featureList.Add(DeviceFeature.Stop);
 
 

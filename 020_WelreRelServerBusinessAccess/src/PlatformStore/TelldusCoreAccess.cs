@@ -9,6 +9,7 @@ using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.DeviceTypes;
 using WelreRel.Common.Exceptions;
 using WelreRel.Common.Factories;
+using WelreRel.Common.Server;
 using WelreRel.Wrappers.Telldus;
 
 namespace WelreRel.Server.BusinessAccess.PlatformStore
@@ -36,7 +37,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
         /// A fallback type for custom devices. Its ID of 100000 is the value that marks an entry as
         /// custom when a device is created from the store.
         /// </summary>
-        private static readonly DeviceType DeviceTypeGeneric = new DeviceType { Category = (DeviceTypeCategory)0x2710, ID = 100000, IsLightweight = true, Name = "Telldus Generic", Protocol = (DeviceTypeProtocol)100000 };
+        private static readonly DeviceType DeviceTypeGeneric = new DeviceType { Category = DeviceTypeCategory.Dynamic, ID = IdConstants.TelldusGenericDeviceTypeId, IsLightweight = true, Name = "Telldus Generic", Protocol = DeviceTypeProtocol.Dynamic };
         #endregion
 
         #region Methods
@@ -125,7 +126,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
                     Description = "Unsupported",
                     DisabledByServer = true,
                     Enabled = false,
-                    Type = new DeviceType() { ID = -1, Protocol = (DeviceTypeProtocol)(-1) }
+                    Type = new DeviceType() { ID = -1, Protocol = DeviceTypeProtocol.Unsupported }
                 };
             }
 
@@ -161,7 +162,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
                 throw new NotSupportedException(string.Format("Invalid or unsupported protocol and model. Protocol and model {0} and {1} is not supported.", protocolPlatform, model));
 
             // Custom device types are not related to any official DeviceTypeDefined. Therefore, execute this before grabbing native params.
-            bool customdevice = typeDefined == null || typeDefined.ID == 100000;
+            bool customdevice = typeDefined == null || typeDefined.ID == IdConstants.TelldusGenericDeviceTypeId;
             // Custom devices carry the same ID as DeviceTypeGeneric (100000), and their parameters
             // are not read into a device code. They get the generic type and features mapped from
             // the native ID instead.
@@ -485,9 +486,7 @@ namespace WelreRel.Server.BusinessAccess.PlatformStore
 
             public static string MergeParamsFromRegistry(int deviceId, FuhaoteBinarySpecified type)
             {
-                var code = TellStickWrapper_V30.Instance.tdGetDeviceParameter(deviceId, "code", string.Empty);
-
-                return code;
+                return TellStickWrapper_V30.Instance.tdGetDeviceParameter(deviceId, "code", string.Empty);
             }            
 
             public static string MergeParamsFromRegistry(int deviceId, UPMSelfLearning type)

@@ -160,9 +160,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins
             /// </summary>
             private static Dictionary<string, object> GetScenarioData(Scenario scenario)
             {
-                Dictionary<string, object> data = new Dictionary<string, object>(5);
-
-                return data;
+                return new Dictionary<string, object>(5);
             }
 
             public static void OnScenarioChanged(Scenario s)
@@ -227,14 +225,12 @@ namespace WelreRel.Server.BusinessAccess.Plugins
             /// </summary>
             private static Dictionary<string, object> GetDeviceData(Device d)
             {
-                Dictionary<string, object> data = new Dictionary<string, object>(5)
+                return new Dictionary<string, object>(5)
                 {
                     { "InSemiAutoMode", d.InSemiAutoMode },
                     { "ModeType", d.ModeType.ToString() },
                     { "DeviceCode", d.DeviceCode }
                 };
-
-                return data;
             }
 
             /// <summary>

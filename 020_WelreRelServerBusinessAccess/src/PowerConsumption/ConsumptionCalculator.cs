@@ -59,12 +59,12 @@ namespace WelreRel.Server.BusinessAccess.PowerConsumption
 			var lastDimLvlCalculated = existingPowerConsumptionEntry == null ? null : existingPowerConsumptionEntry.LastDimLvl;
 			// The start time falls back to the earliest tracked event, or to now when there are
 			// none, so the first period is zero length.
-			var lasrStateTimestamp = existingPowerConsumptionEntry == null ||
+			var lastStateTimestamp = existingPowerConsumptionEntry == null ||
 			                          existingPowerConsumptionEntry.LastTimestamp == null
 				? trackedEventsToCalculate.Count > 0 ? trackedEventsToCalculate.Min(entry => entry.EventTriggered) : DateTime.Now
 				: existingPowerConsumptionEntry.LastTimestamp.Value;
 
-			Nullable<DateTime> lastTimestamp = lasrStateTimestamp;
+			Nullable<DateTime> lastTimestamp = lastStateTimestamp;
 
 			var activeState = lastStateCalculated;
 			var activeDim = lastDimLvlCalculated;

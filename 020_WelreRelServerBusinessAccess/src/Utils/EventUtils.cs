@@ -28,9 +28,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
         /// <param name="evt">The Event to calculate the dimlevel for</param>
         public static void AdjustDimLevel(Device d, ScheduleEntry entry, DeviceEvent evt)
         {
-            if (evt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
+            if (evt.Action.ID == IdConstants.DeviceActionTurnOffId)
                 evt.DimLevel = null;
-            else if (evt.Action.ID == (int)IdConstants.DeviceActionTurnOnId)
+            else if (evt.Action.ID == IdConstants.DeviceActionTurnOnId)
             {
                 if (entry.DimLevel == null)
                     evt.DimLevel = null;
@@ -70,7 +70,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
             List<DeviceEvent> merged = new List<DeviceEvent>();
             for (int i = 0; i < events.Count; i++)
             {
-                MergeEvents(ref merged, (EventsPerDate)events[i]);
+                MergeEvents(ref merged, events[i]);
             }
             return merged;
         }
@@ -85,7 +85,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
             List<DeviceEvent> merged = new List<DeviceEvent>();
             for (int i = 0; i < events.Count; i++)
             {
-                MergeEventsV3(ref merged, (EventsPerDate)events[i]);
+                MergeEventsV3(ref merged, events[i]);
             }
             return merged;
         }
@@ -154,7 +154,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 // For TURN_OFF the merged event counts as rule-controlled only if
                                 // every merged off is. For other actions a single rule-controlled
                                 // event is enough to make the merged one rule-controlled.
-                                if (evt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
+                                if (evt.Action.ID == IdConstants.DeviceActionTurnOffId)
                                 {
                                     if (evt.ControlledByRule == false)
                                         last.ControlledByRule = false;
@@ -192,7 +192,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                     {
                         // True when exactly one of the two events is TURN_OFF. Two different
                         // non-off actions fall through and evt is dropped silently.
-                        if ((evt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && last.Action.ID != (int)IdConstants.DeviceActionTurnOffId) || (evt.Action.ID != (int)IdConstants.DeviceActionTurnOffId && last.Action.ID == (int)IdConstants.DeviceActionTurnOffId))
+                        if ((evt.Action.ID == IdConstants.DeviceActionTurnOffId && last.Action.ID != IdConstants.DeviceActionTurnOffId) || (evt.Action.ID != IdConstants.DeviceActionTurnOffId && last.Action.ID == IdConstants.DeviceActionTurnOffId))
                         {
                             // Forced events are never shifted or held as conflicts, so a forced
                             // on/off pair on one date collapses into last alone.
@@ -205,7 +205,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 {
                                     //If a channel group turns off (as an example) it is impossible to determine what will turn on again in case of turn on.
                                     //Remove this limitation by +1 millisecond of the TURN ON event
-                                    if (evt.Action.ID == (int)IdConstants.DeviceActionTurnOnId)
+                                    if (evt.Action.ID == IdConstants.DeviceActionTurnOnId)
                                         last.Date = last.Date.AddMilliseconds(1);
                                     else
                                         evt.Date = evt.Date.AddMilliseconds(1);
@@ -285,7 +285,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                     //The event didn't match. This shouldnt happend. Write a Warn message to log.
                     else
                     {
-                        if ((evt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && last.Action.ID != (int)IdConstants.DeviceActionTurnOffId) || (evt.Action.ID != (int)IdConstants.DeviceActionTurnOffId && last.Action.ID == (int)IdConstants.DeviceActionTurnOffId))
+                        if ((evt.Action.ID == IdConstants.DeviceActionTurnOffId && last.Action.ID != IdConstants.DeviceActionTurnOffId) || (evt.Action.ID != IdConstants.DeviceActionTurnOffId && last.Action.ID == IdConstants.DeviceActionTurnOffId))
                         {
                             //should not happend but cannot guarantee due to flaws in the code so this might happend. Just log it and quit calc for the device to prevent further errors.
                             LogHelper.Logger.LogWarning("BusinessAccess - Schedules", string.Format("Event is thrown away for {0} since events would have been taking out each other.", curEntity.Date.ToString("G", CultureInfo.CreateSpecificCulture("sv-se"))));
@@ -371,7 +371,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             if (lastExcl != null)
                             {
                                 //last is NOT turn off and actionToKeepRemaining is turn off and last event had remove after calc == true (Exclude from final calc).
-                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
+                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
                                 {
                                     actionToKeepRemaining = null;
                                 }
@@ -393,7 +393,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 {
                                     result.Add(curEvt);
                                 }
-                                else if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
+                                else if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
                                 {
                                     result.Add(curEvt);
                                 }
@@ -523,7 +523,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             if (lastExcl != null)
                             {
                                 //last is NOT turn off and actionToKeepRemaining is turn off and last event had remove after calc == true (Exclude from final calc).
-                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
+                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
                                 {
                                     actionToKeepRemaining = null;
                                 }
@@ -538,7 +538,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                         else
                         {
                             //If the two events can be combined: leave the first one. Negative aspect: It doesnt prioritize the AutoGenerated action.
-                            if (lastEvt.Action.ID != curEvt.Action.ID || (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId && !DimLevelsEqual(curEvt, lastEvt)) || curEvt.Forced || !EventsContainsSameDevices(curEvt, lastEvt))
+                            if (lastEvt.Action.ID != curEvt.Action.ID || (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == IdConstants.DeviceActionTurnOnId && !DimLevelsEqual(curEvt, lastEvt)) || curEvt.Forced || !EventsContainsSameDevices(curEvt, lastEvt))
                             {
                                 result.Add(curEvt);
                             }
@@ -549,7 +549,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 {
                                     result.Add(curEvt);
                                 }
-                                else if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
+                                else if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
                                 {
                                     result.Add(curEvt);
                                 }
@@ -628,7 +628,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             if (lastExcl != null)
                             {
                                 //last is NOT turn off and actionToKeepRemaining is turn off and last event had remove after calc == true (Exclude from final calc).
-                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == (int)IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
+                                if (actionToKeepRemaining.Action.ID != lastExcl.Action.ID && lastExcl.Action.ID == IdConstants.DeviceActionTurnOnId && actionToKeepRemaining.Action.ID == IdConstants.DeviceActionTurnOffId && lastExcl.RemoveAfterCalcComplete == true)
                                 {
                                     actionToKeepRemaining = null;
                                 }
@@ -651,7 +651,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             else
                             {
                                 //edge case up for discussion
-                                if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
+                                if (lastEvt.Action.ID == curEvt.Action.ID && lastEvt.Action.ID == IdConstants.DeviceActionTurnOffId && lastEvt.ControlledByRule == true && curEvt.ControlledByRule == false)
                                 {
                                     clean.Add(curEvt);
                                 }
@@ -829,16 +829,16 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 //loop through all the deviceevent in the original list
                 for (int j = 0; j < toSplit.Count; j++)
                 {
-                    int devCount = toSplit[j].GeneratedBy.Count;
+                    int generatorCount = toSplit[j].GeneratedBy.Count;
                     DeviceEvent evt = toSplit[j];
 
                     //add if 1 generating entity and match entity id
-                    if (devCount == 1 && evt.GeneratedBy[0].EntityId == entityIds[i])
+                    if (generatorCount == 1 && evt.GeneratedBy[0].EntityId == entityIds[i])
                     {
                         splitted[i].Add(toSplit[j]);
                     }
                     //multiple generating entities: loop through them and add it if the entity matches
-                    else if (devCount > 1)
+                    else if (generatorCount > 1)
                     {
                         for (int k = 0; k < evt.GeneratedBy.Count; k++)
                         {
@@ -941,16 +941,16 @@ namespace WelreRel.Server.BusinessAccess.Utils
             // separate EventsPerDate entries.
             IEnumerable<DateTime> distinctDates = (from evt in toSplit orderby evt.Date select evt.Date).Distinct();
 
-            Dictionary<DateTime, EventsPerDate> devices = (from d in distinctDates select d).ToDictionary(d => (DateTime)d, d => new EventsPerDate() { Date = d, Events = new List<DeviceEvent>() });
+            Dictionary<DateTime, EventsPerDate> eventsByDate = (from d in distinctDates select d).ToDictionary(d => d, d => new EventsPerDate() { Date = d, Events = new List<DeviceEvent>() });
 
             for (int i = 0; i < toSplit.Count; i++)
             {
                 // Every event's date is a dictionary key built from the same list, so this lookup
                 // cannot miss.
-                devices[toSplit[i].Date].Events.Add(toSplit[i]);
+                eventsByDate[toSplit[i].Date].Events.Add(toSplit[i]);
             }
 
-            return new List<EventsPerDate>(devices.Values);
+            return new List<EventsPerDate>(eventsByDate.Values);
         }
 
         /// <summary>
@@ -1132,7 +1132,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
             /// <param name="generatedEvt">The generated event</param>
             protected void CreateDeviceEventFromTemplateEvt(DateTime sunEventDate, ref List<DeviceEvent> previouslyCreatedEvts, DeviceEvent template, Device curDevice, DeviceAction actionToPerform, int? dimLvl, string debugInfo, out DeviceEvent generatedEvt)
             {
-                DeviceEvent ret = new DeviceEvent()
+                // generatedEvt is the newly built object even when its device is folded into an
+                // existing event, so callers may push an event that is not itself in the list.
+                generatedEvt = new DeviceEvent()
                 {
                     ID = template.ID,
                     Action = actionToPerform,
@@ -1144,10 +1146,6 @@ namespace WelreRel.Server.BusinessAccess.Utils
                     AutoGenerated = true
                 };
 
-                // generatedEvt is the newly built object even when its device is folded into an
-                // existing event, so callers may push an event that is not itself in the list.
-                generatedEvt = ret;
-
                 generatedEvt.GeneratedBy.AddRange(template.GeneratedBy.ToArray());
                 generatedEvt.ControlledByRule = template.ControlledByRule;
                 generatedEvt.Source = template.Source;
@@ -1156,7 +1154,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 generatedEvt.ActionMetadata = template.ActionMetadata == null ? null : template.ActionMetadata.Clone();
                 
                 // Off events never carry a dim level, whatever dimLvl is passed.
-                if (generatedEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
+                if (generatedEvt.Action.ID == IdConstants.DeviceActionTurnOffId)
                     generatedEvt.DimLevel = null;
                 else
                     generatedEvt.DimLevel = dimLvl;
@@ -1231,8 +1229,8 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 // the previous event's flags and generators.
                 DeviceEvent lastEvt = curEvt;
 
-                DeviceAction offAction = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOffId, IsLightweight = true } };
-                DeviceAction onAction = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOnId, IsLightweight = true } };
+                DeviceAction offAction = new DeviceAction() { ID = IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = IdConstants.DeviceStateOffId, IsLightweight = true } };
+                DeviceAction onAction = new DeviceAction() { ID = IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = IdConstants.DeviceStateOnId, IsLightweight = true } };
 
                 // Missing device offsets count as 0.
                 DateTime sunrise = SunCalcHelper.GetNextSunrise(curPos, coordinates, ref sunEvts, curDevice.SunriseOffset.HasValue ? curDevice.SunriseOffset.Value : 0, curDevice.SunsetOffset.HasValue ? curDevice.SunsetOffset.Value : 0);
@@ -1242,9 +1240,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 // reached. Only events up to nextEvt.Date, inclusive, are created.
                 while (curPos.CompareTo(nextEvt.Date) < 0)
                 {
-                    bool sunsetIsFirst = sunrise.CompareTo(sunset) < 0;
+                    bool sunriseIsFirst = sunrise.CompareTo(sunset) < 0;
 
-                    if (sunsetIsFirst) //Turn off at sunrise
+                    if (sunriseIsFirst) //Turn off at sunrise
                     {
                         if (curDevice.TurnOffAtSunrise && sunrise.CompareTo(nextEvt.Date) <= 0)
                         {
@@ -1308,15 +1306,15 @@ namespace WelreRel.Server.BusinessAccess.Utils
             /// <param name="coordinates">Coordinates</param>
             internal void GenerateCompensationEventsForEventsWithoutRules(ref List<DeviceEvent> events, Device curDevice, DateTime fromDate, DateTime toDate, ScheduleCalculationMode calcMode, CoordinateSet coordinates)
             {
-                int? lastDimLevelWhereSchedulerTeturnedOn = null;
+                int? lastDimLevelWhereSchedulerTurnedOn = null;
 
                 // && binds tighter than ||. The method returns when neither sun option is set, in
                 // Free mode, or when there are no events.
                 if (!curDevice.TurnOffAtSunrise && !curDevice.TurnOnAtSunset || calcMode == ScheduleCalculationMode.SkipSunCalc || events.Count == 0) return; //Options are not set - No calc genereation required
 
                 //action we might add
-                DeviceAction actionOn = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOnId, IsLightweight = true } };
-                DeviceAction actionOff = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOffId, IsLightweight = true } };
+                DeviceAction actionOn = new DeviceAction() { ID = IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = IdConstants.DeviceStateOnId, IsLightweight = true } };
+                DeviceAction actionOff = new DeviceAction() { ID = IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = IdConstants.DeviceStateOffId, IsLightweight = true } };
 
                 //all the sun events within the period (2 weeks)
                 List<SunEventSet> sunEventsCovered = SunCalcHelper.GetSunEventsCoveringPeriod(fromDate.AddDays(-7), toDate.AddDays(7), coordinates);
@@ -1367,15 +1365,15 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             continue;
                         }
 
-                        DeviceEvent nedEvt = (DeviceEvent)evtStack.Peek();
+                        DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
-                        bool isMidNightSun = SunCalcHelper.SunIsDownAllDay(nedEvt.Date, defaultOffsetSunrise.Value, defaultOffsetSunset.Value, ref sunEventsCovered);
+                        bool isMidNightSun = SunCalcHelper.SunIsDownAllDay(nextEvt.Date, defaultOffsetSunrise.Value, defaultOffsetSunset.Value, ref sunEventsCovered);
 
                         // When the following ON falls on a dark day (with offsets), both events
                         // are marked to survive cleaning.
                         if (isMidNightSun == true)
                         {
-                            nedEvt.RemoveAfterCalcComplete = false;
+                            nextEvt.RemoveAfterCalcComplete = false;
                             curEvt.RemoveAfterCalcComplete = false;
                         }
                         continue;
@@ -1428,9 +1426,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 // or else the level from
                                                 // GetDimLevelForCompensationEvent: the event's own
                                                 // on level, or 100.
-                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn.HasValue ? lastDimLevelWhereSchedulerTeturnedOn : GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvent);
+                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn.HasValue ? lastDimLevelWhereSchedulerTurnedOn : GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvent);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn);
+                                                lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn);
 
                                                 // The generated event goes back on the stack and is
                                                 // handled next. This lets its own sunrise/sunset
@@ -1447,7 +1445,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             {
                                                 DeviceEvent lastEvt = (DeviceEvent)evtStack.Peek();
 
-                                                if (lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
+                                                if (lastEvt.Action.ID == IdConstants.DeviceActionTurnOffId)
                                                 {
 
                                                     DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
@@ -1462,9 +1460,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                         if (curDevice.TurnOffAtSunrise && isBiggerThanSunrise)
                                                         {
                                                             DeviceEvent sunriseEvt;
-                                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                            lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                             evtStack.Push(sunriseEvt);
                                                         }
@@ -1473,9 +1471,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                             // When sunrise handling is skipped, a TURN_ON is
                                                             // added at the next sunset if the next OFF falls
                                                             // after it. Otherwise the sunrise off is created.
-                                                            DateTime ladySunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                                            DateTime sunsetAfterEvent = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                            bool isAfterSunset = lastEvt.Date.CompareTo(ladySunset) > 0;
+                                                            bool isAfterSunset = lastEvt.Date.CompareTo(sunsetAfterEvent) > 0;
                                                             if (curDevice.TurnOnAtSunset && isAfterSunset)
                                                             {
                                                                 DeviceEvent sunsetEvt;
@@ -1483,18 +1481,18 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                                 // remembered level before the debug text is built,
                                                                 // so the text shows the level actually used. It is
                                                                 // reset to null right after.
-                                                                CreateDeviceEventFromTemplateEvt(ladySunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                                CreateDeviceEventFromTemplateEvt(sunsetAfterEvent, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                                lastDimLevelWhereSchedulerTeturnedOn = null;
+                                                                lastDimLevelWhereSchedulerTurnedOn = null;
 
                                                                 evtStack.Push(sunsetEvt);
                                                             }
                                                             else
                                                             {
                                                                 DeviceEvent sunriseEvt;
-                                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                                 evtStack.Push(sunriseEvt);
                                                             }
@@ -1515,9 +1513,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     if (isContained == true)
                                                     {
                                                         DeviceEvent sunriseEvt;
-                                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunriseEvt);
                                                     }
@@ -1538,7 +1536,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     {
                                         DeviceEvent lastEvt = (DeviceEvent)evtStack.Peek();
 
-                                        if (lastEvt.Action.ID == (int)IdConstants.DeviceActionTurnOffId)
+                                        if (lastEvt.Action.ID == IdConstants.DeviceActionTurnOffId)
                                         {
                                             DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
@@ -1550,9 +1548,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 if (curDevice.TurnOffAtSunrise && isBiggerThanSunrise)
                                                 {
                                                     DeviceEvent sunriseEvt;
-                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunriseEvt);
                                                 }
@@ -1564,18 +1562,18 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     if (curDevice.TurnOnAtSunset && isAfterSunset)
                                                     {
                                                         DeviceEvent sunsetEvt;
-                                                        CreateDeviceEventFromTemplateEvt(sunsetAfterEvent, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunsetAfterEvent - Next \"Turn Off\" is scheduled after sunsetAfterEvent.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                        CreateDeviceEventFromTemplateEvt(sunsetAfterEvent, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunsetAfterEvent - Next \"Turn Off\" is scheduled after sunsetAfterEvent.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = null;
+                                                        lastDimLevelWhereSchedulerTurnedOn = null;
 
                                                         evtStack.Push(sunsetEvt);
                                                     }
                                                     else
                                                     {
                                                         DeviceEvent sunriseEvt;
-                                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunriseEvt);
                                                     }
@@ -1591,9 +1589,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             if (isContained == true)
                                             {
                                                 DeviceEvent sunriseEvt;
-                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunriseEvt);
                                             }
@@ -1607,9 +1605,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                     DeviceEvent sunriseEvt;
-                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                     evtStack.Push(sunriseEvt);
                                 }
@@ -1624,28 +1622,28 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             if (evtStack.Count > 0)
                             {
                                 //Create in between the turn on point and to the earliest point
-                                DeviceEvent earlierEvt = (DeviceEvent)evtStack.Peek();
+                                DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
                                 #region The next event is turn off - Add off events
                                 //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
-                                if (earlierEvt.Action.ID == actionOff.ID)
+                                if (nextEvt.Action.ID == actionOff.ID)
                                 {
                                     DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                     // Off compensation applies only when the following OFF lies
                                     // after the next sunrise.
-                                    bool isAfterOn = earlierEvt.Date.CompareTo(sunrise) <= 0;
+                                    bool isAfterOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                     if (isAfterOn == false)
                                     {
-                                        bool isBiggerThanSunrise = earlierEvt.Date.CompareTo(sunrise) > 0;
+                                        bool isBiggerThanSunrise = nextEvt.Date.CompareTo(sunrise) > 0;
 
                                         //Which is called first (always)
                                         if (curDevice.TurnOffAtSunrise && isBiggerThanSunrise)
                                         {
                                             DeviceEvent sunriseEvt;
-                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                            lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                             // The sunrise off is pushed first and the sunset on
                                             // after it. The sunset on is then popped first.
@@ -1658,11 +1656,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                                 // A sunset on is added only when the following OFF
                                                 // lies after the next sunset.
-                                                bool isBeforeSunrise = earlierEvt.Date.CompareTo(nextSunset) > 0;
+                                                bool isBeforeSunrise = nextEvt.Date.CompareTo(nextSunset) > 0;
                                                 if (isBeforeSunrise == true)
                                                 {
                                                     DeviceEvent sunsetEvt;
-                                                    CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                    CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                                     evtStack.Push(sunsetEvt);
                                                 }
@@ -1672,14 +1670,14 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                         {
                                             DateTime nextSunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                            bool isBiggerThanSunset = earlierEvt.Date.CompareTo(nextSunset) > 0;
+                                            bool isBiggerThanSunset = nextEvt.Date.CompareTo(nextSunset) > 0;
 
                                             if (curDevice.TurnOnAtSunset && isBiggerThanSunset)
                                             {
                                                 DeviceEvent sunsetEvt;
-                                                CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunsetEvt);
                                             }
@@ -1690,12 +1688,12 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                 #region The next event is turn on - Make sure off events are created on in-between sunrises
                                 //Iterate and make sure we catch all sunrises
-                                else if (earlierEvt.Action.ID == actionOn.ID)
+                                else if (nextEvt.Action.ID == actionOn.ID)
                                 {
                                     //the on event is one that we've added (between off events for each sunrise) - needed to catch events that occur at the same day
                                     if (curDevice.TurnOffAtSunrise)
                                     {
-                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(earlierEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(nextEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                         bool isBeforeCurrEvt = curEvt.Date.CompareTo(sunrise) <= 0;
                                         // When a later ON follows this ON across at least one
@@ -1703,7 +1701,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                         // and sunset ons.
                                         if (isBeforeCurrEvt == false)
                                         {
-                                            GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref earlierEvt, ref sunEventsCovered);
+                                            GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref nextEvt, ref sunEventsCovered);
                                         }
                                     }
                                 }
@@ -1714,9 +1712,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 //Create a "Turn off" since this is the last event in the queue and if this event is auto generated (by the cal engine), add it as well.
                                 DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
                                 DeviceEvent sunriseEvt;
-                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                 evtStack.Push(sunriseEvt);
                             }
@@ -1727,28 +1725,28 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
                             if (evtStack.Count > 0)
                             {
-                                DeviceEvent earlierEvt = (DeviceEvent)evtStack.Peek();
+                                DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
                                 #region The next event is turn off - Add off events
                                 //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
-                                if (earlierEvt.Action.ID == actionOff.ID)
+                                if (nextEvt.Action.ID == actionOff.ID)
                                 {
                                     if (curDevice.TurnOffAtSunrise)
                                     {
-                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(earlierEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(nextEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                        bool isAfterOn = earlierEvt.Date.CompareTo(sunrise) <= 0;
+                                        bool isAfterOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                         if (isAfterOn == false)
                                         {
-                                            bool isBiggerThanSunrise = earlierEvt.Date.CompareTo(sunrise) > 0;
+                                            bool isBiggerThanSunrise = nextEvt.Date.CompareTo(sunrise) > 0;
 
                                             //Which is called first (always)
                                             if (isBiggerThanSunrise == true)
                                             {
                                                 DeviceEvent sunriseEvt;
-                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunriseEvt);
 
@@ -1757,11 +1755,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 {
                                                     DateTime nextSunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                    bool isBeforeSunrise = earlierEvt.Date.CompareTo(nextSunset) > 0;
+                                                    bool isBeforeSunrise = nextEvt.Date.CompareTo(nextSunset) > 0;
                                                     if (isBeforeSunrise == true)
                                                     {
                                                         DeviceEvent sunsetEvt;
-                                                        CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                        CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                                         evtStack.Push(sunsetEvt);
                                                     }
@@ -1771,14 +1769,14 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             {
                                                 DateTime nextSunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                bool isBiggerThanSunset = earlierEvt.Date.CompareTo(nextSunset) > 0;
+                                                bool isBiggerThanSunset = nextEvt.Date.CompareTo(nextSunset) > 0;
 
                                                 if (curDevice.TurnOnAtSunset && isBiggerThanSunset == true)
                                                 {
                                                     DeviceEvent sunsetEvt;
-                                                    CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                    CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunsetEvt);
                                                 }
@@ -1790,16 +1788,16 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                 #region The next event is turn on - Make sure off events are created on in-between sunrises
                                 //Iterate and make sure we catch all sunrises
-                                else if (earlierEvt.Action.ID == actionOn.ID)
+                                else if (nextEvt.Action.ID == actionOn.ID)
                                 {
                                     if (curDevice.TurnOffAtSunrise)
                                     {
-                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(earlierEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(nextEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                         bool isBeforeCurrEvt = curEvt.Date.CompareTo(sunrise) <= 0;
                                         if (isBeforeCurrEvt == false)
                                         {
-                                            GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref earlierEvt, ref sunEventsCovered);
+                                            GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref nextEvt, ref sunEventsCovered);
                                         }
                                     }
                                 }
@@ -1810,9 +1808,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 //Create a "Turn off" since this is the last event in the queue and if this event is auto generated (by the cal engine), add it as well.
                                 DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
                                 DeviceEvent sunriseEvt;
-                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                 evtStack.Push(sunriseEvt);
                             }
@@ -1826,36 +1824,36 @@ namespace WelreRel.Server.BusinessAccess.Utils
                             //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
                             if (evtStack.Count > 0)
                             {
-                                DeviceEvent earlierEvt = (DeviceEvent)evtStack.Peek();
+                                DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
                                 #region The next event is turn off
                                 //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
-                                if (earlierEvt.Action.ID == actionOff.ID)
+                                if (nextEvt.Action.ID == actionOff.ID)
                                 {
                                     if (curDevice.TurnOffAtSunrise)
                                     {
                                         DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                        bool isAfterOn = earlierEvt.Date.CompareTo(sunrise) <= 0;
+                                        bool isAfterOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                         if (isAfterOn == false)
                                         {
                                             DateTime sunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                            bool isBiggerThanSunset = earlierEvt.Date.CompareTo(sunset) > 0;
+                                            bool isBiggerThanSunset = nextEvt.Date.CompareTo(sunset) > 0;
 
                                             if (isBiggerThanSunset == true && curDevice.TurnOnAtSunset)
                                             {
                                                 DeviceEvent sunsetEvt;
-                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                                 evtStack.Push(sunsetEvt);
                                             }
                                             else
                                             {
                                                 DeviceEvent sunriseEvt;
-                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunriseEvt);
                                             }
@@ -1867,14 +1865,14 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                         {
                                             DateTime sunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                            bool isBiggerThanSunset = earlierEvt.Date.CompareTo(sunset) > 0;
+                                            bool isBiggerThanSunset = nextEvt.Date.CompareTo(sunset) > 0;
 
                                             if (isBiggerThanSunset == true)
                                             {
                                                 DeviceEvent sunsetEvt;
-                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                 evtStack.Push(sunsetEvt);
                                             }
@@ -1885,16 +1883,16 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                 #region The next event is turn on - Make sure off events are created on in-between sunrises
                                 //Iterate and make sure we catch all sunrises
-                                else if (earlierEvt.Action.ID == actionOn.ID)
+                                else if (nextEvt.Action.ID == actionOn.ID)
                                 {
                                     if (curDevice.TurnOffAtSunrise)
                                     {
-                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(earlierEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(nextEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                         bool isBeforeCurrEvt = curEvt.Date.CompareTo(sunrise) <= 0;
                                         if (isBeforeCurrEvt == false)
                                         {
-                                            GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref earlierEvt, ref sunEventsCovered);
+                                            GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref nextEvt, ref sunEventsCovered);
                                         }
                                     }
                                 }
@@ -1907,10 +1905,10 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 DateTime sunset = SunCalcHelper.GetNextSunset( curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                 DeviceEvent sunsetEvt;
-                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn, String.Format("Turn On {0}% at sunset - No more events in stack. Last event was turning off the device when sun was rising.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn, String.Format("Turn On {0}% at sunset - No more events in stack. Last event was turning off the device when sun was rising.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                 //Disable on event going off - does not have a good impact in calc - sunset event after in bakcwards is actually the true sunset.
-                                lastDimLevelWhereSchedulerTeturnedOn = null;
+                                lastDimLevelWhereSchedulerTurnedOn = null;
 
                                 // Only a sunset within one day after toDate is pushed for further
                                 // chaining. The event itself has already been added to toAdd
@@ -1934,7 +1932,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
             {
                 // The event's own on level wins, then the remembered level, then 100. Example:
                 // on@60 gives "60"; an off with nothing remembered gives "100".
-                if (curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId && curEvt.DimLevel != null)
+                if (curEvt.Action.ID == IdConstants.DeviceActionTurnOnId && curEvt.DimLevel != null)
                     return curEvt.DimLevel.Value.ToString(CultureInfo.InvariantCulture);
 
                 if (lastDimLvl == null)
@@ -1948,7 +1946,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
             /// </summary>
             private int GetDimLevelForCompensationEvent(DeviceEvent curEvt, int? lastDimLvl)
             {
-                if (curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId && curEvt.DimLevel != null)
+                if (curEvt.Action.ID == IdConstants.DeviceActionTurnOnId && curEvt.DimLevel != null)
                     return curEvt.DimLevel.Value;
 
                 if (lastDimLvl == null)
@@ -1959,12 +1957,12 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
             internal void GenerateCompensationEventsForEventsWithRules(ref List<DeviceEvent> events, Device curDevice, DateTime fromDate, DateTime toDate, ScheduleCalculationMode calcMode, CoordinateSet coordinates)
             {
-                int? lastDimLevelWhereSchedulerTeturnedOn = null;
+                int? lastDimLevelWhereSchedulerTurnedOn = null;
                 if (!curDevice.TurnOffAtSunrise && !curDevice.TurnOnAtSunset || calcMode == ScheduleCalculationMode.SkipSunCalc || events.Count == 0) return; //Options are not set - No calc genereation required
 
                 //action we might add
-                DeviceAction actionOn = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOnId, IsLightweight = true } };
-                DeviceAction actionOff = new DeviceAction() { ID = (int)IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = (int)IdConstants.DeviceStateOffId, IsLightweight = true } };
+                DeviceAction actionOn = new DeviceAction() { ID = IdConstants.DeviceActionTurnOnId, IsLightweight = true, ResultingState = new DeviceState() { ID = IdConstants.DeviceStateOnId, IsLightweight = true } };
+                DeviceAction actionOff = new DeviceAction() { ID = IdConstants.DeviceActionTurnOffId, IsLightweight = true, ResultingState = new DeviceState() { ID = IdConstants.DeviceStateOffId, IsLightweight = true } };
 
                 //all the sun events within the period (2 weeks)
                 List<SunEventSet> sunEventsCovered = SunCalcHelper.GetSunEventsCoveringPeriod(fromDate.AddDays(-7), toDate.AddDays(7), coordinates);
@@ -2039,9 +2037,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             else
                                             {
                                                 DeviceEvent sunsetEvent;
-                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn.HasValue ? lastDimLevelWhereSchedulerTeturnedOn : GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvent);
+                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn.HasValue ? lastDimLevelWhereSchedulerTurnedOn : GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvent);
 
-                                                lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn);
+                                                lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn);
 
                                                 evtStack.Push(sunsetEvent);
                                             }
@@ -2068,31 +2066,31 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                         if (curDevice.TurnOffAtSunrise && isBiggerThanSunrise)
                                                         {
                                                             DeviceEvent sunriseEvt;
-                                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
                                                             // The remembered dim level is left unchanged here.
                                                             evtStack.Push(sunriseEvt);
                                                         }
                                                         else
                                                         {
-                                                            DateTime ladySunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                                            DateTime sunsetAfterEvent = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                            bool isAfterSunset = lastEvt.Date.CompareTo(ladySunset) > 0;
+                                                            bool isAfterSunset = lastEvt.Date.CompareTo(sunsetAfterEvent) > 0;
                                                             if (curDevice.TurnOnAtSunset && isAfterSunset)
                                                             {
                                                                 DeviceEvent sunsetEvt;
-                                                                CreateDeviceEventFromTemplateEvt(ladySunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                                CreateDeviceEventFromTemplateEvt(sunsetAfterEvent, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                                lastDimLevelWhereSchedulerTeturnedOn = null;
+                                                                lastDimLevelWhereSchedulerTurnedOn = null;
 
                                                                 evtStack.Push(sunsetEvt);
                                                             }
                                                             else
                                                             {
                                                                 DeviceEvent sunriseEvt;
-                                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                                lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                                lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                                 evtStack.Push(sunriseEvt);
                                                             }
@@ -2110,9 +2108,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     if (isContained == true)
                                                     {
                                                         DeviceEvent sunriseEvt;
-                                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunriseEvt);
                                                     }
@@ -2142,9 +2140,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     if (curDevice.TurnOffAtSunrise && isBiggerThanSunrise)
                                                     {
                                                         DeviceEvent sunriseEvt;
-                                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunriseEvt);
                                                     }
@@ -2156,18 +2154,18 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                         if (curDevice.TurnOnAtSunset && isAfterSunset)
                                                         {
                                                             DeviceEvent sunsetEvt;
-                                                            CreateDeviceEventFromTemplateEvt(sunsetAfterEvent, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunsetAfterEvent - Next \"Turn Off\" is scheduled after sunsetAfterEvent.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                            CreateDeviceEventFromTemplateEvt(sunsetAfterEvent, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunsetAfterEvent - Next \"Turn Off\" is scheduled after sunsetAfterEvent.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                            lastDimLevelWhereSchedulerTeturnedOn = null;
+                                                            lastDimLevelWhereSchedulerTurnedOn = null;
 
                                                             evtStack.Push(sunsetEvt);
                                                         }
                                                         else
                                                         {
                                                             DeviceEvent sunriseEvt;
-                                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                            lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                            lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                             evtStack.Push(sunriseEvt);
                                                         }
@@ -2183,9 +2181,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 if (isContained == true)
                                                 {
                                                     DeviceEvent sunriseEvt;
-                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunriseEvt);
                                                 }
@@ -2197,9 +2195,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                         DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                         DeviceEvent sunriseEvt;
-                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                        CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                        lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                         evtStack.Push(sunriseEvt);
                                     }
@@ -2210,18 +2208,18 @@ namespace WelreRel.Server.BusinessAccess.Utils
                         {
                             if (evtStack.Count > 0)
                             {
-                                DeviceEvent earlierEvt = (DeviceEvent)evtStack.Peek();
+                                DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
                                 #region The next event is turn off - We no nothing happend in between the two events due to SmartSwitch conditions,
                                 // Two consecutive OFFs get nothing in between.
-                                if (earlierEvt.Action.ID == actionOff.ID)
+                                if (nextEvt.Action.ID == actionOff.ID)
                                 {
                                     //We (should) know that nothing happend in between these two events. Therefor we Theroetically dont need to add an TurnOff event. Waiting for test cases. 
                                 }
                                 #endregion
 
                                 #region Turn on event - Make sure off event gets included before the turn on if its before an off event
-                                else if (earlierEvt.Action.ID == actionOn.ID)
+                                else if (nextEvt.Action.ID == actionOn.ID)
                                 {
                                     //The only case where this is relevant since the dimlevels might have been messed up. Only add offevent after the specific on event
                                     if (curDevice.TurnOffAtSunrise)
@@ -2233,7 +2231,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                         bool isBeforeEvt = curEvt.Date.CompareTo(sunrise) <= 0;
                                         if (isBeforeEvt == false)
                                         {
-                                            GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref earlierEvt, ref sunEventsCovered);
+                                            GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref nextEvt, ref sunEventsCovered);
                                         }
                                     }
                                 }
@@ -2244,7 +2242,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 //Create a "Turn off" since this is the last event in the queue and if this event is auto generated (by the cal engine), add it as well.
                                 DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
                                 DeviceEvent sunriseEvt;
-                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
                                 // The remembered dim level is not updated after this final off.
                                 evtStack.Push(sunriseEvt);
                             }
@@ -2262,28 +2260,28 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 if (evtStack.Count > 0)
                                 {
                                     //Create in between the turn on point and to the earliest point
-                                    DeviceEvent earlierEvt = (DeviceEvent)evtStack.Peek();
+                                    DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
                                     #region The next event is turn off - Add off events
                                     //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
-                                    if (earlierEvt.Action.ID == actionOff.ID)
+                                    if (nextEvt.Action.ID == actionOff.ID)
                                     {
                                         if (curDevice.TurnOffAtSunrise)
                                         {
                                             DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                            bool isAfterOn = earlierEvt.Date.CompareTo(sunrise) <= 0;
+                                            bool isAfterOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                             if (isAfterOn == false)
                                             {
-                                                bool isBiggerThanSunrise = earlierEvt.Date.CompareTo(sunrise) > 0;
+                                                bool isBiggerThanSunrise = nextEvt.Date.CompareTo(sunrise) > 0;
 
                                                 //Which is called first (always)
                                                 if (curDevice.TurnOffAtSunrise && isBiggerThanSunrise)
                                                 {
                                                     DeviceEvent sunriseEvt;
-                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunriseEvt);
 
@@ -2292,11 +2290,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                     {
                                                         DateTime nextSunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                        bool isBeforeSunrise = earlierEvt.Date.CompareTo(nextSunset) > 0;
+                                                        bool isBeforeSunrise = nextEvt.Date.CompareTo(nextSunset) > 0;
                                                         if (isBeforeSunrise == true)
                                                         {
                                                             DeviceEvent sunsetEvt;
-                                                            CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                            CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                                             evtStack.Push(sunsetEvt);
                                                         }
@@ -2306,14 +2304,14 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 {
                                                     DateTime nextSunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                    bool isBiggerThanSunset = earlierEvt.Date.CompareTo(nextSunset) > 0;
+                                                    bool isBiggerThanSunset = nextEvt.Date.CompareTo(nextSunset) > 0;
 
                                                     if (curDevice.TurnOnAtSunset && isBiggerThanSunset)
                                                     {
                                                         DeviceEvent sunsetEvt;
-                                                        CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                        CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                        lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                        lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                         evtStack.Push(sunsetEvt);
                                                     }
@@ -2325,17 +2323,17 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                     #region The next event is turn on - Make sure off events are created on in-between sunrises
                                     //Iterate and make sure we catch all sunrises
-                                    else if (earlierEvt.Action.ID == actionOn.ID)
+                                    else if (nextEvt.Action.ID == actionOn.ID)
                                     {
                                         //the on event is one that we've added (between off events for each sunrise) - needed to catch events that occur at the same day
                                         if (curDevice.TurnOffAtSunrise)
                                         {
-                                            DateTime sunrise = SunCalcHelper.GetNextSunrise(earlierEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                            DateTime sunrise = SunCalcHelper.GetNextSunrise(nextEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                             bool isBeforeCurrEvt = curEvt.Date.CompareTo(sunrise) <= 0;
                                             if (!isBeforeCurrEvt)
                                             {
-                                                GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref earlierEvt, ref sunEventsCovered);
+                                                GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref nextEvt, ref sunEventsCovered);
                                             }
                                         }
                                     }
@@ -2346,9 +2344,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     //Create a "Turn off" since this is the last event in the queue and if this event is auto generated (by the cal engine), add it as well.
                                     DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
                                     DeviceEvent sunriseEvt;
-                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                     evtStack.Push(sunriseEvt);
                                 }
@@ -2359,11 +2357,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 if (evtStack.Count > 0)
                                 {
                                     //Create in between the turn on point and to the earliest point
-                                    DeviceEvent earlierEvt = (DeviceEvent)evtStack.Peek();
+                                    DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
                                     #region The next event is turn off - Add off events
                                     //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
-                                    if (earlierEvt.Action.ID == actionOff.ID)
+                                    if (nextEvt.Action.ID == actionOff.ID)
                                     {
                                         if (curDevice.TurnOffAtSunrise)
                                         {
@@ -2372,17 +2370,17 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             // Only a sunset on is added here, and only when the
                                             // next OFF lies after both the next sunrise and the
                                             // next sunset.
-                                            bool isAfterOn = earlierEvt.Date.CompareTo(sunrise) <= 0;
+                                            bool isAfterOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                             if (isAfterOn == false)
                                             {
                                                 //Add the turnon away
                                                 DateTime nextSunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                bool isBeforeSunrise = earlierEvt.Date.CompareTo(nextSunset) > 0;
+                                                bool isBeforeSunrise = nextEvt.Date.CompareTo(nextSunset) > 0;
                                                 if (isBeforeSunrise == true)
                                                 {
                                                     DeviceEvent sunsetEvt;
-                                                    CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                    CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                                     evtStack.Push(sunsetEvt);
                                                 }
@@ -2395,11 +2393,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             {
                                                 DateTime nextSunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                bool isBeforeSunrise = earlierEvt.Date.CompareTo(nextSunset) > 0;
+                                                bool isBeforeSunrise = nextEvt.Date.CompareTo(nextSunset) > 0;
                                                 if (isBeforeSunrise == true)
                                                 {
                                                     DeviceEvent sunsetEvt;
-                                                    CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                    CreateDeviceEventFromTemplateEvt(nextSunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                                     evtStack.Push(sunsetEvt);
                                                 }
@@ -2411,16 +2409,16 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                     #region The next event is turn on - Make sure off events are created on in-between sunrises
                                     //Iterate and make sure we catch all sunrises
-                                    else if (earlierEvt.Action.ID == actionOn.ID)
+                                    else if (nextEvt.Action.ID == actionOn.ID)
                                     {
                                         if (curDevice.TurnOffAtSunrise)
                                         {
-                                            DateTime sunrise = SunCalcHelper.GetNextSunrise(earlierEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                            DateTime sunrise = SunCalcHelper.GetNextSunrise(nextEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                             bool isBeforeCurrEvt = curEvt.Date.CompareTo(sunrise) <= 0;
                                             if (isBeforeCurrEvt == false)
                                             {
-                                                GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref earlierEvt, ref sunEventsCovered);
+                                                GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref nextEvt, ref sunEventsCovered);
                                             }
                                         }
                                     }
@@ -2431,9 +2429,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     //Create a "Turn off" since this is the last event in the queue and if this event is auto generated (by the cal engine), add it as well.
                                     DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
                                     DeviceEvent sunriseEvt;
-                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                     evtStack.Push(sunriseEvt);
                                 }
@@ -2449,36 +2447,36 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
                                 if (evtStack.Count > 0)
                                 {
-                                    DeviceEvent earlierEvt = (DeviceEvent)evtStack.Peek();
+                                    DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
                                     #region The next event is turn off
                                     //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
-                                    if (earlierEvt.Action.ID == actionOff.ID)
+                                    if (nextEvt.Action.ID == actionOff.ID)
                                     {
                                         if (curDevice.TurnOffAtSunrise)
                                         {
                                             DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                            bool isAfterOn = earlierEvt.Date.CompareTo(sunrise) <= 0;
+                                            bool isAfterOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                             if (isAfterOn == false)
                                             {
                                                 DateTime sunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                bool isBiggerThanSunset = earlierEvt.Date.CompareTo(sunset) > 0;
+                                                bool isBiggerThanSunset = nextEvt.Date.CompareTo(sunset) > 0;
 
                                                 if (isBiggerThanSunset && curDevice.TurnOnAtSunset)
                                                 {
                                                     DeviceEvent sunsetEvt;
-                                                    CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                    CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                                     evtStack.Push(sunsetEvt);
                                                 }
                                                 else
                                                 {
                                                     DeviceEvent sunriseEvt;
-                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunriseEvt);
                                                 }
@@ -2490,14 +2488,14 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                             {
                                                 DateTime sunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                                bool isBiggerThanSunset = earlierEvt.Date.CompareTo(sunset) > 0;
+                                                bool isBiggerThanSunset = nextEvt.Date.CompareTo(sunset) > 0;
 
                                                 if (isBiggerThanSunset == true)
                                                 {
                                                     DeviceEvent sunsetEvt;
-                                                    CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                    CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, curEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunset.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
-                                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                                     evtStack.Push(sunsetEvt);
                                                 }
@@ -2508,16 +2506,16 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                     #region The next event is turn on - Make sure off events are created on in-between sunrises
                                     //Iterate and make sure we catch all sunrises
-                                    else if (earlierEvt.Action.ID == actionOn.ID)
+                                    else if (nextEvt.Action.ID == actionOn.ID)
                                     {
                                         if (curDevice.TurnOffAtSunrise)
                                         {
-                                            DateTime sunrise = SunCalcHelper.GetNextSunrise(earlierEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                            DateTime sunrise = SunCalcHelper.GetNextSunrise(nextEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                             bool isBeforeCurrEvt = curEvt.Date.CompareTo(sunrise) <= 0;
                                             if (isBeforeCurrEvt == false)
                                             {
-                                                GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref earlierEvt, ref sunEventsCovered);
+                                                GenerateCompensationEventsBetweenDeviceEvents(ref toAdd, coordinates, ref curDevice, ref curEvt, ref nextEvt, ref sunEventsCovered);
                                             }
                                         }
                                     }
@@ -2528,9 +2526,9 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                     //Create a "Turn off" since this is the last event in the queue and if this event is auto generated (by the cal engine), add it as well.
                                     DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
                                     DeviceEvent sunriseEvt;
-                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
 
-                                    lastDimLevelWhereSchedulerTeturnedOn = curEvt.Action.ID == (int)IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
+                                    lastDimLevelWhereSchedulerTurnedOn = curEvt.Action.ID == IdConstants.DeviceActionTurnOnId ? curEvt.DimLevel : null;
 
                                     evtStack.Push(sunriseEvt);
                                 }
@@ -2540,11 +2538,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
                         {
                             if (evtStack.Count > 0)
                             {
-                                DeviceEvent earlierEvt = (DeviceEvent)evtStack.Peek();
+                                DeviceEvent nextEvt = (DeviceEvent)evtStack.Peek();
 
                                 #region The next event is turn on
                                 //Create in between the sun rising if and only if sunrise has the option enabled and the sunrise is before the latter generated event
-                                if (earlierEvt.Action.ID == actionOn.ID)
+                                if (nextEvt.Action.ID == actionOn.ID)
                                 {
                                     //We (should) know that nothing happend in between these two events. Therefor we Theroetically dont need to add an TurnOff event. Waiting for test cases.
                                     if (curDevice.TurnOffAtSunrise)
@@ -2552,20 +2550,20 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                         //Find the next sunrise to the current off event and add it according to the specified +/- minutes.
                                         DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                        bool isAfterOn = earlierEvt.Date.CompareTo(sunrise) <= 0;
+                                        bool isAfterOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                         if (isAfterOn == false)
                                         {
                                             DateTime sunset = SunCalcHelper.GetNextSunset(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
-                                            bool isBiggerThanSunset = earlierEvt.Date.CompareTo(sunset) > 0;
+                                            bool isBiggerThanSunset = nextEvt.Date.CompareTo(sunset) > 0;
 
                                             if (isBiggerThanSunset && curDevice.TurnOnAtSunset)
                                             {
                                                 DeviceEvent sunsetEvt;
-                                                // This sunset on is built from earlierEvt, so it
+                                                // This sunset on is built from nextEvt, so it
                                                 // takes the following event's ID and flags, not
                                                 // curEvt's.
-                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, earlierEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTeturnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTeturnedOn)), out sunsetEvt);
+                                                CreateDeviceEventFromTemplateEvt(sunset, ref toAdd, nextEvt, curDevice, actionOn, lastDimLevelWhereSchedulerTurnedOn = GetDimLevelForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn), String.Format("Turn On {0}% at sunset - Next \"Turn Off\" is scheduled after sunrise.", GetDimLevelStringForCompensationEvent(curEvt, lastDimLevelWhereSchedulerTurnedOn)), out sunsetEvt);
 
                                                 evtStack.Push(sunsetEvt);
                                             }
@@ -2576,7 +2574,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                                 if (curEvt.Date.CompareTo(sunrise.AddMinutes(1)) > 0) //+1 minute interval
                                                 {
                                                     DeviceEvent sunriseEvt;
-                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
+                                                    CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next \"Turn Off\" is scheduled after sunrise.", out sunriseEvt);
 
                                                     evtStack.Push(sunriseEvt);
                                                 }
@@ -2586,7 +2584,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 }
 
                                 //And: Make sure the turn off event comes with the turn off event as well
-                                else if (earlierEvt.Action.ID == actionOff.ID)
+                                else if (nextEvt.Action.ID == actionOff.ID)
                                 {
                                     //We (should) know that nothing happend in between these two events. Therefor we Theroetically dont need to add an TurnOff event. Waiting for test cases.
                                     if (curDevice.TurnOffAtSunrise)
@@ -2595,11 +2593,11 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                         // A sunrise off is added when the following OFF lies after
                                         // the next sunrise.
-                                        bool isBeforeOn = earlierEvt.Date.CompareTo(sunrise) <= 0;
+                                        bool isBeforeOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                         if (isBeforeOn == false)
                                         {
                                             DeviceEvent sunriseEvt;
-                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off at sunrise - Next event is \"Turn On\" is scheduled after sunrise.", out sunriseEvt);
+                                            CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off at sunrise - Next event is \"Turn On\" is scheduled after sunrise.", out sunriseEvt);
 
                                             evtStack.Push(sunriseEvt);
                                         }
@@ -2613,7 +2611,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 //Create a "Turn off" since this is the last event in the queue and if this event is auto generated (by the cal engine), add it as well.
                                 DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
                                 DeviceEvent sunriseEvt;
-                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTeturnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
+                                CreateDeviceEventFromTemplateEvt(sunrise, ref toAdd, curEvt, curDevice, actionOff, lastDimLevelWhereSchedulerTurnedOn, "Turn Off - No more events in stack. Last event was turning on the event when the sun rises.", out sunriseEvt);
                                 // Pushed without updating the remembered dim level, as in the off
                                 // branch.
                                 evtStack.Push(sunriseEvt);

@@ -24,8 +24,6 @@ namespace WelreRel.Server.BusinessAccess.Utils
             if(access == null)
                 access = BusinessInstances.SystemSetting;
 
-            CoordinateSet retVal;
-
             Common.Entities.SystemSetting setting = access.GetSystemSettingByName("CurrentLocationCoord");
 
             // Returns null rather than throwing when the setting is absent or has no value.
@@ -33,8 +31,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                 return null;
 
             // A value that is not a string reaches the constructor as null.
-            retVal = new CoordinateSet(setting.Value as string);
-            return retVal;
+            return new CoordinateSet(setting.Value as string);
         }
     }
 }

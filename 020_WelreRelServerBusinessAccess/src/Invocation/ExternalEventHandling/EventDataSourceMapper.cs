@@ -245,9 +245,9 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
                     // Duplicate parameter names in the event can each count, so the total may
                     // reach the required count without every entry matching.
                     int matchCount =
-                            (from paramList in nre.Parameters
-                             join requiredToMatch in tds.RequiredToMatch on paramList.Name equals requiredToMatch.Key
-                             where paramList.Value != null && paramList.Value.Equals(requiredToMatch.Value)
+                            (from parameter in nre.Parameters
+                             join requiredToMatch in tds.RequiredToMatch on parameter.Name equals requiredToMatch.Key
+                             where parameter.Value != null && parameter.Value.Equals(requiredToMatch.Value)
                              select 1)
                              .Count();
 

@@ -7,6 +7,7 @@ using WelreRel.Common;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.Helpers;
+using WelreRel.Common.Server;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.Monitoring;
 
@@ -26,11 +27,11 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
         private readonly DataCollection.DataSourceAccess.DataSourceEntity _dataSourceAccess;
         private readonly DataCollection.DataSourceAccess.DataSourceValueEntity _dataSourceValueAccess;
 
-        private static readonly DeviceState DeviceStateOff = new DeviceState { ID = 1, IsLightweight = true };
-        private static readonly DeviceState DeviceStateOn = new DeviceState { ID = 2, IsLightweight = true };
-        private static readonly DeviceAction DeviceActionOff = new DeviceAction { ID = 1, IsLightweight = true };
-        private static readonly DeviceAction DeviceActionOn = new DeviceAction { ID = 2, IsLightweight = true };
-        private static readonly DeviceMode DeviceModeSemiAuto = new DeviceMode { ID = 3, IsLightweight = true };
+        private static readonly DeviceState DeviceStateOff = new DeviceState { ID = IdConstants.DeviceStateOffId, IsLightweight = true };
+        private static readonly DeviceState DeviceStateOn = new DeviceState { ID = IdConstants.DeviceStateOnId, IsLightweight = true };
+        private static readonly DeviceAction DeviceActionOff = new DeviceAction { ID = IdConstants.DeviceActionTurnOffId, IsLightweight = true };
+        private static readonly DeviceAction DeviceActionOn = new DeviceAction { ID = IdConstants.DeviceActionTurnOnId, IsLightweight = true };
+        private static readonly DeviceMode DeviceModeSemiAuto = new DeviceMode { ID = IdConstants.DeviceModeSemiAutoId, IsLightweight = true };
 
         public event EventHandler<ProcessingQueueEventArgs> EventEnqueued;
 
@@ -586,10 +587,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
 
         private string GetNativeIdFromEvent(NativeDeviceEvent evt)
         {
-            string nativeId = (string.IsNullOrEmpty(evt.NativeID))
-                                  ? evt.Device == null ? null : evt.Device.NativeID
-                                  : evt.NativeID;
-            return nativeId;
+            return (string.IsNullOrEmpty(evt.NativeID)) ? evt.Device == null ? null : evt.Device.NativeID : evt.NativeID;
         }
 
         private bool IsBouncingEvent(NativeDeviceEvent entry, Device device)

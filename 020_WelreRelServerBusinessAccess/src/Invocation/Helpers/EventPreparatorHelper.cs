@@ -3,6 +3,7 @@ using System.Linq;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Abstract;
 using WelreRel.Common.Helpers;
+using WelreRel.Common.Server;
 using System;
 using System.Globalization;
 
@@ -129,7 +130,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
         /// </summary>
         private static DeviceActionEntry GetDeviceActionEntryFromAction(DeviceAction action, Device device, LoopSourceType loopSource, string evtSource, ActionType type,int? dimLvl,ActionMetadata metadata)
         {
-            DeviceActionEntry entry = new DeviceActionEntry()
+            return new DeviceActionEntry()
             {
                 Action = action,
                 Device = device,
@@ -138,7 +139,6 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
                 Type = type,
                 DimLevel = dimLvl                
             };
-            return entry;
         }
 
         /// <summary>
@@ -152,7 +152,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
             if (type.Category == DeviceTypeCategory.Dynamic || type.Category == DeviceTypeCategory.CodeSwitch)
                 return false;
 
-            return (device.Features.Contains(DeviceFeature.NativeReceivable) || device.Features.Contains(DeviceFeature.DimPercent)) && action.ID == 2;
+            return (device.Features.Contains(DeviceFeature.NativeReceivable) || device.Features.Contains(DeviceFeature.DimPercent)) && action.ID == IdConstants.DeviceActionTurnOnId;
         }
 
         /// <summary>
@@ -164,11 +164,11 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
 
             if (device.Features.Contains(DeviceFeature.NativeReceivable) || device.Features.Contains(DeviceFeature.DimPercent))
             {
-                if (action.ID == 2)
+                if (action.ID == IdConstants.DeviceActionTurnOnId)
                 {
                     //remote turn on action -> simulate preceding turn off 
-                    DeviceAction offAction = new DeviceAction() { ID = 1, IsLightweight = true, Name="Turn Off" };
-                    offAction.ResultingState = new DeviceState() { ID = 1, IsLightweight = true };
+                    DeviceAction offAction = new DeviceAction() { ID = IdConstants.DeviceActionTurnOffId, IsLightweight = true, Name="Turn Off" };
+                    offAction.ResultingState = new DeviceState() { ID = IdConstants.DeviceStateOffId, IsLightweight = true };
 
                     if (device.SendCount != null && device.SendCount > 0)
                         sendCount = device.SendCount.Value;

@@ -144,8 +144,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
                 if(values != null && values.Count > 0) 
                 {
                     // Picks the newest value timestamp among the brokered values.
-                    DateTime latest = values.OrderByDescending(v => v.Timestamp).Select(v => v.Timestamp).First();
-                    return latest;
+                    return values.OrderByDescending(v => v.Timestamp).Select(v => v.Timestamp).First();
                 }
                 else return DateTime.MinValue;
             }

@@ -5,6 +5,7 @@ using WelreRel.Server.BusinessAccess.DataCollection;
 using WelreRel.Common.Entities;
 using WelreRel.Common.EntityMapping;
 using WelreRel.Common.Helpers;
+using WelreRel.Common.Server;
 using System.Linq;
 using WelreRel.Server.DataAccess;
 
@@ -114,7 +115,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
       if (timeLineAsStack.Count == 0)
       {
         // A device with no past entries is reported as state id 1, which is the id used for Off.
-        var returnValue = new DeviceStateContainer { DimLevel = null, Forced = false, GeneratedBy = new List<EntityMetadataContainer>(), State = new DeviceState { ID = 1, IsLightweight = true }, Metadata = ActionMetadata.Timeline };
+        var returnValue = new DeviceStateContainer { DimLevel = null, Forced = false, GeneratedBy = new List<EntityMetadataContainer>(), State = new DeviceState { ID = IdConstants.DeviceStateOffId, IsLightweight = true }, Metadata = ActionMetadata.Timeline };
 
         if (VerboseLogging)
         {
@@ -759,13 +760,13 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
       if (withRuleSetsCounter == 0)
         return true;
 
-      // The literal 1 is the id of OffState. Off entries, and On entries that have at least one
+      // DeviceStateOffId is the id of OffState. Off entries, and On entries that have at least one
       // rule-free generator, may control the state. An On entry whose generators are all
       // rule-bound may not.
-      if (curEntryState != 1 && withRuleSetsCounter > 0)
+      if (curEntryState != IdConstants.DeviceStateOffId && withRuleSetsCounter > 0)
         return true;
 
-      if (curEntryState == 1 && (withRuleSetsCounter == 0 || withoutRuleSetsCounter > 0))
+      if (curEntryState == IdConstants.DeviceStateOffId && (withRuleSetsCounter == 0 || withoutRuleSetsCounter > 0))
       {
         return true;
       }
@@ -881,8 +882,8 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Helpers
     /// locking, so all access shares one instance.
     /// </summary>
     private static readonly Hashtable Timeline = new Hashtable();
-    private static readonly DeviceState OffState = new DeviceState { ID = 1, Name = "Off" };
-    private static readonly DeviceState OnState = new DeviceState { ID = 2, Name = "On" };
+    private static readonly DeviceState OffState = new DeviceState { ID = IdConstants.DeviceStateOffId, Name = "Off" };
+    private static readonly DeviceState OnState = new DeviceState { ID = IdConstants.DeviceStateOnId, Name = "On" };
 
     #endregion
 

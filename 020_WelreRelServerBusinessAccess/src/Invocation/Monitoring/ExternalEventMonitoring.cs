@@ -212,10 +212,9 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring
             bool rfxComRawEvents = GetSystemSettingBoolValue("RFXComCallbackRawEnabled", true);
             if (rfxComRawEvents) 
             {
-                RFXComRawEventHandler x = RFXComRawEventOccurred;
                 // The listener is registered before Connect so events arriving right after
                 // connecting are not missed.
-                RFXComWrapper.Instance.RegisterRawEventListener(x);
+                RFXComWrapper.Instance.RegisterRawEventListener(RFXComRawEventOccurred);
             }
 
             // read settings, figure out what to connect to and connect!

@@ -108,7 +108,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 						DateTime timestamp = GetTimestamp(evtData);
 						string value = evtData["Value"];
 						
-						var dsv = new DataSourceValue
+						return new DataSourceValue
 						{
 							AdditionalData = "Provided by plugin",
 							DataSourceID = ds.ID,
@@ -117,8 +117,6 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 							Timestamp = timestamp,
 							Value = value
 						};
-
-						return dsv;
 					}
 			}
 
