@@ -246,10 +246,12 @@ namespace WelreRel.Common.Entities
 			// If there are rules or rulesets in the rule set string
 			if(ruleSetString.Length > 0)
 			{
+				// The nested rule sets follow the rules of this level.
+				int indexOfNestedRuleSets = ruleSetString.IndexOf(RULE_SET__START__BEGIN_TAG);
 				// If these are rules parse the rules
 				if(haveRules)
 				{
-					String ruleString = haveRuleSets ? ruleSetString.Substring(0, ruleSetString.IndexOf(RULE_SET__START__BEGIN_TAG)) : ruleSetString;
+					String ruleString = haveRuleSets ? ruleSetString.Substring(0, indexOfNestedRuleSets) : ruleSetString;
 					String[] ruleStrings = EntityRule.GetRuleStringsAtCurrentLevel(ruleString);
 					List<EntityRule> rules = new List<EntityRule>();
 					for(int i = 0; i < ruleStrings.Length; i++)
@@ -261,7 +263,7 @@ namespace WelreRel.Common.Entities
 				// if these are rulesets parse the rule sets
 				if(haveRuleSets)
 				{
-					String[] ruleSetStrings = GetRuleSetStringsAtCurrentLevel(ruleSetString.Substring(ruleSetString.IndexOf(RULE_SET__START__BEGIN_TAG)));
+					String[] ruleSetStrings = GetRuleSetStringsAtCurrentLevel(ruleSetString.Substring(indexOfNestedRuleSets));
 					List<EntityRuleSet> ruleSets = new List<EntityRuleSet>();
 					for(int i = 0; i < ruleSetStrings.Length; i++)
 					{
