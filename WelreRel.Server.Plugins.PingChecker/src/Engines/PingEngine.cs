@@ -110,8 +110,6 @@ namespace WelreRel.Server.Plugins.PingChecker.Engines
                 string Out = sr.ReadToEnd();
 
                 result = System.Text.Encoding.UTF8.GetBytes(Out);
-                resp.Close();
-                sr.Close();
             }
             return result;
         }
