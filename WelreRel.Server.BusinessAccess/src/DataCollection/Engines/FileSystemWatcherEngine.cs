@@ -416,8 +416,6 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
                     if (timeDifference < duplicateLimit)
                         return false;
-
-                    return true;
                 }
                 return true;
             }
