@@ -212,38 +212,31 @@ namespace WelreRel.Server.Plugins.RESTSlaveCollector
         private string Post(string url, Object data)
         {
             string retVal = null;
-            try
-            {
-                MemoryStream memoryStream1 = new MemoryStream();
-                DataContractSerializer serializer = new DataContractSerializer(data.GetType());
-                serializer.WriteObject(memoryStream1, data);
-                memoryStream1.Position = 0;
+            MemoryStream memoryStream1 = new MemoryStream();
+            DataContractSerializer serializer = new DataContractSerializer(data.GetType());
+            serializer.WriteObject(memoryStream1, data);
+            memoryStream1.Position = 0;
 
-                byte[] b1 = memoryStream1.ToArray();
+            byte[] b1 = memoryStream1.ToArray();
 
-                System.Net.HttpWebRequest request = GetWebRequest(url);
-                request.Method = "POST";
-                // The body is DataContract XML, sent as such.
-                request.ContentType = "application/xml";
-                request.ContentLength = b1.Length;
-                System.IO.Stream newStream = request.GetRequestStream();
+            System.Net.HttpWebRequest request = GetWebRequest(url);
+            request.Method = "POST";
+            // The body is DataContract XML, sent as such.
+            request.ContentType = "application/xml";
+            request.ContentLength = b1.Length;
+            System.IO.Stream newStream = request.GetRequestStream();
 
-                newStream.Write(b1, 0, b1.Length);
-                newStream.Close();
+            newStream.Write(b1, 0, b1.Length);
+            newStream.Close();
 
-                HttpWebResponse response = (HttpWebResponse)request.GetResponse();
-                Stream responseStream = response.GetResponseStream();
-                StreamReader myStreamReader = new StreamReader(responseStream);
+            HttpWebResponse response = (HttpWebResponse)request.GetResponse();
+            Stream responseStream = response.GetResponseStream();
+            StreamReader myStreamReader = new StreamReader(responseStream);
 
-                retVal = myStreamReader.ReadToEnd();
+            retVal = myStreamReader.ReadToEnd();
 
-                memoryStream1.Close();
-                memoryStream1.Dispose();
-            }
-            catch (System.Exception webException)
-            {
-                throw;
-            }
+            memoryStream1.Close();
+            memoryStream1.Dispose();
             return retVal;
         }
 
