@@ -298,10 +298,11 @@ namespace WelreRel.Server.BusinessAccess
 
                     // The links are removed through DeleteScheduleDeviceConnection, so each
                     // device's mode is re-evaluated as it leaves the schedule.
-                    Device[] schedulesDevices = access.GetDevicesByScheduleId(scheduleId);
+                    Device[] schedulesDevices = access.IsGroupSchedule(scheduleId) ? BusinessInstances.GroupSchedule.GetDevicesByGroupScheduleId(scheduleId) : access.GetDevicesByScheduleId(scheduleId);
                     foreach (Device curDevice in schedulesDevices) {
-                        // The device ID comes from the devices GetDevicesByScheduleId returns.
-                        // That list holds only devices that exist and are supported.
+                        // The device ID comes from the devices GetDevicesByScheduleId (or, for a
+                        // group schedule, GetDevicesByGroupScheduleId) returns. That list holds
+                        // only devices that exist and are supported.
                         result = result && scheduleDeviceAccess.DeleteScheduleDeviceConnection(scheduleId, curDevice.ID);
                     }
                     // Delete any rules bound to this schedule
@@ -404,7 +405,7 @@ namespace WelreRel.Server.BusinessAccess
             /// <summary>Deletes the specified group schedule. Any relations to devices will be lost when a group schedule is deleted. Make sure desired device connections are backed up. Also, Note that a group schedule needs to be removed from any related rule (mode) prior to invoking this method.</summary>
             /// <param name="id"></param>
             /// <returns></returns>
-            public new bool DeleteScheduleById(int id)
+            public override bool DeleteScheduleById(int id)
             {
                 bool wasDeleted = false;
 
@@ -447,9 +448,8 @@ namespace WelreRel.Server.BusinessAccess
                     }
                 }
 
-                // Inside the base method, this.DeleteScheduleById binds to ScheduleEntity's
-                // virtual method. The method here hides it with new and does not override it, so
-                // the base version is the one that runs.
+                // Inside the base method, this.DeleteScheduleById runs the override in this class,
+                // so the group schedule marker is the one updated.
                 result = result? base.DeleteScheduleByIdWithOptions(scheduleId, option):false;
                 return result;
             }

@@ -444,6 +444,9 @@ namespace WelreRel.Server.BusinessAccess
                     // Cache update and the side effects below run only after the row is stored. A
                     // failed save skips them but still reaches the finally block.
                     SettingsPool.Update(ref s);
+                    // Raised only once the row is stored, so a refused or failed save raises no
+                    // saved event.
+                    FireEntitySaved(s, (newObject) ? EntityStorageOperation.New : EntityStorageOperation.Update);
 
                     if ("LicenseKey".Equals(s.Name)) StaticStore.LicenseKeyJustSavedToStore = true;
                     else if ("RESTServicePort".Equals(s.Name))
@@ -488,8 +491,6 @@ namespace WelreRel.Server.BusinessAccess
                     // Send event-trigger (condition is reevaluated if settings has changed).
                     //
                     InvocationEvalStateHelper.ForceEval();
-
-                    FireEntitySaved(s, (newObject) ? EntityStorageOperation.New : EntityStorageOperation.Update);
                 }
             }
 
@@ -821,7 +822,7 @@ namespace WelreRel.Server.BusinessAccess
                 // A null Year comes back as an empty Nullable. Together with Month, this lets a
                 // definition apply every year.
                 c.Year = (dr.IsCalendarDateDefinitionYearNull()) ? new Nullable<int>() : dr.CalendarDateDefinitionYear;
-                c.Month = (dr.CalendarDateDefinitionMonth);
+                c.Month = (dr.IsCalendarDateDefinitionMonthNull()) ? new Nullable<int>() : dr.CalendarDateDefinitionMonth;
                 c.Day = dr.CalendarDateDefinitionDay;
                 c.TypeOfDay = (TypeOfDay)Enum.Parse(typeof(TypeOfDay), dr.CalendarDateDefinitionTypeOfDay);
                 c.IsLightweight = false;

@@ -224,16 +224,17 @@ namespace WelreRel.Server.BusinessAccess
 				}
 				else
 				{
-					// A new ID is one above the highest pooled ID, e.g. pooled IDs 3 and 7 give 8;
-					// an empty pool gives 1.
-					if (_states.Count == 0)
+					// A new ID is one above the highest known ID, e.g. IDs 3 and 7 give 8; no
+					// states give 1. The known states are the stored ones when pooling is off.
+					SystemState[] knownStates = GetSystemStates();
+					if (knownStates.Length == 0)
 						stateId = 1;
 					else
 					{
-						for (int i = 0; i < _states.Count; i++)
+						for (int i = 0; i < knownStates.Length; i++)
 						{
-							if (_states[i].ID > stateId)
-								stateId = _states[i].ID;
+							if (knownStates[i].ID > stateId)
+								stateId = knownStates[i].ID;
 						}
 
 						stateId++;
@@ -242,6 +243,8 @@ namespace WelreRel.Server.BusinessAccess
 					s.ID = stateId;
 					_states.Add(s);
 				}
+
+				Instances.SystemState.SaveSystemState(GetDataRowFromEntity(existingState ?? s));
 
 				// The cast assumes this state always holds a DateTime; any other value type throws
 				// InvalidCastException.
@@ -286,13 +289,15 @@ namespace WelreRel.Server.BusinessAccess
 				else
 				{
 					// The new entry gets the highest ID plus one, but stateId keeps the lower
-					// value, so the returned flag is true only when stateId is non-zero; an empty
-					// pool sets stateId to 1 and the entry to 2.
-					if (_states.Count == 0)
+					// value, so the returned flag is true only when stateId is non-zero; no known
+					// states set stateId to 1 and the entry to 2. The known states are the stored
+					// ones when pooling is off.
+					SystemState[] knownStates = GetSystemStates();
+					if (knownStates.Length == 0)
 						stateId = 1;
-					else stateId = _states.Max(s => s.ID);
+					else stateId = knownStates.Max(s => s.ID);
 
-					_states.Add(
+					_states.Add(existingState =
 							new SystemState
 								{
 									ID = stateId + 1,
@@ -303,6 +308,8 @@ namespace WelreRel.Server.BusinessAccess
 									Name = name
 								});
 				}
+
+				Instances.SystemState.SaveSystemState(GetDataRowFromEntity(existingState));
 
 				if ("Calc_NextScheduleCalc_DateTime".Equals(name))
 					IntraCommunicationStore.SetNextRecalcOccasion((DateTime) value);
@@ -470,6 +477,9 @@ namespace WelreRel.Server.BusinessAccess
 
 					SystemStateEntity sBal = BusinessInstances.SystemState;
 					SystemState[] states = sBal.GetSystemStates();
+					// States that the validation run by getting sBal created are stored already and
+					// come back in states, so the list is refilled from storage alone.
+					_states.Clear();
 					if (states.Length > 0)
 					{
 						_states.AddRange(states);

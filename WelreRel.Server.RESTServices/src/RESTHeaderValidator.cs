@@ -28,7 +28,7 @@ namespace WelreRel.Server.RESTServices
 
 		/// <summary>
 		/// Takes the raw header value. Null, a value not starting with "Basic " (case and the
-		/// single space matter) or one without a colon all give false.
+		/// single space matter), one that is not base64 or one without a colon all give false.
 		/// </summary>
 		public static bool ValidateByBasicAuthenticationHeaderValue(String auth)
 		{
@@ -37,22 +37,22 @@ namespace WelreRel.Server.RESTServices
 				// Check that basic auth header is there and starts with correct word "Basic!
 				if (auth.StartsWith("Basic "))
 				{
-
-					// Retrive base64 username:password, strip the word, and decode it. 
-					byte[] encodedBytes = Convert.FromBase64String(auth.Substring("Basic ".Length));
-					string retrievedUserPass = Encoding.UTF8.GetString(encodedBytes);
-					// The split is limited to two parts so a password containing colons stays
-					// whole, e.g. "bob:a:b" gives user "bob" and password "a:b".
-					var tokens = retrievedUserPass.Split(new Char[] { ':' }, 2);
-					if (tokens.Length < 2)
-						return false;
-					string retrievedUsername = tokens[0];
-					string retrievedPassword = tokens[1];
-
-					// The validator reports rejection by throwing, so any exception here counts as
-					// a failed login and is logged as a warning.
+					// The validator reports rejection by throwing, so any exception here, a header
+					// that is not base64 included, counts as a failed login and is logged as a
+					// warning.
 					try
 					{
+						// Retrive base64 username:password, strip the word, and decode it. 
+						byte[] encodedBytes = Convert.FromBase64String(auth.Substring("Basic ".Length));
+						string retrievedUserPass = Encoding.UTF8.GetString(encodedBytes);
+						// The split is limited to two parts so a password containing colons stays
+						// whole, e.g. "bob:a:b" gives user "bob" and password "a:b".
+						var tokens = retrievedUserPass.Split(new Char[] { ':' }, 2);
+						if (tokens.Length < 2)
+							return false;
+						string retrievedUsername = tokens[0];
+						string retrievedPassword = tokens[1];
+
 						new RESTUserPassValidator().Validate(retrievedUsername, retrievedPassword);
 					}
 					catch(Exception ex)

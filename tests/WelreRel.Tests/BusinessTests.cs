@@ -2,16 +2,20 @@ using System;
 using System.IO;
 using System.Linq;
 using WelreRel.Common.Entities;
+using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.SunCalc.Helpers;
 using WelreRel.Server.BusinessAccess;
 using WelreRel.Server.BusinessAccess.Cache;
 using WelreRel.Server.BusinessAccess.Helpers;
 using WelreRel.Server.BusinessAccess.Invocation.Engines;
+using WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling;
 using WelreRel.Server.BusinessAccess.PowerConsumption;
 using WelreRel.Server.BusinessAccess.Utils;
 using WelreRel.Server.DataAccess.Devices;
+using WelreRel.Server.DataAccess.States;
 using WelreRel.Wrappers.Telldus;
 using Xunit;
+using DataCollection = WelreRel.Server.BusinessAccess.DataCollection;
 using DeviceActionEntry = WelreRel.Server.BusinessAccess.Invocation.DeviceActionEntry;
 using InvocationBusinessInstances = WelreRel.Server.BusinessAccess.Invocation.BusinessInstances;
 
@@ -23,6 +27,7 @@ namespace WelreRel.Tests
     public class BusinessTests
     {
         private const int ArctechSelfLearningSwitchTypeId = 2;
+        private const int ArctechSelfLearningDimmerTypeId = 3;
 
         internal static Device NewDevice(string name)
         {
@@ -135,6 +140,88 @@ namespace WelreRel.Tests
             new InvocationEngine().PerformAction(new DeviceActionEntry { Device = device, Action = new DeviceAction { ID = 2, Name = "TurnOn" } });
 
             Assert.Contains("turnon device " + nativeId, File.ReadAllText(Path.Combine(standInDir, "tellstick-commands.log")));
+        }
+
+        /// <summary>
+        /// The TellStick reports a method the mapping does not know (no featured event) for one
+        /// dimmer, then a dim to 40 for another: the first fails its pass and leaves the queue, the
+        /// next pass records the dimmed one as on at 40.
+        /// </summary>
+        [Fact]
+        public void ExternalDimIsRecordedAsOnAtItsLevelAfterAnEventThatFailed()
+        {
+            var deviceIds = new[] { "Unknown", "Dimmed" }.Select(name =>
+            {
+                var device = NewDevice(name);
+                device.NativeID = Guid.NewGuid().ToString("N");
+                device.CurrentState = new DeviceState { ID = 1, IsLightweight = true };
+                device.Type = new DeviceType { ID = ArctechSelfLearningDimmerTypeId, IsLightweight = true };
+                return BusinessInstances.Device.SaveDevice(device, false);
+            }).ToArray();
+            var processor = new ExternalEventProcessor(BusinessInstances.Device, InvocationBusinessInstances.DeviceEvent, DataCollection.BusinessInstances.DataSource, DataCollection.BusinessInstances.DataSourceValue);
+            foreach (int id in deviceIds)
+                processor.HandleInterceptedEvent(new NativeDeviceEvent { Source = "TelldusAPI", Operation = EntityOperationType.StateChange, NativeID = BusinessInstances.Device.GetDeviceById(id).NativeID,
+                    FeaturedEvent = id == deviceIds[0] ? (DeviceFeature?)null : DeviceFeature.DimPercent, FeaturedDimLevel = 40, Timestamp = DateTime.Now, ProcessingConditionType = EventProcessingConditionType.None });
+
+            Assert.Throws<NullReferenceException>(() => processor.ProcessQueue());
+            processor.ProcessQueue();
+
+            Device dimmed = BusinessInstances.Device.GetDeviceById(deviceIds[1]);
+            Assert.Equal(2, dimmed.CurrentState.ID);
+            Assert.Equal(40, dimmed.CurrentDimLevel);
+            Assert.False(processor.QueueRequiresProcessing);
+        }
+
+        [Fact]
+        public void GroupScheduleIsDeletedWithItsDeviceLinks()
+        {
+            int deviceId = BusinessInstances.Device.SaveDevice(NewDevice("Hall"), false);
+            var groupSchedules = BusinessInstances.GroupSchedule;
+            int scheduleId = groupSchedules.SaveSchedule(new GroupSchedule { Name = "Group " + deviceId, Enabled = true });
+            BusinessInstances.ScheduleDevice.SaveScheduleDeviceConnection(scheduleId, deviceId);
+            Assert.Contains(groupSchedules.GetSchedules(), g => g.ID == scheduleId);
+
+            Assert.True(groupSchedules.DeleteScheduleByIdWithOptions(scheduleId, DeletionOption.ChildEntitiesLosingTheirParent));
+
+            Assert.DoesNotContain(groupSchedules.GetSchedules(), g => g.ID == scheduleId);
+            Assert.Empty(BusinessInstances.ScheduleDevice.GetScheduleDevicesByScheduleId(scheduleId));
+        }
+
+        [Fact]
+        public void CalendarDefinitionWithoutAMonthIsReadBack()
+        {
+            var calendar = BusinessInstances.CalendarDate;
+            int id = calendar.SaveCalendarDateDefinition(new CalendarDateDefinition { Name = "Every first", Day = 1, TypeOfDay = TypeOfDay.Holiday });
+            try
+            {
+                Assert.Null(Assert.Single(calendar.GetCalendarDateDefinitions(), c => c.ID == id).Month);
+            }
+            finally
+            {
+                calendar.DeleteCalendarDateDefinitionById(id);
+            }
+        }
+
+        [Fact]
+        public void SystemStateIsStoredAndARefusedSettingIsNotAnnouncedAsSaved()
+        {
+            string name = "State " + Guid.NewGuid();
+            BusinessInstances.SystemState.SaveSystemState(name, "on");
+            Assert.Contains(new SystemStateDataAccess().GetSystemStates().SystemStates, r => r.SystemStateName == name && r.SystemStateValue == "on");
+
+            int announced = 0;
+            var settings = BusinessInstances.SystemSetting;
+            EventHandler<EntityStorageEventArgs<SystemSetting>> count = (sender, e) => announced++;
+            settings.EntitySaved += count;
+            try
+            {
+                Assert.Throws<InvalidOperationException>(() => settings.SaveSystemSetting(new SystemSetting { Name = "SupportServicesBaseAddress", Value = "http://127.0.0.1/" }));
+            }
+            finally
+            {
+                settings.EntitySaved -= count;
+            }
+            Assert.Equal(0, announced);
         }
 
         [Fact]

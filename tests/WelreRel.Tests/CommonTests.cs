@@ -82,6 +82,14 @@ namespace WelreRel.Tests
         }
 
         [Fact]
+        public void DeepClonesOfADeviceGroupAndOfADeviceInItKeepTheirTypeAndGroup()
+        {
+            var group = new DeviceGroup { ID = 4, Name = "Hall" };
+            Assert.Equal("Hall", group.DeepClone().Name);
+            Assert.Same(group, new Device { ID = 3, Name = "Lamp", Group = group }.DeepClone().Group);
+        }
+
+        [Fact]
         public void RuleSetWithRulesAndNestedRuleSetsIsReadBackWhole()
         {
             var rule = new EntityRule { EntityTypeName = typeof(DataSource).FullName, EntityId = "1", Operator = EntityRuleOperator.GreaterThan, Values = new List<string> { "20" } };

@@ -19,14 +19,18 @@ namespace WelreRel.Tests
     {
         /// <summary>
         /// Rule "value > 20" with hysteresis 2, so the band is 18..20. The newest reading, 19, lies
-        /// in the band: after 21 the rule stays fulfilled, after 17 it stays unfulfilled. Runs on
-        /// the database (Db/welreRel.server.db3 with the dataLayer and businessLayer settings).
+        /// in the band: after 21 the rule stays fulfilled, after 17 it stays unfulfilled. With no
+        /// margin, "value >= 20" is fulfilled by 20. Runs on the database (Db/welreRel.server.db3
+        /// with the dataLayer and businessLayer settings).
         /// </summary>
         [Fact]
         public void HysteresisKeepsTheRuleStateWhileTheValueIsInTheBand()
         {
             Assert.True(EvaluateGreaterThan20(older: "21", newer: "19"));
             Assert.False(EvaluateGreaterThan20(older: "17", newer: "19"));
+            DateTime now = DateTime.Now;
+            var twenty = new DataSourceValue { Value = "20", Timestamp = now.AddMinutes(-5), LocalTimestamp = now, Expires = now.AddHours(1) };
+            Assert.True(HysteresisEvaluationEngine.EvaluateByHysteresisValue(now, 20, 0, EntityRuleOperator.GreaterThanOrEqual, new List<decimal> { 20 }, new List<DataSourceValue> { twenty }, TimeSpan.Zero));
         }
 
         private static bool EvaluateGreaterThan20(string older, string newer)

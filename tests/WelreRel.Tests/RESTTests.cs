@@ -71,6 +71,11 @@ namespace WelreRel.Tests
 
                 var refused = Assert.Throws<WebException>(() => new WebClient().DownloadString(address + "/devices"));
                 Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
+
+                var client = new WebClient();
+                client.Headers[HttpRequestHeader.Authorization] = "Basic not base64";
+                refused = Assert.Throws<WebException>(() => client.DownloadString(address + "/devices"));
+                Assert.Equal(HttpStatusCode.Unauthorized, ((HttpWebResponse)refused.Response).StatusCode);
             });
         }
 
@@ -85,6 +90,7 @@ namespace WelreRel.Tests
             byte[] answer = callback.GetRequestReceived("10.0.0.1", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:pass")), null, "http://hub.example/devices", null);
             Assert.Contains(name, Encoding.UTF8.GetString(answer));
             Assert.Empty(callback.GetRequestReceived("10.0.0.1", "Basic " + Convert.ToBase64String(Encoding.UTF8.GetBytes("user:wrong")), null, "http://hub.example/devices", null));
+            Assert.Empty(callback.GetRequestReceived("10.0.0.1", "Basic not base64", null, "http://hub.example/devices", null));
         }
 
         /// <summary>

@@ -77,6 +77,19 @@ namespace WelreRel.Tests
         }
 
         [Fact]
+        public void RainFrameIsDecodedAsARainMessage()
+        {
+            Message received = null;
+            RFXComWrapper.Instance.RegisterRawEventListener((sender, args) => received = args.DecodedMessage);
+            // Subtype 1, ID 0x1234, 5 mm/h, 25.6 mm in all.
+            foreach (byte b in new byte[] { 0x0B, 0x55, 0x01, 0x00, 0x12, 0x34, 0x00, 0x05, 0x00, 0x01, 0x00, 0x79 })
+                RFXComWrapper.Instance.ProcessReceivedChar(b);
+
+            Assert.Equal("RainMessage", received.GetType().Name);
+            Assert.Equal("5 mm/h", received.Raw["RainRate"].Value.Text);
+        }
+
+        [Fact]
         public void LightingAndWindFramesAreDecodedAndReceptionGoesOn()
         {
             // Lighting3 and Lighting5 (LightwaveRF) on; each gives one Command.

@@ -2,6 +2,8 @@ using System;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.EntityMapping.Telldus;
+using WelreRel.Common.Wrapper;
+using WelreRel.Wrappers.Telldus;
 using Xunit;
 
 namespace WelreRel.Tests
@@ -20,6 +22,19 @@ namespace WelreRel.Tests
             Assert.Same(lamp, evt.Device);
             Assert.Equal(DeviceFeature.TurnOn, evt.FeaturedEvent);
             Assert.Equal(EntityOperationType.StateChange, evt.Operation);
+        }
+
+        [Theory]
+        [InlineData(TelldusNativeClass.TELLSTICK_UP)]
+        [InlineData(TelldusNativeClass.TELLSTICK_DOWN)]
+        [InlineData(TelldusNativeClass.TELLSTICK_STOP)]
+        [InlineData(TelldusNativeClass.TELLSTICK_EXECUTE)]
+        [InlineData(TelldusNativeClass.TELLSTICK_TOGGLE)]
+        public void DeviceEventGivesTheSameFeatureThroughTheCallbackStructAsThroughItsValues(int method)
+        {
+            DeviceFeature? byValues = TelldusEntityMapper.ToNativeEvent(1, method, "", 0, null, DateTime.Now).FeaturedEvent;
+            Assert.NotNull(byValues);
+            Assert.Equal(byValues, TelldusEntityMapper.ToNativeEvent(new DeviceEventSafe { DeviceId = 1, Method = method, Data = "" }, DateTime.Now).FeaturedEvent);
         }
     }
 }

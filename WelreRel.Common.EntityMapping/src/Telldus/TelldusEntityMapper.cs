@@ -121,9 +121,7 @@ namespace WelreRel.Common.EntityMapping.Telldus
                     {
                         nativeDeviceEvent.FeaturedEvent = DeviceFeature.DimPercent;
 
-                        // The same 0..255 to 0..100 scaling as the int overload. This overload
-                        // maps fewer methods: Up, Down, Stop, Execute and Toggle fall to default
-                        // and leave FeaturedEvent unset.
+                        // The same 0..255 to 0..100 scaling as the int overload.
                         decimal oldVal = decimal.Parse(evt.Data);
                         decimal oldRange = 255;
                         decimal newRange = 100;
@@ -139,11 +137,26 @@ namespace WelreRel.Common.EntityMapping.Telldus
                 case TelldusNativeClass.TELLSTICK_TURNON:
                     nativeDeviceEvent.FeaturedEvent = DeviceFeature.TurnOn;
                     break;
+                case TelldusNativeClass.TELLSTICK_UP:
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.Up;
+                    break;
+                case TelldusNativeClass.TELLSTICK_DOWN:
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.Down;
+                    break;
                 case TelldusNativeClass.TELLSTICK_BELL:
                     nativeDeviceEvent.FeaturedEvent = DeviceFeature.Bell;
                     break;
+                case TelldusNativeClass.TELLSTICK_STOP:
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.Stop;
+                    break;
                 case TelldusNativeClass.TELLSTICK_LEARN:
                     nativeDeviceEvent.FeaturedEvent = DeviceFeature.Learn;
+                    break;
+                case TelldusNativeClass.TELLSTICK_EXECUTE:
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.Execute;
+                    break;
+                case TelldusNativeClass.TELLSTICK_TOGGLE:
+                    nativeDeviceEvent.FeaturedEvent = DeviceFeature.Toggle;
                     break;
                 default:
                     break;

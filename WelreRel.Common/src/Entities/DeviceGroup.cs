@@ -57,10 +57,8 @@ namespace WelreRel.Common.Entities {
 		object ICloneable.ShallowClone() {
 			return this.ShallowClone();
 		}
-		public Device DeepClone() {
-			// The result is cast with "as" to Device; a DeviceGroup is not a Device, so this
-			// returns null.
-			return ((ICloneable) this).DeepClone() as Device;
+		public DeviceGroup DeepClone() {
+			return ((ICloneable) this).DeepClone() as DeviceGroup;
 		}
 		public DeviceGroup ShallowClone() {
 			DeviceGroup result = null;

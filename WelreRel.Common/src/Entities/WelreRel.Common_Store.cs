@@ -696,6 +696,7 @@ namespace WelreRel.Common.Entities
                 result.Enabled = this.Enabled;
                 result.CurrentDimLevel = this.CurrentDimLevel;
                 result.ManualTargetDimLevel = this.ManualTargetDimLevel;
+                result.Group = this.Group;
             }
             catch (Exception ex)
             {

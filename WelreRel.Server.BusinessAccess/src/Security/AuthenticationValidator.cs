@@ -59,15 +59,15 @@ namespace WelreRel.Server.BusinessAccess.Security
 			if (auth != null)
 				if (auth.StartsWith("Basic "))
 				{
-					var encodedUserPass = auth.Substring("Basic ".Length);
-					var decodedUserPass = Encoding.UTF8.GetString(Convert.FromBase64String(encodedUserPass));
-					var split = decodedUserPass.Split(new[] { ':' }, 2);
-
-					string userName = split[0];
-					string password = split[1];
-
 					try
 					{
+						var encodedUserPass = auth.Substring("Basic ".Length);
+						var decodedUserPass = Encoding.UTF8.GetString(Convert.FromBase64String(encodedUserPass));
+						var split = decodedUserPass.Split(new[] { ':' }, 2);
+
+						string userName = split[0];
+						string password = split[1];
+
 						return Validate(userName, password);
 					}
 					catch (Exception ex)

@@ -1,5 +1,6 @@
 using System;
 using System.Data;
+using System.Data.Common;
 using System.Reflection;
 using WelreRel.Common.Helpers;
 using WelreRel.Server.DataAccess.Factories;
@@ -8,9 +9,8 @@ using WelreRel.Server.DataAccess.Schemas;
 namespace WelreRel.Server.DataAccess.States
 {
 	/// <summary>
-	/// The point of access to stored <see cref="SystemData_V10.SystemStatesRow"/>s. System states
-	/// are read from the store once and kept in memory by the business layer, so only reading and
-	/// deleting reach the database. Every public member takes AbstractDataAccess.DatabaseLock.
+	/// The point of access to stored <see cref="SystemData_V10.SystemStatesRow"/>s. Every public
+	/// member takes AbstractDataAccess.DatabaseLock.
 	/// </summary>
 	public sealed class SystemStateDataAccess
 	{
@@ -22,6 +22,36 @@ namespace WelreRel.Server.DataAccess.States
 				lock (AbstractDataAccess.DatabaseLock)
 				{
 					return InternalAccessor.Get();
+				}
+			}
+			finally
+			{
+				LogHelper.LogLockReleased(MethodInfo.GetCurrentMethod(), Constants.LOCK_NAME);
+			}
+		}
+
+		/// <summary>
+		/// Inserts the row under its SystemStateID when that id is not stored yet and updates it
+		/// otherwise. The business layer chooses the id.
+		/// </summary>
+		public void SaveSystemState(SystemData_V10.SystemStatesRow dr)
+		{
+			LogHelper.LogLockTaken(MethodInfo.GetCurrentMethod(), Constants.LOCK_NAME);
+			try
+			{
+				lock (AbstractDataAccess.DatabaseLock)
+				{
+					using (var conn = DataObjectFactory.GetConnection(true))
+					{
+						try
+						{
+							InternalAccessor.Save(conn, dr, AbstractEntityDataAccessor.EntityWithIdExists(conn, dr));
+						}
+						finally
+						{
+							if (conn != null && conn.State == ConnectionState.Open) conn.Close();
+						}
+					}
 				}
 			}
 			finally
@@ -80,6 +110,31 @@ namespace WelreRel.Server.DataAccess.States
 					}
 				}
 				return ds;
+			}
+
+			internal static void Save(DbConnection conn, SystemData_V10.SystemStatesRow dr, bool exists)
+			{
+				using (var cmd = DataObjectFactory.GetCommand(conn))
+				{
+					cmd.CommandText = exists
+						? "UPDATE SystemStates SET SystemStateName=@SystemStateName, SystemStateDataType=@SystemStateDataType, SystemStateValue=@SystemStateValue, SystemStateCanBeDeleted=@SystemStateCanBeDeleted, SystemStateReadOnly=@SystemStateReadOnly WHERE SystemStateID=@SystemStateID"
+						: "INSERT INTO SystemStates (SystemStateID, SystemStateName, SystemStateDataType, SystemStateValue, SystemStateCanBeDeleted, SystemStateReadOnly) VALUES (@SystemStateID, @SystemStateName, @SystemStateDataType, @SystemStateValue, @SystemStateCanBeDeleted, @SystemStateReadOnly)";
+					AddParameter(cmd, "@SystemStateID", dr.SystemStateID);
+					AddParameter(cmd, "@SystemStateName", dr.SystemStateName);
+					AddParameter(cmd, "@SystemStateDataType", dr.IsSystemStateDataTypeNull() ? (object)DBNull.Value : dr.SystemStateDataType);
+					AddParameter(cmd, "@SystemStateValue", dr.IsSystemStateValueNull() ? (object)DBNull.Value : dr.SystemStateValue);
+					AddParameter(cmd, "@SystemStateCanBeDeleted", dr.SystemStateCanBeDeleted);
+					AddParameter(cmd, "@SystemStateReadOnly", dr.SystemStateReadOnly);
+					cmd.ExecuteNonQuery();
+				}
+			}
+
+			private static void AddParameter(DbCommand cmd, string name, object value)
+			{
+				var p = cmd.CreateParameter();
+				p.ParameterName = name;
+				p.Value = value;
+				cmd.Parameters.Add(p);
 			}
 		}
 	}

@@ -40,14 +40,14 @@ namespace WelreRel.Server.Plugins.DataSourceValueWriter.Engines
 
 		/// <summary>
 		/// Filename is a format string where {0} becomes the data source id, so "ds_{0}.txt" with
-		/// id 7 gives "ds_7.txt". Any IO error is logged and swallowed, so the server never sees
-		/// it.
+		/// id 7 gives "ds_7.txt". Any IO or format error is logged and swallowed, so the server
+		/// never sees it.
 		/// </summary>
 		public void WriteToFile(DataSourceConfigurationItem configItem, DataSourceData d)
 		{
-			string itemToStoreInFile = GetFormattedLine(configItem, d);
 			try
 			{
+				string itemToStoreInFile = GetFormattedLine(configItem, d);
 				// With append off, the file is deleted first, so it only ever holds the latest
 				// line.
 				if (!configItem.Append) // Overwrite file

@@ -22,7 +22,7 @@ namespace WelreRel.Wrappers.RFXCom.Decoders
         /// </summary>
         public override Message Decode(byte[] dataToDecode)
         {
-            var msg = new TemperatureMessage();
+            var msg = new RainMessage();
             try
             {
                 msg.Raw.Add("PacketType", new Data{ Text = "Rain" });

@@ -309,11 +309,13 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Engines
 
                     break;
                 case EntityRuleOperator.GreaterThanOrEqual:
-                    if (value <= hysteresisMin)
-                        return LimitType.UnderLimit;
-
+                    // The upper limit is checked first, so with a zero margin a value equal to the
+                    // criteria counts as AboveLimit.
                     if (value >= hysteresisMax)
                         return LimitType.AboveLimit;
+
+                    if (value <= hysteresisMin)
+                        return LimitType.UnderLimit;
 
                     break;
                 case EntityRuleOperator.LessThan:

@@ -358,10 +358,16 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
                     var processable = _queue.Where(evt => AllowedToProcess(evt)).ToList();
                     foreach (NativeEntityEvent evt in processable)
                     {
-                        // If ProcessEntry throws, that event stays in the queue and the ones after
-                        // it are not processed in this pass. The next call retries them.
-                        ProcessEntry(evt);
-                        _queue.Remove(evt);
+                        // If ProcessEntry throws, that event still leaves the queue, but the ones
+                        // after it are not processed in this pass. The next call takes them.
+                        try
+                        {
+                            ProcessEntry(evt);
+                        }
+                        finally
+                        {
+                            _queue.Remove(evt);
+                        }
                         FireEventProcessed(evt);
                     }
                 }
@@ -498,14 +504,17 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
         }
 
         /// <summary>
-        /// RGB maps to On and Thermostat to Off. The warning passes through AllowanceBag, so
-        /// repeats are throttled rather than logged for every event.
+        /// Dim events map to On, which carries their dim level. RGB maps to On and Thermostat to
+        /// Off. The warning passes through AllowanceBag, so repeats are throttled rather than
+        /// logged for every event.
         /// </summary>
         private DeviceAction GetTargetAction(DeviceFeature deviceFeature)
         {
             switch (deviceFeature)
             {
                 case DeviceFeature.TurnOn:
+                case DeviceFeature.Dim:
+                case DeviceFeature.DimPercent:
                 case DeviceFeature.RGB:
                     if (deviceFeature == DeviceFeature.RGB)
                     {
@@ -527,7 +536,7 @@ namespace WelreRel.Server.BusinessAccess.Invocation.ExternalEventHandling
                         }
                     }
                     return DeviceActionOff;
-                // Any other feature, including Dimmer, maps to Off.
+                // Any other feature maps to Off.
                 default:
                     return DeviceActionOff;
             }

@@ -35,12 +35,12 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
                 return false;
 
             var result = false;
-            var fullDict = CreatePrePopulatedDict();
 
-            // Every plugin receives the same dictionary instance, so values filled in by one
-            // plugin are visible to the next.
+            // Every plugin receives a dictionary of its own, so values filled in by one plugin
+            // are not taken as the next one's request.
             for (var i = 0; i < PluginHost.DataSourceActionRequestorPlugins.Count; i++)
             {
+                var fullDict = CreatePrePopulatedDict();
                 var evtData = PluginHost.DataSourceActionRequestorPlugins[i].GetDataSourceActionData(fullDict);
                 // A null result, or one with all values null, means this plugin made no request.
                 if (evtData == null || !evtData.Any(entry => entry.Value != null))

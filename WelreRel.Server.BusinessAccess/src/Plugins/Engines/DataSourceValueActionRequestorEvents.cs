@@ -18,10 +18,10 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 			if (PluginHost.DataSourceValueActionRequestorPlugins == null) return false;
 
 			bool shouldReturn = false;
-			var prepopulatedDict = CreatePrePopulatedDict();
 
 			for (int i = 0; i < PluginHost.DataSourceValueActionRequestorPlugins.Count; i++)
 			{
+				var prepopulatedDict = CreatePrePopulatedDict();
 				var evtData = PluginHost.DataSourceValueActionRequestorPlugins[i].GetDataSourceValueActionData(prepopulatedDict);
 
 				if (evtData != null && evtData.Any(entry => entry.Value != null))

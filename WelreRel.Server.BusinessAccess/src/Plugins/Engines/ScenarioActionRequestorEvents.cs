@@ -34,10 +34,10 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines {
             if (PluginHost.ScenarioActionRequestorPlugins == null) return false;
 
             var eventHandled = false;
-            // One dictionary is shared by every plugin in the loop, so values a plugin writes into
-            // it are still there for the next one.
-            var prePopulatedDict = CreatePrePopulatedDict();
+            // Each plugin gets a dictionary of its own, so values a plugin writes into it are not
+            // taken as the next one's request.
             for (var i = 0; i < PluginHost.ScenarioActionRequestorPlugins.Count; i++) {
+                var prePopulatedDict = CreatePrePopulatedDict();
                 var eventData = PluginHost.ScenarioActionRequestorPlugins[i].GetScenarioActionData(prePopulatedDict);
                 // The pre-populated keys all start null, so an event counts only if a plugin set
                 // at least one value.

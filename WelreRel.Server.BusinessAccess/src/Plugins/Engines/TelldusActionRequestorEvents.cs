@@ -18,10 +18,10 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 			if (PluginHost.TelldusActionRequestorPlugins == null) return false;
 
 			bool shouldReturn = false;
-			var prepopulatedDict = CreatePrePopulatedDict();
 
 			for (int i = 0; i < PluginHost.TelldusActionRequestorPlugins.Count; i++)
 			{
+				var prepopulatedDict = CreatePrePopulatedDict();
 				var evtData = PluginHost.TelldusActionRequestorPlugins[i].GetTelldusActionData(prepopulatedDict);
 
 				if (evtData != null && evtData.Any(entry => entry.Value != null))
@@ -67,7 +67,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins.Engines
 			{
 				int deviceId = Int32.Parse(evtData["DeviceID"]);
 				DeviceFeature action = (DeviceFeature)Enum.Parse(typeof(DeviceFeature), evtData["Action"]);
-				int dimLevel = action == DeviceFeature.TurnOn && evtData["DimLevel"] != null ?
+				int dimLevel = (action == DeviceFeature.TurnOn || action == DeviceFeature.DimPercent) && evtData["DimLevel"] != null ?
 					Int32.Parse(evtData["DimLevel"]) : 0;
 				string dimLevelType = evtData.ContainsKey("DimLevelValueType") && evtData["DimLevelValueType"] != null ?
 					evtData["DimLevelValueType"] : null;

@@ -68,19 +68,17 @@ namespace WelreRel.Server.BusinessAccess.Invocation.Monitoring.Telldus
                 PluginHost.MonitoredEventInterceptor.OnMonitoredSensorEvent(nativeEvent);
 
                 // A missing duplicate check counts as "not seen", so the event is always recorded
-                // in the history.
+                // in the history and handed on. A duplicate is neither.
                 if (AlreadyInterceptedEqualEventWithinTimeframeNonConverted == null
                     || !AlreadyInterceptedEqualEventWithinTimeframeNonConverted(nativeEvent))
                 {
                     //no PERMANENT internal check needed, because SensorEvents ALWAYS get send with new values, so no equal
                     //states will appear twice within the 'NativeEventsTimeframe' window                    
                     this.InterceptionHistory.Enqueue(nativeEvent);
+
+                    //Check if hardware sends more events than interested in. If not necessary handler == null
+                    if (this.QueueProcessor != null) this.QueueProcessor.HandleInterceptedEvent(nativeEvent);
                 }
-
-              
-
-                //Check if hardware sends more events than interested in. If not necessary handler == null
-                if (this.QueueProcessor != null) this.QueueProcessor.HandleInterceptedEvent(nativeEvent);
             }
 						LogHelper.LogLockReleased(MethodBase.GetCurrentMethod());
             
