@@ -704,7 +704,7 @@ namespace WelreRel.Server.BusinessAccess
                         DeviceAccess.DeviceEntity entityAccess = BusinessInstances.Device;
                         Device dev = entityAccess.GetDeviceById(deviceId);
 
-                        if (dev.ModeType == DeviceModeType.ScheduleDriven) {
+                        if (dev != null && dev.ModeType == DeviceModeType.ScheduleDriven) {
                             dev.ModeType = DeviceModeType.ScheduleAndRuleDriven;
                             if (LogHelper.DebugLogging) {
                                 LogHelper.Logger.LogDebug("BusinessAccess - Devices", string.Format("Device {0} is being tied to a schedule with id {1} that contains rules. DeviceTypeMode is being overwritten.", dev, scheduleId));
@@ -736,7 +736,7 @@ namespace WelreRel.Server.BusinessAccess
                         DeviceAccess.DeviceEntity entityAccess = BusinessInstances.Device;
                         Device dev = entityAccess.GetDeviceById(deviceId);
 
-                        if (dev.ModeType == DeviceModeType.ScheduleAndRuleDriven) {
+                        if (dev != null && dev.ModeType == DeviceModeType.ScheduleAndRuleDriven) {
                             dev.ModeType = DeviceModeType.ScheduleDriven;
                             if (LogHelper.DebugLogging) {
                                 LogHelper.Logger.LogDebug("BusinessAccess - Devices", string.Format("Device {0} is being removed from a schedule with id {1} that contains rules. This device is no longer tied to any rules. DeviceTypeMode is being overwritten.", dev, scheduleId));

@@ -1,6 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.Monitoring;
 using WelreRel.Common.SunCalc.Helpers;
@@ -69,6 +71,30 @@ namespace WelreRel.Tests
             Assert.Equal(new[] { 2, 1 }, events.OrderBy(e => e.Date).Select(e => e.Action.ID).ToArray());
         }
 
+        /// <summary>
+        /// A daily turn off at 10:00, while the sun is up, on a device that turns on at sunset and
+        /// off at sunrise: Friday's sunset turns it on and Saturday's sunrise turns it off.
+        /// </summary>
+        [Fact]
+        public void DaytimeTurnOffIsFollowedByATurnOnAtSunsetAndATurnOffAtTheNextSunrise()
+        {
+            var device = NewDevice("Garden");
+            device.TurnOnAtSunset = true;
+            device.TurnOffAtSunrise = true;
+            int deviceId = BusinessInstances.Device.SaveDevice(device, false);
+            int scheduleId = BusinessInstances.Schedule.SaveSchedule(new Schedule { Name = "Daily off " + deviceId, Enabled = true });
+            BusinessInstances.ScheduleEntry.SaveScheduleEntry(new ScheduleEntry { ScheduleId = scheduleId, Enabled = true, DaysOfWeek = Enum.GetValues(typeof(DayOfWeek)).Cast<DayOfWeek>().ToList(),
+                TimeTriggered = new DateTime(2000, 1, 1, 10, 0, 0), Action = new DeviceAction { ID = 1, IsLightweight = true } });
+            BusinessInstances.ScheduleDevice.SaveScheduleDeviceConnection(scheduleId, deviceId);
+
+            DateTime friday = new DateTime(2024, 1, 12);
+            DeviceEvent[] events = BusinessInstances.ScheduleCalcAccess.GetCalculatedDeviceEventsByDeviceIdAndScheduleModeId(
+                deviceId, 1, friday, friday.AddDays(2), ScheduleCalculationMode.Default, new DeviceAction[0]);
+
+            Assert.Contains(events, e => e.Action.ID == 2 && e.Date == SunCalcHelper.GetSunEventSetByDate(GeoUtils.GetCoordinates(), friday).Sunset);
+            Assert.Contains(events, e => e.Action.ID == 1 && e.Date == SunCalcHelper.GetSunEventSetByDate(GeoUtils.GetCoordinates(), friday.AddDays(1)).Sunrise);
+        }
+
         [Fact]
         public void ConsumptionChargesEachPeriodAtTheStateItWasIn()
         {
@@ -121,6 +147,32 @@ namespace WelreRel.Tests
             ScheduleMode mode = BusinessInstances.ScheduleMode.GetActiveScheduleMode();
             Assert.Throws<InvalidOperationException>(() => BusinessInstances.ScheduleMode.SaveScheduleMode(new ScheduleMode { Name = mode.Name, Abbreviation = Guid.NewGuid().ToString("N").Substring(0, 8), Active = true, Enabled = true }));
             Assert.Equal(mode.ID, BusinessInstances.ScheduleMode.GetActiveScheduleMode().ID);
+        }
+
+        /// <summary>
+        /// While another thread rebuilds the rule relations, a scenario bound to rules stays bound
+        /// for a reader.
+        /// </summary>
+        [Fact]
+        public void ScenarioStaysBoundToRulesWhileTheRelationsAreRebuilt()
+        {
+            var ruleSets = new[] { new EntityRuleSet { EntityId = 99, EntityTypeName = typeof(Scenario).FullName, Rules = new List<EntityRule>(), RuleSets = new List<EntityRuleSet>() } };
+            RuleRelationsPool.UpdateRelations(ref ruleSets);
+            bool stop = false, alwaysBound = true;
+            var rebuild = new Thread(() => { while (!stop) RuleRelationsPool.UpdateRelations(ref ruleSets); });
+            rebuild.Start();
+            try
+            {
+                for (int i = 0; i < 200000 && alwaysBound; i++)
+                    alwaysBound = RuleRelationsPool.IsScenarioBoundToRules(99);
+            }
+            finally
+            {
+                stop = true;
+                rebuild.Join();
+                RuleRelationsPool.UpdateRelations();
+            }
+            Assert.True(alwaysBound);
         }
 
         [Fact]
@@ -184,6 +236,21 @@ namespace WelreRel.Tests
             Assert.True(groupSchedules.DeleteScheduleByIdWithOptions(scheduleId, DeletionOption.ChildEntitiesLosingTheirParent));
 
             Assert.DoesNotContain(groupSchedules.GetSchedules(), g => g.ID == scheduleId);
+            Assert.Empty(BusinessInstances.ScheduleDevice.GetScheduleDevicesByScheduleId(scheduleId));
+        }
+
+        /// <summary>
+        /// A schedule's link to a device that was deleted on its own is still deleted.
+        /// </summary>
+        [Fact]
+        public void LinkToADeletedDeviceIsDeleted()
+        {
+            int deviceId = BusinessInstances.Device.SaveDevice(NewDevice("Shed"), false);
+            int scheduleId = BusinessInstances.Schedule.SaveSchedule(new Schedule { Name = "Shed " + deviceId, Enabled = true });
+            BusinessInstances.ScheduleDevice.SaveScheduleDeviceConnection(scheduleId, deviceId);
+            Assert.True(BusinessInstances.Device.DeleteDeviceById(deviceId, false));
+
+            Assert.True(BusinessInstances.ScheduleDevice.DeleteScheduleDeviceConnection(scheduleId, deviceId));
             Assert.Empty(BusinessInstances.ScheduleDevice.GetScheduleDevicesByScheduleId(scheduleId));
         }
 

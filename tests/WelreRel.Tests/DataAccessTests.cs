@@ -1,9 +1,13 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
+using System.Text;
+using System.Threading;
 using WelreRel.Server.DataAccess;
 using WelreRel.Server.DataAccess.Devices;
 using WelreRel.Server.DataAccess.ExternalData.DataSources;
+using WelreRel.Server.DataAccess.Invocation;
 using WelreRel.Server.DataAccess.Schedules;
 using WelreRel.Server.DataAccess.Schemas;
 using Xunit;
@@ -139,6 +143,38 @@ namespace WelreRel.Tests
 
             Assert.Equal(groupId, access.GetDataSources().DataSources.Single(d => d.DataSourceID == sourceId).DataSourceGroupID);
             Assert.Equal(groupId, access.GetDataSourcesPreScript33().DataSources.Single(d => d.DataSourceID == sourceId).DataSourceGroupID);
+        }
+
+        /// <summary>
+        /// An event saved through the text batch under a culture whose dates are not ISO dates is
+        /// found by the period delete, which takes its dates as parameters.
+        /// </summary>
+        [Fact]
+        public void EventSavedThroughTheTextBatchIsDeletedByItsPeriod()
+        {
+            CultureInfo culture = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("en-US");
+            try
+            {
+                var access = new DeviceEventAccess();
+                var dr = new InvocationData_V10().ScheduledDeviceEvents.NewScheduledDeviceEventsRow();
+                DateTime date = new DateTime(2001, 2, 3, 16, 5, 6, 500);
+                string source = Guid.NewGuid().ToString();
+                dr.DeviceEventDate = date;
+                dr.DeviceEventActionID = 2;
+                dr.DeviceEventDeviceID = 1;
+                dr.DeviceEventSource = source;
+                var sb = new StringBuilder();
+                access.BuildSQLQueryForSavingScheduledDeviceEvent(dr, ref sb);
+                access.Execute(sb.ToString());
+
+                access.DeleteScheduledEventsByPeriod(date.AddSeconds(-1), date.AddSeconds(1), source);
+                Assert.DoesNotContain(access.GetScheduledDeviceEvents().ScheduledDeviceEvents, r => !r.IsDeviceEventSourceNull() && r.DeviceEventSource == source);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = culture;
+            }
         }
 
         [Fact]

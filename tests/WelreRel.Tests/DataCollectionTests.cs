@@ -2,6 +2,8 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Text;
 using System.Threading;
 using WelreRel.Common.Entities;
 using WelreRel.Common.Entities.DataSources.FlatFiles;
@@ -43,6 +45,21 @@ namespace WelreRel.Tests
             var rule = new EntityRule { EntityTypeName = typeof(DataSource).FullName, EntityId = id.ToString(), Operator = EntityRuleOperator.GreaterThan, Values = new List<string> { "20" }, Hysteresis = "2" };
             var ruleSet = new EntityRuleSet { Operation = LogicalOperation.And, Rules = new List<EntityRule> { rule } };
             return DataCollection.BusinessInstances.RuleSetEvaluation.Evaluate(ruleSet, now).Fulfilled;
+        }
+
+        /// <summary>
+        /// The last valid value of a source with bounds skips a newer value that is not a number.
+        /// </summary>
+        [Fact]
+        public void LastValidValueSkipsANewerValueThatIsNotANumber()
+        {
+            DateTime now = DateTime.Now;
+            int id = DataCollection.BusinessInstances.DataSource.SaveDataSource(new DataSource { Name = "Bounded " + Guid.NewGuid(), TypeName = "ValueInjected", SourceType = DataSourceType.ValueInjected,
+                Enabled = true, ExpirationLimit = TimeSpan.FromHours(1), Polling = new DataSourcePollingConfiguration { Type = DataSourcePollScheduleType.Undefined }, MinValue = "0", MaxValue = "100" });
+            DataCollection.BusinessInstances.DataSourceValue.SaveDataSourceValue(new DataSourceValue { DataSourceID = id, Value = "50", Timestamp = now.AddMinutes(-10), LocalTimestamp = now, Expires = now.AddHours(1) }, SourceType.Internal);
+            DataCollection.BusinessInstances.DataSourceValue.SaveDataSourceValue(new DataSourceValue { DataSourceID = id, Value = "n/a", Timestamp = now.AddMinutes(-5), LocalTimestamp = now, Expires = now.AddHours(1) }, SourceType.Internal);
+
+            Assert.Equal("50", DataCollection.BusinessInstances.DataSource.GetDataSourceValueLastCollectedByDataSourceId(id, true).Value);
         }
 
         internal static int InjectedSource(StorageLimitType limit, string limitData)
@@ -112,6 +129,54 @@ namespace WelreRel.Tests
             Assert.Equal("21.5 C", value.RawValue);
             Assert.Equal(new DateTime(2011, 3, 1, 12, 30, 0), value.Timestamp);
             Assert.Equal(new DateTime(2011, 3, 1, 13, 30, 0), value.Expires);
+        }
+
+        /// <summary>
+        /// On a position based row a field length of -1 reads the field to the end of the row.
+        /// </summary>
+        [Theory]
+        [InlineData("2011-03-01 12:30 21.5", 17, -1, 0, 16)]
+        [InlineData("21.5 2011-03-01 12:30", 0, 4, 5, -1)]
+        public void PositionBasedCollectorReadsAFieldOfLengthMinusOneToTheEndOfTheRow(string row, int valueStart, int valueLength, int dateStart, int dateLength)
+        {
+            var ds = new PositionBasedFlatFileDataSource { ID = 10, TypeName = "FlatFile_Simple", SourceType = DataSourceType.PositionBasedFlatFile, ExpirationLimit = TimeSpan.FromHours(1),
+                                                           Address = TempFile(row), ValueRowIdx = 0, ValuePosStart = valueStart, ValueFieldLength = valueLength, ValueDateSrc = DataSourceValueDateSourceType.InContent,
+                                                           ValueDateRowIdx = 0, ValueDatePosStart = dateStart, ValueDateFieldLength = dateLength, DeleteWhenRead = false };
+
+            DataSourceValue value = Assert.Single(Collect(ds));
+            Assert.Equal("21.5", value.Value);
+            Assert.Equal(new DateTime(2011, 3, 1, 12, 30, 0), value.Timestamp);
+        }
+
+        /// <summary>
+        /// A flat file read over http, from a listener on a free loopback port, is dated by the
+        /// time it was read.
+        /// </summary>
+        [Fact]
+        public void FlatFileReadOverHttpIsDatedByTheTimeItWasRead()
+        {
+            string address = FrameworkServiceTests.FreeLoopbackAddress() + "/";
+            var web = new HttpListener();
+            web.Prefixes.Add(address);
+            web.Start();
+            web.BeginGetContext(result =>
+            {
+                HttpListenerContext context = web.EndGetContext(result);
+                byte[] body = Encoding.UTF8.GetBytes("Outdoor;21.5\r\n");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            }, null);
+            DateTime before = DateTime.Now;
+            var ds = new CharSeparatedFlatFileDataSource { ID = 11, TypeName = "FlatFile_Simple", SourceType = DataSourceType.CharSeparatedFlatFile, ExpirationLimit = TimeSpan.FromHours(1),
+                                                           Address = new Uri(address + "outdoor.txt"), FieldSeparator = ";", ValueRowIdx = 0, ValueFieldIdx = 1,
+                                                           ValueDateSrc = DataSourceValueDateSourceType.FileModified, DeleteWhenRead = false };
+            AbstractCollector collector = CollectorFactory.CreateCollector(ds);
+            Assert.True(collector.Collect());
+            web.Stop();
+
+            DataSourceValue value = Assert.Single(collector.GetCollectedValues());
+            Assert.Equal("21.5", value.Value);
+            Assert.InRange(value.Timestamp, before, DateTime.Now);
         }
 
         [Fact]

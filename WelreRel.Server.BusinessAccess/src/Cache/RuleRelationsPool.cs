@@ -8,8 +8,8 @@ using static WelreRel.Server.BusinessAccess.ScheduleAccess;
 namespace WelreRel.Server.BusinessAccess.Cache
 {
     /// <summary>
-    /// Static cache of which devices, scenarios and data sources are tied to rule sets. The
-    /// collections are not synchronized, so rebuilding them while other threads read is unguarded.
+    /// Static cache of which devices, scenarios and data sources are tied to rule sets. A rebuild
+    /// and the lookups take SyncRoot, so no reader sees the collections half rebuilt.
     /// </summary>
     public static class RuleRelationsPool
     {
@@ -20,6 +20,7 @@ namespace WelreRel.Server.BusinessAccess.Cache
         private static readonly SortedList<int, List<EntityData>> DevicesTiedToSchedulesDrivenByRules = new SortedList<int, List<EntityData>>(20);
         private static readonly SortedList<int, List<EntityData>> ScenariosDrivenByRules = new SortedList<int, List<EntityData>>(3);
         private static readonly List<int> DataSourcesConnectedToRules = new List<int>();
+        private static readonly object SyncRoot = new object();
 
         public static readonly Type[] DefinedScheduleTypes = new Type[] { typeof(Schedule), typeof(GroupSchedule) };
 
@@ -42,10 +43,13 @@ namespace WelreRel.Server.BusinessAccess.Cache
         /// </summary>
         public static void UpdateRelations(ref EntityRuleSet[] ruleSets)
         {
-            // Update rule driven devices relations
-            UpdateRuleDrivenDevicesRelations(ref ruleSets);
-            UpdateRuleDrivenScenariosRelations(ref ruleSets);
-            UpdateRuleDrivenDataSourceRelations(ref ruleSets);
+            lock (SyncRoot)
+            {
+                // Update rule driven devices relations
+                UpdateRuleDrivenDevicesRelations(ref ruleSets);
+                UpdateRuleDrivenScenariosRelations(ref ruleSets);
+                UpdateRuleDrivenDataSourceRelations(ref ruleSets);
+            }
         }
 
         public static bool DeviceIsRelatedToAnEnabledScheduleBoundToRules(Device dev)
@@ -69,9 +73,13 @@ namespace WelreRel.Server.BusinessAccess.Cache
         /// </summary>
         public static bool DeviceIsRelatedToAnEnabledScheduleOfSpecificTypeBoundToRules(int deviceId, Type[] entityTypes)
         {
-            if (!DevicesTiedToSchedulesDrivenByRules.ContainsKey(deviceId))
-                return false;
-            List<EntityData> linkedEntities = DevicesTiedToSchedulesDrivenByRules[deviceId];
+            List<EntityData> linkedEntities;
+            lock (SyncRoot)
+            {
+                if (!DevicesTiedToSchedulesDrivenByRules.ContainsKey(deviceId))
+                    return false;
+                linkedEntities = DevicesTiedToSchedulesDrivenByRules[deviceId];
+            }
 
             if (linkedEntities == null)
                 return false;
@@ -90,15 +98,20 @@ namespace WelreRel.Server.BusinessAccess.Cache
 
         public static bool DataSourceIsBoundToRules(int dataSourceId)
         {
-            return DataSourcesConnectedToRules.Contains(dataSourceId);
+            lock (SyncRoot)
+                return DataSourcesConnectedToRules.Contains(dataSourceId);
         }
 
         public static bool DeviceIsRelatedToSpecifiedDataSource(int deviceId, int dataSourceId)
         {
-            if (!DevicesTiedToSchedulesDrivenByRules.ContainsKey(deviceId))
-                return false;
+            List<EntityData> linkedEntities;
+            lock (SyncRoot)
+            {
+                if (!DevicesTiedToSchedulesDrivenByRules.ContainsKey(deviceId))
+                    return false;
 
-            List<EntityData> linkedEntities = DevicesTiedToSchedulesDrivenByRules[deviceId];
+                linkedEntities = DevicesTiedToSchedulesDrivenByRules[deviceId];
+            }
             if (linkedEntities == null)
                 return false;
 
@@ -140,9 +153,13 @@ namespace WelreRel.Server.BusinessAccess.Cache
 
         public static bool IsScenarioBoundToRules(int scenarioId)
         {
-            if (!ScenariosDrivenByRules.ContainsKey(scenarioId))
-                return false;
-            List<EntityData> linkedEntities = ScenariosDrivenByRules[scenarioId];
+            List<EntityData> linkedEntities;
+            lock (SyncRoot)
+            {
+                if (!ScenariosDrivenByRules.ContainsKey(scenarioId))
+                    return false;
+                linkedEntities = ScenariosDrivenByRules[scenarioId];
+            }
             if (linkedEntities == null)
                 return false;
 

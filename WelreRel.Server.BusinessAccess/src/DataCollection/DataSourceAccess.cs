@@ -811,22 +811,22 @@ namespace WelreRel.Server.BusinessAccess.DataCollection
                         max = dataSource.MaxValue.TryParseAsDecimal(out maxV);
 
                     // Filtering applies only when a min or max parses. Values that are not numeric
-                    // make decimal.Parse throw here. Expired values are dropped only in the
-                    // filtered branches.
+                    // are skipped as invalid. Expired values are dropped only in the filtered
+                    // branches.
                     if (min && max)
                     {
                         valuesOrderedByTimestampDesc = valuesOrderedByTimestampDesc.Where(v =>
-                                v.Value != null && decimal.Parse(v.Value) <= maxV && decimal.Parse(v.Value) >= minV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
+                                v.Value != null && v.Value.TryParseAsDecimal(out decimal value) && value <= maxV && value >= minV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
                     }
                     else if (min)
                     {
                         valuesOrderedByTimestampDesc = valuesOrderedByTimestampDesc.Where(v =>
-                                v.Value != null && decimal.Parse(v.Value) >= minV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
+                                v.Value != null && v.Value.TryParseAsDecimal(out decimal value) && value >= minV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
                     }
                     else if (max)
                     {
                         valuesOrderedByTimestampDesc = valuesOrderedByTimestampDesc.Where(v =>
-                                v.Value != null && decimal.Parse(v.Value) <= maxV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
+                                v.Value != null && v.Value.TryParseAsDecimal(out decimal value) && value <= maxV && v.Expires > DateTime.Now).OrderByDescending(v => v.Timestamp).ToArray();
                     }
                 }
 

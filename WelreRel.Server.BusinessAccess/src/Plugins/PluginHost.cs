@@ -761,8 +761,7 @@ namespace WelreRel.Server.BusinessAccess.Plugins
                 paramDict.Add(PARAM_NAME__DEVICE_TYPE_CATEGORY, d.Device.Type.Category);
                 paramDict.Add(PARAM_NAME__DEVICE_TYPE_MODEL, d.Device.Type.Model);
                 paramDict.Add(PARAM_NAME__DEVICE_TYPE_NAME, d.Device.Type.Name);
-                // The Manufacturer key is filled from Category.ToString().
-                paramDict.Add(PARAM_NAME__DEVICE_TYPE_MANUFACTURER, d.Device.Type.Category.ToString());
+                paramDict.Add(PARAM_NAME__DEVICE_TYPE_MANUFACTURER, d.Device.Type.Manufacturer);
                 paramDict.Add(PARAM_NAME__DEVICE_TYPE_ID, d.Device.Type.ID);
                 paramDict.Add(PARAM_NAME__DEVICE_TYPE_DEVICE_TYPE_PROTOCOL, d.Device.Type.Protocol.ToString());
                 #endregion

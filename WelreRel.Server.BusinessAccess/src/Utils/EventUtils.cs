@@ -1403,7 +1403,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                     //Check if the sunset is earlier. If it is: it makes no sense to create any event since this event is probably leaking.
                                     //But to be sure this is the case we are removing the event if any Turn On event is scheduled before the next sunset.
-                                    if (HasEventsWithActionOfTypeWithinPeriod(ref events, actionOff.ID, curEvt.Date, sunset))
+                                    if (HasEventsWithActionOfTypeWithinPeriod(ref events, actionOff.ID, curEvt.Date.AddMilliseconds(1), sunset))
                                     {
                                         continue;
                                     }
@@ -1733,7 +1733,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
                                 {
                                     if (curDevice.TurnOffAtSunrise)
                                     {
-                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(nextEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
+                                        DateTime sunrise = SunCalcHelper.GetNextSunrise(curEvt.Date, coordinates, ref sunEventsCovered, curDevice.SunriseOffset.HasValue ? (int)curDevice.SunriseOffset : 0, curDevice.SunsetOffset.HasValue ? (int)curDevice.SunsetOffset : 0);
 
                                         bool isAfterOn = nextEvt.Date.CompareTo(sunrise) <= 0;
                                         if (isAfterOn == false)
@@ -2018,7 +2018,7 @@ namespace WelreRel.Server.BusinessAccess.Utils
 
                                     //Check if the sunset is earlier. If it is: it makes no sense to create any event since this event is probably leaking.
                                     //But to be sure this is the case we are removing the event if any Turn On event is scheduled before the next sunset.
-                                    if (HasEventsWithActionOfTypeWithinPeriod(ref events, actionOff.ID, curEvt.Date, sunset))
+                                    if (HasEventsWithActionOfTypeWithinPeriod(ref events, actionOff.ID, curEvt.Date.AddMilliseconds(1), sunset))
                                     {
                                         continue;
                                     }

@@ -2,6 +2,7 @@ using WelreRel.Common.Helpers;
 using System;
 using System.Data;
 using System.Data.Common;
+using System.Globalization;
 using System.Reflection;
 using System.Text;
 using WelreRel.Server.DataAccess.Factories;
@@ -816,6 +817,8 @@ namespace WelreRel.Server.DataAccess.Invocation
 
             }
 
+            private const string DateFormat = "yyyy-MM-dd HH:mm:ss.FFFFFFF";
+
             /// <summary>
             /// Appends one INSERT statement plus a newline to sb, so repeated calls build a batch
             /// that Execute can run. The values are inlined rather than parameterized, and single
@@ -829,9 +832,9 @@ namespace WelreRel.Server.DataAccess.Invocation
                 // written inside quotes.
                 sb.Append(dr.IsDeviceEventIDNull() ? "NULL" : dr.DeviceEventID.ToString());
                 sb.Append(",'");
-                // DateTime.ToString() uses the current culture's format, so the stored text
-                // depends on the thread culture at the time of the call.
-                sb.Append(dr.DeviceEventDate.ToString());
+                // Dates are written in the format the provider gives date parameters, whatever
+                // the thread culture, so they compare and sort with the parameterized ones.
+                sb.Append(dr.DeviceEventDate.ToString(DateFormat, CultureInfo.InvariantCulture));
                 sb.Append("','");
                 // A missing calculation mode is stored as the text 'NULL', not as SQL NULL.
                 sb.Append(dr.IsDeviceEventCalculationModeNull() ? "NULL" : dr.DeviceEventCalculationMode.ToString().Replace("'", "''"));
@@ -852,7 +855,7 @@ namespace WelreRel.Server.DataAccess.Invocation
                 sb.Append("','");
                 // A missing queued date is filled with the time the text is built, not the time
                 // the batch is executed.
-                sb.Append(dr.IsDeviceEventQueuedDateNull() ? DateTime.Now.ToString() : dr.DeviceEventQueuedDate.ToString());
+                sb.Append((dr.IsDeviceEventQueuedDateNull() ? DateTime.Now : dr.DeviceEventQueuedDate).ToString(DateFormat, CultureInfo.InvariantCulture));
                 sb.Append("','");
                 // A missing source becomes the text 'NULL'. PurgePrecalculatedDeviceEvents matches
                 // that text explicitly.

@@ -127,10 +127,10 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                                             FileName = Address.LocalPath,
                                             Content = collectedData
                                         };
-                // Timestamps are read from the local file system using the URI's LocalPath, even
-                // for an http address.
-                data.Created = System.IO.File.GetCreationTime(data.FileName);
-                data.Modified = System.IO.File.GetLastWriteTime(data.FileName);
+                // An http address has no file to read timestamps from, so both are the time it was
+                // read.
+                data.Created = DateTime.Now;
+                data.Modified = DateTime.Now;
 
                 // Collection errors are logged, not thrown. The entry is still returned with
                 // whatever content came back.

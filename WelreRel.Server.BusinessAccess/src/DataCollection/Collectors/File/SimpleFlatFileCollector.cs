@@ -704,8 +704,9 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                 try
                 {
                     // Substring throws if the row is shorter than start plus length. The exception
-                    // is logged and the row gives no value.
-                    var value = rowOrig.Substring(ValuePosStart, ValueFieldLength);
+                    // is logged and the row gives no value. A length of -1 reads to the end of
+                    // the row.
+                    var value = ValueFieldLength == -1 ? rowOrig.Substring(ValuePosStart) : rowOrig.Substring(ValuePosStart, ValueFieldLength);
 
                     dsv = new DataSourceValue {
                                     DataSourceID = Source.ID,
@@ -756,7 +757,7 @@ namespace WelreRel.Server.BusinessAccess.DataCollection.Collectors.File
                 {
                     // A row too short for the date field throws and is logged. Any value already
                     // read from this row is still returned, keeping its MinValue timestamp.
-                    var value = rowOrig.Substring(ValueDatePosStart, ValueDateFieldLength);
+                    var value = ValueDateFieldLength == -1 ? rowOrig.Substring(ValueDatePosStart) : rowOrig.Substring(ValueDatePosStart, ValueDateFieldLength);
 
                     var dt = DateTime.Parse(value);
                     if (dsv == null)
